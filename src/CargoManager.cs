@@ -1,0 +1,675 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Kite;
+using UnityEngine;
+
+public class CargoManager
+{
+	private UnitPrototype.DeployParams _deployParams;
+	private const float maxExtendDistance = 0.92f;
+	private const int defaultBounce = 2;
+	internal List<ServerUnit> units = new List<ServerUnit>();
+	internal List<ServerUnit> unloadingUnits = new List<ServerUnit>();
+	private ServerUnit unit;
+	internal bool unloading;
+	internal bool deploying;
+	private CargoManager.PlatformCachePoint[] platformCache;
+	private bool showCanUnloadFeedback;
+	private Angle defaultRampAngle = Angle.Zero;
+	internal UnitCommand.UnitCommandDelegate prepareCompletionDelegate;
+	private float fallStep;
+	private bool open;
+	private Vector3 defaultExtendLocalPosition = Vector3.zero;
+	private Vector3 openedExtendLocalPosition = Vector3.zero;
+	private int bounce = 2;
+	private float gateOpenAngle;
+	internal UnitCommand.UnitCommandDelegate unloadCompletionDelegate;
+	private int unloadCount;
+	private int unloadCounter;
+	private int cacheID = -1;
+
+	private UnitPrototype.DeployParams deployParams
+	{
+		get
+		{
+			return this._deployParams ?? (this._deployParams = ((this.unit.prototype.feedback.deployParams == null) ? new UnitPrototype.DeployParams() : this.unit.prototype.feedback.deployParams));
+		}
+	}
+
+	internal void ServerStart(ServerUnit unit)
+	{
+		this.unit = unit;
+		this.fallStep = this.deployParams.defaultFallSpeed * 0.05f;
+		if (unit.serverModel.platformGridPoints.Count > 0)
+		{
+			this.platformCache = new CargoManager.PlatformCachePoint[unit.serverModel.platformGridPoints.Count];
+		}
+		if (unit.serverModel.ramp != null && unit.serverModel.ramp.ramp != null)
+		{
+			this.defaultRampAngle = Angle.FromDegrees(unit.serverModel.ramp.ramp.localRotation.eulerAngles.x);
+		}
+		if (unit.serverModel.ramp != null && unit.serverModel.ramp.extend != null)
+		{
+			this.defaultExtendLocalPosition = unit.serverModel.ramp.extend.localPosition;
+			this.openedExtendLocalPosition = this.defaultExtendLocalPosition;
+			this.openedExtendLocalPosition.z = this.openedExtendLocalPosition.z + 0.92f;
+		}
+	}
+
+	internal void AddUnit(ServerUnit cargo)
+	{
+		int cargoIndex = this.units.Count;
+		this.units.Add(cargo);
+		cargo.SetOwnerUnit(this.unit);
+		cargo.state.player = this.unit.state.player;
+		this.AttachUnit(cargo, cargoIndex);
+	}
+
+	internal void ServerUpdate()
+	{
+		this.units.RemoveAll((ServerUnit item) => item.isDestroyed);
+		this.showCanUnloadFeedback = (this.CanUnload() && !this.unit.state.currentDriverState.isMoving);
+		if (this.open && ((this.unit.currentCommand != null && Utils.HasFlag<CommandFlags>(this.unit.currentCommand.flags, CommandFlags.Deploy)) || !this.showCanUnloadFeedback))
+		{
+			this.PrepareDeploy();
+		}
+		this.UpdateUnload();
+		this.UpdateDeploy();
+		this.UpdateCargoUnload();
+		int i = 0;
+		int count = this.units.Count;
+		while (i < count)
+		{
+			this.AttachUnit(this.units[i], i);
+			this.units[i].ServerUpdate();
+			i++;
+		}
+	}
+
+	internal void OnDieFromTakeDamage(ServerUnit attacker)
+	{
+		if (this.units.Count == 0)
+		{
+			return;
+		}
+		foreach (ServerUnit item in this.units)
+		{
+			item.state.hp = 0f;
+		}
+	}
+
+	internal void OnDie()
+	{
+		foreach (ServerUnit unit in this.units)
+		{
+			unit.SetOwnerUnit(null);
+			if (!unit.isDead)
+			{
+				if (unit.isActive)
+				{
+					unit.OnDie();
+				}
+				else
+				{
+					unit.DestroyUnit(false);
+				}
+			}
+		}
+	}
+
+	internal void OnDestroyUnits()
+	{
+		foreach (ServerUnit unit in this.units)
+		{
+			unit.DestroyUnit(false);
+		}
+	}
+
+	internal void SetActive(bool active)
+	{
+		int i = 0;
+		int count = this.units.Count();
+		while (i < count)
+		{
+			ServerUnit serverUnit = this.units[i];
+			bool flag = serverUnit.isDead;
+			if (!flag)
+			{
+				serverUnit.SetActive(active);
+			}
+			i++;
+		}
+	}
+
+	internal void SetPlayer(PlayerId player)
+	{
+		int i = 0;
+		int count = this.units.Count();
+		while (i < count)
+		{
+			ServerUnit serverUnit = this.units[i];
+			bool flag = serverUnit == null;
+			if (!flag)
+			{
+				serverUnit.state.player = player;
+			}
+			i++;
+		}
+	}
+
+	internal bool CanStoreUnit()
+	{
+		return this.units.Count < this.unit.serverModel.cargoPoints.Count && (!this.unit.prototype.cargoAndPassangersShareSpace || this.unit.crewManager.GetAvailableCrewAndPassangerSlots() >= this.unit.prototype.cargoSize);
+	}
+
+	internal bool CanStoreThisUnit(ServerUnit cargo, bool teamShare)
+	{
+		bool flag = this.unit.state.hp <= 0f || cargo.state.hp <= 0f;
+		return !flag && (((cargo.prototype.type == UnitType.Vehicle || cargo.prototype.type == UnitType.Armor) && cargo.prototype.auxType == 0) && Utils.HasFlag<Subtype>(this.unit.prototype.allowedCargoTypes, cargo.prototype.subtype)) && this.CanStoreUnit() && ((teamShare && this.unit.team == cargo.team) || (!teamShare && this.unit.state.player == cargo.state.player));
+	}
+
+	internal bool CanUnload()
+	{
+		return !this.unit.IsWaterVehicle() || !MonoBehaviourSingletonEditMode<TerrainManager>.Instance.IsDeepWater(this.unit.GetLoadPosition(), true);
+	}
+
+	internal void StoreUnit(ServerUnit cargo, bool teamShare)
+	{
+		bool flag = !this.CanStoreThisUnit(cargo, teamShare);
+		bool result = !flag;
+		if (result)
+		{
+			int cargoIndex = this.units.Count;
+			this.unit.AddEvent(new OnStoreUnit(cargo));
+			this.AttachUnit(cargo, cargoIndex);
+			cargo.SetOwnerUnit(this.unit);
+			this.units.Add(cargo);
+		}
+	}
+
+	internal void UnStoreUnit(ServerUnit cargo, bool selectCargo = false, bool teleportToFront = false)
+	{
+		this.UnStoreUnit(cargo, Vector3.zero, selectCargo, teleportToFront, false);
+	}
+
+	internal void UnStoreUnit(ServerUnit cargo, Vector3 targetPoint, bool selectCargo = false, bool teleportToFront = false, bool moveToTargetPoint = false)
+	{
+		this.units.Remove(cargo);
+		this.unloadingUnits.Remove(cargo);
+		cargo.SetOwnerUnit(null);
+		bool flag = teleportToFront;
+		if (flag)
+		{
+			Vector3 vector = this.unit.GetLoadPosition() + (Vector3)this.unit.ServerYaw.ToDir() * 3f;
+			vector = BlockMap.FindNearestValidPoint(vector, cargo.prototype.unitSize, Path.GetMovementFlags(cargo, BlockMap.EBlockFlag.Null), null);
+			cargo.Teleport(vector, false);
+		}
+		flag = moveToTargetPoint;
+		if (flag)
+		{
+			UnitCommand unitCommand = new UnitCommand(UnitCommandType.MoveToPoint);
+			unitCommand.targetPoint = targetPoint;
+			unitCommand.arrivalTolerance = cargo.prototype.unitSize;
+			cargo.ExecuteCommand(unitCommand, true);
+		}
+		this.unit.AddEvent(new OnUnStoreUnit(cargo, selectCargo));
+	}
+
+	internal void UnStoreAllUnits(Vector3 targetPoint, bool selectCargo, bool teleportToFront)
+	{
+		bool flag = !this.CanUnload();
+		if (!flag)
+		{
+			bool flag2 = false;
+			for (int i = this.units.Count - 1; i >= 0; i--)
+			{
+				this.UnStoreUnit(this.units[i], targetPoint, selectCargo, teleportToFront, targetPoint != Vector3.zero);
+				flag2 = true;
+			}
+			if (selectCargo)
+			{
+				flag = (flag2 && !this.unit.crewManager.HasPassengers());
+				if (flag)
+				{
+					this.unit.AddEvent(new OnDeselectUnit());
+				}
+			}
+		}
+	}
+
+	internal void InitSkills()
+	{
+		int i = 0;
+		int count = this.units.Count;
+		while (i < count)
+		{
+			bool flag = this.units[i] != null && !this.units[i].isDead;
+			if (flag)
+			{
+				MonoBehaviourSingleton<SkillSystem>.instance.InitSkill(this.units[i]);
+				this.units[i].crewManager.InitSkills();
+			}
+			i++;
+		}
+	}
+
+	private void AttachUnit(ServerUnit cargo, int cargoIndex)
+	{
+		bool flag = this.unloadingUnits.Contains(cargo);
+		if (!flag)
+		{
+			cargo.ServerPosition = this.unit.serverModel.cargoPoints[cargoIndex].position;
+			cargo.ServerYaw = Angle.FromDegrees(this.unit.serverModel.cargoPoints[cargoIndex].rotation.eulerAngles.y);
+			cargo.ServerTilt = this.unit.ServerTilt;
+		}
+	}
+
+	internal void PrepareUnload(UnitCommand.UnitCommandDelegate completionDelegate = null)
+	{
+		this.unloading = true;
+		bool flag = completionDelegate != null;
+		if (flag)
+		{
+			this.prepareCompletionDelegate = (UnitCommand.UnitCommandDelegate)Delegate.Combine(this.prepareCompletionDelegate, completionDelegate);
+		}
+	}
+
+	internal void UpdateUnload()
+	{
+		bool flag = !this.unloading && !this.showCanUnloadFeedback;
+		if (!flag)
+		{
+			bool flag2 = this.unit.serverModel.ramp == null || this.unit.serverModel.ramp.ramp == null || this.open;
+			if (flag2)
+			{
+				this.CompletePrepareUnload();
+				flag = (this.unit.serverModel.ramp == null || this.unit.serverModel.ramp.ramp == null);
+				if (flag)
+				{
+					return;
+				}
+			}
+			flag = (this.unit.serverModel.ramp.leftGate != null && this.unit.serverModel.ramp.rightGate != null && this.gateOpenAngle < this.deployParams.gateOpenLimit);
+			if (flag)
+			{
+				this.gateOpenAngle = Mathf.Clamp(this.gateOpenAngle + this.deployParams.gateOpenSpeed * 0.05f, 0f, this.deployParams.gateOpenLimit);
+				this.unit.serverModel.ramp.leftGate.localRotation = this.unit.serverModel.ramp.leftGateAxis * Quaternion.Euler(0f, 0f, -this.gateOpenAngle);
+				this.unit.serverModel.ramp.rightGate.localRotation = this.unit.serverModel.ramp.rightGateAxis * Quaternion.Euler(0f, 0f, -this.gateOpenAngle);
+			}
+			else
+			{
+				Angle a = Angle.FromDegrees(this.unit.serverModel.ramp.ramp.localRotation.eulerAngles.x);
+				Vector3 position = this.unit.serverModel.ramp.ramp.position;
+				Vector3 vector = Vector3.zero;
+				float num = float.MinValue;
+				Vector3 vector2 = Vector3.zero;
+				int i = 0;
+				int count = this.unit.serverModel.ramp.contacts.Count;
+				while (i < count)
+				{
+					vector += this.unit.serverModel.ramp.contacts[i].position;
+					Vector3 vector3 = this.unit.serverModel.ramp.contacts[i].localPosition;
+					for (ServerTransform parent = this.unit.serverModel.ramp.contacts[i].parent; parent != this.unit.serverModel.ramp.ramp; parent = parent.parent)
+					{
+						vector3 += parent.localPosition;
+					}
+					Vec2 u = (Vec2)position;
+					Vec2 v = (Vec2)vector3;
+					Angle serverYaw = this.unit.ServerYaw;
+					float y = TerrainManager.AlignToGround(u + Vec2.Rotate(v, serverYaw.degrees), 0f).y;
+					bool flag3 = y > num;
+					if (flag3)
+					{
+						num = y;
+						vector2 = vector3;
+						vector2.x = 0f;
+						vector2 = Quaternion.AngleAxis(a.degrees, Vector3.right) * vector2;
+					}
+					i++;
+				}
+				vector /= (float)this.unit.serverModel.ramp.contacts.Count;
+				num -= position.y;
+				float num2 = vector2.y - this.fallStep;
+				bool flag4 = this.fallStep < this.deployParams.maxFallSpeed * 0.05f;
+				if (flag4)
+				{
+					this.fallStep += this.deployParams.fallAcceleration * 0.05f * 0.05f;
+				}
+				float num3 = Mathf.Max(num, num2);
+				float num4 = Mathf.Sqrt(Utils.Sqr(vector2.magnitude) - Utils.Sqr(num3));
+				float x = Mathf.Min(-Mathf.Atan2(num3, num4) * 57.29578f, 45f) - this.deployParams.defaultRampCorrection;
+				this.unit.serverModel.ramp.ramp.localRotation = Quaternion.AngleAxis(x, Vector3.right);
+				flag4 = (this.unit.serverModel.ramp.extend != null);
+				if (flag4)
+				{
+					this.unit.serverModel.ramp.extend.localPosition = Vector3.MoveTowards(this.unit.serverModel.ramp.extend.localPosition, this.openedExtendLocalPosition, this.deployParams.extendOpenSpeed * 0.05f);
+				}
+				bool flag5 = num > num2 && this.bounce > 0;
+				if (flag5)
+				{
+					this.CompletePrepareUnload();
+					bool flag6 = this.bounce == 2;
+					if (flag6)
+					{
+						Vector3 vector4 = TerrainManager.AlignToGround((Vec2)vector, 0f);
+						Vector3 vector5 = TerrainManager.AlignToWaterWithWaves((Vec2)vector, 1f, 0f);
+						this.unit.AddEvent(new OnRampOpenedEvent((vector5.y > vector4.y) ? vector5 : vector4));
+					}
+					this.fallStep = -0.25f * this.fallStep;
+					this.bounce--;
+				}
+			}
+		}
+	}
+
+	private void CompletePrepareUnload()
+	{
+		bool flag = this.prepareCompletionDelegate != null;
+		if (flag)
+		{
+			this.prepareCompletionDelegate(this.unit, new UnitCommand(UnitCommandType.UnloadPassengers));
+			this.prepareCompletionDelegate = null;
+		}
+		this.open = true;
+	}
+
+	private void PrepareDeploy()
+	{
+		this.unloading = false;
+		this.deploying = true;
+		this.open = false;
+		this.fallStep = this.deployParams.defaultFallSpeed * 0.05f;
+		this.bounce = 2;
+	}
+
+	private void UpdateDeploy()
+	{
+		bool flag = !this.deploying || this.showCanUnloadFeedback || this.unit.serverModel.ramp == null || this.unit.serverModel.ramp.ramp == null;
+		if (!flag)
+		{
+			Angle a = Angle.FromDegrees(this.unit.serverModel.ramp.ramp.localRotation.eulerAngles.x);
+			Angle angle = Angle.MoveTowards(a, this.defaultRampAngle, 1f);
+			this.unit.serverModel.ramp.ramp.localRotation = Quaternion.AngleAxis(angle.degrees, Vector3.right);
+			flag = (this.unit.serverModel.ramp.extend != null);
+			if (flag)
+			{
+				this.unit.serverModel.ramp.extend.localPosition = Vector3.MoveTowards(this.unit.serverModel.ramp.extend.localPosition, this.defaultExtendLocalPosition, this.deployParams.extendCloseSpeed * 0.05f);
+			}
+			flag = (this.unit.serverModel.ramp.leftGate != null && this.unit.serverModel.ramp.rightGate != null && Mathf.Approximately(angle.degrees, this.defaultRampAngle.degrees));
+			if (flag)
+			{
+				this.gateOpenAngle = Mathf.MoveTowards(this.gateOpenAngle, 0f, this.deployParams.gateOpenSpeed * 0.05f);
+				this.unit.serverModel.ramp.leftGate.localRotation = this.unit.serverModel.ramp.leftGateAxis * Quaternion.Euler(0f, 0f, -this.gateOpenAngle);
+				this.unit.serverModel.ramp.rightGate.localRotation = this.unit.serverModel.ramp.rightGateAxis * Quaternion.Euler(0f, 0f, -this.gateOpenAngle);
+			}
+		}
+	}
+
+	internal void UnloadCargo(UnitCommand.UnitCommandDelegate completionDelegate = null)
+	{
+		bool flag = completionDelegate != null;
+		if (flag)
+		{
+			this.unloadCompletionDelegate = (UnitCommand.UnitCommandDelegate)Delegate.Combine(this.unloadCompletionDelegate, completionDelegate);
+		}
+		this.unloadCount = this.units.Count;
+		this.unloadCounter = 0;
+		this.BeginCargoUnload();
+	}
+
+	internal void UnloadNextCargo()
+	{
+		ServerUnit serverUnit = this.units[this.units.Count - this.unloadingUnits.Count - 1];
+		bool flag = serverUnit == null || serverUnit.isDead;
+		if (flag)
+		{
+			this.CompleteCargoUnload(this.unit, null);
+		}
+		else
+		{
+			float num = 0f;
+			bool flag2 = this.unit.prototype.preciseCargoUnload;
+			if (flag2)
+			{
+				float num2 = this.unit.prototype.cargoUnloadDiversion / (float)this.unloadCount * 2f;
+				float num3 = (this.unloadCounter % 2 != 0) ? -1f : 1f;
+				bool flag3 = this.unloadCount % 2 == 0;
+				if (flag3)
+				{
+					num = (this.unloadCounter / 2 + 0.5f) * num2 * num3;
+				}
+				else
+				{
+					num = (this.unloadCounter + 1) / 2 * num2 * num3;
+				}
+			}
+			else
+			{
+				num = ServerRandom.Range(-this.unit.prototype.cargoUnloadDiversion, this.unit.prototype.cargoUnloadDiversion);
+			}
+			int index = Mathf.Clamp(this.unloadCount - this.unloadCounter - 1, 0, this.unit.serverModel.entrances.Count - 1);
+			Vector3 vector = (index >= 0) ? this.unit.serverModel.entrances[index].position : serverUnit.ServerPosition;
+			Vec2 vec = (Vec2)(this.unit.serverModel.entrances[index].rotation * this.deployParams.rampAlignment);
+			vec.Normalize();
+			float num4 = this.unit.prototype.cargoUnloadDistance;
+			bool flag4 = this.unit.prototype.cargoUnloadDistanceVariance > 0f;
+			if (flag4)
+			{
+				num4 += ServerRandom.Range(-this.unit.prototype.cargoUnloadDistanceVariance, this.unit.prototype.cargoUnloadDistanceVariance);
+			}
+			Vector3 vector2 = (Vector3)(Vec2.Rotate(vec, num) * num4);
+			serverUnit.currentDriver.Reset();
+			Path path = new Path();
+			Vec2 vec2 = path.FindNearestValidPoint((Vec2)(vector + vector2), serverUnit.prototype.unitSize, Path.GetMovementFlags(serverUnit, BlockMap.EBlockFlag.Null), null);
+			UnitCommand unitCommand = new UnitCommand(UnitCommandType.MoveToPoint, (Vector3)vec2, 0.5f);
+			unitCommand.offset = (Vec2)vector;
+			unitCommand.arrivalTolerance = serverUnit.prototype.unitSize;
+			unitCommand.flags |= (CommandFlags.Intro | CommandFlags.IntroCompletionDelegate);
+			unitCommand.reverseMode = ReverseMode.StrictConditionalReverse;
+			unitCommand.CompletionDelegate = new UnitCommand.UnitCommandDelegate(this.CompleteCargoUnload);
+			serverUnit.ExecuteCommand(unitCommand, true);
+			this.unloadingUnits.Add(serverUnit);
+			this.unloadCounter++;
+		}
+	}
+
+	internal void CompleteCargoUnload(ServerUnit su, UnitCommand ucmd)
+	{
+		bool flag = !this.units.Contains(su);
+		if (!flag)
+		{
+			this.UnStoreUnit(su, false, false);
+			this.StepCargoUnload();
+		}
+	}
+
+	private void BeginCargoUnload()
+	{
+		bool flag = this.deployParams.deploySpace > 0f;
+		if (flag)
+		{
+			bool flag2 = this.units.Count > 0;
+			if (flag2)
+			{
+				this.UnloadNextCargo();
+			}
+			else
+			{
+				this.CompleteCargoUnload();
+			}
+		}
+		else
+		{
+			this.StepCargoUnload();
+		}
+	}
+
+	private void StepCargoUnload()
+	{
+		bool flag = this.units.Count > 0;
+		if (flag)
+		{
+			bool flag2 = this.deployParams.deploySpace <= 0f;
+			if (flag2)
+			{
+				this.UnloadNextCargo();
+			}
+		}
+		else
+		{
+			this.CompleteCargoUnload();
+		}
+	}
+
+	private void UpdateCargoUnload()
+	{
+		int count = this.unloadingUnits.Count;
+		bool flag = this.deployParams.deploySpace > 0f && this.unloadCounter > 0 && this.units.Count - count > 0;
+		if (flag)
+		{
+			ServerUnit serverUnit = (count > 0) ? this.unloadingUnits[count - 1] : null;
+			bool flag2 = serverUnit != null;
+			if (flag2)
+			{
+				Vec2 vec = (Vec2)(this.units[this.units.Count - this.unloadingUnits.Count - 1].ServerPosition - serverUnit.ServerPosition);
+				float num = Vec2.Dot(vec, this.unit.ServerYaw.ToDir());
+				bool flag3 = Mathf.Abs(num) < this.deployParams.deploySpace;
+				if (flag3)
+				{
+					return;
+				}
+			}
+			this.UnloadNextCargo();
+		}
+	}
+
+	private void CompleteCargoUnload()
+	{
+		bool flag = this.unloadCompletionDelegate != null;
+		if (flag)
+		{
+			this.unloadCompletionDelegate(this.unit, new UnitCommand(UnitCommandType.UnloadPassengers));
+			this.unloadCompletionDelegate = null;
+		}
+		this.unloadCounter = 0;
+	}
+
+	internal bool AlignToPlatform(ref Vector3 globalPoint)
+	{
+		bool flag = this.platformCache == null;
+		bool result;
+		if (flag)
+		{
+			globalPoint = TerrainManager.AlignToGroundWithNoise((Vec2)globalPoint, 0f);
+			result = false;
+		}
+		else
+		{
+			bool flag2 = this.cacheID != MonoBehaviourSingleton<GameLogic>.instance.frameCount;
+			if (flag2)
+			{
+				this.CalculateCachedPlatform();
+			}
+			Vec2 vec = this.GlobalToGrid((Vec2)globalPoint);
+			CargoManager.PlatformCachePoint platformCachePoint = default(CargoManager.PlatformCachePoint);
+			CargoManager.PlatformCachePoint platformCachePoint2 = default(CargoManager.PlatformCachePoint);
+			CargoManager.PlatformCachePoint platformCachePoint3 = default(CargoManager.PlatformCachePoint);
+			CargoManager.PlatformCachePoint platformCachePoint4 = default(CargoManager.PlatformCachePoint);
+			float maxValue = float.MaxValue;
+			float maxValue2 = float.MaxValue;
+			float maxValue3 = float.MaxValue;
+			float maxValue4 = float.MaxValue;
+			for (int i = 0; i < this.platformCache.Length; i++)
+			{
+				Vec2 vec2 = vec - this.platformCache[i].gridPoint;
+				float sqrMagnitude = vec2.sqrMagnitude;
+				bool flag3 = this.platformCache[i].gridPoint.x <= vec.x && this.platformCache[i].gridPoint.z > vec.z && sqrMagnitude <= maxValue;
+				if (flag3)
+				{
+					platformCachePoint = this.platformCache[i];
+					maxValue = sqrMagnitude;
+				}
+				flag3 = (this.platformCache[i].gridPoint.x > vec.x && this.platformCache[i].gridPoint.z > vec.z && sqrMagnitude <= maxValue2);
+				if (flag3)
+				{
+					platformCachePoint2 = this.platformCache[i];
+					maxValue2 = sqrMagnitude;
+				}
+				flag3 = (this.platformCache[i].gridPoint.x <= vec.x && this.platformCache[i].gridPoint.z <= vec.z && sqrMagnitude <= maxValue3);
+				if (flag3)
+				{
+					platformCachePoint3 = this.platformCache[i];
+					maxValue3 = sqrMagnitude;
+				}
+				flag3 = (this.platformCache[i].gridPoint.x > vec.x && this.platformCache[i].gridPoint.z <= vec.z && sqrMagnitude <= maxValue4);
+				if (flag3)
+				{
+					platformCachePoint4 = this.platformCache[i];
+					maxValue4 = sqrMagnitude;
+				}
+			}
+			bool flag4 = maxValue == float.MaxValue || maxValue2 == float.MaxValue || maxValue3 == float.MaxValue || maxValue4 == float.MaxValue;
+			if (flag4)
+			{
+				globalPoint = TerrainManager.AlignToGroundWithNoise((Vec2)globalPoint, 0f);
+				result = false;
+			}
+			else
+			{
+				float num = platformCachePoint2.gridPoint.x - platformCachePoint.gridPoint.x;
+				float num2 = platformCachePoint.gridPoint.z - platformCachePoint3.gridPoint.z;
+				float num3 = 1f - (platformCachePoint2.gridPoint.x - vec.x) / num;
+				float num4 = 1f - (platformCachePoint.gridPoint.z - vec.z) / num2;
+				float num5 = platformCachePoint.height * num4 + platformCachePoint3.height * (1f - num4);
+				float num6 = platformCachePoint2.height * num4 + platformCachePoint4.height * (1f - num4);
+				globalPoint.y = num6 * num3 + num5 * (1f - num3);
+				result = true;
+			}
+		}
+		return result;
+	}
+
+	private void CalculateCachedPlatform()
+	{
+		this.cacheID = MonoBehaviourSingleton<GameLogic>.instance.frameCount;
+		bool flag = this.open;
+		if (flag)
+		{
+			int i = 0;
+			int count = this.unit.serverModel.platformGridPoints.Count;
+			while (i < count)
+			{
+				Vec2 vec = this.GlobalToGrid((Vec2)this.unit.serverModel.platformGridPoints[i].openPoint.position);
+				this.platformCache[i].gridPoint.x = Mathf.Round(vec.x * 10f) / 10f;
+				this.platformCache[i].gridPoint.z = Mathf.Round(vec.z * 10f) / 10f;
+				this.platformCache[i].height = this.unit.serverModel.platformGridPoints[i].openPoint.position.y;
+				i++;
+			}
+		}
+		else
+		{
+			int j = 0;
+			int count2 = this.unit.serverModel.platformGridPoints.Count;
+			while (j < count2)
+			{
+				Vec2 vec2 = this.GlobalToGrid((Vec2)this.unit.serverModel.platformGridPoints[j].closedPoint.position);
+				this.platformCache[j].gridPoint.x = Mathf.Round(vec2.x * 10f) / 10f;
+				this.platformCache[j].gridPoint.z = Mathf.Round(vec2.z * 10f) / 10f;
+				this.platformCache[j].height = this.unit.serverModel.platformGridPoints[j].closedPoint.position.y;
+				j++;
+			}
+		}
+	}
+
+	private Vec2 GlobalToGrid(Vec2 gPoint)
+	{
+		return Vec2.Rotate(gPoint - (Vec2)this.unit.ServerPosition, -this.unit.ServerYaw.degrees);
+	}
+
+	private struct PlatformCachePoint
+	{
+		internal Vec2 gridPoint;
+		internal float height;
+	}
+}

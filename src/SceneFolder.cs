@@ -1,0 +1,10 @@
+using UnityEngine;
+
+
+/// <summary>
+/// A marker component with no members or callbacks.
+/// </summary>
+public class SceneFolder : MonoBehaviour
+{
+	
+}

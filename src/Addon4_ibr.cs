@@ -41,14 +41,14 @@ public class Addon4_ibr : Mission
 		SetPlayerCountry(PlayerId.Player6, Country.SovietUnion);
 		SetPlayerCountry(PlayerId.Player7, Country.SovietUnion);
 		// Both main players get 10 of each aircraft type.
-		Mission.SetAirSupport(Mission.PlayerId.Player1, AircraftType.Recon, 10, 10);
-		Mission.SetAirSupport(Mission.PlayerId.Player1, AircraftType.TacBomber, 10, 10);
-		Mission.SetAirSupport(Mission.PlayerId.Player1, AircraftType.HeavyBomber, 10, 10);
-		Mission.SetAirSupport(Mission.PlayerId.Player1, AircraftType.ParatrooperPlane, 10, 10);
-		Mission.SetAirSupport(Mission.PlayerId.Player2, AircraftType.Recon, 10, 10);
-		Mission.SetAirSupport(Mission.PlayerId.Player2, AircraftType.TacBomber, 10, 10);
-		Mission.SetAirSupport(Mission.PlayerId.Player2, AircraftType.HeavyBomber, 10, 10);
-		Mission.SetAirSupport(Mission.PlayerId.Player2, AircraftType.ParatrooperPlane, 10, 10);
+		SetAirSupport(PlayerId.Player1, AircraftType.Recon, 10, 10);
+		SetAirSupport(PlayerId.Player1, AircraftType.TacBomber, 10, 10);
+		SetAirSupport(PlayerId.Player1, AircraftType.HeavyBomber, 10, 10);
+		SetAirSupport(PlayerId.Player1, AircraftType.ParatrooperPlane, 10, 10);
+		SetAirSupport(PlayerId.Player2, AircraftType.Recon, 10, 10);
+		SetAirSupport(PlayerId.Player2, AircraftType.TacBomber, 10, 10);
+		SetAirSupport(PlayerId.Player2, AircraftType.HeavyBomber, 10, 10);
+		SetAirSupport(PlayerId.Player2, AircraftType.ParatrooperPlane, 10, 10);
 	}
 
 	protected override void OnServerUpdate()

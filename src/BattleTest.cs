@@ -9,10 +9,10 @@ public class BattleTest : Mission
 	internal override void OnStart()
 	{
 		Debug.Log("Mission: StartGame\n");
-        SetPlayerTeam(Mission.PlayerId.Player1, Mission.TeamId.Team1);
-        SetPlayerTeam(Mission.PlayerId.Player2, Mission.TeamId.Team2);
-        Mission.SetPlayerNation(Mission.PlayerId.Player1, Nation.German);
-        Mission.SetPlayerNation(Mission.PlayerId.Player2, Nation.Allied);
+        SetPlayerTeam(PlayerId.Player1, TeamId.Team1);
+        SetPlayerTeam(PlayerId.Player2, TeamId.Team2);
+        SetPlayerNation(PlayerId.Player1, Nation.German);
+        SetPlayerNation(PlayerId.Player2, Nation.Allied);
         // The first arguments are the group names.
         AttackMoveToLocation("Axis", "L_attack", MoveMode.Normal, null);
         AttackMoveToLocation("Allied", "L_attack", MoveMode.Normal, null);

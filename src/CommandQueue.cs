@@ -34,7 +34,7 @@ public class CommandQueue : MonoBehaviourSingleton<CommandQueue>
 
 		internal void Serialize(BinaryWriter bw)
 		{
-			bw.Write((byte)commandType);
+			bw.Write((int)commandType);
 			bw.Write(targetUnitIdx);
 			bw.Write(targetPoint.x);
 			bw.Write(targetPoint.y);
@@ -58,7 +58,7 @@ public class CommandQueue : MonoBehaviourSingleton<CommandQueue>
 
 		internal void Deserialize(BinaryReader br)
 		{
-			commandType = (UnitCommandType)br.ReadByte();
+			commandType = (UnitCommandType)br.ReadInt32();
 			targetUnitIdx = br.ReadInt32();
 			targetPoint.x = br.ReadSingle();
 			targetPoint.y = br.ReadSingle();

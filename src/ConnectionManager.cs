@@ -11,6 +11,8 @@ public interface IConnectionManager
 {
     PeerId LocalPeerId { get; }
 	IEnumerable<PeerInfo> ValidPeersIncludingLocal { get; }
+	IEnumerable<PeerInfo> ValidPeers { get; }
+	PeerInfo GetPeer(PeerId peerId);
 
     Action LocalPeerIdRecieved { get; set; }
     Action<PeerId> PeerDisconnectedFromServer { get; set; }

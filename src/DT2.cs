@@ -13,15 +13,15 @@ public class DT2 : Mission
 
 	internal override void OnStart()
 	{
-		Mission.SetPlayerTeam(Mission.PlayerId.Player1, Mission.TeamId.Team1);
-		Mission.SetPlayerTeam(Mission.PlayerId.Player2, Mission.TeamId.Team2);
-		Mission.SetPlayerTeam(Mission.PlayerId.Player3, Mission.TeamId.Team1);
-		Mission.SetPlayerNation(Mission.PlayerId.Player1, Nation.German);
-		Mission.SetPlayerNation(Mission.PlayerId.Player2, Nation.Allied);
-		Mission.SetPlayerNation(Mission.PlayerId.Player3, Nation.German);
-        SetAirSupport(Mission.PlayerId.Player1, AircraftType.TacBomber, 4, 4);
-        SetAirSupport(Mission.PlayerId.Player2, AircraftType.TacBomber, 4, 4);
-        SetAirSupport(Mission.PlayerId.Player3, AircraftType.TacBomber, 4, 4);
+		SetPlayerTeam(PlayerId.Player1, TeamId.Team1);
+		SetPlayerTeam(PlayerId.Player2, TeamId.Team2);
+		SetPlayerTeam(PlayerId.Player3, TeamId.Team1);
+		SetPlayerNation(PlayerId.Player1, Nation.German);
+		SetPlayerNation(PlayerId.Player2, Nation.Allied);
+		SetPlayerNation(PlayerId.Player3, Nation.German);
+        SetAirSupport(PlayerId.Player1, AircraftType.TacBomber, 4, 4);
+        SetAirSupport(PlayerId.Player2, AircraftType.TacBomber, 4, 4);
+        SetAirSupport(PlayerId.Player3, AircraftType.TacBomber, 4, 4);
         // Creates one objective with this text.
         CreateObjective<DT2_Obj1>("obj1 szövege");
 	}

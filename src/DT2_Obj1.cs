@@ -18,7 +18,7 @@ public class DT2_Obj1 : ObjectiveLogic
 
 	public override void OnUnitEnteredLocation(string locationName, ServerUnit unit)
 	{
-		if (unit.state.player == Mission.PlayerId.Player1)
+		if (unit.state.player == PlayerId.Player1)
 		{
 		}
 	}

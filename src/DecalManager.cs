@@ -123,6 +123,15 @@ public class DecalManager : MonoBehaviourSingletonEditMode<DecalManager>
         return d;
     }
 
+    /// <summary>
+    /// A marker decal at a world position: a temporal one is removed after lifeTime unless it
+    /// should hang around, and an enemy decal (hearing feedback) is drawn as UI.
+    /// </summary>
+    internal Decal2 CreateDecal(Material material, Vector3 position, Angle rotation, float baseScale, bool hangAround, float lifeTime, bool temporal, bool isEnemyDecal)
+    {
+        return CreateDecal(material, (Vec2)position, rotation, baseScale, false, lifeTime, temporal && !hangAround, isEnemyDecal);
+    }
+
     internal void RemoveDecal(Decal2 decal)
     {
         decals.Remove(decal);

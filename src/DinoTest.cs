@@ -15,7 +15,7 @@ public class DinoTest : Mission
 		Debug.Log("Mission: StartGame\n");
 		SetPlayerNation(PlayerId.Player1, Nation.Allied);
 		// Player1 gets 10 tactical bombers; the last argument is 20.
-		Mission.SetAirSupport(Mission.PlayerId.Player1, AircraftType.TacBomber, 10, 20);
+		SetAirSupport(PlayerId.Player1, AircraftType.TacBomber, 10, 20);
 	}
 
 	internal override void OnUnitDied(ServerUnit unit)

@@ -217,8 +217,8 @@ public class DinoTest2 : Mission
 	private void TestTowing()
 	{
 		// Limits are raised before the train adds units.
-		Mission.IncreaseLevelLimits();
-        CallTrain(trainSetup, "Route", "Route2", Mission.PlayerId.Player1,	targetUnits, Player.DeliveryFlags.DestroyOnDone, null, null);
+		IncreaseLevelLimits();
+        CallTrain(trainSetup, "Route", "Route2", PlayerId.Player1,	targetUnits, Player.DeliveryFlags.DestroyOnDone, null, null);
 	}
 	
 	private void Test2()

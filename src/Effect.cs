@@ -21,6 +21,12 @@ public class Effect : MonoBehaviour
 	bool paused = false;
 	internal bool on = false;
 	internal bool autoDestroy = false;
+	// Options of the unit feedback effects: stop and detach when the parent goes away, be removed
+	// once detached, and stop when the camera is far away (also on screen if destroyIfIsOnScreen).
+	internal bool detachOnParentDestroy;
+	internal bool destroyOnDetach;
+	internal bool destroyWhenCameraIsFarAway;
+	internal bool destroyIfIsOnScreen = true;
 	internal bool environment;
 	private Profiler.Section profileRestartEffect = new Profiler.Section("Effect.RestartEffect", Profiler.Frame.Client);
 	private static Profiler.Section profileEffectInit = new Profiler.Section("Effect.Init", Profiler.Frame.Client);
@@ -577,6 +583,11 @@ public class Effect : MonoBehaviour
 			// Moves the effect out of its owner's hierarchy so that destroying the owner does not
 			// destroy the pooled effect.
 			effect.transform.parent = MonoBehaviourSingleton<GameLogic>.instance.tempStore.transform;
+			if(effect.destroyOnDetach)
+			{
+				effect.StopEffect();
+				effect.autoDestroy = true;
+			}
 		}
 	}
 

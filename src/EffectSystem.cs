@@ -136,6 +136,45 @@ public class EffectSystem : MonoBehaviourSingleton<EffectSystem>
 		return effect;
 	}
 
+	/// <summary>
+	/// Unit feedback effects: attached to the transform, started at once. A positional call binds
+	/// to the overloads above, since detachOnParentDestroy is nullable here.
+	/// </summary>
+	internal Effect CreateEffect(GameObject proto, Transform transform, bool? detachOnParentDestroy, bool destroyOnDetach = false, bool destroyWhenCameraIsFarAway = false, bool destroyIfIsOnScreen = true, bool pooled = false)
+	{
+		return SetOptions(CreateAttachedEffect(proto, transform), detachOnParentDestroy, destroyOnDetach, destroyWhenCameraIsFarAway, destroyIfIsOnScreen, pooled);
+	}
+
+	internal Effect CreateEffect(GameObject proto, Vector3 position, Quaternion rotation, bool? detachOnParentDestroy, bool destroyOnDetach = false)
+	{
+		return SetOptions(CreateEffect(proto, position, rotation), detachOnParentDestroy, destroyOnDetach, false, true, false);
+	}
+
+	internal Effect CreateAttachedEffect(GameObject proto, Transform transform, bool? detachOnParentDestroy, bool destroyOnDetach = false, bool destroyWhenCameraIsFarAway = false, bool pooled = false)
+	{
+		return SetOptions(CreateAttachedEffect(proto, transform), detachOnParentDestroy, destroyOnDetach, destroyWhenCameraIsFarAway, true, pooled);
+	}
+
+	/// <summary>
+	/// Every instance already comes from and returns to the pool, so pooled asks for nothing more.
+	/// </summary>
+	private static Effect SetOptions(Effect effect, bool? detachOnParentDestroy, bool destroyOnDetach, bool destroyWhenCameraIsFarAway, bool destroyIfIsOnScreen, bool pooled)
+	{
+		if(effect)
+		{
+			effect.detachOnParentDestroy = detachOnParentDestroy == true;
+			effect.destroyOnDetach = destroyOnDetach;
+			effect.destroyWhenCameraIsFarAway = destroyWhenCameraIsFarAway;
+			effect.destroyIfIsOnScreen = destroyIfIsOnScreen;
+		}
+		return effect;
+	}
+
+	/// <summary>
+	/// Beyond this camera distance, effects asking for it are stopped.
+	/// </summary>
+	public float farAwayDistance = 300f;
+
 	private void CreateEffectInstance(GameObject proto, Vector3 position, Quaternion rotation, bool autoStart, bool autoDestroy, bool reverseDirection, out Effect effect)
 	{
 		Quaternion reverseQuat = reverseDirection ? Quaternion.AngleAxis(180, Vector3.up) : Quaternion.identity;
@@ -184,7 +223,28 @@ public class EffectSystem : MonoBehaviourSingleton<EffectSystem>
 			// Entries can be destroyed Unity objects, which compare equal to null.
 			if(activeEffects[i])
 			{
+				UpdateEffectOptions(activeEffects[i]);
 				activeEffects[i].ClientUpdate();
+			}
+		}
+	}
+
+	private void UpdateEffectOptions(Effect effect)
+	{
+		Transform parent = effect.transform.parent;
+		if(effect.detachOnParentDestroy && (!parent || !parent.gameObject.activeInHierarchy))
+		{
+			effect.detachOnParentDestroy = false;
+			Effect.DetachAndStop(effect);
+		}
+		if(effect.destroyWhenCameraIsFarAway && CameraControl.main)
+		{
+			bool far = (CameraControl.main.transform.position - effect.transform.position).sqrMagnitude > farAwayDistance * farAwayDistance;
+			bool onScreen = MonoBehaviourSingleton<CameraControl>.instance.mainCameraFrustum.CheckSphere(effect.transform.position, 5.0f) != FrustumIntersection.Outside;
+			if(far && (effect.destroyIfIsOnScreen || !onScreen))
+			{
+				effect.destroyWhenCameraIsFarAway = false;
+				Effect.DetachAndStop(effect);
 			}
 		}
 	}

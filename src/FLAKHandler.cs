@@ -43,7 +43,7 @@ public class FLAKHandler : WeaponHandler
 
         host.weaponHandlers.Add(this);
 
-        drh = properties;
+        base.properties = properties;
     }
 
     protected override void ServerUpdate()

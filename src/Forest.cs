@@ -189,7 +189,8 @@ public class Forest : MonoBehaviour
     public enum PlantType
     {
         Vegetation,
-        Prop
+        Prop,
+        Grass = Prop
     }
 
     public enum LevelMode
@@ -205,7 +206,10 @@ public class Forest : MonoBehaviour
         Square,
         Triangle,
         SplineAligned,
-        SplineAlignedPrecise
+        SplineAlignedPrecise,
+        Hexa = Square,
+        Spline = SplineAligned,
+        Path = SplineAlignedPrecise
     }
 
     public enum AlignmentMode

@@ -284,6 +284,9 @@ public class GameLogic : MonoBehaviourSingleton<GameLogic>
 
 	internal const float serverFrameTime = 0.05f;
 
+	// The length of one server tick in seconds, for the physics springs that integrate per tick.
+	internal const float staticTickLengthSeconds = serverFrameTime;
+
 	private long stopwatchFrequency;
 
 	private long nextServerUpdateTime;

@@ -49,7 +49,7 @@ public static class Ghost {
     /// <summary>
     /// Same placement as the unit overload, but the parts shown depend only on the prototype.
     /// </summary>
-    public static void DrawGhost(UnitPrototype prototype, Kite.Vec2 position, float yawDegrees, Material material, MaterialPropertyBlock properties) {
+    public static void DrawGhost(UnitPrototype prototype, Kite.Vec2 position, float yawDegrees, Material material, MaterialPropertyBlock properties = null) {
         Vector3 pos;
 
         var yawRot = UnityEngine.Quaternion.AngleAxis(yawDegrees, Vector3.up);

@@ -2790,7 +2790,7 @@ public partial class Gunner
     {
         // Idle sway only applies to idle units with no master unit. Anything else snaps the offset
         // back to 0.
-        bool isDefensive = (unit.state.behaviour == UnitBehaviour.Idle) && !unit.HasMasterUnit();
+        bool isDefensive = (unit.state.behaviour == UnitState.Behaviour.Idle) && !unit.HasMasterUnit();
 
         // Restore default turret angle
         if (!isDefensive)

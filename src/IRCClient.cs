@@ -22,7 +22,9 @@ class IRCClient
     internal static readonly string nickPrefix = "[SuS4]";
     internal static readonly string nickAwayPrefix = "[SuS4-]";
 
-    const string server = "irc.freenode.net";
+    // The chat server to connect to: a setting that points at this machine; when nothing listens
+    // there the connection fails and the chat stays empty.
+    internal static string server = "127.0.0.1";
     const int port = 6667;
     const string USER = "USER __NAME_HERE__ 0 * :NameTest";
     const string channel = "##SuS4";

@@ -43,7 +43,7 @@ public class Ice : MonoBehaviour
     /// The ice footprint is a rectangle centred on this transform, columns*tileWidth by
     /// rows*tileWidth. With tileWidth 6 and columns 2 it spans x ± 6.
     /// </summary>
-    internal bool IsPositionOnIce(Vector3 position, bool runtime)
+    internal bool IsPositionOnIce(Vector3 position, bool runtime = true)
     {
         Vec2 min = new Vec2(transform.position.x - tileWidth * (columns * 0.5f),
                             transform.position.z - tileWidth * (rows  * 0.5f));

@@ -95,7 +95,7 @@ public class MP : Mission
 	/// </summary>
 	private void InitZeppelinGroupNames()
 	{
-        using (Dictionary<int, UnitGroup>.ValueCollection.Enumerator enumerator = GameLogic.instance.unitGroups.Values.GetEnumerator())
+        using (Dictionary<string, UnitGroup>.ValueCollection.Enumerator enumerator = GameLogic.instance.unitGroups.Values.GetEnumerator())
         {
             while (enumerator.MoveNext())
             {

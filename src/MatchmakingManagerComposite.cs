@@ -23,6 +23,14 @@ public class MatchmakingManagerComposite : IMatchmakingManager
 		});
 	}
 
+	/// <summary>
+	/// A match is made with one matchmaker only: the first child makes it.
+	/// </summary>
+	public void CreateMatch(string matchName, int maxPlayers, string matchPassword, OnCreateMatchDelegate onCreateMatch)
+	{
+		subManagers[0].manager.CreateMatch(matchName, maxPlayers, matchPassword, onCreateMatch);
+	}
+
 	public void JoinMatch(MatchInfo match, string matchPassword, OnJoinMatchDelegate onJoinMatchDelegate)
 	{
 		match.origin.JoinMatch(match, matchPassword, onJoinMatchDelegate);

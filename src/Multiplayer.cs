@@ -749,7 +749,7 @@ public class Multiplayer : MonoBehaviour
     {
         PlayerId playerId = (PlayerId)reader.ReadByte();
         NetworkHumanPlayer player = GetPlayerByPlayerId(playerId);
-        MultiplayerLobby.Slot slot = lobbySettings.GetSlot(playerId);
+        MultiplayerLobby.SlotInfo slot = lobbySettings.GetSlot(playerId);
         if (player == null || slot == null)
         {
             return;
@@ -1720,6 +1720,20 @@ public class Multiplayer : MonoBehaviour
             limit = count;
         }
         return Mathf.Min(count, limit);
+    }
+
+    /// <summary>
+    /// The lobby slot states by their older names: Multiplayer.LobbySettings.SlotSetting.State.
+    /// </summary>
+    internal static class LobbySettings
+    {
+        internal static class SlotSetting
+        {
+            internal static class State
+            {
+                internal const MultiplayerLobby.SlotState Human = MultiplayerLobby.SlotState.Human;
+            }
+        }
     }
 
 }

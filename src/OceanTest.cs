@@ -10,10 +10,10 @@ public class OceanTest : Mission
 	{
 		SetPlayerNation(PlayerId.Player2, Nation.German);
 		
-		Mission.SetAirSupport(Mission.PlayerId.Player2, AircraftType.TacBomber, 1000, 1000);
-		Mission.SetAirSupport(Mission.PlayerId.Player2, AircraftType.Recon, 10, 20);
-		Mission.SetAirSupport(Mission.PlayerId.Player2, AircraftType.HeavyBomber, 10, 20);
-		Mission.SetAirSupport(Mission.PlayerId.Player2, AircraftType.ParatrooperPlane, 10, 20);
+		SetAirSupport(PlayerId.Player2, AircraftType.TacBomber, 1000, 1000);
+		SetAirSupport(PlayerId.Player2, AircraftType.Recon, 10, 20);
+		SetAirSupport(PlayerId.Player2, AircraftType.HeavyBomber, 10, 20);
+		SetAirSupport(PlayerId.Player2, AircraftType.ParatrooperPlane, 10, 20);
 		
 		// CallAirStrike has an empty body, so these calls and the ones in the callbacks below do
 		// nothing.

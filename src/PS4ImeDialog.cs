@@ -1,6 +1,6 @@
 using UnityEngine;
 using Sony.PS4.Dialog;
-using Sony.PS4.Dialog.Ime;
+using static Sony.PS4.Dialog.Ime;
 using Sony.PS4.Dialog.Messages;
 
 /// <summary>

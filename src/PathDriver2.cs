@@ -695,7 +695,7 @@ public class PathDriver2 : DriverBase
 		}
 	}
 
-	ProxyInfo lastCollision;
+	CollisionInfo lastCollision;
 	
 	/// <summary>
 	/// KeepManeuvers is passed by RePredictFromCursor. CommitRollBack does not read the flags.
@@ -1859,7 +1859,7 @@ public class PathDriver2 : DriverBase
 
         // Over 90 degrees within 5 units, an InverseDrift is used instead of a wide turn. true
         // tells the caller the next node was consumed.
-        if (prototype.locomotion != DriverInfo.Locomotion.Static && Mathf.Abs(turnAngle.degrees) > reverseAngleThreshold)
+        if (prototype.locomotion != LocomotionType.Static && Mathf.Abs(turnAngle.degrees) > reverseAngleThreshold)
         {
             Vec2 delta = nextPoint - point;
             if (delta.sqrMagnitude < reverseRangeThresholdSqr)
@@ -1996,7 +1996,7 @@ public class PathDriver2 : DriverBase
 		Vec2 localDir = fromHeading;
 		bool validManeuvers = false;
 		// Static locomotion always gets priority 0 for the initial turn, which means in place.
-		int pivotManeuverPriority = prototype.locomotion != DriverInfo.Locomotion.Static ? maxPriority : 0;
+		int pivotManeuverPriority = prototype.locomotion != LocomotionType.Static ? maxPriority : 0;
 		
 		// Create first approach
 		if (localRoute.Count >= 2)

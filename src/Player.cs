@@ -10,10 +10,17 @@ public class Player : MonoBehaviour
 		Human=0,
 		Computer,
 		Neutral,
+		// The player at this machine's controls.
+		Local = Human,
 	}
+
+	// The side shown in blue: the first slot, the human player outside multiplayer.
+	internal const PlayerId Blue = PlayerId.Player1;
 
 	public enum AIStrength
 	{
+		// An empty slot, or one without a valid commander.
+		Invalid = -1,
 		Easy = 0,
 		Normal,
 		Hard,
@@ -553,7 +560,7 @@ public class Player : MonoBehaviour
 	{
 		var command = new UnitCommand(UnitCommandType.AttackGround, point);
 		command.flags = CommandFlags.SingleAction | CommandFlags.SuppressVoice | CommandFlags.ValidateTurretAlignment;
-		if (unit.ExecuteCommand(UnitCommand.Duplicate(command), true) == ExecutionResult.Failed)
+		if (unit.ExecuteCommand(UnitCommand.Duplicate(command), true) == ServerUnit.CommandResult.Fail)
 		{
 			return false;
 		}

@@ -36,7 +36,7 @@ public class PooledSoundLoop : MonoBehaviour, PooledSoundOwner
 	/// <summary>
 	/// Initialize the pooled loop instance: store references to the prototype AudioSource component and AudioClip.
 	/// </summary>
-	internal void InitializePooledLoop(UnityEngine.AudioClip clip)
+	internal void InitializePooledLoop(UnityEngine.AudioClip clip = null)
 	{
 		// get AudioSource and get its AudioClip
 		prototype	= (prototypeContainer != null) ? prototypeContainer.GetComponent<AudioSource>() : null;
@@ -67,17 +67,17 @@ public class PooledSoundLoop : MonoBehaviour, PooledSoundOwner
 	/// <summary>
 	/// Updates data in the pooled loop component.
 	/// </summary>
-	internal void UpdatePooledLoop(Transform at, bool play, float volume, float pitch, bool updatePitch)
+	internal void UpdatePooledLoop(Transform at, bool playRequested, float volume, float pitch, bool updatePitch)
 	{
 		// A loop that is not playing keeps volume 0, so a source handed back to it later stays
 		// silent.
-		this.volume	= play ? volume : 0;
+		this.volume	= playRequested ? volume : 0;
 
 		if(updatePitch)
 			this.pitch = pitch;
 
 		// put a request if this slot should play something
-		if(play)
+		if(playRequested)
 		{
 			// Requests are renewed every update while playing, and the pool decides whether a
 			// source is granted.

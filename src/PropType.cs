@@ -502,7 +502,9 @@ public class PropObject {
   internal enum VisMapDestructionMode {
     Ruin,
     DenseRuin,
-    Intact
+    Intact,
+    Destroy = Ruin,
+    Restore = Intact
   }
 
   internal static void WriteDestructionToVisMap(PropDynamics dynamics, SurfaceMap target,

@@ -304,6 +304,9 @@ public abstract class ServerModel
 
 	internal List<ServerTransform> engineerTransforms = new List<ServerTransform>();
 
+	// A unit has this many engineer slots (ServerUnit.engineerSlots); models with more repair points log an error.
+	internal const int engineerSlotCount = ServerUnit.engineerSlotCount;
+
 	internal List<ServerTransform> cargoPoints = new List<ServerTransform>();
 
 	internal List<ServerTransform> passengerPoints = new List<ServerTransform>();

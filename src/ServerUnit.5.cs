@@ -699,7 +699,7 @@ public partial class ServerUnit {
                                 // A repeated undeploy order does nothing. Otherwise the deployer
                                 // weapon of the first crew member starts undeploying.
                                 if(currentCommand.commandType != UnitCommandType.UndeployHeavyGun) {
-                                    if(Prototype.heavyGunType == GunnerType.Unarmed) {
+                                    if(Prototype.heavyGunType == HeavyGunType.None) {
 										return CommandResult.Fail;
                                     }
 

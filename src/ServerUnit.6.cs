@@ -104,7 +104,7 @@ public partial class ServerUnit
             if (cmd.targetUnit.HasGunner(GunnerType.AmmoSupplyManager) ||
                 cmd.targetUnit.HasGunner(GunnerType.FuelSupplyManager))
             {
-                if (cmd.targetUnit.GetUnitAlignment(state.player) == UnitAlignment.Own)
+                if (cmd.targetUnit.GetUnitAlignment(state.player) == Unit.UnitAlignment.Own)
                 {
                     // When the supply unit needs a critical repair and this unit can repair, no
                     // resupply redirect happens. The call then returns Fail, so the command goes

@@ -336,7 +336,7 @@ public class ServerWeapon
 					UnitGroup unitGroup = unit.unitGroup;
 					if (unitGroup != null && player != null)
 					{
-						float f = ((player.aiStrength != PlayerAIStrength.Easy) ? SkillSystemPrototype.instance.equipmentUsageNormalPlayerDelay : SkillSystemPrototype.instance.equipmentUsageEasyPlayerDelay);
+						float f = ((player.aiStrength != Player.AIStrength.Easy) ? SkillSystemPrototype.instance.equipmentUsageNormalPlayerDelay : SkillSystemPrototype.instance.equipmentUsageEasyPlayerDelay);
 						// Delays are in seconds and frames run at 20 per second, so 1.5 seconds
 						// gives 30 frames. The whole unit group is held back until that frame.
 						unitGroup.nextPossibleDelayedShootFrameCount = MonoBehaviourSingleton<GameLogic>.instance.frameCount + (int)(f * 20f);

@@ -219,6 +219,34 @@ public partial class SurfaceArea : MonoBehaviour {
     }
 
     /// <summary>
+    /// Box around the spine points; an empty spine gives a point box at the area's position.
+    /// </summary>
+    Bounds UpdateBounds(out Vector3 min, out Vector3 max)
+    {
+        min = max = spine.Count > 0 ? spine[0].point : transform.position;
+        for (int i = 1; i < spine.Count; i++)
+        {
+            min = Vector3.Min(min, spine[i].point);
+            max = Vector3.Max(max, spine[i].point);
+        }
+        Bounds b = new Bounds();
+        b.SetMinMax(min, max);
+        return b;
+    }
+
+    /// <summary>
+    /// The same box flattened onto y = 0.
+    /// </summary>
+    Bounds UpdateBounds2D(out Vector3 min, out Vector3 max)
+    {
+        UpdateBounds(out min, out max);
+        min.y = max.y = 0f;
+        Bounds b = new Bounds();
+        b.SetMinMax(min, max);
+        return b;
+    }
+
+    /// <summary>
     /// Strict &gt; 0 means only counter-clockwise-wound triangles in x/z can contain the point.
     /// Points exactly on an edge are excluded.
     /// </summary>

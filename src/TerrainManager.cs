@@ -1653,7 +1653,7 @@ public class TerrainManager : MonoBehaviourSingletonEditMode<TerrainManager>
         return ((surfaceTypes[surfaceMap.surfaceMap[y * surfaceMapWidth + x]].movementFlags & referenceFlags) == 0);
     }
 
-    internal SurfaceTypes.SurfaceType GetSurfaceInfo(UnityEngine.Vector3 position, bool runtime)
+    internal SurfaceTypes.SurfaceType GetSurfaceInfo(UnityEngine.Vector3 position, bool runtime = true)
     {
         int x;
         int y;
@@ -2108,7 +2108,7 @@ public class TerrainManager : MonoBehaviourSingletonEditMode<TerrainManager>
         }
     }
 
-    internal void Trample(Vector3 pos, float radius, bool affectTrees, float impact, bool heavy)
+    internal void Trample(Vector3 pos, float radius, bool affectTrees, float impact = 0f, bool heavy = true)
     {
         profileTrample.Begin();
 

@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
+using UnitSurfaceEffectSize = UnitEffectSize;
+using UnitTrackType = TrackMark.TrackMarkType;
 
 /**
 * Contains all unit pieces that provide Unit with feedback (client-side only, unsynchronized)
@@ -426,7 +428,7 @@ public abstract class UnitFeedbackBase : MonoBehaviour {
 				properties.SetColor("_SilhouetteColor", silhouetteColor);
 			} else if (ualliance == Unit.UnitAlignment.Own) {
 				Color ulc;
-				if (MonoBehaviourSingleton<UIColorPalettes>.instance.colorMode == AssetSource.CustomParts) {
+				if (MonoBehaviourSingleton<UIColorPalettes>.instance.colorMode == UIColorPalettes.ColorMode.FourColor) {
 					ulc = UIColorPalettes.OwnUnitColorFourCMP;
 				} else {
 					ulc = UIColorPalettes.GetUnitColorNineCMP(unit.state.player);
@@ -437,7 +439,7 @@ public abstract class UnitFeedbackBase : MonoBehaviour {
 				properties.SetColor("_SilhouetteColor", showSilhouette ? ulc : Color.clear);
 			} else if (isNeutral || ualliance == Unit.UnitAlignment.Neutral) {
 				Color ulc;
-				if (MonoBehaviourSingleton<UIColorPalettes>.instance.colorMode == AssetSource.CustomParts) {
+				if (MonoBehaviourSingleton<UIColorPalettes>.instance.colorMode == UIColorPalettes.ColorMode.FourColor) {
 					ulc = UIColorPalettes.NeutralUnitColorFourCMP;
 				} else {
 					ulc = UIColorPalettes.GetNeutralColorNineCMP();
@@ -454,7 +456,7 @@ public abstract class UnitFeedbackBase : MonoBehaviour {
 				properties.SetColor("_SilhouetteColor", showSilhouette ? sulc : Color.clear);
 			} else if (ualliance == Unit.UnitAlignment.Enemy) {
 				Color eulc;
-				if (MonoBehaviourSingleton<UIColorPalettes>.instance.colorMode == AssetSource.CustomParts) {
+				if (MonoBehaviourSingleton<UIColorPalettes>.instance.colorMode == UIColorPalettes.ColorMode.FourColor) {
 					eulc = UIColorPalettes.EnemyUnitColorFourCMP;
 				} else {
 					eulc = UIColorPalettes.GetUnitColorNineCMP(unit.state.player);
@@ -481,7 +483,7 @@ public abstract class UnitFeedbackBase : MonoBehaviour {
 
 	private Color GetAllyColor() {
 		Color ulc;
-		if (MonoBehaviourSingleton<UIColorPalettes>.instance.colorMode == AssetSource.CustomParts) {
+		if (MonoBehaviourSingleton<UIColorPalettes>.instance.colorMode == UIColorPalettes.ColorMode.FourColor) {
 			ulc = UIColorPalettes.AllyUnitColorFourCMP;
 		} else {
 			ulc = UIColorPalettes.GetUnitColorNineCMP(unit.state.player);

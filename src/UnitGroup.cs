@@ -119,8 +119,10 @@ public partial class UnitGroup : MonoBehaviour
         Freelancer, // Searches for nearby battles, joins one.
         Artillery, // Sits still, and shoots at everything
 
+        AI = 5, // Run by the mission's AI rather than by the player's orders
         Support = 6,
         Helper = 7,
+        None = -1, // No group behaviour
     }
 
     internal enum UnitJoiningState
@@ -128,6 +130,7 @@ public partial class UnitGroup : MonoBehaviour
         None,
         Joining,
         JoiningInGroup,
+        NotInGroup = None,
     }
 
     public enum CourageLevel
@@ -168,6 +171,8 @@ public partial class UnitGroup : MonoBehaviour
         Artillery = 2,
         Support = 4,
         AirSupport = 8,
+        Infantry = 16,
+        Armored = 32,
     }
 
     public struct PowerInfo

@@ -221,7 +221,7 @@ public static class Utils
     }
 
     public static int Sqr(int a) { return a * a; }
-    public static float Sqr(float a) { return a * a; }
+    public static float Sqr(this float a) { return a * a; }
 
     // The function will find the highest parent component from the given gameObject.
     internal static T FindComponentInHierarchyUp<T>(GameObject current)

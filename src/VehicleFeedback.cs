@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Object = UnityEngine.Object;
 using Random = UnityEngine.Random;
+using TowingConnection = TowingMode;
 
 public class VehicleFeedback : UnitFeedbackBase
 {
@@ -3411,7 +3412,7 @@ public class VehicleFeedback : UnitFeedbackBase
 
 	private void UpdateTrample()
 	{
-		MonoBehaviourSingletonEditMode<TerrainManager>.Instance.TrampleGrasses(unit.ServerPosition, unit.ServerRotation * Vector3.forward, unit.prototype.trampleRadius * 0.65f, 0.9f, server: false);
+		MonoBehaviourSingletonEditMode<TerrainManager>.Instance.TrampleGrasses(unit.ServerPosition, unit.ServerRotation * Vector3.forward, unit.prototype.trampleRadius * 0.65f, 0.9f, impact: false);
 	}
 
 	private void UpdateIceCrack()

@@ -215,6 +215,7 @@ public class VoiceLibrary : ScriptableObject
         Transmission,
         Live,
         Variable,
+        Radio = Transmission,
     }
 
     public enum ReportType

@@ -148,7 +148,7 @@ public class WatercraftServerModel : VehicleServerModel
 					break;
 				}
 
-				if (serverWheelStates[serverWheels[l].wheelId].AllowSink && serverWheelStates[serverWheels[l].wheelId].SurfaceSinkMode != UnitState.SinkMode.None && !serverWheelStates[serverWheels[l].wheelId].Sunk)
+				if (serverWheelStates[serverWheels[l].wheelId].AllowSink && serverWheelStates[serverWheels[l].wheelId].SurfaceSinkMode != UnitState.SinkState.None && !serverWheelStates[serverWheels[l].wheelId].Sunk)
 				{
 					iterationCount--;
 				}
@@ -162,7 +162,7 @@ public class WatercraftServerModel : VehicleServerModel
 				}
 
 				int idx = (m + randomSinkOffset) % wheelCount;
-				if (!serverWheelStates[serverWheels[idx].wheelId].AllowSink && serverWheelStates[serverWheels[idx].wheelId].SurfaceSinkMode != UnitState.SinkMode.None)
+				if (!serverWheelStates[serverWheels[idx].wheelId].AllowSink && serverWheelStates[serverWheels[idx].wheelId].SurfaceSinkMode != UnitState.SinkState.None)
 				{							
 					iterationCount--;
 					serverWheelStates[serverWheels[idx].wheelId].AllowSink = true;

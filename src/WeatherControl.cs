@@ -442,6 +442,16 @@ public class WeatherControl : MonoBehaviourSingletonEditMode<WeatherControl>
         }
     }
 
+    internal void ChangeToWeather(int weatherSetupIndex, float changeDuration)
+    {
+        ChangeToWeatherSetup(weatherSetupIndex, changeDuration);
+    }
+
+    internal void ChangeToNextWeather(float changeDuration)
+    {
+        ChangeToNextWeatherSetup(changeDuration);
+    }
+
     public void StopInterpolating()
     {
         state.isInterpolating = false;

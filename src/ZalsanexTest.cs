@@ -31,7 +31,7 @@ public class ZalsanexTest : Mission
 		DelayCall(1f, () =>
 		{
 			AddAirSupport(PlayerId.Player2, AircraftType.TacBomber, 1, 1);
-			monitoredAircraft = Mission.CallAirStrike(AircraftType.TacBomber, "L_Airstrike", PlayerId.Player2, null, null);
+			monitoredAircraft = CallAirStrike(AircraftType.TacBomber, "L_Airstrike", PlayerId.Player2, null, null);
 			// Ammunition is changed on the spawned plane right after the call.
 			monitoredAircraft.state.resources.ammoAPBomb = 0f;
 			monitoredAircraft.state.resources.ammoHE = 0.05f;

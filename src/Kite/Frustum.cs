@@ -4,6 +4,15 @@ namespace Kite
 {
     public class Frustum
     {
+        // Indices into planes, in the order the engine's frustum planes come.
+        public enum PlaneType
+        {
+            Left,
+            Right,
+            Bottom,
+            Top
+        }
+
         public Frustum()
         {
             planes = new Plane[4];

@@ -66,6 +66,47 @@ namespace Kite
             heap[j].Index = j;
         }
 
+        // The heap keeps the smallest item (by CompareTo) at the root: an item rises while it is
+        // smaller than its parent.
+        private void BubbleUp(int index)
+        {
+            while (index > 0)
+            {
+                int parent = (index - 1) / 2;
+                if (heap[index].CompareTo(heap[parent]) >= 0)
+                {
+                    break;
+                }
+                Swap(index, parent);
+                index = parent;
+            }
+        }
+
+        // An item sinks below its smaller child while that child is smaller than it.
+        private void BubbleDown(int index)
+        {
+            while (true)
+            {
+                int smallest = index;
+                int left = 2 * index + 1;
+                int right = left + 1;
+                if (left < count && heap[left].CompareTo(heap[smallest]) < 0)
+                {
+                    smallest = left;
+                }
+                if (right < count && heap[right].CompareTo(heap[smallest]) < 0)
+                {
+                    smallest = right;
+                }
+                if (smallest == index)
+                {
+                    break;
+                }
+                Swap(index, smallest);
+                index = smallest;
+            }
+        }
+
         private void Grow()
         {
             // Capacity doubles each time: 128, 256, 512.

@@ -51,6 +51,23 @@ namespace Kite
             intersection = P1 + d1 * Direction;
             return true;
         }
+        // 直線と直線の交点を求める: false when the lines are parallel (or a segment has no length).
+        public bool LineIntersection(Segment other, out Vec2 intersection)
+        {
+            Vec2 d1 = Direction;
+            Vec2 d2 = other.Direction;
+            float denominator = d1.x * d2.z - d1.z * d2.x;
+            if (Mathf.Abs(denominator) < 1e-6f)
+            {
+                intersection = Vec2.zero;
+                return false;
+            }
+            Vec2 offset = other.P1 - P1;
+            float t = (offset.x * d2.z - offset.z * d2.x) / denominator;
+            intersection = P1 + d1 * t;
+            return true;
+        }
+
         public bool IsPointOnLine(Vec2 point, float epsilon = 0.01f)
         {
             return Mathf.Abs((point.x - P1.x) / (P2.x - P1.x) -

@@ -161,6 +161,12 @@ namespace Kite
                 children[0].ConnectChildrenToClient();
             }
         }
+        // Binds this node to clientTransform and its children by name under it.
+        internal void ClientStart(Transform clientTransform)
+        {
+            transform = clientTransform;
+            ConnectChildrenToClient();
+        }
         /// <summary>
         /// Matches each child by name among the direct children of this node's client transform. A
         /// missing match detaches that whole branch from the client.

@@ -1,3 +1,6 @@
+// The game's other files name this class without its namespace.
+global using MultiplayerUI = Code.MainMenu.MultiplayerUI;
+
 namespace Code.MainMenu {
 	using System;
 	using System.Collections;
@@ -11,7 +14,7 @@ namespace Code.MainMenu {
 	using UnityEngine.UI;
 	using UnityEngine.Video;
 	using UnityEngine.Events;
-	using PlayerId = GameLogic.PlayerId;
+	using PlayerId = global::PlayerId;
 
 	using UnityEngine.Analytics;
 
@@ -36,6 +39,14 @@ namespace Code.MainMenu {
 			internal Missions mission;
 			internal GameType gameType;
 			internal bool passwordProtected;
+		}
+
+		/// <summary>
+		/// The menu's states by their older names: MainMenu is the state the menu rests in while
+		/// the main menu shows.
+		/// </summary>
+		internal static class UIState {
+			internal const MPUIState MainMenu = MPUIState.Init;
 		}
 
 		[Serializable]

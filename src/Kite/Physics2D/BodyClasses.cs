@@ -48,6 +48,9 @@ namespace Kite.Physics2D
 			Class1	     = 1 << 1,
 			Class2		 = 1 << 2,
 			World 		 = 1 << 3,
+			// The first player's bodies are Class1, the others' Class2.
+			Player1		 = Class1,
+			Player2		 = Class2,
 		}
 
 		internal BodyType bodyType = BodyType.RigidBody;
@@ -112,7 +115,7 @@ namespace Kite.Physics2D
 			if (unit != null)
 			{
 				// Player units get Class2 and others Class1, so ignoreFlags can filter by side.
-				SetBodyClass(unit.state.player ? BodyClass.Class2 : BodyClass.Class1);
+				SetBodyClass(unit.state.player != 0 ? BodyClass.Class2 : BodyClass.Class1);
 			}
 
 			UpdateProperties(bp);

@@ -1,0 +1,10 @@
+public enum ArrivalState
+{
+	FreeMoving,
+	InProgress,
+	Arrive,
+	Stop,
+	StopWithInretia,
+	GiveUp,
+	Complete
+}

@@ -1,0 +1,6 @@
+public enum DetectionType
+{
+	Vehicle,
+	CamouflagedVehicle,
+	CamouflagedVehicleVisible
+}

@@ -1,0 +1,10 @@
+public enum DriverType
+{
+	PathDriver,
+	CrewDriver,
+	BuildingDriver,
+	AircraftDriver,
+	NavalDriver,
+	NavalAircraftDriver,
+	ParachuteDriver
+}

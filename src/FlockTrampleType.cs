@@ -1,0 +1,5 @@
+public enum FlockTrampleType
+{
+	Movement,
+	Impact
+}

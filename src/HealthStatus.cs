@@ -1,0 +1,7 @@
+public enum HealthStatus
+{
+	Healthy,
+	Injured,
+	Suffering,
+	Dead
+}

@@ -1,0 +1,8 @@
+/// <summary>
+/// How a chatter line sounds: spoken nearby or over the radio.
+/// </summary>
+public enum MissionVoiceMode
+{
+	Normal,
+	Radio
+}

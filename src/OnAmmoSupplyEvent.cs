@@ -1,0 +1,21 @@
+/// <summary>
+/// The supply weapon starts handing ammo to the target unit.
+/// </summary>
+class OnAmmoSupplyEvent : ServerUnitEvent
+{
+	int weaponId;
+	ServerUnit targetUnit;
+
+	internal OnAmmoSupplyEvent(int weaponId, ServerUnit targetUnit)
+	{
+		this.weaponId = weaponId;
+		this.targetUnit = targetUnit;
+	}
+
+	internal override void Dispatch()
+	{
+		// The target may have no client unit (not created yet or destroyed); then no feedback.
+		if (unit.clientUnit && targetUnit != null && targetUnit.clientUnit)
+			unit.clientUnit.GetWeapon(weaponId).OnAmmoSupply(targetUnit.clientUnit);
+	}
+}

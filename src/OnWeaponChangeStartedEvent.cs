@@ -1,0 +1,15 @@
+/// <summary>
+/// The unit started changing its weapon.
+/// </summary>
+class OnWeaponChangeStartedEvent : ServerUnitEvent
+{
+	internal OnWeaponChangeStartedEvent()
+	{
+	}
+
+	internal override void Dispatch()
+	{
+		if (unit.clientUnit)
+			unit.clientUnit.feedback.OnWeaponChangeStarted();
+	}
+}

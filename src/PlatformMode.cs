@@ -1,0 +1,7 @@
+/// <summary>
+/// Whether units can stand on a prop.
+/// </summary>
+public enum PlatformMode
+{
+	None
+}

@@ -1,0 +1,12 @@
+public enum ProjectileType
+{
+	Bullet,
+	AP,
+	HE,
+	Flame,
+	Smoke,
+	SatchelCharge,
+	Reinforce,
+	Unit,
+	Area
+}

@@ -1,0 +1,6 @@
+public enum RelativePower
+{
+	Weak,
+	Normal,
+	Strong
+}

@@ -1,0 +1,8 @@
+public enum ReverseMode
+{
+	Normal,
+	ForceReverse,
+	ForceNoReverse,
+	StrictConditionalReverse,
+	ForceReverseForEliteMembers
+}

@@ -1,0 +1,6 @@
+public enum ScatterMode
+{
+	Normal,
+	LowDevianceBarrels,
+	FanBarrelsNoScatter
+}

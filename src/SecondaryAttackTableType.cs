@@ -1,0 +1,9 @@
+public enum SecondaryAttackTableType
+{
+	None,
+	Soldiers,
+	Vehicles,
+	Armor,
+	TowedUnits,
+	Aircraft
+}

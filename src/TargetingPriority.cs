@@ -1,0 +1,6 @@
+public enum TargetingPriority
+{
+	Nearest,
+	HighestDPSAgainstStrongestTarget,
+	HighestDPSAgainstMostDamagedTarget
+}

@@ -1,0 +1,5 @@
+public enum TowingClass
+{
+	Normal,
+	Heavy
+}

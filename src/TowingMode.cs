@@ -1,0 +1,10 @@
+public enum TowingMode
+{
+	None,
+	NoTowing,
+	Normal,
+	Lead,
+	Cascade,
+	PassiveReverse,
+	Rescue
+}

@@ -1,0 +1,25 @@
+/// <summary>
+/// The tutorial tips a mission or the input can start, and the events that end them.
+/// </summary>
+public enum TutorialType
+{
+	TutorialPopupEnded,
+	CameraNavigationMidcore,
+	MoveCameraToMainBase,
+	MoveCameraToSipan,
+	AttackMidcore,
+	UseAltMidcore,
+	EnterGunsMidcore,
+	ExitBuildingMidcore,
+	SendSoldierIntoHouseMidcore,
+	LayingMineMidcore,
+	LightVegetationMidcore,
+	TipAirstrikeMidcore,
+	FireAtWillHardcore,
+	TipSkillHardcore,
+	TipSkillHardcoreNoHatch,
+	TipNavalSelect,
+	TipSelectCarrier,
+	TipSelectCrusier,
+	TipSelectDestroyer
+}

@@ -1,0 +1,11 @@
+namespace UI.Lobby
+{
+	/// <summary>
+	/// The way the quick match general list scrolls.
+	/// </summary>
+	public enum MUGeneralNavigation
+	{
+		Left,
+		Right
+	}
+}

@@ -1,0 +1,6 @@
+public enum VisualObstructionMode
+{
+	None,
+	LineOfSight,
+	HeightMapAndLineOfSight
+}

@@ -1,0 +1,10 @@
+public enum WeaponType
+{
+	Normal,
+	ManualFlak,
+	Smoke,
+	Grenade,
+	GrenadeAT,
+	Panzerfaust,
+	SatchelCharge
+}

@@ -1,0 +1,29 @@
+// Stand-in for the Unity engine: UnityEngine.AsyncOperation (a scene or asset load in progress).
+using System;
+
+namespace UnityEngine
+{
+	public class AsyncOperation : YieldInstruction
+	{
+		bool m_IsDone;
+		Action<AsyncOperation> m_Completed;
+
+		public bool isDone => m_IsDone;
+		public float progress { get; internal set; }
+		public int priority { get; set; }
+		public bool allowSceneActivation { get; set; } = true;
+		public event Action<AsyncOperation> completed
+		{
+			add { if (m_IsDone) value(this); else m_Completed += value; }
+			remove { m_Completed -= value; }
+		}
+
+		internal void Finish()
+		{
+			progress = 1f;
+			m_IsDone = true;
+			m_Completed?.Invoke(this);
+			m_Completed = null;
+		}
+	}
+}

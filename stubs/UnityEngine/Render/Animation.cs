@@ -1,0 +1,245 @@
+// Stand-in for the Unity engine: animation (Animator, Animation, AnimationCurve, Gradient). Keeps
+// the state the game tells an animator to play and times it by the frame clock; curves and
+// gradients evaluate for real. Nothing is posed or drawn.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+	public enum WrapMode { Default = 0, Once = 1, Clamp = 1, Loop = 2, PingPong = 4, ClampForever = 8 }
+	public enum AnimationCullingType { AlwaysAnimate = 0, BasedOnRenderers = 1 }
+
+	[Serializable]
+	public struct Keyframe
+	{
+		public float time;
+		public float value;
+		public float inTangent;
+		public float outTangent;
+
+		public Keyframe(float time, float value) { this.time = time; this.value = value; inTangent = 0f; outTangent = 0f; }
+		public Keyframe(float time, float value, float inTangent, float outTangent) { this.time = time; this.value = value; this.inTangent = inTangent; this.outTangent = outTangent; }
+	}
+
+	// Its fields are marked serialized so that copying a script copies its curves whole.
+	[Serializable]
+	public class AnimationCurve
+	{
+		[SerializeField] List<Keyframe> keyList = new List<Keyframe>();
+
+		public AnimationCurve() { }
+		public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
+
+		[field: SerializeField] public WrapMode preWrapMode { get; set; } = WrapMode.ClampForever;
+		[field: SerializeField] public WrapMode postWrapMode { get; set; } = WrapMode.ClampForever;
+		public int length => keyList.Count;
+		public Keyframe this[int index] => keyList[index];
+
+		public Keyframe[] keys
+		{
+			get => keyList.ToArray();
+			set { keyList = new List<Keyframe>(value); keyList.Sort((a, b) => a.time.CompareTo(b.time)); }
+		}
+
+		// Adds a key with smooth tangents (the slope between its neighbours) and returns its index,
+		// or -1 when a key already stands at that time.
+		public int AddKey(float time, float value)
+		{
+			int index = 0;
+			while (index < keyList.Count && keyList[index].time < time) index++;
+			if (index < keyList.Count && keyList[index].time == time) return -1;
+			keyList.Insert(index, new Keyframe(time, value));
+			for (int i = Math.Max(0, index - 1); i <= Math.Min(keyList.Count - 1, index + 1); i++) SmoothTangents(i);
+			return index;
+		}
+		public int AddKey(Keyframe key)
+		{
+			int index = 0;
+			while (index < keyList.Count && keyList[index].time < key.time) index++;
+			if (index < keyList.Count && keyList[index].time == key.time) return -1;
+			keyList.Insert(index, key);
+			return index;
+		}
+
+		void SmoothTangents(int i)
+		{
+			Keyframe k = keyList[i];
+			Keyframe prev = keyList[Math.Max(0, i - 1)], next = keyList[Math.Min(keyList.Count - 1, i + 1)];
+			float slope = next.time != prev.time ? (next.value - prev.value) / (next.time - prev.time) : 0f;
+			k.inTangent = k.outTangent = slope;
+			keyList[i] = k;
+		}
+
+		// Cubic Hermite between the keys around the time; outside them the wrap modes apply.
+		public float Evaluate(float time)
+		{
+			if (keyList.Count == 0) return 0f;
+			if (keyList.Count == 1) return keyList[0].value;
+			float start = keyList[0].time, end = keyList[keyList.Count - 1].time, span = end - start;
+			if (time < start || time > end)
+			{
+				WrapMode mode = time < start ? preWrapMode : postWrapMode;
+				if (span > 0f && mode == WrapMode.Loop) time = start + Repeat(time - start, span);
+				else if (span > 0f && mode == WrapMode.PingPong) { float t = Repeat(time - start, span * 2f); time = start + (t > span ? span * 2f - t : t); }
+				else return time < start ? keyList[0].value : keyList[keyList.Count - 1].value;
+			}
+			int i = 1;
+			while (i < keyList.Count - 1 && keyList[i].time < time) i++;
+			Keyframe a = keyList[i - 1], b = keyList[i];
+			float dt = b.time - a.time;
+			if (dt <= 0f) return b.value;
+			if (float.IsInfinity(a.outTangent) || float.IsInfinity(b.inTangent)) return a.value;
+			float s = (time - a.time) / dt, s2 = s * s, s3 = s2 * s;
+			return (2f * s3 - 3f * s2 + 1f) * a.value + (s3 - 2f * s2 + s) * dt * a.outTangent + (-2f * s3 + 3f * s2) * b.value + (s3 - s2) * dt * b.inTangent;
+		}
+
+		static float Repeat(float t, float length) => t - (float)Math.Floor(t / length) * length;
+	}
+
+	[Serializable]
+	public struct GradientColorKey
+	{
+		public Color color;
+		public float time;
+		public GradientColorKey(Color col, float time) { color = col; this.time = time; }
+	}
+
+	[Serializable]
+	public struct GradientAlphaKey
+	{
+		public float alpha;
+		public float time;
+		public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; }
+	}
+
+	[Serializable]
+	public class Gradient
+	{
+		[field: SerializeField] public GradientColorKey[] colorKeys { get; set; } = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
+		[field: SerializeField] public GradientAlphaKey[] alphaKeys { get; set; } = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
+
+
+		// Linear blend between the keys around the time, colour and alpha apart.
+		public Color Evaluate(float time)
+		{
+			float r = 1f, g = 1f, b = 1f, alpha = 1f;
+			GradientColorKey[] c = colorKeys;
+			if (c.Length > 0)
+			{
+				int i = 0;
+				while (i < c.Length && c[i].time < time) i++;
+				Color col = i == 0 ? c[0].color : i == c.Length ? c[c.Length - 1].color : Color.Lerp(c[i - 1].color, c[i].color, (time - c[i - 1].time) / Math.Max(1e-6f, c[i].time - c[i - 1].time));
+				r = col.r; g = col.g; b = col.b;
+			}
+			GradientAlphaKey[] a = alphaKeys;
+			if (a.Length > 0)
+			{
+				int i = 0;
+				while (i < a.Length && a[i].time < time) i++;
+				alpha = i == 0 ? a[0].alpha : i == a.Length ? a[a.Length - 1].alpha : Mathf.Lerp(a[i - 1].alpha, a[i].alpha, (time - a[i - 1].time) / Math.Max(1e-6f, a[i].time - a[i - 1].time));
+			}
+			return new Color(r, g, b, alpha);
+		}
+	}
+
+	public class RuntimeAnimatorController : Object { }
+	public class Avatar : Object { }
+
+	public struct AnimatorStateInfo
+	{
+		internal int nameHash, pathHash;
+		internal float normalized, stateLength;
+
+		public int fullPathHash => pathHash;
+		public float normalizedTime => normalized;
+		public float length => stateLength;
+	}
+
+	public class Animator : Behaviour
+	{
+		// States have no clips here; each lasts this long, as an empty state does in the engine.
+		const float StateLength = 1f;
+		int stateHash, statePathHash, pendingHash, pendingPathHash, pendingFrame = -1;
+		float stateStart, pendingTime;
+
+		public RuntimeAnimatorController runtimeAnimatorController { get; set; }
+		public Avatar avatar { get; set; }
+		public float speed { get; set; } = 1f;
+
+		// CRC-32 of the name, as the engine hashes state and parameter names.
+		public static int StringToHash(string name)
+		{
+			uint crc = 0xffffffff;
+			foreach (char ch in name)
+			{
+				crc ^= (byte)ch;
+				for (int k = 0; k < 8; k++) crc = (crc & 1) != 0 ? 0xedb88320 ^ (crc >> 1) : crc >> 1;
+			}
+			return (int)~crc;
+		}
+
+		public void Play(string stateName) => Play(stateName, -1, float.NegativeInfinity);
+		public void Play(string stateName, int layer) => Play(stateName, layer, float.NegativeInfinity);
+		public void Play(string stateName, int layer, float normalizedTime) => Queue(StringToHash(stateName), StringToHash("Base Layer." + stateName), normalizedTime);
+		public void Play(int stateNameHash) => Play(stateNameHash, -1, float.NegativeInfinity);
+		public void Play(int stateNameHash, int layer) => Play(stateNameHash, layer, float.NegativeInfinity);
+		public void Play(int stateNameHash, int layer, float normalizedTime) => Queue(stateNameHash, stateNameHash, normalizedTime);
+
+		// The engine moves to the state at the animator's next update, not during Play.
+		void Queue(int nameHash, int pathHash, float normalizedTime)
+		{
+			pendingHash = nameHash;
+			pendingPathHash = pathHash;
+			pendingTime = float.IsNegativeInfinity(normalizedTime) ? 0f : normalizedTime;
+			pendingFrame = Time.frameCount;
+		}
+
+		void ApplyPending()
+		{
+			if (pendingFrame < 0 || Time.frameCount <= pendingFrame) return;
+			stateHash = pendingHash;
+			statePathHash = pendingPathHash;
+			stateStart = Time.time - pendingTime * StateLength / (speed != 0f ? speed : 1f);
+			pendingFrame = -1;
+		}
+
+		public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
+		{
+			ApplyPending();
+			return new AnimatorStateInfo { nameHash = stateHash, pathHash = statePathHash, normalized = (Time.time - stateStart) * speed / StateLength, stateLength = StateLength };
+		}
+	}
+
+	public class AnimationState
+	{
+		public string name { get; internal set; }
+		public bool enabled { get; set; }
+		public float time { get; set; }
+		public float speed { get; set; } = 1f;
+	}
+
+	// Legacy animation: its states come with the model's clips, which are not loaded here.
+	public class Animation : Behaviour, IEnumerable
+	{
+		readonly List<AnimationState> states = new List<AnimationState>();
+
+		public AnimationCullingType cullingType { get; set; }
+		public bool isPlaying => states.Exists(s => s.enabled);
+		public AnimationState this[string name] => states.Find(s => s.name == name);
+
+		public bool Play() => states.Count > 0 && Play(states[0].name);
+		public bool Play(string animation)
+		{
+			AnimationState target = this[animation];
+			if (target == null) return false;
+			foreach (AnimationState s in states) s.enabled = false;
+			target.enabled = true;
+			target.time = 0f;
+			return true;
+		}
+		public void Stop() { foreach (AnimationState s in states) s.enabled = false; }
+		public bool IsPlaying(string name) => this[name] != null && this[name].enabled;
+		public IEnumerator GetEnumerator() => states.GetEnumerator();
+	}
+}

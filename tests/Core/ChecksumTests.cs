@@ -1,0 +1,25 @@
+using KiteExternal;
+using Xunit;
+
+public class ChecksumTests
+{
+	[Fact]
+	public void TheChecksumIsTheStandardCrc32OfTheWrittenBytes()
+	{
+		CrcCalculator crc = new CrcCalculator();
+		crc.Write(0);
+		// CRC-32 of four zero bytes.
+		Assert.Equal(0x2144DF1Cu, crc.Crc);
+		crc.Reset();
+		crc.Write(0u);
+		Assert.Equal(0x2144DF1Cu, crc.Crc);
+	}
+
+	[Fact]
+	public void ANetworkedPlayerIdSurvivesTheByteItTravelsAs()
+	{
+		// Multiplayer writes ids as one byte and compares what it reads with PlayerId.Invalid.
+		Assert.Equal(PlayerId.Invalid, (PlayerId)(byte)(int)PlayerId.Invalid);
+		Assert.Equal(PlayerId.Player8, (PlayerId)(byte)(int)PlayerId.Player8);
+	}
+}

@@ -163,7 +163,7 @@ public class CargoManager
 		return this.units.Count < this.unit.serverModel.cargoPoints.Count && (!this.unit.prototype.cargoAndPassangersShareSpace || this.unit.crewManager.GetAvailableCrewAndPassangerSlots() >= this.unit.prototype.cargoSize);
 	}
 
-	internal bool CanStoreThisUnit(ServerUnit cargo, bool teamShare)
+	internal bool CanStoreThisUnit(ServerUnit cargo, bool teamShare = false)
 	{
 		bool flag = this.unit.state.hp <= 0f || cargo.state.hp <= 0f;
 		return !flag && (((cargo.prototype.type == UnitType.Vehicle || cargo.prototype.type == UnitType.Armor) && cargo.prototype.auxType == 0) && Utils.HasFlag<Subtype>(this.unit.prototype.allowedCargoTypes, cargo.prototype.subtype)) && this.CanStoreUnit() && ((teamShare && this.unit.team == cargo.team) || (!teamShare && this.unit.state.player == cargo.state.player));
@@ -216,7 +216,7 @@ public class CargoManager
 		this.unit.AddEvent(new OnUnStoreUnit(cargo, selectCargo));
 	}
 
-	internal void UnStoreAllUnits(Vector3 targetPoint, bool selectCargo, bool teleportToFront)
+	internal void UnStoreAllUnits(Vector3 targetPoint, bool selectCargo = false, bool teleportToFront = false)
 	{
 		bool flag = !this.CanUnload();
 		if (!flag)

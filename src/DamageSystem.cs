@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Kite;
 using UnityEngine;
-using Kite.Physics2D.World;
+using static Kite.Physics2D.World;
 
 /// <summary>
 /// Applies one unit's damage rules on the server: hit rolls, scatter, armour, fortification,
@@ -1749,7 +1749,7 @@ public class DamageSystem
     /// Entering combat is reported to the mission, except for buildings, and it passes up to the
     /// owner vehicle.
     /// </summary>
-    internal void SetOutOfCombat(bool state)
+    internal void SetOutOfCombat(bool state = true)
     {
         if (unit.IsBridgeOrObstacle() || unit.IsAttackingWithSatchelCharge())
         {

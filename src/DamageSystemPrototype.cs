@@ -49,14 +49,14 @@ public class DamageSystemPrototype : ScriptableObject
 	[Serializable]
 	public class DamageReducions
 	{
-		public float inHatch;
-		public float behindSandbag;
-		public float inTrench;
-		public float inBuilding;
-		public float inMgSeat;
-		public float stored;
-		public float lying;
-		public float toughGuySkill;
+		public int inHatch;
+		public int behindSandbag;
+		public int inTrench;
+		public int inBuilding;
+		public int inMgSeat;
+		public int stored;
+		public int lying;
+		public int toughGuySkill;
 	}
 
 	[Serializable]
@@ -238,6 +238,8 @@ public class DamageSystemPrototype : ScriptableObject
 	public UnitPrototype satchelChargePrototype;
 	public UnitPrototype satchelChargePrototypeAttached;
 	public UnitPrototype seaMinePrototype;
+	public UnitPrototype minePrototype;
+	public UnitPrototype tntPrototype;
 	public UnitPrototype USDeployableHMGPrototype;
 	public UnitPrototype JPDeployableHMGPrototype;
 	public ProjectilePrototype tntProjectile;

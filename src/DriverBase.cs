@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using System.IO;
 using Kite;
+using Path = Kite.Path;
 
 public abstract class DriverBase
 {

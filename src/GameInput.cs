@@ -119,6 +119,11 @@ public class GameInput : MonoBehaviourSingleton<GameInput>
 
     public static float degree;
 
+    /// <summary>
+    /// When set, turrets without a parent gunner turn toward degree instead of their target.
+    /// </summary>
+    public static bool useManualSteering;
+
 
     internal void ClientStart()
     {
@@ -1776,6 +1781,14 @@ public class GameInput : MonoBehaviourSingleton<GameInput>
         PingDefense,
         MinorTeamRequest,
         MajorTeamRequest,
+    }
+
+    /// <summary>
+    /// The drag modes under the names the naval movement code uses; the values are DragMode's.
+    /// </summary>
+    internal enum DragModes
+    {
+        NONE = (int)DragMode.None,
     }
 
     // Execute the player's unit selection

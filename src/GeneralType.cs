@@ -7,5 +7,6 @@ public enum GeneralType
 	Infantry,
 	Tank,
 	Support,
-	Motorized
+	// The third commander's other name: the profile's loops end at it, and each campaign has three trees.
+	Motorized = Support
 }

@@ -2873,7 +2873,7 @@ public partial class Gunner
         ClampAngleToLimitsWithExclusion(ref angle, gunnerInfo, unit.crewManager);
     }
 
-    internal static void ClampAngleToLimitsWithExclusion(ref Angle angle, GunnerProperties gunnerInfo, CrewManager crewManager)
+    internal static void ClampAngleToLimitsWithExclusion(ref Angle angle, GunnerProperties gunnerInfo, CrewManager crewManager = null)
     {
         float left = 0f, right = 0f;
 

@@ -217,7 +217,7 @@ public class InGameMenuUI : MonoBehaviourSingleton<InGameMenuUI> {
     {
         // If the first button is Resume, the main list is shown and Back resumes; otherwise a
         // settings list is shown and Back restores the main list.
-        if (buttons[0].buttonType == MenuType.Resume)
+        if ((MenuType)buttons[0].buttonType == MenuType.Resume)
             ResumeButtonEvent();
         else
         {

@@ -628,7 +628,7 @@ public partial class InGameUI : MetaGameSingleton<InGameUI>
 				{
 					// The alternative projectile system swaps Lay Mine for Create Mine using the
 					// same count.
-					ShowButton(alternativeProjectiles ? CommandButtonType.CreateMineButton : CommandButtonType.LayMineButton, mineCount, 0f);
+					ShowButton(alternativeProjectiles ? CommandButtonType.LayMine2Button : CommandButtonType.LayMineButton, mineCount, 0f);
 				}
 				else if (foundDemolisher)
 				{
@@ -665,7 +665,7 @@ public partial class InGameUI : MetaGameSingleton<InGameUI>
 
 				if (improvedFirePower2AmmoCount > 0) ShowButton(CommandButtonType.AttackWithFirepower2Button, improvedFirePower2AmmoCount, 0f);
 				else if (improvedHEAmmoCount > 0) ShowButton(CommandButtonType.AttackWithImprovedHEButton, improvedHEAmmoCount, 0f);
-				else if (grenadeCount > 0) ShowButton(alternativeGrenades ? CommandButtonType.CreateGrenadeButton : CommandButtonType.GrenadeButton, grenadeCount, 0f);
+				else if (grenadeCount > 0) ShowButton(alternativeGrenades ? CommandButtonType.FragGrenadesButton : CommandButtonType.GrenadeButton, grenadeCount, 0f);
 				else if (navalTorpedoBomberCount > 0)
 				{
 					if (fillNavalDeploy)

@@ -36,21 +36,17 @@ public partial class InGameUI : MetaGameSingleton<InGameUI> {
 		ReinforceButton, LayMine2Button,
 		FactoryButton01, FactoryButton02, FactoryButton03, FactoryButton04, FactoryButton05, FactoryButton06, FactoryButton07, FactoryButton08, FactoryButton09, FactoryButton10, FactoryButton11, FactoryButton12, FactoryButton13,
 		FactoryCancelButton, FactoryConfirmButton, MedicineHealButton, FocusTargetButton,
+		Buy00S = FactoryButton01, BuyUnitButtonStart = FactoryButton01, FirstItemButton = FactoryButton01,
 	}
 
 	internal enum CursorState {
 		Default, Own, Enemy, Attack, Move, Unavaliable, Heal, Repair, Resupply,
 		FuelResupply, Load, Block, Tow, Unload, Allied, BlockVehicle,
 		ScreenSideUp, ScreenSideUpRight, ScreenSideRight, ScreenSideDownRight, ScreenSideDown, ScreenSideDownLeft, ScreenSideLeft, ScreenSideUpLeft,
-		UnloadToPoint, SetFormation, DeployBridge, CameraPan, CameraRotate, ReinforceUnit, DefendCoopAction, AttackCoopAction, CaptureCoopAction, FocusTarget, Hide
+		UnloadToPoint, SetFormation, DeployBridge, CameraPan, CameraRotate, ReinforceUnit, DefendCoopAction, AttackCoopAction, CaptureCoopAction, FocusTarget, Hide, Paint,
+		Reinforce = ReinforceUnit
 	}
-	private enum TowingCursorResult { NoTarget, Default, Towing }
 
-	/// <summary>
-	/// Flags may be combined, for example DenyEmpty | DenyBlock gives 3.
-	/// </summary>
-	[System.Flags]
-	internal enum StorageOptions { None = 0, DenyEmpty = 1 << 0, DenyBlock = 1 << 1 }
 
 	private class CommandQueueRecord {
 		internal Vector3 targetPosition;

@@ -29,14 +29,24 @@ public class Localization : MonoBehaviourSingleton<Localization>
 
 	internal void LoadLanguage(string language)
 	{
-		texts.Clear();
-		LoadedLanguage = language;
 		TextAsset textAsset = Resources.Load<TextAsset>(stringsAsset);
 		if (textAsset == null)
 		{
+			texts.Clear();
+			LoadedLanguage = language;
 			Debug.LogError("Localization: no strings asset " + stringsAsset);
 			return;
 		}
+		LoadStrings(language, textAsset);
+	}
+
+	/// <summary>
+	/// Reads the language's strings from the spreadsheet.
+	/// </summary>
+	internal void LoadStrings(string language, TextAsset textAsset)
+	{
+		texts.Clear();
+		LoadedLanguage = language;
 		int languageColumn = -1;
 		Dictionary<int, string> keysByRow = new Dictionary<int, string>();
 		Dictionary<string, string> fallback = new Dictionary<string, string>();

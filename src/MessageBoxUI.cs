@@ -54,6 +54,13 @@ public class MessageBoxUI : MonoBehaviourSingleton<MessageBoxUI> {
 
 	private MessageBoxType type;
 
+	/// <summary>
+	/// Shows text that the caller has already localized.
+	/// </summary>
+	internal void SetText(string text) {
+		SetText(text, false);
+	}
+
 	internal void SetText(string text, bool shouldLocalize) {
 		if (shouldLocalize) {
 			panel.text.text = MonoBehaviourSingleton<Localization>.instance.GetLocalizedText(text);

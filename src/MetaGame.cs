@@ -247,7 +247,7 @@ public class MetaGame : MetaGameSingleton<MetaGame>
     internal void LoadGame(SaveGameSerializer.LoadParam loadParam)
 	{
 		string missionNameStr = string.Empty;
-		loadParam.version = loadParam.GetVersionAndSceneName(out missionNameStr);
+		loadParam.version = loadParam.GetVersionAndSceneName(ref missionNameStr);
 
 		Missions mission = Missions.AL01;
 		try

@@ -171,6 +171,7 @@ public class Mission : MonoBehaviourSingleton<Mission>
 	{
 		OnUnitDied(unit);
 		ForEachObjective(o => o.OnUnitDied(unit));
+		MonoBehaviourSingleton<MissionHelper>.instance.OnUnitDied(unit);
 		if (logic.autotestEnabled)
 		{
 			MonoBehaviourSingleton<MissionTest>.instance.OnUnitDied(unit);
@@ -261,6 +262,7 @@ public class Mission : MonoBehaviourSingleton<Mission>
 
 	internal void ChatterEnded()
 	{
+		MonoBehaviourSingleton<MissionHelper>.instance.ChatterEnded();
 		OnChatterEnded();
 		ForEachObjective(o => o.OnChatterEnded());
 	}
@@ -517,7 +519,7 @@ public class Mission : MonoBehaviourSingleton<Mission>
 
 	internal GeneralType GetSelectedGeneral()
 	{
-		return logic.GetPlayer(PlayerId.Player1).generalType;
+		return MetaGameSingleton<PlayerProfile>.instance.GetSelectedGeneral();
 	}
 
 	internal void Defeat()
@@ -561,6 +563,7 @@ public class Mission : MonoBehaviourSingleton<Mission>
 			unitGroup = groupObject.AddComponent<UnitGroup>();
 			unitGroup.SetPlayer(player);
 			logic.AddUnitGroup(groupName, unitGroup);
+			unitGroup.ServerStart();
 		}
 		return unitGroup;
 	}
@@ -693,6 +696,7 @@ public class Mission : MonoBehaviourSingleton<Mission>
 	/// <summary>
 	/// With FindNonOccupiedSpace the unit is placed at the first point around the location that
 	/// is free of the given units; otherwise at the location's centre, turned as the location.
+	/// Standing infantry is made to stand up.
 	/// </summary>
 	internal ServerUnit CreateUnit(UnitPrototype prototype, Location location, PlayerId player, List<ServerUnit> avoidUnits, string groupName, CreateUnitFlags flags)
 	{
@@ -701,7 +705,12 @@ public class Mission : MonoBehaviourSingleton<Mission>
 		{
 			position = MonoBehaviourSingleton<MissionHelper>.instance.FindFreePosition(location.position, prototype.unitSize, avoidUnits);
 		}
-		return CreateUnit(prototype, position, location.rotation, player, groupName);
+		ServerUnit unit = CreateUnit(prototype, position, location.rotation, player, groupName);
+		if ((flags & CreateUnitFlags.Standing) != 0)
+		{
+			unit.ExecuteCommand(new UnitCommand(UnitCommandType.SetStand));
+		}
+		return unit;
 	}
 
 	// ---- group and unit movement ----

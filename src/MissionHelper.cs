@@ -9,7 +9,7 @@ using Kite;
 public class MissionHelper : MonoBehaviourSingleton<MissionHelper>
 {
 	/// <summary>
-	/// The last chatter line sent, kept to tell which line ended and to replay it after a load.
+	/// A chatter line; lastChatter is the one that ended last.
 	/// </summary>
 	internal class Chatter
 	{
@@ -26,10 +26,17 @@ public class MissionHelper : MonoBehaviourSingleton<MissionHelper>
 
 	internal Chatter lastChatter = new Chatter();
 
+	private readonly List<Chatter> chatterQueue = new List<Chatter>();
+
+	private int autotestChatterFrames;
+
+	/// <summary>
+	/// Set while mission chatter is playing or waiting.
+	/// </summary>
 	internal bool missionChatterUsed;
 
 	/// <summary>
-	/// When set, the player is defeated as soon as Player1 has no unit left.
+	/// When set, the player is defeated when the last unit of Player1 dies.
 	/// </summary>
 	internal bool playerDefeatEnabled = true;
 
@@ -233,7 +240,19 @@ public class MissionHelper : MonoBehaviourSingleton<MissionHelper>
 
 	internal void ServerUpdate()
 	{
-		if (playerDefeatEnabled && !isMultiPlayerGame && MonoBehaviourSingleton<Mission>.instance.GetPlayerUnitCount(PlayerId.Player1) == 0)
+		if (chatterQueue.Count > 0 && logic.autotestEnabled && --autotestChatterFrames <= 0)
+		{
+			MonoBehaviourSingleton<Mission>.instance.ChatterEnded();
+		}
+	}
+
+	/// <summary>
+	/// With player defeat enabled, the death of the player's last unit loses the mission.
+	/// </summary>
+	internal void OnUnitDied(ServerUnit unit)
+	{
+		if (playerDefeatEnabled && !isMultiPlayerGame && unit.state.player == PlayerId.Player1
+			&& MonoBehaviourSingleton<Mission>.instance.GetPlayerUnitCount(PlayerId.Player1) == 0)
 		{
 			Defeat();
 		}
@@ -293,21 +312,55 @@ public class MissionHelper : MonoBehaviourSingleton<MissionHelper>
 
 	// ---- chatter and tutorials ----
 
+	/// <summary>
+	/// The interface plays one line at a time, so lines wait here in order; the head is the line
+	/// playing. Each line ends with a ChatterEnded command from the player's interface (in an
+	/// auto test, on the server after the time the interface gives a line without voice).
+	/// </summary>
 	internal void MissionChatter(Portrait portrait, string chatterCode, float preDelay, float postDelay, MissionVoiceMode voiceMode)
 	{
-		lastChatter = new Chatter { portrait = portrait, chatterCode = chatterCode, preDelay = preDelay, postDelay = postDelay, voiceMode = voiceMode };
+		chatterQueue.Add(new Chatter { portrait = portrait, chatterCode = chatterCode, preDelay = preDelay, postDelay = postDelay, voiceMode = voiceMode });
 		missionChatterUsed = true;
-		logic.AddEvent(new OnMissionChatterEvent(portrait, chatterCode, voiceMode, preDelay, true, postDelay));
+		if (chatterQueue.Count == 1)
+		{
+			SendChatter();
+		}
+	}
+
+	private void SendChatter()
+	{
+		Chatter chatter = chatterQueue[0];
+		autotestChatterFrames = Mathf.RoundToInt((chatter.preDelay + 3f + chatter.postDelay) * GameLogic.serverFPS);
+		logic.AddEvent(new OnMissionChatterEvent(chatter.portrait, chatter.chatterCode, chatter.voiceMode, chatter.preDelay, chatterQueue.Count == 1, chatter.postDelay));
 	}
 
 	/// <summary>
-	/// After a load the chatter that was playing is sent again, so its end still reaches the mission.
+	/// The playing line has ended: it becomes lastChatter for the mission's handlers, and the next
+	/// waiting line is sent.
+	/// </summary>
+	internal void ChatterEnded()
+	{
+		if (chatterQueue.Count == 0)
+		{
+			return;
+		}
+		lastChatter = chatterQueue[0];
+		chatterQueue.RemoveAt(0);
+		missionChatterUsed = chatterQueue.Count > 0;
+		if (chatterQueue.Count > 0)
+		{
+			SendChatter();
+		}
+	}
+
+	/// <summary>
+	/// After a load the interface has lost the line it was playing, so it is sent again.
 	/// </summary>
 	internal void StartLastMissionChatterAfterReload()
 	{
-		if (missionChatterUsed && lastChatter.chatterCode != null)
+		if (chatterQueue.Count > 0)
 		{
-			MissionChatter(lastChatter.portrait, lastChatter.chatterCode, lastChatter.preDelay, lastChatter.postDelay, lastChatter.voiceMode);
+			SendChatter();
 		}
 	}
 

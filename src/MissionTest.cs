@@ -75,6 +75,8 @@ public class MissionTest : MonoBehaviourSingleton<MissionTest>
 
 	private readonly List<ServerUnit> supplyTransporters = new List<ServerUnit>();
 
+	private bool timeoutReached;
+
 	private readonly List<TestPlayerCommand> pendingCommands = new List<TestPlayerCommand>();
 
 	private readonly List<Arrival> arrivals = new List<Arrival>();
@@ -135,8 +137,9 @@ public class MissionTest : MonoBehaviourSingleton<MissionTest>
 			CommandQueue.ExecuteTestPlayerCommands(commands);
 		}
 		OnServerUpdate();
-		if (logic.frameCount > timeout * GameLogic.serverFPS)
+		if (!timeoutReached && logic.frameCount > timeout * GameLogic.serverFPS)
 		{
+			timeoutReached = true;
 			Debug.LogError("MissionTest: Timeout reached");
 		}
 	}

@@ -379,7 +379,7 @@ internal class MovementGroup
 		return movementGroup;
 	}
 
-	internal static MovementGroup CreateAIMovement(List<ServerUnit> members, UnitCommand command, UnitGroup.CommandDelegate completionDelegate, UnitGroup unitGroup)
+	internal static MovementGroup CreateAIMovement(List<ServerUnit> members, UnitCommand command, UnitGroup.CommandDelegate completionDelegate = null, UnitGroup unitGroup = null)
 	{
 		MovementGroup movementGroup = new MovementGroup();
 		movementGroup.mode = Mode.Normal;
@@ -1273,7 +1273,7 @@ internal class MovementGroup
 						movementMember4.precalculatedUnitCommand.offset = memberOffset;
 					}
 					movementMember4.precalculatedUnitCommand.CompletionDelegate += OnMemberArrived;
-					movementMember4.unit.ExecuteCommand(movementMember4.precalculatedUnitCommand, addGradualRotation: true);
+					movementMember4.unit.ExecuteCommand(movementMember4.precalculatedUnitCommand, true);
 				}
 				leaveLock = false;
 			}
@@ -1497,7 +1497,7 @@ internal class MovementGroup
 			unitCommand.group = this;
 			unitCommand.CompletionDelegate += OnMemberArrived;
 			memberList[i].precalculatedUnitCommand = unitCommand;
-			memberList[i].unit.ExecuteCommand(memberList[i].precalculatedUnitCommand, addGradualRotation: true);
+			memberList[i].unit.ExecuteCommand(memberList[i].precalculatedUnitCommand, true);
 		}
 	}
 
@@ -1734,7 +1734,7 @@ internal class MovementGroup
 				{
 					topSpeed = currentDriver.GetNaturalTopSpeed();
 					speedModifier = currentDriver.GetSpeedModifiers(movementMember2.unit.ServerPosition, topSpeed);
-					memberAcceleration = currentDriver.GetAcceleration(leg: true);
+					memberAcceleration = currentDriver.GetAcceleration(true);
 				}
 				if (speedModifier > 0f && topSpeed > 0f)
 				{
@@ -2268,7 +2268,7 @@ internal class MovementGroup
 		{
 			UnitCommand unitCommand = new UnitCommand(UnitCommandType.Stop);
 			unitCommand.flags = CommandFlags.Internal;
-			m.unit.ExecuteCommand(unitCommand, addGradualRotation: true);
+			m.unit.ExecuteCommand(unitCommand, true);
 		}
 	}
 
@@ -2328,7 +2328,7 @@ internal class MovementGroup
 		UnitCommand unitCommand = new UnitCommand(UnitCommandType.Scatter, targetPoint, 5f);
 		unitCommand.flags |= CommandFlags.Flee;
 		TerrainManager.Instance.surfaceMap.blockMap.MarkBlockmap(scatteredPos, 4f, BlockMap.EBlockFlag.Dynamic);
-		m.unit.ExecuteCommand(unitCommand, addGradualRotation: true);
+		m.unit.ExecuteCommand(unitCommand, true);
 	}
 
 	private void UnblockScatterMap(List<Vec2> markedPositions)

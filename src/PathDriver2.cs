@@ -2591,7 +2591,7 @@ public class PathDriver2 : DriverBase
                 continue;
 
             //Skip static
-            if (other.currentDriver != null && other.currentDriver.prototype.locomotion == DriverInfo.Locomotion.Static)
+            if (other.currentDriver != null && other.currentDriver.prototype.locomotion == LocomotionType.Static)
                 continue;
 
             //Evaluate collision from unit data
@@ -2726,7 +2726,7 @@ public class PathDriver2 : DriverBase
                 nfo.evade = false;
                 return;
             }
-            if (prototype.locomotion != DriverInfo.Locomotion.Static)
+            if (prototype.locomotion != LocomotionType.Static)
             {
                 float otherCostHeading = Vec2.Dot(otherVelocity, heading);
                 if (otherCostHeading >= 0f)
@@ -2750,7 +2750,7 @@ public class PathDriver2 : DriverBase
     {
         if (ce != unit)
             return true;
-		if (prototype.locomotion == DriverInfo.Locomotion.Static)
+		if (prototype.locomotion == LocomotionType.Static)
 			return true;
 		return ignoreCounter > cascadeEvasionMaxIgnore;
     }

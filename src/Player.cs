@@ -827,7 +827,7 @@ public class Player : MonoBehaviour
 		if (Multiplayer.instance.IsMultiplayerGame || MissionHelper.IsSkirmishTestMode())
 		{
 			// currently artillery is not supported in MP but arty is stored in aircraft slot zero
-			if (Multiplayer.instance.lobbySettings.gameType == LobbySettings.GameType.Domination && type != AircraftType.Recon)
+			if (Multiplayer.instance.lobbySettings.gameType == GameType.Normal && type != AircraftType.Recon)
 			{
 				return true;
 			}

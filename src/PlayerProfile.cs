@@ -274,7 +274,7 @@ public class PlayerProfile : MetaGameSingleton<PlayerProfile>
 		{
 			Player player2 = MonoBehaviourSingleton<GameLogic>.instance.GetPlayer(player);
 			// AI or empty multiplayer slots with no valid commander get no skills.
-			if (player2 == null || player2.aiStrength == AIStrength.Invalid || player2.mpGeneralIndex < 0)
+			if (player2 == null || player2.aiStrength == Player.AIStrength.Invalid || player2.mpGeneralIndex < 0)
 			{
 				return false;
 			}
@@ -1526,7 +1526,8 @@ public class PlayerProfile : MetaGameSingleton<PlayerProfile>
 		Unavailable,
 		Available,
 		Purchaseable,
-		Playable
+		Playable,
+		Hidden
 	}
 
 	private delegate void OnPreInitializeComplete(bool success);

@@ -142,7 +142,7 @@ internal class ServerCamera
     }
   }
 
-  internal void ZoomTo(float targetValue, float transitionTime, ServerCameraDelegate completitionDelegate = null)
+  internal void ZoomTo(float targetValue, float transitionTime = 0f, ServerCameraDelegate completitionDelegate = null)
   {
     zoomStartTime = MonoBehaviourSingleton<GameLogic>.instance.elapsedTime;
     // A zero or negative transition time ends the zoom on the next tick without changing the
@@ -184,7 +184,7 @@ internal class ServerCamera
     float t = overallTime > 0.0f ? (timeNow - zoomStartTime) / overallTime : 1.0f;
     zoom = Mathf.Lerp(zoomStartValue, zoomTargetValue, t);
   }
-  internal void TurnTo(float targetAngle, float transitionTime, ServerCameraDelegate completitionDelegate = null)
+  internal void TurnTo(float targetAngle, float transitionTime = 0f, ServerCameraDelegate completitionDelegate = null)
   {
     turnStartTime = MonoBehaviourSingleton<GameLogic>.instance.elapsedTime;
     turnEndTime = turnStartTime + transitionTime;

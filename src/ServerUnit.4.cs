@@ -254,7 +254,7 @@ public partial class ServerUnit{
         UnitCommand tmp = new UnitCommand(UnitCommandType.KeepInRange, this);
         tmp.range = GetMaxRange();
         tmp.arrivalTolerance = GetMaxRange() - GetFightingRange();
-        cmd.targetUnit.ExecuteCommand(tmp, wasOriginalCommand: true);
+        cmd.targetUnit.ExecuteCommand(tmp, true);
       }
     }
   }

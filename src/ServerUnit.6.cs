@@ -1039,7 +1039,7 @@ public partial class ServerUnit
     {
         if (MonoBehaviourSingleton<Mission>.instance.aircraftActionlistener != null)
         {
-            MonoBehaviourSingleton<Mission>.instance.aircraftActionlistener(executor, executor.state.patrolPosition);
+            MonoBehaviourSingleton<Mission>.instance.aircraftActionlistener(executor, command);
         }
     }
 }

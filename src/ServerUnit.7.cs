@@ -474,7 +474,7 @@ public partial class ServerUnit
             if (state.timeToIceBreak <= 0)
             {
                 // Trample ice.
-                TerrainManager.Instance.ServerTrample(new InteractionInfo(ServerPosition, 0.5f * prototype.unitSize * waitCheckIdleTimeout, PropInteractionClass.IceBreaker), brokenSfxEvent: null, cameraShakeParams: null, iceBreaked: brokenIce);
+                TerrainManager.Instance.ServerTrample(new InteractionInfo(ServerPosition, 0.5f * prototype.unitSize * waitCheckIdleTimeout, PropInteractionClass.IceBreaker), forceNoSound: brokenIce);
                 brokenIce = true;
             }
         }
@@ -492,7 +492,7 @@ public partial class ServerUnit
                     if (state.timeToIceBreak <= 0)
                     {
                         TerrainManager.Instance.ServerTrample(new InteractionInfo(ServerPosition, 0.5f * prototype.unitSize * waitCheckIdleTimeout,
-                            PropInteractionClass.IceBreaker), brokenSfxEvent: null, cameraShakeParams: null, iceBreaked: brokenIce);
+                            PropInteractionClass.IceBreaker), forceNoSound: brokenIce);
                         brokenIce = true;
                     }
                 }

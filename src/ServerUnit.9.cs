@@ -660,7 +660,7 @@ public partial class ServerUnit
 	}
 
 	[Flags]
-	enum HitFlags
+	internal enum HitFlags
 	{
 		Default = 0,
 		IncludeAircraft = 1 << 0
@@ -774,23 +774,12 @@ public partial class ServerUnit
 		internal VisibilitySystem.UnitVisCache visCache = new VisibilitySystem.UnitVisCache();
 	}
 
-	enum HeavyGunnerAIState
+	internal enum HeavyGunnerAIState
 	{
 		None,
 
 		PreparingForGroupMove,	// heavy gunner is undeploying and preparing for group move (triple click)
 		SeekingEnemy,			// heavy gunner is deploying back and seeking for a new enemy
-	}
-
-	[Flags]
-	enum SupplyNeed
-	{
-		None = 0x00,
-
-		Ammo = 0x01,
-		Fuel = 0x02,
-		
-		Both = Ammo | Fuel
 	}
 
 	static Profiler.Section profileServerUpdateDrivers = new Profiler.Section("ServerUnit.ServerUpdateDrivers", Profiler.Frame.Server);

@@ -488,7 +488,7 @@ public partial class ServerUnit
 		}
 	}
 
-	internal void ResetManualFlak(bool resetBusyness)
+	internal void ResetManualFlak(bool resetBusyness = true)
 	{
 		if (resetBusyness)
 		{

@@ -905,7 +905,7 @@ public class ServerWeapon
 		return IsInRangeFrom(target, target.ServerPosition, aimPos, additionalRange);
 	}
 
-	internal bool IsInRangeFrom(ServerUnit referenceTarget, Vector3 targetPos, Vector3 aimPos, float additionalRange)
+	internal bool IsInRangeFrom(ServerUnit referenceTarget, Vector3 targetPos, Vector3 aimPos, float additionalRange = 0f)
 	{
 		float num = Utils.Sqr(gunner.GetMaxRange(referenceTarget) + additionalRange);
 		float sqrMagnitude = ((Vec2)aimPos - (Vec2)targetPos).sqrMagnitude;

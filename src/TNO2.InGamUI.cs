@@ -428,7 +428,7 @@ public partial class InGameUI : MetaGameSingleton<InGameUI> {
 		// 2.5.
 		if (!hiddenCenter && directionArrows.Count == 0) {
 			ghostFormationMode = MovementGroup.FormationMode.None;
-			primaryDirectionArrow = MonoBehaviourSingletonEditMode<DecalManager>.Instance.CreateDecal(directionArrowMaterial, Kite.Vec2.zero, angle, hiddenCenter ? 0.0001f : 2.5f, directional: false, 120f);
+			primaryDirectionArrow = MonoBehaviourSingletonEditMode<DecalManager>.Instance.CreateDecal(directionArrowMaterial, Kite.Vec2.zero, angle, hiddenCenter ? 0.0001f : 2.5f, false, 120f);
 			directionArrows.Add(new DirectionArrow(primaryDirectionArrow));
 		}
 		// A new mesh and property block are made on every call, and the previous ones are dropped.
@@ -475,7 +475,7 @@ public partial class InGameUI : MetaGameSingleton<InGameUI> {
 				}
 			}
 			if (aircraftMarker.marker != null) {
-				Decal2 decal = MonoBehaviourSingletonEditMode<DecalManager>.Instance.CreateDecal(aircraftMarker.marker, baseScale, ignoreTextureSize, 120f, nonFogged: false, useArtillery: true, !MonoBehaviourSingletonEditMode<TerrainManager>.Instance.isNavalLevel);
+				Decal2 decal = MonoBehaviourSingletonEditMode<DecalManager>.Instance.CreateDecal(aircraftMarker.marker, baseScale, ignoreTextureSize, 120f, false, true, !MonoBehaviourSingletonEditMode<TerrainManager>.Instance.isNavalLevel);
 				directionArrows.Add(new DirectionArrow(decal, owner));
 				if (aircraftMarker.stageMarkers != null && aircraftMarker.stageMarkers.Length > 0) {
 					decal = MonoBehaviourSingletonEditMode<DecalManager>.Instance.CreateDecal(aircraftMarker.stageMarkers[0], baseScale);

@@ -2556,7 +2556,7 @@ public class TerrainManager : MonoBehaviourSingletonEditMode<TerrainManager>
     /// </summary>
     static readonly float gridExtent = 2f * Mathf.Sqrt(2f) * 0.5f;
 
-    internal void ServerTrample(InteractionInfo info, ServerUnit skipThisUnit, PropObject skipThisProp, bool forceNoSound = false)
+    internal void ServerTrample(InteractionInfo info, ServerUnit skipThisUnit = null, PropObject skipThisProp = null, bool forceNoSound = false)
     {
         PropMap propMap = surfaceMap.propMap;
 

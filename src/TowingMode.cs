@@ -6,5 +6,6 @@ public enum TowingMode
 	Lead,
 	Cascade,
 	PassiveReverse,
-	Rescue
+	Rescue,
+	Misc
 }

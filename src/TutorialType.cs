@@ -5,8 +5,8 @@ public enum TutorialType
 {
 	TutorialPopupEnded,
 	CameraNavigationMidcore,
-	MoveCameraToMainBase,
 	MoveCameraToSipan,
+	MoveCameraToMainBase,
 	AttackMidcore,
 	UseAltMidcore,
 	EnterGunsMidcore,

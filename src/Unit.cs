@@ -31,7 +31,6 @@ public class Unit : MonoBehaviour
 	internal RuntimeAnimatorController crewAnimatorController;
 	internal UnitState.CrewState crewState;
 	internal GettingTowedPotential gettingTowedPotential;
-	internal bool isSelected;
 	internal bool isHighlighted;
 	internal bool isControllable;
 	/// <summary>
@@ -52,8 +51,29 @@ public class Unit : MonoBehaviour
 	/// </summary>
 	internal bool isInPatrolArea;
 
+	bool selected;
 	ClientWeapon[] weapons = new ClientWeapon[0];
 	float lastHp;
+
+	/// <summary>
+	/// Selecting a unit puts it into GameLogic's selected units, deselecting takes it out.
+	/// </summary>
+	internal bool isSelected
+	{
+		get { return selected; }
+		set
+		{
+			selected = value;
+			if (value)
+			{
+				MonoBehaviourSingleton<GameLogic>.instance.selectedClientUnits.Add(this);
+			}
+			else
+			{
+				MonoBehaviourSingleton<GameLogic>.instance.selectedClientUnits.Remove(this);
+			}
+		}
+	}
 
 	internal bool isDead { get { return state.isDead; } }
 	internal bool isWalkingDead { get { return state.isWalkingDead; } }
@@ -72,14 +92,14 @@ public class Unit : MonoBehaviour
 	internal bool IsOutlineHighlighted { get { return state.outlineHighlightState != UnitState.OutlineHighlightState.None; } }
 
 	/// <summary>
-	/// The outline of a unit that a mission highlights: the own colour for units of a cooperating
-	/// player, the ally colour otherwise.
+	/// The outline of a unit that is highlighted: orange for a cooperation request, magenta for a
+	/// debug highlight.
 	/// </summary>
 	internal Color OutlineHighlightColor
 	{
 		get
 		{
-			return Utils.HasFlag(state.outlineHighlightState, UnitState.OutlineHighlightState.Coop) ? UIColorPalettes.OwnUnitColorFourCMP : UIColorPalettes.AllyUnitColorFourCMP;
+			return Utils.HasFlag(state.outlineHighlightState, UnitState.OutlineHighlightState.Coop) ? GameParams.UnitParams.coopHighlightColor : GameParams.UnitParams.debugHighlightColor;
 		}
 	}
 
@@ -94,43 +114,30 @@ public class Unit : MonoBehaviour
 		}
 		lastHp = state.hp;
 		recievedTime = Time.unscaledTime;
-		if (feedback)
-		{
-			feedback.unit = this;
-			feedback.InitModel();
-			feedback.ClientStart();
-		}
+		feedback.unit = this;
+		feedback.InitModel();
+		feedback.ClientStart();
 	}
 
 	internal void ClientUpdate()
 	{
-		state = serverUnit.serverUnitStates[Kite.ServerTransform.clientReadFrom];
 		if (state.hp < lastHp)
 		{
 			lastDamagedTime = Time.unscaledTime;
 		}
 		lastHp = state.hp;
-		if (feedback)
-		{
-			feedback.ClientUpdate();
-		}
+		feedback.ClientUpdate();
 	}
 
 	/// <summary>
-	/// Takes the unit out of the client: out of the selection and the lists of GameLogic, then
-	/// destroys its object.
+	/// Takes the unit out of the client, as its destroy event does: out of the selection and the
+	/// active units, then destroys its object.
 	/// </summary>
 	internal void OnDestroyUnit(OnDestroyUnitEvent ev)
 	{
-		GameLogic logic = MonoBehaviourSingleton<GameLogic>.instance;
 		isSelected = false;
-		logic.selectedClientUnits.Remove(this);
-		logic.activeClientUnits.Remove(this);
-		logic.controllableClientUnits.Remove(this);
-		if (feedback)
-		{
-			feedback.BeforeDestroy();
-		}
+		MonoBehaviourSingleton<GameLogic>.instance.OnClientUnitDeactivated(this);
+		feedback.BeforeDestroy();
 		Destroy(gameObject);
 	}
 
@@ -241,10 +248,30 @@ public class Unit : MonoBehaviour
 		return weapon != null ? weapon.gunner.GetMaxRange() : 0f;
 	}
 
+	/// <summary>
+	/// The longest range of the torpedoes that the unit or its modules fire.
+	/// </summary>
 	internal float GetTorpedoLaunchMaxRange()
 	{
-		ClientWeapon weapon = GetWeapon(GunnerType.TorpedoLauncher);
-		return weapon != null ? weapon.gunner.GetMaxRange() : 0f;
+		float range = 0f;
+		foreach (Gunner gunner in serverUnit.gunners)
+		{
+			range = Mathf.Max(range, TorpedoRange(gunner));
+		}
+		foreach (ServerUnit module in serverUnit.moduleManager.modules)
+		{
+			if (module.primaryGunner != null)
+			{
+				range = Mathf.Max(range, TorpedoRange(module.primaryGunner));
+			}
+		}
+		return range;
+	}
+
+	static float TorpedoRange(Gunner gunner)
+	{
+		ProjectilePrototype[] projectiles = gunner.weaponInfo.projectiles;
+		return projectiles.Length > 0 && projectiles[0].ammo == AmmoType.Torpedo ? gunner.GetMaxRange() : 0f;
 	}
 
 	/// <summary>
@@ -289,7 +316,7 @@ public class Unit : MonoBehaviour
 	internal bool IsInDiggedHole()
 	{
 		Unit owner = ownerUnit;
-		return owner && owner.prototype.type == UnitType.DiggedHole;
+		return owner && owner.prototype.auxType == AuxiliaryType.DiggedHole;
 	}
 
 	internal bool HasNonTargetableOwner()
@@ -299,11 +326,11 @@ public class Unit : MonoBehaviour
 	}
 
 	/// <summary>
-	/// Units inside another unit are seen as their owner is seen.
+	/// Units inside another unit, and the modules of a ship, are seen as their owner is seen.
 	/// </summary>
 	internal bool HasOwnVisibility()
 	{
-		return !serverUnit.HasOwner() || serverUnit.IsModule();
+		return !serverUnit.HasOwner();
 	}
 	#endregion
 
@@ -349,6 +376,10 @@ public class Unit : MonoBehaviour
 	internal bool IsInfantrySupplyDepot() { return serverUnit.IsInfantrySupplyDepot(); }
 	internal bool IsInBuilding() { return serverUnit.IsInBuilding(); }
 	internal bool IsInStealth(float detectionRange) { return serverUnit.IsInStealth(detectionRange); }
+	/// <summary>
+	/// Whether the unit is hidden in cover, as the server last found.
+	/// </summary>
+	internal bool IsInStealth() { return state.isInStealth; }
 	internal bool IsFighting() { return serverUnit.IsFighting(); }
 	internal bool IsBeingRescueTowed() { return serverUnit.IsBeingRescueTowed(); }
 	internal bool IsBeingTowedOrRescueTowed() { return serverUnit.IsBeingTowedOrRescueTowed(); }
@@ -357,7 +388,9 @@ public class Unit : MonoBehaviour
 	internal bool CanRescueTow() { return serverUnit.CanRescueTow(); }
 	internal bool CanBeRescueTowed() { return serverUnit.CanBeRescueTowed(); }
 	internal bool NeedRepair(PlayerId questioner) { return serverUnit.NeedRepair(questioner); }
+	internal bool NeedRepair() { return serverUnit.NeedRepair(MonoBehaviourSingleton<GameLogic>.instance.localPlayer); }
 	internal int GetRequiredAmmoSupply(int gunnerIdx) { return serverUnit.GetRequiredAmmoSupply(gunnerIdx); }
+	internal int GetRequiredAmmoSupply() { return serverUnit.GetRequiredAmmoSupply(); }
 	internal float GetRequiredFuelSupply() { return serverUnit.GetRequiredFuelSupply(); }
 
 	internal static bool CheckTowingOrRescueTowingPotential(Unit tractor, Unit trailer)
@@ -377,12 +410,12 @@ public class Unit : MonoBehaviour
 	internal bool IsFortified() { return state.isFortified || state.isFortifiedBunker; }
 	internal bool CanHaveFortification() { return prototype.feedback.fortifiedModel != null && !state.isFortified; }
 	internal bool IsStationaryCargo() { return serverUnit.IsCargo() && serverUnit.IsStationary(); }
-	internal bool HasDeployablePontoonSegment() { return state.resources.pontoonSegment > 0; }
+	internal bool HasDeployablePontoonSegment() { return serverUnit.IsDeployablePontoon(); }
 	internal bool IsUnderRepairs() { return state.isUnderRepair; }
 	internal bool IsAmmoLoading() { return state.isBusy && state.currentCommandType == UnitCommandType.AmmoResupply; }
 	internal bool IsFuelLoading() { return state.isBusy && state.currentCommandType == UnitCommandType.FuelResupply; }
 	internal bool IsRepairing() { return state.isBusy && state.currentCommandType == UnitCommandType.Repair; }
-	internal bool IsReinforcing() { return state.isBusy && state.currentCommandType == UnitCommandType.Reinforce; }
+	internal bool IsReinforcing() { return state.isBusy && state.currentCommandType == UnitCommandType.ReinforceUnit; }
 	internal bool IsNavalAircraft() { return serverUnit.IsAirborneNavalAircraft(); }
 
 	/// <summary>
@@ -392,7 +425,8 @@ public class Unit : MonoBehaviour
 
 	internal bool IsAttackable()
 	{
-		return IsTargetable() && !isDead && GetUnitAlignment(MonoBehaviourSingleton<GameLogic>.instance.localPlayer) != UnitAlignment.Own;
+		UnitAlignment alignment = GetUnitAlignment(MonoBehaviourSingleton<GameLogic>.instance.localPlayer);
+		return IsTargetable() && !isDead && alignment != UnitAlignment.Own && alignment != UnitAlignment.Allied;
 	}
 
 	internal bool IsSelectable()

@@ -65,6 +65,12 @@ public class UnitCommand
     this.alignmentTolerance = alignmentTolerance;
   }
 
+  public UnitCommand(UnitCommandType commandType, UnityEngine.Vector3 targetPoint)
+  {
+    this.commandType = commandType;
+    this.targetPoint = targetPoint;
+  }
+
   public UnitCommand(
     UnitCommandType commandType,
     UnityEngine.Vector3 targetPoint,

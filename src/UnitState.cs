@@ -164,6 +164,10 @@ public class UnitState
 	internal ModuleState[] moduleState = NewModuleState();
 	internal int[] squadMembers = new int[squadSize] { -1, -1, -1 };
 	internal int ownerUnit = -1;
+	// Index of the carrier an aircraft belongs to, or -1.
+	internal int carrierUnit = -1;
+	// Loads carried as cargo, such as heavy guns.
+	internal List<ResourceAmount> cargos = new List<ResourceAmount>();
 	internal ServerUnit masterUnit;
 	internal ServerUnit slaveUnit;
 	internal ServerUnit incomingTowingUnit;
@@ -189,6 +193,8 @@ public class UnitState
 	internal bool deployed;
 	internal bool hatchOpened;
 	internal bool camouflage;
+	// A hidden reserve cave's cover is shown.
+	internal bool caveCover;
 	internal bool elite;
 	internal bool armor;
 	internal bool armor2;

@@ -1,16 +1,15 @@
-using System;
-
 /// <summary>
-/// The class of a ship, as flags; None (also named Not) is a unit that is no watercraft.
+/// The class of a ship. None (also named Not) is a unit that is no watercraft; the warships that
+/// the prototype editor gives collision settings are 1 to 3, the carrier, which alone has naval
+/// aircraft, being 3.
 /// </summary>
-[Flags]
 public enum WatercraftType
 {
 	None = 0,
 	Not = None,
-	Light = 1,
-	Standard = 2,
-	Destroyer = 4,
-	Cruiser = 8,
-	AircraftCarrier = 16
+	Destroyer = 1,
+	Cruiser = 2,
+	AircraftCarrier = 3,
+	Light = 4,
+	Standard = 5
 }

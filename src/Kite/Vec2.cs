@@ -158,5 +158,6 @@ namespace Kite
 		public override bool Equals(object other) { return other is Vec2 && Equals((Vec2)other); }
 		public override int GetHashCode() { return x.GetHashCode() ^ (z.GetHashCode() << 2); }
 		public override string ToString() { return string.Format("({0:F1}, {1:F1})", x, z); }
+		public string ToString(string format) { return "(" + x.ToString(format) + ", " + z.ToString(format) + ")"; }
 	}
 }

@@ -94,21 +94,34 @@ namespace KiteSerializer
 				|| definition == typeof(Stack<>) || definition == typeof(LinkedList<>);
 		}
 
-		static readonly Dictionary<Type, List<FieldInfo>> fieldCache = new Dictionary<Type, List<FieldInfo>>();
+		/// <summary>
+		/// What a save holds of a type: its fields (those of base types too) without transient ones
+		/// and those FieldsNonSerialized types declare, each with the name it is saved under and, for
+		/// obsolete fields, their attribute. A base-type field hidden by a field of the same name
+		/// nearer the object's type is saved under "DeclaringType:name".
+		/// </summary>
+		internal class TypeLayout
+		{
+			internal readonly List<FieldInfo> fields = new List<FieldInfo>();
+			internal readonly List<string> keys = new List<string>();
+			internal readonly List<ObsoleteAttribute> obsolete = new List<ObsoleteAttribute>();
+			// Saved name to field, for current and for obsolete fields (by their original name).
+			internal readonly Dictionary<string, FieldInfo> currentByKey = new Dictionary<string, FieldInfo>();
+			internal readonly Dictionary<string, FieldInfo> obsoleteByKey = new Dictionary<string, FieldInfo>();
+			internal int writtenCount;
+		}
+
+		static readonly Dictionary<Type, TypeLayout> layoutCache = new Dictionary<Type, TypeLayout>();
 		static readonly Dictionary<string, Type> typeCache = new Dictionary<string, Type>();
 
-		/// <summary>
-		/// Every instance field of the type and its base types that a save holds or that an old save
-		/// may fill (obsolete ones), without transient ones and those of FieldsNonSerialized types.
-		/// </summary>
-		internal static List<FieldInfo> GetFields(Type type)
+		internal static TypeLayout GetLayout(Type type)
 		{
-			List<FieldInfo> fields;
-			if (fieldCache.TryGetValue(type, out fields))
+			TypeLayout layout;
+			if (layoutCache.TryGetValue(type, out layout))
 			{
-				return fields;
+				return layout;
 			}
-			fields = new List<FieldInfo>();
+			layout = new TypeLayout();
 			for (Type t = type; t != null && t != typeof(object); t = t.BaseType)
 			{
 				if (IsFieldsNonSerialized(t))
@@ -121,11 +134,24 @@ namespace KiteSerializer
 					{
 						continue;
 					}
-					fields.Add(field);
+					string key = layout.fields.Exists(f => f.Name == field.Name) ? field.DeclaringType.Name + ":" + field.Name : field.Name;
+					ObsoleteAttribute attribute = (ObsoleteAttribute)field.GetCustomAttribute(typeof(ObsoleteAttribute), false);
+					layout.fields.Add(field);
+					layout.keys.Add(key);
+					layout.obsolete.Add(attribute);
+					if (attribute == null)
+					{
+						layout.currentByKey[key] = field;
+						layout.writtenCount++;
+					}
+					else
+					{
+						layout.obsoleteByKey[attribute.OriginalName ?? field.Name] = field;
+					}
 				}
 			}
-			fieldCache[type] = fields;
-			return fields;
+			layoutCache[type] = layout;
+			return layout;
 		}
 
 		static bool IsFieldsNonSerialized(Type declaringType)
@@ -138,26 +164,6 @@ namespace KiteSerializer
 				}
 			}
 			return false;
-		}
-
-		internal static ObsoleteAttribute GetObsolete(FieldInfo field)
-		{
-			return (ObsoleteAttribute)field.GetCustomAttribute(typeof(ObsoleteAttribute), false);
-		}
-
-		// Base-type fields hidden by a field of the same name nearer the object's type are told
-		// apart by their declaring type.
-		internal static string GetFieldKey(List<FieldInfo> fields, int index)
-		{
-			FieldInfo field = fields[index];
-			for (int i = 0; i < index; i++)
-			{
-				if (fields[i].Name == field.Name)
-				{
-					return field.DeclaringType.Name + ":" + field.Name;
-				}
-			}
-			return field.Name;
 		}
 
 		internal static string GetTypeName(Type type)

@@ -143,26 +143,16 @@ namespace KiteSerializer
 		// the value fits it, otherwise the current field of that name does.
 		void ReadFields(object o, Type type)
 		{
-			List<FieldInfo> fields = Helpers.GetFields(type);
+			Helpers.TypeLayout layout = Helpers.GetLayout(type);
 			int count = reader.ReadInt32();
 			for (int n = 0; n < count; n++)
 			{
 				string key = reader.ReadString();
 				object value = ReadValue();
-				FieldInfo current = null;
-				FieldInfo obsolete = null;
-				for (int i = 0; i < fields.Count; i++)
-				{
-					ObsoleteAttribute attribute = Helpers.GetObsolete(fields[i]);
-					if (attribute == null && Helpers.GetFieldKey(fields, i) == key)
-					{
-						current = fields[i];
-					}
-					else if (attribute != null && (attribute.OriginalName ?? fields[i].Name) == key)
-					{
-						obsolete = fields[i];
-					}
-				}
+				FieldInfo current;
+				FieldInfo obsolete;
+				layout.currentByKey.TryGetValue(key, out current);
+				layout.obsoleteByKey.TryGetValue(key, out obsolete);
 				if (obsolete != null && Fits(value, obsolete.FieldType))
 				{
 					obsolete.SetValue(o, value);

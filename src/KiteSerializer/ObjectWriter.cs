@@ -188,24 +188,15 @@ namespace KiteSerializer
 
 		void WriteFields(object o, Type type)
 		{
-			List<FieldInfo> fields = Helpers.GetFields(type);
-			int count = 0;
-			for (int i = 0; i < fields.Count; i++)
+			Helpers.TypeLayout layout = Helpers.GetLayout(type);
+			writer.Write(layout.writtenCount);
+			for (int i = 0; i < layout.fields.Count; i++)
 			{
-				if (Helpers.GetObsolete(fields[i]) == null)
+				if (layout.obsolete[i] == null)
 				{
-					count++;
+					writer.Write(layout.keys[i]);
+					WriteValue(layout.fields[i].GetValue(o));
 				}
-			}
-			writer.Write(count);
-			for (int i = 0; i < fields.Count; i++)
-			{
-				if (Helpers.GetObsolete(fields[i]) != null)
-				{
-					continue;
-				}
-				writer.Write(Helpers.GetFieldKey(fields, i));
-				WriteValue(fields[i].GetValue(o));
 			}
 		}
 

@@ -7,8 +7,8 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-	public enum WrapMode { Default = 0, Once = 1, Clamp = 1, Loop = 2, PingPong = 4, ClampForever = 8 }
-	public enum AnimationCullingType { AlwaysAnimate = 0, BasedOnRenderers = 1 }
+	public enum WrapMode { Loop = 2, PingPong = 4, ClampForever = 8 }
+	public enum AnimationCullingType { AlwaysAnimate = 0 }
 
 	[Serializable]
 	public struct Keyframe
@@ -148,24 +148,21 @@ namespace UnityEngine
 
 	public struct AnimatorStateInfo
 	{
-		internal int nameHash, pathHash;
-		internal float normalized, stateLength;
+		internal int pathHash;
+		internal float normalized;
 
 		public int fullPathHash => pathHash;
 		public float normalizedTime => normalized;
-		public float length => stateLength;
 	}
 
 	public class Animator : Behaviour
 	{
 		// States have no clips here; each lasts this long, as an empty state does in the engine.
 		const float StateLength = 1f;
-		int stateHash, statePathHash, pendingHash, pendingPathHash, pendingFrame = -1;
-		float stateStart, pendingTime;
+		int statePathHash, pendingPathHash, pendingFrame = -1;
+		float stateStart;
 
 		public RuntimeAnimatorController runtimeAnimatorController { get; set; }
-		public Avatar avatar { get; set; }
-		public float speed { get; set; } = 1f;
 
 		// CRC-32 of the name, as the engine hashes state and parameter names.
 		public static int StringToHash(string name)
@@ -179,44 +176,32 @@ namespace UnityEngine
 			return (int)~crc;
 		}
 
-		public void Play(string stateName) => Play(stateName, -1, float.NegativeInfinity);
-		public void Play(string stateName, int layer) => Play(stateName, layer, float.NegativeInfinity);
-		public void Play(string stateName, int layer, float normalizedTime) => Queue(StringToHash(stateName), StringToHash("Base Layer." + stateName), normalizedTime);
-		public void Play(int stateNameHash) => Play(stateNameHash, -1, float.NegativeInfinity);
-		public void Play(int stateNameHash, int layer) => Play(stateNameHash, layer, float.NegativeInfinity);
-		public void Play(int stateNameHash, int layer, float normalizedTime) => Queue(stateNameHash, stateNameHash, normalizedTime);
+		public void Play(string stateName) => Queue(StringToHash("Base Layer." + stateName));
+		public void Play(int stateNameHash) => Queue(stateNameHash);
 
 		// The engine moves to the state at the animator's next update, not during Play.
-		void Queue(int nameHash, int pathHash, float normalizedTime)
+		void Queue(int pathHash)
 		{
-			pendingHash = nameHash;
 			pendingPathHash = pathHash;
-			pendingTime = float.IsNegativeInfinity(normalizedTime) ? 0f : normalizedTime;
 			pendingFrame = Time.frameCount;
-		}
-
-		void ApplyPending()
-		{
-			if (pendingFrame < 0 || Time.frameCount <= pendingFrame) return;
-			stateHash = pendingHash;
-			statePathHash = pendingPathHash;
-			stateStart = Time.time - pendingTime * StateLength / (speed != 0f ? speed : 1f);
-			pendingFrame = -1;
 		}
 
 		public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
 		{
-			ApplyPending();
-			return new AnimatorStateInfo { nameHash = stateHash, pathHash = statePathHash, normalized = (Time.time - stateStart) * speed / StateLength, stateLength = StateLength };
+			if (pendingFrame >= 0 && Time.frameCount > pendingFrame)
+			{
+				statePathHash = pendingPathHash;
+				stateStart = Time.time;
+				pendingFrame = -1;
+			}
+			return new AnimatorStateInfo { pathHash = statePathHash, normalized = (Time.time - stateStart) / StateLength };
 		}
 	}
 
 	public class AnimationState
 	{
 		public string name { get; internal set; }
-		public bool enabled { get; set; }
-		public float time { get; set; }
-		public float speed { get; set; } = 1f;
+		internal bool enabled;
 	}
 
 	// Legacy animation: its states come with the model's clips, which are not loaded here.
@@ -225,21 +210,16 @@ namespace UnityEngine
 		readonly List<AnimationState> states = new List<AnimationState>();
 
 		public AnimationCullingType cullingType { get; set; }
-		public bool isPlaying => states.Exists(s => s.enabled);
-		public AnimationState this[string name] => states.Find(s => s.name == name);
 
-		public bool Play() => states.Count > 0 && Play(states[0].name);
+		// Plays the named state alone; false when there is none by that name.
 		public bool Play(string animation)
 		{
-			AnimationState target = this[animation];
+			AnimationState target = states.Find(s => s.name == animation);
 			if (target == null) return false;
 			foreach (AnimationState s in states) s.enabled = false;
 			target.enabled = true;
-			target.time = 0f;
 			return true;
 		}
-		public void Stop() { foreach (AnimationState s in states) s.enabled = false; }
-		public bool IsPlaying(string name) => this[name] != null && this[name].enabled;
 		public IEnumerator GetEnumerator() => states.GetEnumerator();
 	}
 }

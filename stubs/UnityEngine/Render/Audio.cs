@@ -17,25 +17,20 @@ namespace UnityEngine.Audio
 		public AudioMixerGroup[] FindMatchingGroups(string subPath) => new AudioMixerGroup[0];
 	}
 
-	public class AudioMixerGroup : Object
-	{
-		public AudioMixer audioMixer { get; internal set; }
-	}
+	public class AudioMixerGroup : Object { }
 }
 
 namespace UnityEngine
 {
-	public enum AudioRolloffMode { Logarithmic = 0, Linear = 1, Custom = 2 }
-	public enum AudioSourceCurveType { CustomRolloff = 0, SpatialBlend = 1, ReverbZoneMix = 2, Spread = 3 }
-	public enum AudioDataLoadState { Unloaded = 0, Loading = 1, Loaded = 2, Failed = 3 }
+	public enum AudioRolloffMode { Logarithmic = 0, Custom = 2 }
+	public enum AudioSourceCurveType { CustomRolloff = 0 }
+	public enum AudioDataLoadState { Unloaded = 0, Loaded = 2, Failed = 3 }
 
 	public sealed class AudioClip : Object
 	{
 		// Zero when the clip's data is not known here: such a clip plays until stopped.
 		public float length { get; internal set; }
 		public int frequency { get; internal set; } = 44100;
-		public int channels { get; internal set; } = 2;
-		public int samples => (int)(length * frequency);
 		public AudioDataLoadState loadState { get; private set; } = AudioDataLoadState.Loaded;
 
 		public bool LoadAudioData() { loadState = AudioDataLoadState.Loaded; return true; }

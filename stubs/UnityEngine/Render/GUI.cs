@@ -2,21 +2,18 @@
 // and colours keep their values; controls draw nothing and answer "not pressed".
 namespace UnityEngine
 {
-	public enum FontStyle { Normal = 0, Bold = 1, Italic = 2, BoldAndItalic = 3 }
-	public enum TextAnchor { UpperLeft = 0, UpperCenter = 1, UpperRight = 2, MiddleLeft = 3, MiddleCenter = 4, MiddleRight = 5, LowerLeft = 6, LowerCenter = 7, LowerRight = 8 }
+	public enum FontStyle { Normal = 0, Bold = 1 }
+	public enum TextAnchor { UpperLeft = 0, UpperRight = 2 }
 
 	public class GUIContent
 	{
 		public static readonly GUIContent none = new GUIContent("");
 
 		public string text { get; set; } = "";
-		public Texture image { get; set; }
 		public string tooltip { get; set; } = "";
 
-		public GUIContent() { }
 		public GUIContent(string text) { this.text = text; }
 		public GUIContent(string text, string tooltip) { this.text = text; this.tooltip = tooltip; }
-		public GUIContent(Texture image) { this.image = image; }
 	}
 
 	public sealed class GUIStyleState
@@ -27,7 +24,6 @@ namespace UnityEngine
 	public sealed class GUIStyle
 	{
 		public GUIStyleState normal { get; set; } = new GUIStyleState();
-		public GUIStyleState hover { get; set; } = new GUIStyleState();
 		public int fontSize { get; set; }
 		public FontStyle fontStyle { get; set; }
 		public TextAnchor alignment { get; set; }
@@ -35,9 +31,7 @@ namespace UnityEngine
 
 	public sealed class GUISkin : Object
 	{
-		public GUIStyle button { get; set; } = new GUIStyle { alignment = TextAnchor.MiddleCenter };
-		public GUIStyle box { get; set; } = new GUIStyle { alignment = TextAnchor.UpperCenter };
-		public GUIStyle toggle { get; set; } = new GUIStyle();
+		public GUIStyle label { get; set; } = new GUIStyle();
 	}
 
 	public static class GUI
@@ -48,16 +42,10 @@ namespace UnityEngine
 		public static Color contentColor { get; set; } = Color.white;
 		// Set by the control under the mouse; no control is under it here.
 		public static string tooltip { get; set; } = "";
-		public static bool enabled { get; set; } = true;
-		public static int depth { get; set; }
 
 		public static void Label(Rect position, string text) { }
-		public static void Label(Rect position, string text, GUIStyle style) { }
-		public static void Label(Rect position, GUIContent content) { }
-		public static void Label(Rect position, GUIContent content, GUIStyle style) { }
 		public static void Box(Rect position, string text) { }
 		public static void Box(Rect position, Texture image) { }
-		public static void Box(Rect position, GUIContent content) { }
 		public static void Box(Rect position, GUIContent content, GUIStyle style) { }
 		public static bool Button(Rect position, string text) => false;
 		public static bool Button(Rect position, GUIContent content) => false;

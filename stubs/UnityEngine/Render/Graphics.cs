@@ -6,9 +6,10 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-	public enum CameraEvent { BeforeDepthTexture = 0, AfterDepthTexture = 1, BeforeDepthNormalsTexture = 2, AfterDepthNormalsTexture = 3, BeforeGBuffer = 4, AfterGBuffer = 5, BeforeLighting = 6, AfterLighting = 7, BeforeFinalPass = 8, AfterFinalPass = 9, BeforeForwardOpaque = 10, AfterForwardOpaque = 11, BeforeImageEffectsOpaque = 12, AfterImageEffectsOpaque = 13, BeforeSkybox = 14, AfterSkybox = 15, BeforeForwardAlpha = 16, AfterForwardAlpha = 17, BeforeImageEffects = 18, AfterImageEffects = 19, AfterEverything = 20, BeforeReflections = 21, AfterReflections = 22 }
-	public enum BuiltinRenderTextureType { CurrentActive = 1, CameraTarget = 2, Depth = 3, DepthNormals = 4, PrepassNormalsSpec = 7, PrepassLight = 8, PrepassLightSpec = 9, GBuffer0 = 10, GBuffer1 = 11, GBuffer2 = 12, GBuffer3 = 13, Reflections = 14 }
-	public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
+	public enum CameraEvent { BeforeReflections = 21 }
+	public enum LightEvent { AfterShadowMap = 1 }
+	public enum BuiltinRenderTextureType { CurrentActive = 1, CameraTarget = 2, GBuffer0 = 10, GBuffer1 = 11, GBuffer2 = 12, GBuffer3 = 13 }
+	public enum AmbientMode { Skybox = 0 }
 
 	public struct RenderTargetIdentifier
 	{
@@ -22,29 +23,25 @@ namespace UnityEngine.Rendering
 
 		public static implicit operator RenderTargetIdentifier(BuiltinRenderTextureType type) => new RenderTargetIdentifier(type);
 		public static implicit operator RenderTargetIdentifier(int nameID) => new RenderTargetIdentifier(nameID);
-		public static implicit operator RenderTargetIdentifier(string name) => new RenderTargetIdentifier(Shader.PropertyToID(name));
 		public static implicit operator RenderTargetIdentifier(Texture texture) => new RenderTargetIdentifier(texture);
 	}
 
 	// Records nothing: a buffer only keeps its name, as nothing executes it.
-	public class CommandBuffer : IDisposable
+	public class CommandBuffer
 	{
 		public string name { get; set; } = "";
 
 		public void Clear() { }
-		public void Dispose() { }
+		public void Release() { }
+		public void SetGlobalTexture(string name, RenderTargetIdentifier value) { }
 		public void GetTemporaryRT(int nameID, int width, int height) { }
-		public void GetTemporaryRT(int nameID, int width, int height, int depthBuffer, FilterMode filter, RenderTextureFormat format) { }
 		public void ReleaseTemporaryRT(int nameID) { }
 		public void Blit(RenderTargetIdentifier source, RenderTargetIdentifier dest) { }
-		public void Blit(RenderTargetIdentifier source, RenderTargetIdentifier dest, Material mat) { }
-		public void SetRenderTarget(RenderTargetIdentifier rt) { }
 		public void SetRenderTarget(RenderTargetIdentifier color, RenderTargetIdentifier depth) { }
 		public void SetRenderTarget(RenderTargetIdentifier[] colors, RenderTargetIdentifier depth) { }
 		public void ClearRenderTarget(bool clearDepth, bool clearColor, Color backgroundColor) { }
-		public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material) { }
-		public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex, int shaderPass) { }
 		public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex, int shaderPass, MaterialPropertyBlock properties) { }
+		public void DrawRenderer(Renderer renderer, Material material) { }
 	}
 
 	// Three colour channels of nine coefficients each, indexed [channel, coefficient].
@@ -67,14 +64,10 @@ namespace UnityEngine
 		public static void Blit(Texture source, RenderTexture dest) { }
 		public static void Blit(Texture source, RenderTexture dest, Material mat) { }
 		public static void Blit(Texture source, RenderTexture dest, Material mat, int pass) { }
-		public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer) { }
-		public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera) { }
-		public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera, int submeshIndex) { }
 		public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera, int submeshIndex, MaterialPropertyBlock properties) { }
-		public static void DrawMesh(Mesh mesh, Vector3 position, Quaternion rotation, Material material, int layer) { }
 	}
 
-	public enum ShadowResolution { Low = 0, Medium = 1, High = 2, VeryHigh = 3 }
+	public enum ShadowResolution { Medium = 1, High = 2 }
 	public enum AnisotropicFiltering { Disable = 0, Enable = 1, ForceEnable = 2 }
 	public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
 
@@ -104,7 +97,10 @@ namespace UnityEngine
 		public float intensity { get; set; } = 1f;
 		public float range { get; set; } = 10f;
 		public LightShadows shadows { get; set; }
-		public int cullingMask { get; set; } = -1;
+
+		// Nothing renders, so the light runs no command buffers and need not keep them.
+		public void AddCommandBuffer(LightEvent evt, CommandBuffer buffer) { }
+		public void RemoveCommandBuffer(LightEvent evt, CommandBuffer buffer) { }
 	}
 
 	[AttributeUsage(AttributeTargets.Method)]

@@ -25,8 +25,6 @@ namespace UnityEngine
 		static readonly Dictionary<string, Shader> shaders = new Dictionary<string, Shader>();
 		internal static readonly ShaderProperties globals = new ShaderProperties();
 
-		public int renderQueue { get; set; } = 2000;
-
 		public Shader() { }
 		Shader(string shaderName) { name = shaderName; }
 
@@ -44,13 +42,9 @@ namespace UnityEngine
 		}
 
 		public static void SetGlobalFloat(string name, float value) => globals.Set(PropertyToID(name), value);
-		public static void SetGlobalFloat(int nameID, float value) => globals.Set(nameID, value);
 		public static void SetGlobalVector(string name, Vector4 value) => globals.Set(PropertyToID(name), value);
-		public static void SetGlobalVector(int nameID, Vector4 value) => globals.Set(nameID, value);
 		public static void SetGlobalColor(string name, Color value) => globals.Set(PropertyToID(name), value);
-		public static void SetGlobalColor(int nameID, Color value) => globals.Set(nameID, value);
 		public static void SetGlobalTexture(string name, Texture value) => globals.Set(PropertyToID(name), value);
-		public static void SetGlobalTexture(int nameID, Texture value) => globals.Set(nameID, value);
 		public static void EnableKeyword(string keyword) => globals.keywords.Add(keyword);
 		public static void DisableKeyword(string keyword) => globals.keywords.Remove(keyword);
 	}
@@ -76,10 +70,10 @@ namespace UnityEngine
 			properties.CopyFrom(source.properties);
 		}
 
-		// -1 means the shader's queue, as in the engine.
+		// Until set, the geometry queue, which most shaders use.
 		public int renderQueue
 		{
-			get => queue >= 0 ? queue : (shader != null ? shader.renderQueue : 2000);
+			get => queue >= 0 ? queue : 2000;
 			set => queue = value;
 		}
 
@@ -87,32 +81,19 @@ namespace UnityEngine
 		public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
 
 		public bool HasProperty(string name) => properties.values.ContainsKey(Shader.PropertyToID(name));
-		public bool HasProperty(int nameID) => properties.values.ContainsKey(nameID);
 
 		public void SetFloat(string name, float value) => properties.Set(Shader.PropertyToID(name), value);
 		public void SetFloat(int nameID, float value) => properties.Set(nameID, value);
 		public float GetFloat(string name) => properties.Get(Shader.PropertyToID(name), 0f);
-		public float GetFloat(int nameID) => properties.Get(nameID, 0f);
-		public void SetInt(string name, int value) => SetFloat(name, value);
-		public void SetInt(int nameID, int value) => SetFloat(nameID, value);
-		public int GetInt(string name) => (int)GetFloat(name);
-		public int GetInt(int nameID) => (int)GetFloat(nameID);
 		public void SetColor(string name, Color value) => properties.Set(Shader.PropertyToID(name), value);
-		public void SetColor(int nameID, Color value) => properties.Set(nameID, value);
-		public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
-		public Color GetColor(int nameID) => properties.values.TryGetValue(nameID, out object v) && v is Vector4 vec ? new Color(vec.x, vec.y, vec.z, vec.w) : properties.Get(nameID, new Color(0f, 0f, 0f, 0f));
+		// A colour set as a vector reads back as that colour, as in the engine.
+		public Color GetColor(string name) => properties.values.TryGetValue(Shader.PropertyToID(name), out object v) && v is Vector4 vec ? vec : properties.Get(Shader.PropertyToID(name), new Color(0f, 0f, 0f, 0f));
 		public void SetVector(string name, Vector4 value) => properties.Set(Shader.PropertyToID(name), value);
-		public void SetVector(int nameID, Vector4 value) => properties.Set(nameID, value);
 		public void SetMatrix(string name, Matrix4x4 value) => properties.Set(Shader.PropertyToID(name), value);
-		public void SetMatrix(int nameID, Matrix4x4 value) => properties.Set(nameID, value);
 		public void SetTexture(string name, Texture value) => properties.Set(Shader.PropertyToID(name), value);
-		public void SetTexture(int nameID, Texture value) => properties.Set(nameID, value);
 		public Texture GetTexture(string name) => properties.Get<Texture>(Shader.PropertyToID(name), null);
-		public Texture GetTexture(int nameID) => properties.Get<Texture>(nameID, null);
 		public void SetTextureOffset(string name, Vector2 value) => properties.Set(Shader.PropertyToID(name + "_ST.offset"), value);
 		public void SetTextureScale(string name, Vector2 value) => properties.Set(Shader.PropertyToID(name + "_ST.scale"), value);
-		public void SetVectorArray(string name, Vector4[] values) => properties.Set(Shader.PropertyToID(name), values.Clone());
-		public void SetVectorArray(string name, List<Vector4> values) => properties.Set(Shader.PropertyToID(name), values.ToArray());
 
 		public void EnableKeyword(string keyword) => properties.keywords.Add(keyword);
 		public void DisableKeyword(string keyword) => properties.keywords.Remove(keyword);
@@ -122,29 +103,12 @@ namespace UnityEngine
 	{
 		internal readonly ShaderProperties properties = new ShaderProperties();
 
-		public void Clear() => properties.values.Clear();
-
 		public void SetFloat(string name, float value) => properties.Set(Shader.PropertyToID(name), value);
-		public void SetFloat(int nameID, float value) => properties.Set(nameID, value);
-		public float GetFloat(string name) => properties.Get(Shader.PropertyToID(name), 0f);
-		public float GetFloat(int nameID) => properties.Get(nameID, 0f);
-		public void SetInt(string name, int value) => SetFloat(name, value);
-		public void SetInt(int nameID, int value) => SetFloat(nameID, value);
-		public int GetInt(string name) => (int)GetFloat(name);
 		public void SetColor(string name, Color value) => properties.Set(Shader.PropertyToID(name), value);
-		public void SetColor(int nameID, Color value) => properties.Set(nameID, value);
-		public Color GetColor(string name) => properties.Get(Shader.PropertyToID(name), new Color(0f, 0f, 0f, 0f));
 		public void SetVector(string name, Vector4 value) => properties.Set(Shader.PropertyToID(name), value);
-		public void SetVector(int nameID, Vector4 value) => properties.Set(nameID, value);
 		public void SetMatrix(string name, Matrix4x4 value) => properties.Set(Shader.PropertyToID(name), value);
-		public void SetMatrix(int nameID, Matrix4x4 value) => properties.Set(nameID, value);
 		public void SetTexture(string name, Texture value) => properties.Set(Shader.PropertyToID(name), value);
-		public void SetTexture(int nameID, Texture value) => properties.Set(nameID, value);
-		public Texture GetTexture(string name) => properties.Get<Texture>(Shader.PropertyToID(name), null);
 		public void SetVectorArray(string name, Vector4[] values) => properties.Set(Shader.PropertyToID(name), values.Clone());
-		public void SetVectorArray(int nameID, Vector4[] values) => properties.Set(nameID, values.Clone());
-		public void SetVectorArray(string name, List<Vector4> values) => properties.Set(Shader.PropertyToID(name), values.ToArray());
-		public void SetVectorArray(int nameID, List<Vector4> values) => properties.Set(nameID, values.ToArray());
 
 		internal void CopyFrom(MaterialPropertyBlock other)
 		{

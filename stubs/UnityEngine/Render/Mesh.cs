@@ -12,7 +12,7 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine
 {
-	public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
+	public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, Points = 5 }
 
 	public sealed class Mesh : Object
 	{
@@ -38,8 +38,6 @@ namespace UnityEngine
 			return m;
 		}
 
-		public int vertexCount => vertexArray.Length;
-
 		public Vector3[] vertices
 		{
 			get => (Vector3[])vertexArray.Clone();
@@ -47,7 +45,6 @@ namespace UnityEngine
 		}
 		public Vector3[] normals { get => (Vector3[])normalArray.Clone(); set => normalArray = (Vector3[])value.Clone(); }
 		public Vector4[] tangents { get => (Vector4[])tangentArray.Clone(); set => tangentArray = (Vector4[])value.Clone(); }
-		public Color[] colors { get => (Color[])colorArray.Clone(); set => colorArray = (Color[])value.Clone(); }
 		public Color32[] colors32
 		{
 			get { Color32[] result = new Color32[colorArray.Length]; for (int i = 0; i < result.Length; i++) result[i] = colorArray[i]; return result; }
@@ -95,8 +92,7 @@ namespace UnityEngine
 			}
 		}
 
-		public void Clear() => Clear(true);
-		public void Clear(bool keepVertexLayout)
+		public void Clear()
 		{
 			vertexArray = new Vector3[0];
 			normalArray = new Vector3[0];
@@ -117,15 +113,14 @@ namespace UnityEngine
 
 		public void SetTriangles(int[] triangles, int submesh) => SetIndices(triangles, MeshTopology.Triangles, submesh);
 		public void SetTriangles(List<int> triangles, int submesh) => SetIndices(triangles.ToArray(), MeshTopology.Triangles, submesh);
-		public void SetIndices(int[] indices, MeshTopology topology, int submesh) => SetIndices(indices, topology, submesh, true);
-		public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds)
+		public void SetIndices(int[] indices, MeshTopology topology, int submesh)
 		{
 			// The engine logs these and leaves the mesh as it was.
 			if (submesh < 0 || submesh >= subMeshIndices.Count) { Debug.LogError("Failed setting triangles. Submesh index is out of bounds."); return; }
 			foreach (int index in indices) if (index < 0 || index >= vertexArray.Length) { Debug.LogError("Failed setting triangles. Some indices are referencing out of bounds vertices."); return; }
 			subMeshIndices[submesh] = (int[])indices.Clone();
 			subMeshTopologies[submesh] = topology;
-			if (calculateBounds) RecalculateBounds();
+			RecalculateBounds();
 		}
 
 		public void RecalculateBounds()

@@ -103,7 +103,6 @@ namespace UnityEngine
 		public bool isPlaying { get { Advance(); return playing && !paused; } }
 		public bool isEmitting { get { Advance(); return playing && !paused && !stoppedEmitting && emissionEnabled; } }
 
-		public bool IsAlive() => IsAlive(true);
 		public bool IsAlive(bool withChildren)
 		{
 			Advance();
@@ -112,12 +111,12 @@ namespace UnityEngine
 			return false;
 		}
 
-		IEnumerable<ParticleSystem> Targets(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>() : new[] { this };
+		// Like the engine's calls, these act on the systems below this one too.
+		ParticleSystem[] Targets => GetComponentsInChildren<ParticleSystem>();
 
-		public void Play() => Play(true);
-		public void Play(bool withChildren)
+		public void Play()
 		{
-			foreach (ParticleSystem p in Targets(withChildren))
+			foreach (ParticleSystem p in Targets)
 			{
 				p.Advance();
 				if (p.paused) { p.paused = false; continue; }
@@ -128,17 +127,15 @@ namespace UnityEngine
 			}
 		}
 
-		public void Pause() => Pause(true);
-		public void Pause(bool withChildren)
+		public void Pause()
 		{
-			foreach (ParticleSystem p in Targets(withChildren)) { p.Advance(); if (p.playing) p.paused = true; }
+			foreach (ParticleSystem p in Targets) { p.Advance(); if (p.playing) p.paused = true; }
 		}
 
 		// Emission ends; live particles fade out over their lifetime.
-		public void Stop() => Stop(true);
-		public void Stop(bool withChildren)
+		public void Stop()
 		{
-			foreach (ParticleSystem p in Targets(withChildren))
+			foreach (ParticleSystem p in Targets)
 			{
 				p.Advance();
 				p.paused = false;
@@ -149,22 +146,21 @@ namespace UnityEngine
 		}
 
 		// Removes the live particles: a system that no longer emits is then done.
-		public void Clear() => Clear(true);
-		public void Clear(bool withChildren)
+		public void Clear()
 		{
-			foreach (ParticleSystem p in Targets(withChildren)) { p.Advance(); if (p.stoppedEmitting) { p.playing = false; p.paused = false; } }
+			foreach (ParticleSystem p in Targets) { p.Advance(); if (p.stoppedEmitting) { p.playing = false; p.paused = false; } }
 		}
 
 		// Runs the system from its start for the given time and leaves it paused there.
-		public void Simulate(float t) => Simulate(t, true, true);
-		public void Simulate(float t, bool withChildren, bool restart)
+		public void Simulate(float t)
 		{
-			foreach (ParticleSystem p in Targets(withChildren))
+			foreach (ParticleSystem p in Targets)
 			{
 				p.Advance();
-				if (restart || !p.playing) { p.playing = true; p.stoppedEmitting = false; p.playTime = 0f; }
+				p.playing = true;
+				p.stoppedEmitting = false;
 				p.paused = false;
-				p.playTime += t;
+				p.playTime = t;
 				p.lastClock = Time.time;
 				p.Advance();
 				if (p.playing) p.paused = true;

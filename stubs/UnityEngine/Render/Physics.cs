@@ -6,16 +6,14 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-	public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
+	public enum ForceMode { Force = 0, Impulse = 1, Acceleration = 5 }
 
 	public struct RaycastHit
 	{
 		internal Collider hitCollider;
 		public Vector3 point { get; set; }
-		public Vector3 normal { get; set; }
 		public float distance { get; set; }
 		public Collider collider => hitCollider;
-		public Transform transform => hitCollider != null ? hitCollider.transform : null;
 	}
 
 	public static class Physics
@@ -23,8 +21,6 @@ namespace UnityEngine
 		public const int DefaultRaycastLayers = -5;
 		internal static readonly List<Collider> colliders = new List<Collider>();
 		static readonly HashSet<(int, int)> ignoredPairs = new HashSet<(int, int)>();
-
-		public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
 
 		static IEnumerable<Collider> Candidates(int layerMask)
 		{
@@ -88,28 +84,29 @@ namespace UnityEngine
 			}
 		}
 
-		public virtual Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
+		internal virtual Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
 
-		public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
+		internal bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
 		{
 			hitInfo = default(RaycastHit);
 			Matrix4x4 toLocal = transform.worldToLocalMatrix;
 			Vector3 origin = toLocal.MultiplyPoint3x4(ray.origin), direction = toLocal.MultiplyVector(ray.direction);
-			if (!LocalRaycast(origin, direction, out float t, out Vector3 localNormal) || t < 0f || t > maxDistance) return false;
-			hitInfo = new RaycastHit { hitCollider = this, distance = t, point = ray.GetPoint(t), normal = transform.TransformDirection(localNormal).normalized };
+			if (!LocalRaycast(origin, direction, out float t) || t < 0f || t > maxDistance) return false;
+			hitInfo = new RaycastHit { hitCollider = this, distance = t, point = ray.GetPoint(t) };
 			return true;
 		}
 
 		// Distance along the local ray, in units of the ray's (world, unit-length) direction.
-		internal virtual bool LocalRaycast(Vector3 origin, Vector3 direction, out float t, out Vector3 normal) => LocalRayBox(LocalBounds, origin, direction, out t, out normal);
+		// A ray that starts inside the box does not hit it, as in the engine.
+		internal virtual bool LocalRaycast(Vector3 origin, Vector3 direction, out float t) => LocalRayBox(LocalBounds, origin, direction, out t) && t >= 0f;
 
-		internal static bool LocalRayBox(Bounds box, Vector3 origin, Vector3 direction, out float t, out Vector3 normal)
+		// Slab test: whether the ray's line meets the box ahead, and where it enters (negative when
+		// the ray starts inside).
+		internal static bool LocalRayBox(Bounds box, Vector3 origin, Vector3 direction, out float t)
 		{
 			t = 0f;
-			normal = Vector3.zero;
 			float tMin = float.NegativeInfinity, tMax = float.PositiveInfinity;
 			Vector3 min = box.min, max = box.max;
-			int axisHit = 0;
 			for (int axis = 0; axis < 3; axis++)
 			{
 				float o = origin[axis], d = direction[axis];
@@ -120,14 +117,12 @@ namespace UnityEngine
 				}
 				float t1 = (min[axis] - o) / d, t2 = (max[axis] - o) / d;
 				if (t1 > t2) { float s = t1; t1 = t2; t2 = s; }
-				if (t1 > tMin) { tMin = t1; axisHit = axis; }
+				tMin = Math.Max(tMin, t1);
 				tMax = Math.Min(tMax, t2);
 				if (tMin > tMax) return false;
 			}
-			if (tMax < 0f) return false;
-			t = tMin >= 0f ? tMin : 0f;
-			normal[axisHit] = direction[axisHit] > 0f ? -1f : 1f;
-			return true;
+			t = tMin;
+			return tMax >= 0f;
 		}
 	}
 
@@ -137,7 +132,7 @@ namespace UnityEngine
 		public Vector3 size { get; set; } = Vector3.one;
 		internal override Bounds LocalBounds => new Bounds(center, size);
 
-		public override Vector3 ClosestPoint(Vector3 position)
+		internal override Vector3 ClosestPoint(Vector3 position)
 		{
 			Vector3 local = transform.InverseTransformPoint(position), min = center - size * 0.5f, max = center + size * 0.5f;
 			return transform.TransformPoint(new Vector3(Mathf.Clamp(local.x, min.x, max.x), Mathf.Clamp(local.y, min.y, max.y), Mathf.Clamp(local.z, min.z, max.z)));
@@ -147,15 +142,13 @@ namespace UnityEngine
 	public class MeshCollider : Collider
 	{
 		public Mesh sharedMesh { get; set; }
-		public bool convex { get; set; }
 		internal override Bounds LocalBounds => sharedMesh != null ? sharedMesh.bounds : base.LocalBounds;
 
-		// Nearest triangle the local ray crosses (either side).
-		internal override bool LocalRaycast(Vector3 origin, Vector3 direction, out float t, out Vector3 normal)
+		// Nearest triangle the local ray meets on its front side (clockwise, as the engine winds them).
+		internal override bool LocalRaycast(Vector3 origin, Vector3 direction, out float t)
 		{
 			t = float.PositiveInfinity;
-			normal = Vector3.zero;
-			if (sharedMesh == null || !LocalRayBox(sharedMesh.bounds, origin, direction, out _, out _)) return false;
+			if (sharedMesh == null || !LocalRayBox(sharedMesh.bounds, origin, direction, out _)) return false;
 			Vector3[] v = sharedMesh.vertices;
 			int[] tri = sharedMesh.triangles;
 			for (int i = 0; i + 2 < tri.Length; i += 3)
@@ -163,7 +156,7 @@ namespace UnityEngine
 				Vector3 a = v[tri[i]], e1 = v[tri[i + 1]] - a, e2 = v[tri[i + 2]] - a;
 				Vector3 p = Vector3.Cross(direction, e2);
 				float det = Vector3.Dot(e1, p);
-				if (Math.Abs(det) < 1e-12f) continue;
+				if (det < 1e-12f) continue;
 				Vector3 s = origin - a;
 				float u = Vector3.Dot(s, p) / det;
 				if (u < 0f || u > 1f) continue;
@@ -171,7 +164,7 @@ namespace UnityEngine
 				float w = Vector3.Dot(direction, q) / det;
 				if (w < 0f || u + w > 1f) continue;
 				float d = Vector3.Dot(e2, q) / det;
-				if (d >= 0f && d < t) { t = d; normal = Vector3.Cross(e1, e2); if (Vector3.Dot(normal, direction) > 0f) normal = -normal; }
+				if (d >= 0f && d < t) t = d;
 			}
 			return !float.IsPositiveInfinity(t);
 		}
@@ -192,17 +185,14 @@ namespace UnityEngine
 		{
 			switch (mode)
 			{
-				case ForceMode.Force: return force * Time.fixedDeltaTime / mass;
 				case ForceMode.Acceleration: return force * Time.fixedDeltaTime;
 				case ForceMode.Impulse: return force / mass;
-				default: return force;
+				default: return force * Time.fixedDeltaTime / mass;
 			}
 		}
 
-		public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force) { if (!isKinematic) velocity += DeltaV(force, mode); }
-
 		// Torque is taken against a unit inertia per unit of mass.
-		public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
+		void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
 		{
 			if (isKinematic) return;
 			Vector3 w = angularVelocity + DeltaV(torque, mode);
@@ -219,34 +209,22 @@ namespace UnityEngine
 			if (explosionRadius > 0f && distance > explosionRadius) return;
 			Vector3 direction = (position - (explosionPosition - new Vector3(0f, upwardsModifier, 0f))).normalized;
 			float falloff = explosionRadius > 0f ? 1f - distance / explosionRadius : 1f;
-			AddForce(direction * explosionForce * falloff, mode);
+			if (!isKinematic) velocity += DeltaV(direction * explosionForce * falloff, mode);
 		}
 	}
 
-	public class Collider2D : Behaviour
-	{
-		public virtual bool OverlapPoint(Vector2 point) => false;
-	}
-
-	public class PolygonCollider2D : Collider2D
+	public class PolygonCollider2D : Behaviour
 	{
 		readonly List<Vector2[]> paths = new List<Vector2[]> { new Vector2[0] };
 
-		public int pathCount
-		{
-			get => paths.Count;
-			set { while (paths.Count > value) paths.RemoveAt(paths.Count - 1); while (paths.Count < value) paths.Add(new Vector2[0]); }
-		}
-		public Vector2[] points { get => GetPath(0); set => SetPath(0, value); }
-		public Vector2[] GetPath(int index) => (Vector2[])paths[index].Clone();
 		public void SetPath(int index, Vector2[] points)
 		{
-			if (index >= paths.Count) pathCount = index + 1;
+			while (paths.Count <= index) paths.Add(new Vector2[0]);
 			paths[index] = (Vector2[])points.Clone();
 		}
 
 		// Even-odd test over all paths, in the collider's local plane.
-		public override bool OverlapPoint(Vector2 point)
+		public bool OverlapPoint(Vector2 point)
 		{
 			Vector3 local3 = transform.InverseTransformPoint(new Vector3(point.x, point.y, transform.position.z));
 			float x = local3.x, y = local3.y;

@@ -6,7 +6,7 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-	public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
+	public enum ShadowCastingMode { Off = 0, On = 1 }
 }
 
 namespace UnityEngine
@@ -37,18 +37,12 @@ namespace UnityEngine
 			set => shared = (Material[])value.Clone();
 		}
 
-		// Reading material (or materials) gives this renderer its own copies of the shared
+		// Reading material gives this renderer its own copies of the shared
 		// materials, as the engine does.
 		public Material material
 		{
 			get { if (shared.Length == 0) return null; Own(0); return shared[0]; }
 			set => sharedMaterial = value;
-		}
-
-		public Material[] materials
-		{
-			get { for (int i = 0; i < shared.Length; i++) Own(i); return (Material[])shared.Clone(); }
-			set => sharedMaterials = value;
 		}
 
 		void Own(int i)
@@ -112,6 +106,5 @@ namespace UnityEngine
 		}
 
 		public void SetPosition(int index, Vector3 position) => positions[index] = position;
-		public Vector3 GetPosition(int index) => positions[index];
 	}
 }

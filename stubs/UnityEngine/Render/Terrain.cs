@@ -23,10 +23,7 @@ namespace UnityEngine
 	}
 
 	[Serializable]
-	public sealed class DetailPrototype
-	{
-		public GameObject prototype { get; set; }
-	}
+	public sealed class DetailPrototype { }
 
 	[Serializable]
 	public sealed class SplatPrototype
@@ -45,9 +42,8 @@ namespace UnityEngine
 		float[,] heights = new float[33, 33];
 		Vector3 terrainSize = new Vector3(1000f, 600f, 1000f);
 		TreeInstance[] trees = new TreeInstance[0];
-		int detailRes = 1024;
-		DetailPrototype[] details = new DetailPrototype[0];
-		readonly List<int[,]> detailLayers = new List<int[,]>();
+		const int detailRes = 1024;
+		readonly Dictionary<int, int[,]> detailLayers = new Dictionary<int, int[,]>();
 		SplatPrototype[] splats = new SplatPrototype[0];
 		int alphaRes = 512;
 		Texture2D[] alphamaps;
@@ -71,21 +67,14 @@ namespace UnityEngine
 		// Setting size keeps the heightmap resolution, as the engine does.
 		public Vector3 size { get => terrainSize; set => terrainSize = value; }
 
-		// Normalised (0..1) heights indexed [z, x], as the engine gives them.
-		public float[,] GetHeights(int xBase, int yBase, int width, int height)
-		{
-			float[,] result = new float[height, width];
-			for (int z = 0; z < height; z++) for (int x = 0; x < width; x++) result[z, x] = heights[yBase + z, xBase + x];
-			return result;
-		}
+		// Normalised (0..1) heights indexed [z, x], as the engine takes them.
 		public void SetHeights(int xBase, int yBase, float[,] values)
 		{
 			for (int z = 0; z < values.GetLength(0); z++) for (int x = 0; x < values.GetLength(1); x++) heights[yBase + z, xBase + x] = Mathf.Clamp01(values[z, x]);
 		}
-		public float GetHeight(int x, int y) => heights[Mathf.Clamp(y, 0, resolution - 1), Mathf.Clamp(x, 0, resolution - 1)] * terrainSize.y;
 
 		// World height above the terrain's origin at normalised coordinates, bilinear between samples.
-		public float GetInterpolatedHeight(float x, float y)
+		internal float GetInterpolatedHeight(float x, float y)
 		{
 			float fx = Mathf.Clamp01(x) * (resolution - 1), fz = Mathf.Clamp01(y) * (resolution - 1);
 			int x0 = Math.Min((int)fx, resolution - 2), z0 = Math.Min((int)fz, resolution - 2);
@@ -112,27 +101,24 @@ namespace UnityEngine
 
 		public int detailWidth => detailRes;
 		public int detailHeight => detailRes;
-		public DetailPrototype[] detailPrototypes
-		{
-			get => details;
-			set
-			{
-				details = value;
-				while (detailLayers.Count > value.Length) detailLayers.RemoveAt(detailLayers.Count - 1);
-				while (detailLayers.Count < value.Length) detailLayers.Add(new int[detailRes, detailRes]);
-			}
-		}
+		public DetailPrototype[] detailPrototypes { get; set; } = new DetailPrototype[0];
 
-		// Detail densities indexed [y, x].
+		// Detail densities indexed [y, x], one layer per detail prototype, zero until set.
+		int[,] DetailLayer(int layer)
+		{
+			if (!detailLayers.TryGetValue(layer, out int[,] map)) detailLayers[layer] = map = new int[detailRes, detailRes];
+			return map;
+		}
 		public int[,] GetDetailLayer(int xBase, int yBase, int width, int height, int layer)
 		{
-			int[,] result = new int[height, width];
-			for (int y = 0; y < height; y++) for (int x = 0; x < width; x++) result[y, x] = detailLayers[layer][yBase + y, xBase + x];
+			int[,] map = DetailLayer(layer), result = new int[height, width];
+			for (int y = 0; y < height; y++) for (int x = 0; x < width; x++) result[y, x] = map[yBase + y, xBase + x];
 			return result;
 		}
 		public void SetDetailLayer(int xBase, int yBase, int layer, int[,] details)
 		{
-			for (int y = 0; y < details.GetLength(0); y++) for (int x = 0; x < details.GetLength(1); x++) detailLayers[layer][yBase + y, xBase + x] = details[y, x];
+			int[,] map = DetailLayer(layer);
+			for (int y = 0; y < details.GetLength(0); y++) for (int x = 0; x < details.GetLength(1); x++) map[yBase + y, xBase + x] = details[y, x];
 		}
 
 		public SplatPrototype[] splatPrototypes { get => splats; set { splats = value; alphamaps = null; } }

@@ -7,9 +7,9 @@ using System.IO.Compression;
 
 namespace UnityEngine
 {
-	public enum TextureFormat { Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, R16 = 9, DXT1 = 10, DXT5 = 12, RGBA4444 = 13, BGRA32 = 14, RHalf = 15, RGHalf = 16, RGBAHalf = 17, RFloat = 18, RGFloat = 19, RGBAFloat = 20, R8 = 63 }
-	public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Shadowmap = 3, RGB565 = 4, ARGB4444 = 5, ARGB1555 = 6, Default = 7, RGFloat = 12, RGHalf = 13, RFloat = 14, RHalf = 15, R8 = 16 }
-	public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
+	public enum TextureFormat { RGB24 = 3, RGBA32 = 4, ARGB32 = 5, R16 = 9 }
+	public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, Default = 7, RHalf = 15 }
+	public enum FilterMode { Point = 0, Bilinear = 1 }
 
 	public class Texture : Object
 	{
@@ -22,7 +22,7 @@ namespace UnityEngine
 	{
 		static Texture2D black, white;
 		Color[] pixels;
-		public TextureFormat format { get; private set; }
+		readonly TextureFormat format;
 
 		public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false) { }
 		public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
@@ -67,12 +67,13 @@ namespace UnityEngine
 			switch (format)
 			{
 				case TextureFormat.RGB24: { Color32 b = c; b.a = 255; return b; }
-				case TextureFormat.RGBA32: case TextureFormat.ARGB32: case TextureFormat.BGRA32: { Color32 b = c; return b; }
+				case TextureFormat.RGBA32: case TextureFormat.ARGB32: { Color32 b = c; return b; }
 				default: return c;
 			}
 		}
 		public void Apply() { }
 		public void Apply(bool updateMipmaps) { }
+		public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
 
 		void Resize(int width, int height)
 		{
@@ -88,39 +89,21 @@ namespace UnityEngine
 				for (int i = 0; i < (int)source.width; i++) SetPixel(destX + i, destY + j, new Color(0f, 0f, 0f, 1f));
 		}
 
-		int BytesPerPixel
-		{
-			get
-			{
-				switch (format)
-				{
-					case TextureFormat.Alpha8: case TextureFormat.R8: return 1;
-					case TextureFormat.R16: case TextureFormat.RHalf: case TextureFormat.RGB565: case TextureFormat.ARGB4444: case TextureFormat.RGBA4444: return 2;
-					case TextureFormat.RGB24: return 3;
-					case TextureFormat.RFloat: return 4;
-					default: return 4;
-				}
-			}
-		}
+		int BytesPerPixel => format == TextureFormat.R16 ? 2 : format == TextureFormat.RGB24 ? 3 : 4;
 
+		// Raw data in the format's byte order: R16 little-endian, RGB24, ARGB32, RGBA32.
 		public void LoadRawTextureData(byte[] data)
 		{
 			int bpp = BytesPerPixel;
 			if (data.Length < pixels.Length * bpp) throw new UnityException("LoadRawTextureData: not enough data provided (will result in overread).");
-			for (int i = 0; i < pixels.Length; i++)
+			for (int i = 0, o = 0; i < pixels.Length; i++, o += bpp)
 			{
-				int o = i * bpp;
 				switch (format)
 				{
-					case TextureFormat.Alpha8: pixels[i] = new Color(1f, 1f, 1f, data[o] / 255f); break;
-					case TextureFormat.R8: pixels[i] = new Color(data[o] / 255f, 0f, 0f, 1f); break;
 					case TextureFormat.R16: pixels[i] = new Color((data[o] | data[o + 1] << 8) / 65535f, 0f, 0f, 1f); break;
-					case TextureFormat.RHalf: pixels[i] = new Color((float)BitConverter.ToHalf(data, o), 0f, 0f, 1f); break;
-					case TextureFormat.RFloat: pixels[i] = new Color(BitConverter.ToSingle(data, o), 0f, 0f, 1f); break;
-					case TextureFormat.RGB24: pixels[i] = new Color(data[o] / 255f, data[o + 1] / 255f, data[o + 2] / 255f, 1f); break;
-					case TextureFormat.ARGB32: pixels[i] = new Color(data[o + 1] / 255f, data[o + 2] / 255f, data[o + 3] / 255f, data[o] / 255f); break;
-					case TextureFormat.BGRA32: pixels[i] = new Color(data[o + 2] / 255f, data[o + 1] / 255f, data[o] / 255f, data[o + 3] / 255f); break;
-					default: pixels[i] = new Color(data[o] / 255f, data[o + 1] / 255f, data[o + 2] / 255f, data[o + 3] / 255f); break;
+					case TextureFormat.RGB24: pixels[i] = new Color32(data[o], data[o + 1], data[o + 2], 255); break;
+					case TextureFormat.ARGB32: pixels[i] = new Color32(data[o + 1], data[o + 2], data[o + 3], data[o]); break;
+					default: pixels[i] = new Color32(data[o], data[o + 1], data[o + 2], data[o + 3]); break;
 				}
 			}
 		}
@@ -129,22 +112,15 @@ namespace UnityEngine
 		{
 			int bpp = BytesPerPixel;
 			byte[] data = new byte[pixels.Length * bpp];
-			for (int i = 0; i < pixels.Length; i++)
+			for (int i = 0, o = 0; i < pixels.Length; i++, o += bpp)
 			{
-				int o = i * bpp;
-				Color c = pixels[i];
-				Color32 c32 = c;
+				Color32 c = pixels[i];
 				switch (format)
 				{
-					case TextureFormat.Alpha8: data[o] = c32.a; break;
-					case TextureFormat.R8: data[o] = c32.r; break;
-					case TextureFormat.R16: { ushort v = (ushort)Mathf.RoundToInt(Mathf.Clamp01(c.r) * 65535f); data[o] = (byte)(v & 0xff); data[o + 1] = (byte)(v >> 8); break; }
-					case TextureFormat.RHalf: BitConverter.TryWriteBytes(new Span<byte>(data, o, 2), (Half)c.r); break;
-					case TextureFormat.RFloat: BitConverter.TryWriteBytes(new Span<byte>(data, o, 4), c.r); break;
-					case TextureFormat.RGB24: data[o] = c32.r; data[o + 1] = c32.g; data[o + 2] = c32.b; break;
-					case TextureFormat.ARGB32: data[o] = c32.a; data[o + 1] = c32.r; data[o + 2] = c32.g; data[o + 3] = c32.b; break;
-					case TextureFormat.BGRA32: data[o] = c32.b; data[o + 1] = c32.g; data[o + 2] = c32.r; data[o + 3] = c32.a; break;
-					default: data[o] = c32.r; data[o + 1] = c32.g; data[o + 2] = c32.b; data[o + 3] = c32.a; break;
+					case TextureFormat.R16: { int v = Mathf.RoundToInt(Mathf.Clamp01(pixels[i].r) * 65535f); data[o] = (byte)v; data[o + 1] = (byte)(v >> 8); break; }
+					case TextureFormat.RGB24: data[o] = c.r; data[o + 1] = c.g; data[o + 2] = c.b; break;
+					case TextureFormat.ARGB32: data[o] = c.a; data[o + 1] = c.r; data[o + 2] = c.g; data[o + 3] = c.b; break;
+					default: data[o] = c.r; data[o + 1] = c.g; data[o + 2] = c.b; data[o + 3] = c.a; break;
 				}
 			}
 			return data;
@@ -236,17 +212,12 @@ namespace UnityEngine
 	public class RenderTexture : Texture
 	{
 		public static RenderTexture active { get; set; }
-		public int depth { get; set; }
-		public RenderTextureFormat format { get; set; }
 		public int antiAliasing { get; set; } = 1;
 
-		public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
 		public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
 		{
 			base.width = width;
 			base.height = height;
-			this.depth = depth;
-			this.format = format;
 		}
 
 		public void Release() { }
@@ -258,14 +229,7 @@ namespace UnityEngine
 	{
 		public Texture2D texture { get; private set; }
 		public Rect rect { get; private set; }
-		public Vector2 pivot { get; private set; }
-		public float pixelsPerUnit { get; private set; } = 100f;
-		public Bounds bounds => new Bounds(Vector3.zero, new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0f));
 
-		public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
-		public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
-		{
-			return new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit };
-		}
+		public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect };
 	}
 }

@@ -83,5 +83,21 @@ namespace UnityEngine
 			var p = cam.WorldToScreenPoint(worldPoint);
 			return new Vector2(p.x, p.y);
 		}
+
+		// A null camera is a screen-space overlay canvas, where screen and world coordinates agree.
+		public static bool ScreenPointToLocalPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector2 localPoint)
+		{
+			Vector3 world = cam == null ? new Vector3(screenPoint.x, screenPoint.y, 0f) : cam.ScreenToWorldPoint(new Vector3(screenPoint.x, screenPoint.y, 0f));
+			Vector3 local = rect.InverseTransformPoint(world);
+			localPoint = new Vector2(local.x, local.y);
+			return true;
+		}
+
+		public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam)
+		{
+			Vector2 local;
+			ScreenPointToLocalPointInRectangle(rect, screenPoint, cam, out local);
+			return rect.rect.Contains(local);
+		}
 	}
 }

@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine: UnityEngine.UI selectables (Selectable, Button, Toggle, ToggleGroup,
-// Dropdown, InputField, Scrollbar) as state and events: a Button's onClick calls its listeners, a Toggle's
-// isOn, a Dropdown's value, an InputField's text and a Scrollbar's value raise their onValueChanged.
+// Dropdown, InputField, Scrollbar, Slider) as state and events: a Button's onClick calls its listeners, a
+// Toggle's isOn, a Dropdown's value, an InputField's text and a Scrollbar's or Slider's value raise their
+// onValueChanged.
 using System;
 using System.Collections.Generic;
 using UnityEngine.Events;
@@ -328,6 +329,30 @@ namespace UnityEngine.UI
 		{
 			get { return m_Size; }
 			set { m_Size = Mathf.Clamp01(value); }
+		}
+	}
+
+	public class Slider : Selectable
+	{
+		[Serializable]
+		public class SliderEvent : UnityEvent<float>
+		{
+		}
+
+		public SliderEvent onValueChanged = new SliderEvent();
+		[SerializeField] float m_Value;
+
+		public float value
+		{
+			get { return m_Value; }
+			set
+			{
+				var clamped = Mathf.Clamp01(value);
+				if (m_Value == clamped)
+					return;
+				m_Value = clamped;
+				onValueChanged.Invoke(m_Value);
+			}
 		}
 	}
 }

@@ -1,0 +1,329 @@
+// Part of the host: the scene table (EngineLoop.sceneBuilder). For each scene the game loads by name it
+// builds the root objects with the game's components, as the designers' scenes and prefabs hold them;
+// then SceneFiller fills their serialized fields. Classes are named, and found by reflection over the
+// game's assembly, so a class that is missing only leaves its component out (with a warning).
+//   MetaGame            the game's first scene: the MetaGame prefab (MetaGame, the event system, a camera
+//                       tagged MainCamera), the meta-game singletons, the shared UI (CommonUI and what
+//                       it holds) and the in-game UI (InGameUI and its panels), Multiplayer
+//   TitleMenu(NoVideos) the title component and the MetaGame prefab again (the game quits to the title
+//                       after destroying its meta-game singletons, and the title rebuilds them)
+//   MainMenu            MainMenuUI and the menu panels it opens
+//   Loading, Briefing   LoadingUI, BriefingUI
+//   a mission           the scene is named after the mission (a Missions value, or a mission class):
+//                       the GameLogic prefab (GameLogic, TerrainManager, ... ), the camera rig, the sun,
+//                       a terrain, and "Design" with the mission's own class (the class named like the scene;
+//                       MP for a multiplayer map without one) and its helper
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using UnityEngine;
+using UnityEngine.Events;
+using UnityEngine.UI;
+
+static class Scenes
+{
+	internal static string startSceneName = "";
+	internal static readonly Assembly game = Assembly.Load("Game");
+	static readonly Assembly stubs = typeof(GameObject).Assembly;
+	static readonly string[] namespaces = { "", "UnityEngine.", "UnityEngine.UI.", "UnityEngine.EventSystems.", "UnityEngine.Video.", "Steamworks.", "Code.MainMenu." };
+	static readonly List<Component> built = new List<Component>();
+
+	// Parts of the designers' hierarchies that the game's code reaches by name or by GetComponent on an
+	// object a field holds: per class, "path:Component,..." below its object ("{A,B}/x" stands for A/x
+	// and B/x; a path under "Prefabs/" is a template the game copies). The child of a field is named
+	// after the field ("mainMenuPanel.panel" is "MainMenuPanel/Panel").
+	static readonly Dictionary<string, string[]> parts = new Dictionary<string, string[]>
+	{
+		["MainMenuUI"] = new[]
+		{
+			"MainMenuPanel/{BackgroundNeutral,BackgroundGerman,BackgroundSoviet,BackgroundAllied,BackgroundBritish,BackgroundFinn,BackgroundJapan}:RectTransform,VideoPlayer,Animator",
+			"MainMenuPanel/ButtonPanel:Animator", "MainMenuPanel/{BackButton,ModButton,LoadButton}:Image,Button,MenuButton",
+			"MainMenuPanel/WelcomeMessage/WelcomeBackground/UIContainer/TextContent/WelcomeURL:Text",
+		},
+		["CampaignMenuUI"] = new[] { ":Animator" },
+		["BonusMissionsUI"] = new[] { "StartGameButton:Image,Button,MenuButton" },
+		["MultiplayerUI"] = new[] { "{StartGameButton,ReadyButton,NotReadyButton,CreateServerButton,CreateButton,Back}:Image,Button,MenuButton" },
+		["MissionMenuUI"] = new[] { ":Animator", "Mission/Panel:CanvasGroup" },
+		["MissionExtrasUI"] = new[] { "Panel/Movie:RawImage,VideoPlayer" },
+		["NewsMenuUI"] = new[] { "Panel/NewsList" },
+		["GlobalChatUI"] = new[]
+		{
+			"Background/{ChatList,UserList}/ListBox/Grid", "Background/ChatList/Scrollbar:Scrollbar",
+			"Background/ChatInput/Target:Text", "Background/InputField:InputField", "Anim",
+		},
+		["InGameChatUI"] = new[] { "Background/ChatList/ListBox/Grid", "Background/ChatList/Scrollbar:Scrollbar", "Background/ChatInput/Target:Text", "Background/InputField:InputField" },
+		["SettingsUI"] = new[]
+		{
+			"Prefabs/Slider:SliderUI,Toggle", "Prefabs/ListBox:ListBoxUI,Toggle",
+			"SettingsPanel/{Gameplay,Control,Graphics,Language,Sound,Debug}/Panel/Grid",
+			"SettingsPanel/{Gameplay,Control,Graphics,Language,Sound,Debug}/Scrollbar:Scrollbar",
+			"SettingsPanel/{BackButton,AcceptButton,BackControllerButton,AcceptControllerButton}/Text:Text",
+		},
+	};
+
+	internal static bool Build(string scene)
+	{
+		built.Clear();
+		switch (scene)
+		{
+			case "MetaGame":
+				Set(MetaGamePrefab(), "MetaGame", "startSceneName", startSceneName);
+				Root("Multiplayer", "Multiplayer", "GlobalChat");
+				break;
+			case "TitleMenu":
+			case "TitleMenuNoVideos":
+				Root(scene, "RectTransform", "Canvas", scene == "TitleMenu" ? "TitleUI" : "TitleUINoVideos");
+				MetaGamePrefab();
+				break;
+			case "MainMenu":
+				MainMenu();
+				break;
+			case "Loading":
+				Root("Loading", "RectTransform", "Canvas", "LoadingUI");
+				break;
+			case "Briefing":
+				Root("Briefing", "RectTransform", "Canvas", "BriefingUI");
+				break;
+			default:
+				if (!Mission(scene))
+				{
+					return false;
+				}
+				break;
+		}
+		foreach (Component component in built.ToArray())
+		{
+			SceneFiller.Fill(component);
+		}
+		return true;
+	}
+
+	static GameObject MetaGamePrefab()
+	{
+		GameObject metaGame = Root("MetaGame", "MetaGame", "AssetBundleManager", "SteamManager");
+		Path(metaGame, "EventSystem", "EventSystem", "StandaloneInputModule", "PS4InputModule");
+		Path(metaGame, "Main Camera", "Camera", "AudioListener", "MainCamera").tag = "MainCamera";
+		Root("PlayerProfile", "PlayerProfile");
+		Root("Settings", "Settings");
+		Root("Platform", "Platform");
+		Root("AchievementSystem", "AchievementSystem");
+		Root("LeaderboardSystem", "LeaderboardSystem");
+		MusicChannels(Root("MenuMusicLogic", "MenuMusicLogic"), "MenuMusicChannel", -1);
+		MusicChannels(Root("MusicLogic", "MusicLogic"), "MusicChannel", 3);
+		GameObject commonUI = Root("CommonUI", "RectTransform", "Canvas", "CommonUI");
+		foreach (string name in new[] { "Localization", "Controller", "SettingsUI", "MessageBoxUI", "LoadSaveUI2", "LayoutsUI" })
+		{
+			Path(commonUI, name, name);
+		}
+		GameObject inGameUI = Root("InGameUI", "RectTransform", "Canvas", "InGameUI");
+		MenuButtons(Path(Path(inGameUI, "GameMenuPanel", "InGameMenuUI"), "Menu"), 6);
+		Path(inGameUI, "MinimapPanel", "MiniMap");
+		// The intro panel waits hidden until the game shows it (MetaGame.LoadLevelAdditive).
+		Path(inGameUI, "IngameIntroPanel", "IngameIntroUI").SetActive(false);
+		foreach (string name in new[] { "ResultsMenuUI", "InfoPanelUI", "PiePanelUI", "ObjectiveUI", "TutorialSystemUI", "MinimapHelpRequestUI", "ControlGroupUI", "SelectionBox", "SelectionCircle", "UIColorPalettes", "EventSystemUI", "InGameChatUI" })
+		{
+			Path(inGameUI, name, name);
+		}
+		// The drag box waits switched off until GameInput starts a selection drag.
+		((Behaviour)inGameUI.transform.Find("SelectionBox").GetComponent("SelectionBox")).enabled = false;
+		return metaGame;
+	}
+
+	// The music players' channels: one child per channel mode, each with its audio source and clip
+	// (the channel at stinger, if any, also plays the stingers through a SoundContainer).
+	static void MusicChannels(GameObject logic, string channelClass, int stinger)
+	{
+		Type channel = TypeOf(channelClass);
+		FieldInfo mode = channel?.GetField("channelMode");
+		if (mode == null)
+		{
+			return;
+		}
+		for (int i = 0; i < Enum.GetNames(mode.FieldType).Length - 1; i++)
+		{
+			GameObject go = Path(logic, Enum.GetName(mode.FieldType, i), "AudioSource", channelClass);
+			if (i == stinger)
+			{
+				Add(go, "SoundContainer");
+			}
+			mode.SetValue(go.GetComponent(channel), Enum.ToObject(mode.FieldType, i));
+			go.GetComponent<AudioSource>().clip = new AudioClip { name = go.name };
+		}
+	}
+
+	static void MainMenu()
+	{
+		GameObject menu = Root("MainMenu", "RectTransform", "Canvas", "MainMenuUI");
+		MenuButtons(Path(menu, "MainMenuPanel/Panel/Menu"), 10);
+		foreach (string name in new[] { "CampaignMenuUI", "MissionMenuUI", "GeneralPanelUI", "DiaryMenuUI", "MissionExtrasUI", "NewsMenuUI", "BonusMissionsUI", "MultiplayerUI", "GlobalChatUI", "SelectDLC", "ModsUI", "CreditsUI" })
+		{
+			Path(menu, name, name);
+		}
+		// The multiplayer menu's deck grid: a row of 16 skill slots over a row of 16 unit slots, each
+		// with its count badge.
+		GameObject[] icons = new GameObject[32];
+		for (int i = 0; i < icons.Length; i++)
+		{
+			icons[i] = Path(menu, "MultiplayerUI/DeckIcons/Icon" + i, "Image", "Toggle");
+			icons[i].transform.localPosition = new Vector3(i % 16 * 60, -(i / 16) * 60, 0);
+			Path(icons[i], "NumBack/Text", "Text");
+		}
+		Set(menu.transform.Find("MultiplayerUI").gameObject, "MultiplayerUI", "deckIcons", icons);
+	}
+
+	// A menu's buttons (as many as its longest list of entries): each a Button with a MenuButtonUI and
+	// its "Text", the button's click listener calling MenuButtonUI.OnClick as the prefab wires it.
+	static void MenuButtons(GameObject menu, int count)
+	{
+		Type buttonClass = TypeOf("MenuButtonUI");
+		for (int i = 0; i < count && buttonClass != null; i++)
+		{
+			GameObject button = Path(menu, "Button" + i, "Image", "Button", "MenuButtonUI");
+			Path(button, "Text", "Text");
+			Component ui = button.GetComponent(buttonClass);
+			button.GetComponent<Button>().onClick.AddListener((UnityAction)Delegate.CreateDelegate(typeof(UnityAction), ui, "OnClick"));
+		}
+	}
+
+	static bool Mission(string scene)
+	{
+		Type missions = TypeOf("Missions");
+		Type mission = TypeOf("Mission");
+		Type own = TypeOf(scene);
+		bool isMissionClass = own != null && mission != null && mission.IsAssignableFrom(own);
+		if (!isMissionClass && !(missions != null && Enum.IsDefined(missions, scene)))
+		{
+			return false;
+		}
+		string missionClass = isMissionClass ? scene : scene.StartsWith("MP") && TypeOf("MP") != null ? "MP" : "Mission";
+		GameObject gameLogic = Root("GameLogic", "GameLogic", "LevelLimits", "TerrainManager", "VisibilitySystem", "VoiceSystem", "MissionHelper", "CommandQueue",
+			"SkillSystem", "GameInput", "EffectSystem", "SoundPool", "ClientFireManager", "TrackMarkManager", "UnitRangeFeedbackManager", "DecalManager",
+			"WeatherControl");
+		// The play area: LevelLimits needs at least one rectangle; one with its defaults (1000 x 1000).
+		Type rect = TypeOf("LevelLimits")?.GetNestedType("LevelRect");
+		if (rect != null)
+		{
+			Array limits = Array.CreateInstance(rect, 1);
+			limits.SetValue(Activator.CreateInstance(rect), 0);
+			Set(gameLogic, "LevelLimits", "limits", limits);
+		}
+		GameObject rig = Root("Camera", "CameraControl");
+		GameObject camera = Path(rig, "Target/Main Camera", "Camera", "MainCamera");
+		camera.tag = "MainCamera";
+		Set(rig, "CameraControl", "mainCamera", camera.GetComponent<Camera>());
+		Set(rig, "CameraControl", "mainCamera3D", Path(rig, "Target/Main Camera/Camera3D", "Camera").GetComponent<Camera>());
+		Path(rig, "Target/Listener", "AudioListener");
+		Root("Sunlight", "Light", "Sunlight");
+		// The ground: a terrain with the engine's default terrain data (the map's own data is not here).
+		Root("Terrain", "Terrain").GetComponent<Terrain>().terrainData = new TerrainData { name = scene };
+		GameObject design = Root("Design", missionClass);
+		if (TypeOf(scene + "_Helper") != null)
+		{
+			Add(design, scene + "_Helper");
+		}
+		return true;
+	}
+
+	// ---------------- building ----------------
+
+	static GameObject Root(string name, params string[] components)
+	{
+		GameObject go = new GameObject(name);
+		Add(go, components);
+		return go;
+	}
+
+	// The object at path below parent (made where missing), with the components.
+	static GameObject Path(GameObject parent, string path, params string[] components)
+	{
+		GameObject go = parent;
+		foreach (string name in path.Split('/'))
+		{
+			if (name.Length > 0)
+			{
+				go = SceneFiller.Child(go.transform, name);
+			}
+		}
+		Add(go, components);
+		return go;
+	}
+
+	static void Add(GameObject go, params string[] components)
+	{
+		foreach (string name in components)
+		{
+			Type type = TypeOf(name);
+			if (type == null)
+			{
+				Debug.LogWarning("Host: the game has no class " + name + "; '" + go.name + "' is built without it.");
+				continue;
+			}
+			Component component = go.GetComponent(type);
+			if (component == null)
+			{
+				component = go.AddComponent(type);
+			}
+			if (component == null || type.Assembly != game)
+			{
+				continue;
+			}
+			built.Add(component);
+			if (parts.TryGetValue(name, out string[] specs))
+			{
+				foreach (string spec in specs)
+				{
+					Part(go, spec);
+				}
+			}
+		}
+	}
+
+	static void Part(GameObject go, string spec)
+	{
+		int open = spec.IndexOf('{');
+		if (open >= 0)
+		{
+			int close = spec.IndexOf('}');
+			foreach (string choice in spec.Substring(open + 1, close - open - 1).Split(','))
+			{
+				Part(go, spec.Substring(0, open) + choice + spec.Substring(close + 1));
+			}
+			return;
+		}
+		string[] split = spec.Split(':');
+		GameObject part = split[0].StartsWith("Prefabs/") ? PrefabHolder(go) : go;
+		Path(part, split[0].StartsWith("Prefabs/") ? split[0].Substring(8) : split[0], split.Length > 1 ? split[1].Split(',') : new string[0]);
+	}
+
+	static GameObject PrefabHolder(GameObject go)
+	{
+		GameObject holder = SceneFiller.Child(go.transform, "Prefabs");
+		holder.SetActive(false);
+		return holder;
+	}
+
+	static Type TypeOf(string name)
+	{
+		foreach (string space in namespaces)
+		{
+			Type type = game.GetType(space + name) ?? stubs.GetType(space + name);
+			if (type != null && typeof(Component).IsAssignableFrom(type) || type != null && type.IsEnum)
+			{
+				return type;
+			}
+		}
+		return null;
+	}
+
+	// A serialized field that the scene sets to a value of its own (on the component named className).
+	static void Set(GameObject go, string className, string field, object value)
+	{
+		Type type = TypeOf(className);
+		Component component = type == null ? null : go.GetComponent(type);
+		FieldInfo info = type?.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+		if (component != null && info != null)
+		{
+			info.SetValue(component, value);
+		}
+	}
+}

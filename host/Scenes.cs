@@ -41,7 +41,13 @@ static class Scenes
 			"MainMenuPanel/WelcomeMessage/WelcomeBackground/UIContainer/TextContent/WelcomeURL:Text",
 		},
 		["CampaignMenuUI"] = new[] { ":Animator" },
-		["BonusMissionsUI"] = new[] { "StartGameButton:Image,Button,MenuButton" },
+		["BonusMissionsUI"] = new[]
+		{
+			":Animator", "StartGameButton:Image,Button,MenuButton", "ListBox/Scrollbar:Scrollbar",
+			"Prefabs/ListBoxPrefab:LoadListItem,Toggle", "Prefabs/ListBoxPrefab/{Text:Text,Selected}",
+		},
+		["SelectDLC"] = new[] { ":Animator", "Panel/{BuyButton,BuyButtonController}/Text:Text" },
+		["MessageBoxUI"] = new[] { ":Animator" },
 		["MultiplayerUI"] = new[] { "{StartGameButton,ReadyButton,NotReadyButton,CreateServerButton,CreateButton,Back}:Image,Button,MenuButton" },
 		["MissionMenuUI"] = new[] { ":Animator", "Mission/Panel:CanvasGroup" },
 		["MissionExtrasUI"] = new[] { "Panel/Movie:RawImage,VideoPlayer" },
@@ -54,7 +60,8 @@ static class Scenes
 		["InGameChatUI"] = new[] { "Background/ChatList/ListBox/Grid", "Background/ChatList/Scrollbar:Scrollbar", "Background/ChatInput/Target:Text", "Background/InputField:InputField" },
 		["SettingsUI"] = new[]
 		{
-			"Prefabs/Slider:SliderUI,Toggle", "Prefabs/ListBox:ListBoxUI,Toggle",
+			":Animator",
+			"Prefabs/Slider:SliderUI,Toggle", "Prefabs/ListBox:ListBoxUI,Toggle", "Prefabs/{Slider,ListBox}/Name:Text",
 			"SettingsPanel/{Gameplay,Control,Graphics,Language,Sound,Debug}/Panel/Grid",
 			"SettingsPanel/{Gameplay,Control,Graphics,Language,Sound,Debug}/Scrollbar:Scrollbar",
 			"SettingsPanel/{BackButton,AcceptButton,BackControllerButton,AcceptControllerButton}/Text:Text",
@@ -115,6 +122,9 @@ static class Scenes
 		{
 			Path(commonUI, name, name);
 		}
+		// The panels that CommonUI sends ClientUpdate to are the objects of the components that have it.
+		Set(Path(commonUI, "SettingsUI"), "SettingsUI", "settingsPanel.panel", Path(commonUI, "SettingsUI"));
+		Set(Path(commonUI, "MessageBoxUI"), "MessageBoxUI", "panel.panel", Path(commonUI, "MessageBoxUI"));
 		GameObject inGameUI = Root("InGameUI", "RectTransform", "Canvas", "InGameUI");
 		MenuButtons(Path(Path(inGameUI, "GameMenuPanel", "InGameMenuUI"), "Menu"), 6);
 		Path(inGameUI, "MinimapPanel", "MiniMap");
@@ -155,10 +165,14 @@ static class Scenes
 	{
 		GameObject menu = Root("MainMenu", "RectTransform", "Canvas", "MainMenuUI");
 		MenuButtons(Path(menu, "MainMenuPanel/Panel/Menu"), 10);
+		// The back button returns to the top-level entries (MainMenuUI.Back), as the prefab wires it.
+		Component ui = menu.GetComponent(TypeOf("MainMenuUI"));
+		Path(menu, "MainMenuPanel/BackButton").GetComponent<Button>().onClick.AddListener((UnityAction)Delegate.CreateDelegate(typeof(UnityAction), ui, "Back"));
 		foreach (string name in new[] { "CampaignMenuUI", "MissionMenuUI", "GeneralPanelUI", "DiaryMenuUI", "MissionExtrasUI", "NewsMenuUI", "BonusMissionsUI", "MultiplayerUI", "GlobalChatUI", "SelectDLC", "ModsUI", "CreditsUI" })
 		{
 			Path(menu, name, name);
 		}
+		Set(Path(menu, "SelectDLC"), "SelectDLC", "panel.panel", Path(menu, "SelectDLC"));
 		// The multiplayer menu's deck grid: a row of 16 skill slots over a row of 16 unit slots, each
 		// with its count badge.
 		GameObject[] icons = new GameObject[32];
@@ -172,7 +186,8 @@ static class Scenes
 	}
 
 	// A menu's buttons (as many as its longest list of entries): each a Button with a MenuButtonUI and
-	// its "Text", the button's click listener calling MenuButtonUI.OnClick as the prefab wires it.
+	// its "Text" with the hidden "warningstar" badge, the button's click listener calling
+	// MenuButtonUI.OnClick as the prefab wires it.
 	static void MenuButtons(GameObject menu, int count)
 	{
 		Type buttonClass = TypeOf("MenuButtonUI");
@@ -180,6 +195,7 @@ static class Scenes
 		{
 			GameObject button = Path(menu, "Button" + i, "Image", "Button", "MenuButtonUI");
 			Path(button, "Text", "Text");
+			Path(button, "Text/warningstar", "Image").SetActive(false);
 			Component ui = button.GetComponent(buttonClass);
 			button.GetComponent<Button>().onClick.AddListener((UnityAction)Delegate.CreateDelegate(typeof(UnityAction), ui, "OnClick"));
 		}
@@ -211,17 +227,111 @@ static class Scenes
 		GameObject camera = Path(rig, "Target/Main Camera", "Camera", "MainCamera");
 		camera.tag = "MainCamera";
 		Set(rig, "CameraControl", "mainCamera", camera.GetComponent<Camera>());
-		Set(rig, "CameraControl", "mainCamera3D", Path(rig, "Target/Main Camera/Camera3D", "Camera").GetComponent<Camera>());
+		Set(rig, "CameraControl", "mainCamera3D", Path(rig, "Target/Main Camera/Camera3D", "Camera", "KitePostProcessing").GetComponent<Camera>());
 		Path(rig, "Target/Listener", "AudioListener");
 		Root("Sunlight", "Light", "Sunlight");
 		// The ground: a terrain with the engine's default terrain data (the map's own data is not here).
 		Root("Terrain", "Terrain").GetComponent<Terrain>().terrainData = new TerrainData { name = scene };
+		// The surface table (MetaGame.surfaceTypes) is an asset: loading it runs its deserialization
+		// callback, which builds the table's lookup by terrain type.
+		UnityEngine.Object metaGame = UnityEngine.Object.FindObjectOfType(TypeOf("MetaGame"));
+		(metaGame?.GetType().GetField("surfaceTypes")?.GetValue(metaGame) as ISerializationCallbackReceiver)?.OnAfterDeserialize();
 		GameObject design = Root("Design", missionClass);
 		if (TypeOf(scene + "_Helper") != null)
 		{
 			Add(design, scene + "_Helper");
 		}
+		// The level's data, made once the scene's fields are filled (the steps read the assets they name).
+		foreach (Component component in built.ToArray())
+		{
+			SceneFiller.Fill(component);
+		}
+		BakeSurfaceMap(gameLogic);
+		BundleAsset("VoiceLibrary");
+		BlankUnitPrototypes();
+		// The level's weather: one setup with its defaults (the map's own setups are not here).
+		Component weather = gameLogic.GetComponent(TypeOf("WeatherControl") ?? typeof(Transform));
+		System.Collections.IList setups = weather?.GetType().GetField("weatherSetups").GetValue(weather) as System.Collections.IList;
+		if (setups != null && setups.Count == 0)
+		{
+			object setup = Activator.CreateInstance(setups.GetType().GetGenericArguments()[0]);
+			(setup as ISerializationCallbackReceiver)?.OnAfterDeserialize();
+			setups.Add(setup);
+		}
 		return true;
+	}
+
+	// The map's baked data (TerrainManager.surfaceMapAsset, which the level editor bakes from the map):
+	// blank, made by the game's own steps for this terrain: the surface map sized to it and a free
+	// block map (the map's own data is not here).
+	static void BakeSurfaceMap(GameObject gameLogic)
+	{
+		Type type = TypeOf("TerrainManager");
+		Component terrainManager = type == null ? null : gameLogic.GetComponent(type);
+		if (terrainManager == null)
+		{
+			return;
+		}
+		const BindingFlags any = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+		type.GetMethod("PrepareTerrain", any).Invoke(terrainManager, null);
+		type.GetMethod("PrepareSurfaceMap", any).Invoke(terrainManager, null);
+		object asset = type.GetField("surfaceMapAsset", any).GetValue(terrainManager);
+		asset.GetType().GetField("blockMap").SetValue(asset, type.GetMethod("CreateBlockmap", any).Invoke(terrainManager, new object[] { false }));
+	}
+
+	// An asset the game loads from its asset bundles (not shipped: the stand-in finds no bundle file),
+	// with the defaults its class gives, held where the class keeps the one it loaded.
+	static void BundleAsset(string className)
+	{
+		Type type = game.GetType(className);
+		FieldInfo loaded = type?.GetField("_instance", BindingFlags.Static | BindingFlags.NonPublic);
+		if (loaded != null && loaded.GetValue(null) as ScriptableObject == null)
+		{
+			ScriptableObject asset = ScriptableObject.CreateInstance(type);
+			asset.name = className;
+			Deserialized(asset, 0);
+			loaded.SetValue(null, asset);
+		}
+	}
+
+	// A unit prototype made blank (no unit art here): its skeleton prefab is the game's dummy unit, a
+	// feedback without a model.
+	static void BlankUnitPrototypes()
+	{
+		Type prototype = game.GetType("UnitPrototype");
+		Type feedback = TypeOf("UnitFeedbackBase");
+		foreach (UnityEngine.Object asset in prototype == null || feedback == null ? new UnityEngine.Object[0] : Resources.FindObjectsOfTypeAll(prototype))
+		{
+			GameObject skeleton = prototype.GetField("unitSkeleton").GetValue(asset) as GameObject;
+			if (skeleton != null && skeleton.GetComponent(feedback) == null)
+			{
+				Add(skeleton, "DummyFeedback");
+			}
+		}
+	}
+
+	// As the engine reads an asset: a null string or array of its serialized data (also inside the
+	// elements of its arrays) reads back empty.
+	static void Deserialized(object target, int depth)
+	{
+		for (Type t = target.GetType(); t != null && t.Assembly == game && depth < 4; t = t.BaseType)
+		{
+			foreach (FieldInfo field in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.DeclaredOnly))
+			{
+				object value = field.GetValue(target);
+				if (value == null && (field.FieldType == typeof(string) || field.FieldType.IsArray && field.FieldType.GetArrayRank() == 1))
+				{
+					field.SetValue(target, value = field.FieldType == typeof(string) ? "" : Array.CreateInstance(field.FieldType.GetElementType(), 0));
+				}
+				foreach (object element in value as Array ?? new object[0])
+				{
+					if (element != null && !element.GetType().IsValueType && element.GetType().Assembly == game)
+					{
+						Deserialized(element, depth + 1);
+					}
+				}
+			}
+		}
 	}
 
 	// ---------------- building ----------------
@@ -315,15 +425,25 @@ static class Scenes
 		return null;
 	}
 
-	// A serialized field that the scene sets to a value of its own (on the component named className).
+	// A serialized field that the scene sets to a value of its own (on the component named className);
+	// "a.b" is the field b of the struct or class in field a.
 	static void Set(GameObject go, string className, string field, object value)
 	{
 		Type type = TypeOf(className);
 		Component component = type == null ? null : go.GetComponent(type);
-		FieldInfo info = type?.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-		if (component != null && info != null)
+		string[] names = field.Split('.');
+		FieldInfo info = type?.GetField(names[0], BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+		if (component == null || info == null)
+		{
+			return;
+		}
+		if (names.Length == 1)
 		{
 			info.SetValue(component, value);
+			return;
 		}
+		object inner = info.GetValue(component) ?? Activator.CreateInstance(info.FieldType);
+		info.FieldType.GetField(names[1], BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.SetValue(inner, value);
+		info.SetValue(component, inner);
 	}
 }

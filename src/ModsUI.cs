@@ -1,28 +1,6 @@
-using UnityEngine;
-
 /// <summary>
-/// The mods page of the main menu; it opens over the menu and goes back to it when closed.
+/// The mods page of the main menu.
 /// </summary>
-public class ModsUI : MonoBehaviourSingleton<ModsUI>
+public class ModsUI : MainMenuPageUI<ModsUI>
 {
-	public GameObject panel;
-
-	internal bool isActive;
-
-	internal void SetActive(bool state)
-	{
-		isActive = state;
-		panel.SetActive(state);
-		MetaGameSingleton<CommonUI>.instance.currentPanel = state ? panel : null;
-	}
-
-	/// <summary>
-	/// The back button calls this.
-	/// </summary>
-	public void Back()
-	{
-		SetActive(false);
-		MetaGameSingleton<CommonUI>.instance.PlayClickSound();
-		MonoBehaviourSingleton<MainMenuUI>.instance.SelectMainSubMenu();
-	}
 }

@@ -87,8 +87,10 @@ public static class Utils
     /// </summary>
     private static Int32 Enum32ToInt<T>(T e) where T : struct
     {
-        EnumUnion32<T> union = new EnumUnion32<T> { Enum = e };
-        return union.Int;
+        // The runtime loads no generic type with explicit layout, so the same overlay is made on an Int32.
+        Int32 union = 0;
+        System.Runtime.CompilerServices.Unsafe.As<Int32, T>(ref union) = e;
+        return union;
     }
 
     /// Get the color in a hexadecimal representation
@@ -135,8 +137,7 @@ public static class Utils
 
     private static T IntToEnum32<T>(Int32 value) where T : struct
     {
-        EnumUnion32<T> union = new EnumUnion32<T> { Int = value };
-        return union.Enum;
+        return System.Runtime.CompilerServices.Unsafe.As<Int32, T>(ref value);
     }
 
     /// Takes a generic type T, and checks if a flag is within the

@@ -12,6 +12,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 
 static class Program
 {
@@ -57,6 +58,7 @@ static class Program
 
 		Stopwatch clock = Stopwatch.StartNew();
 		int frames = 0;
+		string shownState = null;
 		while (frames < maxFrames && !EngineLoop.quitRequested)
 		{
 			if (interrupted && !EngineLoop.quitRequested)
@@ -66,6 +68,12 @@ static class Program
 			Keyboard.Feed();
 			EngineLoop.Frame();
 			frames++;
+			string state = DescribeState();
+			if (state != shownState)
+			{
+				Console.WriteLine("host: frame " + frames + ": " + state);
+				shownState = state;
+			}
 			if (realtime)
 			{
 				double wait = frames * (double)EngineLoop.frameLength - clock.Elapsed.TotalSeconds;
@@ -77,6 +85,14 @@ static class Program
 		}
 		Console.WriteLine("host: " + frames + " frames run, " + (EngineLoop.quitRequested ? "the game quit" : "frame limit reached"));
 		return 0;
+	}
+
+	// What the game shows: the meta-game state, the active scene and whether the main menu is up.
+	internal static string DescribeState()
+	{
+		MetaGame metaGame = MetaGameSingleton<MetaGame>.instance;
+		MainMenuUI mainMenu = MonoBehaviourSingleton<MainMenuUI>.instance;
+		return "game state " + (metaGame ? metaGame.gameState.ToString() : "none") + ", scene " + SceneManager.GetActiveScene().name + (mainMenu && mainMenu.isActiveAndEnabled ? ", main menu up" : "");
 	}
 
 	// The keyboard: a key typed in the console is down for one frame, then up.

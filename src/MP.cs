@@ -35,6 +35,13 @@ public class MP : Mission
         MissionHelper.instance.InitMultiplayerGame();
         GameLogic.instance.skirmishEventManager = new SkirmishEventManager();
         ClassicSkirmishAI.numberOfCapturerGroups = this.numOfCapturerGroupsInClassic;
+        // Each computer player's groups go to the skirmish AI of its team (made for the first one).
+        foreach (Player player in GameLogic.instance.players.Where(p => p.control == Player.ControlType.Computer))
+        {
+            List<UnitGroup> groups = GameLogic.instance.unitGroups.Values.Where(g => g.GetPlayerID() == player.ident).ToList();
+            if (gameType == GameType.Classic) GameLogic.instance.GetCreateClassicSkirmishAI(player.team, groups);
+            else GameLogic.instance.GetCreateNormalSkirmishAI(player.team, groups);
+        }
         // Minutes times 60 gives seconds, times 20 gives server frames; for example 5 minutes
         // becomes 6000 frames.
         this.maxDefeatTime = (int)((float)(GameParams.multiplayerTimeUntilDefeat[(int)Multiplayer.instance.lobbySettings.timeUntilDefeat] * 60) * 20f);

@@ -7,38 +7,23 @@ using System.Collections.Generic;
 /// convoy group fails the objective as intercepted.
 /// </summary>
 [Serializable]
-public class Addon2_JP03_Bataan_Obj3 : ObjectiveLogic
+public class Addon2_JP03_Bataan_Obj3 : WipeOutGroupsObjective
 {
 	private Addon2_JP03_Bataan m;
 
-	private readonly List<UnitGroup> enemyGroups = new List<UnitGroup>();
-
-	private readonly List<UnitGroup> convoyGroups = new List<UnitGroup>();
+	private List<UnitGroup> convoyGroups;
 
 	private int groupCount;
 
 	private bool finished;
 
+	internal override string groupNameFilter { get { return "obj3"; } }
+
 	public override void OnStart()
 	{
 		m = (Addon2_JP03_Bataan)MonoBehaviourSingleton<Mission>.instance;
-		foreach (UnitGroup unitGroup in GameLogic.instance.unitGroups.Values)
-		{
-			if (!unitGroup.name.Contains("obj3") || unitGroup.GetActiveUnitCount(true) <= 0)
-			{
-				continue;
-			}
-			Unit.UnitAlignment alignment = unitGroup.GetUnitGroupAlignment(PlayerId.Player1);
-			if (alignment == Unit.UnitAlignment.Enemy)
-			{
-				unitGroup.ShowUnitGroup(true);
-				enemyGroups.Add(unitGroup);
-			}
-			else if (alignment == Unit.UnitAlignment.Allied)
-			{
-				convoyGroups.Add(unitGroup);
-			}
-		}
+		ShowEnemyGroups();
+		convoyGroups = FindGroups(Unit.UnitAlignment.Allied);
 		groupCount = enemyGroups.Count;
 		UpdateObjectiveText("a2_jp03_obj2", 0, groupCount);
 		objective.AddMarker(MissionHelper.GetUnitGroupsCenter(enemyGroups), MarkerType.Attack, MarkerSize.Large);
@@ -56,14 +41,17 @@ public class Addon2_JP03_Bataan_Obj3 : ObjectiveLogic
 			m.OnObjectiveFailed(objective, true);
 			return;
 		}
-		if (enemyGroups.Remove(unitGroup))
-		{
-			UpdateObjectiveText("a2_jp03_obj2", groupCount - enemyGroups.Count, groupCount);
-			if (enemyGroups.Count == 0)
-			{
-				finished = true;
-				m.OnObjectiveCompleted(objective);
-			}
-		}
+		base.OnUnitGroupWipedOut(unitGroup);
+	}
+
+	internal override void OnEnemyGroupWipedOut()
+	{
+		UpdateObjectiveText("a2_jp03_obj2", groupCount - enemyGroups.Count, groupCount);
+	}
+
+	internal override void Complete()
+	{
+		finished = true;
+		m.OnObjectiveCompleted(objective);
 	}
 }

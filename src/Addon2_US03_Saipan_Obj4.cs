@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 
 /// <summary>
 /// Final objective: hold against the last counter-attack. The enemy groups of objective 4 are
@@ -7,37 +6,32 @@ using System.Collections.Generic;
 /// Wiping them all out completes the objective, losing the core fails it.
 /// </summary>
 [Serializable]
-public class Addon2_US03_Saipan_Obj4 : ObjectiveLogic
+public class Addon2_US03_Saipan_Obj4 : WipeOutGroupsObjective
 {
 	private Addon2_US03_Saipan m;
-
-	private readonly List<UnitGroup> attackerGroups = new List<UnitGroup>();
 
 	private UnitGroup coreGroup;
 
 	private bool finished;
+
+	internal override string groupNameFilter { get { return "obj4"; } }
 
 	public override void OnStart()
 	{
 		m = (Addon2_US03_Saipan)MonoBehaviourSingleton<Mission>.instance;
 		m.fourthObjective = objective;
 		coreGroup = GetUnitGroup("G_player1_Core");
-		foreach (UnitGroup unitGroup in GameLogic.instance.unitGroups.Values)
+		ShowEnemyGroups();
+		foreach (UnitGroup unitGroup in enemyGroups)
 		{
-			if (unitGroup.name.Contains("obj4") && unitGroup.GetActiveUnitCount(true) > 0
-				&& unitGroup.GetUnitGroupAlignment(PlayerId.Player1) == Unit.UnitAlignment.Enemy)
-			{
-				unitGroup.ShowUnitGroup(true);
-				unitGroup.AttackMoveToPoint(MissionHelper.GetUnitsCenter(coreGroup.units));
-				attackerGroups.Add(unitGroup);
-			}
+			unitGroup.AttackMoveToPoint(MissionHelper.GetUnitsCenter(coreGroup.units));
 		}
 		objective.AddMarker(MissionHelper.GetUnitsCenter(coreGroup.units), MarkerType.Defend, MarkerSize.Large);
 	}
 
 	public override void OnUnitGotInCombat(ServerUnit unit)
 	{
-		if (unit.unitGroup != null && attackerGroups.Contains(unit.unitGroup))
+		if (unit.unitGroup != null && enemyGroups.Contains(unit.unitGroup))
 		{
 			m.obj4_attackersArrived = true;
 		}
@@ -54,10 +48,15 @@ public class Addon2_US03_Saipan_Obj4 : ObjectiveLogic
 			finished = true;
 			m.OnObjectiveFailed(objective);
 		}
-		else if (attackerGroups.Remove(wipedGroup) && attackerGroups.Count == 0)
+		else
 		{
-			finished = true;
-			m.OnObjectiveCompleted(objective);
+			base.OnUnitGroupWipedOut(wipedGroup);
 		}
+	}
+
+	internal override void Complete()
+	{
+		finished = true;
+		m.OnObjectiveCompleted(objective);
 	}
 }

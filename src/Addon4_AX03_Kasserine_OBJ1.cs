@@ -1,43 +1,30 @@
 using System;
-using System.Collections.Generic;
 
 /// <summary>
 /// The first objective: wipe out the enemy groups of objective 1 ("obj1" in their names); with
-/// the last one gone the mission completes the objective.
+/// the last one gone, or on skipping, the mission completes the objective.
 /// </summary>
 [Serializable]
-public class Addon4_AX03_Kasserine_OBJ1 : ObjectiveLogic
+public class Addon4_AX03_Kasserine_OBJ1 : WipeOutGroupsObjective
 {
 	private Addon4_AX03_Kasserine m;
 
-	private readonly List<UnitGroup> enemyGroups = new List<UnitGroup>();
+	internal override string groupNameFilter { get { return "obj1"; } }
 
 	public override void OnStart()
 	{
 		m = (Addon4_AX03_Kasserine)MonoBehaviourSingleton<Mission>.instance;
 		m.firstObjective = objective;
-		foreach (UnitGroup unitGroup in GameLogic.instance.unitGroups.Values)
-		{
-			if (unitGroup.name.Contains("obj1") && unitGroup.GetActiveUnitCount(true) > 0
-				&& unitGroup.GetUnitGroupAlignment(PlayerId.Player1) == Unit.UnitAlignment.Enemy)
-			{
-				unitGroup.ShowUnitGroup(true);
-				enemyGroups.Add(unitGroup);
-			}
-		}
-		objective.AddMarker(MissionHelper.GetUnitGroupsCenter(enemyGroups), MarkerType.Attack, MarkerSize.Large);
+		base.OnStart();
 	}
 
-	public override void OnUnitGroupWipedOut(UnitGroup wipedGroup)
+	internal override void Complete()
 	{
-		if (enemyGroups.Remove(wipedGroup) && enemyGroups.Count == 0)
-		{
-			m.OnObjectiveCompleted(objective);
-		}
+		m.OnObjectiveCompleted(objective);
 	}
 
 	public override void OnSkipObjective()
 	{
-		m.OnObjectiveCompleted(objective);
+		Complete();
 	}
 }

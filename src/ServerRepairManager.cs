@@ -1,10 +1,35 @@
+using System.Collections.Generic;
+
 /// <summary>
 /// Repair vehicle weapon: it keeps no stock itself, but sends out engineer crews to a stationary
-/// target that needs repair (a damaged unit, or a broken bridge or pontoon).
+/// target that needs repair (a damaged unit, or a broken bridge or pontoon). The reinforce
+/// manager does the same work with its own engineers, target check and order flag.
 /// </summary>
 public class ServerRepairManager : ServerWeapon
 {
 	private ServerUnit target = null;
+
+	/// <summary>
+	/// The engineers this unit sent out for this work, the end of their names and their order flags.
+	/// </summary>
+	internal virtual List<ServerUnit> ownedEngineers { get { return unit.ownedEngineerUnits; } }
+
+	internal virtual string engineerNameSuffix { get { return " engineer"; } }
+
+	internal virtual CommandFlags engineerFlags { get { return CommandFlags.None; } }
+
+	/// <summary>
+	/// The engineer that already works on the target for this work, if any.
+	/// </summary>
+	internal virtual ServerUnit GetEngineerAtWork(ServerUnit target)
+	{
+		return target.repairerUnit;
+	}
+
+	internal virtual bool NeedsWork(ServerUnit target)
+	{
+		return target.NeedRepair(unit.state.player);
+	}
 
 	/// <summary>
 	/// Calls back every engineer this unit sent and clears the processed mark, so the next ready
@@ -12,9 +37,9 @@ public class ServerRepairManager : ServerWeapon
 	/// </summary>
 	internal override void Reset()
 	{
-		for (int i = 0, m = unit.ownedEngineerUnits.Count; i < m; i++)
+		for (int i = 0, m = ownedEngineers.Count; i < m; i++)
 		{
-			ServerSupplyManager.ResetEngineer(unit, unit.ownedEngineerUnits[i]);
+			ServerSupplyManager.ResetEngineer(unit, ownedEngineers[i]);
 		}
 		gunner.CurrentCommand.supplyProcessed = false;
 		target = null;
@@ -59,17 +84,18 @@ public class ServerRepairManager : ServerWeapon
 			return;
 		}
 		// A target that another unit's engineer already works on is left to it.
-		if (target.repairerUnit != null)
+		ServerUnit engineerAtWork = GetEngineerAtWork(target);
+		if (engineerAtWork != null)
 		{
-			if (target.repairerUnit.parentSupplyUnit != unit)
+			if (engineerAtWork.parentSupplyUnit != unit)
 			{
 				Stop();
 			}
 			return;
 		}
-		if (target.NeedRepair(unit.state.player))
+		if (NeedsWork(target))
 		{
-			ServerSupplyManager.IssueEngineer(unit, gunner, target, UnitCommandType.ExecuteRepair, unit.prototype.engineerCrewType, " engineer", unit.ownedEngineerUnits, CommandFlags.None);
+			ServerSupplyManager.IssueEngineer(unit, gunner, target, UnitCommandType.ExecuteRepair, unit.prototype.engineerCrewType, engineerNameSuffix, ownedEngineers, engineerFlags);
 		}
 		else
 		{

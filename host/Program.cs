@@ -83,7 +83,15 @@ static class Program
 				}
 			}
 		}
-		Console.WriteLine("host: " + frames + " frames run, " + (EngineLoop.quitRequested ? "the game quit" : "frame limit reached"));
+		bool quit = EngineLoop.quitRequested;
+		if (!quit)
+		{
+			// At the frame limit the game is closed as closing its window would: it gets
+			// OnApplicationQuit, which also stops the server thread of a running mission.
+			Application.Quit();
+			EngineLoop.Frame();
+		}
+		Console.WriteLine("host: " + frames + " frames run, " + (quit ? "the game quit" : "frame limit reached"));
 		return 0;
 	}
 

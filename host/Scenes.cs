@@ -12,7 +12,9 @@
 //   a mission           the scene is named after the mission (a Missions value, or a mission class):
 //                       the GameLogic prefab (GameLogic, TerrainManager, ... ), the camera rig, the sun,
 //                       a terrain, and "Design" with the mission's own class (the class named like the scene;
-//                       MP for a multiplayer map without one) and its helper
+//                       MP for a multiplayer map without one) and its helper; the level's data blank (a
+//                       surface and block map sized to the terrain, one default weather, the bundled
+//                       voice library with its class defaults, unit prototypes on the game's dummy unit)
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -48,6 +50,7 @@ static class Scenes
 		},
 		["SelectDLC"] = new[] { ":Animator", "Panel/{BuyButton,BuyButtonController}/Text:Text" },
 		["MessageBoxUI"] = new[] { ":Animator" },
+		["InGameUI"] = new[] { "MessagePanel/Text:Text" },
 		["MultiplayerUI"] = new[] { "{StartGameButton,ReadyButton,NotReadyButton,CreateServerButton,CreateButton,Back}:Image,Button,MenuButton" },
 		["MissionMenuUI"] = new[] { ":Animator", "Mission/Panel:CanvasGroup" },
 		["MissionExtrasUI"] = new[] { "Panel/Movie:RawImage,VideoPlayer" },
@@ -136,6 +139,16 @@ static class Scenes
 		}
 		// The drag box waits switched off until GameInput starts a selection drag.
 		((Behaviour)inGameUI.transform.Find("SelectionBox").GetComponent("SelectionBox")).enabled = false;
+		// Blank cursor art, one 32-pixel image per cursor state, for the mouse and the pad.
+		InGameUI ui = inGameUI.GetComponent<InGameUI>();
+		int cursorCount = Enum.GetNames(typeof(InGameUI.CursorState)).Length;
+		ui.cursors = new Texture2D[cursorCount];
+		ui.cursorsPS4 = new Texture2D[cursorCount];
+		for (int i = 0; i < cursorCount; i++)
+		{
+			ui.cursors[i] = new Texture2D(32, 32);
+			ui.cursorsPS4[i] = new Texture2D(32, 32);
+		}
 		return metaGame;
 	}
 

@@ -1,0 +1,130 @@
+using System;
+using System.IO;
+using System.Threading;
+using UnityEngine;
+using Xunit;
+
+// The campaign/mission and save jobs as the start program joins them: the host's scene table builds
+// "MetaGame", the game loads a mission scene by name, and the engine's frame loop runs it. The maps'
+// own content (units, groups, locations) is not here, so the full run uses the test map DinoTest.
+public class MissionJobsTests : IDisposable
+{
+	public MissionJobsTests()
+	{
+		Environment.SetEnvironmentVariable("GAME_DATA_PATH", Path.Combine(Path.GetTempPath(), "missions-" + Guid.NewGuid().ToString("N")));
+		Boot();
+	}
+
+	static void Boot()
+	{
+		EngineLoop.Reset();
+		EngineLoop.sceneBuilder = Scenes.Build;
+		EngineLoop.LoadFirstScene("MetaGame");
+		EngineLoop.Run(30);
+	}
+
+	// Destroying the scene's GameLogic stops its server thread.
+	public void Dispose() { EngineLoop.Reset(); }
+
+	// Frames paced to the wall clock (the server steps 20 times a second by the clock) until done.
+	static bool RunUntil(Func<bool> done)
+	{
+		for (int i = 0; i < 2000 && !done(); i++)
+		{
+			EngineLoop.Frame();
+			Thread.Sleep(5);
+		}
+		return done();
+	}
+
+	static bool Started() => GameLogic.instance != null && GameLogic.instance.initializedSucceeded;
+
+	// The test map under the chosen campaign mission, with the server stepped on the main thread.
+	static void PlayTestMap(Missions mission)
+	{
+		MetaGame.instance.currentMission = mission;
+		MetaGame.instance.StartLoading("DinoTest");
+		Assert.True(RunUntil(Started));
+		GameLogic.instance.SwitchMultiThreadedUpdate();
+	}
+
+	[Fact]
+	public void ChoosingACampaignMissionLoadsItsSceneAndStartsItsMission()
+	{
+		MetaGame.instance.LoadMission(Missions.AL05);
+		Assert.True(RunUntil(() => Mission.instance is AL05 && Mission.instance.cutsceneCamera != null));
+		Assert.Equal(Campaign.Allied, MetaGame.instance.currentCampagin);
+		Assert.Equal(MetaGame.GameState.GamePlay, MetaGame.instance.gameState);
+		Assert.Equal("AL05", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+	}
+
+	[Fact]
+	public void WinningAMissionRecordsItsStarAndWhoWonIt()
+	{
+		PlayTestMap(Missions.GE02);
+		Assert.Equal(0, PlayerProfile.instance.GetEarnedStar(Missions.GE02));
+		Mission.instance.AddCommand("win", () => MissionHelper.instance.RatingsAndVictory());
+		Assert.True(RunUntil(() => PlayerProfile.instance.GetEarnedStar(Missions.GE02) == 1));
+		Assert.True(PlayerProfile.instance.missionProgress[(int)Missions.GE02].isCompletedWithGeneral[(int)PlayerProfile.instance.GetSelectedGeneral()]);
+	}
+
+	[Fact]
+	public void ASavedGameLoadsBackIntoItsMapWithTheSameState()
+	{
+		PlayTestMap(Missions.GE01);
+		CameraControl.instance.position = new Kite.Vec2(120, -80);
+		GameLogic.instance.SaveGame("slot");
+		Assert.Contains(SaveGameSerializer.GetSavedGameInfos(), info => info.mission == "GE01" && info.version != "incompatible");
+		CameraControl.instance.position = new Kite.Vec2(0, 0);
+		GameLogic old = GameLogic.instance;
+
+		MetaGame.instance.LoadGame("slot");
+		Assert.True(RunUntil(() => GameLogic.instance != old && Started() && !MetaGame.instance.IsLoadingSaveGame));
+		Assert.Equal("DinoTest", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+		Assert.Equal(Missions.GE01, MetaGame.instance.currentMission);
+		Assert.Equal(new Kite.Vec2(120, -80), CameraControl.instance.position);
+	}
+
+	// ---- rules the jobs rest on ----
+
+	[Fact]
+	public void AMissionKeepsItsBestStarsAndEasyModeOnlyEarnsSilver()
+	{
+		PlayerProfile profile = PlayerProfile.instance;
+		MetaGame.instance.currentMission = Missions.SU03;
+		profile.SetProgress(3, 100, false);
+		profile.SetProgress(1, 50, false);
+		profile.SetProgress(2, 10, true);
+		Assert.Equal(3, profile.GetNormalStar(Missions.SU03));
+		Assert.Equal(2, profile.GetSilverStar());
+		Assert.Equal(100, profile.missionProgress[(int)Missions.SU03].bestScore);
+		Assert.True(profile.IsChallengeModeUnlocked());
+	}
+
+	[Fact]
+	public void CampaignProgressOutlastsARestart()
+	{
+		MetaGame.instance.currentMission = Missions.AL02;
+		PlayerProfile before = PlayerProfile.instance;
+		before.SetProgress(2, 10, false);
+		Boot();
+		Assert.NotSame(before, PlayerProfile.instance);
+		Assert.Equal(2, PlayerProfile.instance.GetEarnedStar(Missions.AL02));
+	}
+
+	[Fact]
+	public void ASaveHeaderOfAnotherVersionOrAnUnknownMissionReadsAsIncompatible()
+	{
+		Assert.NotNull(Header("GE01", "v1,15.7"));
+		Assert.Null(Header("GE01", "v1.07.3"));
+		Assert.Null(Header("XX01", "v1.10.0"));
+	}
+
+	static SaveGameSerializer.SavedGameInfo Header(string mission, string version)
+	{
+		MemoryStream stream = new MemoryStream();
+		new SaveGameSerializer.SavedGameInfo { mission = mission, difficulty = "Normal", version = version, screenshot = new byte[0] }.Serialize(new BinaryWriter(stream));
+		stream.Position = 0;
+		return SaveGameSerializer.SavedGameInfo.Deserialize(new BinaryReader(stream));
+	}
+}

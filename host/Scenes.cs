@@ -7,7 +7,8 @@
 //                       it holds) and the in-game UI (InGameUI and its panels), Multiplayer
 //   TitleMenu(NoVideos) the title component and the MetaGame prefab again (the game quits to the title
 //                       after destroying its meta-game singletons, and the title rebuilds them)
-//   MainMenu            MainMenuUI and the menu panels it opens
+//   MainMenu            MainMenuUI and the menu panels it opens; the multiplayer menu's lobby slots and buttons
+//                       wired as the prefab wires them, and its list of the (blank) multiplayer generals
 //   Loading, Briefing   LoadingUI, BriefingUI
 //   a mission           the scene is named after the mission (a Missions value, or a mission class):
 //                       the GameLogic prefab (GameLogic, TerrainManager, ... ), the camera rig, the sun,
@@ -50,15 +51,39 @@ static class Scenes
 		},
 		["SelectDLC"] = new[] { ":Animator", "Panel/{BuyButton,BuyButtonController}/Text:Text" },
 		["MessageBoxUI"] = new[] { ":Animator" },
-		["InGameUI"] = new[] { "MessagePanel/Text:Text" },
-		["MultiplayerUI"] = new[] { "{StartGameButton,ReadyButton,NotReadyButton,CreateServerButton,CreateButton,Back}:Image,Button,MenuButton" },
+		["InGameUI"] = new[]
+		{
+			"MessagePanel/Text:Text",
+			// The command panel's twenty slots, each named after its DefaultCommandButtonType value.
+			"CommandPanel/{Button00,Button01,Button02,Button03,Button04,Button05,Button06,Button07,Button08,Button09,Button10,Button11,Button12,Button13,Button14,Button15S,Button16S,Button17S,Button18S,Button19S}:Image,Toggle",
+			"CommandPanel/{Button00,Button01,Button02,Button03,Button04,Button05,Button06,Button07,Button08,Button09,Button10,Button11,Button12,Button13,Button14,Button15S,Button16S,Button17S,Button18S,Button19S}/{Text,NumBack/NumText,PriceBack/PriceText,CapBack/CapText}:Text",
+			"CommandPanel/{Button00,Button01,Button02,Button03,Button04,Button05,Button06,Button07,Button08,Button09,Button10,Button11,Button12,Button13,Button14,Button15S,Button16S,Button17S,Button18S,Button19S}/{Image,Pressed,Cooldown}:Image",
+			// Its support tabs, one per AircraftType value in order, each with the image that flashes when that support arrives.
+			"CommandPanel/SupportTabs/{Tab0,Tab1,Tab2,Tab3,Tab4,Tab5,Tab6,Tab7}/FlashImage:Image,Animator",
+		},
+		["MultiplayerUI"] = new[]
+		{
+			":Animator", "{StartGameButton,ReadyButton,NotReadyButton,CreateServerButton,CreateButton,Back}:Image,Button,MenuButton",
+			"StartGameButtonController:ControllerMenuButton", "ChatPanel:MultiplayerMenuChatUI", "LobbyPanel/ServerList/Scrollbar:Scrollbar",
+			"{Region,GameSettings/GameTypePanelController,GameSettings/TimeUntilDefeatPanelController,GameSettings/TimeUntilCaptureZeppelinPanelController}:Dropdown",
+			"{Region,GameSettings/GameTypePanelController,GameSettings/TimeUntilDefeatPanelController,GameSettings/TimeUntilCaptureZeppelinPanelController}/SelectDropdown:Image",
+			"Region/Template/Viewport/Content", "GameSettings/InputField:InputField", "GameSettings/InputField/PasswordSelected:Image",
+			"Prefabs/ListBoxPrefab:LoadListItem,Toggle", "Prefabs/ListBoxPrefab/{Text:Text,Selected}",
+			"QuickMatchPanel/GeneralsList:HorizontalLayoutGroup,ContentSizeFitter", "QuickMatchPanel/Prefabs/GeneralButtonTemplate:Image,Toggle,EventTrigger",
+			"QuickMatchPanel/Prefabs/GeneralButtonTemplate/ImagePushed:Image",
+		},
+		["MultiplayerMenuChatUI"] = new[]
+		{
+			"Background/ChatList/ListBox/Grid", "Background/ChatList/Scrollbar:Scrollbar", "Background/ChatInput/Target:Text", "Background/InputField:InputField",
+			"Prefabs/ListBoxPrefab:Text",
+		},
 		["MissionMenuUI"] = new[] { ":Animator", "Mission/Panel:CanvasGroup" },
 		["MissionExtrasUI"] = new[] { "Panel/Movie:RawImage,VideoPlayer" },
 		["NewsMenuUI"] = new[] { "Panel/NewsList" },
 		["GlobalChatUI"] = new[]
 		{
 			"Background/{ChatList,UserList}/ListBox/Grid", "Background/ChatList/Scrollbar:Scrollbar",
-			"Background/ChatInput/Target:Text", "Background/InputField:InputField", "Anim",
+			"Background/ChatInput/Target:Text", "Background/InputField:InputField", "Anim", ":Animator",
 		},
 		["InGameChatUI"] = new[] { "Background/ChatList/ListBox/Grid", "Background/ChatList/Scrollbar:Scrollbar", "Background/ChatInput/Target:Text", "Background/InputField:InputField" },
 		["SettingsUI"] = new[]
@@ -133,7 +158,7 @@ static class Scenes
 		Path(inGameUI, "MinimapPanel", "MiniMap");
 		// The intro panel waits hidden until the game shows it (MetaGame.LoadLevelAdditive).
 		Path(inGameUI, "IngameIntroPanel", "IngameIntroUI").SetActive(false);
-		foreach (string name in new[] { "ResultsMenuUI", "InfoPanelUI", "PiePanelUI", "ObjectiveUI", "TutorialSystemUI", "MinimapHelpRequestUI", "ControlGroupUI", "SelectionBox", "SelectionCircle", "UIColorPalettes", "EventSystemUI", "InGameChatUI" })
+		foreach (string name in new[] { "ResultsMenuUI", "InfoPanelUI", "CommandPanelPS4UI", "PiePanelUI", "ObjectiveUI", "TutorialSystemUI", "MinimapHelpRequestUI", "ControlGroupUI", "SelectionBox", "SelectionCircle", "UIColorPalettes", "EventSystemUI", "InGameChatUI" })
 		{
 			Path(inGameUI, name, name);
 		}
@@ -196,6 +221,59 @@ static class Scenes
 			Path(icons[i], "NumBack/Text", "Text");
 		}
 		Set(menu.transform.Find("MultiplayerUI").gameObject, "MultiplayerUI", "deckIcons", icons);
+		Set(menu.transform.Find("MultiplayerUI").gameObject, "MultiplayerUI", "multiplayerGeneralsUIInfo", MultiplayerGeneralsUI());
+		LobbySlots(menu.transform.Find("MultiplayerUI").gameObject);
+	}
+
+	// The lobby's eight player slots (MultiplayerUI.createGamePanel), a row each: the player with its
+	// portrait, the ready mark, the swap toggle, the select button, the player and general dropdowns
+	// (with their list templates and selection frames) and the ping with its text and indicator. As the
+	// prefab wires them, a slot's dropdowns call SetNameDropdown/SetTypeDropdown with the slot, and the
+	// menu's buttons their actions.
+	static void LobbySlots(GameObject ui)
+	{
+		Code.MainMenu.MultiplayerUI menu = ui.GetComponent<Code.MainMenu.MultiplayerUI>();
+		foreach ((string button, UnityAction action) in new (string, UnityAction)[] { ("StartGameButton", menu.StartGame), ("CreateServerButton", menu.CreateServer),
+			("CreateButton", menu.Create), ("Back", menu.Back), ("ReadyButton", () => menu.SetReady(true)), ("NotReadyButton", () => menu.SetReady(false)) })
+		{
+			Path(ui, button).GetComponent<Button>().onClick.AddListener(action);
+		}
+		const int count = 8;
+		var players = new GameObject[count]; var ready = new GameObject[count]; var ping = new GameObject[count];
+		var swapButtons = new Toggle[count]; var selectButtons = new Button[count];
+		var playerDropdowns = new Dropdown[count]; var generalDropdowns = new Dropdown[count];
+		for (int i = 0; i < count; i++)
+		{
+			GameObject row = Path(ui, "CreateGamePanel/Panel/Slot" + i);
+			players[i] = Path(row, "Player");
+			Path(players[i], "HeroButton", "Image");
+			ready[i] = Path(row, "Ready");
+			swapButtons[i] = Path(row, "SwapButton", "Image", "Toggle").GetComponent<Toggle>();
+			Path(swapButtons[i].gameObject, "ImagePushed", "Image");
+			Path(swapButtons[i].gameObject, "ImageSelected", "Image");
+			selectButtons[i] = Path(row, "SelectButton", "Image", "Button").GetComponent<Button>();
+			playerDropdowns[i] = Path(row, "PlayerDropdown", "Dropdown").GetComponent<Dropdown>();
+			generalDropdowns[i] = Path(row, "GeneralDropdown", "Dropdown").GetComponent<Dropdown>();
+			int slot = i;
+			playerDropdowns[i].onValueChanged.AddListener(value => menu.SetNameDropdown(slot));
+			generalDropdowns[i].onValueChanged.AddListener(value => menu.SetTypeDropdown(slot));
+			foreach (Dropdown dropdown in new[] { playerDropdowns[i], generalDropdowns[i] })
+			{
+				Path(dropdown.gameObject, "SelectDropdown", "Image");
+				Path(dropdown.gameObject, "Template/Viewport/Content/Item/Item Label", "Text");
+			}
+			ping[i] = Path(row, "Ping");
+			Path(ping[i], "Text", "Text");
+			Path(ping[i], "Indicator", "Image");
+		}
+		Set(ui, "MultiplayerUI", "createGamePanel.players", players);
+		Set(ui, "MultiplayerUI", "createGamePanel.ready", ready);
+		Set(ui, "MultiplayerUI", "createGamePanel.ping", ping);
+		Set(ui, "MultiplayerUI", "createGamePanel.swapButtons", swapButtons);
+		Set(ui, "MultiplayerUI", "createGamePanel.selectButtons", selectButtons);
+		Set(ui, "MultiplayerUI", "createGamePanel.playerDropdowns", playerDropdowns);
+		Set(ui, "MultiplayerUI", "createGamePanel.generalDropdowns", generalDropdowns);
+		Set(ui, "MultiplayerUI", "createGamePanel.pingIndicators", new Sprite[3]);
 	}
 
 	// A menu's buttons (as many as its longest list of entries): each a Button with a MenuButtonUI and
@@ -261,13 +339,17 @@ static class Scenes
 		}
 		BakeSurfaceMap(gameLogic);
 		BundleAsset("VoiceLibrary");
+		gameLogic.GetComponent<GameLogic>().multiplayerPrototype = MultiplayerData();
 		BlankUnitPrototypes();
-		// The level's weather: one setup with its defaults (the map's own setups are not here).
+		// The level's weather: one setup with its defaults and blank sky art (a skybox material and its
+		// baked cubemap; the map's own setups are not here).
 		Component weather = gameLogic.GetComponent(TypeOf("WeatherControl") ?? typeof(Transform));
 		System.Collections.IList setups = weather?.GetType().GetField("weatherSetups").GetValue(weather) as System.Collections.IList;
 		if (setups != null && setups.Count == 0)
 		{
 			object setup = Activator.CreateInstance(setups.GetType().GetGenericArguments()[0]);
+			setup.GetType().GetField("skyboxMaterial")?.SetValue(setup, new Material(Shader.Find("Skybox/Cubemap")) { name = "Skybox" });
+			setup.GetType().GetField("skyboxCubemap")?.SetValue(setup, new Texture2D(1, 1) { name = "SkyboxCubemap" });
 			(setup as ISerializationCallbackReceiver)?.OnAfterDeserialize();
 			setups.Add(setup);
 		}
@@ -345,6 +427,61 @@ static class Scenes
 				}
 			}
 		}
+	}
+
+	// ---------------- multiplayer data ----------------
+
+	static MultiplayerPrototype multiplayerData;
+
+	// The multiplayer generals (the designers' data is not here), blank: the game-data bundle's
+	// MultiplayerPrototype (which MultiplayerPrototype.instance loads, held where it keeps the one it
+	// loaded; the GameLogic prefab holds it too). One general per side (Nation) with its country, of the
+	// base game, with empty shop and paratrooper lists, no skills or art; its computer player's settings
+	// as loaded: air support without budget steps, one purchase tier without preferences. The first has
+	// the ID the game falls back to (PlayerProfile's default general), the others their side's number.
+	static MultiplayerPrototype MultiplayerData()
+	{
+		if (multiplayerData == null)
+		{
+			multiplayerData = ScriptableObject.CreateInstance<MultiplayerPrototype>();
+			multiplayerData.name = "MultiplayerPrototype";
+			multiplayerData.generals = new MultiplayerGeneral[Enum.GetValues(typeof(Nation)).Length];
+			for (int i = 0; i < multiplayerData.generals.Length; i++)
+			{
+				MultiplayerGeneral general = multiplayerData.generals[i] = ScriptableObject.CreateInstance<MultiplayerGeneral>();
+				general.nation = (Nation)i;
+				general.name = general.nation.ToString();
+				general.GID = i == 0 ? -1088930211 : i;
+				general.country = PlayerProfile.GetDefaultCountry(general.nation);
+				general.uiInfo = new MultiplayerGeneral.UIData { nameBase = general.name, shortName = general.name, nationName = general.name, roleName = "", shortRoleName = "" };
+				general.skills = new int[0];
+				general.factoryBase = UnitList();
+				general.factorySpecial = UnitList();
+				general.paratrooperSquad = UnitList();
+				general.skirmishAI = ScriptableObject.CreateInstance<SkirmishAIPrototype>();
+				DominationAIBehaviour behaviour = general.skirmishAI.dominationAIBehaviour;
+				behaviour.dominationAirSupportParams = new DominationAIBehaviour.DominationModeAirSupportParams { flagBudgetTresholds = new int[0] };
+				behaviour.purchaseTiers.Add(new DominationAIBehaviour.PurchaseTierAIDescriptor());
+			}
+		}
+		typeof(MultiplayerPrototype).GetField("loaded", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, multiplayerData);
+		return multiplayerData;
+	}
+
+	static MultiplayerUnitList UnitList()
+	{
+		MultiplayerUnitList list = ScriptableObject.CreateInstance<MultiplayerUnitList>();
+		list.units = new MultiplayerUnitList.UnitListMember[0];
+		return list;
+	}
+
+	// The main menu's list of the generals (MultiplayerUI.multiplayerGeneralsUIInfo): those of the
+	// prototype, without units or skills.
+	static MultiplayerGeneralUI MultiplayerGeneralsUI()
+	{
+		MultiplayerGeneralUI list = ScriptableObject.CreateInstance<MultiplayerGeneralUI>();
+		list.generals = Array.ConvertAll(MultiplayerData().generals, g => new MultiplayerGeneralUI.GeneralData { GID = g.GID, uiInfo = g.uiInfo, units = new MultiplayerGeneralUI.UnitData[0], skills = new SkillType[0] });
+		return list;
 	}
 
 	// ---------------- building ----------------

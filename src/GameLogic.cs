@@ -1367,7 +1367,14 @@ public class GameLogic : MonoBehaviourSingleton<GameLogic>
 		if (serverThread != null)
 		{
 			serverUpdateShutdownThreadFlag = true;
-			serverThread.Abort();
+			try
+			{
+				serverThread.Abort();
+			}
+			catch (PlatformNotSupportedException)
+			{
+				// This runtime cannot abort a thread: the flag set above ends the thread's loop, and Join waits for it.
+			}
 			serverThread.Join();
 		}
 	}

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 // The multiplayer and skirmish jobs, through the game's own code as the start program joins it: the
@@ -132,31 +133,19 @@ public class MultiplayerJobTests : IDisposable
 	}
 
 	// A skirmish from the lobby: the game loads the map and its start hands the computer slot to the
-	// skirmish AI of its team. The designers' data is not in this build: the map's prototype gets one
-	// general with its AI settings (as loaded: empty lists, one purchase tier), the map one weather.
+	// skirmish AI of its team. The map's generals are the host's blank ones (its data part); the first
+	// one's computer player prefers a tank for its main group.
 	static GameLogic StartSkirmish(GameType gameType)
 	{
 		EngineLoop.sceneBuilder = scene =>
 		{
 			bool known = Scenes.Build(scene);
 			GameLogic logic = UnityEngine.Object.FindObjectOfType<GameLogic>();
-			if (logic != null)
-			{
-				var general = ScriptableObject.CreateInstance<MultiplayerGeneral>();
-				general.skills = new int[0];
-				general.factoryBase = ScriptableObject.CreateInstance<MultiplayerUnitList>();
-				general.factorySpecial = ScriptableObject.CreateInstance<MultiplayerUnitList>();
-				general.factoryBase.units = general.factorySpecial.units = new MultiplayerUnitList.UnitListMember[0];
-				general.skirmishAI = ScriptableObject.CreateInstance<SkirmishAIPrototype>();
-				DominationAIBehaviour behaviour = general.skirmishAI.dominationAIBehaviour;
-				behaviour.dominationAirSupportParams = new DominationAIBehaviour.DominationModeAirSupportParams { flagBudgetTresholds = new int[0] };
-				behaviour.purchaseTiers.Add(new DominationAIBehaviour.PurchaseTierAIDescriptor());
-				behaviour.purchaseTiers[0].mainGroupPreferences.Add(new DominationUnitPreference { type = SkirmishOrderPrototype.SkirmishUnitType.Tank });
-				logic.multiplayerPrototype.generals = new[] { general };
-				logic.GetComponent<WeatherControl>().weatherSetups.Add(new WeatherControl.WeatherSetup());
-			}
+			logic?.multiplayerPrototype.generals[0].skirmishAI.dominationAIBehaviour.purchaseTiers[0].mainGroupPreferences.Add(new DominationUnitPreference { type = SkirmishOrderPrototype.SkirmishUnitType.Tank });
 			return known;
 		};
+		// The main menu is up first (once up, it reopens the lobby of a game that has started).
+		EngineLoop.Run(30);
 		Multiplayer game = Multiplayer.instance;
 		game.SetMultiplayerType(MultiplayerGameType.Skirmish);
 		game.CreateSkirmish();
@@ -225,5 +214,38 @@ public class MultiplayerJobTests : IDisposable
 		logic.GetCreateClassicSkirmishAI(TeamId.Resistance, groups);
 		Assert.Equal(new[] { ClassicSkirmishAI.SkirmishGroupType.Main, ClassicSkirmishAI.SkirmishGroupType.Guard, ClassicSkirmishAI.SkirmishGroupType.Capturer, ClassicSkirmishAI.SkirmishGroupType.Support }, ai.allGroups.Select(g => g.groupType));
 		Assert.Same(groups[3], ai.GetSupportGroupToReinforce(logic.players[3]));
+	}
+
+	// A skirmish set up from the main menu, as a player clicks it: the Skirmish entry opens the map
+	// list, Create opens the lobby, a slot's dropdown seats a computer, and Start plays the map with
+	// that computer led by the skirmish AI.
+	[Fact]
+	public void TheMenusSkirmishEntryOpensALobbyWhoseStartPlaysTheMapAgainstAComputer()
+	{
+		EngineLoop.Run(30);
+		MainMenuUI menu = MonoBehaviourSingleton<MainMenuUI>.instance;
+		void Click(GameObject button)
+		{
+			button.GetComponent<Button>().onClick.Invoke();
+			EngineLoop.Frame();
+		}
+		Click(menu.mainMenuPanel.backButton);
+		Click(menu.GetComponentsInChildren<MenuButtonUI>().First(b => b.buttonType == (int)MenuType.Skirmish).gameObject);
+		Code.MainMenu.MultiplayerUI lobby = Code.MainMenu.MultiplayerUI.instance;
+		Assert.Equal(MPUIState.SelectMap, lobby.state);
+		EngineLoop.Run(5);
+		Click(lobby.createButton);
+		Assert.Equal(MPUIState.CreateGame, lobby.state);
+		lobby.createGamePanel.playerDropdowns[1].value = 3;
+		Assert.Equal(MultiplayerLobby.SlotState.ComputerNormal, Multiplayer.instance.lobbySettings.slots[1].state);
+		EngineLoop.Run(5);
+
+		Click(lobby.startGameButton);
+		RunUntil(() => MonoBehaviourSingleton<GameLogic>.instance != null && MonoBehaviourSingleton<GameLogic>.instance.frameCount > 0);
+		GameLogic logic = MonoBehaviourSingleton<GameLogic>.instance;
+		logic.SwitchMultiThreadedUpdate();
+		Assert.Equal(Multiplayer.instance.lobbySettings.mission.ToString(), UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+		Assert.Equal(Player.ControlType.Computer, logic.players[1].control);
+		Assert.Same(Assert.Single(logic.skirmishAIs), logic.players[1].SkirmishAI);
 	}
 }

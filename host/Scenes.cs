@@ -60,6 +60,9 @@ static class Scenes
 			"CommandPanel/{Button00,Button01,Button02,Button03,Button04,Button05,Button06,Button07,Button08,Button09,Button10,Button11,Button12,Button13,Button14,Button15S,Button16S,Button17S,Button18S,Button19S}/{Image,Pressed,Cooldown}:Image",
 			// Its support tabs, one per AircraftType value in order, each with the image that flashes when that support arrives.
 			"CommandPanel/SupportTabs/{Tab0,Tab1,Tab2,Tab3,Tab4,Tab5,Tab6,Tab7}/FlashImage:Image,Animator",
+			// The multiplayer panel's eight player rows, each with its starter icon and name.
+			"MultiPanel/{Player1,Player2,Player3,Player4,Player5,Player6,Player7,Player8}:Image",
+			"MultiPanel/{Player1,Player2,Player3,Player4,Player5,Player6,Player7,Player8}/{Image:Image,Text:Text}",
 		},
 		["MultiplayerUI"] = new[]
 		{
@@ -174,6 +177,9 @@ static class Scenes
 			ui.cursors[i] = new Texture2D(32, 32);
 			ui.cursorsPS4[i] = new Texture2D(32, 32);
 		}
+		// Blank starter icons next to the players' names: own, own team, enemy (four-colour mode), one per slot (nine-colour mode).
+		ui.fourColorModeStarters = new Sprite[3];
+		ui.nineColorModeStarters = new Sprite[8];
 		return metaGame;
 	}
 
@@ -331,6 +337,17 @@ static class Scenes
 		if (TypeOf(scene + "_Helper") != null)
 		{
 			Add(design, scene + "_Helper");
+		}
+		// A multiplayer map's start points, one per player slot on a ring inside the play area: the
+		// ground start (where the camera opens) and the air start (where the player's air support comes
+		// from), placed before the location reads its place.
+		for (int i = 1; scene.StartsWith("MP") && i <= 8; i++)
+		{
+			Vector3 place = Quaternion.AngleAxis(i * 45f, Vector3.up) * new Vector3(200f, 0f, 0f) + new Vector3(250f, 0f, 250f);
+			Path(design, "L_p" + i + "_Starter").transform.position = place;
+			Add(Path(design, "L_p" + i + "_Starter"), "Location");
+			Path(design, "P" + i + "_AirStartLocation").transform.position = place * 1.5f;
+			Add(Path(design, "P" + i + "_AirStartLocation"), "Location");
 		}
 		// The level's data, made once the scene's fields are filled (the steps read the assets they name).
 		foreach (Component component in built.ToArray())

@@ -43,7 +43,7 @@ static class Scenes
 			"MainMenuPanel/ButtonPanel:Animator", "MainMenuPanel/{BackButton,ModButton,LoadButton}:Image,Button,MenuButton",
 			"MainMenuPanel/WelcomeMessage/WelcomeBackground/UIContainer/TextContent/WelcomeURL:Text",
 		},
-		["CampaignMenuUI"] = new[] { ":Animator" },
+		["CampaignMenuUI"] = new[] { ":Animator", "CampaignPanel/TopBar/Text:Text" },
 		["BonusMissionsUI"] = new[]
 		{
 			":Animator", "StartGameButton:Image,Button,MenuButton", "ListBox/Scrollbar:Scrollbar",
@@ -81,7 +81,7 @@ static class Scenes
 			"Prefabs/ListBoxPrefab:Text",
 		},
 		["MissionMenuUI"] = new[] { ":Animator", "Mission/Panel:CanvasGroup" },
-		["MissionExtrasUI"] = new[] { "Panel/Movie:RawImage,VideoPlayer" },
+		["MissionExtrasUI"] = new[] { ":Animator", "Movie:RawImage,VideoPlayer" },
 		["NewsMenuUI"] = new[] { "Panel/NewsList" },
 		["GlobalChatUI"] = new[]
 		{
@@ -212,11 +212,13 @@ static class Scenes
 		// The back button returns to the top-level entries (MainMenuUI.Back), as the prefab wires it.
 		Component ui = menu.GetComponent(TypeOf("MainMenuUI"));
 		Path(menu, "MainMenuPanel/BackButton").GetComponent<Button>().onClick.AddListener((UnityAction)Delegate.CreateDelegate(typeof(UnityAction), ui, "Back"));
-		foreach (string name in new[] { "CampaignMenuUI", "MissionMenuUI", "GeneralPanelUI", "DiaryMenuUI", "MissionExtrasUI", "NewsMenuUI", "BonusMissionsUI", "MultiplayerUI", "GlobalChatUI", "SelectDLC", "ModsUI", "CreditsUI" })
+		foreach (string name in new[] { "CampaignMenuUI", "MissionMenuUI", "GeneralPanelUI", "DiaryMenuUI", "MissionExtrasUI", "NewsMenuUI", "BonusMissionsUI", "MultiplayerUI", "GlobalChatUI", "SelectDLC", "ModsUI", "CreditsUI", "MainMenuDebugUI" })
 		{
 			Path(menu, name, name);
 		}
 		Set(Path(menu, "SelectDLC"), "SelectDLC", "panel.panel", Path(menu, "SelectDLC"));
+		Set(Path(menu, "MissionExtrasUI"), "MissionExtrasUI", "panel", Path(menu, "MissionExtrasUI"));
+		Set(Path(menu, "CampaignMenuUI"), "CampaignMenuUI", "campaignPanel.panel", Path(menu, "CampaignMenuUI"));
 		// The multiplayer menu's deck grid: a row of 16 skill slots over a row of 16 unit slots, each
 		// with its count badge.
 		GameObject[] icons = new GameObject[32];

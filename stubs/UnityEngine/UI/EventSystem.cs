@@ -1,6 +1,8 @@
 // Stand-in for the Unity engine: UnityEngine.EventSystems. The EventSystem keeps the selected object and
 // sends select/deselect to its handlers; pointer events reach handlers when sent through ExecuteEvents
-// (no device feeds them here unless the host does). EventTrigger calls the listeners of its entries.
+// (no device feeds them here unless the host does). The StandaloneInputModule does the keyboard's part:
+// arrow keys move the selection, Return submits to it, Escape cancels it (see there). EventTrigger calls
+// the listeners of its entries.
 using System;
 using System.Collections.Generic;
 using UnityEngine.Events;
@@ -64,6 +66,23 @@ namespace UnityEngine.EventSystems
 		void OnDeselect(BaseEventData eventData);
 	}
 
+	public interface ISubmitHandler : IEventSystemHandler
+	{
+		void OnSubmit(BaseEventData eventData);
+	}
+
+	public interface ICancelHandler : IEventSystemHandler
+	{
+		void OnCancel(BaseEventData eventData);
+	}
+
+	public interface IMoveHandler : IEventSystemHandler
+	{
+		void OnMove(AxisEventData eventData);
+	}
+
+	public enum MoveDirection { Left, Up, Right, Down, None }
+
 	public class BaseEventData
 	{
 		public GameObject selectedObject;
@@ -95,6 +114,16 @@ namespace UnityEngine.EventSystems
 		}
 	}
 
+	public class AxisEventData : BaseEventData
+	{
+		public Vector2 moveVector;
+		public MoveDirection moveDir;
+
+		public AxisEventData(EventSystem eventSystem) : base(eventSystem)
+		{
+		}
+	}
+
 	// Sends an event to every handler of type T among the components of a GameObject.
 	public static class ExecuteEvents
 	{
@@ -118,6 +147,9 @@ namespace UnityEngine.EventSystems
 		public static readonly Action<IPointerClickHandler, BaseEventData> pointerClickHandler = (h, e) => h.OnPointerClick((PointerEventData)e);
 		public static readonly Action<ISelectHandler, BaseEventData> selectHandler = (h, e) => h.OnSelect(e);
 		public static readonly Action<IDeselectHandler, BaseEventData> deselectHandler = (h, e) => h.OnDeselect(e);
+		public static readonly Action<ISubmitHandler, BaseEventData> submitHandler = (h, e) => h.OnSubmit(e);
+		public static readonly Action<ICancelHandler, BaseEventData> cancelHandler = (h, e) => h.OnCancel(e);
+		public static readonly Action<IMoveHandler, BaseEventData> moveHandler = (h, e) => h.OnMove((AxisEventData)e);
 	}
 
 	public class EventSystem : UIBehaviour
@@ -186,11 +218,49 @@ namespace UnityEngine.EventSystems
 		public abstract void Process();
 	}
 
-	// Reads no device here: the host may feed Input, but pointer raycasts need a renderer, so it sends nothing.
+	// The keyboard's part (pointer raycasts need a renderer, so no pointer events). Each frame, with navigation
+	// events on: an arrow key (or a fed "Horizontal"/"Vertical" axis leaving 0) sends a move to the selected
+	// object (a Selectable moves the selection on); with nothing selected it selects firstSelectedGameObject,
+	// else the active scene's first active interactable Selectable in hierarchy order. Else Return/Enter (or a
+	// fed "Submit") sends a submit and Escape (or a fed "Cancel") a cancel to the selected object.
 	public class StandaloneInputModule : BaseInputModule
 	{
+		Vector2 lastAxes;
+
 		public override void Process()
 		{
+			var eventSystem = EventSystem.current;
+			if (eventSystem == null || !eventSystem.sendNavigationEvents)
+				return;
+			var axes = new Vector2(Input.GetAxisRaw("Horizontal"), Input.GetAxisRaw("Vertical"));
+			var move = axes.x != 0f && lastAxes.x == 0f ? new Vector2(Mathf.Sign(axes.x), 0f) : axes.y != 0f && lastAxes.y == 0f ? new Vector2(0f, Mathf.Sign(axes.y)) : Vector2.zero;
+			lastAxes = axes;
+			var moveDir = Input.GetKeyDown(KeyCode.LeftArrow) ? MoveDirection.Left : Input.GetKeyDown(KeyCode.RightArrow) ? MoveDirection.Right
+				: Input.GetKeyDown(KeyCode.UpArrow) ? MoveDirection.Up : Input.GetKeyDown(KeyCode.DownArrow) ? MoveDirection.Down
+				: move.x < 0f ? MoveDirection.Left : move.x > 0f ? MoveDirection.Right : move.y > 0f ? MoveDirection.Up : move.y < 0f ? MoveDirection.Down : MoveDirection.None;
+			var selected = eventSystem.currentSelectedGameObject;
+			if (moveDir != MoveDirection.None)
+			{
+				if (selected == null || !selected.activeInHierarchy)
+					eventSystem.SetSelectedGameObject(FirstSelectable(eventSystem));
+				else
+					ExecuteEvents.Execute(selected, new AxisEventData(eventSystem) { moveDir = moveDir, moveVector = moveDir == MoveDirection.Left ? Vector2.left : moveDir == MoveDirection.Right ? Vector2.right : moveDir == MoveDirection.Up ? Vector2.up : Vector2.down }, ExecuteEvents.moveHandler);
+			}
+			else if (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter) || Input.GetButtonDown("Submit"))
+				ExecuteEvents.Execute(selected, new BaseEventData(eventSystem), ExecuteEvents.submitHandler);
+			else if (Input.GetKeyDown(KeyCode.Escape) || Input.GetButtonDown("Cancel"))
+				ExecuteEvents.Execute(selected, new BaseEventData(eventSystem), ExecuteEvents.cancelHandler);
+		}
+
+		static GameObject FirstSelectable(EventSystem eventSystem)
+		{
+			if (eventSystem.firstSelectedGameObject != null && eventSystem.firstSelectedGameObject.activeInHierarchy)
+				return eventSystem.firstSelectedGameObject;
+			foreach (var root in SceneManagement.SceneManager.GetActiveScene().GetRootGameObjects())
+				foreach (var selectable in root.GetComponentsInChildren<UnityEngine.UI.Selectable>())
+					if (selectable.IsInteractable() && selectable.enabled)
+						return selectable.gameObject;
+			return null;
 		}
 	}
 

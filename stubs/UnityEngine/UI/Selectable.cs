@@ -1,7 +1,8 @@
 // Stand-in for the Unity engine: UnityEngine.UI selectables (Selectable, Button, Toggle, ToggleGroup,
 // Dropdown, InputField, Scrollbar, Slider) as state and events: a Button's onClick calls its listeners, a
 // Toggle's isOn, a Dropdown's value, an InputField's text and a Scrollbar's or Slider's value raise their
-// onValueChanged.
+// onValueChanged. A move event selects the Selectable its navigation gives (explicit targets, else the
+// nearest usable one that way by position); a submit clicks a Button and flips a Toggle.
 using System;
 using System.Collections.Generic;
 using UnityEngine.Events;
@@ -29,7 +30,7 @@ namespace UnityEngine.UI
 		public Sprite disabledSprite;
 	}
 
-	public class Selectable : UIBehaviour
+	public class Selectable : UIBehaviour, IMoveHandler
 	{
 		public enum Transition { None, ColorTint, SpriteSwap, Animation }
 
@@ -53,14 +54,60 @@ namespace UnityEngine.UI
 
 		protected bool Usable { get { return interactable && enabled && gameObject.activeInHierarchy; } }
 
+		public bool IsInteractable()
+		{
+			return interactable;
+		}
+
 		public virtual void Select()
 		{
 			if (EventSystem.current != null)
 				EventSystem.current.SetSelectedGameObject(gameObject);
 		}
+
+		// Explicit navigation gives its targets. Any other mode is found by position: the stand-in has no pointer,
+		// so the mode None the game gives its menu buttons in mouse mode does not shut out the keyboard here.
+		public Selectable FindSelectableOnLeft() => navigation.mode == Navigation.Mode.Explicit ? navigation.selectOnLeft : FindSelectable(Vector3.left);
+		public Selectable FindSelectableOnRight() => navigation.mode == Navigation.Mode.Explicit ? navigation.selectOnRight : FindSelectable(Vector3.right);
+		public Selectable FindSelectableOnUp() => navigation.mode == Navigation.Mode.Explicit ? navigation.selectOnUp : FindSelectable(Vector3.up);
+		public Selectable FindSelectableOnDown() => navigation.mode == Navigation.Mode.Explicit ? navigation.selectOnDown : FindSelectable(Vector3.down);
+
+		// The usable Selectable that lies most nearly and most closely that way. Selectables of one root at this
+		// one's own position count as stacked top to bottom in hierarchy order (as a vertical layout places them).
+		public Selectable FindSelectable(Vector3 dir)
+		{
+			if (dir.y != 0f)
+			{
+				var stacked = transform.root.GetComponentsInChildren<Selectable>();
+				for (int i = Array.IndexOf(stacked, this) + (dir.y < 0f ? 1 : -1); i >= 0 && i < stacked.Length; i += dir.y < 0f ? 1 : -1)
+					if (stacked[i].Usable && stacked[i].transform.position == transform.position)
+						return stacked[i];
+			}
+			Selectable best = null;
+			float bestScore = 0f;
+			foreach (var other in FindObjectsOfType<Selectable>())
+			{
+				var offset = other.transform.position - transform.position;
+				float score = offset.sqrMagnitude > 0f ? Vector3.Dot(dir, offset) / offset.sqrMagnitude : 0f;
+				if (other.Usable && score > bestScore)
+				{
+					best = other;
+					bestScore = score;
+				}
+			}
+			return best;
+		}
+
+		public virtual void OnMove(AxisEventData eventData)
+		{
+			var target = eventData.moveDir == MoveDirection.Left ? FindSelectableOnLeft() : eventData.moveDir == MoveDirection.Right ? FindSelectableOnRight()
+				: eventData.moveDir == MoveDirection.Up ? FindSelectableOnUp() : eventData.moveDir == MoveDirection.Down ? FindSelectableOnDown() : null;
+			if (target != null && target.Usable)
+				target.Select();
+		}
 	}
 
-	public class Button : Selectable, IPointerClickHandler
+	public class Button : Selectable, IPointerClickHandler, ISubmitHandler
 	{
 		[Serializable]
 		public class ButtonClickedEvent : UnityEvent
@@ -78,6 +125,12 @@ namespace UnityEngine.UI
 		public virtual void OnPointerClick(PointerEventData eventData)
 		{
 			if (eventData.button == PointerEventData.InputButton.Left && Usable)
+				m_OnClick.Invoke();
+		}
+
+		public virtual void OnSubmit(BaseEventData eventData)
+		{
+			if (Usable)
 				m_OnClick.Invoke();
 		}
 	}
@@ -112,7 +165,7 @@ namespace UnityEngine.UI
 		}
 	}
 
-	public class Toggle : Selectable, IPointerClickHandler
+	public class Toggle : Selectable, IPointerClickHandler, ISubmitHandler
 	{
 		[Serializable]
 		public class ToggleEvent : UnityEvent<bool>
@@ -178,6 +231,12 @@ namespace UnityEngine.UI
 			if (eventData.button != PointerEventData.InputButton.Left || !Usable)
 				return;
 			isOn = !isOn;
+		}
+
+		public virtual void OnSubmit(BaseEventData eventData)
+		{
+			if (Usable)
+				isOn = !isOn;
 		}
 	}
 

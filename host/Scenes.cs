@@ -161,7 +161,7 @@ static class Scenes
 		Path(inGameUI, "MinimapPanel", "MiniMap");
 		// The intro panel waits hidden until the game shows it (MetaGame.LoadLevelAdditive).
 		Path(inGameUI, "IngameIntroPanel", "IngameIntroUI").SetActive(false);
-		foreach (string name in new[] { "ResultsMenuUI", "InfoPanelUI", "CommandPanelPS4UI", "PiePanelUI", "ObjectiveUI", "TutorialSystemUI", "MinimapHelpRequestUI", "ControlGroupUI", "SelectionBox", "SelectionCircle", "UIColorPalettes", "EventSystemUI", "InGameChatUI" })
+		foreach (string name in new[] { "ResultsMenuUI", "InfoPanelUI", "CommandPanelPS4UI", "PiePanelUI", "DPadPanelPS4UI", "ObjectiveUI", "TutorialSystemUI", "MinimapHelpRequestUI", "ControlGroupUI", "SelectionBox", "SelectionCircle", "UIColorPalettes", "EventSystemUI", "InGameChatUI" })
 		{
 			Path(inGameUI, name, name);
 		}

@@ -26,6 +26,8 @@ public class BriefingUI : MonoBehaviourSingleton<BriefingUI>
 			description.text = MonoBehaviourSingleton<Localization>.instance.GetLocalizedText(mission + "_Desc");
 		}
 		UpdateControllerState();
+		// The mission scene loads behind the briefing and switches in once the game is started.
+		MetaGameSingleton<MetaGame>.instance.StartCoroutine("LoadLevel", mission);
 	}
 
 	/// <summary>

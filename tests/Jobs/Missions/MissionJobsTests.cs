@@ -59,6 +59,18 @@ public class MissionJobsTests : IDisposable
 	}
 
 	[Fact]
+	public void StartingFromTheBriefingSwitchesInTheMissionScene()
+	{
+		MetaGame.instance.currentMission = Missions.GE04;
+		MainMenuUI.instance.Play();
+		Assert.True(RunUntil(() => BriefingUI.instance != null && MetaGame.instance.loadProgress >= 0.9f));
+		Assert.Null(Mission.instance);
+		BriefingUI.instance.StartGame();
+		Assert.True(RunUntil(() => Mission.instance is GE04));
+		Assert.Equal("GE04", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+	}
+
+	[Fact]
 	public void WinningAMissionRecordsItsStarAndWhoWonIt()
 	{
 		PlayTestMap(Missions.GE02);

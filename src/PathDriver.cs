@@ -1563,35 +1563,7 @@ public partial class PathDriver : DriverBase
 		/// </summary>
 		internal int IntersectWith(Segment segment, out Vec2 i1, out Vec2 i2)
 		{
-			i1 = Vec2.zero;
-			i2 = Vec2.zero;
-			Vec2 d = segment.p2 - segment.p1;
-			Vec2 f = segment.p1 - c;
-			float a = Vec2.Dot(d, d);
-			float b = 2f * Vec2.Dot(f, d);
-			float discriminant = b * b - 4f * a * (Vec2.Dot(f, f) - r * r);
-			if (a == 0f || discriminant < 0f)
-			{
-				return 0;
-			}
-			float root = Mathf.Sqrt(discriminant);
-			float t1 = (-b - root) / (2f * a);
-			float t2 = (-b + root) / (2f * a);
-			int count = 0;
-			if (t1 >= 0f && t1 <= 1f)
-			{
-				i1 = segment.p1 + d * t1;
-				count++;
-			}
-			if (t2 >= 0f && t2 <= 1f && (count == 0 || t2 != t1))
-			{
-				if (count == 0)
-					i1 = segment.p1 + d * t2;
-				else
-					i2 = segment.p1 + d * t2;
-				count++;
-			}
-			return count;
+			return new Kite.Circle(c, r).IntersectWith(new Kite.Segment(segment.p1, segment.p2), out i1, out i2);
 		}
 	}
 	#endregion

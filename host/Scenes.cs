@@ -64,6 +64,7 @@ static class Scenes
 			"MultiPanel/{Player1,Player2,Player3,Player4,Player5,Player6,Player7,Player8}:Image",
 			"MultiPanel/{Player1,Player2,Player3,Player4,Player5,Player6,Player7,Player8}/{Image:Image,Text:Text}",
 		},
+		["InGameMenuUI"] = new[] { "BackgroundShadow", "BackButton:Image,Button,MenuButton" },
 		["MultiplayerUI"] = new[]
 		{
 			":Animator", "{StartGameButton,ReadyButton,NotReadyButton,CreateServerButton,CreateButton,Back}:Image,Button,MenuButton",
@@ -157,14 +158,26 @@ static class Scenes
 		Set(Path(commonUI, "SettingsUI"), "SettingsUI", "settingsPanel.panel", Path(commonUI, "SettingsUI"));
 		Set(Path(commonUI, "MessageBoxUI"), "MessageBoxUI", "panel.panel", Path(commonUI, "MessageBoxUI"));
 		GameObject inGameUI = Root("InGameUI", "RectTransform", "Canvas", "InGameUI");
-		MenuButtons(Path(Path(inGameUI, "GameMenuPanel", "InGameMenuUI"), "Menu"), 6);
-		Path(inGameUI, "MinimapPanel", "MiniMap");
-		// The intro panel waits hidden until the game shows it (MetaGame.LoadLevelAdditive).
-		Path(inGameUI, "IngameIntroPanel", "IngameIntroUI").SetActive(false);
+		// The in-game menu is its own panel (CommonUI sends ClientUpdate to it), hidden until the game opens it.
+		GameObject gameMenu = Path(inGameUI, "GameMenuPanel", "InGameMenuUI");
+		MenuButtons(Path(gameMenu, "Menu"), 6);
+		Set(gameMenu, "InGameMenuUI", "panel", gameMenu);
+		Path(gameMenu, "BackButton").GetComponent<Button>().onClick.AddListener(gameMenu.GetComponent<InGameMenuUI>().Back);
+		gameMenu.SetActive(false);
+		// Its first entry is what the event system selects while nothing else is (the keys then move from it).
+		metaGame.GetComponentInChildren<UnityEngine.EventSystems.EventSystem>().firstSelectedGameObject = Path(gameMenu, "Menu/Button0");
+		// The minimap stands in the screen's lower right corner (a cursor over it steers the minimap, not the game).
+		Path(inGameUI, "MinimapPanel", "MiniMap").transform.localPosition = new Vector3(Screen.width - 100, 100, 0);
+		// The intro panel (with its background image) waits hidden until the game shows it (MetaGame.LoadLevelAdditive).
+		Path(inGameUI, "IngameIntroPanel", "IngameIntroUI", "Image").SetActive(false);
+		// The multiplayer timer's text stands in the panel that the game shows and hides with the timer.
+		Set(inGameUI, "InGameUI", "multiplayerGameState", Path(inGameUI, "MultiplayerGameStatePanel/MultiplayerGameState", "Text").GetComponent<Text>());
 		foreach (string name in new[] { "ResultsMenuUI", "InfoPanelUI", "CommandPanelPS4UI", "PiePanelUI", "DPadPanelPS4UI", "ObjectiveUI", "TutorialSystemUI", "MinimapHelpRequestUI", "ControlGroupUI", "SelectionBox", "SelectionCircle", "UIColorPalettes", "EventSystemUI", "InGameChatUI" })
 		{
 			Path(inGameUI, name, name);
 		}
+		// The pie panel waits hidden until the controller's shoulder button opens it.
+		Path(inGameUI, "PiePanelUI/Panel").SetActive(false);
 		// The drag box waits switched off until GameInput starts a selection drag.
 		((Behaviour)inGameUI.transform.Find("SelectionBox").GetComponent("SelectionBox")).enabled = false;
 		// Blank cursor art, one 32-pixel image per cursor state, for the mouse and the pad.

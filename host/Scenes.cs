@@ -64,6 +64,8 @@ static class Scenes
 			"MultiPanel/{Player1,Player2,Player3,Player4,Player5,Player6,Player7,Player8}:Image",
 			"MultiPanel/{Player1,Player2,Player3,Player4,Player5,Player6,Player7,Player8}/{Image:Image,Text:Text}",
 		},
+		// The save and load page: the new-save entry over the list of saved games, the accept and back buttons, and the list's entry.
+		["LoadSaveUI2"] = new[] { "NewSaveButton:Image,Button", "List", "{AcceptButton,BackButton}:Image,Button", "Prefabs/ItemPrefab:Image,Button", "Prefabs/ItemPrefab/Text:Text" },
 		["InGameMenuUI"] = new[] { "BackgroundShadow", "BackButton:Image,Button,MenuButton" },
 		["MultiplayerUI"] = new[]
 		{
@@ -157,6 +159,15 @@ static class Scenes
 		// The panels that CommonUI sends ClientUpdate to are the objects of the components that have it.
 		Set(Path(commonUI, "SettingsUI"), "SettingsUI", "settingsPanel.panel", Path(commonUI, "SettingsUI"));
 		Set(Path(commonUI, "MessageBoxUI"), "MessageBoxUI", "panel.panel", Path(commonUI, "MessageBoxUI"));
+		// The save and load page is such a panel too (awake from the start: the game calls it before it is shown); its buttons call
+		// the page as the prefab wires them.
+		GameObject loadSave = Path(commonUI, "LoadSaveUI2");
+		LoadSaveUI2 page = loadSave.GetComponent<LoadSaveUI2>();
+		Set(loadSave, "LoadSaveUI2", "panel", loadSave);
+		foreach ((string button, UnityAction action) in new (string, UnityAction)[] { ("NewSaveButton", page.SaveNew), ("AcceptButton", page.Accept), ("BackButton", page.Back) })
+		{
+			Path(loadSave, button).GetComponent<Button>().onClick.AddListener(action);
+		}
 		GameObject inGameUI = Root("InGameUI", "RectTransform", "Canvas", "InGameUI");
 		// The in-game menu is its own panel (CommonUI sends ClientUpdate to it), hidden until the game opens it.
 		GameObject gameMenu = Path(inGameUI, "GameMenuPanel", "InGameMenuUI");

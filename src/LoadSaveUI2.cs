@@ -67,6 +67,12 @@ public class LoadSaveUI2 : MonoBehaviourSingleton<LoadSaveUI2>
 			items.Add(item);
 		}
 		selected = savedGames.Count > 0 ? 0 : -1;
+		// The page opens on its new-save entry when saving, else on the chosen game.
+		GameObject first = mode == Mode.Save ? newSaveButton : selected >= 0 ? items[selected] : null;
+		if (first)
+		{
+			MetaGameSingleton<CommonUI>.instance.eventSystem.SetSelectedGameObject(first);
+		}
 	}
 
 	public void Select(int index)

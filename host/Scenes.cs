@@ -50,7 +50,7 @@ static class Scenes
 			"Prefabs/ListBoxPrefab:LoadListItem,Toggle", "Prefabs/ListBoxPrefab/{Text:Text,Selected}",
 		},
 		["SelectDLC"] = new[] { ":Animator", "Panel/{BuyButton,BuyButtonController}/Text:Text" },
-		["MessageBoxUI"] = new[] { ":Animator" },
+		["MessageBoxUI"] = new[] { ":Animator", "Panel/{BackButton,AcceptButton,BackControllerButton,AcceptControllerButton}/Text:Text" },
 		["InGameUI"] = new[]
 		{
 			"MessagePanel/Text:Text",
@@ -159,6 +159,12 @@ static class Scenes
 		// The panels that CommonUI sends ClientUpdate to are the objects of the components that have it.
 		Set(Path(commonUI, "SettingsUI"), "SettingsUI", "settingsPanel.panel", Path(commonUI, "SettingsUI"));
 		Set(Path(commonUI, "MessageBoxUI"), "MessageBoxUI", "panel.panel", Path(commonUI, "MessageBoxUI"));
+		// The message box's buttons answer it (MessageBoxUI.Accept and Back), as the prefab wires them.
+		MessageBoxUI box = Path(commonUI, "MessageBoxUI").GetComponent<MessageBoxUI>();
+		foreach (string button in new[] { "BackButton", "AcceptButton", "BackControllerButton", "AcceptControllerButton" })
+		{
+			Path(commonUI, "MessageBoxUI/Panel/" + button, "Image", "Button").GetComponent<Button>().onClick.AddListener(button.StartsWith("Accept") ? box.Accept : box.Back);
+		}
 		// The save and load page is such a panel too (awake from the start: the game calls it before it is shown); its buttons call
 		// the page as the prefab wires them.
 		GameObject loadSave = Path(commonUI, "LoadSaveUI2");

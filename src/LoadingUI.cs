@@ -26,7 +26,14 @@ public class LoadingUI : MonoBehaviourSingleton<LoadingUI>
 
 	void Start()
 	{
-		string mission = MetaGameSingleton<MetaGame>.instance.currentMission.ToString();
+		MetaGame metaGame = MetaGameSingleton<MetaGame>.instance;
+		// On the way back from a level the loading screen leads on to the menu: the campaign's after a
+		// campaign mission (the main menu reopens it), else the main menu.
+		if (metaGame.gameState == MetaGame.GameState.BackToMainMenu)
+		{
+			metaGame.SetState(MetaGame.GetMissionCampaign(metaGame.currentMission) != null ? MetaGame.GameState.CampaignMenu : MetaGame.GameState.MainMenu);
+		}
+		string mission = metaGame.currentMission.ToString();
 		if (missionTitle)
 		{
 			missionTitle.text = MonoBehaviourSingleton<Localization>.instance.GetLocalizedText(mission + "_Title");

@@ -36,6 +36,7 @@ public class BriefingUI : MonoBehaviourSingleton<BriefingUI>
 	public void StartGame()
 	{
 		gameStarted = true;
+		MetaGameSingleton<InGameUI>.instance.FinishBriefing();
 	}
 
 	/// <summary>

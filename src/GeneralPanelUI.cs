@@ -90,17 +90,6 @@ public class GeneralPanelUI : MonoBehaviourSingleton<GeneralPanelUI>
 	}
 
 	/// <summary>
-	/// Starts the chosen mission with the chosen commander; the start button calls this.
-	/// </summary>
-	public void StartMission()
-	{
-		MetaGameSingleton<PlayerProfile>.instance.Save();
-		panel.SetActive(false);
-		MetaGameSingleton<CommonUI>.instance.currentPanel = null;
-		MetaGameSingleton<MetaGame>.instance.LoadMission(MetaGameSingleton<MetaGame>.instance.currentMission);
-	}
-
-	/// <summary>
 	/// Back to the campaign map; the back button calls this.
 	/// </summary>
 	public void Back()

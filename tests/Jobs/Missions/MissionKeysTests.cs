@@ -1,0 +1,90 @@
+using System;
+using System.IO;
+using System.Threading;
+using UnityEngine;
+using Xunit;
+
+// A mission by keys, as the start program feeds them: the test map from the start, its in-game menu,
+// a save from the save page, quitting to the main menu and loading the save back.
+public class MissionKeysTests : IDisposable
+{
+	public MissionKeysTests()
+	{
+		Environment.SetEnvironmentVariable("GAME_DATA_PATH", Path.Combine(Path.GetTempPath(), "missionkeys-" + Guid.NewGuid().ToString("N")));
+		EngineLoop.Reset();
+		EngineLoop.sceneBuilder = Scenes.Build;
+		Scenes.startSceneName = "DinoTest";
+		EngineLoop.LoadFirstScene("MetaGame");
+		Scenes.startSceneName = "";
+	}
+
+	public void Dispose() { EngineLoop.Reset(); }
+
+	// Frames paced to the wall clock until done (the server steps by the clock), at most 2000.
+	static void RunUntil(Func<bool> done)
+	{
+		for (int frame = 0; !done(); frame++)
+		{
+			Assert.True(frame < 2000);
+			EngineLoop.Frame();
+			Thread.Sleep(5);
+		}
+	}
+
+	static void Press(KeyCode key, int times = 1)
+	{
+		for (int i = 0; i < times; i++)
+		{
+			EngineLoop.SetKey(key, true);
+			EngineLoop.Frame();
+			EngineLoop.SetKey(key, false);
+			EngineLoop.Frame();
+		}
+	}
+
+	static bool Playing() => LoadingUI.instance == null && GameLogic.instance != null && GameLogic.instance.initializedSucceeded;
+
+	// Through the loading screen (Space, where it waits for it) into the map's play.
+	static void PlayOn()
+	{
+		RunUntil(() => Playing() || LoadingUI.instance != null && MetaGame.instance.loadProgress >= 1f && !LoadingUI.instance.loadSavedGame);
+		Press(KeyCode.Space);
+		RunUntil(() => Playing() && !MetaGame.instance.IsLoadingAdditive);
+	}
+
+	static MetaGame.GameState State => MetaGame.instance.gameState;
+
+	[Fact]
+	public void TheTestMapIsSavedQuitAndLoadedBackByKeys()
+	{
+		PlayOn();
+		Press(KeyCode.Escape);
+		Assert.Equal(MetaGame.GameState.InGameMenu, State);
+		Press(KeyCode.DownArrow, 2);
+		Press(KeyCode.Return);
+		Press(KeyCode.Return);
+		Assert.Single(SaveGameSerializer.GetSavedGameInfos());
+		Press(KeyCode.Escape);
+		Assert.Equal(MetaGame.GameState.GamePlay, State);
+		Press(KeyCode.Space);
+		Assert.True(MetaGame.instance.isPaused);
+		Press(KeyCode.Space);
+
+		// Quit: the in-game menu's last entry, then the message box's Yes (pressed as a pointer would).
+		Press(KeyCode.Escape);
+		Press(KeyCode.DownArrow, 6);
+		Press(KeyCode.Return);
+		MessageBoxUI.instance.panel.acceptButton.onClick.Invoke();
+		RunUntil(() => MainMenuUI.instance != null && MainMenuUI.instance.isActiveAndEnabled);
+		Assert.Equal(MetaGame.GameState.MainMenu, State);
+
+		// The main menu's load button opens the load page on the save; down to Accept.
+		RunUntil(() => { MainMenuUI.instance.OpenLoadMenu(); return LoadSaveUI2.instance.isActive; });
+		Assert.Same(LoadSaveUI2.instance.list, MetaGameSingleton<CommonUI>.instance.eventSystem.currentSelectedGameObject.transform.parent);
+		Press(KeyCode.DownArrow);
+		Press(KeyCode.Return);
+		PlayOn();
+		Assert.Equal("DinoTest", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+		Assert.Equal(MetaGame.GameState.GamePlay, State);
+	}
+}

@@ -117,12 +117,11 @@ public class LoadSaveUI2 : MonoBehaviourSingleton<LoadSaveUI2>
 	public void Back()
 	{
 		Close();
-		if (MonoBehaviourSingleton<InGameMenuUI>.instance && MonoBehaviourSingleton<GameLogic>.instance)
-		{
-			MonoBehaviourSingleton<InGameMenuUI>.instance.SetActive(true);
-		}
 	}
 
+	/// <summary>
+	/// In a game the in-game menu takes over again (and closes itself once a load leaves it).
+	/// </summary>
 	void Close()
 	{
 		isActive = false;
@@ -130,6 +129,10 @@ public class LoadSaveUI2 : MonoBehaviourSingleton<LoadSaveUI2>
 		if (MetaGameSingleton<CommonUI>.instance.currentPanel == panel)
 		{
 			MetaGameSingleton<CommonUI>.instance.currentPanel = null;
+		}
+		if (MonoBehaviourSingleton<InGameMenuUI>.instance && MonoBehaviourSingleton<GameLogic>.instance)
+		{
+			MonoBehaviourSingleton<InGameMenuUI>.instance.SetActive(true);
 		}
 	}
 }

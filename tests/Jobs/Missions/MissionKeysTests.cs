@@ -86,5 +86,7 @@ public class MissionKeysTests : IDisposable
 		PlayOn();
 		Assert.Equal("DinoTest", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
 		Assert.Equal(MetaGame.GameState.GamePlay, State);
+		Press(KeyCode.Escape);
+		Assert.Equal(MetaGame.GameState.InGameMenu, State);
 	}
 }

@@ -523,6 +523,8 @@ public class MetaGame : MetaGameSingleton<MetaGame>
 			yield return 0;
 		}
 
+		// As after an additive load, the in-game UI starts afresh on the level that switches in.
+		MetaGameSingleton<InGameUI>.instance.initialized = false;
 		async.allowSceneActivation = true;
 
 		while (async.isDone == false)

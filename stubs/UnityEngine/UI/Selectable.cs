@@ -2,7 +2,9 @@
 // Dropdown, InputField, Scrollbar, Slider) as state and events: a Button's onClick calls its listeners, a
 // Toggle's isOn, a Dropdown's value, an InputField's text and a Scrollbar's or Slider's value raise their
 // onValueChanged. A move event selects the Selectable its navigation gives (explicit targets, else the
-// nearest usable one that way by position); a submit clicks a Button and flips a Toggle.
+// nearest usable one that way by position); a submit clicks a Button and flips a Toggle. Enter with nothing
+// selected clicks the Button shown last (the stand-in has no pointer; a dialog that clears the selection shows
+// its confirm button last).
 using System;
 using System.Collections.Generic;
 using UnityEngine.Events;
@@ -115,6 +117,16 @@ namespace UnityEngine.UI
 		}
 
 		[SerializeField] ButtonClickedEvent m_OnClick = new ButtonClickedEvent();
+
+		// The button shown last (what a dialog shows last is its confirm button): the input module presses it
+		// when Enter meets no selection, as a pointer would click it.
+		internal static Button lastShown;
+
+		protected override void OnEnable()
+		{
+			base.OnEnable();
+			lastShown = this;
+		}
 
 		public ButtonClickedEvent onClick
 		{

@@ -70,11 +70,10 @@ public class MissionKeysTests : IDisposable
 		Assert.True(MetaGame.instance.isPaused);
 		Press(KeyCode.Space);
 
-		// Quit: the in-game menu's last entry, then the message box's Yes (pressed as a pointer would).
+		// Quit: the in-game menu's last entry, then the message box's Yes.
 		Press(KeyCode.Escape);
 		Press(KeyCode.DownArrow, 6);
-		Press(KeyCode.Return);
-		MessageBoxUI.instance.panel.acceptButton.onClick.Invoke();
+		Press(KeyCode.Return, 2);
 		RunUntil(() => MainMenuUI.instance != null && MainMenuUI.instance.isActiveAndEnabled);
 		Assert.Equal(MetaGame.GameState.MainMenu, State);
 

@@ -6,6 +6,7 @@
 //   --realtime      pace frames to the wall clock (two processes playing over loopback need it)
 //   --mission NAME  fills MetaGame.startSceneName, the designers' start-scene field: the game then
 //                   loads that scene (a Missions name such as GE01 or MP01) instead of the main menu
+//                   (an add-on's mission the game does not show playable is refused: exit code 1)
 // The game reads its own switches (-2k, -forcewebm) from the same command line.
 using System;
 using System.Collections.Generic;
@@ -68,6 +69,12 @@ static class Program
 			Keyboard.Feed();
 			EngineLoop.Frame();
 			frames++;
+			// A mission scene the scene table refused (an add-on the game does not show playable) ends the run.
+			if (Scenes.refused != null)
+			{
+				Console.WriteLine("host: the mission was refused, the run ends");
+				return 1;
+			}
 			string state = DescribeState();
 			if (state != shownState)
 			{

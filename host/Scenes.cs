@@ -26,6 +26,7 @@ using UnityEngine.UI;
 static class Scenes
 {
 	internal static string startSceneName = "";
+	internal static string refused;
 	internal static readonly Assembly game = Assembly.Load("Game");
 	static readonly Assembly stubs = typeof(GameObject).Assembly;
 	static readonly string[] namespaces = { "", "UnityEngine.", "UnityEngine.UI.", "UnityEngine.EventSystems.", "UnityEngine.Video.", "Steamworks.", "Code.MainMenu." };
@@ -302,6 +303,25 @@ static class Scenes
 
 	static bool Mission(string scene)
 	{
+		// An add-on's mission is built only when the game's own check, as its menus ask it, shows the
+		// add-on playable (its bundle installed; the stand-in engine loads none).
+		CampaignPack pack = CampaignPack.BaseGame;
+		if (Enum.TryParse(scene, out Missions asked) && !GameParams.missionAvailability.TryGetValue(asked, out pack))
+		{
+			pack = MetaGame.GetMissionCampaignPack(asked);
+		}
+		PlayerProfile profile = MetaGameSingleton<PlayerProfile>.instance;
+		if (pack > CampaignPack.BaseGame && pack < CampaignPack.COUNT)
+		{
+			profile?.UpdateAddonAvailability();
+			PlayerProfile.AddonVisibilityState state = profile ? profile.GetAddonState((int)pack) : PlayerProfile.AddonVisibilityState.Unavailable;
+			if (state != PlayerProfile.AddonVisibilityState.Playable)
+			{
+				refused = scene + " is a mission of " + pack + ", which the game's add-on check shows as " + state + ", not playable: its scene is not built";
+				Debug.LogError("host: " + refused);
+				return false;
+			}
+		}
 		Type missions = TypeOf("Missions");
 		Type mission = TypeOf("Mission");
 		Type own = TypeOf(scene);

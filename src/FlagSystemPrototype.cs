@@ -1,12 +1,8 @@
 using UnityEngine;
 
 /// <summary>
-/// The flag that captureable units and supply depots fly: its model and the colours it takes
-/// for its owner.
+/// The flag setup that a unit prototype names (flags); no code reads what it holds.
 /// </summary>
 public class FlagSystemPrototype : ScriptableObject
 {
-	public GameObject flagPrefab;
-
-	public Color neutralColor = Color.white;
 }

@@ -100,15 +100,4 @@ public class InfoPanelUI : MonoBehaviourSingleton<InfoPanelUI>
 			}
 		}
 	}
-
-	/// <summary>
-	/// A tab calls this with its subtype index.
-	/// </summary>
-	public void SelectSubGroup(int index)
-	{
-		if (IsSubtypeSelected(index))
-		{
-			selectedSubTypeIndex = index;
-		}
-	}
 }

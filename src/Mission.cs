@@ -230,18 +230,6 @@ public class Mission : MonoBehaviourSingleton<Mission>
 		ForEachObjective(o => o.OnUnitLeftLocation(locationName, unit));
 	}
 
-	internal void UnitEnteredBuilding(ServerUnit building, ServerUnit unit)
-	{
-		OnUnitEnteredBuilding(building, unit);
-		ForEachObjective(o => o.OnUnitEnteredBuilding(building, unit));
-	}
-
-	internal void UnitAbandoned(ServerUnit unit)
-	{
-		OnUnitAbandoned(unit);
-		ForEachObjective(o => o.OnUnitAbandoned(unit));
-	}
-
 	internal void UnitGotInCombat(ServerUnit unit)
 	{
 		OnUnitGotInCombat(unit);
@@ -329,8 +317,6 @@ public class Mission : MonoBehaviourSingleton<Mission>
 	internal virtual void OnUnitEnteredLocation(string locationName, ServerUnit unit) { }
 
 	internal virtual void OnUnitLeftLocation(string locationName, ServerUnit unit) { }
-
-	internal virtual void OnUnitEnteredBuilding(ServerUnit building, ServerUnit unit) { }
 
 	internal virtual void OnAirCalled(ServerUnit airplane) { }
 

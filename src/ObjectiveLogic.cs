@@ -30,8 +30,6 @@ public class ObjectiveLogic
 
 	public virtual void OnUnitDied(ServerUnit unit) { }
 
-	public virtual void OnUnitAbandoned(ServerUnit unit) { }
-
 	public virtual void OnUnitGotInCombat(ServerUnit unit) { }
 
 	public virtual void OnUnitGroupWipedOut(UnitGroup unitGroup) { }

@@ -24,6 +24,8 @@ public class Player : MonoBehaviour
 		Easy = 0,
 		Normal,
 		Hard,
+		// The gentlest skirmish AI, which neither opens hatches nor calls for help.
+		BeginnerAI,
 	}
 
 

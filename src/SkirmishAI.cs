@@ -138,12 +138,12 @@ public abstract class SkirmishAI
 	/// <summary>
 	/// The strength set for the team's first computer player; Normal without one.
 	/// </summary>
-	public AIStrength AIStrength
+	public Player.AIStrength AIStrength
 	{
 		get
 		{
 			Player first = AIPlayers.FirstOrDefault();
-			return first == null ? AIStrength.Normal : (AIStrength)(int)first.aiStrength;
+			return first == null ? Player.AIStrength.Normal : first.aiStrength;
 		}
 	}
 

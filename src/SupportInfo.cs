@@ -1,12 +1,9 @@
 using System;
 
 /// <summary>
-/// What a support group supplies (repair, ammo, fuel) and to which groups, as the level sets it.
+/// The support setup that a level gives a group (UnitGroup.supportInfo); no code reads what it holds.
 /// </summary>
 [Serializable]
 public class SupportInfo
 {
-	public SupportRequestTypes supportTypes;
-
-	public UnitGroup[] supportedGroups = new UnitGroup[0];
 }

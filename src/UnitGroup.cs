@@ -3,6 +3,7 @@ using System.Linq;
 using Kite;
 using KiteSerializer;
 using UnityEngine;
+using AIStrength = Player.AIStrength;
 
 public partial class UnitGroup : MonoBehaviour
 {

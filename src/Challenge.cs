@@ -1,13 +1,9 @@
 /// <summary>
 /// The challenge values under the names that the mission start and the menus use; Story is the
-/// campaign played without a challenge. MetaGame.Challenge gives the same names.
+/// campaign played without a challenge.
 /// </summary>
-public class Challenge
+public static class Challenge
 {
 	internal const ChallengeType None = ChallengeType.None;
 	internal const ChallengeType Story = ChallengeType.None;
-
-	protected Challenge()
-	{
-	}
 }

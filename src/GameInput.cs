@@ -2942,7 +2942,7 @@ public class GameInput : MonoBehaviourSingleton<GameInput>
         // Quick save and load are only offered outside challenges and multiplayer.
         if (KeyboardLayoutSchemes.GetKeyDown(KeyboardCommand.QuickSave))
         {
-            if (MetaGameSingleton<MetaGame>.instance.currentChallenge == MetaGame.Challenge.None &&
+            if (MetaGameSingleton<MetaGame>.instance.currentChallenge == Challenge.None &&
                 !Multiplayer.instance.IsMultiplayerGame)
             {
                 MonoBehaviourSingleton<GameLogic>.instance.SaveGame(SaveGameSerializer.GetQuickSaveLoadParam());
@@ -2950,7 +2950,7 @@ public class GameInput : MonoBehaviourSingleton<GameInput>
         }
         else if (KeyboardLayoutSchemes.GetKeyDown(KeyboardCommand.QuickLoad))
         {
-            if (MetaGameSingleton<MetaGame>.instance.currentChallenge == MetaGame.Challenge.None &&
+            if (MetaGameSingleton<MetaGame>.instance.currentChallenge == Challenge.None &&
                 !Multiplayer.instance.IsMultiplayerGame)
             {
                 string quickSavePath = ((SaveGameSerializer.LoadParamFilename)SaveGameSerializer.GetQuickSaveLoadParam()).filename;

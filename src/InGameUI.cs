@@ -384,7 +384,7 @@ public partial class InGameUI : MetaGameSingleton<InGameUI>
                 multiPanel.transform.Find("Player" + (i + 1)).Find("Image").gameObject.GetComponent<Image>().color = Color.white;
                 multiPanel.transform.Find("Player" + (i + 1)).Find("Text").gameObject.GetComponent<Text>().color = Color.white;
 
-                if (Multiplayer.instance.lobbySettings.slots[i].state == Multiplayer.LobbySettings.SlotSetting.State.Human)
+                if (Multiplayer.instance.lobbySettings.slots[i].state == MultiplayerLobby.SlotState.Human)
                 {
                     playerName = Multiplayer.instance.GetPlayerName(i);
                 }

@@ -22,13 +22,6 @@ public class MetaGame : MetaGameSingleton<MetaGame>
 	internal Missions _currentMission;
 	internal ChallengeType currentChallenge;
 
-	/// <summary>
-	/// The challenge values under the names the input code uses.
-	/// </summary>
-	internal class Challenge : global::Challenge
-	{
-	}
-
 	internal bool isServerStartDisabled;
 	internal bool showDiary;
 	internal bool showGeneraMenu;

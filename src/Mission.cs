@@ -1003,11 +1003,11 @@ public class Mission : MonoBehaviourSingleton<Mission>
 
 	internal void ChangeToWeather(int weatherIndex, float transitionTime)
 	{
-		WeatherControl.Instance.ChangeToWeather(weatherIndex, transitionTime);
+		WeatherControl.Instance.ChangeToWeatherSetup(weatherIndex, transitionTime);
 	}
 
 	internal void ChangeToNextWeather(float transitionTime)
 	{
-		WeatherControl.Instance.ChangeToNextWeather(transitionTime);
+		WeatherControl.Instance.ChangeToNextWeatherSetup(transitionTime);
 	}
 }

@@ -1722,18 +1722,4 @@ public class Multiplayer : MonoBehaviour
         return Mathf.Min(count, limit);
     }
 
-    /// <summary>
-    /// The lobby slot states by their older names: Multiplayer.LobbySettings.SlotSetting.State.
-    /// </summary>
-    internal static class LobbySettings
-    {
-        internal static class SlotSetting
-        {
-            internal static class State
-            {
-                internal const MultiplayerLobby.SlotState Human = MultiplayerLobby.SlotState.Human;
-            }
-        }
-    }
-
 }

@@ -150,7 +150,7 @@ public class Platform : MetaGameSingleton<Platform>
 		}
 		else
 		{
-            if (MonoBehaviourSingleton<MultiplayerUI>.instance && MonoBehaviourSingleton<MultiplayerUI>.instance.state != MultiplayerUI.UIState.MainMenu)
+            if (MonoBehaviourSingleton<MultiplayerUI>.instance && MonoBehaviourSingleton<MultiplayerUI>.instance.state != MPUIState.Init)
             {
                 if (Multiplayer.instance)
                 {

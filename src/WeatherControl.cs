@@ -442,16 +442,6 @@ public class WeatherControl : MonoBehaviourSingletonEditMode<WeatherControl>
         }
     }
 
-    internal void ChangeToWeather(int weatherSetupIndex, float changeDuration)
-    {
-        ChangeToWeatherSetup(weatherSetupIndex, changeDuration);
-    }
-
-    internal void ChangeToNextWeather(float changeDuration)
-    {
-        ChangeToNextWeatherSetup(changeDuration);
-    }
-
     public void StopInterpolating()
     {
         state.isInterpolating = false;

@@ -41,14 +41,6 @@ namespace Code.MainMenu {
 			internal bool passwordProtected;
 		}
 
-		/// <summary>
-		/// The menu's states by their older names: MainMenu is the state the menu rests in while
-		/// the main menu shows.
-		/// </summary>
-		internal static class UIState {
-			internal const MPUIState MainMenu = MPUIState.Init;
-		}
-
 		[Serializable]
 		public struct CreateGamePanel {
 			public GameObject 	panel;

@@ -4,7 +4,7 @@ using UnityEngine;
 /// The server model of a soldier: no moving parts; the weapon fires from shoulder height,
 /// lower while the soldier lies down, in the direction the soldier faces.
 /// </summary>
-public class InfantryServerModel : ServerModel
+public class InfantryServerModel : MinimalServerModel
 {
 	private const float standingWeaponHeight = 1.4f;
 
@@ -13,10 +13,7 @@ public class InfantryServerModel : ServerModel
 	internal override ServerModel Clone()
 	{
 		InfantryServerModel clone = new InfantryServerModel();
-		clone.prototype = prototype;
-		clone.unit = unit;
-		clone.serverSkeleton = CloneServerSkeleton();
-		clone.hitProxy = hitProxy;
+		FillClone(clone);
 		return clone;
 	}
 

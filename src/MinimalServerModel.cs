@@ -9,11 +9,16 @@ public class MinimalServerModel : ServerModel
 	internal override ServerModel Clone()
 	{
 		MinimalServerModel clone = new MinimalServerModel();
+		FillClone(clone);
+		return clone;
+	}
+
+	protected void FillClone(MinimalServerModel clone)
+	{
 		clone.prototype = prototype;
 		clone.unit = unit;
 		clone.serverSkeleton = CloneServerSkeleton();
 		clone.hitProxy = hitProxy;
-		return clone;
 	}
 
 	internal override bool GetWeaponTransform(int weaponId, int idx, out Vector3 weaponPosition, out Quaternion weaponRotation)

@@ -5,10 +5,8 @@ using System.Collections.Generic;
 /// target that needs repair (a damaged unit, or a broken bridge or pontoon). The reinforce
 /// manager does the same work with its own engineers, target check and order flag.
 /// </summary>
-public class ServerRepairManager : ServerWeapon
+public class ServerRepairManager : ServerSupplyManager
 {
-	private ServerUnit target = null;
-
 	/// <summary>
 	/// The engineers this unit sent out for this work, the end of their names and their order flags.
 	/// </summary>
@@ -17,6 +15,8 @@ public class ServerRepairManager : ServerWeapon
 	internal virtual string engineerNameSuffix { get { return " engineer"; } }
 
 	internal virtual CommandFlags engineerFlags { get { return CommandFlags.None; } }
+
+	internal override IEnumerable<ServerUnit> sentCrews { get { return ownedEngineers; } }
 
 	/// <summary>
 	/// The engineer that already works on the target for this work, if any.
@@ -31,33 +31,8 @@ public class ServerRepairManager : ServerWeapon
 		return target.NeedRepair(unit.state.player);
 	}
 
-	/// <summary>
-	/// Calls back every engineer this unit sent and clears the processed mark, so the next ready
-	/// tick sends engineers again.
-	/// </summary>
-	internal override void Reset()
+	protected override void UpdateWork()
 	{
-		for (int i = 0, m = ownedEngineers.Count; i < m; i++)
-		{
-			ServerSupplyManager.ResetEngineer(unit, ownedEngineers[i]);
-		}
-		gunner.CurrentCommand.supplyProcessed = false;
-		target = null;
-	}
-
-	private void Stop()
-	{
-		Reset();
-		gunner.CompleteCommand();
-	}
-
-	internal override void ServerUpdate()
-	{
-		if (!unit.IsAlive() || !IsOperational() || !gunner.CurrentCommand.IsValid())
-		{
-			Reset();
-			return;
-		}
 		if (!IsReadyToShoot())
 		{
 			// A unit that can neither work nor move while it has a target drops the order.
@@ -72,15 +47,8 @@ public class ServerRepairManager : ServerWeapon
 			}
 			return;
 		}
-		if (unit.state.currentDriverState.velocity.magnitude != 0 || unit.state.currentDriverState.turningSpeed != 0)
+		if (!TakeTarget())
 		{
-			Reset();
-			return;
-		}
-		target = gunner.CurrentCommand.TargetUnit;
-		if (target == null)
-		{
-			Stop();
 			return;
 		}
 		// A target that another unit's engineer already works on is left to it.
@@ -95,7 +63,7 @@ public class ServerRepairManager : ServerWeapon
 		}
 		if (NeedsWork(target))
 		{
-			ServerSupplyManager.IssueEngineer(unit, gunner, target, UnitCommandType.ExecuteRepair, unit.prototype.engineerCrewType, engineerNameSuffix, ownedEngineers, engineerFlags);
+			IssueEngineer(unit, gunner, target, UnitCommandType.ExecuteRepair, unit.prototype.engineerCrewType, engineerNameSuffix, ownedEngineers, engineerFlags);
 		}
 		else
 		{

@@ -1,32 +1,34 @@
 using Kite;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 /// <summary>
 /// A supply vehicle's transfer of its stock to another supply vehicle: like the ammo and fuel
 /// managers it keeps no stock in the weapon, but sends out loader crews, here with the Transfer
 /// flag, so the loaders hand over the supply unit's own stock. It also holds the loader handling
-/// that the ammo and fuel managers share.
+/// that the ammo and fuel managers share, and the order handling of the repair managers.
 /// </summary>
 public class ServerSupplyManager : ServerWeapon
 {
-	private ServerUnit target;
+	protected ServerUnit target;
+
+	/// <summary>
+	/// The crews this unit sent out for this work, which Reset calls back.
+	/// </summary>
+	internal virtual IEnumerable<ServerUnit> sentCrews { get { return unit.ownedAmmoLoaderUnits.Concat(unit.ownedFuelLoaderUnits); } }
 
 	internal override void Reset()
 	{
-		foreach (ServerUnit loader in unit.ownedAmmoLoaderUnits)
+		foreach (ServerUnit crew in sentCrews)
 		{
-			ResetEngineer(unit, loader);
-		}
-		foreach (ServerUnit loader in unit.ownedFuelLoaderUnits)
-		{
-			ResetEngineer(unit, loader);
+			ResetEngineer(unit, crew);
 		}
 		gunner.CurrentCommand.supplyProcessed = false;
 		target = null;
 	}
 
-	private void Stop()
+	protected void Stop()
 	{
 		Reset();
 		gunner.CompleteCommand();
@@ -39,16 +41,21 @@ public class ServerSupplyManager : ServerWeapon
 			Reset();
 			return;
 		}
-		// Loaders leave only while the supply vehicle stands still.
-		if (!IsReadyToShoot() || unit.state.currentDriverState.velocity.magnitude != 0 || unit.state.currentDriverState.turningSpeed != 0)
+		UpdateWork();
+	}
+
+	/// <summary>
+	/// The work while the unit and its order are valid.
+	/// </summary>
+	protected virtual void UpdateWork()
+	{
+		if (!IsReadyToShoot())
 		{
 			Reset();
 			return;
 		}
-		target = gunner.CurrentCommand.TargetUnit;
-		if (target == null)
+		if (!TakeTarget())
 		{
-			Stop();
 			return;
 		}
 		ServerUnit.SupplyNeed need = target.GetSupplyTransferNeed();
@@ -65,6 +72,26 @@ public class ServerSupplyManager : ServerWeapon
 		{
 			IssueEngineer(unit, gunner, target, UnitCommandType.ExecuteFuelResupply, unit.prototype.fuelLoaderCrewType, " fuel loader", unit.ownedFuelLoaderUnits, CommandFlags.Transfer);
 		}
+	}
+
+	/// <summary>
+	/// Crews leave only while the unit stands still: takes the order's target, or resets (while
+	/// moving) or ends the order (without a target) and answers false.
+	/// </summary>
+	protected bool TakeTarget()
+	{
+		if (unit.state.currentDriverState.velocity.magnitude != 0 || unit.state.currentDriverState.turningSpeed != 0)
+		{
+			Reset();
+			return false;
+		}
+		target = gunner.CurrentCommand.TargetUnit;
+		if (target == null)
+		{
+			Stop();
+			return false;
+		}
+		return true;
 	}
 
 	/// <summary>

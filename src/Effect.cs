@@ -21,12 +21,10 @@ public class Effect : MonoBehaviour
 	bool paused = false;
 	internal bool on = false;
 	internal bool autoDestroy = false;
-	// Options of the unit feedback effects: stop and detach when the parent goes away, be removed
-	// once detached, and stop when the camera is far away (also on screen if destroyIfIsOnScreen).
+	// Options of the unit feedback effects: stop and detach when the parent goes away, and be
+	// removed once detached.
 	internal bool detachOnParentDestroy;
 	internal bool destroyOnDetach;
-	internal bool destroyWhenCameraIsFarAway;
-	internal bool destroyIfIsOnScreen = true;
 	internal bool environment;
 	private Profiler.Section profileRestartEffect = new Profiler.Section("Effect.RestartEffect", Profiler.Frame.Client);
 	private static Profiler.Section profileEffectInit = new Profiler.Section("Effect.Init", Profiler.Frame.Client);

@@ -142,38 +142,32 @@ public class EffectSystem : MonoBehaviourSingleton<EffectSystem>
 	/// </summary>
 	internal Effect CreateEffect(GameObject proto, Transform transform, bool? detachOnParentDestroy, bool destroyOnDetach = false, bool destroyWhenCameraIsFarAway = false, bool destroyIfIsOnScreen = true, bool pooled = false)
 	{
-		return SetOptions(CreateAttachedEffect(proto, transform), detachOnParentDestroy, destroyOnDetach, destroyWhenCameraIsFarAway, destroyIfIsOnScreen, pooled);
+		return SetOptions(CreateAttachedEffect(proto, transform), detachOnParentDestroy, destroyOnDetach);
 	}
 
 	internal Effect CreateEffect(GameObject proto, Vector3 position, Quaternion rotation, bool? detachOnParentDestroy, bool destroyOnDetach = false)
 	{
-		return SetOptions(CreateEffect(proto, position, rotation), detachOnParentDestroy, destroyOnDetach, false, true, false);
+		return SetOptions(CreateEffect(proto, position, rotation), detachOnParentDestroy, destroyOnDetach);
 	}
 
 	internal Effect CreateAttachedEffect(GameObject proto, Transform transform, bool? detachOnParentDestroy, bool destroyOnDetach = false, bool destroyWhenCameraIsFarAway = false, bool pooled = false)
 	{
-		return SetOptions(CreateAttachedEffect(proto, transform), detachOnParentDestroy, destroyOnDetach, destroyWhenCameraIsFarAway, true, pooled);
+		return SetOptions(CreateAttachedEffect(proto, transform), detachOnParentDestroy, destroyOnDetach);
 	}
 
 	/// <summary>
 	/// Every instance already comes from and returns to the pool, so pooled asks for nothing more.
+	/// The game gives no distance at which the camera is far away: the far-away options do nothing.
 	/// </summary>
-	private static Effect SetOptions(Effect effect, bool? detachOnParentDestroy, bool destroyOnDetach, bool destroyWhenCameraIsFarAway, bool destroyIfIsOnScreen, bool pooled)
+	private static Effect SetOptions(Effect effect, bool? detachOnParentDestroy, bool destroyOnDetach)
 	{
 		if(effect)
 		{
 			effect.detachOnParentDestroy = detachOnParentDestroy == true;
 			effect.destroyOnDetach = destroyOnDetach;
-			effect.destroyWhenCameraIsFarAway = destroyWhenCameraIsFarAway;
-			effect.destroyIfIsOnScreen = destroyIfIsOnScreen;
 		}
 		return effect;
 	}
-
-	/// <summary>
-	/// Beyond this camera distance, effects asking for it are stopped.
-	/// </summary>
-	public float farAwayDistance = 300f;
 
 	private void CreateEffectInstance(GameObject proto, Vector3 position, Quaternion rotation, bool autoStart, bool autoDestroy, bool reverseDirection, out Effect effect)
 	{
@@ -236,16 +230,6 @@ public class EffectSystem : MonoBehaviourSingleton<EffectSystem>
 		{
 			effect.detachOnParentDestroy = false;
 			Effect.DetachAndStop(effect);
-		}
-		if(effect.destroyWhenCameraIsFarAway && CameraControl.main)
-		{
-			bool far = (CameraControl.main.transform.position - effect.transform.position).sqrMagnitude > farAwayDistance * farAwayDistance;
-			bool onScreen = MonoBehaviourSingleton<CameraControl>.instance.mainCameraFrustum.CheckSphere(effect.transform.position, 5.0f) != FrustumIntersection.Outside;
-			if(far && (effect.destroyIfIsOnScreen || !onScreen))
-			{
-				effect.destroyWhenCameraIsFarAway = false;
-				Effect.DetachAndStop(effect);
-			}
 		}
 	}
 

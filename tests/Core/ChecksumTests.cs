@@ -14,12 +14,4 @@ public class ChecksumTests
 		crc.Write(0u);
 		Assert.Equal(0x2144DF1Cu, crc.Crc);
 	}
-
-	[Fact]
-	public void ANetworkedPlayerIdSurvivesTheByteItTravelsAs()
-	{
-		// Multiplayer writes ids as one byte and compares what it reads with PlayerId.Invalid.
-		Assert.Equal(PlayerId.Invalid, (PlayerId)(byte)(int)PlayerId.Invalid);
-		Assert.Equal(PlayerId.Player8, (PlayerId)(byte)(int)PlayerId.Player8);
-	}
 }

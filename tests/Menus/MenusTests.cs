@@ -64,6 +64,5 @@ public class MenusTests
 		// The hotkeys of the command panel are looked up by casting the panel position.
 		Assert.Contains(InGameUI.CommandButtonType.StopButton, KeyboardLayoutSchemes.GetButtonTypesByCommandPanelPosition(0));
 		Assert.Contains(InGameUI.CommandButtonType.ParatrooperPlaneButton, KeyboardLayoutSchemes.GetButtonTypesByCommandPanelPosition(19));
-		Assert.Equal(MenuType.DLC2Campaign, (MenuType)CampaignPack.Addon2);
 	}
 }

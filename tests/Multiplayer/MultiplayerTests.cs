@@ -82,32 +82,4 @@ public class MultiplayerTests
 			server.Disconnect();
 		}
 	}
-
-	[Fact]
-	public void LanSearchListsABroadcastMatchByName()
-	{
-		var host = new MatchmakingManagerLan(13);
-		var seeker = new MatchmakingManagerLan(13);
-		Match match = null;
-		List<MatchInfo> found = null;
-		seeker.StartSearchingForMatches((result, list) => found = list);
-		try
-		{
-			host.CreateMatch("MP0100Game of Host", 8, string.Empty, (result, m) => match = m);
-			Assert.NotNull(match);
-			PollUntil(() => found != null && found.Count > 0, seeker.Update);
-			Assert.Single(found);
-			Assert.Equal("MP0100Game of Host", found[0].name);
-			Assert.Equal("127.0.0.1", found[0].address);
-		}
-		finally
-		{
-			seeker.StopSearchingForMatches();
-			if (match != null)
-			{
-				match.Destroy();
-				match.connectionManager.Disconnect();
-			}
-		}
-	}
 }

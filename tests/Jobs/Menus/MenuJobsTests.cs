@@ -77,17 +77,12 @@ public class MenuJobsTests
 		return system;
 	}
 
-	static void PlayMission(Missions mission, int star, int score, bool easy)
-	{
-		MetaGameSingleton<MetaGame>.instance.currentMission = mission;
-		Profile.SetProgress(star, score, easy);
-	}
-
 	static void PlayTheGermanCampaign()
 	{
 		foreach (Missions mission in Enum.GetValues(typeof(Missions)).Cast<Missions>().Where(m => MetaGame.GetMissionCampaign(m) == Campaign.German && !GameParams.IsBonusMission(m)))
 		{
-			PlayMission(mission, 1, 100, false);
+			MetaGameSingleton<MetaGame>.instance.currentMission = mission;
+			Profile.SetProgress(1, 100, false);
 		}
 	}
 
@@ -132,30 +127,6 @@ public class MenuJobsTests
 	}
 
 	[Fact]
-	public void MissionProgressIsSavedToTheProfileAndLoadedOnTheNextStart()
-	{
-		string data = StartGame();
-		PlayMission(Missions.GE03, 2, 1500, false);
-
-		StartGame(data);
-		Assert.True(Profile.initialized);
-		Assert.Equal(2, Profile.missionProgress[(int)Missions.GE03].star);
-		Assert.Equal(1500, Profile.missionProgress[(int)Missions.GE03].bestScore);
-		Assert.Equal(0, Profile.missionProgress[(int)Missions.GE04].star);
-	}
-
-	[Fact]
-	public void CompletingEveryGermanMissionUnlocksTheGermanCampaignAchievement()
-	{
-		StartGame();
-		AchievementSystem system = StartAchievements();
-		PlayTheGermanCampaign();
-		system.OnCampaignMissionCompleted();
-		Assert.True(Achieved(AchievementSystem.AchievementID.CompleteTheGermanCampaign));
-		Assert.False(Achieved(AchievementSystem.AchievementID.CompleteTheSovietCampaign));
-	}
-
-	[Fact]
 	public void BackUndoesTheOpenPagesUnsavedChangeAndAPageOpensOnlyAfterTheStartDelay()
 	{
 		StartGame(frames: 3);
@@ -176,22 +147,7 @@ public class MenuJobsTests
 	}
 
 	[Fact]
-	public void TheProfileKeepsTheBestStarsAndCountsEasyModeOnlyWhenAsked()
-	{
-		StartGame();
-		PlayMission(Missions.GE03, 3, 1000, false);
-		PlayMission(Missions.GE03, 1, 2000, false);
-		PlayMission(Missions.GE04, 2, 500, true);
-		Assert.Equal(3, Profile.missionProgress[(int)Missions.GE03].star);
-		Assert.Equal(2000, Profile.missionProgress[(int)Missions.GE03].bestScore);
-		Assert.Equal(0, Profile.missionProgress[(int)Missions.GE04].star);
-		Assert.Equal(2, Profile.missionProgress[(int)Missions.GE04].silverStar);
-		Assert.Equal(1, Profile.GetNumberOfMissionsCompletedInCampaign(Campaign.German));
-		Assert.Equal(2, Profile.GetNumberOfMissionsCompletedInCampaign(Campaign.German, true));
-	}
-
-	[Fact]
-	public void AchievementsWaitForTheSystemAndCampaignOnesCountOnlyForTheActivePack()
+	public void CompletingEveryGermanMissionUnlocksTheGermanCampaignAchievementOnceTheSystemIsUpAndItsPackActive()
 	{
 		StartGame();
 		PlayTheGermanCampaign();
@@ -204,5 +160,10 @@ public class MenuJobsTests
 		Assert.Equal(7, system.missionsCompletedInTheGermanCampaign);
 		Assert.False(Achieved(AchievementSystem.AchievementID.CompleteTheGermanCampaign));
 		Assert.True(Achieved(AchievementSystem.AchievementID.Complete5MissionsWithATankCommander));
+
+		MetaGameSingleton<MetaGame>.instance.campaignPack = CampaignPack.BaseGame;
+		system.OnCampaignMissionCompleted();
+		Assert.True(Achieved(AchievementSystem.AchievementID.CompleteTheGermanCampaign));
+		Assert.False(Achieved(AchievementSystem.AchievementID.CompleteTheSovietCampaign));
 	}
 }

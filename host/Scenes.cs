@@ -64,6 +64,7 @@ static class Scenes
 			"MultiPanel/{Player1,Player2,Player3,Player4,Player5,Player6,Player7,Player8}:Image",
 			"MultiPanel/{Player1,Player2,Player3,Player4,Player5,Player6,Player7,Player8}/{Image:Image,Text:Text}",
 		},
+		["InGameMenuUI"] = new[] { "BackgroundShadow", "BackButton:Image,Button,MenuButton" },
 		["MultiplayerUI"] = new[]
 		{
 			":Animator", "{StartGameButton,ReadyButton,NotReadyButton,CreateServerButton,CreateButton,Back}:Image,Button,MenuButton",
@@ -157,7 +158,11 @@ static class Scenes
 		Set(Path(commonUI, "SettingsUI"), "SettingsUI", "settingsPanel.panel", Path(commonUI, "SettingsUI"));
 		Set(Path(commonUI, "MessageBoxUI"), "MessageBoxUI", "panel.panel", Path(commonUI, "MessageBoxUI"));
 		GameObject inGameUI = Root("InGameUI", "RectTransform", "Canvas", "InGameUI");
-		MenuButtons(Path(Path(inGameUI, "GameMenuPanel", "InGameMenuUI"), "Menu"), 6);
+		// The in-game menu is its own panel (CommonUI sends ClientUpdate to it), hidden until the game opens it.
+		GameObject gameMenu = Path(inGameUI, "GameMenuPanel", "InGameMenuUI");
+		MenuButtons(Path(gameMenu, "Menu"), 6);
+		Set(gameMenu, "InGameMenuUI", "panel", gameMenu);
+		gameMenu.SetActive(false);
 		Path(inGameUI, "MinimapPanel", "MiniMap");
 		// The intro panel waits hidden until the game shows it (MetaGame.LoadLevelAdditive).
 		Path(inGameUI, "IngameIntroPanel", "IngameIntroUI").SetActive(false);

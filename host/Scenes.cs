@@ -142,11 +142,14 @@ static class Scenes
 		GameObject metaGame = Root("MetaGame", "MetaGame", "AssetBundleManager", "SteamManager");
 		Path(metaGame, "EventSystem", "EventSystem", "StandaloneInputModule", "PS4InputModule");
 		Path(metaGame, "Main Camera", "Camera", "AudioListener", "MainCamera").tag = "MainCamera";
+		// The debug main menu's options (the skirmish test's mode, a fixed seed), switched off until MetaGame.Start turns it on.
+		((Behaviour)Path(metaGame, "DebugMainMenu", "DebugMainMenu").GetComponent("DebugMainMenu")).enabled = false;
 		Root("PlayerProfile", "PlayerProfile");
 		Root("Settings", "Settings");
 		Root("Platform", "Platform");
 		Root("AchievementSystem", "AchievementSystem");
 		Root("LeaderboardSystem", "LeaderboardSystem");
+		Root("AutoTestSystem", "AutoTestSystem");
 		MusicChannels(Root("MenuMusicLogic", "MenuMusicLogic"), "MenuMusicChannel", -1);
 		MusicChannels(Root("MusicLogic", "MusicLogic"), "MusicChannel", 3);
 		GameObject commonUI = Root("CommonUI", "RectTransform", "Canvas", "CommonUI");

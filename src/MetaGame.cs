@@ -508,6 +508,11 @@ public class MetaGame : MetaGameSingleton<MetaGame>
 		Debug.Log(">>>>>");
 
         IsLoadingAdditive = false;
+
+		if (autoTestState != AutoTestState.None)
+		{
+			MetaGameSingleton<AutoTestSystem>.instance.RunAutoTest();
+		}
     }
 
 	IEnumerator LoadLevel(string sceneName)

@@ -6,6 +6,8 @@
 //   --realtime      pace frames to the wall clock (two processes playing over loopback need it)
 //   --mission NAME  fills MetaGame.startSceneName, the designers' start-scene field: the game then
 //                   loads that scene (a Missions name such as GE01 or MP01) instead of the main menu
+//   --autotest MODE chain|mission|benchmark|skirmish: once the main menu is up, starts the game's auto
+//                   test of that mode (AutoTestSystem), as the debug menu's button does
 // The game reads its own switches (-2k, -forcewebm) from the same command line.
 using System;
 using System.Collections.Generic;
@@ -16,8 +18,9 @@ using UnityEngine.SceneManagement;
 
 static class Program
 {
-	const string Usage = "usage: dotnet run --project host [-- [--frames N] [--realtime] [--mission NAME]]";
+	const string Usage = "usage: dotnet run --project host [-- [--frames N] [--realtime] [--mission NAME] [--autotest chain|mission|benchmark|skirmish]]";
 	static volatile bool interrupted;
+	static string autotest;
 
 	static int Main(string[] args)
 	{
@@ -34,11 +37,15 @@ static class Program
 			{
 				Scenes.startSceneName = args[++i];
 			}
+			else if (args[i] == "--autotest" && hasValue && AutoTests.ContainsKey(args[i + 1]))
+			{
+				autotest = args[++i];
+			}
 			else if (args[i] == "--realtime")
 			{
 				realtime = true;
 			}
-			else if (args[i] == "--frames" || args[i] == "--mission" || args[i] == "--help")
+			else if (args[i] == "--frames" || args[i] == "--mission" || args[i] == "--autotest" || args[i] == "--help")
 			{
 				Console.WriteLine(Usage);
 				return args[i] == "--help" ? 0 : 2;
@@ -68,6 +75,7 @@ static class Program
 			Keyboard.Feed();
 			EngineLoop.Frame();
 			frames++;
+			StartAutoTest();
 			string state = DescribeState();
 			if (state != shownState)
 			{
@@ -93,6 +101,27 @@ static class Program
 		}
 		Console.WriteLine("host: " + frames + " frames run, " + (quit ? "the game quit" : "frame limit reached"));
 		return 0;
+	}
+
+	// The auto tests the --autotest switch names, started once the main menu is up.
+	static readonly Dictionary<string, Action<AutoTestSystem>> AutoTests = new Dictionary<string, Action<AutoTestSystem>>
+	{
+		["chain"] = tests => tests.StartFullChainLoadingTest(),
+		["mission"] = tests => tests.StartFullMissionTest(),
+		["benchmark"] = tests => tests.StartFullBenchmarkTest(),
+		["skirmish"] = tests => tests.StartFullSkirmishTest(),
+	};
+
+	static void StartAutoTest()
+	{
+		MainMenuUI mainMenu = MonoBehaviourSingleton<MainMenuUI>.instance;
+		if (autotest != null && mainMenu && mainMenu.isActiveAndEnabled)
+		{
+			// The game logs errors only (MetaGame.Start); the test's own lines are plain log lines.
+			UnityEngine.Debug.unityLogger.filterLogType = LogType.Log;
+			AutoTests[autotest](MetaGameSingleton<AutoTestSystem>.instance);
+			autotest = null;
+		}
 	}
 
 	// What the game shows: the meta-game state, the active scene and whether the main menu is up.

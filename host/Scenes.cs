@@ -65,6 +65,7 @@ static class Scenes
 			"MultiPanel/{Player1,Player2,Player3,Player4,Player5,Player6,Player7,Player8}:Image",
 			"MultiPanel/{Player1,Player2,Player3,Player4,Player5,Player6,Player7,Player8}/{Image:Image,Text:Text}",
 		},
+		["InGameMenuUI"] = new[] { "BackgroundShadow", "BackButton:Image,Button,MenuButton" },
 		["MultiplayerUI"] = new[]
 		{
 			":Animator", "{StartGameButton,ReadyButton,NotReadyButton,CreateServerButton,CreateButton,Back}:Image,Button,MenuButton",
@@ -142,11 +143,14 @@ static class Scenes
 		GameObject metaGame = Root("MetaGame", "MetaGame", "AssetBundleManager", "SteamManager");
 		Path(metaGame, "EventSystem", "EventSystem", "StandaloneInputModule", "PS4InputModule");
 		Path(metaGame, "Main Camera", "Camera", "AudioListener", "MainCamera").tag = "MainCamera";
+		// The debug main menu's options (the skirmish test's mode, a fixed seed), switched off until MetaGame.Start turns it on.
+		((Behaviour)Path(metaGame, "DebugMainMenu", "DebugMainMenu").GetComponent("DebugMainMenu")).enabled = false;
 		Root("PlayerProfile", "PlayerProfile");
 		Root("Settings", "Settings");
 		Root("Platform", "Platform");
 		Root("AchievementSystem", "AchievementSystem");
 		Root("LeaderboardSystem", "LeaderboardSystem");
+		Root("AutoTestSystem", "AutoTestSystem");
 		MusicChannels(Root("MenuMusicLogic", "MenuMusicLogic"), "MenuMusicChannel", -1);
 		MusicChannels(Root("MusicLogic", "MusicLogic"), "MusicChannel", 3);
 		GameObject commonUI = Root("CommonUI", "RectTransform", "Canvas", "CommonUI");
@@ -158,7 +162,11 @@ static class Scenes
 		Set(Path(commonUI, "SettingsUI"), "SettingsUI", "settingsPanel.panel", Path(commonUI, "SettingsUI"));
 		Set(Path(commonUI, "MessageBoxUI"), "MessageBoxUI", "panel.panel", Path(commonUI, "MessageBoxUI"));
 		GameObject inGameUI = Root("InGameUI", "RectTransform", "Canvas", "InGameUI");
-		MenuButtons(Path(Path(inGameUI, "GameMenuPanel", "InGameMenuUI"), "Menu"), 6);
+		// The in-game menu is its own panel (CommonUI sends ClientUpdate to it), hidden until the game opens it.
+		GameObject gameMenu = Path(inGameUI, "GameMenuPanel", "InGameMenuUI");
+		MenuButtons(Path(gameMenu, "Menu"), 6);
+		Set(gameMenu, "InGameMenuUI", "panel", gameMenu);
+		gameMenu.SetActive(false);
 		Path(inGameUI, "MinimapPanel", "MiniMap");
 		// The intro panel waits hidden until the game shows it (MetaGame.LoadLevelAdditive).
 		Path(inGameUI, "IngameIntroPanel", "IngameIntroUI").SetActive(false);

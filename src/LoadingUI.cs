@@ -14,7 +14,7 @@ public class LoadingUI : MonoBehaviourSingleton<LoadingUI>
 	public GameObject pressSpaceText;
 
 	/// <summary>
-	/// Set while a saved game is being restored.
+	/// Set while the level loads, and a saved game with it.
 	/// </summary>
 	internal bool loadSavedGame;
 	/// <summary>
@@ -44,7 +44,7 @@ public class LoadingUI : MonoBehaviourSingleton<LoadingUI>
 		{
 			progressBar.value = progress;
 		}
-		wasLoadingSavedGame |= loadSavedGame;
+		wasLoadingSavedGame |= MetaGameSingleton<MetaGame>.instance.IsLoadingSaveGame;
 		bool loaded = progress >= 1f && !loadSavedGame;
 		if (pressSpaceText)
 		{

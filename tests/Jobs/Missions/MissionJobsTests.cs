@@ -44,6 +44,11 @@ public class MissionJobsTests : IDisposable
 	{
 		MetaGame.instance.currentMission = mission;
 		MetaGame.instance.StartLoading("DinoTest");
+		// The player dismisses the loading screen once it asks for Space.
+		Assert.True(RunUntil(() => LoadingUI.instance && LoadingUI.instance.pressSpaceText.activeSelf));
+		EngineLoop.SetKey(KeyCode.Space, true);
+		EngineLoop.Frame();
+		EngineLoop.SetKey(KeyCode.Space, false);
 		Assert.True(RunUntil(Started));
 		GameLogic.instance.SwitchMultiThreadedUpdate();
 	}

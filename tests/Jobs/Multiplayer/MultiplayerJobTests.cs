@@ -154,6 +154,11 @@ public class MultiplayerJobTests : IDisposable
 		game.lobbySettings.slots[1].state = MultiplayerLobby.SlotState.ComputerNormal;
 		game.lobbySettings.slots[3].state = MultiplayerLobby.SlotState.ComputerHard;
 		game.StartGame();
+		// The player dismisses the loading screen once it asks for Space.
+		RunUntil(() => LoadingUI.instance && LoadingUI.instance.pressSpaceText.activeSelf);
+		EngineLoop.SetKey(KeyCode.Space, true);
+		EngineLoop.Frame();
+		EngineLoop.SetKey(KeyCode.Space, false);
 		RunUntil(() => MonoBehaviourSingleton<GameLogic>.instance != null && MonoBehaviourSingleton<GameLogic>.instance.frameCount > 0);
 		// The server steps on its own thread; the test steps it in the frames (the game's switch).
 		MonoBehaviourSingleton<GameLogic>.instance.SwitchMultiThreadedUpdate();

@@ -12,7 +12,9 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
+using UnityEngine.UI;
 
 static class Program
 {
@@ -58,7 +60,6 @@ static class Program
 
 		Stopwatch clock = Stopwatch.StartNew();
 		int frames = 0;
-		string shownState = null;
 		while (frames < maxFrames && !EngineLoop.quitRequested)
 		{
 			if (interrupted && !EngineLoop.quitRequested)
@@ -68,11 +69,9 @@ static class Program
 			Keyboard.Feed();
 			EngineLoop.Frame();
 			frames++;
-			string state = DescribeState();
-			if (state != shownState)
+			foreach (string line in Shown.Changes())
 			{
-				Console.WriteLine("host: frame " + frames + ": " + state);
-				shownState = state;
+				Console.WriteLine("host: frame " + frames + ": " + line);
 			}
 			if (realtime)
 			{
@@ -101,6 +100,55 @@ static class Program
 		MetaGame metaGame = MetaGameSingleton<MetaGame>.instance;
 		MainMenuUI mainMenu = MonoBehaviourSingleton<MainMenuUI>.instance;
 		return "game state " + (metaGame ? metaGame.gameState.ToString() : "none") + ", scene " + SceneManager.GetActiveScene().name + (mainMenu && mainMenu.isActiveAndEnabled ? ", main menu up" : "");
+	}
+
+	// What the game's screen shows, one line for each part that changed since the last call ("none" when
+	// it went away): the state, the open panel, the selected item, a message box, the loading screen and
+	// its prompt, a mission's message.
+	internal static class Shown
+	{
+		static readonly Dictionary<string, string> last = new Dictionary<string, string>();
+
+		internal static List<string> Changes()
+		{
+			List<string> lines = new List<string>();
+			foreach ((string part, string text) in Parts())
+			{
+				string now = string.IsNullOrEmpty(text) ? null : text;
+				if (last.TryGetValue(part, out string before) ? before != now : now != null)
+				{
+					last[part] = now;
+					lines.Add(part + (now ?? "none"));
+				}
+			}
+			return lines;
+		}
+
+		static (string, string)[] Parts()
+		{
+			CommonUI common = MetaGameSingleton<CommonUI>.instance;
+			MessageBoxUI box = MonoBehaviourSingleton<MessageBoxUI>.instance;
+			LoadingUI loading = MonoBehaviourSingleton<LoadingUI>.instance;
+			InGameUI inGame = MetaGameSingleton<InGameUI>.instance;
+			GameObject selected = EventSystem.current ? EventSystem.current.currentSelectedGameObject : null;
+			Transform message = inGame && inGame.messagePanel && inGame.messagePanel.activeInHierarchy ? inGame.messagePanel.transform.Find("Text") : null;
+			return new[]
+			{
+				("", DescribeState()),
+				("panel ", common && common.currentPanel ? common.currentPanel.name : null),
+				("selected ", selected ? Label(selected) : null),
+				("message box: ", box && box.isActive && box.panel.text ? box.panel.text.text : null),
+				("loading screen: ", !loading ? null : loading.pressSpaceText && loading.pressSpaceText.activeInHierarchy ? "loaded, press Space to start" : "loading"),
+				("message: ", message ? message.GetComponent<Text>().text : null),
+			};
+		}
+
+		// A selectable's label: the text under it, else its name.
+		static string Label(GameObject selected)
+		{
+			Text text = selected.GetComponentInChildren<Text>();
+			return text && text.text.Length > 0 ? text.text : selected.name;
+		}
 	}
 
 	// The keyboard: a key typed in the console is down for one frame, then up.

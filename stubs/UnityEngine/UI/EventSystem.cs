@@ -199,8 +199,10 @@ namespace UnityEngine.EventSystems
 			base.OnDisable();
 		}
 
-		// Each frame the first enabled input module beside the current EventSystem processes its input.
-		protected virtual void Update()
+		// Each frame, after the scripts' Update, the first enabled input module beside the current EventSystem
+		// processes its input: a UI event that a key sends reaches the game's Update in the next frame, so the
+		// press that opens a page is not read again by that page.
+		protected virtual void LateUpdate()
 		{
 			if (current != this)
 				return;

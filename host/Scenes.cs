@@ -43,7 +43,7 @@ static class Scenes
 			"MainMenuPanel/ButtonPanel:Animator", "MainMenuPanel/{BackButton,ModButton,LoadButton}:Image,Button,MenuButton",
 			"MainMenuPanel/WelcomeMessage/WelcomeBackground/UIContainer/TextContent/WelcomeURL:Text",
 		},
-		["CampaignMenuUI"] = new[] { ":Animator", "CampaignPanel/TopBar/Text:Text" },
+		["CampaignMenuUI"] = new[] { ":Animator", "CampaignPanel/TopBar/Text:Text", "CampaignPanel/BackButton:Image,Button,MenuButton" },
 		["BonusMissionsUI"] = new[]
 		{
 			":Animator", "StartGameButton:Image,Button,MenuButton", "ListBox/Scrollbar:Scrollbar",
@@ -80,7 +80,7 @@ static class Scenes
 			"Background/ChatList/ListBox/Grid", "Background/ChatList/Scrollbar:Scrollbar", "Background/ChatInput/Target:Text", "Background/InputField:InputField",
 			"Prefabs/ListBoxPrefab:Text",
 		},
-		["MissionMenuUI"] = new[] { ":Animator", "Mission/Panel:CanvasGroup" },
+		["MissionMenuUI"] = new[] { ":Animator,CanvasGroup" },
 		["MissionExtrasUI"] = new[] { ":Animator", "Movie:RawImage,VideoPlayer" },
 		["NewsMenuUI"] = new[] { "Panel/NewsList" },
 		["GlobalChatUI"] = new[]
@@ -210,15 +210,19 @@ static class Scenes
 		GameObject menu = Root("MainMenu", "RectTransform", "Canvas", "MainMenuUI");
 		MenuButtons(Path(menu, "MainMenuPanel/Panel/Menu"), 10);
 		// The back button returns to the top-level entries (MainMenuUI.Back), as the prefab wires it.
-		Component ui = menu.GetComponent(TypeOf("MainMenuUI"));
-		Path(menu, "MainMenuPanel/BackButton").GetComponent<Button>().onClick.AddListener((UnityAction)Delegate.CreateDelegate(typeof(UnityAction), ui, "Back"));
+		MainMenuUI ui = menu.GetComponent<MainMenuUI>();
+		Path(menu, "MainMenuPanel/BackButton").GetComponent<Button>().onClick.AddListener(ui.Back);
 		foreach (string name in new[] { "CampaignMenuUI", "MissionMenuUI", "GeneralPanelUI", "DiaryMenuUI", "MissionExtrasUI", "NewsMenuUI", "BonusMissionsUI", "MultiplayerUI", "GlobalChatUI", "SelectDLC", "ModsUI", "CreditsUI", "MainMenuDebugUI" })
 		{
 			Path(menu, name, name);
 		}
+		// The panels that CommonUI sends ClientUpdate to are the objects of the components that have it.
 		Set(Path(menu, "SelectDLC"), "SelectDLC", "panel.panel", Path(menu, "SelectDLC"));
 		Set(Path(menu, "MissionExtrasUI"), "MissionExtrasUI", "panel", Path(menu, "MissionExtrasUI"));
 		Set(Path(menu, "CampaignMenuUI"), "CampaignMenuUI", "campaignPanel.panel", Path(menu, "CampaignMenuUI"));
+		Set(Path(menu, "MissionMenuUI"), "MissionMenuUI", "mission.panel", Path(menu, "MissionMenuUI"));
+		Set(Path(menu, "GeneralPanelUI"), "GeneralPanelUI", "panel", Path(menu, "GeneralPanelUI"));
+		CampaignButtons(menu.transform.Find("CampaignMenuUI").gameObject, ui);
 		// The multiplayer menu's deck grid: a row of 16 skill slots over a row of 16 unit slots, each
 		// with its count badge.
 		GameObject[] icons = new GameObject[32];
@@ -231,6 +235,30 @@ static class Scenes
 		Set(menu.transform.Find("MultiplayerUI").gameObject, "MultiplayerUI", "deckIcons", icons);
 		Set(menu.transform.Find("MultiplayerUI").gameObject, "MultiplayerUI", "multiplayerGeneralsUIInfo", MultiplayerGeneralsUI());
 		LobbySlots(menu.transform.Find("MultiplayerUI").gameObject);
+	}
+
+	// The campaign map (CampaignMenuUI.campaignPanel): its back button, and a button per campaign mission,
+	// named after it, with its medal "Image", calling MainMenuUI.SelectMission with its name; placed in a
+	// row per campaign to the right of the menu entries.
+	static void CampaignButtons(GameObject panel, MainMenuUI ui)
+	{
+		CampaignMenuUI campaign = panel.GetComponent<CampaignMenuUI>();
+		GameObject back = Path(panel, "CampaignPanel/BackButton");
+		back.GetComponent<Button>().onClick.AddListener(campaign.Back);
+		back.transform.localPosition = new Vector3(-200, 0, 0);
+		int[] count = new int[Enum.GetValues(typeof(Campaign)).Length];
+		foreach (Missions mission in Enum.GetValues(typeof(Missions)))
+		{
+			Campaign? side = MetaGame.GetMissionCampaign(mission);
+			if (side != null && !GameParams.IsBonusMission(mission))
+			{
+				string name = mission.ToString();
+				GameObject button = Path(panel, name, "Image", "Button");
+				Path(button, "Image", "Image");
+				button.GetComponent<Button>().onClick.AddListener(() => ui.SelectMission(name));
+				button.transform.localPosition = new Vector3(200 + 100 * count[(int)side]++, -100 * (int)side, 0);
+			}
+		}
 	}
 
 	// The lobby's eight player slots (MultiplayerUI.createGamePanel), a row each: the player with its

@@ -90,14 +90,29 @@ public class GeneralPanelUI : MonoBehaviourSingleton<GeneralPanelUI>
 	}
 
 	/// <summary>
-	/// Starts the chosen mission with the chosen commander; the start button calls this.
+	/// Goes on to the chosen mission's briefing with the chosen commander; the start button calls this.
 	/// </summary>
 	public void StartMission()
 	{
 		MetaGameSingleton<PlayerProfile>.instance.Save();
 		panel.SetActive(false);
 		MetaGameSingleton<CommonUI>.instance.currentPanel = null;
-		MetaGameSingleton<MetaGame>.instance.LoadMission(MetaGameSingleton<MetaGame>.instance.currentMission);
+		MonoBehaviourSingleton<MainMenuUI>.instance.Play();
+	}
+
+	/// <summary>
+	/// While the page is open: Escape goes back, Return starts.
+	/// </summary>
+	internal void ClientUpdate()
+	{
+		if (Input.GetKeyDown(KeyCode.Escape))
+		{
+			Back();
+		}
+		else if (Input.GetKeyDown(KeyCode.Return))
+		{
+			StartMission();
+		}
 	}
 
 	/// <summary>
@@ -106,7 +121,7 @@ public class GeneralPanelUI : MonoBehaviourSingleton<GeneralPanelUI>
 	public void Back()
 	{
 		panel.SetActive(false);
-		MetaGameSingleton<CommonUI>.instance.currentPanel = MonoBehaviourSingleton<CampaignMenuUI>.instance.campaignPanel.panel;
+		MonoBehaviourSingleton<CampaignMenuUI>.instance.SetAtive(true);
 		MetaGameSingleton<CommonUI>.instance.PlayClickSound();
 	}
 }

@@ -72,7 +72,22 @@ public class MissionMenuUI : MonoBehaviourSingleton<MissionMenuUI>
 	public void Back()
 	{
 		Hide();
-		MetaGameSingleton<CommonUI>.instance.currentPanel = MonoBehaviourSingleton<CampaignMenuUI>.instance.campaignPanel.panel;
+		MonoBehaviourSingleton<CampaignMenuUI>.instance.SetAtive(true);
+	}
+
+	/// <summary>
+	/// While the page is open: Escape goes back, Return goes on.
+	/// </summary>
+	internal void ClientUpdate()
+	{
+		if (Input.GetKeyDown(KeyCode.Escape))
+		{
+			Back();
+		}
+		else if (Input.GetKeyDown(KeyCode.Return))
+		{
+			Next();
+		}
 	}
 
 	void Hide()

@@ -98,10 +98,14 @@ namespace UnityEngine.UI
 			return best;
 		}
 
+		// Where explicit navigation gives no target up or down (the ends of a list the game links), the keyboard
+		// goes on by position too, as a pointer would leave the list (left and right stay the list's own).
 		public virtual void OnMove(AxisEventData eventData)
 		{
 			var target = eventData.moveDir == MoveDirection.Left ? FindSelectableOnLeft() : eventData.moveDir == MoveDirection.Right ? FindSelectableOnRight()
 				: eventData.moveDir == MoveDirection.Up ? FindSelectableOnUp() : eventData.moveDir == MoveDirection.Down ? FindSelectableOnDown() : null;
+			if (target == null && (eventData.moveDir == MoveDirection.Up || eventData.moveDir == MoveDirection.Down))
+				target = FindSelectable(eventData.moveVector);
 			if (target != null && target.Usable)
 				target.Select();
 		}

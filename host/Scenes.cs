@@ -46,7 +46,7 @@ static class Scenes
 		["CampaignMenuUI"] = new[] { ":Animator", "CampaignPanel/TopBar/Text:Text", "CampaignPanel/BackButton:Image,Button,MenuButton" },
 		["BonusMissionsUI"] = new[]
 		{
-			":Animator", "StartGameButton:Image,Button,MenuButton", "ListBox/Scrollbar:Scrollbar",
+			":Animator", "ListBoxGrid", "{StartGameButton,Back}:Image,Button,MenuButton", "ListBox/Scrollbar:Scrollbar",
 			"Prefabs/ListBoxPrefab:LoadListItem,Toggle", "Prefabs/ListBoxPrefab/{Text:Text,Selected}",
 		},
 		["SelectDLC"] = new[] { ":Animator", "Panel/{BuyButton,BuyButtonController}/Text:Text" },
@@ -82,7 +82,7 @@ static class Scenes
 		},
 		["MissionMenuUI"] = new[] { ":Animator,CanvasGroup" },
 		["MissionExtrasUI"] = new[] { ":Animator", "Movie:RawImage,VideoPlayer" },
-		["NewsMenuUI"] = new[] { "Panel/NewsList" },
+		["NewsMenuUI"] = new[] { ":Animator", "NewsList" },
 		["GlobalChatUI"] = new[]
 		{
 			"Background/{ChatList,UserList}/ListBox/Grid", "Background/ChatList/Scrollbar:Scrollbar",
@@ -149,13 +149,22 @@ static class Scenes
 		MusicChannels(Root("MenuMusicLogic", "MenuMusicLogic"), "MenuMusicChannel", -1);
 		MusicChannels(Root("MusicLogic", "MusicLogic"), "MusicChannel", 3);
 		GameObject commonUI = Root("CommonUI", "RectTransform", "Canvas", "CommonUI");
-		foreach (string name in new[] { "Localization", "Controller", "SettingsUI", "MessageBoxUI", "LoadSaveUI2", "LayoutsUI" })
+		foreach (string name in new[] { "Localization", "Controller", "SettingsUI", "MessageBoxUI", "LoadSaveUI", "LoadSaveUI2", "LayoutsUI" })
 		{
 			Path(commonUI, name, name);
 		}
 		// The panels that CommonUI sends ClientUpdate to are the objects of the components that have it.
 		Set(Path(commonUI, "SettingsUI"), "SettingsUI", "settingsPanel.panel", Path(commonUI, "SettingsUI"));
 		Set(Path(commonUI, "MessageBoxUI"), "MessageBoxUI", "panel.panel", Path(commonUI, "MessageBoxUI"));
+		Set(Path(commonUI, "LoadSaveUI2"), "LoadSaveUI2", "panel", Path(commonUI, "LoadSaveUI2"));
+		Set(Path(commonUI, "LayoutsUI"), "LayoutsUI", "panel", Path(commonUI, "LayoutsUI"));
+		// The earlier save page is not opened by the game: its panel stays hidden. The settings pages wait
+		// hidden until SettingsUI shows one.
+		Path(commonUI, "LoadSaveUI/Panel").SetActive(false);
+		foreach (string page in new[] { "Gameplay", "Control", "Graphics", "Language", "Sound", "Debug" })
+		{
+			Path(commonUI, "SettingsUI/SettingsPanel/" + page).SetActive(false);
+		}
 		GameObject inGameUI = Root("InGameUI", "RectTransform", "Canvas", "InGameUI");
 		MenuButtons(Path(Path(inGameUI, "GameMenuPanel", "InGameMenuUI"), "Menu"), 6);
 		Path(inGameUI, "MinimapPanel", "MiniMap");
@@ -209,26 +218,46 @@ static class Scenes
 	{
 		GameObject menu = Root("MainMenu", "RectTransform", "Canvas", "MainMenuUI");
 		MenuButtons(Path(menu, "MainMenuPanel/Panel/Menu"), 10);
-		// The back button returns to the top-level entries (MainMenuUI.Back), as the prefab wires it.
+		Path(menu, "MainMenuPanel/QuitButton", "Image", "Button", "MenuButton");
+		// The back button returns to the top-level entries (MainMenuUI.Back), as the prefab wires it;
+		// the mod, load and quit buttons are menu entries (MainMenuUI.OnClick of their MenuType).
 		MainMenuUI ui = menu.GetComponent<MainMenuUI>();
 		Path(menu, "MainMenuPanel/BackButton").GetComponent<Button>().onClick.AddListener(ui.Back);
+		foreach ((string button, MenuType type) in new[] { ("ModButton", MenuType.Mods), ("LoadButton", MenuType.Load), ("QuitButton", MenuType.Quit) })
+		{
+			Path(menu, "MainMenuPanel/" + button).GetComponent<Button>().onClick.AddListener(() => ui.OnClick((int)type));
+		}
 		foreach (string name in new[] { "CampaignMenuUI", "MissionMenuUI", "GeneralPanelUI", "DiaryMenuUI", "MissionExtrasUI", "NewsMenuUI", "BonusMissionsUI", "MultiplayerUI", "GlobalChatUI", "SelectDLC", "ModsUI", "CreditsUI", "MainMenuDebugUI" })
 		{
 			Path(menu, name, name);
 		}
-		// The panels that CommonUI sends ClientUpdate to are the objects of the components that have it.
+		// The panels that CommonUI sends ClientUpdate to are the objects of the components that have it;
+		// the pages the game opens itself start hidden.
 		Set(Path(menu, "SelectDLC"), "SelectDLC", "panel.panel", Path(menu, "SelectDLC"));
 		Set(Path(menu, "MissionExtrasUI"), "MissionExtrasUI", "panel", Path(menu, "MissionExtrasUI"));
 		Set(Path(menu, "CampaignMenuUI"), "CampaignMenuUI", "campaignPanel.panel", Path(menu, "CampaignMenuUI"));
 		Set(Path(menu, "MissionMenuUI"), "MissionMenuUI", "mission.panel", Path(menu, "MissionMenuUI"));
 		Set(Path(menu, "GeneralPanelUI"), "GeneralPanelUI", "panel", Path(menu, "GeneralPanelUI"));
+		Set(Path(menu, "NewsMenuUI"), "NewsMenuUI", "panel", Path(menu, "NewsMenuUI"));
+		// A page of the main menu: its panel, with the back button calling Back.
+		foreach (string name in new[] { "DiaryMenuUI", "ModsUI", "CreditsUI" })
+		{
+			Component page = Path(menu, name).GetComponent(TypeOf(name));
+			Path(menu, name + "/Panel/BackButton", "Image", "Button", "MenuButton").GetComponent<Button>().onClick.AddListener((UnityAction)Delegate.CreateDelegate(typeof(UnityAction), page, "Back"));
+			Path(menu, name + "/Panel").SetActive(false);
+		}
 		CampaignButtons(menu.transform.Find("CampaignMenuUI").gameObject, ui);
-		// The multiplayer menu's deck grid: a row of 16 skill slots over a row of 16 unit slots, each
-		// with its count badge.
+		BonusMissionsUI bonus = menu.GetComponentInChildren<BonusMissionsUI>();
+		// Its start and back buttons below the mission list.
+		Path(menu, "BonusMissionsUI/StartGameButton").GetComponent<Button>().onClick.AddListener(bonus.StartGame);
+		Path(menu, "BonusMissionsUI/Back").GetComponent<Button>().onClick.AddListener(bonus.Back);
+		// The multiplayer menu's deck grid (in its deck, hidden until the menu shows it): a row of 16
+		// skill slots over a row of 16 unit slots, each with its count badge.
+		Path(menu, "MultiplayerUI/Deck").SetActive(false);
 		GameObject[] icons = new GameObject[32];
 		for (int i = 0; i < icons.Length; i++)
 		{
-			icons[i] = Path(menu, "MultiplayerUI/DeckIcons/Icon" + i, "Image", "Toggle");
+			icons[i] = Path(menu, "MultiplayerUI/Deck/Icon" + i, "Image", "Toggle");
 			icons[i].transform.localPosition = new Vector3(i % 16 * 60, -(i / 16) * 60, 0);
 			Path(icons[i], "NumBack/Text", "Text");
 		}

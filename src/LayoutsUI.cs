@@ -118,6 +118,17 @@ public class LayoutsUI : MonoBehaviourSingleton<LayoutsUI>
 		}
 	}
 
+	/// <summary>
+	/// While the page is open and waits for no key: Escape goes back.
+	/// </summary>
+	internal void ClientUpdate()
+	{
+		if (!ListeningForInput && Input.GetKeyDown(KeyCode.Escape))
+		{
+			Back();
+		}
+	}
+
 	void StopListening()
 	{
 		ListeningForInput = false;

@@ -117,6 +117,17 @@ public class LoadSaveUI2 : MonoBehaviourSingleton<LoadSaveUI2>
 		}
 	}
 
+	/// <summary>
+	/// While the page is open: Escape goes back.
+	/// </summary>
+	internal void ClientUpdate()
+	{
+		if (Input.GetKeyDown(KeyCode.Escape))
+		{
+			Back();
+		}
+	}
+
 	void Close()
 	{
 		isActive = false;

@@ -14,7 +14,18 @@ public class MainMenuPageUI<T> : MonoBehaviourSingleton<T> where T : MainMenuPag
 	{
 		isActive = state;
 		panel.SetActive(state);
-		MetaGameSingleton<CommonUI>.instance.currentPanel = state ? panel : null;
+		MetaGameSingleton<CommonUI>.instance.currentPanel = state ? gameObject : null;
+	}
+
+	/// <summary>
+	/// While the page is open: Escape goes back.
+	/// </summary>
+	internal void ClientUpdate()
+	{
+		if (Input.GetKeyDown(KeyCode.Escape))
+		{
+			Back();
+		}
 	}
 
 	/// <summary>

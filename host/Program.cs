@@ -6,18 +6,24 @@
 //   --realtime      pace frames to the wall clock (two processes playing over loopback need it)
 //   --mission NAME  fills MetaGame.startSceneName, the designers' start-scene field: the game then
 //                   loads that scene (a Missions name such as GE01 or MP01) instead of the main menu
+//                   (an add-on's mission the game does not show playable is refused: exit code 1)
+//   --autotest MODE chain|mission|benchmark|skirmish: once the main menu is up, starts the game's auto
+//                   test of that mode (AutoTestSystem), as the debug menu's button does
 // The game reads its own switches (-2k, -forcewebm) from the same command line.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
+using UnityEngine.UI;
 
 static class Program
 {
-	const string Usage = "usage: dotnet run --project host [-- [--frames N] [--realtime] [--mission NAME]]";
+	const string Usage = "usage: dotnet run --project host [-- [--frames N] [--realtime] [--mission NAME] [--autotest chain|mission|benchmark|skirmish]]";
 	static volatile bool interrupted;
+	static string autotest;
 
 	static int Main(string[] args)
 	{
@@ -34,11 +40,15 @@ static class Program
 			{
 				Scenes.startSceneName = args[++i];
 			}
+			else if (args[i] == "--autotest" && hasValue && AutoTests.ContainsKey(args[i + 1]))
+			{
+				autotest = args[++i];
+			}
 			else if (args[i] == "--realtime")
 			{
 				realtime = true;
 			}
-			else if (args[i] == "--frames" || args[i] == "--mission" || args[i] == "--help")
+			else if (args[i] == "--frames" || args[i] == "--mission" || args[i] == "--autotest" || args[i] == "--help")
 			{
 				Console.WriteLine(Usage);
 				return args[i] == "--help" ? 0 : 2;
@@ -58,7 +68,6 @@ static class Program
 
 		Stopwatch clock = Stopwatch.StartNew();
 		int frames = 0;
-		string shownState = null;
 		while (frames < maxFrames && !EngineLoop.quitRequested)
 		{
 			if (interrupted && !EngineLoop.quitRequested)
@@ -68,11 +77,16 @@ static class Program
 			Keyboard.Feed();
 			EngineLoop.Frame();
 			frames++;
-			string state = DescribeState();
-			if (state != shownState)
+			// A mission scene the scene table refused (an add-on the game does not show playable) ends the run.
+			if (Scenes.refused != null)
 			{
-				Console.WriteLine("host: frame " + frames + ": " + state);
-				shownState = state;
+				Console.WriteLine("host: the mission was refused, the run ends");
+				return 1;
+			}
+			StartAutoTest();
+			foreach (string line in Shown.Changes())
+			{
+				Console.WriteLine("host: frame " + frames + ": " + line);
 			}
 			if (realtime)
 			{
@@ -95,12 +109,82 @@ static class Program
 		return 0;
 	}
 
+	// The auto tests the --autotest switch names, started once the main menu is up.
+	static readonly Dictionary<string, Action<AutoTestSystem>> AutoTests = new Dictionary<string, Action<AutoTestSystem>>
+	{
+		["chain"] = tests => tests.StartFullChainLoadingTest(),
+		["mission"] = tests => tests.StartFullMissionTest(),
+		["benchmark"] = tests => tests.StartFullBenchmarkTest(),
+		["skirmish"] = tests => tests.StartFullSkirmishTest(),
+	};
+
+	static void StartAutoTest()
+	{
+		MainMenuUI mainMenu = MonoBehaviourSingleton<MainMenuUI>.instance;
+		if (autotest != null && mainMenu && mainMenu.isActiveAndEnabled)
+		{
+			// The game logs errors only (MetaGame.Start); the test's own lines are plain log lines.
+			UnityEngine.Debug.unityLogger.filterLogType = LogType.Log;
+			AutoTests[autotest](MetaGameSingleton<AutoTestSystem>.instance);
+			autotest = null;
+		}
+	}
+
 	// What the game shows: the meta-game state, the active scene and whether the main menu is up.
 	internal static string DescribeState()
 	{
 		MetaGame metaGame = MetaGameSingleton<MetaGame>.instance;
 		MainMenuUI mainMenu = MonoBehaviourSingleton<MainMenuUI>.instance;
 		return "game state " + (metaGame ? metaGame.gameState.ToString() : "none") + ", scene " + SceneManager.GetActiveScene().name + (mainMenu && mainMenu.isActiveAndEnabled ? ", main menu up" : "");
+	}
+
+	// What the game's screen shows, one line for each part that changed since the last call ("none" when
+	// it went away): the state, the open panel, the selected item, a message box, the loading screen and
+	// its prompt, a mission's message.
+	internal static class Shown
+	{
+		static readonly Dictionary<string, string> last = new Dictionary<string, string>();
+
+		internal static List<string> Changes()
+		{
+			List<string> lines = new List<string>();
+			foreach ((string part, string text) in Parts())
+			{
+				string now = string.IsNullOrEmpty(text) ? null : text;
+				if (last.TryGetValue(part, out string before) ? before != now : now != null)
+				{
+					last[part] = now;
+					lines.Add(part + (now ?? "none"));
+				}
+			}
+			return lines;
+		}
+
+		static (string, string)[] Parts()
+		{
+			CommonUI common = MetaGameSingleton<CommonUI>.instance;
+			MessageBoxUI box = MonoBehaviourSingleton<MessageBoxUI>.instance;
+			LoadingUI loading = MonoBehaviourSingleton<LoadingUI>.instance;
+			InGameUI inGame = MetaGameSingleton<InGameUI>.instance;
+			GameObject selected = EventSystem.current ? EventSystem.current.currentSelectedGameObject : null;
+			Transform message = inGame && inGame.messagePanel && inGame.messagePanel.activeInHierarchy ? inGame.messagePanel.transform.Find("Text") : null;
+			return new[]
+			{
+				("", DescribeState()),
+				("panel ", common && common.currentPanel ? common.currentPanel.name : null),
+				("selected ", selected ? Label(selected) : null),
+				("message box: ", box && box.isActive && box.panel.text ? box.panel.text.text : null),
+				("loading screen: ", !loading ? null : loading.pressSpaceText && loading.pressSpaceText.activeInHierarchy ? "loaded, press Space to start" : "loading"),
+				("message: ", message ? message.GetComponent<Text>().text : null),
+			};
+		}
+
+		// A selectable's label: the text under it, else its name.
+		static string Label(GameObject selected)
+		{
+			Text text = selected.GetComponentInChildren<Text>();
+			return text && text.text.Length > 0 ? text.text : selected.name;
+		}
 	}
 
 	// The keyboard: a key typed in the console is down for one frame, then up.

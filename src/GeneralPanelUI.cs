@@ -90,12 +90,38 @@ public class GeneralPanelUI : MonoBehaviourSingleton<GeneralPanelUI>
 	}
 
 	/// <summary>
+	/// Goes on to the chosen mission's briefing with the chosen commander; the start button calls this.
+	/// </summary>
+	public void StartMission()
+	{
+		MetaGameSingleton<PlayerProfile>.instance.Save();
+		panel.SetActive(false);
+		MetaGameSingleton<CommonUI>.instance.currentPanel = null;
+		MonoBehaviourSingleton<MainMenuUI>.instance.Play();
+	}
+
+	/// <summary>
+	/// While the page is open: Escape goes back, Return starts.
+	/// </summary>
+	internal void ClientUpdate()
+	{
+		if (Input.GetKeyDown(KeyCode.Escape))
+		{
+			Back();
+		}
+		else if (Input.GetKeyDown(KeyCode.Return))
+		{
+			StartMission();
+		}
+	}
+
+	/// <summary>
 	/// Back to the campaign map; the back button calls this.
 	/// </summary>
 	public void Back()
 	{
 		panel.SetActive(false);
-		MetaGameSingleton<CommonUI>.instance.currentPanel = MonoBehaviourSingleton<CampaignMenuUI>.instance.campaignPanel.panel;
+		MonoBehaviourSingleton<CampaignMenuUI>.instance.SetAtive(true);
 		MetaGameSingleton<CommonUI>.instance.PlayClickSound();
 	}
 }

@@ -120,6 +120,17 @@ public class LoadSaveUI2 : MonoBehaviourSingleton<LoadSaveUI2>
 	}
 
 	/// <summary>
+	/// While the page is open: Escape goes back.
+	/// </summary>
+	internal void ClientUpdate()
+	{
+		if (Input.GetKeyDown(KeyCode.Escape))
+		{
+			Back();
+		}
+	}
+
+	/// <summary>
 	/// In a game the in-game menu takes over again (and closes itself once a load leaves it).
 	/// </summary>
 	void Close()

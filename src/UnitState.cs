@@ -190,7 +190,8 @@ public class UnitState
 	internal bool isFortifiedBunker;
 	internal float fortifiedState;
 	internal float fortifiedBunkerState;
-	internal bool deployed;
+	// A unit stands deployed, its guns ready, unless it is towed.
+	internal bool deployed = true;
 	internal bool hatchOpened;
 	internal bool camouflage;
 	// A hidden reserve cave's cover is shown.

@@ -15,7 +15,7 @@
 //                       a terrain, and "Design" with the mission's own class (the class named like the scene;
 //                       MP for a multiplayer map without one) and its helper; the level's data blank (a
 //                       surface and block map sized to the terrain, one default weather, the bundled
-//                       voice library with its class defaults, unit prototypes on the game's dummy unit)
+//                       voice library with its class defaults, blank unit prototypes that move and fire)
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -180,6 +180,14 @@ static class Scenes
 		// Blank starter icons next to the players' names: own, own team, enemy (four-colour mode), one per slot (nine-colour mode).
 		ui.fourColorModeStarters = new Sprite[3];
 		ui.nineColorModeStarters = new Sprite[8];
+		// The multiplayer game state's text stands on its own panel, which the game hides outside multiplayer.
+		ui.multiplayerGameState = Path(inGameUI, "MultiplayerStatePanel/MultiplayerGameState", "Text").GetComponent<Text>();
+		// Blank marker art of the air strike being aimed, one per aircraft type (COUNT included).
+		ui.airStrikeMarkers = new InGameUI.AircraftMarker[(int)AircraftType.COUNT + 1];
+		for (int i = 0; i < ui.airStrikeMarkers.Length; i++)
+		{
+			ui.airStrikeMarkers[i] = new InGameUI.AircraftMarker { marker = new Material(Shader.Find("Standard")) { name = "AirStrikeMarker" }, stageMarkers = new Material[0] };
+		}
 		return metaGame;
 	}
 
@@ -377,7 +385,7 @@ static class Scenes
 
 	// The map's baked data (TerrainManager.surfaceMapAsset, which the level editor bakes from the map):
 	// blank, made by the game's own steps for this terrain: the surface map sized to it and a free
-	// block map (the map's own data is not here).
+	// block map, and an empty effect map (the map's own data is not here).
 	static void BakeSurfaceMap(GameObject gameLogic)
 	{
 		Type type = TypeOf("TerrainManager");
@@ -391,6 +399,9 @@ static class Scenes
 		type.GetMethod("PrepareSurfaceMap", any).Invoke(terrainManager, null);
 		object asset = type.GetField("surfaceMapAsset", any).GetValue(terrainManager);
 		asset.GetType().GetField("blockMap").SetValue(asset, type.GetMethod("CreateBlockmap", any).Invoke(terrainManager, new object[] { false }));
+		// The map's effect map, blank: four layer weights per cell of the terrain's alphamap.
+		object effects = type.GetField("effectMapAsset", any).GetValue(terrainManager);
+		effects?.GetType().GetField("effectMap").SetValue(effects, new byte[(int)type.GetField("effectMapSize", any).GetValue(terrainManager) * 4]);
 	}
 
 	// An asset the game loads from its asset bundles (not shipped: the stand-in finds no bundle file),
@@ -408,24 +419,91 @@ static class Scenes
 		}
 	}
 
-	// A unit prototype made blank (no unit art here): its skeleton prefab is the game's dummy unit, a
-	// feedback without a model.
+	// The unit prototypes of the designers' data (not here), blank: those the level's fields name, a
+	// soldier, and one airplane for every kind of air support of every country and general. Each gets
+	// its kind's skeleton (the unit and its feedback) and the host's blank data with which it exists on
+	// either side, sees, moves and fires.
+	static GameObject unitPrefabs;
+	static AircraftPrototypes airSupport;
+
 	static void BlankUnitPrototypes()
 	{
-		Type prototype = game.GetType("UnitPrototype");
-		Type feedback = TypeOf("UnitFeedbackBase");
-		foreach (UnityEngine.Object asset in prototype == null || feedback == null ? new UnityEngine.Object[0] : Resources.FindObjectsOfTypeAll(prototype))
+		if (airSupport == null)
 		{
-			GameObject skeleton = prototype.GetField("unitSkeleton").GetValue(asset) as GameObject;
-			if (skeleton != null && skeleton.GetComponent(feedback) == null)
+			unitPrefabs = new GameObject("UnitPrefabs");
+			unitPrefabs.SetActive(false);
+			UnityEngine.Object.DontDestroyOnLoad(unitPrefabs);
+			UnitPrototype airplane = BlankUnit("BlankAirplane", typeof(AircraftFeedback), UnitType.Aircraft, DriverType.AircraftDriver, AmmoType.Bomb);
+			airSupport = new AircraftPrototypes { airplanes = new UnitPrototype[(int)AircraftType.COUNT], paratroopers = new UnitPrototype[0] };
+			for (int i = (int)AircraftType.Fighter; i < airSupport.airplanes.Length; i++)
 			{
-				Add(skeleton, "DummyFeedback");
+				airSupport.airplanes[i] = airplane;
+			}
+			BlankUnit("BlankSoldier", typeof(InfantryFeedback), UnitType.Infantry, DriverType.PathDriver, AmmoType.Bullet);
+		}
+		foreach (UnitPrototype prototype in Resources.FindObjectsOfTypeAll<UnitPrototype>())
+		{
+			if (prototype.unitSkeleton == null || prototype.unitSkeleton.GetComponent<Unit>() == null)
+			{
+				BlankUnit(prototype, typeof(InfantryFeedback), UnitType.Infantry, DriverType.PathDriver, AmmoType.Bullet);
+			}
+		}
+		foreach (MultiplayerGeneral general in MultiplayerData().generals)
+		{
+			general.airplanes = airSupport;
+		}
+		Mission mission = UnityEngine.Object.FindObjectOfType<Mission>();
+		if (mission != null && (mission.airplanes == null || mission.airplanes.Length == 0))
+		{
+			mission.airplanes = new AircraftPrototypes[Enum.GetValues(typeof(Country)).Length];
+			for (int i = 0; i < mission.airplanes.Length; i++)
+			{
+				mission.airplanes[i] = airSupport;
 			}
 		}
 	}
 
-	// As the engine reads an asset: a null string or array of its serialized data (also inside the
-	// elements of its arrays) reads back empty.
+	static UnitPrototype BlankUnit(string name, Type feedback, UnitType type, DriverType driver, AmmoType ammo)
+	{
+		UnitPrototype prototype = ScriptableObject.CreateInstance<UnitPrototype>();
+		prototype.name = name;
+		Deserialized(prototype, 0);
+		BlankUnit(prototype, feedback, type, driver, ammo);
+		return prototype;
+	}
+
+	// Blank data: a model of only a body point, 100 hp, 50 m sight, a driver at its class's speed, a gun
+	// of 100 m range firing 20 damage a shot at any ground unit, 50 rounds.
+	static void BlankUnit(UnitPrototype prototype, Type feedback, UnitType type, DriverType driver, AmmoType ammo)
+	{
+		GameObject skeleton = SceneFiller.Child(unitPrefabs.transform, prototype.name);
+		SceneFiller.Fill(skeleton.AddComponent<Unit>());
+		SceneFiller.Fill(skeleton.AddComponent(feedback));
+		prototype.unitSkeleton = skeleton;
+		prototype.feedback.model = SceneFiller.Child(unitPrefabs.transform, prototype.name + "Model");
+		SceneFiller.Child(prototype.feedback.model.transform, VehicleServerModel.bodyName);
+		prototype.type = type;
+		prototype.hp = 100;
+		prototype.sight = 50f;
+		prototype.crewNumber = 0;
+		prototype.drivers = new[] { new DriverInfo { properties = new DriverProperties { type = driver } } };
+		WeaponPrototype weapon = ScriptableObject.CreateInstance<WeaponPrototype>();
+		weapon.name = prototype.name + "Gun";
+		Deserialized(weapon, 0);
+		weapon.gunnerType = type == UnitType.Aircraft ? GunnerType.Bomb : GunnerType.Generic;
+		weapon.maxRange = weapon.targetingRange = 100f;
+		GameObject shot = SceneFiller.Child(unitPrefabs.transform, "Projectile");
+		if (shot.GetComponent<ClientProjectile>() == null)
+		{
+			shot.AddComponent<ClientProjectile>();
+		}
+		weapon.projectiles = new[] { new ProjectilePrototype { ammo = ammo, primaryTarget = ~UnitType.Aircraft, damage = 20, projectile = shot } };
+		prototype.gunners = new[] { new GunnerInfo { weapon = weapon, properties = new GunnerProperties() } };
+		prototype.ammoBullet = prototype.ammoHE = prototype.ammoBomb = 50;
+	}
+
+	// As the engine reads an asset: a null string or array of its serialized data reads back empty, and
+	// a null serializable class of the game's with its defaults (also inside the elements of its arrays).
 	static void Deserialized(object target, int depth)
 	{
 		for (Type t = target.GetType(); t != null && t.Assembly == game && depth < 4; t = t.BaseType)
@@ -433,13 +511,18 @@ static class Scenes
 			foreach (FieldInfo field in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.DeclaredOnly))
 			{
 				object value = field.GetValue(target);
-				if (value == null && (field.FieldType == typeof(string) || field.FieldType.IsArray && field.FieldType.GetArrayRank() == 1))
+				Type type = field.FieldType;
+				if (value == null && type.Assembly == game && type.IsClass && !type.IsAbstract && type.IsDefined(typeof(SerializableAttribute), false))
 				{
-					field.SetValue(target, value = field.FieldType == typeof(string) ? "" : Array.CreateInstance(field.FieldType.GetElementType(), 0));
+					field.SetValue(target, value = Activator.CreateInstance(type, true));
 				}
-				foreach (object element in value as Array ?? new object[0])
+				if (value == null && (type == typeof(string) || type.IsArray && type.GetArrayRank() == 1))
 				{
-					if (element != null && !element.GetType().IsValueType && element.GetType().Assembly == game)
+					field.SetValue(target, value = type == typeof(string) ? "" : Array.CreateInstance(type.GetElementType(), 0));
+				}
+				foreach (object element in value as Array ?? new[] { value })
+				{
+					if (element != null && !element.GetType().IsValueType && element.GetType().Assembly == game && !(element is UnityEngine.Object))
 					{
 						Deserialized(element, depth + 1);
 					}

@@ -1,0 +1,64 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using UnityEngine;
+using Xunit;
+
+// Units on the test map DinoTest as the start program runs it: created by the mission's own calls on
+// the host's blank unit data, selected and ordered as the in-game input does, stepped by the server.
+public class UnitCombatJobTests : IDisposable
+{
+	public UnitCombatJobTests()
+	{
+		Environment.SetEnvironmentVariable("GAME_DATA_PATH", Path.Combine(Path.GetTempPath(), "combat-" + Guid.NewGuid().ToString("N")));
+		EngineLoop.Reset();
+		EngineLoop.sceneBuilder = Scenes.Build;
+		EngineLoop.LoadFirstScene("MetaGame");
+		EngineLoop.Run(30);
+		MetaGame.instance.StartLoading("DinoTest");
+		Assert.True(RunUntil(() => GameLogic.instance != null && GameLogic.instance.initializedSucceeded));
+		GameLogic.instance.SwitchMultiThreadedUpdate();
+	}
+
+	public void Dispose() { EngineLoop.Reset(); }
+
+	static bool RunUntil(Func<bool> done)
+	{
+		for (int i = 0; i < 3000 && !done(); i++)
+		{
+			EngineLoop.Frame();
+			Thread.Sleep(2);
+		}
+		return done();
+	}
+
+	// Orders go to the selected units, as a click on them selects them.
+	static void Order(ServerUnit unit, Action issue)
+	{
+		Assert.True(RunUntil(() => unit.clientUnit != null));
+		foreach (Unit selected in GameLogic.instance.selectedClientUnits.ToArray())
+		{
+			selected.isSelected = false;
+		}
+		unit.clientUnit.isSelected = true;
+		issue();
+	}
+
+	[Fact]
+	public void UnitsMoveWhenOrderedAndFightUntilOneDies()
+	{
+		UnitPrototype soldier = Resources.FindObjectsOfTypeAll<UnitPrototype>().First(p => p.type == UnitType.Infantry);
+		ServerUnit walker = Mission.instance.CreateUnit(soldier, new Vector3(100, 0, 100), PlayerId.Player1);
+		Vector3 point = new Vector3(100, 0, 140);
+		Order(walker, () => CommandQueue.instance.IssueCommand(UnitCommandType.MoveToPoint, point));
+		Assert.True(RunUntil(() => Vector3.Distance(walker.ServerPosition, point) < 2f), "walker at " + walker.ServerPosition);
+
+		ServerUnit enemy = Mission.instance.CreateUnit(soldier, new Vector3(100, 0, 180), PlayerId.Player2);
+		// A player clicks an enemy that the own side sees.
+		Assert.True(RunUntil(() => enemy.IsVisible(PlayerId.Player1)));
+		Order(walker, () => CommandQueue.instance.IssueCommand(UnitCommandType.AttackUnit, enemy.clientUnit));
+		Assert.True(RunUntil(() => enemy.state.hp < 1f));
+		Assert.True(RunUntil(() => enemy.IsDeadOrDestroyed));
+	}
+}

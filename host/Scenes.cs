@@ -220,8 +220,6 @@ static class Scenes
 		// Blank starter icons next to the players' names: own, own team, enemy (four-colour mode), one per slot (nine-colour mode).
 		ui.fourColorModeStarters = new Sprite[3];
 		ui.nineColorModeStarters = new Sprite[8];
-		// The multiplayer game state's text stands on its own panel, which the game hides outside multiplayer.
-		ui.multiplayerGameState = Path(inGameUI, "MultiplayerStatePanel/MultiplayerGameState", "Text").GetComponent<Text>();
 		// Blank marker art of the air strike being aimed, one per aircraft type (COUNT included).
 		ui.airStrikeMarkers = new InGameUI.AircraftMarker[(int)AircraftType.COUNT + 1];
 		for (int i = 0; i < ui.airStrikeMarkers.Length; i++)

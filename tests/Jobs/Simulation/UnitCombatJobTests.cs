@@ -17,6 +17,11 @@ public class UnitCombatJobTests : IDisposable
 		EngineLoop.LoadFirstScene("MetaGame");
 		EngineLoop.Run(30);
 		MetaGame.instance.StartLoading("DinoTest");
+		// The player dismisses the loading screen once it asks for Space.
+		Assert.True(RunUntil(() => LoadingUI.instance && LoadingUI.instance.pressSpaceText.activeSelf));
+		EngineLoop.SetKey(KeyCode.Space, true);
+		EngineLoop.Frame();
+		EngineLoop.SetKey(KeyCode.Space, false);
 		Assert.True(RunUntil(() => GameLogic.instance != null && GameLogic.instance.initializedSucceeded));
 		GameLogic.instance.SwitchMultiThreadedUpdate();
 	}

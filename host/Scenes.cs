@@ -50,7 +50,7 @@ static class Scenes
 			"Prefabs/ListBoxPrefab:LoadListItem,Toggle", "Prefabs/ListBoxPrefab/{Text:Text,Selected}",
 		},
 		["SelectDLC"] = new[] { ":Animator", "Panel/{BuyButton,BuyButtonController}/Text:Text" },
-		["MessageBoxUI"] = new[] { ":Animator" },
+		["MessageBoxUI"] = new[] { ":Animator", "Panel/{BackButton,AcceptButton,BackControllerButton,AcceptControllerButton}:Image,Button", "Panel/{BackButton,AcceptButton,BackControllerButton,AcceptControllerButton}/Text:Text" },
 		["InGameUI"] = new[]
 		{
 			"MessagePanel/Text:Text",
@@ -156,6 +156,12 @@ static class Scenes
 		// The panels that CommonUI sends ClientUpdate to are the objects of the components that have it.
 		Set(Path(commonUI, "SettingsUI"), "SettingsUI", "settingsPanel.panel", Path(commonUI, "SettingsUI"));
 		Set(Path(commonUI, "MessageBoxUI"), "MessageBoxUI", "panel.panel", Path(commonUI, "MessageBoxUI"));
+		// The message box's accept buttons call Accept and its back buttons Back, as the prefab wires them.
+		MessageBoxUI box = Path(commonUI, "MessageBoxUI").GetComponent<MessageBoxUI>();
+		foreach (string button in new[] { "AcceptButton", "AcceptControllerButton", "BackButton", "BackControllerButton" })
+		{
+			Path(box.gameObject, "Panel/" + button).GetComponent<Button>().onClick.AddListener(button.StartsWith("Accept") ? box.Accept : box.Back);
+		}
 		GameObject inGameUI = Root("InGameUI", "RectTransform", "Canvas", "InGameUI");
 		MenuButtons(Path(Path(inGameUI, "GameMenuPanel", "InGameMenuUI"), "Menu"), 6);
 		Path(inGameUI, "MinimapPanel", "MiniMap");

@@ -355,7 +355,7 @@ namespace Code.MainMenu {
 
 			selectButtonController.SetActive(Controller.instance.isControllerMode && state != MPUIState.QuickMatch);
 
-			lobbyPanel.serverList.GetComponentInChildren<Scrollbar>().value = 1f;
+			lobbyPanel.serverList.GetComponentInChildren<Scrollbar>(true).value = 1f;
 
 			dropdownEventdisabled = true;
 			region.options.Clear();
@@ -589,7 +589,7 @@ namespace Code.MainMenu {
 		IEnumerator InitNextFrame() {
 			yield return 0;
 			yield return 0;
-			lobbyPanel.serverList.GetComponentInChildren<Scrollbar>().value = 1f;
+			lobbyPanel.serverList.GetComponentInChildren<Scrollbar>(true).value = 1f;
 			UpdateListBox();
 		}
 

@@ -86,9 +86,9 @@ static class Scenes
 		["GlobalChatUI"] = new[]
 		{
 			"Background/{ChatList,UserList}/ListBox/Grid", "Background/ChatList/Scrollbar:Scrollbar",
-			"Background/ChatInput/Target:Text", "Background/InputField:InputField", "Anim", ":Animator",
+			"Background/ChatInput/Target:Text", "Background/InputField:InputField", "Anim", ":Animator", "Prefabs/ListBoxPrefab:Text",
 		},
-		["InGameChatUI"] = new[] { "Background/ChatList/ListBox/Grid", "Background/ChatList/Scrollbar:Scrollbar", "Background/ChatInput/Target:Text", "Background/InputField:InputField" },
+		["InGameChatUI"] = new[] { "Background/ChatList/ListBox/Grid", "Background/ChatList/Scrollbar:Scrollbar", "Background/ChatInput/Target:Text", "Background/InputField:InputField", "Prefabs/ListBoxPrefab:Text" },
 		["SettingsUI"] = new[]
 		{
 			":Animator",

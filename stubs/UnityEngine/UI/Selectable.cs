@@ -1,8 +1,9 @@
 // Stand-in for the Unity engine: UnityEngine.UI selectables (Selectable, Button, Toggle, ToggleGroup,
 // Dropdown, InputField, Scrollbar, Slider) as state and events: a Button's onClick calls its listeners, a
 // Toggle's isOn, a Dropdown's value, an InputField's text and a Scrollbar's or Slider's value raise their
-// onValueChanged. A move event selects the Selectable its navigation gives (explicit targets, else the
-// nearest usable one that way by position); a submit clicks a Button and flips a Toggle.
+// onValueChanged; a focused InputField takes the typed text. A move event selects the Selectable its
+// navigation gives (explicit targets, else the nearest usable one that way by position); a submit clicks a
+// Button and flips a Toggle.
 using System;
 using System.Collections.Generic;
 using UnityEngine.Events;
@@ -348,6 +349,13 @@ namespace UnityEngine.UI
 		{
 			if (Usable)
 				focused = true;
+		}
+
+		// A focused field takes the text typed in the frame; Backspace takes back its last character.
+		void LateUpdate()
+		{
+			if (focused)
+				text = (Input.GetKeyDown(KeyCode.Backspace) && m_Text.Length > 0 ? m_Text.Substring(0, m_Text.Length - 1) : m_Text) + Input.inputString;
 		}
 
 		// Ending the edit reports the text to onEndEdit.

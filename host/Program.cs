@@ -6,6 +6,7 @@
 //   --realtime      pace frames to the wall clock (two processes playing over loopback need it)
 //   --mission NAME  fills MetaGame.startSceneName, the designers' start-scene field: the game then
 //                   loads that scene (a Missions name such as GE01 or MP01) instead of the main menu
+//   --chat-server HOST  the global chat's IRC server (IRCClient.server) instead of the game's own name
 // The game reads its own switches (-2k, -forcewebm) from the same command line.
 using System;
 using System.Collections.Generic;
@@ -16,7 +17,7 @@ using UnityEngine.SceneManagement;
 
 static class Program
 {
-	const string Usage = "usage: dotnet run --project host [-- [--frames N] [--realtime] [--mission NAME]]";
+	const string Usage = "usage: dotnet run --project host [-- [--frames N] [--realtime] [--mission NAME] [--chat-server HOST]]";
 	static volatile bool interrupted;
 
 	static int Main(string[] args)
@@ -34,11 +35,15 @@ static class Program
 			{
 				Scenes.startSceneName = args[++i];
 			}
+			else if (args[i] == "--chat-server" && hasValue)
+			{
+				IRCClient.server = args[++i];
+			}
 			else if (args[i] == "--realtime")
 			{
 				realtime = true;
 			}
-			else if (args[i] == "--frames" || args[i] == "--mission" || args[i] == "--help")
+			else if (args[i] == "--frames" || args[i] == "--mission" || args[i] == "--chat-server" || args[i] == "--help")
 			{
 				Console.WriteLine(Usage);
 				return args[i] == "--help" ? 0 : 2;

@@ -22,9 +22,8 @@ class IRCClient
     internal static readonly string nickPrefix = "[SuS4]";
     internal static readonly string nickAwayPrefix = "[SuS4-]";
 
-    // The chat server to connect to: a setting that points at this machine; when nothing listens
-    // there the connection fails and the chat stays empty.
-    internal static string server = "127.0.0.1";
+    // The start may point the chat at another server (the host's --chat-server).
+    internal static string server = "irc.freenode.net";
     const int port = 6667;
     const string USER = "USER __NAME_HERE__ 0 * :NameTest";
     const string channel = "##SuS4";
@@ -40,6 +39,8 @@ class IRCClient
     TcpClient client;
     StreamWriter writer;
     StreamReader reader;
+    string received = string.Empty;
+    readonly System.Text.Decoder decoder = System.Text.Encoding.UTF8.GetDecoder();
 
     internal bool changeInUsers;
     bool isAway;
@@ -293,12 +294,23 @@ class IRCClient
     {
         try
         {
-            // Reading only while data is buffered keeps ReadLine from blocking the frame.
+            // Only the data that has arrived is read, which keeps reading from blocking the frame. It
+            // is taken in whole (a reader would hold lines that came together, unseen by Available),
+            // and each complete line is handled.
             while (client.Available > 0)
             {
-                string message = reader.ReadLine();
+                byte[] bytes = new byte[client.Available];
+                int count = client.GetStream().Read(bytes, 0, bytes.Length);
+                char[] chars = new char[count];
+                received += new string(chars, 0, decoder.GetChars(bytes, 0, count, chars, 0));
+            }
+            for (int end = received.IndexOf('\n'); end >= 0; end = received.IndexOf('\n'))
+            {
+                string message = received.Substring(0, end).TrimEnd('\r');
+                received = received.Substring(end + 1);
 
-                if (message.EndsWith("JOIN " + channel))
+                // The channel may come as the trailing parameter (":##SuS4").
+                if (message.EndsWith("JOIN " + channel) || message.EndsWith("JOIN :" + channel))
                 {
                     // Takes the nick between the leading ':' and '!' of ":nick!user@host JOIN".
                     string newUser = message.Substring(1, message.IndexOf("!") - 1);
@@ -391,7 +403,8 @@ class IRCClient
 
                             foreach (string n in allNames)
                             {
-                                AddUser(n);
+                                // A channel operator or voiced user is listed with its mark first.
+                                AddUser(n.TrimStart('@', '+'));
                             }
                         }
                     }

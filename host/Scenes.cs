@@ -163,6 +163,8 @@ static class Scenes
 			Path(box.gameObject, "Panel/" + button).GetComponent<Button>().onClick.AddListener(button.StartsWith("Accept") ? box.Accept : box.Back);
 		}
 		GameObject inGameUI = Root("InGameUI", "RectTransform", "Canvas", "InGameUI");
+		// The multiplayer game state's text stands in a panel of its own, which the game shows and hides.
+		Set(inGameUI, "InGameUI", "multiplayerGameState", Path(inGameUI, "MultiplayerGameStatePanel/Text", "Text").GetComponent<Text>());
 		MenuButtons(Path(Path(inGameUI, "GameMenuPanel", "InGameMenuUI"), "Menu"), 6);
 		Path(inGameUI, "MinimapPanel", "MiniMap");
 		// The intro panel waits hidden until the game shows it (MetaGame.LoadLevelAdditive).

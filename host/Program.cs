@@ -9,6 +9,7 @@
 //                   (an add-on's mission the game does not show playable is refused: exit code 1)
 //   --autotest MODE chain|mission|benchmark|skirmish: once the main menu is up, starts the game's auto
 //                   test of that mode (AutoTestSystem), as the debug menu's button does
+//   --chat-server HOST  the global chat's IRC server (IRCClient.server) instead of the game's own name
 // The game reads its own switches (-2k, -forcewebm) from the same command line.
 using System;
 using System.Collections.Generic;
@@ -21,7 +22,7 @@ using UnityEngine.UI;
 
 static class Program
 {
-	const string Usage = "usage: dotnet run --project host [-- [--frames N] [--realtime] [--mission NAME] [--autotest chain|mission|benchmark|skirmish]]";
+	const string Usage = "usage: dotnet run --project host [-- [--frames N] [--realtime] [--mission NAME] [--chat-server HOST] [--autotest chain|mission|benchmark|skirmish]]";
 	static volatile bool interrupted;
 	static string autotest;
 
@@ -44,11 +45,15 @@ static class Program
 			{
 				autotest = args[++i];
 			}
+			else if (args[i] == "--chat-server" && hasValue)
+			{
+				IRCClient.server = args[++i];
+			}
 			else if (args[i] == "--realtime")
 			{
 				realtime = true;
 			}
-			else if (args[i] == "--frames" || args[i] == "--mission" || args[i] == "--autotest" || args[i] == "--help")
+			else if (args[i] == "--frames" || args[i] == "--mission" || args[i] == "--autotest" || args[i] == "--chat-server" || args[i] == "--help")
 			{
 				Console.WriteLine(Usage);
 				return args[i] == "--help" ? 0 : 2;

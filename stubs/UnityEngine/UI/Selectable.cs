@@ -1,10 +1,10 @@
 // Stand-in for the Unity engine: UnityEngine.UI selectables (Selectable, Button, Toggle, ToggleGroup,
 // Dropdown, InputField, Scrollbar, Slider) as state and events: a Button's onClick calls its listeners, a
 // Toggle's isOn, a Dropdown's value, an InputField's text and a Scrollbar's or Slider's value raise their
-// onValueChanged. A move event selects the Selectable its navigation gives (explicit targets, else the
-// nearest usable one that way by position); a submit clicks a Button and flips a Toggle. Enter with nothing
-// selected clicks the Button shown last (the stand-in has no pointer; a dialog that clears the selection shows
-// its confirm button last).
+// onValueChanged; a focused InputField takes the typed text. A move event selects the Selectable its
+// navigation gives (explicit targets, else the nearest usable one that way by position); a submit clicks a
+// Button and flips a Toggle. Enter with nothing selected clicks the Button shown last (the stand-in has no
+// pointer; a dialog that clears the selection shows its confirm button last).
 using System;
 using System.Collections.Generic;
 using UnityEngine.Events;
@@ -364,6 +364,13 @@ namespace UnityEngine.UI
 		{
 			if (Usable)
 				focused = true;
+		}
+
+		// A focused field takes the text typed in the frame; Backspace takes back its last character.
+		void LateUpdate()
+		{
+			if (focused)
+				text = (Input.GetKeyDown(KeyCode.Backspace) && m_Text.Length > 0 ? m_Text.Substring(0, m_Text.Length - 1) : m_Text) + Input.inputString;
 		}
 
 		// Ending the edit reports the text to onEndEdit.

@@ -4,7 +4,6 @@ namespace Sony.PS4.Dialog
 {
 	public class PluginMessage
 	{
-		public string Text = "";
 	}
 
 	namespace Messages

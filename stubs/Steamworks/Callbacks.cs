@@ -23,11 +23,6 @@ namespace Steamworks
 			return callback;
 		}
 
-		public void Unregister()
-		{
-			registered.Remove(this);
-		}
-
 		internal static void Dispatch(T data)
 		{
 			foreach (Callback<T> callback in registered.ToArray())
@@ -50,11 +45,6 @@ namespace Steamworks
 			call = hAPICall;
 			if (!waiting.Contains(this))
 				waiting.Add(this);
-		}
-
-		public bool IsActive()
-		{
-			return waiting.Contains(this);
 		}
 
 		public void Cancel()

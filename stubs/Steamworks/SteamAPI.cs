@@ -45,7 +45,6 @@ namespace Steamworks
 		public uint m_AppId;
 		public AppId_t(uint value) { m_AppId = value; }
 		public static explicit operator uint(AppId_t id) { return id.m_AppId; }
-		public static explicit operator AppId_t(uint value) { return new AppId_t(value); }
 		public override string ToString() { return m_AppId.ToString(); }
 	}
 
@@ -125,13 +124,10 @@ namespace Steamworks
 		public int m_nScore;
 		public byte m_bScoreChanged;
 		public int m_nGlobalRankNew;
-		public int m_nGlobalRankPrevious;
 	}
 
 	public struct PersonaStateChange_t
 	{
-		public ulong m_ulSteamID;
-		public int m_nChangeFlags;
 	}
 
 	public struct GameOverlayActivated_t

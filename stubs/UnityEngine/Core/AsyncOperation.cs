@@ -10,13 +10,7 @@ namespace UnityEngine
 
 		public bool isDone => m_IsDone;
 		public float progress { get; internal set; }
-		public int priority { get; set; }
 		public bool allowSceneActivation { get; set; } = true;
-		public event Action<AsyncOperation> completed
-		{
-			add { if (m_IsDone) value(this); else m_Completed += value; }
-			remove { m_Completed -= value; }
-		}
 
 		internal void Finish()
 		{

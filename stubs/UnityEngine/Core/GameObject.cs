@@ -80,11 +80,6 @@ namespace UnityEngine
 			foreach (Component c in m_Components) if (Alive(c) && c.GetType().Name == type) return c;
 			return null;
 		}
-		public bool TryGetComponent<T>(out T component)
-		{
-			component = GetComponent<T>();
-			return component != null && !(component is Object o && o == null);
-		}
 		public T[] GetComponents<T>()
 		{
 			List<T> list = new List<T>();
@@ -95,12 +90,6 @@ namespace UnityEngine
 		{
 			results.Clear();
 			foreach (Component c in m_Components) if (Alive(c) && c is T t) results.Add(t);
-		}
-		public Component[] GetComponents(Type type)
-		{
-			List<Component> list = new List<Component>();
-			foreach (Component c in m_Components) if (Alive(c) && type.IsInstanceOfType(c)) list.Add(c);
-			return list.ToArray();
 		}
 
 		IEnumerable<GameObject> SelfAndChildren(bool includeInactive)
@@ -121,16 +110,6 @@ namespace UnityEngine
 			}
 			return default(T);
 		}
-		public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
-		public Component GetComponentInChildren(Type type, bool includeInactive)
-		{
-			foreach (GameObject g in SelfAndChildren(includeInactive))
-			{
-				Component c = g.GetComponent(type);
-				if (c != null) return c;
-			}
-			return null;
-		}
 		public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
 		public T[] GetComponentsInChildren<T>(bool includeInactive)
 		{
@@ -138,19 +117,11 @@ namespace UnityEngine
 			GetComponentsInChildren(includeInactive, list);
 			return list.ToArray();
 		}
-		public void GetComponentsInChildren<T>(List<T> results) { GetComponentsInChildren(false, results); }
 		public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
 		{
 			results.Clear();
 			foreach (GameObject g in SelfAndChildren(includeInactive))
 				foreach (Component c in g.m_Components) if (Alive(c) && c is T t) results.Add(t);
-		}
-		public Component[] GetComponentsInChildren(Type type, bool includeInactive = false)
-		{
-			List<Component> list = new List<Component>();
-			foreach (GameObject g in SelfAndChildren(includeInactive))
-				foreach (Component c in g.m_Components) if (Alive(c) && type.IsInstanceOfType(c)) list.Add(c);
-			return list.ToArray();
 		}
 		IEnumerable<GameObject> SelfAndParents(bool includeInactive)
 		{
@@ -165,15 +136,6 @@ namespace UnityEngine
 				if (c != null) return c;
 			}
 			return default(T);
-		}
-		public Component GetComponentInParent(Type type)
-		{
-			foreach (GameObject g in SelfAndParents(false))
-			{
-				Component c = g.GetComponent(type);
-				if (c != null) return c;
-			}
-			return null;
 		}
 		public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
 		public T[] GetComponentsInParent<T>(bool includeInactive)
@@ -217,18 +179,6 @@ namespace UnityEngine
 			}
 			foreach (GameObject g in EngineLoop.AllGameObjects()) if (g.name == name && g.activeInHierarchy) return g;
 			return null;
-		}
-		public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
-		public static GameObject FindGameObjectWithTag(string tag)
-		{
-			foreach (GameObject g in EngineLoop.AllGameObjects()) if (g.m_Tag == tag && g.activeInHierarchy) return g;
-			return null;
-		}
-		public static GameObject[] FindGameObjectsWithTag(string tag)
-		{
-			List<GameObject> list = new List<GameObject>();
-			foreach (GameObject g in EngineLoop.AllGameObjects()) if (g.m_Tag == tag && g.activeInHierarchy) list.Add(g);
-			return list.ToArray();
 		}
 	}
 }

@@ -8,8 +8,6 @@ namespace UnityEngine
 	[Serializable]
 	public struct LayerMask
 	{
-		int m_Mask;
-
 		static readonly string[] s_Names = BuiltinNames();
 		static string[] BuiltinNames()
 		{
@@ -22,11 +20,6 @@ namespace UnityEngine
 			return names;
 		}
 
-		public int value { get => m_Mask; set => m_Mask = value; }
-		public static implicit operator int(LayerMask mask) => mask.m_Mask;
-		public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
-
-		public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? s_Names[layer] ?? "" : "";
 		public static int NameToLayer(string layerName)
 		{
 			if (string.IsNullOrEmpty(layerName)) return -1;
@@ -38,16 +31,6 @@ namespace UnityEngine
 			}
 			if (free >= 0) s_Names[free] = layerName;
 			return free;
-		}
-		public static int GetMask(params string[] layerNames)
-		{
-			int mask = 0;
-			foreach (string n in layerNames)
-			{
-				int layer = NameToLayer(n);
-				if (layer >= 0) mask |= 1 << layer;
-			}
-			return mask;
 		}
 	}
 }

@@ -4,6 +4,5 @@ namespace Unity.MasterServer.API
 {
 	public static class MasterServerApi
 	{
-		public static bool available => false;
 	}
 }

@@ -8,7 +8,6 @@ namespace UnityEngine
 	{
 		public UnityException() : base("A Unity Runtime error occurred!") { }
 		public UnityException(string message) : base(message) { }
-		public UnityException(string message, Exception innerException) : base(message, innerException) { }
 	}
 
 	public interface ISerializationCallbackReceiver
@@ -22,7 +21,6 @@ namespace UnityEngine.Assertions
 {
 	public class AssertionException : Exception
 	{
-		public AssertionException(string message, string userMessage) : base(message + (userMessage == null ? "" : " " + userMessage)) { }
 	}
 }
 
@@ -31,8 +29,6 @@ namespace UnityEngine.Serialization
 	[AttributeUsage(AttributeTargets.Field, AllowMultiple = true, Inherited = false)]
 	public class FormerlySerializedAsAttribute : Attribute
 	{
-		public FormerlySerializedAsAttribute(string oldName) { this.oldName = oldName; }
-		public string oldName { get; }
 	}
 }
 

@@ -68,7 +68,6 @@ namespace UnityEngine
 			EngineLoop.ScheduleDestroy(obj, t);
 		}
 		public static void DestroyImmediate(Object obj) { EngineLoop.DestroyNow(obj); }
-		public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) { EngineLoop.DestroyNow(obj); }
 		public static void DontDestroyOnLoad(Object target) { SceneManagement.SceneManager.MoveToDontDestroyOnLoad(target); }
 
 		// What Instantiate does for objects that are neither GameObjects nor Components.
@@ -116,12 +115,6 @@ namespace UnityEngine
 		{
 			List<T> list = new List<T>();
 			foreach (Object o in EngineLoop.FindObjects(typeof(T), false)) list.Add((T)o);
-			return list.ToArray();
-		}
-		public static Object[] FindObjectsOfType(Type type)
-		{
-			List<Object> list = new List<Object>();
-			foreach (Object o in EngineLoop.FindObjects(type, false)) list.Add(o);
 			return list.ToArray();
 		}
 	}

@@ -15,14 +15,7 @@ namespace UnityEngine
 		public TextAsset(string text) { m_Bytes = Encoding.UTF8.GetBytes(text ?? ""); }
 		internal TextAsset(byte[] bytes) { m_Bytes = bytes; }
 		public string text => Encoding.UTF8.GetString(m_Bytes);
-		public byte[] bytes => m_Bytes;
 		public override string ToString() => text;
-	}
-
-	public class ResourceRequest : AsyncOperation
-	{
-		internal Object m_Asset;
-		public Object asset => m_Asset;
 	}
 
 	public static class Resources
@@ -42,15 +35,6 @@ namespace UnityEngine
 			}
 			return null;
 		}
-		public static ResourceRequest LoadAsync(string path) => LoadAsync(path, typeof(Object));
-		public static ResourceRequest LoadAsync<T>(string path) where T : Object => LoadAsync(path, typeof(T));
-		public static ResourceRequest LoadAsync(string path, Type type)
-		{
-			ResourceRequest r = new ResourceRequest { m_Asset = Load(path, type) };
-			r.Finish();
-			return r;
-		}
-		public static Object[] LoadAll(string path) => LoadAll(path, typeof(Object));
 		public static T[] LoadAll<T>(string path) where T : Object
 		{
 			List<T> list = new List<T>();
@@ -73,7 +57,6 @@ namespace UnityEngine
 			foreach (Object o in EngineLoop.FindObjects(typeof(T), true)) list.Add((T)o);
 			return list.ToArray();
 		}
-		public static Object[] FindObjectsOfTypeAll(Type type) => new List<Object>(EngineLoop.FindObjects(type, true)).ToArray();
 		public static AsyncOperation UnloadUnusedAssets()
 		{
 			AsyncOperation op = new AsyncOperation();
@@ -86,12 +69,6 @@ namespace UnityEngine
 	public class AssetBundleRequest : AsyncOperation
 	{
 		public Object asset => null;
-		public Object[] allAssets => new Object[0];
-	}
-
-	public class AssetBundleCreateRequest : AsyncOperation
-	{
-		public AssetBundle assetBundle => null;
 	}
 
 	// No bundle file is shipped: every load answers that nothing is there.
@@ -100,30 +77,12 @@ namespace UnityEngine
 		AssetBundle() { }
 
 		public static AssetBundle LoadFromFile(string path) => null;
-		public static AssetBundle LoadFromFile(string path, uint crc) => null;
-		public static AssetBundle LoadFromFile(string path, uint crc, ulong offset) => null;
-		public static AssetBundleCreateRequest LoadFromFileAsync(string path)
-		{
-			AssetBundleCreateRequest r = new AssetBundleCreateRequest();
-			r.Finish();
-			return r;
-		}
-		public static AssetBundle LoadFromMemory(byte[] binary) => null;
-		public static AssetBundle[] GetAllLoadedAssetBundles() => new AssetBundle[0];
-		public static void UnloadAllAssetBundles(bool unloadAllObjects) { }
 
-		public bool isStreamedSceneAssetBundle => false;
 		public bool Contains(string name) => false;
-		public string[] GetAllAssetNames() => new string[0];
 		public string[] GetAllScenePaths() => new string[0];
 		public Object LoadAsset(string name) => null;
 		public T LoadAsset<T>(string name) where T : Object => null;
-		public Object LoadAsset(string name, Type type) => null;
-		public AssetBundleRequest LoadAssetAsync(string name) => Done();
 		public AssetBundleRequest LoadAssetAsync<T>(string name) => Done();
-		public AssetBundleRequest LoadAssetAsync(string name, Type type) => Done();
-		public Object[] LoadAllAssets() => new Object[0];
-		public T[] LoadAllAssets<T>() where T : Object => new T[0];
 		public void Unload(bool unloadAllLoadedObjects) { DestroyImmediate(this); }
 		static AssetBundleRequest Done()
 		{

@@ -20,11 +20,7 @@ namespace UnityEngine.SceneManagement
 		SceneManager.SceneData Data => SceneManager.Find(m_Handle);
 		public int handle => m_Handle;
 		public string name => Data?.name;
-		public string path => Data == null ? "" : "Assets/Scenes/" + Data.name + ".unity";
-		public int buildIndex => Data == null ? -1 : Data.buildIndex;
 		public bool isLoaded => Data != null && Data.isLoaded;
-		public bool IsValid() => Data != null;
-		public int rootCount => GetRootGameObjects().Length;
 		public GameObject[] GetRootGameObjects()
 		{
 			List<GameObject> list = new List<GameObject>();
@@ -38,8 +34,6 @@ namespace UnityEngine.SceneManagement
 				if (g.transform.m_Parent == null && g.m_SceneHandle == m_Handle) rootGameObjects.Add(g);
 		}
 
-		public static bool operator ==(Scene lhs, Scene rhs) => lhs.m_Handle == rhs.m_Handle;
-		public static bool operator !=(Scene lhs, Scene rhs) => lhs.m_Handle != rhs.m_Handle;
 		public bool Equals(Scene other) => m_Handle == other.m_Handle;
 		public override bool Equals(object other) => other is Scene s && s.m_Handle == m_Handle;
 		public override int GetHashCode() => m_Handle;
@@ -94,7 +88,6 @@ namespace UnityEngine.SceneManagement
 		}
 
 		public static int sceneCount => s_Loaded.Count;
-		public static int sceneCountInBuildSettings => EngineLoop.sceneNames.Length;
 		public static Scene GetActiveScene() => new Scene(Active.handle);
 		public static bool SetActiveScene(Scene scene)
 		{
@@ -111,23 +104,13 @@ namespace UnityEngine.SceneManagement
 			foreach (SceneData d in s_Loaded) if (d.name == name) return new Scene(d.handle);
 			return new Scene(0);
 		}
-		public static Scene GetSceneByBuildIndex(int buildIndex)
-		{
-			foreach (SceneData d in s_Loaded) if (d.buildIndex == buildIndex) return new Scene(d.handle);
-			return new Scene(0);
-		}
 
 		public static void LoadScene(string sceneName) { LoadScene(sceneName, LoadSceneMode.Single); }
 		public static void LoadScene(string sceneName, LoadSceneMode mode) { Queue(sceneName, mode); }
-		public static void LoadScene(int sceneBuildIndex) { LoadScene(sceneBuildIndex, LoadSceneMode.Single); }
-		public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode) { Queue(NameOf(sceneBuildIndex), mode); }
 		public static AsyncOperation LoadSceneAsync(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
 		public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode) => Queue(sceneName, mode);
-		public static AsyncOperation LoadSceneAsync(int sceneBuildIndex) => LoadSceneAsync(sceneBuildIndex, LoadSceneMode.Single);
-		public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneMode mode) => Queue(NameOf(sceneBuildIndex), mode);
 
 		public static AsyncOperation UnloadSceneAsync(string sceneName) => UnloadSceneAsync(GetSceneByName(sceneName));
-		public static AsyncOperation UnloadSceneAsync(int sceneBuildIndex) => UnloadSceneAsync(GetSceneByBuildIndex(sceneBuildIndex));
 		public static AsyncOperation UnloadSceneAsync(Scene scene)
 		{
 			SceneData d = Find(scene.handle);
@@ -144,11 +127,6 @@ namespace UnityEngine.SceneManagement
 			return op;
 		}
 
-		public static void MoveGameObjectToScene(GameObject go, Scene scene)
-		{
-			if (go.transform.m_Parent != null) return;
-			go.m_SceneHandle = scene.handle;
-		}
 		internal static void MoveToDontDestroyOnLoad(Object target)
 		{
 			GameObject go = target as GameObject ?? (target as Component)?.gameObject;
@@ -156,11 +134,6 @@ namespace UnityEngine.SceneManagement
 			go.transform.root.m_GameObject.m_SceneHandle = DontDestroyHandle;
 		}
 
-		static string NameOf(int buildIndex)
-		{
-			if (buildIndex >= 0 && buildIndex < EngineLoop.sceneNames.Length) return EngineLoop.sceneNames[buildIndex];
-			return null;
-		}
 		static AsyncOperation Queue(string sceneName, LoadSceneMode mode)
 		{
 			if (sceneName == null || (EngineLoop.sceneNames.Length > 0 && Array.IndexOf(EngineLoop.sceneNames, sceneName) < 0))

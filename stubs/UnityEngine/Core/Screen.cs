@@ -28,10 +28,7 @@ namespace UnityEngine
 
 		public static int width => s_Width;
 		public static int height => s_Height;
-		public static float dpi => 96f;
 		public static bool fullScreen { get; set; } = true;
-		public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.FullScreenWindow;
-		public static int sleepTimeout { get; set; }
 		public static Resolution currentResolution => new Resolution { width = 1920, height = 1080, refreshRate = 60 };
 		public static Resolution[] resolutions
 		{
@@ -54,14 +51,6 @@ namespace UnityEngine
 	public class Display
 	{
 		public static Display[] displays { get; } = { new Display() };
-		public static Display main => displays[0];
-		public int systemWidth => 1920;
-		public int systemHeight => 1080;
-		public int renderingWidth => Screen.width;
-		public int renderingHeight => Screen.height;
-		public bool active { get; private set; } = true;
-		public void Activate() { active = true; }
-		public void Activate(int width, int height, int refreshRate) { active = true; }
 	}
 
 	public enum CursorLockMode
@@ -87,21 +76,14 @@ namespace UnityEngine
 
 	public static class SystemInfo
 	{
-		public const string unsupportedIdentifier = "n/a";
 		// No graphics device is present (as in Unity's batch mode).
 		public static string graphicsDeviceName => "Null Device";
 		public static string graphicsDeviceVendor => "Unity Technologies";
 		public static string graphicsDeviceVersion => "NULL 1.0 [1.0]";
 		public static int graphicsMemorySize => 0;
-		public static int graphicsShaderLevel => 0;
-		public static bool supportsImageEffects => false;
-		public static bool supportsComputeShaders => false;
 		public static string processorType => System.Runtime.InteropServices.RuntimeInformation.ProcessArchitecture.ToString();
 		public static int processorCount => Environment.ProcessorCount;
-		public static int systemMemorySize => (int)(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / (1024 * 1024));
 		public static string operatingSystem => System.Runtime.InteropServices.RuntimeInformation.OSDescription;
 		public static string deviceModel => Environment.MachineName;
-		public static string deviceName => Environment.MachineName;
-		public static string deviceUniqueIdentifier => unsupportedIdentifier;
 	}
 }

@@ -19,21 +19,11 @@ namespace UnityEngine
 			Register(so);
 			return so;
 		}
-		public static ScriptableObject CreateInstance(string className)
-		{
-			foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())
-				foreach (Type t in asm.GetTypes())
-					if (t.Name == className && typeof(ScriptableObject).IsAssignableFrom(t)) return CreateInstance(t);
-			Debug.LogError("Instance of " + className + " couldn't be created because there is no script with that name.");
-			return null;
-		}
 		internal static void Register(ScriptableObject so)
 		{
 			EngineLoop.s_Assets.Add(so);
 			EngineLoop.Call(so, "Awake");
 			EngineLoop.Call(so, "OnEnable");
 		}
-
-		public void SetDirty() { }
 	}
 }

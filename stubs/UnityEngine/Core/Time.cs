@@ -17,17 +17,11 @@ namespace UnityEngine
 		public static float deltaTime => s_InFixedStep ? fixedDeltaTime : s_DeltaTime;
 		public static float unscaledTime => s_UnscaledTime;
 		public static float unscaledDeltaTime => s_UnscaledDeltaTime;
-		public static float smoothDeltaTime => s_DeltaTime;
 		public static float realtimeSinceStartup => s_UnscaledTime;
-		public static float fixedTime => s_FixedTime;
-		public static float fixedUnscaledTime => s_FixedTime;
 		public static float fixedDeltaTime { get; set; } = 0.02f;
 		public static float maximumDeltaTime { get; set; } = 0.3333333f;
 		public static float timeSinceLevelLoad => s_Time - s_LevelLoadTime;
 		public static int frameCount => s_FrameCount;
-		public static int renderedFrameCount => s_FrameCount;
-		public static bool inFixedTimeStep => s_InFixedStep;
-		public static int captureFramerate { get; set; }
 		public static float timeScale
 		{
 			get { return s_TimeScale; }

@@ -19,7 +19,6 @@ namespace UnityEngine
 		public float outTangent;
 
 		public Keyframe(float time, float value) { this.time = time; this.value = value; inTangent = 0f; outTangent = 0f; }
-		public Keyframe(float time, float value, float inTangent, float outTangent) { this.time = time; this.value = value; this.inTangent = inTangent; this.outTangent = outTangent; }
 	}
 
 	// Its fields are marked serialized so that copying a script copies its curves whole.
@@ -29,7 +28,6 @@ namespace UnityEngine
 		[SerializeField] List<Keyframe> keyList = new List<Keyframe>();
 
 		public AnimationCurve() { }
-		public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
 
 		[field: SerializeField] public WrapMode preWrapMode { get; set; } = WrapMode.ClampForever;
 		[field: SerializeField] public WrapMode postWrapMode { get; set; } = WrapMode.ClampForever;
@@ -51,14 +49,6 @@ namespace UnityEngine
 			if (index < keyList.Count && keyList[index].time == time) return -1;
 			keyList.Insert(index, new Keyframe(time, value));
 			for (int i = Math.Max(0, index - 1); i <= Math.Min(keyList.Count - 1, index + 1); i++) SmoothTangents(i);
-			return index;
-		}
-		public int AddKey(Keyframe key)
-		{
-			int index = 0;
-			while (index < keyList.Count && keyList[index].time < key.time) index++;
-			if (index < keyList.Count && keyList[index].time == key.time) return -1;
-			keyList.Insert(index, key);
 			return index;
 		}
 
@@ -118,7 +108,6 @@ namespace UnityEngine
 	{
 		[field: SerializeField] public GradientColorKey[] colorKeys { get; set; } = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
 		[field: SerializeField] public GradientAlphaKey[] alphaKeys { get; set; } = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
-
 
 		// Linear blend between the keys around the time, colour and alpha apart.
 		public Color Evaluate(float time)

@@ -112,7 +112,6 @@ namespace UnityEngine
 		public void SetUVs(int channel, List<Vector4> uvs) => uvChannels[channel] = uvs.ToArray();
 
 		public void SetTriangles(int[] triangles, int submesh) => SetIndices(triangles, MeshTopology.Triangles, submesh);
-		public void SetTriangles(List<int> triangles, int submesh) => SetIndices(triangles.ToArray(), MeshTopology.Triangles, submesh);
 		public void SetIndices(int[] indices, MeshTopology topology, int submesh)
 		{
 			// The engine logs these and leaves the mesh as it was.

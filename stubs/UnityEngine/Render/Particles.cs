@@ -39,7 +39,6 @@ namespace UnityEngine
 			readonly ParticleSystem s;
 			internal MainModule(ParticleSystem system) { s = system; }
 			public float duration { get => s.duration; set => s.duration = value; }
-			public bool loop { get => s.loop; set => s.loop = value; }
 			public MinMaxCurve startLifetime { get => s.startLifetime; set => s.startLifetime = value; }
 		}
 

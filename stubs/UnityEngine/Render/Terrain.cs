@@ -67,12 +67,6 @@ namespace UnityEngine
 		// Setting size keeps the heightmap resolution, as the engine does.
 		public Vector3 size { get => terrainSize; set => terrainSize = value; }
 
-		// Normalised (0..1) heights indexed [z, x], as the engine takes them.
-		public void SetHeights(int xBase, int yBase, float[,] values)
-		{
-			for (int z = 0; z < values.GetLength(0); z++) for (int x = 0; x < values.GetLength(1); x++) heights[yBase + z, xBase + x] = Mathf.Clamp01(values[z, x]);
-		}
-
 		// World height above the terrain's origin at normalised coordinates, bilinear between samples.
 		internal float GetInterpolatedHeight(float x, float y)
 		{

@@ -72,7 +72,6 @@ namespace UnityEngine
 			}
 		}
 		public void Apply() { }
-		public void Apply(bool updateMipmaps) { }
 		public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
 
 		void Resize(int width, int height)
@@ -223,7 +222,6 @@ namespace UnityEngine
 		public void Release() { }
 		public void DiscardContents() { }
 	}
-
 
 	public class Sprite : Object
 	{

@@ -14,7 +14,6 @@ namespace UnityEngine
 		public RenderMode renderMode;
 		public Camera worldCamera;
 		public float scaleFactor = 1f;
-		public int sortingOrder;
 
 		public static void ForceUpdateCanvases()
 		{
@@ -25,7 +24,5 @@ namespace UnityEngine
 	public class CanvasGroup : Behaviour
 	{
 		public float alpha = 1f;
-		public bool interactable = true;
-		public bool blocksRaycasts = true;
 	}
 }

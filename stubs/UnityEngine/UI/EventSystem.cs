@@ -86,16 +86,10 @@ namespace UnityEngine.EventSystems
 	public class BaseEventData
 	{
 		public GameObject selectedObject;
-		public bool used;
 
 		public BaseEventData(EventSystem eventSystem)
 		{
 			selectedObject = eventSystem != null ? eventSystem.currentSelectedGameObject : null;
-		}
-
-		public void Use()
-		{
-			used = true;
 		}
 	}
 
@@ -104,10 +98,6 @@ namespace UnityEngine.EventSystems
 		public enum InputButton { Left, Right, Middle }
 
 		public InputButton button;
-		public Vector2 position;
-		public GameObject pointerEnter;
-		public GameObject pointerPress;
-		public int clickCount;
 
 		public PointerEventData(EventSystem eventSystem) : base(eventSystem)
 		{
@@ -141,10 +131,6 @@ namespace UnityEngine.EventSystems
 			return handled;
 		}
 
-		public static readonly Action<IPointerEnterHandler, BaseEventData> pointerEnterHandler = (h, e) => h.OnPointerEnter((PointerEventData)e);
-		public static readonly Action<IPointerExitHandler, BaseEventData> pointerExitHandler = (h, e) => h.OnPointerExit((PointerEventData)e);
-		public static readonly Action<IPointerDownHandler, BaseEventData> pointerDownHandler = (h, e) => h.OnPointerDown((PointerEventData)e);
-		public static readonly Action<IPointerClickHandler, BaseEventData> pointerClickHandler = (h, e) => h.OnPointerClick((PointerEventData)e);
 		public static readonly Action<ISelectHandler, BaseEventData> selectHandler = (h, e) => h.OnSelect(e);
 		public static readonly Action<IDeselectHandler, BaseEventData> deselectHandler = (h, e) => h.OnDeselect(e);
 		public static readonly Action<ISubmitHandler, BaseEventData> submitHandler = (h, e) => h.OnSubmit(e);

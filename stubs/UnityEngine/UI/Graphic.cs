@@ -14,7 +14,6 @@ namespace UnityEngine.UI
 		readonly List<int> indices = new List<int>();
 
 		public int currentVertCount { get { return positions.Count; } }
-		public int currentIndexCount { get { return indices.Count; } }
 
 		public void Clear()
 		{
@@ -45,7 +44,6 @@ namespace UnityEngine.UI
 		static bool registered;
 
 		[SerializeField] Color m_Color = Color.white;
-		[SerializeField] Material m_Material;
 		public bool raycastTarget = true;
 
 		readonly VertexHelper vertexHelper = new VertexHelper();
@@ -60,12 +58,6 @@ namespace UnityEngine.UI
 				m_Color = value;
 				SetVerticesDirty();
 			}
-		}
-
-		public virtual Material material
-		{
-			get { return m_Material; }
-			set { m_Material = value; }
 		}
 
 		public RectTransform rectTransform { get { return transform as RectTransform; } }
@@ -125,7 +117,6 @@ namespace UnityEngine.UI
 
 	public abstract class MaskableGraphic : Graphic
 	{
-		public bool maskable = true;
 	}
 
 	public class Image : MaskableGraphic
@@ -164,7 +155,6 @@ namespace UnityEngine.UI
 	public class RawImage : MaskableGraphic
 	{
 		[SerializeField] Texture m_Texture;
-		[SerializeField] Rect m_UVRect = new Rect(0f, 0f, 1f, 1f);
 
 		public Texture texture
 		{
@@ -176,12 +166,6 @@ namespace UnityEngine.UI
 				m_Texture = value;
 				SetAllDirty();
 			}
-		}
-
-		public Rect uvRect
-		{
-			get { return m_UVRect; }
-			set { m_UVRect = value; SetVerticesDirty(); }
 		}
 	}
 }

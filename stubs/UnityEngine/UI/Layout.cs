@@ -46,7 +46,6 @@ namespace UnityEngine.UI
 		public enum FitMode { Unconstrained, MinSize, PreferredSize }
 
 		public FitMode horizontalFit;
-		public FitMode verticalFit;
 
 		public virtual void SetLayoutHorizontal()
 		{

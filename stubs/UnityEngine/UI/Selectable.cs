@@ -193,23 +193,6 @@ namespace UnityEngine.UI
 		[SerializeField] bool m_IsOn;
 		[SerializeField] ToggleGroup m_Group;
 
-		public ToggleGroup group
-		{
-			get { return m_Group; }
-			set
-			{
-				if (m_Group != null)
-					m_Group.UnregisterToggle(this);
-				m_Group = value;
-				if (m_Group != null)
-				{
-					m_Group.RegisterToggle(this);
-					if (m_IsOn)
-						m_Group.NotifyToggleOn(this);
-				}
-			}
-		}
-
 		public bool isOn
 		{
 			get { return m_IsOn; }
@@ -262,7 +245,6 @@ namespace UnityEngine.UI
 		public class OptionData
 		{
 			public string text;
-			public Sprite image;
 
 			public OptionData()
 			{
@@ -307,8 +289,6 @@ namespace UnityEngine.UI
 				onValueChanged.Invoke(m_Value);
 			}
 		}
-
-		public bool IsExpanded { get { return expanded; } }
 
 		public void RefreshShownValue()
 		{
@@ -357,8 +337,6 @@ namespace UnityEngine.UI
 				onValueChanged.Invoke(m_Text);
 			}
 		}
-
-		public bool isFocused { get { return focused; } }
 
 		public void ActivateInputField()
 		{

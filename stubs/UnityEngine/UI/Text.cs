@@ -44,8 +44,6 @@ namespace UnityEngine.UI
 	{
 		[SerializeField] string m_Text = string.Empty;
 		public int fontSize = 14;
-		public FontStyle fontStyle;
-		public TextAnchor alignment;
 		public float lineSpacing = 1f;
 
 		readonly TextGenerator generator = new TextGenerator();

@@ -44,8 +44,6 @@ namespace UnityEngine
 		public static event LogCallback logMessageReceivedThreaded;
 		public static event Action quitting;
 
-		internal static bool s_Focused = true;
-
 		static string Clean(string path) => path.Replace('\\', '/').TrimEnd('/');
 
 		public static string persistentDataPath
@@ -73,19 +71,7 @@ namespace UnityEngine
 
 		public static bool isPlaying => true;
 		public static bool isEditor => false;
-		public static bool isBatchMode => true;
-		public static bool isFocused => s_Focused;
-		public static bool isMobilePlatform => false;
-		public static bool isConsolePlatform => false;
-		public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
 		public static SystemLanguage systemLanguage => SystemLanguage.English;
-		public static string version => "1.0";
-		public static string unityVersion => "2017.4.0f1";
-		public static string productName => "Game";
-		public static string companyName => "";
-		public static string identifier => "";
-		public static int targetFrameRate { get; set; } = -1;
-		public static bool runInBackground { get; set; }
 
 		public static void Quit()
 		{
@@ -99,8 +85,6 @@ namespace UnityEngine
 
 		// Every level is part of the program, so it is always fully there.
 		public static float GetStreamProgressForLevel(string levelName) => 1f;
-		public static float GetStreamProgressForLevel(int levelIndex) => 1f;
-		public static bool CanStreamedLevelBeLoaded(string levelName) => EngineLoop.sceneNames.Length == 0 || Array.IndexOf(EngineLoop.sceneNames, levelName) >= 0;
 
 		internal static void RaiseLog(string text, LogType type)
 		{

@@ -4,19 +4,17 @@
 //   Func<string, bool> sceneBuilder  given a scene name, creates that scene's root GameObjects and returns
 //                                    whether it knows the scene. Called by SceneManager.LoadScene(Async);
 //                                    Awake/OnEnable of what it creates run after it returns, as in a scene load.
-//   string[] sceneNames              the build-index -> scene-name table (LoadScene(int), Scene.buildIndex).
+//   string[] sceneNames              the scenes of the build (LoadScene refuses another name).
 //   float frameLength                seconds per frame (default 1/60); Time advances exactly this much per
 //                                    frame (times Time.timeScale), so runs repeat exactly.
 //   void Frame()                     runs one frame: pending scene load, time, Start, FixedUpdate (at
-//                                    Time.fixedDeltaTime), Update, Invoke, coroutines, LateUpdate, the
+//                                    Time.fixedDeltaTime), Update, coroutines, LateUpdate, the
 //                                    canvases' rebuild (Canvas.ForceUpdateCanvases),
 //                                    end-of-frame coroutines, then the destroys that are due.
 //   int Run(int maxFrames)           runs frames until Application.Quit() or maxFrames; returns frames run.
 //   bool quitRequested               set by Application.Quit(); the frame that sees it sends OnApplicationQuit.
 //   void LoadFirstScene(string name) loads a scene at once (outside a frame), e.g. the first scene.
-//   void SetFocus(bool)              sends OnApplicationFocus to every behaviour.
-//   void SetKey(KeyCode, bool), SetMousePosition(Vector3), SetMouseButton(int, bool), SetAxis(string, float),
-//   SetButton(string, bool), TypeText(string)   feed Input; the values are seen from the next frame on.
+//   void SetKey(KeyCode, bool), TypeText(string)   feed Input; the values are seen from the next frame on.
 //   void Reset()                     destroys every object and clears all engine state (for tests).
 using System;
 using System.Collections;
@@ -39,18 +37,8 @@ namespace UnityEngine
 		internal static readonly List<Object> s_Assets = new List<Object>();
 		static readonly Stack<List<MonoBehaviour>> s_Pending = new Stack<List<MonoBehaviour>>();
 		static readonly List<Coroutine> s_Coroutines = new List<Coroutine>();
-		static readonly List<InvokeEntry> s_Invokes = new List<InvokeEntry>();
 		static readonly List<KeyValuePair<Object, float>> s_DestroyQueue = new List<KeyValuePair<Object, float>>();
 		static readonly Dictionary<(Type, string, int), MethodInfo> s_Methods = new Dictionary<(Type, string, int), MethodInfo>();
-
-		class InvokeEntry
-		{
-			internal MonoBehaviour owner;
-			internal string name;
-			internal float time;
-			internal float rate;
-			internal bool done;
-		}
 
 		// ---------------- host API ----------------
 
@@ -69,7 +57,6 @@ namespace UnityEngine
 			}
 			RunStarts();
 			foreach (MonoBehaviour b in s_Behaviours.ToArray()) if (Updatable(b)) Call(b, "Update");
-			RunInvokes();
 			RunCoroutines(false);
 			foreach (MonoBehaviour b in s_Behaviours.ToArray()) if (Updatable(b)) Call(b, "LateUpdate");
 			Canvas.ForceUpdateCanvases();
@@ -101,17 +88,7 @@ namespace UnityEngine
 			SceneManager.ProcessPending();
 		}
 
-		public static void SetFocus(bool hasFocus)
-		{
-			Application.s_Focused = hasFocus;
-			foreach (MonoBehaviour b in s_Behaviours.ToArray()) if (!b.m_Destroyed && b.m_Awoken) Call(b, "OnApplicationFocus", hasFocus);
-		}
-
 		public static void SetKey(KeyCode key, bool down) { Input.Feed(key, down); }
-		public static void SetMouseButton(int button, bool down) { Input.Feed(KeyCode.Mouse0 + button, down); }
-		public static void SetMousePosition(Vector3 position) { Input.s_FedMousePosition = position; }
-		public static void SetAxis(string axisName, float value) { Input.s_FedAxes[axisName] = value; }
-		public static void SetButton(string buttonName, bool down) { Input.FeedButton(buttonName, down); }
 		public static void TypeText(string text) { Input.s_FedString += text; }
 
 		public static void Reset()
@@ -123,7 +100,6 @@ namespace UnityEngine
 			s_Assets.Clear();
 			s_Pending.Clear();
 			s_Coroutines.Clear();
-			s_Invokes.Clear();
 			s_DestroyQueue.Clear();
 			quitRequested = false;
 			s_QuitSent = false;
@@ -418,35 +394,6 @@ namespace UnityEngine
 				b.m_Started = true;
 				Call(b, "Start");
 			}
-		}
-
-		// ---------------- Invoke ----------------
-
-		internal static void AddInvoke(MonoBehaviour owner, string name, float delay, float rate)
-		{
-			s_Invokes.Add(new InvokeEntry { owner = owner, name = name, time = Time.s_Time + delay, rate = rate });
-		}
-		internal static void CancelInvokes(MonoBehaviour owner, string name)
-		{
-			foreach (InvokeEntry e in s_Invokes) if (e.owner == owner && (name == null || e.name == name)) e.done = true;
-		}
-		internal static bool IsInvoking(MonoBehaviour owner, string name)
-		{
-			foreach (InvokeEntry e in s_Invokes) if (!e.done && e.owner == owner && (name == null || e.name == name)) return true;
-			return false;
-		}
-		static void RunInvokes()
-		{
-			foreach (InvokeEntry e in s_Invokes.ToArray())
-			{
-				if (e.done) continue;
-				if (e.owner.m_Destroyed) { e.done = true; continue; }
-				if (e.time > Time.s_Time) continue;
-				if (e.rate > 0f) e.time += e.rate;
-				else e.done = true;
-				Call(e.owner, e.name);
-			}
-			s_Invokes.RemoveAll(e => e.done);
 		}
 
 		// ---------------- coroutines ----------------

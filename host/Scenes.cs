@@ -288,9 +288,11 @@ static class Scenes
 		// Its start and back buttons below the mission list.
 		Path(menu, "BonusMissionsUI/StartGameButton").GetComponent<Button>().onClick.AddListener(bonus.StartGame);
 		Path(menu, "BonusMissionsUI/Back").GetComponent<Button>().onClick.AddListener(bonus.Back);
-		// The multiplayer menu's deck grid (in its deck, hidden until the menu shows it): a row of 16
-		// skill slots over a row of 16 unit slots, each with its count badge.
+		// The multiplayer menu's deck grid (in its deck, hidden until the menu shows it, below the menu's
+		// own entries so the keys go on past it): a row of 16 skill slots over a row of 16 unit slots,
+		// each with its count badge.
 		Path(menu, "MultiplayerUI/Deck").SetActive(false);
+		Path(menu, "MultiplayerUI/Deck").transform.localPosition = new Vector3(0, -1000, 0);
 		GameObject[] icons = new GameObject[32];
 		for (int i = 0; i < icons.Length; i++)
 		{

@@ -1,0 +1,85 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Code.MainMenu;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+using Xunit;
+
+// The LAN page by keys alone, as the start program joins it: another game on this machine hosts a lobby.
+public class LanKeysTests : IDisposable
+{
+	readonly string data = Path.Combine(Path.GetTempPath(), "lankeys-" + Guid.NewGuid().ToString("N"));
+
+	public LanKeysTests()
+	{
+		EngineLoop.Reset();
+		Environment.SetEnvironmentVariable("GAME_DATA_PATH", data);
+		EngineLoop.sceneBuilder = Scenes.Build;
+		EngineLoop.LoadFirstScene("MetaGame");
+		EngineLoop.Run(30);
+	}
+
+	public void Dispose()
+	{
+		EngineLoop.Reset();
+		if (Directory.Exists(data))
+		{
+			Directory.Delete(data, true);
+		}
+	}
+
+	static void RunUntil(Func<bool> done)
+	{
+		for (int i = 0; i < 1000 && !done(); i++)
+		{
+			EngineLoop.Frame();
+			Thread.Sleep(5);
+		}
+	}
+
+	static void Press(KeyCode key)
+	{
+		EngineLoop.SetKey(key, true);
+		EngineLoop.Frame();
+		EngineLoop.SetKey(key, false);
+		EngineLoop.Frame();
+	}
+
+	// Presses Down until the selection is the wanted one, at most 40 times.
+	static bool DownTo(Func<GameObject, bool> wanted)
+	{
+		for (int i = 0; i < 40 && !wanted(EventSystem.current.currentSelectedGameObject); i++)
+		{
+			Press(KeyCode.DownArrow);
+		}
+		return wanted(EventSystem.current.currentSelectedGameObject);
+	}
+
+	[Fact]
+	public void TheFoundLobbysRowIsJoinedByKeysAndTheKeysReachItsSlots()
+	{
+		MainMenuUI menu = MonoBehaviourSingleton<MainMenuUI>.instance;
+		foreach (MenuType? entry in new MenuType?[] { null, MenuType.Multiplayer, MenuType.LAN })
+		{
+			Assert.True(DownTo(s => entry == null ? s == menu.mainMenuPanel.backButton : s && s.GetComponent<MenuButtonUI>()?.buttonType == (int)entry));
+			Press(KeyCode.Return);
+		}
+		GameObject other = new GameObject("Multiplayer Host");
+		UnityEngine.Object.DontDestroyOnLoad(other);
+		Multiplayer host = other.AddComponent<Multiplayer>();
+		EngineLoop.Frame();
+		host.SetMultiplayerType(MultiplayerGameType.LAN);
+		host.CreateLANMatch();
+		MultiplayerUI ui = MultiplayerUI.instance;
+		RunUntil(() => ui.listBoxGrid.GetComponentInChildren<LoadListItem>() != null);
+
+		Assert.True(DownTo(s => s && s.GetComponent<LoadListItem>()));
+		Press(KeyCode.Return);
+		RunUntil(() => ui.state == MPUIState.CreateGame);
+		Assert.Equal(MPUIState.CreateGame, ui.state);
+		Assert.True(DownTo(s => s == ui.createGamePanel.playerDropdowns[1].gameObject));
+	}
+}

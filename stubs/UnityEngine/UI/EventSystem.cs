@@ -209,8 +209,8 @@ namespace UnityEngine.EventSystems
 	// The keyboard's part (pointer raycasts need a renderer, so no pointer events). Each frame, with navigation
 	// events on: an arrow key (or a fed "Horizontal"/"Vertical" axis leaving 0) sends a move to the selected
 	// object (a Selectable moves the selection on); with nothing selected it selects firstSelectedGameObject,
-	// else the active scene's first active interactable Selectable in hierarchy order. Else Return/Enter (or a
-	// fed "Submit") sends a submit (with nothing selected, to the Button shown last) and Escape (or a fed
+	// else the active scene's first active interactable Selectable in hierarchy order. Else Return/Enter or Space (the
+	// engine's default Submit keys) sends a submit (with nothing selected, to the Button shown last) and Escape (or a fed
 	// "Cancel") a cancel to the selected object.
 	public class StandaloneInputModule : BaseInputModule
 	{
@@ -235,7 +235,7 @@ namespace UnityEngine.EventSystems
 				else
 					ExecuteEvents.Execute(selected, new AxisEventData(eventSystem) { moveDir = moveDir, moveVector = moveDir == MoveDirection.Left ? Vector2.left : moveDir == MoveDirection.Right ? Vector2.right : moveDir == MoveDirection.Up ? Vector2.up : Vector2.down }, ExecuteEvents.moveHandler);
 			}
-			else if (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter) || Input.GetButtonDown("Submit"))
+			else if (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter) || Input.GetKeyDown(KeyCode.Space) || Input.GetButtonDown("Submit"))
 				ExecuteEvents.Execute(selected != null ? selected : UnityEngine.UI.Button.lastShown != null ? UnityEngine.UI.Button.lastShown.gameObject : null, new BaseEventData(eventSystem), ExecuteEvents.submitHandler);
 			else if (Input.GetKeyDown(KeyCode.Escape) || Input.GetButtonDown("Cancel"))
 				ExecuteEvents.Execute(selected, new BaseEventData(eventSystem), ExecuteEvents.cancelHandler);

@@ -80,6 +80,10 @@ public class LanKeysTests : IDisposable
 		Press(KeyCode.Return);
 		RunUntil(() => ui.state == MPUIState.CreateGame);
 		Assert.Equal(MPUIState.CreateGame, ui.state);
+		Assert.True(DownTo(s => s == ui.readyButton));
+		Press(KeyCode.Space);
+		RunUntil(() => ui.notReadyButton.activeSelf);
+		Assert.True(ui.notReadyButton.activeSelf);
 		Assert.True(DownTo(s => s == ui.createGamePanel.playerDropdowns[1].gameObject));
 	}
 }

@@ -145,7 +145,7 @@ static class Program
 
 	// What the game's screen shows, one line for each part that changed since the last call ("none" when
 	// it went away): the state, the open panel, the selected item, a message box, the loading screen and
-	// its prompt, a mission's message.
+	// its prompt, a mission's message, the chat's newest line (the lobby's, else the game's).
 	internal static class Shown
 	{
 		static readonly Dictionary<string, string> last = new Dictionary<string, string>();
@@ -172,6 +172,8 @@ static class Program
 			LoadingUI loading = MonoBehaviourSingleton<LoadingUI>.instance;
 			InGameUI inGame = MetaGameSingleton<InGameUI>.instance;
 			GameObject selected = EventSystem.current ? EventSystem.current.currentSelectedGameObject : null;
+			ChatUI chat = MultiplayerMenuChatUI.instance ? MultiplayerMenuChatUI.instance : InGameChatUI.instance;
+			Transform lines = chat ? chat.transform.Find("Background/ChatList/ListBox/Grid") : null;
 			Transform message = inGame && inGame.messagePanel && inGame.messagePanel.activeInHierarchy ? inGame.messagePanel.transform.Find("Text") : null;
 			return new[]
 			{
@@ -181,6 +183,7 @@ static class Program
 				("message box: ", box && box.isActive && box.panel.text ? box.panel.text.text : null),
 				("loading screen: ", !loading ? null : loading.pressSpaceText && loading.pressSpaceText.activeInHierarchy ? "loaded, press Space to start" : "loading"),
 				("message: ", message ? message.GetComponent<Text>().text : null),
+				("chat: ", lines && lines.childCount > 0 ? lines.GetChild(lines.childCount - 1).GetComponent<Text>().text : null),
 			};
 		}
 

@@ -187,9 +187,14 @@ static class Program
 			};
 		}
 
-		// A selectable's label: the text under it, else its name.
+		// A selectable's label: a dropdown's name and shown option, else the text under it, else its name.
 		static string Label(GameObject selected)
 		{
+			Dropdown dropdown = selected.GetComponent<Dropdown>();
+			if (dropdown && dropdown.shownOption != null)
+			{
+				return selected.name + ": " + dropdown.shownOption;
+			}
 			Text text = selected.GetComponentInChildren<Text>();
 			return text && text.text.Length > 0 ? text.text : selected.name;
 		}

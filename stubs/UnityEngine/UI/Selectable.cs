@@ -3,8 +3,9 @@
 // Toggle's isOn, a Dropdown's value, an InputField's text and a Scrollbar's or Slider's value raise their
 // onValueChanged; a focused InputField takes the typed text. A move event selects the Selectable its
 // navigation gives (explicit targets, else the nearest usable one that way by position); a submit clicks a
-// Button and flips a Toggle. Enter with nothing selected clicks the Button shown last (the stand-in has no
-// pointer; a dialog that clears the selection shows its confirm button last).
+// Button, flips a Toggle and opens a Dropdown's list (the arrows move in it, a submit picks, a cancel closes).
+// Enter with nothing selected clicks the Button shown last (the stand-in has no pointer; a dialog that clears
+// the selection shows its confirm button last).
 using System;
 using System.Collections.Generic;
 using UnityEngine.Events;
@@ -239,7 +240,7 @@ namespace UnityEngine.UI
 		}
 	}
 
-	public class Dropdown : Selectable
+	public class Dropdown : Selectable, ISubmitHandler, ICancelHandler
 	{
 		[Serializable]
 		public class OptionData
@@ -266,6 +267,10 @@ namespace UnityEngine.UI
 		[SerializeField] List<OptionData> m_Options = new List<OptionData>();
 		[SerializeField] int m_Value;
 		bool expanded;
+		int highlighted;
+
+		// The option the list highlights while open, else the chosen one (null without options).
+		internal string shownOption => m_Options.Count == 0 ? null : m_Options[Mathf.Clamp(expanded ? highlighted : m_Value, 0, m_Options.Count - 1)].text;
 
 		public List<OptionData> options
 		{
@@ -299,12 +304,42 @@ namespace UnityEngine.UI
 		public void Show()
 		{
 			if (Usable)
+			{
 				expanded = true;
+				highlighted = m_Value;
+			}
 		}
 
 		public void Hide()
 		{
 			expanded = false;
+		}
+
+		// While the list is open, up and down move among its options; else the selection moves on.
+		public override void OnMove(AxisEventData eventData)
+		{
+			if (!expanded)
+				base.OnMove(eventData);
+			else if (eventData.moveDir == MoveDirection.Up || eventData.moveDir == MoveDirection.Down)
+				highlighted = Mathf.Clamp(highlighted + (eventData.moveDir == MoveDirection.Down ? 1 : -1), 0, Math.Max(m_Options.Count - 1, 0));
+		}
+
+		// Submit opens the list; on the open list it picks the highlighted option (value raises onValueChanged)
+		// and closes it. Cancel closes it.
+		public virtual void OnSubmit(BaseEventData eventData)
+		{
+			if (!expanded)
+			{
+				Show();
+				return;
+			}
+			value = highlighted;
+			Hide();
+		}
+
+		public virtual void OnCancel(BaseEventData eventData)
+		{
+			Hide();
 		}
 	}
 

@@ -241,7 +241,15 @@ public class MultiplayerJobTests : IDisposable
 		EngineLoop.Run(5);
 		Click(lobby.createButton);
 		Assert.Equal(MPUIState.CreateGame, lobby.state);
-		lobby.createGamePanel.playerDropdowns[1].value = 3;
+		// The slot's dropdown by keys: Space opens its list, Down three times reaches Computer Normal, Space picks it.
+		lobby.createGamePanel.playerDropdowns[1].Select();
+		foreach (KeyCode key in new[] { KeyCode.Space, KeyCode.DownArrow, KeyCode.DownArrow, KeyCode.DownArrow, KeyCode.Space })
+		{
+			EngineLoop.SetKey(key, true);
+			EngineLoop.Frame();
+			EngineLoop.SetKey(key, false);
+			EngineLoop.Frame();
+		}
 		Assert.Equal(MultiplayerLobby.SlotState.ComputerNormal, Multiplayer.instance.lobbySettings.slots[1].state);
 		EngineLoop.Run(5);
 

@@ -1,5 +1,3 @@
-using System;
-using System.IO;
 using UnityEngine;
 using Xunit;
 
@@ -10,19 +8,12 @@ public class ConsoleTests
 	[Fact]
 	public void PressingDownOnTheMainMenuPrintsTheNewlySelectedItem()
 	{
-		EngineLoop.Reset();
-		Environment.SetEnvironmentVariable("GAME_DATA_PATH", Path.Combine(Path.GetTempPath(), "console-" + Guid.NewGuid().ToString("N")));
-		EngineLoop.sceneBuilder = Scenes.Build;
-		EngineLoop.LoadFirstScene("MetaGame");
-		EngineLoop.Run(30);
+		MenuJobsTests.StartGame();
 		Assert.Contains("game state MainMenu, scene MainMenu, main menu up", Program.Shown.Changes());
 		// The first Down selects the menu's first item, the back button; the next moves to the tutorial.
 		foreach (string label in new[] { "BackButton", "TUTORIAL" })
 		{
-			EngineLoop.SetKey(KeyCode.DownArrow, true);
-			EngineLoop.Frame();
-			EngineLoop.SetKey(KeyCode.DownArrow, false);
-			EngineLoop.Frame();
+			MenuJobsTests.Press(KeyCode.DownArrow);
 			Assert.Equal(new[] { "selected " + label }, Program.Shown.Changes());
 		}
 	}

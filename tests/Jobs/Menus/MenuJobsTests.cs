@@ -11,7 +11,7 @@ using Xunit;
 public class MenuJobsTests
 {
 	// Starts the program with the player's data (prefs, profile) in the given folder, or a fresh one.
-	static string StartGame(string dataPath = null, int frames = 30)
+	internal static string StartGame(string dataPath = null, int frames = 30)
 	{
 		// The settings live in static fields: a new process starts from their defaults.
 		if (Settings != null)
@@ -46,7 +46,7 @@ public class MenuJobsTests
 	}
 
 	// A key typed for one frame, as the host feeds the console's keys.
-	static void Press(KeyCode key)
+	internal static void Press(KeyCode key)
 	{
 		EngineLoop.SetKey(key, true);
 		EngineLoop.Frame();

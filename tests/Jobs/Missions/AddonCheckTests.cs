@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Reflection;
 using System.Threading;
 using UnityEngine;
@@ -13,11 +12,7 @@ public class AddonCheckTests : IDisposable
 
 	public AddonCheckTests()
 	{
-		Environment.SetEnvironmentVariable("GAME_DATA_PATH", Path.Combine(Path.GetTempPath(), "addon-" + Guid.NewGuid().ToString("N")));
-		EngineLoop.Reset();
-		EngineLoop.sceneBuilder = Scenes.Build;
-		EngineLoop.LoadFirstScene("MetaGame");
-		EngineLoop.Run(30);
+		MenuJobsTests.StartGame();
 	}
 
 	public void Dispose()

@@ -10,11 +10,7 @@ public class AutoTestJobTests : IDisposable
 {
 	public AutoTestJobTests()
 	{
-		Environment.SetEnvironmentVariable("GAME_DATA_PATH", Path.Combine(Path.GetTempPath(), "autotest-" + Guid.NewGuid().ToString("N")));
-		EngineLoop.Reset();
-		EngineLoop.sceneBuilder = Scenes.Build;
-		EngineLoop.LoadFirstScene("MetaGame");
-		EngineLoop.Run(30);
+		MenuJobsTests.StartGame();
 	}
 
 	public void Dispose() { EngineLoop.Reset(); }

@@ -40,7 +40,7 @@ public class MissionJobsTests : IDisposable
 	static bool Started() => GameLogic.instance != null && GameLogic.instance.initializedSucceeded;
 
 	// The test map under the chosen campaign mission, with the server stepped on the main thread.
-	static void PlayTestMap(Missions mission)
+	internal static void PlayTestMap(Missions mission)
 	{
 		MetaGame.instance.currentMission = mission;
 		MetaGame.instance.StartLoading("DinoTest");

@@ -13,15 +13,11 @@ using Xunit;
 // table, the main menu's Multiplayer entry and its Internet or LAN page, then frames of the engine loop.
 public class ChatJobTests : IDisposable
 {
-	readonly string data = Path.Combine(Path.GetTempPath(), "chatjob-" + Guid.NewGuid().ToString("N"));
+	readonly string data;
 
 	public ChatJobTests()
 	{
-		EngineLoop.Reset();
-		Environment.SetEnvironmentVariable("GAME_DATA_PATH", data);
-		EngineLoop.sceneBuilder = Scenes.Build;
-		EngineLoop.LoadFirstScene("MetaGame");
-		EngineLoop.Run(30);
+		data = MenuJobsTests.StartGame();
 	}
 
 	public void Dispose()

@@ -11,15 +11,11 @@ using Xunit;
 // The LAN page by keys alone, as the start program joins it: another game on this machine hosts a lobby.
 public class LanKeysTests : IDisposable
 {
-	readonly string data = Path.Combine(Path.GetTempPath(), "lankeys-" + Guid.NewGuid().ToString("N"));
+	readonly string data;
 
 	public LanKeysTests()
 	{
-		EngineLoop.Reset();
-		Environment.SetEnvironmentVariable("GAME_DATA_PATH", data);
-		EngineLoop.sceneBuilder = Scenes.Build;
-		EngineLoop.LoadFirstScene("MetaGame");
-		EngineLoop.Run(30);
+		data = MenuJobsTests.StartGame();
 	}
 
 	public void Dispose()
@@ -40,20 +36,12 @@ public class LanKeysTests : IDisposable
 		}
 	}
 
-	static void Press(KeyCode key)
-	{
-		EngineLoop.SetKey(key, true);
-		EngineLoop.Frame();
-		EngineLoop.SetKey(key, false);
-		EngineLoop.Frame();
-	}
-
 	// Presses Down until the selection is the wanted one, at most 40 times.
 	static bool DownTo(Func<GameObject, bool> wanted)
 	{
 		for (int i = 0; i < 40 && !wanted(EventSystem.current.currentSelectedGameObject); i++)
 		{
-			Press(KeyCode.DownArrow);
+			MenuJobsTests.Press(KeyCode.DownArrow);
 		}
 		return wanted(EventSystem.current.currentSelectedGameObject);
 	}
@@ -65,7 +53,7 @@ public class LanKeysTests : IDisposable
 		foreach (MenuType? entry in new MenuType?[] { null, MenuType.Multiplayer, MenuType.LAN })
 		{
 			Assert.True(DownTo(s => entry == null ? s == menu.mainMenuPanel.backButton : s && s.GetComponent<MenuButtonUI>()?.buttonType == (int)entry));
-			Press(KeyCode.Return);
+			MenuJobsTests.Press(KeyCode.Return);
 		}
 		GameObject other = new GameObject("Multiplayer Host");
 		UnityEngine.Object.DontDestroyOnLoad(other);
@@ -77,11 +65,11 @@ public class LanKeysTests : IDisposable
 		RunUntil(() => ui.listBoxGrid.GetComponentInChildren<LoadListItem>() != null);
 
 		Assert.True(DownTo(s => s && s.GetComponent<LoadListItem>()));
-		Press(KeyCode.Return);
+		MenuJobsTests.Press(KeyCode.Return);
 		RunUntil(() => ui.state == MPUIState.CreateGame);
 		Assert.Equal(MPUIState.CreateGame, ui.state);
 		Assert.True(DownTo(s => s == ui.readyButton));
-		Press(KeyCode.Space);
+		MenuJobsTests.Press(KeyCode.Space);
 		RunUntil(() => ui.notReadyButton.activeSelf);
 		Assert.True(ui.notReadyButton.activeSelf);
 		Assert.True(DownTo(s => s == ui.createGamePanel.playerDropdowns[1].gameObject));

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Threading;
 using UnityEngine;
@@ -11,19 +10,8 @@ public class UnitCombatJobTests : IDisposable
 {
 	public UnitCombatJobTests()
 	{
-		Environment.SetEnvironmentVariable("GAME_DATA_PATH", Path.Combine(Path.GetTempPath(), "combat-" + Guid.NewGuid().ToString("N")));
-		EngineLoop.Reset();
-		EngineLoop.sceneBuilder = Scenes.Build;
-		EngineLoop.LoadFirstScene("MetaGame");
-		EngineLoop.Run(30);
-		MetaGame.instance.StartLoading("DinoTest");
-		// The player dismisses the loading screen once it asks for Space.
-		Assert.True(RunUntil(() => LoadingUI.instance && LoadingUI.instance.pressSpaceText.activeSelf));
-		EngineLoop.SetKey(KeyCode.Space, true);
-		EngineLoop.Frame();
-		EngineLoop.SetKey(KeyCode.Space, false);
-		Assert.True(RunUntil(() => GameLogic.instance != null && GameLogic.instance.initializedSucceeded));
-		GameLogic.instance.SwitchMultiThreadedUpdate();
+		MenuJobsTests.StartGame();
+		MissionJobsTests.PlayTestMap(MetaGame.instance.currentMission);
 	}
 
 	public void Dispose() { EngineLoop.Reset(); }

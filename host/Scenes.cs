@@ -86,7 +86,7 @@ static class Scenes
 		},
 		["MissionMenuUI"] = new[] { ":Animator,CanvasGroup" },
 		["MissionExtrasUI"] = new[] { ":Animator", "Movie:RawImage,VideoPlayer" },
-		["NewsMenuUI"] = new[] { ":Animator", "NewsList" },
+		["NewsMenuUI"] = new[] { ":Animator", "NewsList", "NewsButton:Image,Button,MenuButton", "Prefabs/{ListItemPrefab,ListItemPrefabLarge}/{Image:Image,Title:Text,Description:Text}" },
 		["GlobalChatUI"] = new[]
 		{
 			"Background/{ChatList,UserList}/ListBox/Grid", "Background/ChatList/Scrollbar:Scrollbar",
@@ -276,6 +276,15 @@ static class Scenes
 		Set(Path(menu, "MissionMenuUI"), "MissionMenuUI", "mission.panel", Path(menu, "MissionMenuUI"));
 		Set(Path(menu, "GeneralPanelUI"), "GeneralPanelUI", "panel", Path(menu, "GeneralPanelUI"));
 		Set(Path(menu, "NewsMenuUI"), "NewsMenuUI", "panel", Path(menu, "NewsMenuUI"));
+		// The news button (shown while the remote setting NewsEnabled is on), to the right of the menu entries,
+		// opens the news page; the page's news, blank designer data: one item with a title.
+		GameObject newsButton = Path(menu, "NewsMenuUI/NewsButton");
+		newsButton.transform.localPosition = new Vector3(100, 0, 0);
+		Path(newsButton, "Text", "Text").GetComponent<Text>().text = "News";
+		newsButton.GetComponent<Button>().onClick.AddListener(menu.GetComponentInChildren<NewsMenuUI>().OnClick);
+		NewsPrototype news = ScriptableObject.CreateInstance<NewsPrototype>();
+		news.news = new[] { new NewsPrototype.NewsItem { title = "News", description = "" } };
+		Set(Path(menu, "NewsMenuUI"), "NewsMenuUI", "prototype", news);
 		// A page of the main menu: its panel, with the back button calling Back.
 		foreach (string name in new[] { "DiaryMenuUI", "ModsUI", "CreditsUI" })
 		{

@@ -106,6 +106,7 @@ namespace UnityEngine
 			Time.ResetClock();
 			Input.ResetState();
 			SceneManager.ResetScenes();
+			RemoteSettings.ResetState();
 		}
 
 		// ---------------- registry and search ----------------

@@ -95,7 +95,7 @@ static class Scenes
 		["InGameChatUI"] = new[] { "Background/ChatList/ListBox/Grid", "Background/ChatList/Scrollbar:Scrollbar", "Background/ChatInput/Target:Text", "Background/InputField:InputField", "Prefabs/ListBoxPrefab:Text" },
 		["SettingsUI"] = new[]
 		{
-			":Animator",
+			":Animator", "BackgroundShadow",
 			"Prefabs/Slider:SliderUI,Toggle", "Prefabs/ListBox:ListBoxUI,Toggle", "Prefabs/{Slider,ListBox}/Name:Text",
 			"SettingsPanel/{Gameplay,Control,Graphics,Language,Sound,Debug}/Panel/Grid",
 			"SettingsPanel/{Gameplay,Control,Graphics,Language,Sound,Debug}/Scrollbar:Scrollbar",

@@ -67,6 +67,8 @@ static class Scenes
 		},
 		// The save and load page: the new-save entry over the list of saved games, the accept and back buttons, and the list's entry.
 		["LoadSaveUI2"] = new[] { "NewSaveButton:Image,Button", "List", "{AcceptButton,BackButton}:Image,Button", "Prefabs/ItemPrefab:Image,Button", "Prefabs/ItemPrefab/Text:Text" },
+		// The controls page's key-binding entry, with the bound key's "Key" text and the highlight shown while it waits for a key.
+		["LayoutsUI"] = new[] { "Prefabs/KeybindingItemPrefab:Image,Button,LayoutKeybindingListItem", "Prefabs/KeybindingItemPrefab/{Key:Text,Highlight:Image}" },
 		["InGameMenuUI"] = new[] { "BackgroundShadow", "BackButton:Image,Button,MenuButton" },
 		["MultiplayerUI"] = new[]
 		{

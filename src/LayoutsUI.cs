@@ -64,6 +64,8 @@ public class LayoutsUI : MonoBehaviourSingleton<LayoutsUI>
 			item.Init(command, this, go);
 			items.Add(item);
 		}
+		// The first binding takes the selection, as the settings pages select their first item.
+		MetaGameSingleton<CommonUI>.instance.eventSystem.SetSelectedGameObject(items.Count > 0 ? items[0].gameObject : null);
 	}
 
 	/// <summary>

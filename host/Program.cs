@@ -135,12 +135,12 @@ static class Program
 		}
 	}
 
-	// What the game shows: the meta-game state, the active scene and whether the main menu is up.
+	// What the game shows: the meta-game state, the active scene, whether the main menu is up and whether the game is paused.
 	internal static string DescribeState()
 	{
 		MetaGame metaGame = MetaGameSingleton<MetaGame>.instance;
 		MainMenuUI mainMenu = MonoBehaviourSingleton<MainMenuUI>.instance;
-		return "game state " + (metaGame ? metaGame.gameState.ToString() : "none") + ", scene " + SceneManager.GetActiveScene().name + (mainMenu && mainMenu.isActiveAndEnabled ? ", main menu up" : "");
+		return "game state " + (metaGame ? metaGame.gameState.ToString() : "none") + ", scene " + SceneManager.GetActiveScene().name + (mainMenu && mainMenu.isActiveAndEnabled ? ", main menu up" : "") + (metaGame && metaGame.isPaused ? ", paused" : "");
 	}
 
 	// What the game's screen shows, one line for each part that changed since the last call ("none" when
@@ -187,7 +187,8 @@ static class Program
 			};
 		}
 
-		// A selectable's label: a dropdown's name and shown option, else the text under it, else its name.
+		// A selectable's label: a dropdown's name and shown option, else the text under it, else its name;
+		// a setting's with its value (a list box's shown option, a slider's position), a key binding's command and key.
 		static string Label(GameObject selected)
 		{
 			Dropdown dropdown = selected.GetComponent<Dropdown>();
@@ -196,7 +197,12 @@ static class Program
 				return selected.name + ": " + dropdown.shownOption;
 			}
 			Text text = selected.GetComponentInChildren<Text>();
-			return text && text.text.Length > 0 ? text.text : selected.name;
+			string label = text && text.text.Length > 0 ? text.text : selected.name;
+			LayoutKeybindingButton binding = selected.GetComponent<LayoutKeybindingButton>();
+			ListBoxUI listBox = selected.GetComponent<ListBoxUI>();
+			SliderUI slider = selected.GetComponent<SliderUI>();
+			string value = listBox && listBox.valueText ? listBox.valueText.text : slider && slider.slider ? slider.slider.value.ToString("0.##") : null;
+			return binding ? binding.KeyboardCommand + ": " + label : label + (value != null ? ": " + value : "");
 		}
 	}
 

@@ -309,7 +309,10 @@ static class Scenes
 
 	// The campaign map (CampaignMenuUI.campaignPanel): its back button, and a button per campaign mission,
 	// named after it, with its medal "Image", calling MainMenuUI.SelectMission with its name; placed in a
-	// row per campaign to the right of the menu entries.
+	// row per campaign to the right of the menu entries, on its campaign's background (which the map
+	// shows for the chosen campaign alone; named by Campaign value).
+	static readonly string[] campaignBackgrounds = { "German", "Allied", "Russian", "DunkirkGerman", "DunkirkAllied", "PacificJapan", "PacificUS", "FinlandFinnish", "FinlandRussian", "AfricaAxis", "AfricaAllied" };
+
 	static void CampaignButtons(GameObject panel, MainMenuUI ui)
 	{
 		CampaignMenuUI campaign = panel.GetComponent<CampaignMenuUI>();
@@ -323,7 +326,7 @@ static class Scenes
 			if (side != null && !GameParams.IsBonusMission(mission))
 			{
 				string name = mission.ToString();
-				GameObject button = Path(panel, name, "Image", "Button");
+				GameObject button = Path(panel, "Background" + campaignBackgrounds[(int)side] + "/" + name, "Image", "Button");
 				Path(button, "Image", "Image");
 				button.GetComponent<Button>().onClick.AddListener(() => ui.SelectMission(name));
 				button.transform.localPosition = new Vector3(200 + 100 * count[(int)side]++, -100 * (int)side, 0);

@@ -67,6 +67,8 @@ static class Scenes
 		},
 		// The save and load page: the new-save entry over the list of saved games, the accept and back buttons, and the list's entry.
 		["LoadSaveUI2"] = new[] { "NewSaveButton:Image,Button", "List", "{AcceptButton,BackButton}:Image,Button", "Prefabs/ItemPrefab:Image,Button", "Prefabs/ItemPrefab/Text:Text" },
+		// The controls page's key-binding entry, with the bound key's "Key" text and the highlight shown while it waits for a key.
+		["LayoutsUI"] = new[] { "Prefabs/KeybindingItemPrefab:Image,Button,LayoutKeybindingListItem", "Prefabs/KeybindingItemPrefab/{Key:Text,Highlight:Image}" },
 		["InGameMenuUI"] = new[] { "BackgroundShadow", "BackButton:Image,Button,MenuButton" },
 		["MultiplayerUI"] = new[]
 		{
@@ -95,7 +97,7 @@ static class Scenes
 		["InGameChatUI"] = new[] { "Background/ChatList/ListBox/Grid", "Background/ChatList/Scrollbar:Scrollbar", "Background/ChatInput/Target:Text", "Background/InputField:InputField", "Prefabs/ListBoxPrefab:Text" },
 		["SettingsUI"] = new[]
 		{
-			":Animator",
+			":Animator", "BackgroundShadow",
 			"Prefabs/Slider:SliderUI,Toggle", "Prefabs/ListBox:ListBoxUI,Toggle", "Prefabs/{Slider,ListBox}/Name:Text",
 			"SettingsPanel/{Gameplay,Control,Graphics,Language,Sound,Debug}/Panel/Grid",
 			"SettingsPanel/{Gameplay,Control,Graphics,Language,Sound,Debug}/Scrollbar:Scrollbar",
@@ -316,7 +318,10 @@ static class Scenes
 
 	// The campaign map (CampaignMenuUI.campaignPanel): its back button, and a button per campaign mission,
 	// named after it, with its medal "Image", calling MainMenuUI.SelectMission with its name; placed in a
-	// row per campaign to the right of the menu entries.
+	// row per campaign to the right of the menu entries, on its campaign's background (which the map
+	// shows for the chosen campaign alone; named by Campaign value).
+	static readonly string[] campaignBackgrounds = { "German", "Allied", "Russian", "DunkirkGerman", "DunkirkAllied", "PacificJapan", "PacificUS", "FinlandFinnish", "FinlandRussian", "AfricaAxis", "AfricaAllied" };
+
 	static void CampaignButtons(GameObject panel, MainMenuUI ui)
 	{
 		CampaignMenuUI campaign = panel.GetComponent<CampaignMenuUI>();
@@ -330,7 +335,7 @@ static class Scenes
 			if (side != null && !GameParams.IsBonusMission(mission))
 			{
 				string name = mission.ToString();
-				GameObject button = Path(panel, name, "Image", "Button");
+				GameObject button = Path(panel, "Background" + campaignBackgrounds[(int)side] + "/" + name, "Image", "Button");
 				Path(button, "Image", "Image");
 				button.GetComponent<Button>().onClick.AddListener(() => ui.SelectMission(name));
 				button.transform.localPosition = new Vector3(200 + 100 * count[(int)side]++, -100 * (int)side, 0);

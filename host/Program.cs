@@ -188,7 +188,7 @@ static class Program
 		}
 
 		// A selectable's label: a dropdown's name and shown option, else the text under it, else its name;
-		// a setting's with its value (a list box's shown option, a slider's position), a key binding's command and key.
+		// a setting's with its value (a list box's shown option, a slider's position, a toggle's on or off), a key binding's command and key.
 		static string Label(GameObject selected)
 		{
 			Dropdown dropdown = selected.GetComponent<Dropdown>();
@@ -201,7 +201,8 @@ static class Program
 			LayoutKeybindingButton binding = selected.GetComponent<LayoutKeybindingButton>();
 			ListBoxUI listBox = selected.GetComponent<ListBoxUI>();
 			SliderUI slider = selected.GetComponent<SliderUI>();
-			string value = listBox && listBox.valueText ? listBox.valueText.text : slider && slider.slider ? slider.slider.value.ToString("0.##") : null;
+			Toggle toggle = selected.GetComponent<Toggle>();
+			string value = listBox && listBox.valueText ? listBox.valueText.text : slider && slider.slider ? slider.slider.value.ToString("0.##") : toggle ? (toggle.isOn ? "on" : "off") : null;
 			return binding ? binding.KeyboardCommand + ": " + label : label + (value != null ? ": " + value : "");
 		}
 	}

@@ -277,6 +277,22 @@ static class Scenes
 		Set(Path(menu, "CampaignMenuUI"), "CampaignMenuUI", "campaignPanel.panel", Path(menu, "CampaignMenuUI"));
 		Set(Path(menu, "MissionMenuUI"), "MissionMenuUI", "mission.panel", Path(menu, "MissionMenuUI"));
 		Set(Path(menu, "GeneralPanelUI"), "GeneralPanelUI", "panel", Path(menu, "GeneralPanelUI"));
+		// The commander page's toggles, by GeneralType value, in one group, each labelled and calling SelectGeneral
+		// with its value as it goes on; None (0) is no campaign's commander and stays hidden.
+		string[] generals = { "None", "Infantry", "Tank", "Support" };
+		Toggle[] generalToggles = new Toggle[generals.Length];
+		GeneralPanelUI generalPanel = Path(menu, "GeneralPanelUI", "ToggleGroup").GetComponent<GeneralPanelUI>();
+		for (int i = 0; i < generals.Length; i++)
+		{
+			int general = i;
+			generalToggles[i] = Path(menu, "GeneralPanelUI/" + generals[i], "Toggle").GetComponent<Toggle>();
+			Path(generalToggles[i].gameObject, "Label", "Text").GetComponent<Text>().text = generals[i];
+			generalToggles[i].transform.localPosition = new Vector3(100 * i, 0, 0);
+			generalToggles[i].onValueChanged.AddListener(on => { if (on) generalPanel.SelectGeneral(general); });
+			Set(generalToggles[i].gameObject, "Toggle", "m_Group", generalPanel.GetComponent<ToggleGroup>());
+		}
+		generalToggles[0].gameObject.SetActive(false);
+		Set(Path(menu, "GeneralPanelUI"), "GeneralPanelUI", "generalToggles", generalToggles);
 		Set(Path(menu, "NewsMenuUI"), "NewsMenuUI", "panel", Path(menu, "NewsMenuUI"));
 		// The news button (shown while the remote setting NewsEnabled is on), to the right of the menu entries,
 		// opens the news page; the page's news, blank designer data: one item with a title.

@@ -274,6 +274,9 @@ public class BonusMissionsUI : MonoBehaviourSingleton<BonusMissionsUI>
         if (MonoBehaviourSingleton<MessageBoxUI>.instance.isActive)
             return;
 
+        if (Input.GetKeyDown(KeyCode.Escape))
+            Back();
+
         UpdateSelectMap();
     }
 }

@@ -646,6 +646,10 @@ public class CampaignMenuUI : MonoBehaviourSingleton<CampaignMenuUI>
 
 	internal void ClientUpdate()
 	{
+		if (Input.GetKeyDown(KeyCode.Escape))
+		{
+			Back();
+		}
 		// The navigation hint only shows in controller mode.
 		campaignPanel.navigate.SetActive(MonoBehaviourSingleton<Controller>.instance.isControllerMode);
 		float dPadX = Input.GetAxis("DPadX");

@@ -3386,6 +3386,13 @@ namespace Code.MainMenu {
 				return;
 			}
 
+			// Escape goes back, unless a dropdown or a text field is selected: there it is theirs.
+			var selected = CommonUI.instance.eventSystem.currentSelectedGameObject;
+			if (Input.GetKeyDown(KeyCode.Escape) && !(selected && (selected.GetComponent<Dropdown>() || selected.GetComponent<InputField>()))) {
+				Back();
+				return;
+			}
+
 			UpdateState();
 
 			// Enter or gamepad button 6 opens room chat. Holding Shift makes it team chat.

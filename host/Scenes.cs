@@ -68,6 +68,8 @@ static class Scenes
 		// The save and load page: the new-save entry over the list of saved games, the accept and back buttons, and the list's entry.
 		["LoadSaveUI2"] = new[] { "NewSaveButton:Image,Button", "List", "{AcceptButton,BackButton}:Image,Button", "Prefabs/ItemPrefab:Image,Button", "Prefabs/ItemPrefab/Text:Text" },
 		["InGameMenuUI"] = new[] { "BackgroundShadow", "BackButton:Image,Button,MenuButton" },
+		// The keyboard page's binding entry: the bound key's name, and the mark of the entry waiting for a key.
+		["LayoutsUI"] = new[] { "Prefabs/KeybindingItemPrefab:LayoutKeybindingButton", "Prefabs/KeybindingItemPrefab/{Key:Text,Selected:Image}" },
 		["MultiplayerUI"] = new[]
 		{
 			":Animator", "{StartGameButton,ReadyButton,NotReadyButton,CreateServerButton,CreateButton,Back}:Image,Button,MenuButton",

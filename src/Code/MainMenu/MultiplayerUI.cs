@@ -1352,7 +1352,7 @@ namespace Code.MainMenu {
 				Multiplayer.instance.lobbySettings.mission = (Missions) (int) Missions.MP01 + index;
 				UpdateSelectMap();
 				UpdateGameSettings();
-
+				return;
 			} else if (state == MPUIState.LobbyMenu && type != MPUIType.LAN) {
 
 				if (index >= matches.Count) {

@@ -135,12 +135,17 @@ static class Program
 		}
 	}
 
-	// What the game shows: the meta-game state, the active scene and whether the main menu is up.
+	// What the game shows: the meta-game state, the active scene, whether the main menu is up and whether
+	// the game shows itself paused (in a game, under no loading screen).
 	internal static string DescribeState()
 	{
 		MetaGame metaGame = MetaGameSingleton<MetaGame>.instance;
 		MainMenuUI mainMenu = MonoBehaviourSingleton<MainMenuUI>.instance;
-		return "game state " + (metaGame ? metaGame.gameState.ToString() : "none") + ", scene " + SceneManager.GetActiveScene().name + (mainMenu && mainMenu.isActiveAndEnabled ? ", main menu up" : "");
+		InGameUI inGame = MetaGameSingleton<InGameUI>.instance;
+		bool paused = inGame && inGame.pausedFeedbackPanel && inGame.pausedFeedbackPanel.activeInHierarchy && !MonoBehaviourSingleton<LoadingUI>.instance
+			&& (metaGame.gameState == MetaGame.GameState.GamePlay || metaGame.gameState == MetaGame.GameState.InGameMenu);
+		return "game state " + (metaGame ? metaGame.gameState.ToString() : "none") + ", scene " + SceneManager.GetActiveScene().name + (mainMenu && mainMenu.isActiveAndEnabled ? ", main menu up" : "")
+			+ (paused ? ", paused" : "");
 	}
 
 	// What the game's screen shows, one line for each part that changed since the last call ("none" when

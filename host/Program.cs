@@ -14,6 +14,8 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -150,7 +152,8 @@ static class Program
 
 	// What the game's screen shows, one line for each part that changed since the last call ("none" when
 	// it went away): the state, the open panel, the selected item, a message box, the loading screen and
-	// its prompt, a mission's message, the chat's newest line (the lobby's, else the game's).
+	// its prompt, a mission's message, the chat's newest line (the lobby's, else the game's), and the multiplayer
+	// page's view.
 	internal static class Shown
 	{
 		static readonly Dictionary<string, string> last = new Dictionary<string, string>();
@@ -160,7 +163,8 @@ static class Program
 			List<string> lines = new List<string>();
 			foreach ((string part, string text) in Parts())
 			{
-				string now = string.IsNullOrEmpty(text) ? null : text;
+				// Rich text shows its colour, not its tags.
+				string now = string.IsNullOrEmpty(text) ? null : Regex.Replace(text, "</?color[^>]*>", "");
 				if (last.TryGetValue(part, out string before) ? before != now : now != null)
 				{
 					last[part] = now;
@@ -188,8 +192,27 @@ static class Program
 				("message box: ", box && box.isActive && box.panel.text ? box.panel.text.text : null),
 				("loading screen: ", !loading ? null : loading.pressSpaceText && loading.pressSpaceText.activeInHierarchy ? "loaded, press Space to start" : "loading"),
 				("message: ", message ? message.GetComponent<Text>().text : null),
-				("chat: ", lines && lines.childCount > 0 ? lines.GetChild(lines.childCount - 1).GetComponent<Text>().text : null),
+				("chat: ", Newest(lines)),
+				("lobby: ", Lobby()),
 			};
+		}
+
+		static string Newest(Transform lines) => lines && lines.childCount > 0 ? lines.GetChild(lines.childCount - 1).GetComponent<Text>().text : null;
+
+		// The multiplayer page's view (map list, lobby list, room or quick-match queue), its map, and in
+		// a room each shown slot as its dropdown shows it, with its ready mark.
+		static string Lobby()
+		{
+			Code.MainMenu.MultiplayerUI ui = MonoBehaviourSingleton<Code.MainMenu.MultiplayerUI>.instance;
+			if (!ui || !ui.isActiveAndEnabled || ui.state == MPUIState.Init)
+			{
+				return null;
+			}
+			var room = ui.createGamePanel;
+			IEnumerable<string> slots = Enumerable.Range(0, room.playerDropdowns.Length).Where(i => room.playerDropdowns[i].gameObject.activeInHierarchy && room.playerDropdowns[i].options.Count > 0)
+				.Select(i => room.playerDropdowns[i].options[room.playerDropdowns[i].value].text + (room.ready[i].activeSelf ? " (ready)" : ""));
+			bool map = ui.state == MPUIState.SelectMap || ui.state == MPUIState.CreateGame;
+			return ui.state + (map ? ", map " + ui.mapName.text : "") + (ui.state == MPUIState.CreateGame ? ": " + string.Join(", ", slots) : "");
 		}
 
 		// A selectable's label: a dropdown's name and shown option, else the text under it, else its name.

@@ -152,8 +152,8 @@ static class Program
 
 	// What the game's screen shows, one line for each part that changed since the last call ("none" when
 	// it went away): the state, the open panel, the selected item, a message box, the loading screen and
-	// its prompt, a mission's message, the chat's newest line (the lobby's, else the game's), and the multiplayer
-	// page's view.
+	// its prompt, a mission's message, the chat's newest line (the lobby's, else the game's), the multiplayer
+	// page's view, and the global chat's newest line and users.
 	internal static class Shown
 	{
 		static readonly Dictionary<string, string> last = new Dictionary<string, string>();
@@ -183,6 +183,7 @@ static class Program
 			GameObject selected = EventSystem.current ? EventSystem.current.currentSelectedGameObject : null;
 			ChatUI chat = MultiplayerMenuChatUI.instance ? MultiplayerMenuChatUI.instance : InGameChatUI.instance;
 			Transform lines = chat ? chat.transform.Find("Background/ChatList/ListBox/Grid") : null;
+			GlobalChatUI global = MonoBehaviourSingleton<GlobalChatUI>.instance;
 			Transform message = inGame && inGame.messagePanel && inGame.messagePanel.activeInHierarchy ? inGame.messagePanel.transform.Find("Text") : null;
 			return new[]
 			{
@@ -194,6 +195,8 @@ static class Program
 				("message: ", message ? message.GetComponent<Text>().text : null),
 				("chat: ", Newest(lines)),
 				("lobby: ", Lobby()),
+				("global chat: ", global ? Newest(global.transform.Find("Background/ChatList/ListBox/Grid")) : null),
+				("global chat users: ", global ? string.Join(", ", global.transform.Find("Background/UserList/ListBox/Grid").GetComponentsInChildren<Text>().Select(t => t.text)) : null),
 			};
 		}
 

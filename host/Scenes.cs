@@ -330,6 +330,9 @@ static class Scenes
 		Set(menu.transform.Find("MultiplayerUI").gameObject, "MultiplayerUI", "deckIcons", icons);
 		Set(menu.transform.Find("MultiplayerUI").gameObject, "MultiplayerUI", "multiplayerGeneralsUIInfo", MultiplayerGeneralsUI());
 		LobbySlots(menu.transform.Find("MultiplayerUI").gameObject);
+		// The quick-match page holds its generals list, and its template lies in an inactive prefabs holder.
+		Set(Path(menu, "MultiplayerUI"), "MultiplayerUI", "quickMatchPanel.panel", Path(menu, "MultiplayerUI/QuickMatchPanel"));
+		Path(menu, "MultiplayerUI/QuickMatchPanel/Prefabs").SetActive(false);
 	}
 
 	// The campaign map (CampaignMenuUI.campaignPanel): its back button, and a button per campaign mission,

@@ -44,13 +44,13 @@ static class Scenes
 			"MainMenuPanel/ButtonPanel:Animator", "MainMenuPanel/{BackButton,ModButton,LoadButton}:Image,Button,MenuButton",
 			"MainMenuPanel/WelcomeMessage/WelcomeBackground/UIContainer/TextContent/WelcomeURL:Text",
 		},
-		["CampaignMenuUI"] = new[] { ":Animator", "CampaignPanel/TopBar/Text:Text", "CampaignPanel/BackButton:Image,Button,MenuButton" },
+		["CampaignMenuUI"] = new[] { ":Animator,CanvasGroup", "CampaignPanel/TopBar/Text:Text", "CampaignPanel/BackButton:Image,Button,MenuButton" },
 		["BonusMissionsUI"] = new[]
 		{
-			":Animator", "ListBoxGrid", "{StartGameButton,Back}:Image,Button,MenuButton", "ListBox/Scrollbar:Scrollbar",
+			":Animator,CanvasGroup", "ListBoxGrid", "{StartGameButton,Back}:Image,Button,MenuButton", "ListBox/Scrollbar:Scrollbar",
 			"Prefabs/ListBoxPrefab:LoadListItem,Toggle", "Prefabs/ListBoxPrefab/{Text:Text,Selected}",
 		},
-		["SelectDLC"] = new[] { ":Animator", "Panel/{BuyButton,BuyButtonController}/Text:Text" },
+		["SelectDLC"] = new[] { ":Animator,CanvasGroup", "Panel/{BuyButton,BuyButtonController}/Text:Text" },
 		["MessageBoxUI"] = new[] { ":Animator", "Panel/{BackButton,AcceptButton,BackControllerButton,AcceptControllerButton}/Text:Text" },
 		["InGameUI"] = new[]
 		{
@@ -72,7 +72,7 @@ static class Scenes
 		["InGameMenuUI"] = new[] { "BackgroundShadow", "BackButton:Image,Button,MenuButton" },
 		["MultiplayerUI"] = new[]
 		{
-			":Animator", "{StartGameButton,ReadyButton,NotReadyButton,CreateServerButton,CreateButton,Back}:Image,Button,MenuButton",
+			":Animator,CanvasGroup", "{StartGameButton,ReadyButton,NotReadyButton,CreateServerButton,CreateButton,Back}:Image,Button,MenuButton",
 			"StartGameButtonController:ControllerMenuButton", "ChatPanel:MultiplayerMenuChatUI", "LobbyPanel/ServerList/Scrollbar:Scrollbar",
 			"{Region,GameSettings/GameTypePanelController,GameSettings/TimeUntilDefeatPanelController,GameSettings/TimeUntilCaptureZeppelinPanelController}:Dropdown",
 			"{Region,GameSettings/GameTypePanelController,GameSettings/TimeUntilDefeatPanelController,GameSettings/TimeUntilCaptureZeppelinPanelController}/SelectDropdown:Image",
@@ -87,12 +87,12 @@ static class Scenes
 			"Prefabs/ListBoxPrefab:Text",
 		},
 		["MissionMenuUI"] = new[] { ":Animator,CanvasGroup" },
-		["MissionExtrasUI"] = new[] { ":Animator", "Movie:RawImage,VideoPlayer" },
-		["NewsMenuUI"] = new[] { ":Animator", "NewsList", "NewsButton:Image,Button,MenuButton", "Prefabs/{ListItemPrefab,ListItemPrefabLarge}/{Image:Image,Title:Text,Description:Text}" },
+		["MissionExtrasUI"] = new[] { ":Animator,CanvasGroup", "Movie:RawImage,VideoPlayer" },
+		["NewsMenuUI"] = new[] { ":Animator,CanvasGroup", "NewsList", "Prefabs/{ListItemPrefab,ListItemPrefabLarge}/{Image:Image,Title:Text,Description:Text}" },
 		["GlobalChatUI"] = new[]
 		{
 			"Background/{ChatList,UserList}/ListBox/Grid", "Background/ChatList/Scrollbar:Scrollbar",
-			"Background/ChatInput/Target:Text", "Background/InputField:InputField", "Anim", ":Animator", "Prefabs/ListBoxPrefab:Text",
+			"Background/ChatInput/Target:Text", "Background/InputField:InputField", "Anim", ":Animator,CanvasGroup", "Prefabs/ListBoxPrefab:Text",
 		},
 		["InGameChatUI"] = new[] { "Background/ChatList/ListBox/Grid", "Background/ChatList/Scrollbar:Scrollbar", "Background/ChatInput/Target:Text", "Background/InputField:InputField", "Prefabs/ListBoxPrefab:Text" },
 		["SettingsUI"] = new[]
@@ -294,9 +294,10 @@ static class Scenes
 		generalToggles[0].gameObject.SetActive(false);
 		Set(Path(menu, "GeneralPanelUI"), "GeneralPanelUI", "generalToggles", generalToggles);
 		Set(Path(menu, "NewsMenuUI"), "NewsMenuUI", "panel", Path(menu, "NewsMenuUI"));
-		// The news button (shown while the remote setting NewsEnabled is on), to the right of the menu entries,
-		// opens the news page; the page's news, blank designer data: one item with a title.
-		GameObject newsButton = Path(menu, "NewsMenuUI/NewsButton");
+		// The news button (shown while the remote setting NewsEnabled is on), to the right of the menu entries
+		// and outside the page it opens; the page's news, blank designer data: one item with a title.
+		GameObject newsButton = Path(menu, "MainMenuPanel/NewsButton", "Image", "Button", "MenuButton");
+		Set(Path(menu, "NewsMenuUI"), "NewsMenuUI", "newsButton", newsButton);
 		newsButton.transform.localPosition = new Vector3(100, 0, 0);
 		Path(newsButton, "Text", "Text").GetComponent<Text>().text = "News";
 		newsButton.GetComponent<Button>().onClick.AddListener(menu.GetComponentInChildren<NewsMenuUI>().OnClick);
@@ -333,6 +334,25 @@ static class Scenes
 		// The quick-match page holds its generals list, and its template lies in an inactive prefabs holder.
 		Set(Path(menu, "MultiplayerUI"), "MultiplayerUI", "quickMatchPanel.panel", Path(menu, "MultiplayerUI/QuickMatchPanel"));
 		Path(menu, "MultiplayerUI/QuickMatchPanel/Prefabs").SetActive(false);
+		// The pages' fades, blank designer data: one controller whose FadeIn and CampaignSetActive show a page
+		// (its CanvasGroup seen and interactable) and FadeOut hides it; the pages start hidden, as the game opens them.
+		RuntimeAnimatorController fade = new RuntimeAnimatorController { animationClips = new[] { Fade("FadeIn", 1f), Fade("CampaignSetActive", 1f), Fade("FadeOut", 0f) } };
+		foreach (string page in new[] { "CampaignMenuUI", "BonusMissionsUI", "SelectDLC", "MultiplayerUI", "MissionExtrasUI", "NewsMenuUI", "GlobalChatUI" })
+		{
+			GameObject panel = menu.transform.Find(page).gameObject;
+			panel.GetComponent<Animator>().runtimeAnimatorController = fade;
+			fade.animationClips[2].SampleAnimation(panel, 0f);
+		}
+	}
+
+	static AnimationClip Fade(string name, float shown)
+	{
+		AnimationClip clip = new AnimationClip { name = name };
+		foreach (string property in new[] { "m_Alpha", "m_Interactable" })
+		{
+			clip.SetCurve("", typeof(CanvasGroup), property, new AnimationCurve { keys = new[] { new Keyframe(0f, shown) } });
+		}
+		return clip;
 	}
 
 	// The campaign map (CampaignMenuUI.campaignPanel): its back button, and a button per campaign mission,

@@ -1,9 +1,11 @@
-// Stand-in for the Unity engine: animation (Animator, Animation, AnimationCurve, Gradient). Keeps
-// the state the game tells an animator to play and times it by the frame clock; curves and
-// gradients evaluate for real. Nothing is posed or drawn.
+// Stand-in for the Unity engine: animation (Animator, Animation, AnimationClip, AnimationCurve, Gradient).
+// Keeps the state the game tells an animator to play and times it by the frame clock; the clip named like
+// the state in the animator's controller, if any, sets the values it animates on the animator's object as
+// at the clip's start (no motion plays). Curves and gradients evaluate for real. Nothing is posed or drawn.
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Reflection;
 
 namespace UnityEngine
 {
@@ -132,7 +134,44 @@ namespace UnityEngine
 		}
 	}
 
-	public class RuntimeAnimatorController : Object { }
+	// A clip's curves, each animating a field or property of a component, named as the engine names it (m_Alpha for alpha).
+	public class AnimationClip : Object
+	{
+		readonly List<(string path, Type type, string member, AnimationCurve curve)> curves = new List<(string, Type, string, AnimationCurve)>();
+
+		public void SetCurve(string relativePath, Type type, string propertyName, AnimationCurve curve)
+		{
+			string member = propertyName.StartsWith("m_") ? char.ToLowerInvariant(propertyName[2]) + propertyName.Substring(3) : propertyName;
+			curves.Add((relativePath, type, member, curve));
+		}
+
+		// Sets each animated value, found from go by its path, to its curve's value at the time (a bool is on when not 0).
+		public void SampleAnimation(GameObject go, float time)
+		{
+			foreach (var (path, type, member, curve) in curves)
+			{
+				Transform target = path.Length == 0 ? go.transform : go.transform.Find(path);
+				Component component = target != null ? target.GetComponent(type) : null;
+				if (component == null)
+					continue;
+				float value = curve.Evaluate(time);
+				FieldInfo field = type.GetField(member);
+				PropertyInfo property = type.GetProperty(member);
+				Type valueType = field?.FieldType ?? property?.PropertyType;
+				object boxed = valueType == typeof(bool) ? value != 0f : (object)value;
+				if (field != null)
+					field.SetValue(component, boxed);
+				else
+					property?.SetValue(component, boxed);
+			}
+		}
+	}
+
+	// The clips of the controller's states, each named like its state.
+	public class RuntimeAnimatorController : Object
+	{
+		public AnimationClip[] animationClips { get; set; } = new AnimationClip[0];
+	}
 	public class Avatar : Object { }
 
 	public struct AnimatorStateInfo
@@ -146,7 +185,7 @@ namespace UnityEngine
 
 	public class Animator : Behaviour
 	{
-		// States have no clips here; each lasts this long, as an empty state does in the engine.
+		// Clips play no motion here; each state lasts this long, as an empty state does in the engine.
 		const float StateLength = 1f;
 		int statePathHash, pendingPathHash, pendingFrame = -1;
 		float stateStart;
@@ -168,11 +207,19 @@ namespace UnityEngine
 		public void Play(string stateName) => Queue(StringToHash("Base Layer." + stateName));
 		public void Play(int stateNameHash) => Queue(stateNameHash);
 
-		// The engine moves to the state at the animator's next update, not during Play.
+		// The engine moves to the state at the animator's next update, not during Play. The state's clip
+		// sets its values at once (the engine's update comes later in the same frame).
 		void Queue(int pathHash)
 		{
 			pendingPathHash = pathHash;
 			pendingFrame = Time.frameCount;
+			if (runtimeAnimatorController == null)
+				return;
+			foreach (AnimationClip clip in runtimeAnimatorController.animationClips)
+			{
+				if (StringToHash("Base Layer." + clip.name) == pathHash)
+					clip.SampleAnimation(gameObject, 0f);
+			}
 		}
 
 		public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)

@@ -208,7 +208,8 @@ namespace UnityEngine.EventSystems
 
 	// The keyboard's part (pointer raycasts need a renderer, so no pointer events). Each frame, with navigation
 	// events on: an arrow key (or a fed "Horizontal"/"Vertical" axis leaving 0) sends a move to the selected
-	// object (a Selectable moves the selection on); with nothing selected it selects firstSelectedGameObject,
+	// object (a Selectable moves the selection on); with nothing selected (or a Selectable that a CanvasGroup shuts
+	// off, as its page closed under it: a pointer would leave it) it selects firstSelectedGameObject,
 	// else the active scene's first active interactable Selectable in hierarchy order. Else Return/Enter or Space (the
 	// engine's default Submit keys) sends a submit (with nothing selected, to the Button shown last) and Escape (or a fed
 	// "Cancel") a cancel to the selected object.
@@ -230,7 +231,8 @@ namespace UnityEngine.EventSystems
 			var selected = eventSystem.currentSelectedGameObject;
 			if (moveDir != MoveDirection.None)
 			{
-				if (selected == null || !selected.activeInHierarchy)
+				var selectable = selected != null ? selected.GetComponent<UnityEngine.UI.Selectable>() : null;
+				if (selected == null || !selected.activeInHierarchy || selectable != null && selectable.interactable && !selectable.IsInteractable())
 					eventSystem.SetSelectedGameObject(FirstSelectable(eventSystem));
 				else
 					ExecuteEvents.Execute(selected, new AxisEventData(eventSystem) { moveDir = moveDir, moveVector = moveDir == MoveDirection.Left ? Vector2.left : moveDir == MoveDirection.Right ? Vector2.right : moveDir == MoveDirection.Up ? Vector2.up : Vector2.down }, ExecuteEvents.moveHandler);

@@ -23,7 +23,15 @@ public class MissionMenuUI : MonoBehaviourSingleton<MissionMenuUI>
 
 	internal void ClientStart()
 	{
-		mission.panel.GetComponent<CanvasGroup>().alpha = 0f;
+		Show(false);
+	}
+
+	// The page shows and hides by its canvas group, which MainMenuUI reads: a hidden page takes no keys.
+	void Show(bool shown)
+	{
+		CanvasGroup group = mission.panel.GetComponent<CanvasGroup>();
+		group.alpha = shown ? 1f : 0f;
+		group.interactable = shown;
 	}
 
 	/// <summary>
@@ -49,7 +57,7 @@ public class MissionMenuUI : MonoBehaviourSingleton<MissionMenuUI>
 		{
 			mission.easyMode.isOn = profile.missionProgress[(int)selectedMission].easyModeSelected;
 		}
-		mission.panel.GetComponent<CanvasGroup>().alpha = 1f;
+		Show(true);
 		MetaGameSingleton<CommonUI>.instance.currentPanel = mission.panel;
 	}
 
@@ -92,7 +100,7 @@ public class MissionMenuUI : MonoBehaviourSingleton<MissionMenuUI>
 
 	void Hide()
 	{
-		mission.panel.GetComponent<CanvasGroup>().alpha = 0f;
+		Show(false);
 		MetaGameSingleton<CommonUI>.instance.PlayClickSound();
 	}
 }

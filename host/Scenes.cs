@@ -51,7 +51,7 @@ static class Scenes
 			"Prefabs/ListBoxPrefab:LoadListItem,Toggle", "Prefabs/ListBoxPrefab/{Text:Text,Selected}",
 		},
 		["SelectDLC"] = new[] { ":Animator,CanvasGroup", "Panel/{BuyButton,BuyButtonController}/Text:Text" },
-		["MessageBoxUI"] = new[] { ":Animator", "Panel/{BackButton,AcceptButton,BackControllerButton,AcceptControllerButton}/Text:Text" },
+		["MessageBoxUI"] = new[] { ":Animator,CanvasGroup", "Panel/{BackButton,AcceptButton,BackControllerButton,AcceptControllerButton}/Text:Text" },
 		["InGameUI"] = new[]
 		{
 			"MessagePanel/Text:Text",
@@ -97,7 +97,7 @@ static class Scenes
 		["InGameChatUI"] = new[] { "Background/ChatList/ListBox/Grid", "Background/ChatList/Scrollbar:Scrollbar", "Background/ChatInput/Target:Text", "Background/InputField:InputField", "Prefabs/ListBoxPrefab:Text" },
 		["SettingsUI"] = new[]
 		{
-			":Animator", "BackgroundShadow",
+			":Animator,CanvasGroup", "BackgroundShadow",
 			"Prefabs/Slider:SliderUI,Toggle", "Prefabs/ListBox:ListBoxUI,Toggle", "Prefabs/{Slider,ListBox}/Name:Text",
 			"SettingsPanel/{Gameplay,Control,Graphics,Language,Sound,Debug}/Panel/Grid",
 			"SettingsPanel/{Gameplay,Control,Graphics,Language,Sound,Debug}/Scrollbar:Scrollbar",
@@ -173,6 +173,7 @@ static class Scenes
 		{
 			Path(commonUI, "MessageBoxUI/Panel/" + button, "Image", "Button").GetComponent<Button>().onClick.AddListener(button.StartsWith("Accept") ? box.Accept : box.Back);
 		}
+		Fades(commonUI, "SettingsUI", "MessageBoxUI");
 		// The save and load page's buttons call the page as the prefab wires them.
 		LoadSaveUI2 saveLoad = Path(commonUI, "LoadSaveUI2").GetComponent<LoadSaveUI2>();
 		foreach ((string button, UnityAction action) in new (string, UnityAction)[] { ("NewSaveButton", saveLoad.SaveNew), ("AcceptButton", saveLoad.Accept), ("BackButton", saveLoad.Back) })
@@ -334,12 +335,21 @@ static class Scenes
 		// The quick-match page holds its generals list, and its template lies in an inactive prefabs holder.
 		Set(Path(menu, "MultiplayerUI"), "MultiplayerUI", "quickMatchPanel.panel", Path(menu, "MultiplayerUI/QuickMatchPanel"));
 		Path(menu, "MultiplayerUI/QuickMatchPanel/Prefabs").SetActive(false);
-		// The pages' fades, blank designer data: one controller whose FadeIn and CampaignSetActive show a page
-		// (its CanvasGroup seen and interactable) and FadeOut hides it; the pages start hidden, as the game opens them.
+		Fades(menu, "CampaignMenuUI", "BonusMissionsUI", "SelectDLC", "MultiplayerUI", "MissionExtrasUI", "NewsMenuUI", "GlobalChatUI");
+		// The add-on offer's buttons call the page, as the prefab wires them.
+		SelectDLC offer = Path(menu, "SelectDLC").GetComponent<SelectDLC>();
+		Path(menu, "SelectDLC/Panel/BackButton", "Image", "Button").GetComponent<Button>().onClick.AddListener(offer.Back);
+		Path(menu, "SelectDLC/Panel/BuyButton", "Image", "Button").GetComponent<Button>().onClick.AddListener(offer.Buy);
+	}
+
+	// The pages' fades, blank designer data: one controller whose FadeIn and CampaignSetActive show a page
+	// (its CanvasGroup seen and interactable) and FadeOut hides it; the pages start hidden, as the game opens them.
+	static void Fades(GameObject root, params string[] pages)
+	{
 		RuntimeAnimatorController fade = new RuntimeAnimatorController { animationClips = new[] { Fade("FadeIn", 1f), Fade("CampaignSetActive", 1f), Fade("FadeOut", 0f) } };
-		foreach (string page in new[] { "CampaignMenuUI", "BonusMissionsUI", "SelectDLC", "MultiplayerUI", "MissionExtrasUI", "NewsMenuUI", "GlobalChatUI" })
+		foreach (string page in pages)
 		{
-			GameObject panel = menu.transform.Find(page).gameObject;
+			GameObject panel = root.transform.Find(page).gameObject;
 			panel.GetComponent<Animator>().runtimeAnimatorController = fade;
 			fade.animationClips[2].SampleAnimation(panel, 0f);
 		}

@@ -217,7 +217,7 @@ namespace UnityEngine
 				return;
 			foreach (AnimationClip clip in runtimeAnimatorController.animationClips)
 			{
-				if (StringToHash("Base Layer." + clip.name) == pathHash)
+				if (StringToHash("Base Layer." + clip.name) == pathHash || StringToHash(clip.name) == pathHash)
 					clip.SampleAnimation(gameObject, 0f);
 			}
 		}

@@ -68,7 +68,7 @@ static class Scenes
 		// The save and load page: the new-save entry over the list of saved games, the accept and back buttons, and the list's entry.
 		["LoadSaveUI2"] = new[] { "NewSaveButton:Image,Button", "List", "{AcceptButton,BackButton}:Image,Button", "Prefabs/ItemPrefab:Image,Button", "Prefabs/ItemPrefab/Text:Text" },
 		// The controls page's key-binding entry, with the bound key's "Key" text and the highlight shown while it waits for a key.
-		["LayoutsUI"] = new[] { "Prefabs/KeybindingItemPrefab:Image,Button,LayoutKeybindingListItem", "Prefabs/KeybindingItemPrefab/{Key:Text,Highlight:Image}" },
+		["LayoutsUI"] = new[] { "Prefabs/KeybindingItemPrefab:Image,Button,LayoutKeybindingListItem", "Prefabs/KeybindingItemPrefab/{Key:Text,Highlight:Image}", "{AcceptButton,BackButton}:Image,Button" },
 		["InGameMenuUI"] = new[] { "BackgroundShadow", "BackButton:Image,Button,MenuButton" },
 		["MultiplayerUI"] = new[]
 		{
@@ -174,6 +174,10 @@ static class Scenes
 			Path(commonUI, "MessageBoxUI/Panel/" + button, "Image", "Button").GetComponent<Button>().onClick.AddListener(button.StartsWith("Accept") ? box.Accept : box.Back);
 		}
 		Fades(commonUI, "SettingsUI", "MessageBoxUI");
+		// The controls page's accept and back buttons call the page, as the prefab wires them.
+		LayoutsUI layouts = Path(commonUI, "LayoutsUI").GetComponent<LayoutsUI>();
+		Path(commonUI, "LayoutsUI/AcceptButton").GetComponent<Button>().onClick.AddListener(layouts.Accept);
+		Path(commonUI, "LayoutsUI/BackButton").GetComponent<Button>().onClick.AddListener(layouts.Back);
 		// The save and load page's buttons call the page as the prefab wires them.
 		LoadSaveUI2 saveLoad = Path(commonUI, "LoadSaveUI2").GetComponent<LoadSaveUI2>();
 		foreach ((string button, UnityAction action) in new (string, UnityAction)[] { ("NewSaveButton", saveLoad.SaveNew), ("AcceptButton", saveLoad.Accept), ("BackButton", saveLoad.Back) })

@@ -1,7 +1,8 @@
 // Stand-in for the Unity engine: UnityEngine.EventSystems. The EventSystem keeps the selected object and
 // sends select/deselect to its handlers; pointer events reach handlers when sent through ExecuteEvents
 // (no device feeds them here unless the host does). The StandaloneInputModule does the keyboard's part:
-// arrow keys move the selection, Return submits to it, Escape cancels it (see there). EventTrigger calls
+// arrow keys move the selection, Return submits to it (and clicks its parts that answer only a click, as
+// there is no pointer), Escape cancels it (see there). EventTrigger calls
 // the listeners of its entries.
 using System;
 using System.Collections.Generic;
@@ -238,7 +239,15 @@ namespace UnityEngine.EventSystems
 					ExecuteEvents.Execute(selected, new AxisEventData(eventSystem) { moveDir = moveDir, moveVector = moveDir == MoveDirection.Left ? Vector2.left : moveDir == MoveDirection.Right ? Vector2.right : moveDir == MoveDirection.Up ? Vector2.up : Vector2.down }, ExecuteEvents.moveHandler);
 			}
 			else if (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter) || Input.GetKeyDown(KeyCode.Space) || Input.GetButtonDown("Submit"))
+			{
 				ExecuteEvents.Execute(selected != null ? selected : UnityEngine.UI.Button.lastShown != null ? UnityEngine.UI.Button.lastShown.gameObject : null, new BaseEventData(eventSystem), ExecuteEvents.submitHandler);
+				// There is no pointer: the selected item's parts that answer only a click (a key binding, an event
+				// trigger) are clicked, as a pointer would click it.
+				if (selected != null)
+					foreach (var click in selected.GetComponents<IPointerClickHandler>())
+						if (!(click is UnityEngine.UI.Selectable))
+							click.OnPointerClick(new PointerEventData(eventSystem));
+			}
 			else if (Input.GetKeyDown(KeyCode.Escape) || Input.GetButtonDown("Cancel"))
 				ExecuteEvents.Execute(selected, new BaseEventData(eventSystem), ExecuteEvents.cancelHandler);
 		}

@@ -5,7 +5,7 @@ using UnityEngine.UI;
 using Xunit;
 
 // The settings and controls pages of the in-game menu on the test map: a setting changed by keys is
-// kept, and the controls page lists the key bindings.
+// kept, and the controls page lists the key bindings and rebinds one by keys.
 public class InGameSettingsTests : IDisposable
 {
 	public InGameSettingsTests()
@@ -30,7 +30,7 @@ public class InGameSettingsTests : IDisposable
 	static GameObject Selected => MetaGameSingleton<CommonUI>.instance.eventSystem.currentSelectedGameObject;
 
 	[Fact]
-	public void ASettingChangedInGameIsKeptAndTheControlsPageListsTheKeys()
+	public void ASettingChangedInGameIsKeptAndTheControlsPageRebindsAKey()
 	{
 		MenuJobsTests.Press(KeyCode.Escape);
 		Assert.Equal(MetaGame.GameState.InGameMenu, MetaGame.instance.gameState);
@@ -45,6 +45,10 @@ public class InGameSettingsTests : IDisposable
 		// Accepting goes back to the in-game menu's settings entries.
 		Click(MenuType.MouseAndKeyboard);
 		Assert.Equal(KeyboardCommand.CommandPanel01, Selected.GetComponent<LayoutKeybindingButton>().KeyboardCommand);
+		// Enter on a binding waits for a key, which the command then takes.
+		MenuJobsTests.Press(KeyCode.Return);
+		MenuJobsTests.Press(KeyCode.K);
+		Assert.Equal(KeyCode.K, KeyboardLayoutSchemes.GetKeyCodeByCommand(KeyboardCommand.CommandPanel01));
 		MenuJobsTests.Press(KeyCode.Escape);
 		Assert.False(MonoBehaviourSingleton<LayoutsUI>.instance.isActive);
 	}

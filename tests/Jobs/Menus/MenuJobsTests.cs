@@ -167,3 +167,18 @@ public class MenuJobsTests
 		Assert.False(Achieved(AchievementSystem.AchievementID.CompleteTheSovietCampaign));
 	}
 }
+
+// A test class whose every test starts the program in a fresh data folder, removed afterwards.
+public abstract class StartedGameTests : IDisposable
+{
+	readonly string data = MenuJobsTests.StartGame();
+
+	public void Dispose()
+	{
+		EngineLoop.Reset();
+		if (Directory.Exists(data))
+		{
+			Directory.Delete(data, true);
+		}
+	}
+}

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Threading;
@@ -11,24 +10,8 @@ using Xunit;
 
 // The multiplayer menu's messages and global chat, as the start program joins them: the host's scene
 // table, the main menu's Multiplayer entry and its Internet or LAN page, then frames of the engine loop.
-public class ChatJobTests : IDisposable
+public class ChatJobTests : StartedGameTests
 {
-	readonly string data;
-
-	public ChatJobTests()
-	{
-		data = MenuJobsTests.StartGame();
-	}
-
-	public void Dispose()
-	{
-		EngineLoop.Reset();
-		if (Directory.Exists(data))
-		{
-			Directory.Delete(data, true);
-		}
-	}
-
 	// Frames paced near the wall clock, so the network keeps up.
 	static void RunUntil(Func<bool> done, Action eachFrame = null)
 	{

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Threading;
 using Code.MainMenu;
@@ -9,24 +8,8 @@ using UnityEngine.UI;
 using Xunit;
 
 // The LAN page by keys alone, as the start program joins it: another game on this machine hosts a lobby.
-public class LanKeysTests : IDisposable
+public class LanKeysTests : StartedGameTests
 {
-	readonly string data;
-
-	public LanKeysTests()
-	{
-		data = MenuJobsTests.StartGame();
-	}
-
-	public void Dispose()
-	{
-		EngineLoop.Reset();
-		if (Directory.Exists(data))
-		{
-			Directory.Delete(data, true);
-		}
-	}
-
 	static void RunUntil(Func<bool> done)
 	{
 		for (int i = 0; i < 1000 && !done(); i++)

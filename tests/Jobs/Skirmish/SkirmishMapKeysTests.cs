@@ -1,5 +1,3 @@
-using System;
-using System.IO;
 using System.Linq;
 using Code.MainMenu;
 using UnityEngine;
@@ -8,19 +6,8 @@ using Xunit;
 
 // The skirmish page's map list by keys, as the start program joins it: the main menu's Skirmish entry,
 // then Enter on a map's row.
-public class SkirmishMapKeysTests : IDisposable
+public class SkirmishMapKeysTests : StartedGameTests
 {
-	readonly string data = MenuJobsTests.StartGame();
-
-	public void Dispose()
-	{
-		EngineLoop.Reset();
-		if (Directory.Exists(data))
-		{
-			Directory.Delete(data, true);
-		}
-	}
-
 	[Fact]
 	public void EnterOnAMapRowChoosesThatMapAndTheListStays()
 	{

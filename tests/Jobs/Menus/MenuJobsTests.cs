@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
@@ -43,6 +44,23 @@ public class MenuJobsTests
 	{
 		button.onClick.Invoke();
 		EngineLoop.Frame();
+	}
+
+	// Frames paced to the wall clock (a game's server steps by the clock), each followed by eachFrame,
+	// until done or maxFrames have run; whether done. A met done is not asked again.
+	internal static bool RunUntil(Func<bool> done, int maxFrames = 2000, int sleepMilliseconds = 5, Action eachFrame = null)
+	{
+		for (int i = 0; i < maxFrames; i++)
+		{
+			if (done())
+			{
+				return true;
+			}
+			EngineLoop.Frame();
+			eachFrame?.Invoke();
+			Thread.Sleep(sleepMilliseconds);
+		}
+		return done();
 	}
 
 	// A key typed for one frame, as the host feeds the console's keys.

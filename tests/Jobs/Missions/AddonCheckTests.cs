@@ -1,6 +1,5 @@
 using System;
 using System.Reflection;
-using System.Threading;
 using UnityEngine;
 using Xunit;
 
@@ -22,15 +21,7 @@ public class AddonCheckTests : IDisposable
 		EngineLoop.Reset();
 	}
 
-	static bool RunUntil(Func<bool> done)
-	{
-		for (int i = 0; i < 2000 && !done(); i++)
-		{
-			EngineLoop.Frame();
-			Thread.Sleep(5);
-		}
-		return done();
-	}
+	static bool RunUntil(Func<bool> done) => MenuJobsTests.RunUntil(done);
 
 	[Fact]
 	public void AnAddonMissionIsRefusedUntilTheGamesCheckShowsItPlayable()

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Threading;
 using UnityEngine;
 using Xunit;
 
@@ -27,15 +26,7 @@ public class MissionJobsTests : IDisposable
 	public void Dispose() { EngineLoop.Reset(); }
 
 	// Frames paced to the wall clock (the server steps 20 times a second by the clock) until done.
-	static bool RunUntil(Func<bool> done)
-	{
-		for (int i = 0; i < 2000 && !done(); i++)
-		{
-			EngineLoop.Frame();
-			Thread.Sleep(5);
-		}
-		return done();
-	}
+	static bool RunUntil(Func<bool> done) => MenuJobsTests.RunUntil(done);
 
 	static bool Started() => GameLogic.instance != null && GameLogic.instance.initializedSucceeded;
 

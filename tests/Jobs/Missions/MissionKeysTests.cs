@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Threading;
 using UnityEngine;
 using Xunit;
 
@@ -21,15 +20,7 @@ public class MissionKeysTests : IDisposable
 	public void Dispose() { EngineLoop.Reset(); }
 
 	// Frames paced to the wall clock until done (the server steps by the clock), at most 2000.
-	static void RunUntil(Func<bool> done)
-	{
-		for (int frame = 0; !done(); frame++)
-		{
-			Assert.True(frame < 2000);
-			EngineLoop.Frame();
-			Thread.Sleep(5);
-		}
-	}
+	static void RunUntil(Func<bool> done) => Assert.True(MenuJobsTests.RunUntil(done));
 
 	static void Press(KeyCode key, int times = 1)
 	{

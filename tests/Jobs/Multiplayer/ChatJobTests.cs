@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Sockets;
-using System.Threading;
 using Code.MainMenu;
 using UnityEngine;
 using UnityEngine.UI;
@@ -13,15 +12,7 @@ using Xunit;
 public class ChatJobTests : StartedGameTests
 {
 	// Frames paced near the wall clock, so the network keeps up.
-	static void RunUntil(Func<bool> done, Action eachFrame = null)
-	{
-		for (int i = 0; i < 1000 && !done(); i++)
-		{
-			EngineLoop.Frame();
-			eachFrame?.Invoke();
-			Thread.Sleep(5);
-		}
-	}
+	static void RunUntil(Func<bool> done, Action eachFrame = null) => MenuJobsTests.RunUntil(done, 1000, eachFrame: eachFrame);
 
 	static void Click(GameObject button)
 	{

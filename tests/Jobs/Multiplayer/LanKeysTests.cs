@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Threading;
 using Code.MainMenu;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -10,14 +9,7 @@ using Xunit;
 // The LAN page by keys alone, as the start program joins it: another game on this machine hosts a lobby.
 public class LanKeysTests : StartedGameTests
 {
-	static void RunUntil(Func<bool> done)
-	{
-		for (int i = 0; i < 1000 && !done(); i++)
-		{
-			EngineLoop.Frame();
-			Thread.Sleep(5);
-		}
-	}
+	static void RunUntil(Func<bool> done) => MenuJobsTests.RunUntil(done, 1000);
 
 	// Presses Down until the selection is the wanted one, at most 40 times.
 	static bool DownTo(Func<GameObject, bool> wanted)

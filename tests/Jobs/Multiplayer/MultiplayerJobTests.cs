@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -30,14 +29,7 @@ public class MultiplayerJobTests : IDisposable
 	}
 
 	// Frames paced near the wall clock, as --realtime runs them, so the LAN broadcasts keep up.
-	static void RunUntil(Func<bool> done, int maxFrames = 600)
-	{
-		for (int i = 0; i < maxFrames && !done(); i++)
-		{
-			EngineLoop.Frame();
-			Thread.Sleep(5);
-		}
-	}
+	static void RunUntil(Func<bool> done, int maxFrames = 600) => MenuJobsTests.RunUntil(done, maxFrames);
 
 	// The host plays on the MetaGame scene's Multiplayer; another game in this process gets one of its
 	// own, kept over the menu's scene loads as its Start keeps the scene's one.

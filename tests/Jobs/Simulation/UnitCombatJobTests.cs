@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Threading;
 using UnityEngine;
 using Xunit;
 
@@ -16,15 +15,7 @@ public class UnitCombatJobTests : IDisposable
 
 	public void Dispose() { EngineLoop.Reset(); }
 
-	static bool RunUntil(Func<bool> done)
-	{
-		for (int i = 0; i < 3000 && !done(); i++)
-		{
-			EngineLoop.Frame();
-			Thread.Sleep(2);
-		}
-		return done();
-	}
+	static bool RunUntil(Func<bool> done) => MenuJobsTests.RunUntil(done, 3000, 2);
 
 	// Orders go to the selected units, as a click on them selects them.
 	static void Order(ServerUnit unit, Action issue)

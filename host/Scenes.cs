@@ -17,6 +17,7 @@
 //                       surface and block map sized to the terrain, one default weather, the bundled
 //                       voice library with its class defaults, blank unit prototypes that move and fire)
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine;
@@ -372,9 +373,7 @@ static class Scenes
 	// The campaign map (CampaignMenuUI.campaignPanel): its back button, and a button per campaign mission,
 	// named after it, with its medal "Image", calling MainMenuUI.SelectMission with its name; placed in a
 	// row per campaign to the right of the menu entries, on its campaign's background (which the map
-	// shows for the chosen campaign alone; named by Campaign value).
-	static readonly string[] campaignBackgrounds = { "German", "Allied", "Russian", "DunkirkGerman", "DunkirkAllied", "PacificJapan", "PacificUS", "FinlandFinnish", "FinlandRussian", "AfricaAxis", "AfricaAllied" };
-
+	// shows for the chosen campaign alone).
 	static void CampaignButtons(GameObject panel, MainMenuUI ui)
 	{
 		CampaignMenuUI campaign = panel.GetComponent<CampaignMenuUI>();
@@ -388,12 +387,25 @@ static class Scenes
 			if (side != null && !GameParams.IsBonusMission(mission))
 			{
 				string name = mission.ToString();
-				GameObject button = Path(panel, "Background" + campaignBackgrounds[(int)side] + "/" + name, "Image", "Button");
+				GameObject button = Path(panel, CampaignBackground(campaign, side.Value) + "/" + name, "Image", "Button");
 				Path(button, "Image", "Image");
 				button.GetComponent<Button>().onClick.AddListener(() => ui.SelectMission(name));
 				button.transform.localPosition = new Vector3(200 + 100 * count[(int)side]++, -100 * (int)side, 0);
 			}
 		}
+	}
+
+	// A campaign's background on the map, as the map's own table of its items names it.
+	static string CampaignBackground(CampaignMenuUI campaign, Campaign side)
+	{
+		foreach (DictionaryEntry item in (IDictionary)typeof(CampaignMenuUI).GetField("itemConditions", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(campaign))
+		{
+			if (((string)item.Key).StartsWith("Background") && (Campaign)item.Value.GetType().GetField("campaign", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(item.Value) == side)
+			{
+				return (string)item.Key;
+			}
+		}
+		return null;
 	}
 
 	// The lobby's eight player slots (MultiplayerUI.createGamePanel), a row each: the player with its

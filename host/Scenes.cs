@@ -114,6 +114,7 @@ static class Scenes
 			case "MetaGame":
 				Set(MetaGamePrefab(), "MetaGame", "startSceneName", startSceneName);
 				Root("Multiplayer", "Multiplayer", "GlobalChat");
+				EngineLoop.bundleScenes = BundleScenes;
 				break;
 			case "TitleMenu":
 			case "TitleMenuNoVideos":
@@ -478,12 +479,8 @@ static class Scenes
 	static bool Mission(string scene)
 	{
 		// An add-on's mission is built only when the game's own check, as its menus ask it, shows the
-		// add-on playable (its bundle installed; the stand-in engine loads none).
-		CampaignPack pack = CampaignPack.BaseGame;
-		if (Enum.TryParse(scene, out Missions asked) && !GameParams.missionAvailability.TryGetValue(asked, out pack))
-		{
-			pack = MetaGame.GetMissionCampaignPack(asked);
-		}
+		// add-on playable (its bundle installed; none is here).
+		CampaignPack pack = Pack(scene);
 		PlayerProfile profile = MetaGameSingleton<PlayerProfile>.instance;
 		if (pack > CampaignPack.BaseGame && pack < CampaignPack.COUNT)
 		{
@@ -567,6 +564,28 @@ static class Scenes
 			setups.Add(setup);
 		}
 		return true;
+	}
+
+	// The campaign pack of a mission scene, as the game's tables give it (the base game for a scene that
+	// is no Missions value).
+	static CampaignPack Pack(string scene)
+	{
+		CampaignPack pack = CampaignPack.BaseGame;
+		if (Enum.TryParse(scene, out Missions asked) && !GameParams.missionAvailability.TryGetValue(asked, out pack))
+		{
+			pack = MetaGame.GetMissionCampaignPack(asked);
+		}
+		return pack;
+	}
+
+	// The scenes of the game's bundle of base-game scenes (AssetBundleManager's BaseScenes, the bundle
+	// that PlayerProfile names for the base game), shipped beside the host as an empty file: the host's
+	// blank data, the base game's missions that this table builds, each path the scene's name. Null for
+	// any other bundle: the stand-in engine loads none.
+	static string[] BundleScenes(string bundle)
+	{
+		return bundle == AssetBundleManager.GetAssetBundleName(AssetBundleManager.AssetBundleNames.BaseScenes).ToLowerInvariant()
+			? Array.FindAll(Enum.GetNames(typeof(Missions)), scene => Pack(scene) == CampaignPack.BaseGame) : null;
 	}
 
 	// The map's baked data (TerrainManager.surfaceMapAsset, which the level editor bakes from the map):

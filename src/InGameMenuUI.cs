@@ -368,11 +368,11 @@ public class InGameMenuUI : MonoBehaviourSingleton<InGameMenuUI> {
                 buttons[i].ClientUpdate();
             }
 
-            // Escape resumes only when this panel has focus, so it does not close the menu from
-            // inside a submenu or message box.
+            // Escape goes back as the back button does, only when this panel has focus, so it does
+            // not close the menu from inside a submenu or message box.
             if (MetaGameSingleton<CommonUI>.instance.currentPanel == panel && !MetaGameSingleton<InGameUI>.instance.isUpdateDisabled && Input.GetKeyDown(KeyCode.Escape))
             {
-                ResumeButtonEvent();
+                Back();
             }
         }
         else if (panel.activeSelf)

@@ -5,6 +5,8 @@
 //                                    whether it knows the scene. Called by SceneManager.LoadScene(Async);
 //                                    Awake/OnEnable of what it creates run after it returns, as in a scene load.
 //   string[] sceneNames              the scenes of the build (LoadScene refuses another name).
+//   Func<string, string[]> bundleScenes  given an asset bundle's file name, the paths of the scenes it
+//                                    holds (AssetBundle.GetAllScenePaths), or null for none.
 //   float frameLength                seconds per frame (default 1/60); Time advances exactly this much per
 //                                    frame (times Time.timeScale), so runs repeat exactly.
 //   void Frame()                     runs one frame: pending scene load, time, Start, FixedUpdate (at
@@ -28,6 +30,7 @@ namespace UnityEngine
 	{
 		public static Func<string, bool> sceneBuilder;
 		public static string[] sceneNames = new string[0];
+		public static Func<string, string[]> bundleScenes;
 		public static float frameLength = 1f / 60f;
 		public static bool quitRequested;
 		static bool s_QuitSent;

@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine: UnityEngine.Resources, AssetBundle and TextAsset. Text files in
 // Application.dataPath + "/Resources" (beside the host program) load as TextAssets; nothing else is there, so other
-// loads answer null, and asset bundles are never found.
+// loads answer null. A bundle file loads only where the host names scenes for its file name
+// (EngineLoop.bundleScenes): a bundle that holds those scenes and no assets.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -71,15 +72,19 @@ namespace UnityEngine
 		public Object asset => null;
 	}
 
-	// No bundle file is shipped: every load answers that nothing is there.
+	// A bundle's file is only looked for: it loads where the host names its scenes, and no asset is in it.
 	public class AssetBundle : Object
 	{
 		AssetBundle() { }
 
-		public static AssetBundle LoadFromFile(string path) => null;
+		public static AssetBundle LoadFromFile(string path)
+		{
+			string name = Path.GetFileName(path);
+			return File.Exists(path) && EngineLoop.bundleScenes?.Invoke(name) != null ? new AssetBundle { name = name } : null;
+		}
 
 		public bool Contains(string name) => false;
-		public string[] GetAllScenePaths() => new string[0];
+		public string[] GetAllScenePaths() => EngineLoop.bundleScenes?.Invoke(name) ?? new string[0];
 		public Object LoadAsset(string name) => null;
 		public T LoadAsset<T>(string name) where T : Object => null;
 		public AssetBundleRequest LoadAssetAsync<T>(string name) => Done();

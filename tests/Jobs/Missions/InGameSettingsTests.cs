@@ -5,7 +5,8 @@ using UnityEngine.UI;
 using Xunit;
 
 // The settings and controls pages of the in-game menu on the test map: a setting changed by keys is
-// kept, and the controls page lists the key bindings and rebinds one by keys.
+// kept, the controls page lists the key bindings and rebinds one by keys, and Escape goes back from the
+// menu's settings entries to its main entries.
 public class InGameSettingsTests : IDisposable
 {
 	public InGameSettingsTests()
@@ -51,5 +52,9 @@ public class InGameSettingsTests : IDisposable
 		Assert.Equal(KeyCode.K, KeyboardLayoutSchemes.GetKeyCodeByCommand(KeyboardCommand.CommandPanel01));
 		MenuJobsTests.Press(KeyCode.Escape);
 		Assert.False(MonoBehaviourSingleton<LayoutsUI>.instance.isActive);
+		// Escape on the settings entries goes back to the menu's main entries.
+		MenuJobsTests.Press(KeyCode.Escape);
+		Assert.Equal(MetaGame.GameState.InGameMenu, MetaGame.instance.gameState);
+		Assert.Equal((int)MenuType.Resume, MonoBehaviourSingleton<InGameMenuUI>.instance.GetComponentInChildren<MenuButtonUI>().buttonType);
 	}
 }

@@ -4,7 +4,7 @@ using UnityEngine;
 using Xunit;
 
 // A mission by keys, as the start program feeds them: the test map from the start, its in-game menu,
-// a save from the save page, quitting to the main menu and loading the save back.
+// a save from the save page, quitting to the main menu and loading the save back; a quick save and load.
 public class MissionKeysTests : IDisposable
 {
 	public MissionKeysTests()
@@ -78,5 +78,21 @@ public class MissionKeysTests : IDisposable
 		Assert.Equal(MetaGame.GameState.GamePlay, State);
 		Press(KeyCode.Escape);
 		Assert.Equal(MetaGame.GameState.InGameMenu, State);
+	}
+
+	[Fact]
+	public void TheQuickSaveKeySavesAndTheQuickLoadKeyLoadsItBack()
+	{
+		PlayOn();
+		CameraControl.instance.position = new Kite.Vec2(120, -80);
+		Press(KeyCode.F7);
+		CameraControl.instance.position = new Kite.Vec2(0, 0);
+		GameLogic saved = GameLogic.instance;
+		Press(KeyCode.F9);
+		Assert.False(MonoBehaviourSingleton<MessageBoxUI>.instance.isActive);
+		RunUntil(() => GameLogic.instance != saved && Playing() && !MetaGame.instance.IsLoadingSaveGame);
+		Assert.Equal(MetaGame.GameState.GamePlay, State);
+		// The camera is back where it was saved (it eases a little in the frames around the keys).
+		Assert.True(Kite.Vec2.Distance(CameraControl.instance.position, new Kite.Vec2(120, -80)) < 0.5f);
 	}
 }

@@ -197,8 +197,9 @@ static class Program
 
 		static string Newest(Transform lines) => lines && lines.childCount > 0 ? lines.GetChild(lines.childCount - 1).GetComponent<Text>().text : null;
 
-		// The multiplayer page's view (map list, lobby list, room or quick-match queue), its map, and in
-		// a room each shown slot as its dropdown shows it, with its ready mark.
+		// The multiplayer page's view (map list, lobby list, room or quick-match queue), its map and game
+		// type, in a room each shown slot as its dropdown shows it, with its ready mark, and the time limits,
+		// and the queue's text while quick match waits in it.
 		static string Lobby()
 		{
 			Code.MainMenu.MultiplayerUI ui = MonoBehaviourSingleton<Code.MainMenu.MultiplayerUI>.instance;
@@ -210,7 +211,13 @@ static class Program
 			IEnumerable<string> slots = Enumerable.Range(0, room.playerDropdowns.Length).Where(i => room.playerDropdowns[i].gameObject.activeInHierarchy && room.playerDropdowns[i].options.Count > 0)
 				.Select(i => room.playerDropdowns[i].options[room.playerDropdowns[i].value].text + (room.ready[i].activeSelf ? " (ready)" : ""));
 			bool map = ui.state == MPUIState.SelectMap || ui.state == MPUIState.CreateGame;
-			return ui.state + (map ? ", map " + ui.mapName.text : "") + (ui.state == MPUIState.CreateGame ? ": " + string.Join(", ", slots) : "");
+			var settings = ui.gameSettings;
+			string type = ui.state == MPUIState.SelectMap ? settings.gameTypeText.text : room.hintText.text;
+			string limits = ", time until defeat " + settings.timeUntilDefeatText.text
+				+ (settings.timeUntilCaptureZeppelinPanel.activeSelf || settings.timeUntilCaptureZeppelinPanelController.activeSelf ? ", until zeppelin capture " + settings.timeUntilCaptureZeppelinText.text : "");
+			GameObject queue = ui.quickMatchPanel.playersInQueueGameObject;
+			return ui.state + (map ? ", map " + ui.mapName.text + ", " + type : "") + (ui.state == MPUIState.CreateGame ? ": " + string.Join(", ", slots) + limits : "")
+				+ (ui.state == MPUIState.QuickMatch && queue.activeSelf ? ": " + ui.quickMatchPanel.playersInQueue.text : "");
 		}
 
 		// A selectable's label: a dropdown's name and shown option, else the text under it, else its name;

@@ -337,6 +337,7 @@ static class Scenes
 		Set(menu.transform.Find("MultiplayerUI").gameObject, "MultiplayerUI", "deckIcons", icons);
 		Set(menu.transform.Find("MultiplayerUI").gameObject, "MultiplayerUI", "multiplayerGeneralsUIInfo", MultiplayerGeneralsUI());
 		LobbySlots(menu.transform.Find("MultiplayerUI").gameObject);
+		LobbySettings(menu.transform.Find("MultiplayerUI").gameObject);
 		// The quick-match page holds its generals list, and its template lies in an inactive prefabs holder.
 		Set(Path(menu, "MultiplayerUI"), "MultiplayerUI", "quickMatchPanel.panel", Path(menu, "MultiplayerUI/QuickMatchPanel"));
 		Path(menu, "MultiplayerUI/QuickMatchPanel/Prefabs").SetActive(false);
@@ -411,8 +412,8 @@ static class Scenes
 	// The lobby's eight player slots (MultiplayerUI.createGamePanel), a row each: the player with its
 	// portrait, the ready mark, the swap toggle, the select button, the player and general dropdowns
 	// (with their list templates and selection frames) and the ping with its text and indicator. As the
-	// prefab wires them, a slot's dropdowns call SetNameDropdown/SetTypeDropdown with the slot, and the
-	// menu's buttons their actions.
+	// prefab wires them, a slot's dropdowns call SetNameDropdown/SetTypeDropdown with the slot, its swap
+	// toggle's click SelectSwap, its select button SelectSwapButton, and the menu's buttons their actions.
 	static void LobbySlots(GameObject ui)
 	{
 		Code.MainMenu.MultiplayerUI menu = ui.GetComponent<Code.MainMenu.MultiplayerUI>();
@@ -431,13 +432,19 @@ static class Scenes
 			players[i] = Path(row, "Player");
 			Path(players[i], "HeroButton", "Image");
 			ready[i] = Path(row, "Ready");
-			swapButtons[i] = Path(row, "SwapButton", "Image", "Toggle").GetComponent<Toggle>();
+			swapButtons[i] = Path(row, "SwapButton", "Image", "Toggle", "EventTrigger").GetComponent<Toggle>();
 			Path(swapButtons[i].gameObject, "ImagePushed", "Image");
 			Path(swapButtons[i].gameObject, "ImageSelected", "Image");
 			selectButtons[i] = Path(row, "SelectButton", "Image", "Button").GetComponent<Button>();
 			playerDropdowns[i] = Path(row, "PlayerDropdown", "Dropdown").GetComponent<Dropdown>();
 			generalDropdowns[i] = Path(row, "GeneralDropdown", "Dropdown").GetComponent<Dropdown>();
 			int slot = i;
+			// A click on the swap toggle marks its slot, or swaps it with the marked one; the select button
+			// does so for a pad.
+			var swap = new UnityEngine.EventSystems.EventTrigger.Entry();
+			swap.callback.AddListener(data => menu.SelectSwap(slot));
+			swapButtons[i].GetComponent<UnityEngine.EventSystems.EventTrigger>().triggers.Add(swap);
+			selectButtons[i].onClick.AddListener(menu.SelectSwapButton);
 			playerDropdowns[i].onValueChanged.AddListener(value => menu.SetNameDropdown(slot));
 			generalDropdowns[i].onValueChanged.AddListener(value => menu.SetTypeDropdown(slot));
 			foreach (Dropdown dropdown in new[] { playerDropdowns[i], generalDropdowns[i] })
@@ -457,6 +464,31 @@ static class Scenes
 		Set(ui, "MultiplayerUI", "createGamePanel.playerDropdowns", playerDropdowns);
 		Set(ui, "MultiplayerUI", "createGamePanel.generalDropdowns", generalDropdowns);
 		Set(ui, "MultiplayerUI", "createGamePanel.pingIndicators", new Sprite[3]);
+	}
+
+	// The game settings of the map page and the room (MultiplayerUI.gameSettings): the game type's and the
+	// time limits' arrows, a button each in its panel calling the page's step, and the pad's dropdowns
+	// calling the page with their choice, as the prefab wires them.
+	static void LobbySettings(GameObject ui)
+	{
+		Code.MainMenu.MultiplayerUI menu = ui.GetComponent<Code.MainMenu.MultiplayerUI>();
+		foreach ((string panel, string arrow, UnityAction step) in new (string, string, UnityAction)[]
+		{
+			("GameTypePanel", "gameTypeArrowLeft", menu.GameTypeSelectLeft), ("GameTypePanel", "gameTypeArrowRight", menu.GameTypeSelectRight),
+			("TimeUntilDefeatPanel", "timeUntilDefeatArrowLeft", menu.TimeUntilDefeatSelectLeft), ("TimeUntilDefeatPanel", "timeUntilDefeatArrowRight", menu.TimeUntilDefeatSelectRight),
+			("TimeUntilCaptureZeppelinPanel", "timeUntilCaptureZeppelintArrowLeft", menu.TimeUntilCaptureZeppelinSelectLeft),
+			("TimeUntilCaptureZeppelinPanel", "timeUntilCaptureZeppelinArrowRight", menu.TimeUntilCaptureZeppelinSelectRight),
+		})
+		{
+			GameObject button = Path(ui, "GameSettings/" + panel + "/" + char.ToUpperInvariant(arrow[0]) + arrow.Substring(1), "Image", "Button");
+			button.GetComponent<Button>().onClick.AddListener(step);
+			Set(ui, "MultiplayerUI", "gameSettings." + arrow, button);
+		}
+		foreach ((string dropdown, UnityAction pick) in new (string, UnityAction)[] { ("GameTypePanelController", menu.SelectGameTypeDropdown),
+			("TimeUntilDefeatPanelController", menu.SelectTimeUntilDefeatPanelDropdown), ("TimeUntilCaptureZeppelinPanelController", menu.SelectTimeUntilCaptureZeppelinPanelDropdown) })
+		{
+			Path(ui, "GameSettings/" + dropdown).GetComponent<Dropdown>().onValueChanged.AddListener(value => pick());
+		}
 	}
 
 	// A menu's buttons (as many as its longest list of entries): each a Button with a MenuButtonUI and

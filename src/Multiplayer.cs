@@ -341,6 +341,7 @@ public class Multiplayer : MonoBehaviour
         {
             if (result != CommunicationResult.OK)
             {
+                isMatchCreateInProgress = false;
                 serverCreatedFailed(result);
                 return;
             }

@@ -12,7 +12,7 @@ public class LanKeysTests : StartedGameTests
 	static void RunUntil(Func<bool> done) => MenuJobsTests.RunUntil(done, 1000);
 
 	// Presses Down until the selection is the wanted one, at most 40 times.
-	static bool DownTo(Func<GameObject, bool> wanted)
+	internal static bool DownTo(Func<GameObject, bool> wanted)
 	{
 		for (int i = 0; i < 40 && !wanted(EventSystem.current.currentSelectedGameObject); i++)
 		{

@@ -66,10 +66,10 @@ static class Scenes
 			"MultiPanel/{Player1,Player2,Player3,Player4,Player5,Player6,Player7,Player8}:Image",
 			"MultiPanel/{Player1,Player2,Player3,Player4,Player5,Player6,Player7,Player8}/{Image:Image,Text:Text}",
 		},
-		// The save and load page: the new-save entry over the list of saved games, the accept and back buttons, and the list's entry.
-		["LoadSaveUI2"] = new[] { "NewSaveButton:Image,Button", "List", "{AcceptButton,BackButton}:Image,Button", "Prefabs/ItemPrefab:Image,Button", "Prefabs/ItemPrefab/Text:Text" },
-		// The controls page's key-binding entry, with the bound key's "Key" text and the highlight shown while it waits for a key.
-		["LayoutsUI"] = new[] { "Prefabs/KeybindingItemPrefab:Image,Button,LayoutKeybindingListItem", "Prefabs/KeybindingItemPrefab/{Key:Text,Highlight:Image}", "{AcceptButton,BackButton}:Image,Button" },
+		// The save and load page: in its panel the new-save entry over the list of saved games, the accept and back buttons; the list's entry.
+		["LoadSaveUI2"] = new[] { "Panel/NewSaveButton:Image,Button", "Panel/List", "Panel/{AcceptButton,BackButton}:Image,Button", "Prefabs/ItemPrefab:Image,Button", "Prefabs/ItemPrefab/Text:Text" },
+		// The controls page's key-binding entry, with the bound key's "Key" text and the highlight shown while it waits for a key; its panel's accept and back buttons.
+		["LayoutsUI"] = new[] { "Prefabs/KeybindingItemPrefab:Image,Button,LayoutKeybindingListItem", "Prefabs/KeybindingItemPrefab/{Key:Text,Highlight:Image}", "Panel/{AcceptButton,BackButton}:Image,Button" },
 		["InGameMenuUI"] = new[] { "BackgroundShadow", "BackButton:Image,Button,MenuButton" },
 		["MultiplayerUI"] = new[]
 		{
@@ -166,8 +166,9 @@ static class Scenes
 		// The panels that CommonUI sends ClientUpdate to are the objects of the components that have it.
 		Set(Path(commonUI, "SettingsUI"), "SettingsUI", "settingsPanel.panel", Path(commonUI, "SettingsUI"));
 		Set(Path(commonUI, "MessageBoxUI"), "MessageBoxUI", "panel.panel", Path(commonUI, "MessageBoxUI"));
-		Set(Path(commonUI, "LoadSaveUI2"), "LoadSaveUI2", "panel", Path(commonUI, "LoadSaveUI2"));
-		Set(Path(commonUI, "LayoutsUI"), "LayoutsUI", "panel", Path(commonUI, "LayoutsUI"));
+		// The save and controls pages hold what they show in their panel, hidden until the game opens the page.
+		PagePanel(Path(commonUI, "LoadSaveUI2"), "LoadSaveUI2", "newSaveButton", "list", "title");
+		PagePanel(Path(commonUI, "LayoutsUI"), "LayoutsUI", "controllerLayout", "wirelessControllerLayout", "keyboardLayout", "keybindingList", "exampleText");
 		// The message box's buttons answer it (MessageBoxUI.Accept and Back), as the prefab wires them.
 		MessageBoxUI box = Path(commonUI, "MessageBoxUI").GetComponent<MessageBoxUI>();
 		foreach (string button in new[] { "BackButton", "AcceptButton", "BackControllerButton", "AcceptControllerButton" })
@@ -177,13 +178,13 @@ static class Scenes
 		Fades(commonUI, "SettingsUI", "MessageBoxUI");
 		// The controls page's accept and back buttons call the page, as the prefab wires them.
 		LayoutsUI layouts = Path(commonUI, "LayoutsUI").GetComponent<LayoutsUI>();
-		Path(commonUI, "LayoutsUI/AcceptButton").GetComponent<Button>().onClick.AddListener(layouts.Accept);
-		Path(commonUI, "LayoutsUI/BackButton").GetComponent<Button>().onClick.AddListener(layouts.Back);
+		Path(commonUI, "LayoutsUI/Panel/AcceptButton").GetComponent<Button>().onClick.AddListener(layouts.Accept);
+		Path(commonUI, "LayoutsUI/Panel/BackButton").GetComponent<Button>().onClick.AddListener(layouts.Back);
 		// The save and load page's buttons call the page as the prefab wires them.
 		LoadSaveUI2 saveLoad = Path(commonUI, "LoadSaveUI2").GetComponent<LoadSaveUI2>();
 		foreach ((string button, UnityAction action) in new (string, UnityAction)[] { ("NewSaveButton", saveLoad.SaveNew), ("AcceptButton", saveLoad.Accept), ("BackButton", saveLoad.Back) })
 		{
-			Path(commonUI, "LoadSaveUI2/" + button).GetComponent<Button>().onClick.AddListener(action);
+			Path(commonUI, "LoadSaveUI2/Panel/" + button).GetComponent<Button>().onClick.AddListener(action);
 		}
 		// The earlier save page is not opened by the game: its panel stays hidden. The settings pages wait
 		// hidden until SettingsUI shows one.
@@ -193,6 +194,8 @@ static class Scenes
 			Path(commonUI, "SettingsUI/SettingsPanel/" + page).SetActive(false);
 		}
 		GameObject inGameUI = Root("InGameUI", "RectTransform", "Canvas", "InGameUI");
+		// The in-game UI shows and hides its own canvas (InGameUI.ShowUI): hidden in the menus.
+		Set(inGameUI, "InGameUI", "canvas", inGameUI.GetComponent<Canvas>());
 		// The in-game menu is its own panel (CommonUI sends ClientUpdate to it), hidden until the game opens it.
 		GameObject gameMenu = Path(inGameUI, "GameMenuPanel", "InGameMenuUI");
 		MenuButtons(Path(gameMenu, "Menu"), 6);
@@ -264,10 +267,10 @@ static class Scenes
 		GameObject menu = Root("MainMenu", "RectTransform", "Canvas", "MainMenuUI");
 		MenuButtons(Path(menu, "MainMenuPanel/Panel/Menu"), 10);
 		Path(menu, "MainMenuPanel/QuitButton", "Image", "Button", "MenuButton");
-		// The back button returns to the top-level entries (MainMenuUI.Back), as the prefab wires it;
-		// the mod, load and quit buttons are menu entries (MainMenuUI.OnClick of their MenuType).
+		// The back button returns to the top-level entries (MainMenuUI.Back) while no page is open, as the
+		// menu's update calls Back; the mod, load and quit buttons are menu entries (MainMenuUI.OnClick of their MenuType).
 		MainMenuUI ui = menu.GetComponent<MainMenuUI>();
-		Path(menu, "MainMenuPanel/BackButton").GetComponent<Button>().onClick.AddListener(ui.Back);
+		Path(menu, "MainMenuPanel/BackButton").GetComponent<Button>().onClick.AddListener(() => { if (MetaGameSingleton<CommonUI>.instance.currentPanel == null) ui.Back(); });
 		foreach ((string button, MenuType type) in new[] { ("ModButton", MenuType.Mods), ("LoadButton", MenuType.Load), ("QuitButton", MenuType.Quit) })
 		{
 			Path(menu, "MainMenuPanel/" + button).GetComponent<Button>().onClick.AddListener(() => ui.OnClick((int)type));
@@ -345,6 +348,20 @@ static class Scenes
 		SelectDLC offer = Path(menu, "SelectDLC").GetComponent<SelectDLC>();
 		Path(menu, "SelectDLC/Panel/BackButton", "Image", "Button").GetComponent<Button>().onClick.AddListener(offer.Back);
 		Path(menu, "SelectDLC/Panel/BuyButton", "Image", "Button").GetComponent<Button>().onClick.AddListener(offer.Buy);
+	}
+
+	// A page's panel, its child "Panel", hidden; the named fields' objects (named after the fields) stand in it.
+	static void PagePanel(GameObject page, string className, params string[] fields)
+	{
+		GameObject panel = Path(page, "Panel");
+		Set(page, className, "panel", panel);
+		foreach (string field in fields)
+		{
+			GameObject child = Path(panel, char.ToUpperInvariant(field[0]) + field.Substring(1));
+			Type type = TypeOf(className).GetField(field).FieldType;
+			Set(page, className, field, type == typeof(GameObject) ? child : type == typeof(Transform) ? child.transform : child.GetComponent(type) ?? child.AddComponent(type));
+		}
+		panel.SetActive(false);
 	}
 
 	// The pages' fades, blank designer data: one controller whose FadeIn and CampaignSetActive show a page

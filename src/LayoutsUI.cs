@@ -31,13 +31,14 @@ public class LayoutsUI : MonoBehaviourSingleton<LayoutsUI>
 		SelectedKeyboardCommand = KeyboardCommand.None;
 		if (!state)
 		{
-			if (MetaGameSingleton<CommonUI>.instance.currentPanel == panel)
+			if (MetaGameSingleton<CommonUI>.instance.currentPanel == gameObject)
 			{
 				MetaGameSingleton<CommonUI>.instance.currentPanel = null;
 			}
 			return;
 		}
-		MetaGameSingleton<CommonUI>.instance.currentPanel = panel;
+		// The open panel is the page's own object, which CommonUI sends ClientUpdate.
+		MetaGameSingleton<CommonUI>.instance.currentPanel = gameObject;
 		controllerLayout.SetActive(menuType == MenuType.ControllerLayout);
 		wirelessControllerLayout.SetActive(menuType == MenuType.WirelessControllerLayout);
 		keyboardLayout.SetActive(menuType == MenuType.MouseAndKeyboard);

@@ -33,7 +33,8 @@ public class LoadSaveUI2 : MonoBehaviourSingleton<LoadSaveUI2>
 		this.mode = mode;
 		isActive = true;
 		panel.SetActive(true);
-		MetaGameSingleton<CommonUI>.instance.currentPanel = panel;
+		// The open panel is the page's own object, which CommonUI sends ClientUpdate.
+		MetaGameSingleton<CommonUI>.instance.currentPanel = gameObject;
 		if (title)
 		{
 			title.text = MonoBehaviourSingleton<Localization>.instance.GetLocalizedText(mode.ToString());
@@ -137,7 +138,7 @@ public class LoadSaveUI2 : MonoBehaviourSingleton<LoadSaveUI2>
 	{
 		isActive = false;
 		panel.SetActive(false);
-		if (MetaGameSingleton<CommonUI>.instance.currentPanel == panel)
+		if (MetaGameSingleton<CommonUI>.instance.currentPanel == gameObject)
 		{
 			MetaGameSingleton<CommonUI>.instance.currentPanel = null;
 		}

@@ -2,9 +2,10 @@
 // Dropdown, InputField, Scrollbar, Slider) as state and events: a Button's onClick calls its listeners, a
 // Toggle's isOn, a Dropdown's value, an InputField's text and a Scrollbar's or Slider's value raise their
 // onValueChanged; a focused InputField takes the typed text. A Selectable is interactable while it and each
-// enabled CanvasGroup on it or above it are. A move event selects the Selectable its navigation gives
-// (explicit targets, else the nearest usable one that way by position); a submit clicks a
-// Button, flips a Toggle and opens a Dropdown's list (the arrows move in it, a submit picks, a cancel closes).
+// enabled CanvasGroup on it or above it are; one under a disabled Canvas is not shown, and no key reaches it.
+// A move event selects the Selectable its navigation gives (explicit targets, else the nearest usable one that
+// way by position); a submit clicks a Button, flips a Toggle and opens a Dropdown's list (the arrows move in
+// it, a submit picks, a cancel closes).
 // Enter with nothing selected clicks the Button shown last (the stand-in has no pointer; a dialog that clears
 // the selection shows its confirm button last).
 using System;
@@ -56,7 +57,7 @@ namespace UnityEngine.UI
 			set { targetGraphic = value; }
 		}
 
-		protected bool Usable { get { return IsInteractable() && enabled && gameObject.activeInHierarchy; } }
+		protected bool Usable { get { return IsInteractable() && enabled && gameObject.activeInHierarchy && Array.TrueForAll(gameObject.GetComponentsInParent<Canvas>(true), canvas => canvas.enabled); } }
 
 		public bool IsInteractable()
 		{

@@ -188,11 +188,23 @@ static class Program
 				("message box: ", box && box.isActive && box.panel.text ? box.panel.text.text : null),
 				("loading screen: ", !loading ? null : loading.pressSpaceText && loading.pressSpaceText.activeInHierarchy ? "loaded, press Space to start" : "loading"),
 				("message: ", message ? message.GetComponent<Text>().text : null),
+				("units: ", Units()),
 				("chat: ", Newest(lines)),
 				("lobby: ", Lobby()),
 				("global chat: ", global ? Newest(global.transform.Find("Background/ChatList/ListBox/Grid")) : null),
 				("global chat users: ", global ? string.Join(", ", global.transform.Find("Background/UserList/ListBox/Grid").GetComponentsInChildren<Text>().Select(t => t.text)) : null),
 			};
+		}
+
+		// Each player's number of units, as the game's client holds them (its active units).
+		static string Units()
+		{
+			GameLogic logic = MonoBehaviourSingleton<GameLogic>.instance;
+			if (!logic || !logic.initializedSucceeded)
+			{
+				return null;
+			}
+			return string.Join(", ", logic.players.Select(p => p.ident + " " + logic.activeClientUnits.Count(u => u.state.player == p.ident)));
 		}
 
 		static string Newest(Transform lines) => lines && lines.childCount > 0 ? lines.GetChild(lines.childCount - 1).GetComponent<Text>().text : null;
@@ -277,7 +289,9 @@ static class Program
 				case ConsoleKey.Escape: return KeyCode.Escape;
 				case ConsoleKey.Backspace: return KeyCode.Backspace;
 				case ConsoleKey.Tab: return KeyCode.Tab;
-				case ConsoleKey.Delete: return KeyCode.Delete;
+				// The console has no pointer: Insert and Delete are the left and right mouse buttons.
+				case ConsoleKey.Insert: return KeyCode.Mouse0;
+				case ConsoleKey.Delete: return KeyCode.Mouse1;
 				case ConsoleKey.UpArrow: return KeyCode.UpArrow;
 				case ConsoleKey.DownArrow: return KeyCode.DownArrow;
 				case ConsoleKey.LeftArrow: return KeyCode.LeftArrow;

@@ -5,7 +5,8 @@
 // inactive "Prefabs" child when the field names a prefab or template), a component field a child with
 // that component (a class that keeps its one instance in a static field gets the existing instance),
 // a ScriptableObject field one asset of that class with its defaults, an asset field (clip, mesh,
-// material) an empty asset. A child of the same name already built by the scene table is reused.
+// material) an empty asset (a material with a blank texture: the game's decals size themselves by
+// it). A child of the same name already built by the scene table is reused.
 // No game logic: it sets no value of its own.
 using System;
 using System.Collections.Generic;
@@ -156,7 +157,7 @@ static class SceneFiller
 		}
 		if (type == typeof(Material))
 		{
-			return new Material(Shader.Find("Standard")) { name = name };
+			return new Material(Shader.Find("Standard")) { name = name, mainTexture = new Texture2D(64, 64) };
 		}
 		if (type != typeof(Object) && !type.IsAbstract && type.GetConstructor(Type.EmptyTypes) != null)
 		{

@@ -205,6 +205,8 @@ static class Scenes
 		Path(inGameUI, "MinimapPanel", "MiniMap").transform.localPosition = new Vector3(Screen.width - 100, 100, 0);
 		// The intro panel (with its background image) waits hidden until the game shows it (MetaGame.LoadLevelAdditive).
 		Path(inGameUI, "IngameIntroPanel", "IngameIntroUI", "Image").SetActive(false);
+		// The box that a multiplayer game shows while it waits for the other side's data waits hidden too (it blocks the pointer).
+		Path(inGameUI, "WaitingForDataMessageBox").SetActive(false);
 		// The multiplayer timer's text stands in the panel that the game shows and hides with the timer.
 		Set(inGameUI, "InGameUI", "multiplayerGameState", Path(inGameUI, "MultiplayerGameStatePanel/MultiplayerGameState", "Text").GetComponent<Text>());
 		foreach (string name in new[] { "ResultsMenuUI", "InfoPanelUI", "CommandPanelPS4UI", "PiePanelUI", "DPadPanelPS4UI", "ObjectiveUI", "TutorialSystemUI", "MinimapHelpRequestUI", "ControlGroupUI", "SelectionBox", "SelectionCircle", "UIColorPalettes", "EventSystemUI", "InGameChatUI" })
@@ -228,11 +230,11 @@ static class Scenes
 		// Blank starter icons next to the players' names: own, own team, enemy (four-colour mode), one per slot (nine-colour mode).
 		ui.fourColorModeStarters = new Sprite[3];
 		ui.nineColorModeStarters = new Sprite[8];
-		// Blank marker art of the air strike being aimed, one per aircraft type (COUNT included).
+		// Blank marker art of the air strike being aimed, one per aircraft type (COUNT included): a material with a blank texture.
 		ui.airStrikeMarkers = new InGameUI.AircraftMarker[(int)AircraftType.COUNT + 1];
 		for (int i = 0; i < ui.airStrikeMarkers.Length; i++)
 		{
-			ui.airStrikeMarkers[i] = new InGameUI.AircraftMarker { marker = new Material(Shader.Find("Standard")) { name = "AirStrikeMarker" }, stageMarkers = new Material[0] };
+			ui.airStrikeMarkers[i] = new InGameUI.AircraftMarker { marker = new Material(Shader.Find("Standard")) { name = "AirStrikeMarker", mainTexture = new Texture2D(64, 64) }, stageMarkers = new Material[0] };
 		}
 		return metaGame;
 	}
@@ -524,7 +526,12 @@ static class Scenes
 		Path(rig, "Target/Listener", "AudioListener");
 		Root("Sunlight", "Light", "Sunlight");
 		// The ground: a terrain with the engine's default terrain data (the map's own data is not here).
-		Root("Terrain", "Terrain").GetComponent<Terrain>().terrainData = new TerrainData { name = scene };
+		GameObject ground = Root("Terrain", "Terrain", "BoxCollider");
+		TerrainData terrainData = ground.GetComponent<Terrain>().terrainData = new TerrainData { name = scene };
+		// Its collider on the Terrain layer, which the pointer's ray meets (GameInput.RayCast), blank: flat
+		// as the blank heights, over the map area that the game centres on the origin (surface map, level limits).
+		ground.layer = LayerMask.NameToLayer("Terrain");
+		ground.GetComponent<BoxCollider>().size = new Vector3(terrainData.size.x, 0f, terrainData.size.z);
 		// The surface table (MetaGame.surfaceTypes) is an asset: loading it runs its deserialization
 		// callback, which builds the table's lookup by terrain type.
 		UnityEngine.Object metaGame = UnityEngine.Object.FindObjectOfType(TypeOf("MetaGame"));
@@ -545,6 +552,13 @@ static class Scenes
 			Path(design, "P" + i + "_AirStartLocation").transform.position = place * 1.5f;
 			Add(Path(design, "P" + i + "_AirStartLocation"), "Location");
 		}
+		// The test map's air start for its player, to whom its mission gives tac bombers (DinoTest.OnStart),
+		// blank: 400 m south of the map's centre.
+		if (scene == "DinoTest")
+		{
+			Path(design, "P1_AirStartLocation").transform.position = new Vector3(0f, 0f, -400f);
+			Add(Path(design, "P1_AirStartLocation"), "Location");
+		}
 		// The level's data, made once the scene's fields are filled (the steps read the assets they name).
 		foreach (Component component in built.ToArray())
 		{
@@ -553,6 +567,9 @@ static class Scenes
 		BakeSurfaceMap(gameLogic);
 		BundleAsset("VoiceLibrary");
 		gameLogic.GetComponent<GameLogic>().multiplayerPrototype = MultiplayerData();
+		// The camera's blank handling: an arrow key typed at the console (down for one frame) pans it 5 m at
+		// the default sensitivity (one half).
+		gameLogic.GetComponent<GameLogic>().feedbackPrototype.cameraParams.keyboardPanSpeed = 600f;
 		BlankUnitPrototypes();
 		// The level's weather: one setup with its defaults and blank sky art (a skybox material and its
 		// baked cubemap; the map's own setups are not here).
@@ -620,6 +637,12 @@ static class Scenes
 			unitPrefabs.SetActive(false);
 			UnityEngine.Object.DontDestroyOnLoad(unitPrefabs);
 			UnitPrototype airplane = BlankUnit("BlankAirplane", typeof(AircraftFeedback), UnitType.Aircraft, DriverType.AircraftDriver, AmmoType.Bomb);
+			// An airplane's handling: 200 km/h, passes on a 50 m circle, its heading settling in a second without overshoot.
+			DriverProperties flight = airplane.drivers[0].properties;
+			flight.moveSpeed = 200f;
+			flight.turnRadius = 50f;
+			flight.steerOscillationPeriod = 1f;
+			flight.steerDampingFactor = 1f;
 			airSupport = new AircraftPrototypes { airplanes = new UnitPrototype[(int)AircraftType.COUNT], paratroopers = new UnitPrototype[0] };
 			for (int i = (int)AircraftType.Fighter; i < airSupport.airplanes.Length; i++)
 			{

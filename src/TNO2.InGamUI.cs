@@ -192,10 +192,10 @@ public partial class InGameUI : MetaGameSingleton<InGameUI> {
 				}
 			}
 		}
-		// Every marker that is not a range cone is snapped onto its owner's position and yaw. This
-		// runs after UpdateDirectionArrows, so for owned markers it overrides the cursor-driven
-		// placement.
-		foreach (DirectionArrow item in directionArrows.Where((DirectionArrow element) => element.marker.material != heavyGunEnemyRangeConeMarker && element.marker.material != heavyGunRangeConeMarker)) {
+		// Every owned marker that is not a range cone is snapped onto its owner's position and yaw.
+		// This runs after UpdateDirectionArrows, so it overrides the cursor-driven placement; an
+		// unowned marker (an air strike being aimed) stays where the cursor put it.
+		foreach (DirectionArrow item in directionArrows.Where((DirectionArrow element) => element.owner != null && element.marker.material != heavyGunEnemyRangeConeMarker && element.marker.material != heavyGunRangeConeMarker)) {
 			item.marker.position = item.owner.ServerPosition;
 			item.marker.rotation = item.owner.ServerYaw;
 		}

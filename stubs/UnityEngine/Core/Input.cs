@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine: UnityEngine.Input. No device is attached: it reports nothing pressed
-// unless the host feeds keys and typed text through EngineLoop.SetKey and TypeText; buttons, axes and
-// the mouse stay at rest.
+// unless the host feeds keys, mouse buttons (KeyCode.Mouse0 on) and typed text through
+// EngineLoop.SetKey and TypeText; buttons and axes stay at rest, and the pointer rests at the
+// screen's centre.
 using System;
 using System.Collections.Generic;
 
@@ -44,7 +45,7 @@ namespace UnityEngine
 		public static float GetAxis(string axisName) => 0f;
 		public static float GetAxisRaw(string axisName) => 0f;
 
-		public static Vector3 mousePosition => Vector3.zero;
+		public static Vector3 mousePosition => new Vector3(Screen.width / 2f, Screen.height / 2f, 0f);
 		public static Vector2 mouseScrollDelta => Vector2.zero;
 		public static bool anyKeyDown
 		{

@@ -693,13 +693,13 @@ static class Scenes
 	// The unit prototypes of the designers' data (not here), blank: those the level's fields name, a
 	// soldier, and one airplane for every kind of air support of every country and general. Each gets
 	// its kind's skeleton (the unit and its feedback) and the host's blank data with which it exists on
-	// either side, sees, moves and fires.
+	// either side, sees, moves and fires. They are made again once the engine has cleared its objects.
 	static GameObject unitPrefabs;
 	static AircraftPrototypes airSupport;
 
 	static void BlankUnitPrototypes()
 	{
-		if (airSupport == null)
+		if (unitPrefabs == null)
 		{
 			unitPrefabs = new GameObject("UnitPrefabs");
 			unitPrefabs.SetActive(false);

@@ -175,7 +175,7 @@ static class SceneFiller
 	}
 
 	// A child named like the field ("text" -> "Text"); prefabs stand under an inactive "Prefabs" child.
-	static string Capital(string field) => char.ToUpperInvariant(field[0]) + field.Substring(1);
+	internal static string Capital(string field) => char.ToUpperInvariant(field[0]) + field.Substring(1);
 
 	static GameObject Named(GameObject owner, string field, bool prefab)
 	{

@@ -361,7 +361,7 @@ static class Scenes
 		Set(page, className, "panel", panel);
 		foreach (string field in fields)
 		{
-			GameObject child = Path(panel, char.ToUpperInvariant(field[0]) + field.Substring(1));
+			GameObject child = Path(panel, SceneFiller.Capital(field));
 			Type type = TypeOf(className).GetField(field).FieldType;
 			Set(page, className, field, type == typeof(GameObject) ? child : type == typeof(Transform) ? child.transform : child.GetComponent(type) ?? child.AddComponent(type));
 		}
@@ -500,7 +500,7 @@ static class Scenes
 			("TimeUntilCaptureZeppelinPanel", "timeUntilCaptureZeppelinArrowRight", menu.TimeUntilCaptureZeppelinSelectRight),
 		})
 		{
-			GameObject button = Path(ui, "GameSettings/" + panel + "/" + char.ToUpperInvariant(arrow[0]) + arrow.Substring(1), "Image", "Button");
+			GameObject button = Path(ui, "GameSettings/" + panel + "/" + SceneFiller.Capital(arrow), "Image", "Button");
 			button.GetComponent<Button>().onClick.AddListener(step);
 			Set(ui, "MultiplayerUI", "gameSettings." + arrow, button);
 		}

@@ -383,9 +383,9 @@ public class AL03Test : MissionTest
 		  {
       // Only the first unit found with TNT lays the charge; the break keeps the other units from
       // getting the same order.
-      foreach (ServerUnit unit in unitGroup.units)
+      foreach (ServerUnit unit in coreGroup.units)
         {
-        // The loop runs over the units still listed in the wiped-out group; if none has TNT left,
+        // The loop runs over the player's core group units; if none has TNT left,
         // the bridge is not mined.
         if (unit.state.resources.tnt > 0)
           {

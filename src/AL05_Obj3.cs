@@ -9,6 +9,7 @@ public class AL05_Obj3 : ObjectiveLogic {
     bool sniperFlavour;
     bool markerDestroy;
     bool elepantArrived;
+    bool reinf2Sent;
     AL05 m;
     Marker[] markerObj3 = new Marker[2];
 
@@ -37,9 +38,10 @@ public class AL05_Obj3 : ObjectiveLogic {
     /// lines play at most once.
     /// </summary>
     public override void OnUnitGotInCombat (ServerUnit unit) {
-        // Not flag-guarded, so each combat entry by this group shows and re-sends the second
+        // Flag-guarded, so only the first combat entry by this group shows and sends the second
         // reinforcements.
-        if (unit.unitGroup != null && unit.unitGroup.name == "G_p2_CrossRoadDef") {
+        if (!reinf2Sent && unit.unitGroup != null && unit.unitGroup.name == "G_p2_CrossRoadDef") {
+            reinf2Sent = true;
             ShowUnitGroup("G_p1Reinf2", true);
             AttackMoveToLocation("G_p1Reinf2", "L_Reinf_Arrive", MoveMode.EdgeWalk);
         }

@@ -72,6 +72,7 @@ public class AL05_Obj4 : ObjectiveLogic {
             AttackMoveToLocation("G_p2_Ambush3", "L_Ambush");
 
             DisableLocation("L_Ambush");
+            ambushCounter++;
         }
     }
 

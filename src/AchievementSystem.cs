@@ -335,13 +335,13 @@ internal class AchievementSystem : MetaGameSingleton<AchievementSystem> {
                     this.UpdateAchievement(item, this.GetPercent(this.missionsCompletedWithSupportCommander, 5));
                     continue;
                 case AchievementSystem.AchievementID.Complete21MissionsWithAnInfantryCommander:
-                    this.UpdateAchievement(item, this.GetPercent(21, 21));
+                    this.UpdateAchievement(item, this.GetPercent(this.missionsCompletedWithInfantryCommander, 21));
                     continue;
                 case AchievementSystem.AchievementID.Complete21MissionsWithATankCommander:
-                    this.UpdateAchievement(item, this.GetPercent(21, 21));
+                    this.UpdateAchievement(item, this.GetPercent(this.missionsCompletedWithTankCommander, 21));
                     continue;
                 case AchievementSystem.AchievementID.Complete21MissionsWithASupportCommander:
-                    this.UpdateAchievement(item, this.GetPercent(21, 21));
+                    this.UpdateAchievement(item, this.GetPercent(this.missionsCompletedWithSupportCommander, 21));
                     continue;
                 case AchievementSystem.AchievementID.Collect25BadgesOnASingleMission:
                     if (MonoBehaviourSingleton<StatisticsSystem>.instance.GetAllBadgeNumber() < 25) {

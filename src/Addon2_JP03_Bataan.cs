@@ -913,6 +913,7 @@ public class Addon2_JP03_Bataan : Mission
         else if (objective == fourthObjective)
         {
             SetObjectiveFailed(objective);
+            fourthObjective = null;
             
             // looks like championships -> telling the user that the battle is almost over by typing 'final in the title'
             UpdateObjectiveText(objective, "a2_jp03_obj4_final");

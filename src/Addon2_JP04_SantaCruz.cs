@@ -289,6 +289,10 @@ public class Addon2_JP04_SantaCruz : Mission
 		{
 			helper.StopTutorial();
 		}
+		else
+		{
+			helper.StartTutorial(TutorialType.TipNavalSelect, false, 7f);
+		}
 	}
 
 	/// <summary>

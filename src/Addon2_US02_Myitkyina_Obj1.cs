@@ -40,8 +40,8 @@ public class Addon2_US02_Myitkyina_Obj1 : ObjectiveLogic
 
 	public override void OnUnitEnteredLocation(string locationName, ServerUnit unit)
 	{
-		// Units that belong to no group do not trigger anything here.
-		if (unit.unitGroup == null)
+		// Units of other players that belong to no group do not trigger anything here.
+		if (unit.unitGroup == null && unit.state.player != PlayerId.Player1)
 		{
 			return;
 		}

@@ -132,11 +132,11 @@ public class Addon3_FI02_Mannerheim_OBJ2 : ObjectiveLogic
         Dictionary<ServerUnit, int> leftSideBuildings =  GetBuildingsInLocation("L_obj2_leftSideBuildings");
 
         int numberUnitsNeeded = 0;
-        // This sums the crew already inside the left buildings, not the empty seats. Example:
-        // buildings with 1 and 0 crew give 1.
+        // This sums the empty seats in the left buildings. Example: two 4-seat buildings with
+        // 1 and 0 crew give 7.
         foreach (var b in leftSideBuildings)
         {
-            numberUnitsNeeded += b.Value;
+            numberUnitsNeeded += b.Key.GetCrewNumber() - b.Value;
         }
 
         {

@@ -63,9 +63,9 @@ public class Addon3_SU03_Mannerheim : Mission
 		mineOperation2 = new MineOperation(
 			GetUnitByName("MinerTruck_2"),
 			GetUnitByName("Miner_2"),
-			"P_minePath_1",
+			"P_minePath_2",
 			25,
-			GetLocation("L_mineOperation_Fallback_1"));
+			GetLocation("L_mineOperation_Fallback_2"));
 
 
 

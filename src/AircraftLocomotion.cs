@@ -125,9 +125,9 @@ internal class AircraftLocomotion : VehicleLocomotion
         targetMagnitude = Mathf.Min(Mathf.Max(targetMagnitude, driver.GetMaxSpeed() * minSpeedFactor), goalMaxSpeed);
 
         Angle targetRotation;
-        // Because of the clamp above, this branch is only skipped when the allowed speed is near
-        // zero. The proxy's rotation is then used in place of an unreliable direction.
-        if (targetMagnitude > 0.05f)
+        // This branch is skipped when the allowed speed is near zero or the proxy's target
+        // velocity is near zero. The proxy's rotation is then used in place of an unreliable direction.
+        if (targetMagnitude > 0.05f && driver.currentState.locomotionProxy.targetVelocity.magnitude > 0.05f)
         {
             targetRotation = Angle.FromDir(driver.currentState.locomotionProxy.targetVelocity.normalized);
         }

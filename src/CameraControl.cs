@@ -201,7 +201,7 @@ public class CameraControl : MonoBehaviourSingleton<CameraControl>
 		position = pos;
 		// Copying the clamped target, not the raw argument, keeps the current position inside the
 		// limits.
-		currentPosition = pos;
+		currentPosition = targetPosition;
 
 		if (angle.HasValue)
 		{

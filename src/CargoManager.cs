@@ -424,7 +424,7 @@ public class CargoManager
 		bool flag = serverUnit == null || serverUnit.isDead;
 		if (flag)
 		{
-			this.CompleteCargoUnload(this.unit, null);
+			this.CompleteCargoUnload(serverUnit, null);
 		}
 		else
 		{

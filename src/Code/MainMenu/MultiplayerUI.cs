@@ -428,9 +428,8 @@ namespace Code.MainMenu {
 
 		/// <summary>
 		/// Rebuilds the lobby list from a fresh server list. At most maxCount (20) rows are shown.
-		/// Row x, matches and serverParams[x] all share one index, but invalid rows are skipped
-		/// without compacting, so an index can pass matches.Count even while the row is still
-		/// visible.
+		/// Row x, matches and serverParams[x] all share one index. Invalid rows are kept in matches
+		/// but hidden, so the indices stay aligned.
 		/// </summary>
 		void OnUpdateMatchesPanel(List<MatchInfo> matchList) {
 
@@ -495,6 +494,7 @@ namespace Code.MainMenu {
 					// Rows past the valid names still get a blank item created, then hidden, so
 					// the pool keeps one GameObject per index.
 					if (x < matchList.Count) {
+						matches.Add(matchList[x]);
 						item = CreateListBoxItem(x, string.Empty);
 					}
 					DisableListBoxItem(x);
@@ -3359,7 +3359,7 @@ namespace Code.MainMenu {
 		public void TimeUntilCaptureZeppelinSelectLeft() {
 			Multiplayer.instance.lobbySettings.timeUntilCaptureZeppelin--;
 			if (Multiplayer.instance.lobbySettings.timeUntilCaptureZeppelin < 0) {
-				Multiplayer.instance.lobbySettings.timeUntilCaptureZeppelin = GameParams.multiplayerTimeUntilDefeat.Length - 1; 
+				Multiplayer.instance.lobbySettings.timeUntilCaptureZeppelin = GameParams.multiplayerTimeUntilCaptureZeppelin.Length - 1; 
 			}
 			if (Multiplayer.instance.IsConnected) {
 				Multiplayer.instance.SendLobbyMessageToAll();
@@ -3369,7 +3369,7 @@ namespace Code.MainMenu {
 		
 		public void TimeUntilCaptureZeppelinSelectRight() {
 			Multiplayer.instance.lobbySettings.timeUntilCaptureZeppelin++;
-			if (Multiplayer.instance.lobbySettings.timeUntilCaptureZeppelin >= GameParams.multiplayerTimeUntilDefeat.Length) {
+			if (Multiplayer.instance.lobbySettings.timeUntilCaptureZeppelin >= GameParams.multiplayerTimeUntilCaptureZeppelin.Length) {
 				Multiplayer.instance.lobbySettings.timeUntilCaptureZeppelin = 0;
 			}
 			if (Multiplayer.instance.IsConnected) {

@@ -269,7 +269,7 @@ public abstract class ConnectionManager<TAddressInfo>
 					if (peer == null && localPeerId != PeerId.Server)
 						peer = TryToIdentifyConnection(connectionId);
 
-					if (peer != null)
+					if (peer != null && (peer.peerId == PeerId.Server || (PeerId)recBuffer[0] == peer.peerId))
 						OnDataEvent(channelId, dataSize);
 					break;
 			}
@@ -670,7 +670,7 @@ public abstract class ConnectionManager<TAddressInfo>
 
     private void HandlePongMessage(PeerId source, PeerId target, BinaryReader reader)
     {
-        if (source < 0 || (int)source >= peers.Length)
+        if (source < 0 || (int)source >= peers.Length || peers[(int)source] == null)
         {
             Debug.LogError("Received pong from invalid peer " + source);
             return;

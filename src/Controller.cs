@@ -466,7 +466,7 @@ public class Controller : MonoBehaviourSingleton<Controller>
                 {
                     // Marks a turn command as deliberate only once the stick turns more than 2.5
                     // degrees between frames.
-                    if ((lStickAngle - lastLStickAngle).degrees > 2.5f)
+                    if (Mathf.Abs((lStickAngle - lastLStickAngle).degrees) > 2.5f)
                     {
                         madeSignificantTurn = true;
                     }

@@ -13,6 +13,7 @@ internal class Convoy : MovementGroup
 	float formUpRange;
 	ConvoyOptions options;
 	UnitCommand.UnitCommandDelegate leaderArriveDelegate;
+	bool fullStopNotified;
 
 	// The command type used for the leader of the convoy.
 	UnitCommandType leaderCommand;
@@ -217,8 +218,9 @@ internal class Convoy : MovementGroup
         // when arrived, need to notify with full stop
         if (allMembersHaveArrived)
         {
-            if (leaderArriveDelegate != null && Utils.HasFlag(options, ConvoyOptions.NotifyFullStop))
+            if (!fullStopNotified && leaderArriveDelegate != null && Utils.HasFlag(options, ConvoyOptions.NotifyFullStop))
             {
+                fullStopNotified = true;
                 leaderArriveDelegate(null, command);
             }
         }

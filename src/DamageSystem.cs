@@ -366,7 +366,7 @@ public class DamageSystem
     void Suffering()
     {
         // Captured before the drain, so the death statistics, death event and voice line fire only
-        // on the tick where HP first goes below zero.
+        // on the tick where HP first reaches zero or below.
         bool wasAlive = unit.state.hp > 0;
         damageSystemTimer++;
         if (damageSystemTimer >= prototype.sufferHPLoseTime * 20)
@@ -376,9 +376,8 @@ public class DamageSystem
                 unit.state.hp -= 1.0f / unit.GetFullHP();
             }
 
-            // HP that lands exactly on 0 passes this check and is not clamped here. The death
-            // reports fire only when HP drops below 0.
-            if (unit.state.hp < 0)
+            // The death reports fire when HP reaches 0 or drops below it.
+            if (unit.state.hp <= 0)
             {
                 if (wasAlive)
                 {
@@ -727,6 +726,10 @@ public class DamageSystem
         float rangeRatio = currentRange / maxRange;
         // Linear function for optimal range
         float minScatter = Mathf.Min(weapon.weaponInfo.minScatter, weapon.gunner.Scatter);
+        if (weapon.weaponInfo.gunnerType == GunnerType.IndirectFire && MetaGameSingleton<PlayerProfile>.instance.IsSkillAvaliable(unit.state.player, SkillType.PrecisionAttack, unit.prototype.subtype))
+        {
+            minScatter = minScatter * SkillSystemPrototype.instance.skillParams.precisionAttack * 0.01f;
+        }
         // For example, with minScatter 1, gunner scatter 5, and a target halfway between the
         // minimum and maximum range, maxScatter is 3.
         float maxScatter = minScatter + rangeRatio * (weapon.gunner.Scatter - minScatter);
@@ -746,10 +749,6 @@ public class DamageSystem
             // ArmyTelemeter scales the number of zeroing shots by its percentage, for example 50
             // halves them.
             shotCount = shotCount * SkillSystemPrototype.instance.skillParams.armyTelemeter * 0.01f;
-        }
-        if (weapon.weaponInfo.gunnerType == GunnerType.IndirectFire && MetaGameSingleton<PlayerProfile>.instance.IsSkillAvaliable(unit.state.player, SkillType.PrecisionAttack, unit.prototype.subtype))
-        {
-            minScatter = minScatter * SkillSystemPrototype.instance.skillParams.precisionAttack * 0.01f;
         }
         
         // A new point or a point the team cannot see restarts zeroing at full spread. Only

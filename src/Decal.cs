@@ -100,7 +100,7 @@ public class Decal : MonoBehaviour
 		
 		// The clone is made only once. Its render queue and opacity are set from the per-instance
 		// copy, so the shared material asset is left unchanged.
-		if(materialClone == null && material != null)
+		if(materialClone == null && genericPropeties.material != null)
 		{
 			material = genericPropeties.material;
 			

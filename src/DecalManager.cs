@@ -29,6 +29,7 @@ public class DecalManager : MonoBehaviourSingletonEditMode<DecalManager>
             if (kv.Key)
                 kv.Key.RemoveCommandBuffer(CameraEvent.BeforeReflections, kv.Value);
         }
+        cameras.Clear();
     }
 
     /// <summary>

@@ -29,6 +29,14 @@ public class DeferredRain : MonoBehaviour
 
     public void OnEnable()
     {
+        foreach (var cam in cameras)
+        {
+            if (cam.Key)
+            {
+                cam.Key.AddCommandBuffer(UnityEngine.Rendering.CameraEvent.BeforeReflections, cam.Value);
+            }
+        }
+
         // Corners span 0 to 1, which the rain shader is expected to place over the screen; the
         // identity matrix is passed.
         screenQuadMesh = new Mesh();

@@ -88,9 +88,12 @@ public class DominationAIBehaviour : SkirmishBaseAIBehaviour
             // prestige give 1 point and leave 1 over.
             int prestigeWithRemainder = remainderPrestige + prestigeAmount;
             int newfundedPrestige = prestigeWithRemainder / prestigeToAirBudgetConversion;
-            if (newfundedPrestige > 0)
+            if (prestigeAmount > 0)
             {
                 remainderPrestige = prestigeWithRemainder % prestigeToAirBudgetConversion;
+            }
+            if (newfundedPrestige > 0)
+            {
                 // The budget never goes past the current threshold; prestige beyond it is lost.
                 CurrentBudget = Mathf.Clamp(CurrentBudget + newfundedPrestige, 0, CurrentBudgetThreshold);
             }
@@ -114,7 +117,7 @@ public class DominationAIBehaviour : SkirmishBaseAIBehaviour
                 return;
             }
 
-            if (canExpandBudget)
+            if (canExpandBudget && CurrentBudget < price)
             {
                 int priceToPay = price - CurrentBudget;
                 CurrentBudget = 0;

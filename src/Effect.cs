@@ -186,7 +186,7 @@ public class Effect : MonoBehaviour
 		{
 			ParticleSystemRenderer psr = particleSystems[i].GetComponent<ParticleSystemRenderer>();
 			// Distortion effects are disabled on naval levels
-			if (MonoBehaviourSingletonEditMode<TerrainManager>.Instance.isNavalLevel &&  
+			if (MonoBehaviourSingletonEditMode<TerrainManager>.Instance && MonoBehaviourSingletonEditMode<TerrainManager>.Instance.isNavalLevel &&  
 				psr.sharedMaterial.shader.name == "Kite/FX/Kite Bump Distortion")
 			{
 				psr.enabled = false;
@@ -310,9 +310,9 @@ public class Effect : MonoBehaviour
 			case ParticleSystemCurveMode.TwoConstants:
 				return Mathf.Max(minMaxCurve.constantMin, minMaxCurve.constantMax);
 			case ParticleSystemCurveMode.Curve:
-				return GetMaxValue(minMaxCurve.curve);
+				return GetMaxValue(minMaxCurve.curve) * minMaxCurve.curveMultiplier;
 			case ParticleSystemCurveMode.TwoCurves:
-				return Mathf.Max(GetMaxValue(minMaxCurve.curveMin), GetMaxValue(minMaxCurve.curveMax));
+				return Mathf.Max(GetMaxValue(minMaxCurve.curveMin), GetMaxValue(minMaxCurve.curveMax)) * minMaxCurve.curveMultiplier;
 			default:
 				// Unknown modes count as unbounded, so an effect with one never reports zero
 				// emission.

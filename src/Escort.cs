@@ -240,7 +240,6 @@ public class Escort : Avoider
         if (nemeses != null && nemeses.Length > 0)
         {
             var nemesisTotalPos = Vec2.zero;
-            var nemesisAveragePos = Vec2.zero;
 
             int count = 0;
             int startIdx = -1;
@@ -265,14 +264,13 @@ public class Escort : Avoider
                         continue;
                     }
 
-                    nemesisAveragePos += nemeses[i].ServerPosition * .25f;
+                    nemesisTotalPos += nemeses[i].ServerPosition;
                     count++;
-                    break;
                 }
 
                 if (count > 0)
                 {
-                    nemesisTotalPos += nemesisTotalPos / count;
+                    nemesisTotalPos = nemesisTotalPos / (count + 1);
                 }
 
                 var nemesisGlobalDir = Angle.FromDir(nemesisTotalPos - protegePos);

@@ -117,6 +117,11 @@ public class FighterEscortHandler : WeaponHandler
             // last escort, e.g. 20 of 40 seconds with scale 2 gives +1.
             basePriority += Mathf.Clamp((GameLogic.serverTime - escortTime) / properties.priorityFalloffDuration, 0f, 1f) * properties.priorityFalloffScale;
         }
+        else
+        {
+            // A target never escorted gets the full boost.
+            basePriority += properties.priorityFalloffScale;
+        }
 
         var hugeRange = properties.threatMaxRange - properties.threatMinRange;
         var predictedOffset = Vec2.zero;

@@ -150,7 +150,7 @@ public class Foam : MonoBehaviour
             meshFilter.mesh = mesh;
             meshRenderer = container.AddComponent<MeshRenderer>() as MeshRenderer;
             meshRenderer.shadowCastingMode = ShadowCastingMode.Off;
-            meshRenderer.sharedMaterial = spline.material;
+            meshRenderer.sharedMaterial = spline.genericPropeties.material;
         }
 
         /// <summary>
@@ -282,13 +282,12 @@ public class Foam : MonoBehaviour
     }
 
     /// <summary>
-    /// Returns the first child at or after sibling index nodeIndex that has a FoamNode. This
-    /// matches the nodeIndex-th node only when every child is a node.
+    /// Returns the nodeIndex-th child that has a FoamNode; other children are skipped.
     /// </summary>
     Transform GetNode(int nodeIndex) {
-        for (int i = nodeIndex, count = transform.childCount; i < count; ++i) {
+        for (int i = 0, count = transform.childCount; i < count; ++i) {
             Transform child = transform.GetChild(i);
-            if (child.gameObject.GetComponent<FoamNode>())
+            if (child.gameObject.GetComponent<FoamNode>() && nodeIndex-- == 0)
                 return child;
         }
         return null;
@@ -352,8 +351,8 @@ public class Foam : MonoBehaviour
             b1 = -Vector3.Reflect(b0, (p1 - p0).normalized);        
         }
     
-        // A segment shorter than resolution/2 rounds to 0 parts, which makes param infinite.
-        int parts = Mathf.RoundToInt(l01/resolution);
+        // A segment shorter than resolution/2 still gets one part, so param stays finite.
+        int parts = Mathf.Max(Mathf.RoundToInt(l01/resolution), 1);
         float param = 1.0f/parts;
         
         var nodeInfo = GetNode(i).GetComponent<FoamNode>();
@@ -442,10 +441,18 @@ public class Foam : MonoBehaviour
     
     private List<FoamRenderer> Renderers = new List<FoamRenderer>();
     
-    private void Cleanup() {}
+    private void Cleanup() {
+        if (Renderers.Count > 0)
+            return;
+        for (int i = transform.childCount - 1; i >= 0; --i) {
+            var child = transform.GetChild(i).gameObject;
+            if (child.name == "FoamTile" && (child.hideFlags & HideFlags.HideInHierarchy) != 0 && !child.GetComponent<FoamNode>())
+                DestroyImmediate(child);
+        }
+    }
 
     private void SetMaterialFlags() {
-        SetMaterialFlags(this.material, genericPropeties.layer);
+        SetMaterialFlags(genericPropeties.material, genericPropeties.layer);
     }
 
     /// <summary>
@@ -462,6 +469,9 @@ public class Foam : MonoBehaviour
         Cleanup();
         
         if (spine.Count < 2) {
+            foreach (var r in Renderers)
+                r.Destroy();
+            Renderers.Clear();
             return;
         }
 

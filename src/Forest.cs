@@ -271,6 +271,8 @@ public class Forest : MonoBehaviour
 
 		bool isSomethingWrong = false;
 
+		List<Forest> bakedForests = new List<Forest>();
+
 		foreach(Forest forest in forests)
 		{
 			if(forest.enabled == false || forest.plantType != PlantType.Vegetation || forest.models == null || forest.models.Length == 0 || forest.parcelPlantsMap == null)
@@ -373,7 +375,7 @@ public class Forest : MonoBehaviour
 				}
 			}
 			// ultimately dont want to disable because we have no trees, just because we've made the terrain save trees of this forest's contribution
-			forest.enabled = false;
+			bakedForests.Add(forest);
 			numModelResets += forest.models.Length;
 		}
 
@@ -384,5 +386,10 @@ public class Forest : MonoBehaviour
 
 		// Replaces the terrain's trees and prototypes with the set gathered from all forests.
 		MonoBehaviourSingletonEditMode<TerrainManager>.Instance.SetTrees(treePrototypes.ToArray(), treeInstances.ToArray());
+
+		foreach(Forest baked in bakedForests)
+		{
+			baked.enabled = false;
+		}
 	}
 }

@@ -89,6 +89,8 @@ public class GE04 : Mission
 
 	private bool finalWords;
 
+	private bool finalWordsSaid;
+
 	private bool firstShotFired;
 
 	private bool weatherChanged;
@@ -254,11 +256,11 @@ public class GE04 : Mission
 			startingChatState = 1;
 			MissionChatter(Portrait.GE_Commander, "ge04_cmdr01", 0f, 2f, MissionVoiceMode.Normal);
 		}
-		// This runs on every tick while both flags hold. The "ge04_cmdr08" line and finalWords are
-		// therefore raised again each second until victory, and OnChatterEnded clears finalWords
-		// only once.
-		if (frontWiped && platoonsWiped)
+		// This runs once, on the first tick when both flags hold. The "ge04_cmdr08" line plays and
+		// finalWords is raised, and OnChatterEnded clears finalWords.
+		if (frontWiped && platoonsWiped && !finalWordsSaid)
 		{
+			finalWordsSaid = true;
 			finalWords = true;
 			MissionChatter(Portrait.GE_Commander, "ge04_cmdr08", 0f, 2f, MissionVoiceMode.Normal);
 		}

@@ -1238,8 +1238,8 @@ public class GameInput : MonoBehaviourSingleton<GameInput>
                 if (dragMode == DragMode.None && targetUnit)
                 {
                     // Destroyed buildings stay valid targets for the context command. Destroyed
-                    // units of other kinds also pass this check.
-                    if (targetUnit.IsAlive() || !targetUnit.IsBuilding()) // Can repair destroyed buildings in MP
+                    // units of other kinds do not pass this check.
+                    if (targetUnit.IsAlive() || targetUnit.IsBuilding()) // Can repair destroyed buildings in MP
                     {
                         if (targetUnit.GetUnitType() != UnitType.Aircraft)
                         {

@@ -2920,7 +2920,7 @@ public class GameLogic : MonoBehaviourSingleton<GameLogic>
 				if (classicSkirmishAI != null && player.control == Player.ControlType.Computer)
 				{
 					UnitGroup mainGroup = classicSkirmishAI.GetMainGroupToReinforce(player);
-					if (mainGroup != null)
+					if (mainGroup != null && reinforcementSource.reinforcementLists[playerId] != null)
 					{
 						List<ServerUnit> mainList = reinforcementSource.reinforcementLists[playerId];
 						List<ServerUnit> supportList = mainList.Where(u => u.Prototype.subtype == Subtype.Repair || u.Prototype.subtype == Subtype.Supply).ToList();

@@ -81,10 +81,12 @@ public static class Ghost {
         if (unit.state.resources.heavyGun != 0 && GameInput.instance.selectedCommand == UnitCommandType.DeployHeavyGun) {
             heavyGunDeployer = unit.TryGetHeavyGunDeployerWeapon();
             
-            // If the unit has no deployer weapon, prototype stays null and the model lookup below
-            // throws.
+            // If the unit has no deployer weapon, the unit's own prototype is drawn instead.
             if (heavyGunDeployer != null) {
                 prototype = heavyGunDeployer.GetDeployableUnitPrototype();
+            }
+            else {
+                prototype = unit.prototype;
             }
 
             // Records the ghost's world position, the translation column of the matrix, per unit,

@@ -66,11 +66,11 @@ public class GlobalChat : MonoBehaviour
         {
             // Removing before adding keeps each handler attached at most once across repeated
             // calls.
-            ircClient.globalChatMessage -= globalChatMessage;
-            ircClient.globalChatUpdateUsers -= globalChatUpdateUsers;
+            ircClient.globalChatMessage -= ForwardGlobalChatMessage;
+            ircClient.globalChatUpdateUsers -= ForwardGlobalChatUpdateUsers;
 
-            ircClient.globalChatMessage += globalChatMessage;
-            ircClient.globalChatUpdateUsers += globalChatUpdateUsers;
+            ircClient.globalChatMessage += ForwardGlobalChatMessage;
+            ircClient.globalChatUpdateUsers += ForwardGlobalChatUpdateUsers;
 
             // Here true means the visible state; the flag name is inverted relative to the nick
             // prefix it selects.
@@ -84,10 +84,20 @@ public class GlobalChat : MonoBehaviour
     {
         if (ircClient != null)
         {
-            ircClient.globalChatMessage -= globalChatMessage;
-            ircClient.globalChatUpdateUsers -= globalChatUpdateUsers;
+            ircClient.globalChatMessage -= ForwardGlobalChatMessage;
+            ircClient.globalChatUpdateUsers -= ForwardGlobalChatUpdateUsers;
             ircClient.SetAway(false);
         }
+    }
+
+    private void ForwardGlobalChatMessage(string message)
+    {
+        globalChatMessage(message);
+    }
+
+    private void ForwardGlobalChatUpdateUsers(List<string> users)
+    {
+        globalChatUpdateUsers(users);
     }
 
     void Update()

@@ -316,11 +316,12 @@ public class Grass : MonoBehaviour
 
 		for (int i = 0, count = patch.plantCount; i < count; i++)
 		{
-			Vector3 trampleRotation = trampleRotations[i];
+			int plantIndex = (int)grassPatchAsset.variations[patch.variationIndex].indicesByAngle[cameraAngleIndex].indices[i];
+			Vector3 trampleRotation = trampleRotations[plantIndex];
 			// A quaternion q and -q are the same rotation, so flipping the sign keeps w
 			// non-negative. That lets the vector part alone stand for the rotation, with w free to
 			// hold the index.
-			if (trampleRotations[i].w < 0)
+			if (trampleRotations[plantIndex].w < 0)
 			{
 				trampleRotation *= -1;
 			}

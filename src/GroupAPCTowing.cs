@@ -142,7 +142,8 @@ public class GroupAPCTowing
             return;
 
         TowingAPC towingAPC = towingAPCs.Find(t => t.APC == apc);
-        ServerUnit closestTowable = TryGetClosestFreeTowable(apc);
+        ServerUnit closestTowable = freeTowables.Where(ft => ServerUnit.CheckTowing(apc, ft)).
+            OrderBy(ft => Vector3.SqrMagnitude(apc.ServerPosition - ft.ServerPosition)).FirstOrDefault();
         if (towingAPC != null && closestTowable != null)
             towingAPC.AssignTowable(closestTowable);
         else if (towingAPC == null)

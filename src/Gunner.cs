@@ -1130,7 +1130,7 @@ public partial class Gunner
                         bool reinforce = refCommand != null && refCommand.IsReinforceCommand();
                         // Another unit's repair claim blocks this repair kit unless this unit is
                         // the registered reinforcer.
-                        if (target.repairerUnit != null && target.reinforcerUnit != unit)
+                        if (target.repairerUnit != null && target.repairerUnit != unit && target.reinforcerUnit != unit)
                         {
                             return false;
                         }
@@ -1750,6 +1750,7 @@ public partial class Gunner
         // pick themselves.
         if (IsSelfTargetingGunner())
         {
+            searchNodes = new List<ServerUnit>(searchNodes);
             searchNodes.Add(unit);
         }
 

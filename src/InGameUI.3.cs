@@ -100,6 +100,7 @@ public partial class InGameUI : MetaGameSingleton<InGameUI>
         if (buttons[uiIndex].prototype != prototype)
         {
             buttons[uiIndex].prototype = prototype;
+            if (!prototype) return;
             string proto = prototype.name.ToString().ToLower();
             // Buy image and name of unit or building
             if (MonoBehaviourSingleton<InfoPanelUI>.instance.smallIcons.ContainsKey(proto))
@@ -162,11 +163,13 @@ public partial class InGameUI : MetaGameSingleton<InGameUI>
     //z  Change the appearance of the button.
     internal void FlashUIButtonEvent(CommandButtonType type, bool state)
     {
-        buttons[(int)type].flash = state;
+        if (!GetUIPositions().ContainsKey(type)) return;
+        int uiIndex = GetUIPositions()[type];
+        buttons[uiIndex].flash = state;
         // Full alpha is restored so the icon doesn't stay partly transparent after flashing stops.
         if (!state)
         {
-            Image uiImage = buttons[(int)type].image;
+            Image uiImage = buttons[uiIndex].image;
             Color col = uiImage.color;
             col.a = 1;
             uiImage.color = col;

@@ -46,7 +46,7 @@ public partial class InGameUI : MetaGameSingleton<InGameUI>
             {
                 var unitList = new List<int>();
                 ServerUnit unit;
-                if(MonoBehaviourSingleton<GameLogic>.instance.unitsByIndex.TryGetValue(unitIndex, out unit)) {
+                if(MonoBehaviourSingleton<GameLogic>.instance.unitsByIndex.TryGetValue(unitIndex, out unit) && unit != null) {
                     if(unit != null) {
                         unitList.Add(unitIndex);
                     }

@@ -463,7 +463,7 @@ public partial class InGameUI : MetaGameSingleton<InGameUI>
         foreach (CommandButton button in buttons)
         {
             // Prototypes are cleared so every button is rebuilt for the new level.
-            button.prototype = null;
+            if (button != null) button.prototype = null;
         }
     }
 

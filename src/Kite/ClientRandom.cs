@@ -20,10 +20,10 @@ namespace Kite
 
         internal static void SetSeed(int seed)
         {
-            // The high 16 bits go to z and only bit 16 goes to w. Adding 1 keeps both nonzero,
+            // The high 16 bits go to z and the low 16 bits go to w. Adding 1 keeps both nonzero,
             // because a zero state would stay zero.
             z = ((uint)seed >> 16);
-            w = (uint)((seed & (1 << 16)));
+            w = (uint)((seed & 65535));
 
             ++z;
             ++w;

@@ -86,7 +86,7 @@ namespace Kite.Physics2D
 
         public bool Contains(Vec2 point)
         {
-            return segment.PointLineDistance(point) <= radius;
+            return Vec2.Distance(segment.ClosestPointOnSegment(point), point) <= radius;
         }
 
         public bool Intersects(Capsule other, out Vec2 intersection, out Vec2 direction, out float penetration)

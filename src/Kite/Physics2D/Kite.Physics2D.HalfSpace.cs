@@ -103,9 +103,9 @@ namespace Kite.Physics2D
                 {
                     xUp = ca.p2.z - hs.boundary.z;
                 }
-                // Only the endpoint that lies closer in absolute distance is tested; a capsule
-                // that crosses the boundary reports just that one end.
-                if (Mathf.Abs(xDwn) < Mathf.Abs(xUp))
+                // Only the endpoint with the smaller signed distance (the deeper one) is tested; a
+                // capsule that crosses the boundary reports just that one end.
+                if (xDwn < xUp)
                 {
                     return GenerateCapsuleContact(a, b, ca, hs, ca.p1, hs.direction.ToDir(), xDwn);
                 }
@@ -117,7 +117,7 @@ namespace Kite.Physics2D
             var yLeft = hs.direction.degrees < 0 ? (hs.boundary.x - ca.p1.x) : (ca.p1.x - hs.boundary.x);
             var yRight = hs.direction.degrees < 0 ? (hs.boundary.x - ca.p2.x) : (ca.p2.x - hs.boundary.x);
 
-            if (Mathf.Abs(yLeft) < Mathf.Abs(yRight))
+            if (yLeft < yRight)
             {
                 return GenerateCapsuleContact(a, b, ca, hs, ca.p1, hs.direction.ToDir(), yLeft);
             }
@@ -128,7 +128,7 @@ namespace Kite.Physics2D
         {
             // distance is signed along the normal, so any end within one radius of the line,
             // including one far behind it, counts as touching.
-            if (Mathf.Abs(distance) <= ca.radius)
+            if (distance <= ca.radius)
             {
                 // The point is set halfway into the overlap along the normal: at distance 0.5 with
                 // radius 1 it lies 0.25 along the normal from the end.

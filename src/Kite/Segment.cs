@@ -70,8 +70,8 @@ namespace Kite
 
         public bool IsPointOnLine(Vec2 point, float epsilon = 0.01f)
         {
-            return Mathf.Abs((point.x - P1.x) / (P2.x - P1.x) -
-                             (point.z - P1.z) / (P2.z - P1.z)) < epsilon;
+            Vec2 d = P2 - P1;
+            return Mathf.Abs(d.x * (point.z - P1.z) - d.z * (point.x - P1.x)) / d.sqrMagnitude < epsilon;
         }
         public bool IsPointOnSegment(Vec2 point, bool checkIsPointOnLine = true)
         {

@@ -24,7 +24,7 @@ namespace Kite
         {
             // Don't address to zero value
             z = (uint)(((uint)seed >> 16) + 1);
-            w = (uint)((seed & 65536) + 1);
+            w = (uint)((seed & 65535) + 1);
         }
 
         internal static void AddToChecksum(CrcCalculator crc)

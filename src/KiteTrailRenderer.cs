@@ -147,6 +147,7 @@ public class KiteTrailRenderer : MonoBehaviour
 	{
 		Destroy(trailObject);
 		Destroy(mesh);
+		Destroy(gradientTexture);
 	}
 
 	void Update()
@@ -331,7 +332,13 @@ public class KiteTrailRenderer : MonoBehaviour
 		}
 
 		// Nothing is added or moved while not emitting or while the object has not moved.
-		if (!emit || ((pos - lastPosition).sqrMagnitude < Mathf.Epsilon))
+		if (!emit)
+		{
+			lastEmit = false;
+			lastPosition = pos;
+			return;
+		}
+		if ((pos - lastPosition).sqrMagnitude < Mathf.Epsilon)
 			return;
 
 		// Resuming emission starts a new start-flagged pair, breaking the line from the old trail.

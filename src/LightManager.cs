@@ -82,9 +82,9 @@ public class LightManager : MonoBehaviour
 		}
 
 		startTime += deltaTime;
-		// startTime still includes the delay when compared with duration. The curves are still
+		// startTime includes the delay, so it is compared with the delay plus the duration. The curves are still
 		// applied this frame.
-		if(startTime >= duration)
+		if(startTime >= completeDuration)
 		{
 			on = false;
 			UpdateLight();

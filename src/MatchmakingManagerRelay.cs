@@ -118,7 +118,10 @@ public class MatchmakingManagerRelay : IMatchmakingManager
 				if (isSearchingForMatches)
                 {
 					// Lists at most 20 matches from the first page of results.
-					matchListDelegate(CommunicationResult.Success, matchList.ConvertAll(input => (MatchInfo)input));
+					if (success)
+						matchListDelegate(CommunicationResult.Success, matchList.ConvertAll(input => (MatchInfo)input));
+					else
+						matchListDelegate(CommunicationResult.ServiceError, null);
 				}
 			});
 			nextMatchSearchTime = Time.realtimeSinceStartup + SearchForMatchesInterval;

@@ -193,22 +193,24 @@ public class MessageBoxUI : MonoBehaviourSingleton<MessageBoxUI> {
 
 	/// <summary>
 	/// The dialog is closed before the callback runs, so the callback can open a new dialog;
-	/// actions are cleared afterwards rather than by SetActive.
+	/// actions are cleared just before it runs rather than by SetActive.
 	/// </summary>
 	public void Accept() {
 		SetActive(state: false, MessageBoxType.YesNo, string.Empty, clearActions: false);
 		MetaGameSingleton<CommonUI>.instance.PlayClickSound();
 		MetaGameSingleton<CommonUI>.instance.skipNextUpdateBecauseOfUIEvent = true;
-		selectAction();
+		Action action = selectAction;
 		ClearActions();
+		action();
 	}
 
 	public void Back() {
 		SetActive(state: false, MessageBoxType.YesNo, string.Empty, clearActions: false);
 		MetaGameSingleton<CommonUI>.instance.PlayClickSound();
 		MetaGameSingleton<CommonUI>.instance.skipNextUpdateBecauseOfUIEvent = true;
-		backAction();
+		Action action = backAction;
 		ClearActions();
+		action();
 	}
 
 	/// <summary>

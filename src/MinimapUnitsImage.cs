@@ -59,15 +59,14 @@ public class MinimapUnitsImage : Image
 		vh.Clear();
 		profileVertexHelperClear.End();
 		bool flag = false;
-		// Pass 0 draws ordinary units and pass 1 draws every unit, so zeppelins and
-		// outline-highlighted units are drawn last and appear on top; ordinary units are drawn
-		// twice.
+		// Pass 0 draws ordinary units and pass 1 draws zeppelins and outline-highlighted units,
+		// so the latter are drawn last and appear on top.
 		for (int i = 0; i < 2; i++)
 		{
 			for (int j = 0; j < MonoBehaviourSingleton<GameLogic>.instance.activeClientUnits.Count; j++)
 			{
 				Unit unit = MonoBehaviourSingleton<GameLogic>.instance.activeClientUnits[j];
-				if (i != 1 && (unit.IsZeppelin() || unit.IsOutlineHighlighted))
+				if ((i == 1) != (unit.IsZeppelin() || unit.IsOutlineHighlighted))
 				{
 					continue;
 				}

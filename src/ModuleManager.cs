@@ -6,6 +6,7 @@ public class ModuleManager
     internal const int maxModuleState = 6;
     ServerUnit unit;
     internal List<ServerUnit> modules = new List<ServerUnit>();
+    HashSet<ServerUnit> satchelCharges = new HashSet<ServerUnit>();
 
     public ModuleManager()
     {
@@ -33,10 +34,11 @@ public class ModuleManager
         if (!unit.prototype.feedback.canSatchelChargeAttached)
             return;
 
-        // The charge gets a list slot but is placed at the model's satchel mount point, so
-        // ServerUpdate later re-places it by its list index instead. Its player is not copied from
+        // The charge gets a list slot but is placed at the model's satchel mount point, where
+        // ServerUpdate keeps re-placing it. Its player is not copied from
         // the unit.
         modules.Add(module);
+        satchelCharges.Add(module);
         module.SetOwnerUnit(unit);
         AttachModule(module, unit.serverModel.satchelChargeModuleID);
     }
@@ -119,7 +121,7 @@ public class ModuleManager
                 continue;
             }
             // Re-placed every update before the module's own update so it follows the moving unit.
-            AttachModule(module, i);
+            AttachModule(module, satchelCharges.Contains(module) ? unit.serverModel.satchelChargeModuleID : i);
             module.ServerUpdate();
         }
     }

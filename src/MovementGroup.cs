@@ -1724,7 +1724,7 @@ internal class MovementGroup
 			{
 				continue;
 			}
-			if ((movementMember2.unit.GetStance() == UnitState.Stance.Lying || allLying) && (!movementMember2.unit.state.engineDamaged || allEngineDamaged))
+			if ((movementMember2.unit.GetStance() != UnitState.Stance.Lying || allLying) && (!movementMember2.unit.state.engineDamaged || allEngineDamaged))
 			{
 				float topSpeed = float.PositiveInfinity;
 				float memberAcceleration = float.PositiveInfinity;
@@ -2126,7 +2126,7 @@ internal class MovementGroup
 			if (i1 > 0)
 			{
 				SplineData.Vertebra vertebra5 = groupSpline.GetVertebra(i1 - 1);
-				distance = (vertebra.distance2D - vertebra5.distance2D) * f1;
+				distance = (vertebra.distance2D - vertebra5.distance2D) * (1f - f1);
 			}
 			SplineData.Vertebra vertebra6 = groupSpline.GetVertebra(i2 - 1);
 			distance += (vertebra2.distance2D - vertebra6.distance2D) * f2;
@@ -2153,6 +2153,7 @@ internal class MovementGroup
 			int index = i;
 			Vec2 current = rpr(index);
 			Segment segment = new Segment(previous, current);
+			Vec2 segmentStart = previous;
 			previous = current;
 			// Zero-length legs, such as duplicated points, are skipped because they have no
 			// direction to project onto.
@@ -2167,9 +2168,9 @@ internal class MovementGroup
 			{
 				if (parameter < 0f)
 				{
-					Vec2 toPoint = previous - startPoint;
+					Vec2 toPoint = segmentStart - startPoint;
 					distance = toPoint.magnitude;
-					candidate = current;
+					candidate = segmentStart;
 					parameter = 0f;
 				}
 				else

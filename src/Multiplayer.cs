@@ -956,6 +956,10 @@ public class Multiplayer : MonoBehaviour
             try
             {
                 NetworkHumanPlayer player = GetPlayerByPeerId(peerId);
+                if (player == null)
+                {
+                    return;
+                }
                 player.connectionState = NetworkHumanPlayer.ConnectionState.Disconnecting;
                 if (!hostMigrationLiteInProgress)
                 {

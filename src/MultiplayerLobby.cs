@@ -111,7 +111,7 @@ public class MultiplayerLobby
 		var slot = GetSlot(peerId);
 		if (slot != null)
 		{
-			return slot.playerName;
+			return slot.state.ToString();
 		}
 		return null;
 	}

@@ -262,7 +262,7 @@ public class MusicLogic : MetaGameSingleton<MusicLogic>
 		Reset();
 		Setup();
 		
-		for(int i=0, imax=(int)MusicChannel.ChannelMode.Stinger; i<imax; i++)
+		for(int i=0, imax=(int)MusicChannel.ChannelMode.COUNT; i<imax; i++)
 		{
 			channels[i].enabled = true;
 		}

@@ -237,9 +237,9 @@ internal class NavalAircraftLocomotion : AircraftLocomotion
         float targetSpeed = 0.25f;
         float targetAcc = driver.currentState.locomotionProxy.targetVelocity.magnitude;
 
-        // This divides by the target velocity magnitude, so a zero target velocity gives an
-        // infinite value or NaN.
-        float acc = driver.syncState.acceleration / targetAcc * targetSpeed;
+        // This divides by the target velocity magnitude; a zero target velocity gives zero
+        // acceleration.
+        float acc = targetAcc > 0.0f ? driver.syncState.acceleration / targetAcc * targetSpeed : 0.0f;
 
         driver.syncState.acceleration = acc;
         driver.syncState.movementSpeed = driver.syncState.movementSpeed + acc * 0.05f;

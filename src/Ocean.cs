@@ -172,7 +172,7 @@ public class Ocean : MonoBehaviourSingletonEditMode<Ocean>
 			}
 			else
 			{
-				waveDisplacement = Vector4.Dot(pFirst, 2.0f * amplitudes) - 1.0f;
+				waveDisplacement = Vector4.Dot(pFirst * 2.0f - Vector4.one, amplitudes);
 			}
 			height += waveDisplacement * dampingFactor * waveScale;
 		}

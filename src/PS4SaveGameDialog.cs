@@ -300,6 +300,23 @@ public class PS4SaveGameDialog : MetaGameSingleton<PS4SaveGameDialog>
         }
 
         Debug.Log(String.Format("OnSaveError : {0}", msg.type));
+        EndIncompatibleWaitOnError();
+    }
+
+    private void EndIncompatibleWaitOnError()
+    {
+        if (!MarkingIncompatibles)
+        {
+            return;
+        }
+        if (!deletedIncompatible)
+        {
+            deletedIncompatible = true;
+        }
+        else
+        {
+            savedIncompatible = true;
+        }
     }
 
     private void OnLoadError(PluginMessage msg)
@@ -311,6 +328,7 @@ public class PS4SaveGameDialog : MetaGameSingleton<PS4SaveGameDialog>
             Debug.Log("load result code : 0x" + result.ToString("X"));
         }
         Debug.Log("Failed to load");
+        EndIncompatibleWaitOnError();
     }
 
     private void OnLoadNoData(PluginMessage msg)

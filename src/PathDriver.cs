@@ -80,7 +80,7 @@ public partial class PathDriver : DriverBase
 		}else
 			GenerateManeuvers( lastTargetApproachRange );
 
-		if(Utils.HasFlag(currentCommand.command.flags2, CommandFlags2.Continuous))
+		if(Utils.HasFlag(currentCommand.command.flags2, CommandFlags2.Continuous) && maneuvers.Count > 0)
 		{
 			//	get the closest point
 			float dist = (maneuvers[0].entryPoint - currentState.driverProxy.position).sqrMagnitude;
@@ -139,9 +139,9 @@ public partial class PathDriver : DriverBase
 				if(driver != null && driver.currentCommand != null && driver.currentCommand.explicitePath != null)
 				{
 					spline = driver.GetCurrentSplineInfo(out phase);
-					float length = spline.GetLength2D();
-					// The spline is used before the null check below, so a driver that reports a
-					// null spline fails here rather than falling back.
+					float length = spline != null ? spline.GetLength2D() : 0.0f;
+					// A driver that reports a null spline skips the phase adjustment below and
+					// falls back.
 					if(spline != null && length > 0.0f)
 					{
 						// Steps the target phase back by the approach range as a fraction of
@@ -375,7 +375,7 @@ public partial class PathDriver : DriverBase
 			Brake();
 
 		arrivalPoint = startPoint;
-		return pathEnd;
+		return 0;
 	}
 
 	protected void GenerateManeuvers(float stopRange)
@@ -1231,6 +1231,10 @@ public partial class PathDriver : DriverBase
 		internal override void Step(float step, ref float param, out Vec2 point, out Vec2 dir)
 		{
 			var l = param*fullLength + step;
+			// Only the infinite drive-by (infinite length) wraps into the next lap; a finite one
+			// ends at its full length.
+			while(l > fullLength && float.IsPositiveInfinity(length))
+				l -= fullLength;
 
 			var segmentIdx = -1;
 			float checkLength = 0.0f;
@@ -1246,7 +1250,7 @@ public partial class PathDriver : DriverBase
 				step = clampedStep;
 			}
 			else
-				segmentParam = clampedStep / segments[segmentIdx].length;
+				segmentParam = (clampedStep - step) / segments[segmentIdx].length;
 			
 			Vec2 p = Vec2.zero;
 			Vec2 d = Vec2.zero;

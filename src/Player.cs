@@ -662,7 +662,7 @@ public class Player : MonoBehaviour
 		int pointCount = artilleryServerUnits.Count;
 		Vector3[] points = GetArtilleryTargetPoints(centre, orientation);
 		// send command to all strategic asset stations
-		for (int i = 0; i < pointCount; ++i)
+		for (int i = 0; i < pointCount && i < points.Length; ++i)
 		{
 			var serverUnit = artilleryServerUnits[i];
 			if (serverUnit != null && aop(serverUnit, points[i], artilleryShotCount))
@@ -913,7 +913,7 @@ public class Player : MonoBehaviour
 
 	internal bool IsHandlingAIAirSupportBudget()
 	{
-		return dominationAirSupport.UsesAirSupport;
+		return dominationAirSupport != null && dominationAirSupport.UsesAirSupport;
 	}
 	internal ServerUnit CallAirStrike(AircraftType type, Vector3 targetPosition, float direction
 		, UnitCommand.UnitCommandDelegate completionDelegate = null

@@ -152,12 +152,13 @@ public class PooledSound : PooledSoundOwner
 	/// </summary>
 	internal void Stop()
 	{
-		if(soundSource && soundSource.isPlaying)
+		PooledSound source	= (parentContainer != null) ? parentContainer : this;
+		if(source.soundSource && source.soundSource.isPlaying)
 		{
-			soundSource.Stop();
+			source.soundSource.Stop();
 			// Disabling a stopped source is what lets SoundContainer's monitor and this class skip
 			// it.
-			soundSource.enabled = false;	// IMPORTANT!
+			source.soundSource.enabled = false;	// IMPORTANT!
 		}
 	}
 

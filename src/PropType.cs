@@ -440,7 +440,9 @@ public class PropObject {
   }
 
   private void ProcessDamageEffect(int destructionLevel) {
-    WriteDamageToSurface(dynamics, destructionLevel, TerrainManager.Instance.surfaceMap);
+    if (dynamics.heightMaps != null) {
+      WriteDamageToSurface(dynamics, destructionLevel, TerrainManager.Instance.surfaceMap);
+    }
   }
 
   internal static void WriteDamageToSurface(PropDynamics dynamics, int destructionLevel, SurfaceMap target) {
@@ -638,7 +640,7 @@ public class PropObject {
 
       // Intersection on edge -> Store distance and use closest match.
       var p = currentCollision.bounds[i].ClosestPoint(localC);
-      var distNeeded = (p - localC).sqrMagnitude;
+      var distNeeded = (ConvertPointFromHitBoxToWorldSpace(p) - c).sqrMagnitude;
       if (distNeeded <= shortestDistSq) {
         shortestDistSq = distNeeded;
         intersectionFound = true;

@@ -106,14 +106,13 @@ public class River : MonoBehaviour
 	}
 
 	/// <summary>
-	/// Scans children from index nodeIndex and returns the first with a RiverNode, or null. Child
-	/// and node indices agree only when every earlier child is a node.
+	/// Returns the nodeIndex-th child with a RiverNode, or null; other children are skipped.
 	/// </summary>
 	Transform GetNode(int nodeIndex)
 	{
-		for (int i = nodeIndex, c = transform.childCount; i < c; ++i) {
+		for (int i = 0, c = transform.childCount; i < c; ++i) {
 			Transform child = transform.GetChild(i);
-			if (child.gameObject.GetComponent<RiverNode>() != null)
+			if (child.gameObject.GetComponent<RiverNode>() != null && nodeIndex-- == 0)
 				return child;
 		}
 		
@@ -227,7 +226,7 @@ public class River : MonoBehaviour
 			bezierM1 = -Vector3.Reflect(bezierM0, (p1 - p0).normalized);
 		
 		// Samples per segment: 23 units at resolution 1 give 23.
-		var subDiv = Mathf.RoundToInt(l01 / resolution);
+		var subDiv = Mathf.Max(Mathf.RoundToInt(l01 / resolution), 1);
 		var subDelta = 1.0f/subDiv;
 		
 		var node = GetNode(i).GetComponent<RiverNode>();

@@ -88,17 +88,20 @@ public class Road : MonoBehaviour
     }
 
     /// <summary>
-    /// nodeIndex is used as a child index, and the first RoadNode at or after it is returned. This
-    /// only equals the n-th node when every child before it carries a RoadNode.
+    /// nodeIndex counts only children that carry a RoadNode, so the n-th node is returned even
+    /// when other children sit between nodes.
     /// </summary>
     Transform GetNode(int nodeIndex)
     {
-        for (int i = nodeIndex, n = transform.childCount; i < n; i++)
+        for (int i = 0, n = transform.childCount; i < n; i++)
         {
             var node = transform.GetChild(i);
             if (node.gameObject.GetComponent<RoadNode>())
             {
-                return node;
+                if (nodeIndex-- == 0)
+                {
+                    return node;
+                }
             }
         }
 
@@ -825,7 +828,15 @@ public class Road : MonoBehaviour
 
     void Cleanup()
     {
-
+        // Tiles that are not tracked by the renderer list (for example after a reload) are removed.
+        for (int i = transform.childCount - 1; i >= 0; i--)
+        {
+            var child = transform.GetChild(i).gameObject;
+            if (child.name == "RoadTile" && !child.GetComponent<RoadNode>() && !Renderers.Exists(r => r.container == child))
+            {
+                DestroyImmediate(child);
+            }
+        }
     }
 
     private void SetMaterialFlags()
@@ -957,7 +968,7 @@ public class Road : MonoBehaviour
         else
         {
             var recommendedSplitVertexCount =
-                maxSegmentLength != 0 ? (int)(maxSegmentLength / genericPropeties.resolution) : spine.Count;
+                maxSegmentLength != 0 ? (int)(maxSegmentLength / (genericPropeties.resolution > 0 ? genericPropeties.resolution : 1)) : spine.Count;
             var recommendedBatchCount = maxSegmentLength != 0
                 ? Mathf.CeilToInt((float)spine.Count / (float)recommendedSplitVertexCount)
                 : 1;
@@ -1027,7 +1038,7 @@ public class Road : MonoBehaviour
         }
 
         // Interpolate vertices
-        int count = Mathf.RoundToInt(length01 / resolution);
+        int count = Mathf.Max(Mathf.RoundToInt(length01 / resolution), 1);
         float even = 1.0f / count;
 
         // Look for node

@@ -183,8 +183,8 @@ public class SelectionCircle : MonoBehaviourSingleton<SelectionCircle>
 				distStick = (distStick - DEADZONE) / (1f - DEADZONE);
 
 				// customize speed depening on wether the movement is on a diagonal
-				if( MonoBehaviourSingleton<Controller>.instance.lStickDir.x > Mathf.Abs( MonoBehaviourSingleton<Controller>.instance.lStickDir.z ) ||  
-					MonoBehaviourSingleton<Controller>.instance.lStickDir.z > Mathf.Abs( MonoBehaviourSingleton<Controller>.instance.lStickDir.x ) )
+				if( Mathf.Abs( MonoBehaviourSingleton<Controller>.instance.lStickDir.x ) > Mathf.Abs( MonoBehaviourSingleton<Controller>.instance.lStickDir.z ) ||  
+					Mathf.Abs( MonoBehaviourSingleton<Controller>.instance.lStickDir.z ) > Mathf.Abs( MonoBehaviourSingleton<Controller>.instance.lStickDir.x ) )
 				{
 					float zoomMax = 2f;
 					float zoomMin = 0.85f;

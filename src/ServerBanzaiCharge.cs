@@ -25,7 +25,7 @@ public class ServerBanzaiCharge : ServerWeapon {
                         gunner.state.actionCounter = gunner.weaponInfo.preShotTime;
                     } else {
                         gunner.state.actionCounter -= 0.05f;
-                        if(gunner.state.actionCounter < 0) {
+                        if(gunner.state.actionCounter <= 0) {
                             unit.damageSystem.BanzaiCharge(unit, targetUnit);
                             ShootTime();
                             ClientWeapon.WeaponSoundMode soundMode = GetSoundMode();

@@ -167,6 +167,11 @@ internal class ServerCamera
     // target.
     if (timeNow > zoomEndTime) // no more zooming
     {
+      if (zoomEndTime > zoomStartTime)
+      {
+        zoom = zoomTargetValue;
+        zoomEndTime = float.MinValue;
+      }
       if (zoomCompleteDelegate != null)
       {
         // Cleared before the call so a delegate that starts a new zoom keeps its own delegate
@@ -203,6 +208,11 @@ internal class ServerCamera
 
     if (timeNow > turnEndTime) // no more turning
     {
+      if (turnEndTime > turnStartTime)
+      {
+        angle = turnTargetValue;
+        turnEndTime = float.MinValue;
+      }
       if (turnCompleteDelegate != null)
       {
         ServerCameraDelegate tmpDelegate = turnCompleteDelegate;
@@ -238,6 +248,11 @@ internal class ServerCamera
 
     if (timeNow > moveArriveTime) // arrived at point
     {
+      if (moveArriveTime > moveStartTime)
+      {
+        position = moveTargetPosition;
+        moveArriveTime = float.MinValue;
+      }
       if (moveArriveDelegate != null)
       {
         ServerCameraDelegate tmpDelegate = moveArriveDelegate;

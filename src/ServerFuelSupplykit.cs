@@ -63,8 +63,8 @@ public class ServerFuelSupplykit : ServerWeapon {
             if(targetUnit != null && IsNonMovingUnit(targetUnit)) {
                 float needsSupply = GetRequiredFuelSupply(gunner.CurrentCommand.Command);
                 bool transfer = gunner.CurrentCommand.Command.flags.HasFlag(CommandFlags.Transfer);
-                // The test is >= 0, so a need of exactly 0 still starts a cycle.
-                if(needsSupply >= 0) {
+                // A cycle starts only while some fuel is still needed.
+                if(needsSupply > 0) {
                     if(gunner.state.actionCounter == 0) {
                         gunner.state.actionCounter = DamageSystemPrototype.instance.resupplyTime;
                         targetUnit.fuelLoaderUnit = unit;
@@ -102,9 +102,8 @@ public class ServerFuelSupplykit : ServerWeapon {
                             }
 
                             gunner.state.actionCounter = 0;
-                            // Also uses >= 0, so another cycle is requested even when the need is
-                            // 0.
-                            gunner.state.requiresAdditionalAction = GetRequiredFuelSupply(gunner.CurrentCommand.Command) >= 0;
+                            // Another cycle is requested only while some fuel is still needed.
+                            gunner.state.requiresAdditionalAction = GetRequiredFuelSupply(gunner.CurrentCommand.Command) > 0;
                         }
                     }
                 } else {

@@ -78,7 +78,7 @@ public class ServerHeavyGunDeployer : ServerDeployableUnitDeployer
         {
             return deployedUnit.gunners[0].weaponInfo.packedWeaponModel;
         }
-        else if(GetDeployableUnitPrototype().gunners.Length > 0)
+        else if(GetDeployableUnitPrototype() != null && GetDeployableUnitPrototype().gunners.Length > 0)
         {
             return GetDeployableUnitPrototype().gunners[0].weapon.packedWeaponModel;
         }

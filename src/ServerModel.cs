@@ -205,7 +205,7 @@ public abstract class ServerModel
 					sinkSpeed = bogLevel / sinkTime * 0.05f;
 					if (Utils.HasFlag<AuxiliaryType>(unit.prototype.auxType, AuxiliaryType.RescueVehicle) || unit.IsSlider() || immerseImmune)
 					{
-						sinkMode = ((vehicleSinkMode != UnitState.SinkState.Immerse) ? runningSurface.sinkMode : UnitState.SinkState.None);
+						sinkMode = ((vehicleSinkMode != UnitState.SinkState.Immerse) ? vehicleSinkMode : UnitState.SinkState.None);
 					}
 					else
 					{

@@ -257,7 +257,7 @@ public partial class ServerUnit
 				if (primaryGunner != newPrimaryGunner)
 				{
 					// Medics and Demolishers are sometimes substituded by infantry. Only substitute primary gunners during normal procedure
-					if (!IsValidPrimaryGunnerSubstitution(primaryGunner.weaponInfo.gunnerType) || !primaryGunner.CurrentCommand.IsValid())
+					if (primaryGunner == null || !IsValidPrimaryGunnerSubstitution(primaryGunner.weaponInfo.gunnerType) || !primaryGunner.CurrentCommand.IsValid())
 					{
 						CompleteSwitchPrimaryGunner(newPrimaryGunner);
 						// complete the interruption in the service the player asked

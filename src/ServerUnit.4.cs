@@ -184,7 +184,7 @@ public partial class ServerUnit{
           cmd = UnitCommandType.AmmoResupply;
         }else if(HasGunner(GunnerType.FuelSupplyManager) && state.resources.supply.fuel > 0 && targetUnit.GetRequiredFuelSupply() > 0){
           cmd = UnitCommandType.FuelResupply;
-        }else if(targetUnit.prototype.type == UnitType.Mine){
+        }else if(!HasGunner(GunnerType.MineDetector) && targetUnit.prototype.type == UnitType.Mine){
           cmd = UnitCommandType.AttackUnit;
         }else if(HasGunner(GunnerType.MineDetector) && targetUnit.prototype.type == UnitType.Mine){
           cmd = UnitCommandType.DisarmMine;

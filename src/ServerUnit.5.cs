@@ -78,9 +78,8 @@ public partial class ServerUnit {
 
             vipPriority = cmd.CanBypassQueue() && (currentCommand == null || currentCommand.AllowsQueueBypass());
             // When a queued order arrives it is sent to the queue unless it may bypass the queue.
-            // The check reads currentCommand.commandType, so a queued order with no current
-            // command fails at this line.
-            if(currentCommand.commandType != UnitCommandType.Stop && !vipPriority) {
+            // A queued order with no current command is not queued and runs at once.
+            if(currentCommand != null && currentCommand.commandType != UnitCommandType.Stop && !vipPriority) {
                 IssueSupplyApproachCommandOnDemand(cmd);
 
                 QueueCommand(cmd);

@@ -819,7 +819,7 @@ public partial class ServerUnit
 
                 for (int i = 0; i < factoryItem.crewPrototypes.Length; i++)
                 {
-                    var unit = GameLogic.instance.CreateUnit(factoryItem.crewPrototypes[i], orderUnit.ServerPosition, orderUnit.ServerRotation, state.player);
+                    var unit = GameLogic.instance.CreateUnit(factoryItem.crewPrototypes[i], orderUnit.ServerPosition, orderUnit.ServerRotation, buyingOrder.playerId);
                     orderUnit.crewManager.AddUnit(unit);
                     orderUnit.AddEvent(new OnLoadUnit(unit));
                     SkillSystem.instance.UnitCreated(unit);

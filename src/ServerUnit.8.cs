@@ -265,7 +265,7 @@ public partial class ServerUnit
             deployedUnit.ExecuteCommand(new UnitCommand(UnitCommandType.UndeployHeavyGun));
             heavyGunnerAIState = HeavyGunnerAIState.PreparingForGroupMove;
         }
-        else if (heavyGunnerAIState == HeavyGunnerAIState.PreparingForGroupMove && !deployedUnit.state.isBusy && deployerUnit != null)
+        else if (heavyGunnerAIState == HeavyGunnerAIState.PreparingForGroupMove && (deployedUnit == null || !deployedUnit.state.isBusy) && deployerUnit != null)
         {
             deployerUnit.unitGroup.ExecuteCurrentCommandOnNewUnit(deployerUnit);
             heavyGunnerAIState = HeavyGunnerAIState.None;

@@ -551,6 +551,7 @@ public partial class ServerUnit
 		{
 			return false;
 		}
+		point = position;
 		heading = yaw.ToDir();
 		return true;
 	}
@@ -606,7 +607,7 @@ public partial class ServerUnit
 
 	internal bool CanTow()
 	{
-		return prototype.towingMode.Equals(TowingMode.Rescue) && !HasMasterUnit() && !prototype.towingMode.Equals(TowingMode.Cascade) && (prototype.defaultTractor || prototype.auxType.HasFlag(AuxiliaryType.RescueVehicle) || MetaGameSingleton<PlayerProfile>.instance.IsSkillAvaliable(state.player, SkillType.Hook, prototype.subtype));
+		return !prototype.towingMode.Equals(TowingMode.Rescue) && !HasMasterUnit() && !prototype.towingMode.Equals(TowingMode.Cascade) && (prototype.defaultTractor || prototype.auxType.HasFlag(AuxiliaryType.RescueVehicle) || MetaGameSingleton<PlayerProfile>.instance.IsSkillAvaliable(state.player, SkillType.Hook, prototype.subtype));
 	}
 
 	internal bool CanBeTowed()
@@ -1004,7 +1005,7 @@ public partial class ServerUnit
 				InitGunner(gunnerInfo, k);
 			}
 		}
-		for (int l = 0; l < num; l++)
+		for (int l = num2; l < num2 + num; l++)
 		{
 			float maxOperationRangeSqr = gunners[l].GetMaxOperationRangeSqr();
 			if (gunners[l].IsFriendlyGunner())

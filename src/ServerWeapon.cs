@@ -143,6 +143,7 @@ public class ServerWeapon
 		{
 			flag = gunner.CurrentCommand.QueryCommand((UnitCommand cmd) => cmd.IsAPCRAttack());
 			flag2 = gunner.CurrentCommand.QueryCommand((UnitCommand cmd) => cmd.IsImprovedHEAttack());
+			flag3 = gunner.CurrentCommand.QueryCommand((UnitCommand cmd) => cmd.IsImprovedFirePower2Attack());
 			flag4 = gunner.CurrentCommand.QueryCommand((UnitCommand cmd) => cmd.IsReinforceCommand());
 		}
 		// Only the first matching special-ammo command is checked. Its ammo count is what gates

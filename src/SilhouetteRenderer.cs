@@ -36,6 +36,13 @@ public class SilhouetteRenderer : MonoBehaviour
 	void OnDestroy()
 	{
 		ReleaseResources();
+		if (commandBuffer != null)
+		{
+			if (CameraControl.main3D)
+				CameraControl.main3D.RemoveCommandBuffer(CameraEvent.BeforeReflections, commandBuffer);
+			commandBuffer.Release();
+			commandBuffer = null;
+		}
 	}
 
 	/// <summary>

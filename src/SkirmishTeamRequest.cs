@@ -125,7 +125,7 @@ public class SkirmishTeamRequest
             UpdateCaptureCheck();
 
         //cancel current order if all units are dead
-        if (CheckInterruption())
+        if (CurrentState != State.Finished && CurrentState != State.None && CheckInterruption())
             CancelRequest();
 
         if (IsWaiting)
@@ -152,7 +152,7 @@ public class SkirmishTeamRequest
 
 		// The request is cancelled once no responder unit is left that is both alive and not
 		// suffering.
-		if (!responderGroup.units.Any(u => !u.IsDeadOrDestroyed && !u.state.isSuffering))
+		if (CurrentState != State.Finished && CurrentState != State.None && !responderGroup.units.Any(u => !u.IsDeadOrDestroyed && !u.state.isSuffering))
 		{
 			CancelRequest();
 		}	
@@ -338,7 +338,7 @@ public class SkirmishTeamRequest
         // This only makes the first queued command current. With an empty queue, the request
         // finalizes at once.
         ProceedToNextCommand();
-        success = true;
+        success = CurrentState != State.Finished;
 
         //assign after success evaluation - player can only make one request at time
         if (success)
@@ -676,7 +676,7 @@ public class SkirmishTeamRequest
         // finalize happen later in Update.
         if (airstrikeCommand != null)
         {
-            airstrikeCommand.waitTimeEnd = GetWaitTimeByRequestType();
+            airstrikeCommand.waitTimeEnd = (float)(GameLogic.serverTime + GetWaitTimeByRequestType());
             airstrikeCommand.regroupTimerInProgress = true;
         }
         else if (!IsWaiting)

@@ -166,9 +166,9 @@ public class SoundContainer : MonoBehaviour
 	{
 		if(soundSource && randomizer.IsValid())
 		{
-			// Each play takes a new slot without releasing the earlier index, so a replay before
-			// the monitor clears it leaves the old slot filled.
-			monitorIndex = RequestMonitoring(this);
+			// Each play takes a new slot unless this container still holds its earlier one, so a
+			// replay before the monitor clears it reuses that slot.
+			if(monitorIndex < 0 || soundsToMonitor[monitorIndex] != this) monitorIndex = RequestMonitoring(this);
 			// pick a clip
 			soundSource.clip = randomizer.GetNextClip();
 			soundSource.pitch = basePitch * UnityEngine.Random.Range(minPitch, maxPitch);

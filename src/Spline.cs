@@ -54,13 +54,12 @@ public class Spline : MonoBehaviour, ISplineNodeProvider
     /// <returns></returns>
     Transform GetNode(int nodeIndex)
     {
-        // Starts scanning at child nodeIndex and returns the first child with a SplineNode
-        // component. The index counts all children, so it matches the node order only when every
-        // child up to it is a node.
-        for (int i = nodeIndex, len = transform.childCount; i < len; i++)
+        // Scans the children in order and returns the nodeIndex-th child with a SplineNode
+        // component. The index counts only node children, so other children are skipped.
+        for (int i = 0, len = transform.childCount; i < len; i++)
         {
             var child = transform.GetChild(i);
-            if (child.gameObject.GetComponent<SplineNode>())
+            if (child.gameObject.GetComponent<SplineNode>() && nodeIndex-- == 0)
                 return child;
         }
         return null;

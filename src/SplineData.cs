@@ -304,9 +304,9 @@ public class SplineData
 
         // Sample count is about length ÷ resolution. Example: length 25 with resolution 10 gives 2
         // samples at t=0 and t=0.5. A segment shorter than half the resolution gives zero samples
-        // and then dt is infinite.
+        // and then dt spans the whole segment.
         int points = Mathf.RoundToInt(l01 / resolution);
-        float dt = 1.0f / points;
+        float dt = points > 0 ? 1.0f / points : 1.0f;
         // Only the final open segment also emits its t=1 end sample; other segments leave that
         // point for the next segment's t=0.
         int wGamestart = i < (pointCount - 2) ? points : points + 1;

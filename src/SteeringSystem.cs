@@ -96,7 +96,7 @@ internal class SteeringSystem : SteeringSystemBase
             // zero speed.
             float stopDelta = Mathf.Abs(currentSpeed) <= 0 ? 0f : DriverBase.GetAccelerationRange(Mathf.Abs(currentSpeed), 0.0f, inverseAccelerationEffort);
 
-            currentAcceleration = stopDelta <= 0.0f ? 0.0f : -Mathf.Sign(currentSpeed) * inverseAccelerationEffort;
+            currentAcceleration = stopDelta <= 0.0f ? 0.0f : -Mathf.Sign(currentSpeed) * Mathf.Min(inverseAccelerationEffort, Mathf.Abs(currentSpeed) / 0.05f);
 
             float inverseStepLimit = currentSpeed > 0 ? (maxSpeed + gravityToMaintainSpeed - currentSpeed) / 0.05f : (maxSpeed - gravityToMaintainSpeed + currentSpeed) / 0.05f;
             currentAcceleration = Mathf.Clamp(currentAcceleration, -inverseStepLimit, inverseStepLimit);

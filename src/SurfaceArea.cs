@@ -113,16 +113,16 @@ public partial class SurfaceArea : MonoBehaviour {
 
 
     /// <summary>
-    /// Searches from child index nodeIndex onward, so it assumes that non-node children come after
-    /// the nodes. Otherwise the count from GetNodeCount and this indexing disagree.
+    /// Returns the nodeIndex-th child with a SurfaceAreaNode, counted as GetNodeCount counts;
+    /// other children are skipped.
     /// </summary>
     Transform GetNode(int nodeIndex) {
         int childCount = transform.childCount;
         GameObject go;
-        for (int i = nodeIndex; i < childCount; i++) {
+        for (int i = 0; i < childCount; i++) {
             Transform t = transform.GetChild(i);
             go = t.gameObject;
-            if (go.GetComponent<SurfaceAreaNode>()) {
+            if (go.GetComponent<SurfaceAreaNode>() && nodeIndex-- == 0) {
                 return t;
             }
         }
@@ -247,13 +247,15 @@ public partial class SurfaceArea : MonoBehaviour {
     }
 
     /// <summary>
-    /// Strict &gt; 0 means only counter-clockwise-wound triangles in x/z can contain the point.
-    /// Points exactly on an edge are excluded.
+    /// Triangles of either winding in x/z can contain the point, as long as all three edge signs
+    /// agree strictly. Points exactly on an edge are excluded.
     /// </summary>
     bool IsPointInTriangle(Vec2 p, Vec2 t0, Vec2 t1, Vec2 t2){
-        return ((p.x - t0.x) * (t1.z - t0.z) - (t1.x - t0.x) * (p.z - t0.z) > 0.0f) &&
-            ((p.x - t1.x) * (t2.z - t1.z) - (t2.x - t1.x) * (p.z - t1.z) > 0.0f) &&
-            ((p.x - t2.x) * (t0.z - t2.z) - (t0.x - t2.x) * (p.z - t2.z) > 0.0f);
+        float d0 = (p.x - t0.x) * (t1.z - t0.z) - (t1.x - t0.x) * (p.z - t0.z);
+        float d1 = (p.x - t1.x) * (t2.z - t1.z) - (t2.x - t1.x) * (p.z - t1.z);
+        float d2 = (p.x - t2.x) * (t0.z - t2.z) - (t0.x - t2.x) * (p.z - t2.z);
+        return (d0 > 0.0f && d1 > 0.0f && d2 > 0.0f) ||
+            (d0 < 0.0f && d1 < 0.0f && d2 < 0.0f);
     }
 
     internal bool IsPointInArea(Vec2 p){
@@ -328,14 +330,13 @@ public partial class SurfaceArea : MonoBehaviour {
         m0 = (p1 - pprev) * (l01 / (lprev+l01));
         m1 = (pnext - p0) * (l01 / (l01+lnext));
 
-        // A segment shorter than resolution/2 rounds to 0 samples, and then count becomes
-        // infinity.
-        int max = Mathf.RoundToInt(l01 / resolution);
+        // A segment shorter than resolution/2 still gets one sample, so count stays finite.
+        int max = Mathf.Max(1, Mathf.RoundToInt(l01 / resolution));
         float count = 1.0f / max;
 
         // The segments near the end take one extra sample so that the end point is included.
         int max2 = i >= pointCount-2 ? max+1 : max;
-        for (int j = 0; j < max2;j++) {
+        for (int j = i == pointCount-1 ? 1 : 0; j < max2;j++) {
             float t = j * count;
 
             Vector3 h0 = Hermit(p0, p1, m0, m1, t);

@@ -35,6 +35,9 @@ public class TakeScreenShot : MonoBehaviour {
         RenderTexture.active = null;
         cam.targetTexture = null;
         renderTexture.DiscardContents();
+        renderTexture.Release();
+        Object.Destroy(renderTexture);
+        Object.Destroy(screenShot);
         return iconPath;
     }
 
@@ -61,6 +64,8 @@ public class TakeScreenShot : MonoBehaviour {
 
         cam.targetTexture = oldTargetTexture;
         RenderTexture.active = oldRenderTexture;
+        renderTexture.Release();
+        Object.Destroy(renderTexture);
 
         return screenShot;
     }
@@ -91,6 +96,7 @@ public class TakeScreenShot : MonoBehaviour {
         }
         var bytes = result.EncodeToPNG();
         File.WriteAllBytes(GetIconPath(), bytes);
+        Object.Destroy(result);
         return GetIconPath();
     }
 }

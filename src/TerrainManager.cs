@@ -2482,7 +2482,7 @@ public class TerrainManager : MonoBehaviourSingletonEditMode<TerrainManager>
         {
             nonFallChancePercentage = (nonFallChancePercentage - baseChance) / (1f - baseChance);
 
-            if (Random.Range(0f, 1f) > nonFallChancePercentage)
+            if (Random.Range(0f, 1f) < nonFallChancePercentage)
             {
                 return false;
             }
@@ -2724,8 +2724,10 @@ public class TerrainManager : MonoBehaviourSingletonEditMode<TerrainManager>
         {
             for (int j = 0; j < size; ++j)
             {
-                // Only the centre cell is known to be inside the map. Cells near an edge can wrap
-                // rows or go past the array.
+                // Only the centre cell is known to be inside the map. Cells past an edge are
+                // skipped so they neither wrap rows nor go past the array.
+                if (xBase + i < 0 || xBase + i >= surfaceMapWidth || yBase + j < 0 || yBase + j >= surfaceMapWidth)
+                    continue;
                 int index = (yBase + j) * surfaceMapWidth + xBase + i;
 
                 // Check if surface is substitutable

@@ -130,10 +130,11 @@ public class TrackMarkManager : MonoBehaviourSingleton<TrackMarkManager> {
             if (pair.Key)
             {
                 // Command buffers are unhooked from cameras that still exist. The dictionary is
-                // kept, so a later DrawTracks reuses the same buffers.
+                // emptied, so a later DrawTracks creates and attaches fresh buffers.
                 pair.Key.RemoveCommandBuffer(CameraEvent.BeforeReflections, pair.Value);
             }
         }
+        cameras.Clear();
     }
     
     

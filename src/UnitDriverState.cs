@@ -54,6 +54,7 @@ public class UnitDriverState
         dest.isTransitioningStance = this.isTransitioningStance;
         dest.isPatrolling = this.isPatrolling;
         dest.currentPath = this.currentPath;
+        dest.currentManeuver = this.currentManeuver;
         dest.currentManeuverParameter = this.currentManeuverParameter;
     }
 

@@ -221,8 +221,8 @@ public class UnitProxy : AssetProxy
             // array types
             if (moddedField.FieldType.IsArray) {
                 // Float arrays are copied element by element into the existing target array, whose
-                // length must be at least the source length. Arrays of other value types would
-                // fail the object[] cast.
+                // length must be at least the source length. Other arrays are copied element by
+                // element below.
                 if (value.GetType() == typeof(Single[])) {
                     float[] floatArray = (float[])value;
                     float[] destFloatfArray = (float[])field.GetValue(fieldObject);
@@ -234,12 +234,30 @@ public class UnitProxy : AssetProxy
                 }
 
                 // copy each element's fields into the existing destination array
-                object[] arrayObject = (object[])value;
-                object[] destArrayObject = (object[])field.GetValue(fieldObject);
+                Array arrayObject = (Array)value;
+                Array destArrayObject = (Array)field.GetValue(fieldObject);
+                Type destElementType = field.FieldType.GetElementType();
+                if (destArrayObject == null || destArrayObject.Length < arrayObject.Length) {
+                    Array grownArray = Array.CreateInstance(destElementType, arrayObject.Length);
+                    if (destArrayObject != null) {
+                        Array.Copy(destArrayObject, grownArray, destArrayObject.Length);
+                    }
+                    destArrayObject = grownArray;
+                    field.SetValue(fieldObject, destArrayObject);
+                }
 
                 for (int j = 0, count = arrayObject.Length; j < count; ++j) {
-                    FieldInfo[] subFields = arrayObject[j].GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.DeclaredOnly);
-                    LoadFields(subFields, destArrayObject[j], arrayObject[j]);
+                    object element = arrayObject.GetValue(j);
+                    object destElement = destArrayObject.GetValue(j);
+                    if (element == null || destElement == null || element is string || element.GetType().IsPrimitive || element.GetType().IsEnum) {
+                        if (element == null || destElementType.IsInstanceOfType(element)) {
+                            destArrayObject.SetValue(element, j);
+                        }
+                        continue;
+                    }
+                    FieldInfo[] subFields = element.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.DeclaredOnly);
+                    LoadFields(subFields, destElement, element);
+                    destArrayObject.SetValue(destElement, j);
                 }
                 continue;
             }
@@ -255,6 +273,7 @@ public class UnitProxy : AssetProxy
                 } else {
                     FieldInfo[] subFields = moddedField.FieldType.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.DeclaredOnly);
                     LoadFields(subFields, destFieldObject, value);
+                    field.SetValue(fieldObject, destFieldObject);
                 }
             }
         }

@@ -348,6 +348,9 @@ public class UnitResources
 
             case AmmoType.SupplyParts:
                 return (int)prototype.supply.parts;
+
+            case AmmoType.Medicine:
+                return (int)prototype.supply.medicine;
             case AmmoType.Torpedo:
                 return prototype.torpedo;
 

@@ -230,9 +230,9 @@ public static class Utils
         // Searches the starting object first, then walks up and stops at the first match, so it
         // returns the nearest ancestor with T, not the highest one.
         T monoBehaviorComponent = current.GetComponent<T>();
-        // Comparing a generic T to null works here because a missing component compares as null
+        // The result is cast to UnityEngine.Object so that a missing component compares as null
         // through UnityEngine.Object's equality.
-        while (monoBehaviorComponent == null && current != null)
+        while ((object)monoBehaviorComponent as UnityEngine.Object == null && current != null)
         {
             monoBehaviorComponent = current.GetComponent<T>();
             current = current.transform.parent == null ? null : current.transform.parent.gameObject;
@@ -598,9 +598,9 @@ public static class Utils
     public static void SetAmbientProbeToGlobalShaderConstants()
     {
         SphericalHarmonicsL2 ambientProbe = RenderSettings.ambientProbe;
-        Shader.SetGlobalVector("kite_SHAr", new Vector4(ambientProbe[0, 3],  ambientProbe[0, 1], ambientProbe[0, 2], ambientProbe[0, 0]));
-        Shader.SetGlobalVector("kite_SHAg", new Vector4(ambientProbe[1, 3],  ambientProbe[1, 1], ambientProbe[1, 2], ambientProbe[1, 0]));
-        Shader.SetGlobalVector("kite_SHAb", new Vector4(ambientProbe[2, 3],  ambientProbe[2, 1], ambientProbe[2, 2], ambientProbe[2, 0]));
+        Shader.SetGlobalVector("kite_SHAr", new Vector4(ambientProbe[0, 3],  ambientProbe[0, 1], ambientProbe[0, 2], ambientProbe[0, 0] - ambientProbe[0, 6]));
+        Shader.SetGlobalVector("kite_SHAg", new Vector4(ambientProbe[1, 3],  ambientProbe[1, 1], ambientProbe[1, 2], ambientProbe[1, 0] - ambientProbe[1, 6]));
+        Shader.SetGlobalVector("kite_SHAb", new Vector4(ambientProbe[2, 3],  ambientProbe[2, 1], ambientProbe[2, 2], ambientProbe[2, 0] - ambientProbe[2, 6]));
 
         // The 3x factor on coefficient 6 matches that packing's split of the z^2 basis term
         // between SHB and the constant.

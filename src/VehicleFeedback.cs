@@ -3023,9 +3023,9 @@ public class VehicleFeedback : UnitFeedbackBase
 			{
 				int j = gunnerIndex;
 				int count = gunners.Count;
-				// This moves gunnerIndex forward once for every empty gunner slot from the current
-				// index to the end of the list.
-				for (; j < count; j++)
+				// This moves gunnerIndex forward past the run of empty gunner slots that starts at
+				// the current index.
+				for (; j < count && gunners[j] == null; j++)
 				{
 					if (gunners[j] == null)
 					{

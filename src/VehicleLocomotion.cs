@@ -130,7 +130,7 @@ class VehicleLocomotion : LocomotorBase
             driver.unit.ServerPosition = TerrainManager.AlignToGround(delta, 0f);
         }
 
-        driver.syncState.compositeSpeed = Mathf.Max(Mathf.Abs(driver.syncState.movementSpeed), driver.syncState.turningSpeed * driver.TurnRadius);
+        driver.syncState.compositeSpeed = Mathf.Max(Mathf.Abs(driver.syncState.movementSpeed), Mathf.Abs(driver.syncState.turningSpeed) * driver.TurnRadius);
 
         if (startupTimer > 0f && (turningStep != 0f || targetSpeed != 0f))
             startupTimer -= moveThreshold;

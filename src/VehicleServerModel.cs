@@ -1235,8 +1235,8 @@ public class VehicleServerModel : ServerModel
         float currentTime = MonoBehaviourSingleton<GameLogic>.instance.elapsedTime;
         Vector3 positionChange = unit.state.serverState.position - unit.state.lastServerState.position;
         float yawClange = unit.state.serverState.yaw.degrees - unit.state.lastServerState.yaw.degrees;
-        // Movement or a yaw increase keeps the suspension active.
-        if (positionChange.sqrMagnitude > Mathf.Epsilon || yawClange > Mathf.Epsilon)
+        // Movement or a yaw change keeps the suspension active.
+        if (positionChange.sqrMagnitude > Mathf.Epsilon || Mathf.Abs(yawClange) > Mathf.Epsilon)
         {
             suspensionLastContactTime = currentTime;
         }

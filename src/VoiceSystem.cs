@@ -439,9 +439,9 @@ class VoiceSystem : MonoBehaviour
                     }
                 }
 
-                if (selectedVoiceList != null)
+                if (selectedVoiceList != null && selectedVoiceList.Count > 0)
                 {
-                    // An empty voice list throws here, as Range returns 0 and index 0 is read.
+                    // An empty voice list is skipped, leaving no asset, so no voice plays.
                     var selectedVoice = UnityEngine.Random.Range(0, selectedVoiceList.Count);
                     voiceAsset = selectedVoiceList[selectedVoice];
                 }

@@ -105,7 +105,7 @@ public class WeaponHandler
 
     void ReRandomize()
     {
-        if (properties.reRandomInterval == 0 && targetModifiers == null)
+        if (properties.reRandomInterval == 0 || targetModifiers == null)
             return;
 
         if (nextRandomTime > GameLogic.serverTime)

@@ -256,12 +256,15 @@ public class WeatherControl : MonoBehaviourSingletonEditMode<WeatherControl>
                 }
                 else
                 {
-                    rainDetailVolumes = new float[rainSoundDetails.Length];
+                    bool captureVolumes = rainDetailVolumes == null || rainDetailVolumes.Length != rainSoundDetails.Length;
+                    if (captureVolumes)
+                        rainDetailVolumes = new float[rainSoundDetails.Length];
                     for (int i = 0; i < rainSoundDetails.Length; i++)
                     {
                         // The authored volume is kept as the maximum, and rainDetailsVolume scales
                         // it in ApplyWeatherSetup.
-                        rainDetailVolumes[i] = rainSoundDetails[i].volume;
+                        if (captureVolumes)
+                            rainDetailVolumes[i] = rainSoundDetails[i].volume;
                         if (Application.isPlaying)
                         {
                             rainSoundDetails[i].volume = 0;

@@ -64,7 +64,7 @@ public class Addon2_US01_Guadalcanal : Mission
 	internal override void OnStart()
 	{
 		Debug.Log(string.Format("<color=white>Script: '{0}', General: {1}, Challenge: {2}, Easy mode: {3}.</color>\n", this, MetaGameSingleton<PlayerProfile>.instance.GetSelectedGeneral(), MetaGameSingleton<MetaGame>.instance.currentChallenge, MonoBehaviourSingleton<GameLogic>.instance.isEasyMode));
-		year = 2042;
+		year = 1942;
 		month = 3;
 		secondStarThreshold = 20700;
 		thirdStarThreshold = 23000;

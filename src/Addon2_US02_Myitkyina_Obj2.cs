@@ -69,7 +69,7 @@ public class Addon2_US02_Myitkyina_Obj2 : ObjectiveLogic
 
 	public override void OnUnitEnteredLocation(string locationName, ServerUnit unit)
 	{
-		if (unit.unitGroup == null)
+		if (unit.unitGroup == null && unit.state.player != PlayerId.Player1)
 		{
 			return;
 		}

@@ -184,6 +184,20 @@ public class MenuJobsTests
 		Assert.True(Achieved(AchievementSystem.AchievementID.CompleteTheGermanCampaign));
 		Assert.False(Achieved(AchievementSystem.AchievementID.CompleteTheSovietCampaign));
 	}
+
+	[Fact]
+	public void SevenMissionsWithATankCommanderUnlockItsFiveMissionAchievementButNoneOfTheTwentyOneMissionOnes()
+	{
+		StartGame();
+		PlayTheGermanCampaign();
+		AchievementSystem system = StartAchievements();
+		system.OnCampaignMissionCompleted();
+		Assert.Equal(7, system.missionsCompletedWithTankCommander);
+		Assert.True(Achieved(AchievementSystem.AchievementID.Complete5MissionsWithATankCommander));
+		Assert.False(Achieved(AchievementSystem.AchievementID.Complete21MissionsWithATankCommander));
+		Assert.False(Achieved(AchievementSystem.AchievementID.Complete21MissionsWithAnInfantryCommander));
+		Assert.False(Achieved(AchievementSystem.AchievementID.Complete21MissionsWithASupportCommander));
+	}
 }
 
 // A test class whose every test starts the program in a fresh data folder, removed afterwards.

@@ -45,4 +45,17 @@ public class UnitCombatJobTests : IDisposable
 		Assert.True(RunUntil(() => enemy.state.hp < 1f));
 		Assert.True(RunUntil(() => enemy.IsDeadOrDestroyed));
 	}
+
+	[Fact]
+	public void AWoundedSoldierWhoseLastHPPointBleedsAwayIsReportedDead()
+	{
+		UnitPrototype soldier = Resources.FindObjectsOfTypeAll<UnitPrototype>().First(p => p.type == UnitType.Infantry);
+		ServerUnit wounded = Mission.instance.CreateUnit(soldier, new Vector3(100, 0, 100), PlayerId.Player1);
+		// One HP point left: the suffering drain takes exactly that point.
+		wounded.state.hp = 1.0f / wounded.GetFullHP();
+		Assert.True(RunUntil(() => wounded.state.isSuffering));
+		Assert.True(RunUntil(() => wounded.state.hp <= 0));
+		Assert.True(RunUntil(() => wounded.scoreGranted));
+		Assert.True(RunUntil(() => wounded.IsDeadOrDestroyed));
+	}
 }

@@ -58,4 +58,27 @@ public class UnitCombatJobTests : IDisposable
 		Assert.True(RunUntil(() => wounded.scoreGranted));
 		Assert.True(RunUntil(() => wounded.IsDeadOrDestroyed));
 	}
+
+	[Fact]
+	public void AHeavyGunCarrierWithoutADeployerShowsItsOwnGhostForTheDeployCommand()
+	{
+		UnitPrototype soldier = Resources.FindObjectsOfTypeAll<UnitPrototype>().First(p => p.type == UnitType.Infantry);
+		ServerUnit carrier = Mission.instance.CreateUnit(soldier, new Vector3(100, 0, 100), PlayerId.Player1);
+		carrier.state.resources.heavyGun = HeavyGunType.UsHmg;
+		var errors = new System.Collections.Generic.List<string>();
+		Application.LogCallback log = (text, stack, type) => { if (type == LogType.Exception) errors.Add(text); };
+		Application.logMessageReceived += log;
+		try
+		{
+			// The player chooses the deploy command with the carrier selected; its ghost follows the cursor.
+			Order(carrier, () => GameInput.instance.SetCommand(UnitCommandType.DeployHeavyGun));
+			Assert.True(RunUntil(() => InGameUI.instance.heavyMGGhostPositions.ContainsKey(carrier)));
+			EngineLoop.Run(5);
+		}
+		finally
+		{
+			Application.logMessageReceived -= log;
+		}
+		Assert.Empty(errors);
+	}
 }

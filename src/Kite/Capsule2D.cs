@@ -73,7 +73,7 @@ namespace Kite
         /// </summary>
         public bool Contains(Vec2 point)
         {
-            return segment.PointLineDistance(point) <= this.radius;
+            return segment.PointSegmentDistance(point) <= this.radius;
         }
 
         /// <summary>

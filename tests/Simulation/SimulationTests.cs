@@ -127,4 +127,16 @@ public class SimulationTests
 		Assert.Equal(1f, prototype.GetDamageMultiplier(ProjectileType.HE, Subtype.SPAntiTank, UnitType.Armor));
 		Assert.Equal(1f, prototype.GetDamageMultiplier(ProjectileType.AP, Subtype.SPAntiTank, UnitType.Infantry));
 	}
+
+	[Fact]
+	public void AShipWhoseBowIsFarPastAMapWallStillTouchesTheWall()
+	{
+		// The north wall of the Leyte map, as the mission adds it, and a ship of beam 2 and length 10
+		// heading into it: its bow is 5 past the wall, its stern 3 short of it.
+		var world = new Kite.Physics2D.World();
+		var wall = world.AddBody(new Kite.Physics2D.BodyPrototype { shape = Kite.Physics2D.Shape.ShapeType.HalfSpace, restitution = 0.9f, size = Vector3.zero }, null, new Vec2(0f, 1700f), Angle.FromDegrees(180f));
+		var ship = world.AddBody(new Kite.Physics2D.BodyPrototype { shape = Kite.Physics2D.Shape.ShapeType.Capsule, density = 1f, size = new Vector3(2f, 1f, 10f) }, null, new Vec2(0f, 1701f), Angle.Zero);
+		Assert.True(Kite.Physics2D.Shape.CalculateCollision(ship, wall).hasContact);
+		Assert.True(Kite.Physics2D.Shape.CalculateCollision(wall, ship).hasContact);
+	}
 }

@@ -139,4 +139,15 @@ public class SimulationTests
 		Assert.True(Kite.Physics2D.Shape.CalculateCollision(ship, wall).hasContact);
 		Assert.True(Kite.Physics2D.Shape.CalculateCollision(wall, ship).hasContact);
 	}
+
+	[Fact]
+	public void GamesSeededOneAndTwoDrawDifferentNumbers()
+	{
+		// GameLogic seeds the simulation with the game's seed, as the debug menu and the lobby set it.
+		ServerRandom.SetSeed(1);
+		int[] first = { ServerRandom.Range(0, 1000000), ServerRandom.Range(0, 1000000), ServerRandom.Range(0, 1000000) };
+		ServerRandom.SetSeed(2);
+		int[] second = { ServerRandom.Range(0, 1000000), ServerRandom.Range(0, 1000000), ServerRandom.Range(0, 1000000) };
+		Assert.NotEqual(first, second);
+	}
 }

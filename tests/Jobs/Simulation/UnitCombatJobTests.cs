@@ -81,4 +81,24 @@ public class UnitCombatJobTests : IDisposable
 		}
 		Assert.Empty(errors);
 	}
+
+	// While anyone in a group stands, a member lying down does not set the group's pace: the one
+	// standing walks, not crawls (4 km/h, about 1.1 m/s).
+	[Fact]
+	public void AGroupWithOneSoldierLyingDownMovesAtTheStandingSpeed()
+	{
+		UnitPrototype soldier = Resources.FindObjectsOfTypeAll<UnitPrototype>().First(p => p.type == UnitType.Infantry);
+		ServerUnit standing = Mission.instance.CreateUnit(soldier, new Vector3(100, 0, 100), PlayerId.Player1);
+		ServerUnit lying = Mission.instance.CreateUnit(soldier, new Vector3(104, 0, 100), PlayerId.Player1);
+		Order(lying, () => CommandQueue.instance.IssueCommand(UnitCommandType.SetBaseLay));
+		Assert.True(RunUntil(() => lying.GetStance() == UnitState.Stance.Lying && !lying.IsStanceChanging()));
+
+		Assert.True(RunUntil(() => standing.clientUnit != null));
+		standing.clientUnit.isSelected = true;
+		Vector3 start = standing.ServerPosition;
+		float startTime = GameLogic.instance.elapsedTime;
+		CommandQueue.instance.IssueCommand(UnitCommandType.MoveToPoint, new Vector3(102, 0, 160));
+		Assert.True(RunUntil(() => Vector3.Distance(standing.ServerPosition, start) > 20f), "standing at " + standing.ServerPosition);
+		Assert.True(GameLogic.instance.elapsedTime - startTime < 10f, "20 m took " + (GameLogic.instance.elapsedTime - startTime) + " s");
+	}
 }

@@ -93,6 +93,25 @@ public class MissionJobsTests : IDisposable
 		Assert.Equal(new Kite.Vec2(120, -80), CameraControl.instance.position);
 	}
 
+	// A mission script's cutscene zoom and turn whose end falls between two server steps (0.05 s
+	// apart) end on their targets.
+	[Fact]
+	public void ACutsceneZoomAndTurnEndOnTheirTargets()
+	{
+		PlayTestMap(Missions.GE01);
+		Mission mission = Mission.instance;
+		bool zoomed = false, turned = false;
+		mission.AddCommand("cutscene", () =>
+		{
+			mission.EnableCameraCutsceneMode();
+			mission.cutsceneCamera.ZoomTo(0f, 0.125f, () => zoomed = true);
+			mission.cutsceneCamera.TurnTo(90f, 0.125f, () => turned = true);
+		});
+		Assert.True(RunUntil(() => zoomed && turned));
+		Assert.Equal(0f, mission.cutsceneCamera.zoom);
+		Assert.Equal(90f, mission.cutsceneCamera.angle);
+	}
+
 	// ---- rules the jobs rest on ----
 
 	[Fact]

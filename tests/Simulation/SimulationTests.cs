@@ -85,6 +85,37 @@ public class SimulationTests
 	}
 
 	[Fact]
+	public void AnAircraftsElevatorComesToRestAtItsHeight()
+	{
+		// Set up as AircraftLocomotion sets up an airplane's elevator, climbing from 50 m to 100 m.
+		var elevator = new SteeringSystem
+		{
+			deltaThreshold = 1.5f,
+			currentValue = 50f,
+			maxSpeed = 55f,
+			Acceleration = 9f,
+			deltaRange = 10f,
+			minAccelerationEffort = 0.05f,
+			minInverseAccelerationEffort = 0.05f,
+			maxAccelerationEffort = 1.2f,
+			maxInverseAccelerationEffort = 1.2f,
+			gravity = -5f
+		};
+		for (int i = 0; i < 2000; i++)
+		{
+			elevator.Update(100f, false);
+		}
+		float height = elevator.currentValue;
+		Assert.True(Mathf.Abs(height - 100f) < 1.5f, "height " + height);
+		for (int i = 0; i < 20; i++)
+		{
+			elevator.Update(100f, false);
+			Assert.Equal(0f, elevator.currentSpeed);
+		}
+		Assert.Equal(height, elevator.currentValue);
+	}
+
+	[Fact]
 	public void CopyingAUnitStateSharesNoGunnerRecords()
 	{
 		var source = new UnitState();

@@ -648,8 +648,8 @@ public partial class ServerUnit
 
 	internal static bool SkipCollision(ServerUnit u1, ServerUnit u2, BodyType bodyType1, BodyType bodyType2)
 	{
-		// Ghost bodies collide only with mines. Every other pair involving a ghost body is
-		// skipped.
+		// Ghost bodies pass through mines. Every other pair involving a ghost body is
+		// not skipped here.
 		if (bodyType1 == BodyType.Ghost)
 			return u2 != null && u2.prototype.type == UnitType.Mine;
 

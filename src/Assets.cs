@@ -1,4 +1,4 @@
-// The namespaces that InGameUI.6.cs imports; the game declares none of its own types in them.
+// The namespaces that InGameUI.PiePanelButtons.cs imports; the game declares none of its own types in them.
 namespace Assets.Scripts.UI._2D
 {
 }

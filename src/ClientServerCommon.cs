@@ -1,4 +1,4 @@
-// The namespace that InGameUI.6.cs imports; the game declares none of its own types in it.
+// The namespace that InGameUI.PiePanelButtons.cs imports; the game declares none of its own types in it.
 namespace ClientServerCommon
 {
 }

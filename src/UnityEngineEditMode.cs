@@ -1,4 +1,4 @@
-// The namespace that InGameUI.8.cs imports; the game declares none of its own types in it.
+// The namespace that InGameUI.CommandFeedbackAndMenuButtons.cs imports; the game declares none of its own types in it.
 namespace UnityEngineEditMode
 {
 }

@@ -389,11 +389,11 @@ public class River : MonoBehaviour
 					if (control.z > maxZ)
 						maxZ = control.z;
 
-					float MANDATORY = (float)wIdx / (float)nControlPoints;
+					float widthFraction = (float)wIdx / (float)nControlPoints;
 					uvs[vertPt].x = vert.distance / uvScale;
-					float string_theory = MANDATORY - 0.5f;
-					string_theory += 0.5f;
-					uvs[vertPt].y = string_theory;
+					float uvY = widthFraction - 0.5f;
+					uvY += 0.5f;
+					uvs[vertPt].y = uvY;
 					
 					++vertPt;
 				}

@@ -1209,12 +1209,12 @@ public class PathDriver2 : DriverBase
 				{
 					int steps = sourceDistance > targetDistance ? Mathf.FloorToInt(targetDistance / globalRouteResolution) : Mathf.FloorToInt(sourceDistance / globalRouteResolution);
 					float fraction = 1f / ((float)(steps + 1));
-					Vec2 sourceMijgin = next.sourceNode - prev.sourceNode;
-					Vec2 targetMijgin = next.targetNode - prev.targetNode;
+					Vec2 sourceDelta = next.sourceNode - prev.sourceNode;
+					Vec2 targetDelta = next.targetNode - prev.targetNode;
 					for (int m = 0; m < steps; m++)
 					{
-						Vec2 sourceNode = prev.sourceNode + (m+1) * fraction * sourceMijgin;
-						Vec2 targetNode = prev.targetNode + (m+1) * fraction * targetMijgin;
+						Vec2 sourceNode = prev.sourceNode + (m+1) * fraction * sourceDelta;
+						Vec2 targetNode = prev.targetNode + (m+1) * fraction * targetDelta;
 						groupPathData.Add(new GroupPathData(sourceNode, targetNode, false));
 					}
 				}

@@ -524,7 +524,7 @@ public partial class InGameUI : MetaGameSingleton<InGameUI> {
                         pos = (Vector3)MonoBehaviourSingleton<CameraControl>.instance.position;
                     }
                     else if (CheckMinimapHit()) {
-                        pos = (Vector3)MonoBehaviourSingleton<MiniMap>.instance.GetWorldPositionFromMousePosition();
+                        pos = MonoBehaviourSingleton<MiniMap>.instance.GetWorldPositionFromMousePosition();
                     }
                     else {
                         pos = MonoBehaviourSingleton<GameInput>.instance.currentTerrainPos;

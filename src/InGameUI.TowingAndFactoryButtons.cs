@@ -131,8 +131,8 @@ public partial class InGameUI : MetaGameSingleton<InGameUI>
 		//queue
 		if (!preparedOrder.isProcessed && preparedOrder.items != null && preparedOrder.items.Count > 0)
 		{
-			ShowButton(CommandButtonType.FactoryCancelButton, (UnitPrototype)null, 0, 0, -1, ratio);
-			ShowButton(CommandButtonType.FactoryConfirmButton, (UnitPrototype)null, 0, 0, -1, ratio);
+			ShowButton(CommandButtonType.FactoryCancelButton, null, 0, 0, -1, ratio);
+			ShowButton(CommandButtonType.FactoryConfirmButton, null, 0, 0, -1, ratio);
 		}
 
 		ApplyNewStates();

@@ -851,7 +851,7 @@ public partial class InGameUI : MetaGameSingleton<InGameUI>
 			float countdown = GameParams.multiplayerTimeUntilDefeat[Multiplayer.instance.lobbySettings.timeUntilDefeat] * 60f;
 			// Logic frames are converted to seconds at 20 per second: 600 frames since the timer
 			// started give 30 s, so a 5-minute setting (300 s) shows 270.
-			float time = (MonoBehaviourSingleton<GameLogic>.instance.frameCount - multiplayerTimer) / 20f;
+			float time = (MonoBehaviourSingleton<GameLogic>.instance.frameCount - multiplayerTimer) / GameLogic.serverFPS;
 			float timeToDefeat = countdown - time;
 			string locString = MonoBehaviourSingleton<Localization>.instance.GetLocalizedText(multiplayerVictory ? "TimeToVictory" : "TimeToDefeat");
 			locString = string.Format(locString, (int)timeToDefeat);

@@ -276,7 +276,7 @@ public partial class ServerUnit
         {
             // The step of 0.05 assumes a 20-ticks-per-second update, the same step as the other
             // countdowns in this file.
-            heavyMGDeployedIdleTime += 0.05f;
+            heavyMGDeployedIdleTime += GameLogic.serverFrameTime;
             if (heavyMGDeployedIdleTime >= DamageSystemPrototype.instance.heavyMGDeployedIdleTimeTreshold)
             {
                 heavyMGDeployedIdleTime = 0;
@@ -473,7 +473,7 @@ public partial class ServerUnit
         if (state.repairKitUsingCountdown <= 0.0f)
             return;
         // Once the countdown reaches zero, every damage flag clears at the same moment.
-        state.repairKitUsingCountdown -= 0.05f;
+        state.repairKitUsingCountdown -= GameLogic.serverFrameTime;
         if (state.repairKitUsingCountdown <= 0.0f)
         {
             state.gunDamaged = false;
@@ -487,7 +487,7 @@ public partial class ServerUnit
     {
         if (this.tempDisableGunnersTimer > 0.0f)
         {
-            this.tempDisableGunnersTimer -= 0.05f;
+            this.tempDisableGunnersTimer -= GameLogic.serverFrameTime;
             if (this.tempDisableGunnersTimer < 0.0f)
                 this.tempDisableGunnersTimer = 0.0f;
         }
@@ -606,7 +606,7 @@ public partial class ServerUnit
     {
         if (selfDestructionCountdown <= 0.0f)
             return;
-        selfDestructionCountdown -= 0.05f;
+        selfDestructionCountdown -= GameLogic.serverFrameTime;
         // The unit is destroyed by setting hp to zero when the countdown ends.
         if (selfDestructionCountdown <= 0.0f)
             state.hp = 0.0f;
@@ -616,7 +616,7 @@ public partial class ServerUnit
     {
         if (state.UnloadUnitsCountdown <= 0.0f)
             return;
-        state.UnloadUnitsCountdown -= 0.05f;
+        state.UnloadUnitsCountdown -= GameLogic.serverFrameTime;
 
         // The unload happens either when the countdown expires or at once when the unit enters
         // combat.
@@ -904,7 +904,7 @@ public partial class ServerUnit
     {
         if (smokeGrenadeUsageCooldown > 0f)
         {
-            smokeGrenadeUsageCooldown -= 0.05f;
+            smokeGrenadeUsageCooldown -= GameLogic.serverFrameTime;
             return;
         }
 
@@ -959,7 +959,7 @@ public partial class ServerUnit
                     repairKitUsageDelay = SkillSystemPrototype.instance.skillParams.repairKitAIUseDelay;
                 else
                 {
-                    repairKitUsageDelay -= 0.05f;
+                    repairKitUsageDelay -= GameLogic.serverFrameTime;
                     if (repairKitUsageDelay <= 0.0f)
                     {
                         ExecuteCommand(new UnitCommand(UnitCommandType.UseRepairkit));

@@ -302,11 +302,11 @@ public partial class ServerUnit
 			// Each update changes progress by 0.05 / totalBusyTime, so the change from 0 to 1
 			// takes totalBusyTime / 0.05 updates. For example, a totalBusyTime of 2 takes 40
 			// updates.
-			state.busyProgress -= 0.05f / state.totalBusyTime;
+			state.busyProgress -= GameLogic.serverFrameTime / state.totalBusyTime;
 		}
 		else if (state.warshipWeaponState == UnitState.WarshipWeaponState.Shooting)
 		{
-			state.busyProgress += 0.05f / state.totalBusyTime;
+			state.busyProgress += GameLogic.serverFrameTime / state.totalBusyTime;
 			if (state.busyProgress >= 1)
 			{
 				if (state.lastWarshipWeapon == UnitState.WarshipWeaponType.Flak)
@@ -320,7 +320,7 @@ public partial class ServerUnit
 		}
 		else if (state.warshipWeaponState == UnitState.WarshipWeaponState.Reloading)
 		{
-			state.busyProgress -= 0.05f / state.totalBusyTime;
+			state.busyProgress -= GameLogic.serverFrameTime / state.totalBusyTime;
 			if (state.busyProgress <= 0)
 			{
 				state.warshipWeaponState = UnitState.WarshipWeaponState.Idle;
@@ -328,7 +328,7 @@ public partial class ServerUnit
 		}
 		else if (aircraftType == AircraftType.EXTERNAL_AIR_SUPPORT_COUNT)
 		{
-			state.busyProgress -= 0.05f / state.totalBusyTime;
+			state.busyProgress -= GameLogic.serverFrameTime / state.totalBusyTime;
 			if (state.busyProgress <= 0)
 			{
 				CompleteCommand();
@@ -400,7 +400,7 @@ public partial class ServerUnit
 
 	private void UpdateUndeployHeavyGunBusyProgress()
 	{
-		state.busyProgress -= 0.05f / state.totalBusyTime;
+		state.busyProgress -= GameLogic.serverFrameTime / state.totalBusyTime;
 		// The check uses strictly below zero, so one more update is needed after progress reaches
 		// exactly 0.
 		if (state.busyProgress < 0)

@@ -141,7 +141,7 @@ public partial class ServerUnit
 			{
 				// Each tick removes a fixed 0.05 from the duration, so a duration of 2.0 lasts 40
 				// ticks. An intact-dead unit is never killed by this timer.
-				walkingDeadDuration -= 0.05f;
+				walkingDeadDuration -= GameLogic.serverFrameTime;
 				if (walkingDeadDuration <= 0.0f && !state.isIntactDead)
 				{
 					OnDie();

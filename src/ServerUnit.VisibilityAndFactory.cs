@@ -488,7 +488,7 @@ public partial class ServerUnit
                 {
                     // Counts down 0.05 per call, so a fresh 5.0 needs 100 calls on ice or riverbed
                     // before the ice breaks.
-                    state.timeToIceBreak -= 0.05f;
+                    state.timeToIceBreak -= GameLogic.serverFrameTime;
                     if (state.timeToIceBreak <= 0)
                     {
                         TerrainManager.Instance.ServerTrample(new InteractionInfo(ServerPosition, 0.5f * prototype.unitSize * waitCheckIdleTimeout,
@@ -532,7 +532,7 @@ public partial class ServerUnit
         // Counts down 0.05 per call. The group check only runs once the timer reaches zero, not on
         // every update.
         if (nextWaitCheck > 0)
-            nextWaitCheck -= 0.05f;
+            nextWaitCheck -= GameLogic.serverFrameTime;
 
         if (nextWaitCheck <= 0)
         {
@@ -987,7 +987,7 @@ public partial class ServerUnit
         {
             // Counts down 0.05 per call and is clamped at exactly 0, because the queue below only
             // runs when it equals 0.
-            factoryCooldownCurrentTime -= 0.05f;
+            factoryCooldownCurrentTime -= GameLogic.serverFrameTime;
             if (factoryCooldownCurrentTime <= 0)
             {
                 factoryCooldownCurrentTime = 0;
@@ -1049,7 +1049,7 @@ public partial class ServerUnit
         {
             if (state.factoryCooldownCurrentTimeByPlayer[i] > 0)
             {
-                state.factoryCooldownCurrentTimeByPlayer[i] -= 0.05f;
+                state.factoryCooldownCurrentTimeByPlayer[i] -= GameLogic.serverFrameTime;
                 if (state.factoryCooldownCurrentTimeByPlayer[i] <= 0)
                 {
                     state.factoryCooldownCurrentTimeByPlayer[i] = 0;
@@ -1069,7 +1069,7 @@ public partial class ServerUnit
 
         if (prestigeTimer > 0)
         {
-            prestigeTimer -= 0.05f;
+            prestigeTimer -= GameLogic.serverFrameTime;
         }
         else
         {

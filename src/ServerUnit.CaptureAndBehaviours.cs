@@ -457,7 +457,7 @@ public partial class ServerUnit
                     {
                         // Seconds are converted to ticks at 20 per second. For example, 3 seconds
                         // gives a timer of 60.
-                        state.unitGroup.captureTimer = (int)(Multiplayer.instance.timeUntilCaptureZeppelin) * 20;
+                        state.unitGroup.captureTimer = (int)(Multiplayer.instance.timeUntilCaptureZeppelin) * GameLogic.serverFPS;
                         state.unitGroup.capturingTeam = team;
                         MonoBehaviourSingleton<GameLogic>.instance.AddEvent(new OnCaptureZeppelinGroupEvent(this.state.unitGroup, team, true));
                     }

@@ -703,7 +703,7 @@ public partial class ServerUnit
 				}
 				else
 				{
-					dieDelayCounter = Mathf.RoundToInt((Kite.ServerRandom.Range(this.prototype.dieDelayMin, this.prototype.dieDelayMax) * 20f));
+					dieDelayCounter = Mathf.RoundToInt((Kite.ServerRandom.Range(this.prototype.dieDelayMin, this.prototype.dieDelayMax) * GameLogic.serverFPS));
 				}
 
 				if (dieDelayCounter > 0)

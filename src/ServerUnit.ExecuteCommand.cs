@@ -706,7 +706,7 @@ public partial class ServerUnit {
                                     if(crewManager != null && crewManager.units.Count > 0) {
                                         var deployerWeapon = crewManager.units.First().TryGetDeployerWeapon();
                                         if(deployerWeapon != null) {
-                                            var deployer = deployerWeapon as ServerDeployableUnitDeployer;
+                                            var deployer = deployerWeapon;
                                             deployer.SetupUndeploy();
                                         }
                                     }

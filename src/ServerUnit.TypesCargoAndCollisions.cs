@@ -603,7 +603,7 @@ public partial class ServerUnit
 			// Only enemy colliders cause ramming damage. The damage is scaled separately for the
 			// lengthwise and sideways parts of the impact.
 			if (collider.GetUnitAlignment(state.player) == Unit.UnitAlignment.Enemy)
-				damageSystem.TakeDamage(collider, (Vector3) collider.ServerPosition, DamageSystem.DamageType.Hit, (longitudinal + transversal), ProjectileType.HE, DamageSystem.AttackerDirection.Top, 0.0f, SpecialDamageType.TrueDamage);
+				damageSystem.TakeDamage(collider, collider.ServerPosition, DamageSystem.DamageType.Hit, (longitudinal + transversal), ProjectileType.HE, DamageSystem.AttackerDirection.Top, 0.0f, SpecialDamageType.TrueDamage);
 		}
 
 		HandleMineCollision(collider);

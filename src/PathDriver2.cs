@@ -1330,7 +1330,7 @@ public class PathDriver2 : DriverBase
                     return basePoint;
                 }
             }
-            return (globalRoute != null) ? (Vec2)globalRoute[idx] : Vec2.zero;
+            return (globalRoute != null) ? globalRoute[idx] : Vec2.zero;
         }
         catch (System.Exception)
         {

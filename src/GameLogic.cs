@@ -31,7 +31,7 @@ public class GameLogic : MonoBehaviourSingleton<GameLogic>
 		{
 			reinforcementGroup = group;
 			// Seconds become server frames at 20 fps. A 30 s delay gives 600 ticks.
-			countdown = group.reinforcementDelay * 20;
+			countdown = group.reinforcementDelay * GameLogic.serverFPS;
 			reinforcedTeam = team;
 		}
 
@@ -54,7 +54,7 @@ public class GameLogic : MonoBehaviourSingleton<GameLogic>
 		internal AirSupportCountdown(Player player, AircraftType type, int delay)
 		{
 			// Delay in seconds is converted to frames, as for reinforcements.
-			countdown = delay * 20;
+			countdown = delay * GameLogic.serverFPS;
 			callerPlayer = player;
 			this.type = type;
 		}
@@ -429,7 +429,7 @@ public class GameLogic : MonoBehaviourSingleton<GameLogic>
 		{
 			// The countdown length is seconds times 20 plus 90 extra frames. For example, 10 s
 			// gives 290 frames. Without a multiplayer prototype there is no countdown.
-			endCountDownFrame = MultiplayerPrototype.instance.secondsInStartTime * 20 + GameLogic.additionalCountdownFrames;
+			endCountDownFrame = MultiplayerPrototype.instance.secondsInStartTime * GameLogic.serverFPS + GameLogic.additionalCountdownFrames;
 		}
 		else
 		{

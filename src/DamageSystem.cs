@@ -175,7 +175,7 @@ public class DamageSystem
 
         if (unit.state.smokeAffectionTimer > 0.0f)
         {
-            unit.state.smokeAffectionTimer -= 0.05f;
+            unit.state.smokeAffectionTimer -= GameLogic.serverFrameTime;
         }
 
         // When protection HP is used up, the unit loses both fortification kinds at once, and they
@@ -252,7 +252,7 @@ public class DamageSystem
         {
             outOfCombatTimer++;
 
-            if (outOfCombatTimer >= prototype.outOfCombatTime * 20)
+            if (outOfCombatTimer >= prototype.outOfCombatTime * GameLogic.serverFPS)
             {
                 SetOutOfCombat(true);
             }
@@ -261,7 +261,7 @@ public class DamageSystem
         if (unit.state.isShooting)
         {
             ceaseFireTimer++;
-            if (ceaseFireTimer >= prototype.shootingTime * 20)
+            if (ceaseFireTimer >= prototype.shootingTime * GameLogic.serverFPS)
             {
                 SetShooting(false);
             }
@@ -322,7 +322,7 @@ public class DamageSystem
     void HealthRegeneration()
     {
         damageSystemTimer++;
-        if (damageSystemTimer >= prototype.regenTime * 20)
+        if (damageSystemTimer >= prototype.regenTime * GameLogic.serverFPS)
         {
             unit.state.hp += 1.0f / unit.GetFullHP();
             if (unit.state.hp > 1.0f)
@@ -347,7 +347,7 @@ public class DamageSystem
         damageSystemTimer++;
         // The limit is read from the field medic suffer limit, not from a cruiser-specific value.
         float repairLimit = SkillSystemPrototype.instance.addon4SkillParams.sufferLimitForFieldMedic / 100.0f;
-        if (damageSystemTimer >= SkillSystemPrototype.instance.addon2SkillParams.repairRegenTime * 20 && unit.state.hp < repairLimit)
+        if (damageSystemTimer >= SkillSystemPrototype.instance.addon2SkillParams.repairRegenTime * GameLogic.serverFPS && unit.state.hp < repairLimit)
         {
             unit.state.hp += (SkillSystemPrototype.instance.addon2SkillParams.repairRegenHP / 100.0f);
             if (unit.state.hp > repairLimit)
@@ -369,7 +369,7 @@ public class DamageSystem
         // on the tick where HP first reaches zero or below.
         bool wasAlive = unit.state.hp > 0;
         damageSystemTimer++;
-        if (damageSystemTimer >= prototype.sufferHPLoseTime * 20)
+        if (damageSystemTimer >= prototype.sufferHPLoseTime * GameLogic.serverFPS)
         {
             if (!unit.IsProtectedFromDamage())    
             {
@@ -1412,7 +1412,7 @@ public class DamageSystem
                     unit.state.trackDamaged = true;
                 }
                 unit.state.engineDamaged = true;
-                tempInvulnerableTimer = (int)(SkillSystemPrototype.instance.skillParams.battlefieldPillagerTempInvulnerableTimer * 20);
+                tempInvulnerableTimer = (int)(SkillSystemPrototype.instance.skillParams.battlefieldPillagerTempInvulnerableTimer * GameLogic.serverFPS);
                 unit.crewManager.KillAllCrew(attacker);
             }
         }
@@ -1669,7 +1669,7 @@ public class DamageSystem
         }
         if (warningSignalTimer <= 0)
         {
-            warningSignalTimer = (int)(prototype.warningSignalTime * 20);
+            warningSignalTimer = (int)(prototype.warningSignalTime * GameLogic.serverFPS);
             if (ShouldAutoLayDown())
             {
                 unit.ExecuteCommand(new UnitCommand(UnitCommandType.SetLay), true);
@@ -1696,7 +1696,7 @@ public class DamageSystem
         }
         if (attackedMinimapWarningRepeatTimer <= 0 && unit.state.player == MonoBehaviourSingleton<GameLogic>.instance.localPlayer)
         {
-            attackedMinimapWarningRepeatTimer = (int)(prototype.attackedMinimapWarningRepeatTime * 20);
+            attackedMinimapWarningRepeatTimer = (int)(prototype.attackedMinimapWarningRepeatTime * GameLogic.serverFPS);
             unit.AddEvent(new OnUnitAttackedEvent());
         }
     }

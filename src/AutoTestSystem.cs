@@ -274,7 +274,7 @@ public class AutoTestSystem : MetaGameSingleton<AutoTestSystem>
 			if (!isValid) result = ResultRecord.Result.NotImplemented;
 			else if (mg.gameState == MetaGame.GameState.Victory) result = ResultRecord.Result.Success;
 			else if (mg.gameState == MetaGame.GameState.Defeat) result = ResultRecord.Result.Fail;
-			else if (MonoBehaviourSingleton<GameLogic>.instance.frameCount > Mathf.CeilToInt(timeOutFrames * 20)) result = ResultRecord.Result.Timeout;
+			else if (MonoBehaviourSingleton<GameLogic>.instance.frameCount > Mathf.CeilToInt(timeOutFrames * GameLogic.serverFPS)) result = ResultRecord.Result.Timeout;
 			else yield return null;
 
 			if (result != ResultRecord.Result.None)

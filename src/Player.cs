@@ -172,7 +172,7 @@ public class Player : MonoBehaviour
 		{
 			if (airSupportCooldownCurrentTime > 0)
 			{
-				airSupportCooldownCurrentTime -= 0.05f;
+				airSupportCooldownCurrentTime -= GameLogic.serverFrameTime;
 
 				if (airSupportCooldownCurrentTime < 0)
 				{

@@ -114,7 +114,7 @@ public class Avoider
         {
             // Fixed 0.05 step per update, so the intervals are counted in update steps of that
             // size.
-            validCountdown -= 0.05f;
+            validCountdown -= GameLogic.serverFrameTime;
 
             // Validate path
             if (validCountdown < validationInterval - validationPrevention)

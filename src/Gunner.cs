@@ -269,7 +269,7 @@ public partial class Gunner
             }
             else if (postMovementPreparation > 0)
             {
-                postMovementPreparation -= 0.05f;
+                postMovementPreparation -= GameLogic.serverFrameTime;
             }
 
             if (postMovementPreparation > 0)

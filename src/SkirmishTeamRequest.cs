@@ -131,7 +131,7 @@ public class SkirmishTeamRequest
         if (IsWaiting)
         {
             //still waiting for some time, continue
-            currentCommand.elapsedWaitTime += 0.05f;
+            currentCommand.elapsedWaitTime += GameLogic.serverFrameTime;
             if (currentCommand.elapsedWaitTime > currentCommand.waitTimeEnd)
             {
                 ProceedToNextCommand();
@@ -160,7 +160,7 @@ public class SkirmishTeamRequest
         if (CurrentState == State.Finished)
         {
             //request is complete, cooldown can be started now
-            cooldownProgress += 0.05f;
+            cooldownProgress += GameLogic.serverFrameTime;
             if (CooldownNormalized >= 1)
                 CurrentState = State.None;
         }
@@ -207,7 +207,7 @@ public class SkirmishTeamRequest
         // place. Combat resets the timer, so a group that is fighting is never pushed on.
         if (!responderGroup.isGroupInCombat && Mathf.Approximately(responderGroup.center.x, lastGroupCenter.x) && Mathf.Approximately(responderGroup.center.z, lastGroupCenter.z))
         {
-            standingInPlaceTimer += 0.05f;
+            standingInPlaceTimer += GameLogic.serverFrameTime;
             // The group must stay still for at least 5 seconds' worth of ticks, or the command
             // duration if that is longer. With a duration of 8, that is 160 calls before the
             // command is skipped.

@@ -44,7 +44,7 @@ public class ServerAmmoSelfSupply : ServerWeapon
 			gunner.state.actionCounter = DamageSystemPrototype.instance.resupplyTime;
 			return;
 		}
-		gunner.state.actionCounter -= 0.05f;
+		gunner.state.actionCounter -= GameLogic.serverFrameTime;
 		if (gunner.state.actionCounter >= 0)
 		{
 			return;

@@ -107,7 +107,7 @@ public class ServerAmmoSupplykit : ServerWeapon {
                     } else {
                         // Each update takes off 0.05, so a resupplyTime of 2 fires after about 40
                         // updates.
-                        gunner.state.actionCounter -= 0.05f;
+                        gunner.state.actionCounter -= GameLogic.serverFrameTime;
                         if(gunner.state.actionCounter < 0) {
                             if (transfer)
                             {

@@ -24,7 +24,7 @@ public class ServerBanzaiCharge : ServerWeapon {
                     if(gunner.state.actionCounter == 0) {
                         gunner.state.actionCounter = gunner.weaponInfo.preShotTime;
                     } else {
-                        gunner.state.actionCounter -= 0.05f;
+                        gunner.state.actionCounter -= GameLogic.serverFrameTime;
                         if(gunner.state.actionCounter <= 0) {
                             unit.damageSystem.BanzaiCharge(unit, targetUnit);
                             ShootTime();

@@ -69,7 +69,7 @@ public class ServerFuelSupplykit : ServerWeapon {
                         gunner.state.actionCounter = DamageSystemPrototype.instance.resupplyTime;
                         targetUnit.fuelLoaderUnit = unit;
                     } else {
-                        gunner.state.actionCounter -= 0.05f;
+                        gunner.state.actionCounter -= GameLogic.serverFrameTime;
                         if(gunner.state.actionCounter < 0) {
                             if (transfer)
                             {

@@ -37,7 +37,7 @@ public class ServerMedicineKit : ServerWeapon
 			gunner.state.actionCounter = care.repairTime;
 			return;
 		}
-		gunner.state.actionCounter -= 0.05f;
+		gunner.state.actionCounter -= GameLogic.serverFrameTime;
 		if (gunner.state.actionCounter >= 0)
 		{
 			return;

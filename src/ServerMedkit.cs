@@ -31,7 +31,7 @@ public class ServerMedkit : ServerWeapon
 			gunner.state.actionCounter = Mathf.Max(gunner.weaponInfo.preShotTime, 0.05f);
 			return;
 		}
-		gunner.state.actionCounter -= 0.05f;
+		gunner.state.actionCounter -= GameLogic.serverFrameTime;
 		if (gunner.state.actionCounter > 0)
 		{
 			return;

@@ -32,7 +32,7 @@ public class ServerMineDetector : ServerWeapon
 			gunner.state.actionCounter = Mathf.Max(weaponInfo.preShotTime, 0.05f);
 			return;
 		}
-		gunner.state.actionCounter -= 0.05f;
+		gunner.state.actionCounter -= GameLogic.serverFrameTime;
 		if (gunner.state.actionCounter > 0)
 		{
 			return;

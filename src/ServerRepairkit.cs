@@ -73,7 +73,7 @@ public class ServerRepairkit : ServerWeapon
 			gunner.state.actionCounter = repair.repairTime;
 			return;
 		}
-		gunner.state.actionCounter -= 0.05f;
+		gunner.state.actionCounter -= GameLogic.serverFrameTime;
 		if (gunner.state.actionCounter >= 0)
 		{
 			return;

@@ -88,7 +88,7 @@ public class SU06 : Mission
 	protected override void OnServerUpdate()
 	{
 		serverFrameCount++;
-		if (serverFrameCount % 20 == 0)
+		if (serverFrameCount % GameLogic.serverFPS == 0)
 		{
 			missionTimerSec++;
 		}

@@ -206,7 +206,7 @@ public class SU06_Obj2 : ObjectiveLogic
     {
 
         // Every counter below advances once per second, not once per frame.
-        if (m.serverFrameCount % 20 == 0) // 20 serverFrames is 1 second // for obj2
+        if (m.serverFrameCount % GameLogic.serverFPS == 0) // 20 serverFrames is 1 second // for obj2
         {
             obj2Timer++;
             // waveTimer counts up from 0 together with obj2Timer; the exact equality checks below

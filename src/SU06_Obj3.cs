@@ -66,7 +66,7 @@ public class SU06_Obj3 : ObjectiveLogic
     public override void OnServerUpdate()
     {
 
-        if (m.serverFrameCount % 20 == 0) // 20 serverFrames is 1 second
+        if (m.serverFrameCount % GameLogic.serverFPS == 0) // 20 serverFrames is 1 second
         {
             // Counts down from 60. At 0 the weather changes once; the next tick takes the timer to
             // -1, which stops it.

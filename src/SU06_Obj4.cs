@@ -54,7 +54,7 @@ public class SU06_Obj4 : ObjectiveLogic
 
     public override void OnServerUpdate()
     {
-        if (m.serverFrameCount % 20 == 0) // 20 serverFrames is 1 second
+        if (m.serverFrameCount % GameLogic.serverFPS == 0) // 20 serverFrames is 1 second
         {
             // Counts up each second. At 90 the sunshine change starts; at 150 (90+60) air support
             // is granted and the timer goes to -1, which stops it.

@@ -87,7 +87,7 @@ public class AL01 : Mission
 	protected override void OnServerUpdate()
 	{
 		serverFrameCount++;
-		if (serverFrameCount % 20 == 0)
+		if (serverFrameCount % GameLogic.serverFPS == 0)
 		{
 			missionTimerSec++;
 			if (obj5Completed && obj6Completed && obj7Completed)

@@ -168,7 +168,7 @@ public class Addon2_JP04_SantaCruz : Mission
 		serverFrameCount++;
 		// Twenty server updates count as one mission second; the counter is reset so it never
 		// grows past 20.
-		if (serverFrameCount % 20 == 0)
+		if (serverFrameCount % GameLogic.serverFPS == 0)
 		{
 			serverFrameCount = 0;
 			missionTimerSec++;

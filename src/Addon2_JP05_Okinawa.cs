@@ -137,7 +137,7 @@ public class Addon2_JP05_Okinawa : Mission
 	protected override void OnServerUpdate()
 	{
 		serverFrameCount++;
-		if (serverFrameCount % 20 == 0)
+		if (serverFrameCount % GameLogic.serverFPS == 0)
 		{
 			serverFrameCount = 0;
 			missionTimerSec++;

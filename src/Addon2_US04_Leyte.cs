@@ -194,7 +194,7 @@ public class Addon2_US04_Leyte : Mission
         serverFrameCount++;
         // The counter is reset every 20 server frames, and each reset adds one to missionTimerSec.
         // At 20 server frames per second this makes missionTimerSec count whole seconds.
-        if (serverFrameCount % 20 == 0)
+        if (serverFrameCount % GameLogic.serverFPS == 0)
         {
             serverFrameCount = 0;
             missionTimerSec++;

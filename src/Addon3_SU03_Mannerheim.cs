@@ -495,7 +495,7 @@ public class Addon3_SU03_Mannerheim : Mission
 
 		// slow update
 		// this updates every sec!
-		if (serverFrameCount % 20 == 0)
+		if (serverFrameCount % GameLogic.serverFPS == 0)
 		{
 			// Resetting here keeps serverFrameCount between 0 and 19. The mine operations
 			// therefore receive a count that wraps every 20 frames, never a total since the

@@ -538,7 +538,7 @@ public class Addon4_AX03_Kasserine : Mission
         serverFrameCount++;
         // Twenty server frames count as one mission second. The frame counter is reset each time
         // so that it never grows without bound.
-        if (serverFrameCount % 20 == 0)
+        if (serverFrameCount % GameLogic.serverFPS == 0)
         {
             serverFrameCount = 0;
             missionTimerSec++;

@@ -64,10 +64,10 @@ public class NewsMenuUI : MonoBehaviourSingleton<NewsMenuUI>
 
 	public void CheckAutoOpen()
 	{
-		float @float = PlayerPrefs.GetFloat("LastNewsVersion", 0f);
+		float lastNewsVersion = PlayerPrefs.GetFloat("LastNewsVersion", 0f);
 		// Auto-opens only when no other panel is showing and the stored version differs from the
 		// profile's; any difference, older or newer, counts.
-		if (newsEnabled && MetaGameSingleton<CommonUI>.instance.currentPanel == null && @float != MetaGameSingleton<PlayerProfile>.instance.newsVersion)
+		if (newsEnabled && MetaGameSingleton<CommonUI>.instance.currentPanel == null && lastNewsVersion != MetaGameSingleton<PlayerProfile>.instance.newsVersion)
 		{
 			// The version is saved before opening so a crash or repeat update cannot open the
 			// panel twice for the same version.
@@ -81,11 +81,11 @@ public class NewsMenuUI : MonoBehaviourSingleton<NewsMenuUI>
 	{
 		MonoBehaviourSingleton<MainMenuUI>.instance.DeselectSocialButtons();
 		SetActive(true);
-		string text = AnalyticsType.General.ToString();
-		Dictionary<string, object> dictionary = new Dictionary<string, object>();
-		dictionary.Add(AnalyticsSubType.NewsButtonPressed.ToString(), "NewsButtonPressed");
+		string eventName = AnalyticsType.General.ToString();
+		Dictionary<string, object> eventData = new Dictionary<string, object>();
+		eventData.Add(AnalyticsSubType.NewsButtonPressed.ToString(), "NewsButtonPressed");
 		// Every opening is logged, including automatic ones from CheckAutoOpen.
-		Analytics.CustomEvent(text, dictionary);
+		Analytics.CustomEvent(eventName, eventData);
 	}
 
 	internal void SetActive(bool state)
@@ -110,21 +110,21 @@ public class NewsMenuUI : MonoBehaviourSingleton<NewsMenuUI>
 
 	internal void UpdateText()
 	{
-		// num walks the created items in the order InitListBox made them; both loops must run
+		// itemIndex walks the created items in the order InitListBox made them; both loops must run
 		// backwards and apply the same skip test, or texts land on the wrong items.
-		int num = 0;
+		int itemIndex = 0;
 		NewsPrototype newsPrototype = GetPrototype();
 		// Items are listed from last to first, so the newest entry in the prototype shows at the
 		// top.
-		for (int num2 = newsPrototype.news.Length - 1; num2 >= 0; num2--)
+		for (int newsIndex = newsPrototype.news.Length - 1; newsIndex >= 0; newsIndex--)
 		{
-			string localizedText = MonoBehaviourSingleton<Localization>.instance.GetLocalizedText(newsPrototype.news[num2].title);
-			string localizedText2 = MonoBehaviourSingleton<Localization>.instance.GetLocalizedText(newsPrototype.news[num2].description);
-			if (!ShouldSkipItem(newsPrototype.news[num2]))
+			string title = MonoBehaviourSingleton<Localization>.instance.GetLocalizedText(newsPrototype.news[newsIndex].title);
+			string description = MonoBehaviourSingleton<Localization>.instance.GetLocalizedText(newsPrototype.news[newsIndex].description);
+			if (!ShouldSkipItem(newsPrototype.news[newsIndex]))
 			{
-				news[num].gameObject.transform.Find("Title").GetComponent<Text>().text = localizedText;
-				news[num].gameObject.transform.Find("Description").GetComponent<Text>().text = localizedText2;
-				num++;
+				news[itemIndex].gameObject.transform.Find("Title").GetComponent<Text>().text = title;
+				news[itemIndex].gameObject.transform.Find("Description").GetComponent<Text>().text = description;
+				itemIndex++;
 			}
 		}
 	}
@@ -132,13 +132,13 @@ public class NewsMenuUI : MonoBehaviourSingleton<NewsMenuUI>
 	internal void InitListBox()
 	{
 		NewsPrototype newsPrototype = GetPrototype();
-		for (int num = newsPrototype.news.Length - 1; num >= 0; num--)
+		for (int newsIndex = newsPrototype.news.Length - 1; newsIndex >= 0; newsIndex--)
 		{
-			string localizedText = MonoBehaviourSingleton<Localization>.instance.GetLocalizedText(newsPrototype.news[num].title);
-			string localizedText2 = MonoBehaviourSingleton<Localization>.instance.GetLocalizedText(newsPrototype.news[num].description);
-			if (!ShouldSkipItem(newsPrototype.news[num]))
+			string title = MonoBehaviourSingleton<Localization>.instance.GetLocalizedText(newsPrototype.news[newsIndex].title);
+			string description = MonoBehaviourSingleton<Localization>.instance.GetLocalizedText(newsPrototype.news[newsIndex].description);
+			if (!ShouldSkipItem(newsPrototype.news[newsIndex]))
 			{
-				CreatePrefab(localizedText, localizedText2, newsPrototype.news[num].image, newsPrototype.news[num].isLarge);
+				CreatePrefab(title, description, newsPrototype.news[newsIndex].image, newsPrototype.news[newsIndex].isLarge);
 			}
 		}
 		StartCoroutine(InitNextFrame());
@@ -169,22 +169,22 @@ public class NewsMenuUI : MonoBehaviourSingleton<NewsMenuUI>
 
 	private void CreatePrefab(string title, string description, Sprite sprite, bool isLarge)
 	{
-		GameObject gameObject;
+		GameObject listItem;
 		if (isLarge)
 		{
-			gameObject = UnityEngine.Object.Instantiate(listItemPrefabLarge);
+			listItem = UnityEngine.Object.Instantiate(listItemPrefabLarge);
 		}
 		else
 		{
-			gameObject = UnityEngine.Object.Instantiate(listItemPrefab);
+			listItem = UnityEngine.Object.Instantiate(listItemPrefab);
 		}
-		gameObject.transform.SetParent(listBoxGrid.transform);
+		listItem.transform.SetParent(listBoxGrid.transform);
 		// Reparenting can change scale under a scaled canvas, so the scale is forced back to 1.
-		gameObject.transform.localScale = new Vector3(1f, 1f, 1f);
-		gameObject.gameObject.transform.Find("Image").GetComponent<Image>().sprite = sprite;
-		gameObject.gameObject.transform.Find("Title").GetComponent<Text>().text = title;
-		gameObject.gameObject.transform.Find("Description").GetComponent<Text>().text = description;
-		news.Add(gameObject);
+		listItem.transform.localScale = new Vector3(1f, 1f, 1f);
+		listItem.gameObject.transform.Find("Image").GetComponent<Image>().sprite = sprite;
+		listItem.gameObject.transform.Find("Title").GetComponent<Text>().text = title;
+		listItem.gameObject.transform.Find("Description").GetComponent<Text>().text = description;
+		news.Add(listItem);
 	}
 
 	public void Back()

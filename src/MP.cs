@@ -50,18 +50,18 @@ public class MP : Mission
 		{
 			// Counts occupied non-neutral slots so the 480 unit cap is shared among them; for
 			// example 4 players get 120 each.
-			int num = 0;
+			int playerCount = 0;
             for (int i = 0; i < GameLogic.instance.players.Count; i++)
             {
                 if (GameLogic.instance.players[i] != null && GameLogic.instance.players[i].control != Player.ControlType.Neutral)
                 {
-                    num++;
+                    playerCount++;
                 }
             }
 			// With no counted players the division is skipped and the existing limit stays.
-			if (num > 0)
+			if (playerCount > 0)
 			{
-                GameLogic.instance.unitCountLimit = 480 / num;
+                GameLogic.instance.unitCountLimit = 480 / playerCount;
 			}
             // All 8 slots get zero aircraft, so domination matches have no air support at all.
             for (int i = 0; i < 8; i++)
@@ -109,46 +109,46 @@ public class MP : Mission
                 UnitGroup unitGroup = enumerator.Current;
                 if (unitGroup.reinforcement != ReinforcementType.None)
                 {
-                    string text = string.Empty;
+                    string colourName = string.Empty;
                     int reinforcementGroupIndex = unitGroup.reinforcementGroupIndex;
                     switch (reinforcementGroupIndex)
                     {
                         // Indexes 0 to 9 have colours; any other index leaves the name as
                         // "ZeppelinGroup_" with an empty colour.
                         case 0:
-                            text = "Red";
+                            colourName = "Red";
                             break;
                         case 1:
-                            text = "Green";
+                            colourName = "Green";
                             break;
                         case 2:
-                            text = "Blue";
+                            colourName = "Blue";
                             break;
                         case 3:
-                            text = "Yellow";
+                            colourName = "Yellow";
                             break;
                         case 4:
-                            text = "Purple";
+                            colourName = "Purple";
                             break;
                         case 5:
-                            text = "Cyan";
+                            colourName = "Cyan";
                             break;
                         case 6:
-                            text = "Orange";
+                            colourName = "Orange";
                             break;
                         case 7:
-                            text = "White";
+                            colourName = "White";
                             break;
                         case 8:
-                            text = "Black";
+                            colourName = "Black";
                             break;
                         case 9:
-                            text = "Brown";
+                            colourName = "Brown";
                             break;
                     }
-                    unitGroup.name = "ZeppelinGroup_" + text;
+                    unitGroup.name = "ZeppelinGroup_" + colourName;
                     // The count restarts at 1 for each group and only rises for zeppelin units.
-                    int num = 1;
+                    int zeppelinNumber = 1;
                     using (List<ServerUnit>.Enumerator enumerator2 = unitGroup.units.GetEnumerator())
                     {
                         while (enumerator2.MoveNext())
@@ -159,13 +159,13 @@ public class MP : Mission
                                 current.name = string.Concat(new object[]
                         {
                             "Zeppelin_",
-                            text,
+                            colourName,
                             "_",
-                            num
+                            zeppelinNumber
                         });
                                 // The client unit name is kept equal to the server name.
                                 current.clientUnit.name = current.name;
-                                num++;
+                                zeppelinNumber++;
                             }
                         }
                     }
@@ -244,36 +244,36 @@ public class MP : Mission
 			this.serverFrameCount = 0UL;
 			this.missionTimerSec += 1UL;
 		}
-		bool flag = false;
-		bool flag2 = false;
+		bool team1OutOfTime = false;
+		bool team2OutOfTime = false;
 		if (this.teamDefeatTimers[0] >= 0)
 		{
 			// Elapsed frames since the team's timer started; at 6000 or more the team has run out
 			// of time.
-			int num = GameLogic.instance.frameCount - this.teamDefeatTimers[0];
-			if (this.maxDefeatTime - num <= 0)
+			int team1Elapsed = GameLogic.instance.frameCount - this.teamDefeatTimers[0];
+			if (this.maxDefeatTime - team1Elapsed <= 0)
 			{
-				flag = true;
+				team1OutOfTime = true;
 			}
 		}
 		if (this.teamDefeatTimers[1] >= 0)
 		{
-			int num2 = GameLogic.instance.frameCount - this.teamDefeatTimers[1];
-			if (this.maxDefeatTime - num2 <= 0)
+			int team2Elapsed = GameLogic.instance.frameCount - this.teamDefeatTimers[1];
+			if (this.maxDefeatTime - team2Elapsed <= 0)
 			{
-				flag2 = true;
+				team2OutOfTime = true;
 			}
 		}
 		// When both teams expire on the same frame the match ends with the flag set to true.
-		if (flag && flag2)
+		if (team1OutOfTime && team2OutOfTime)
 		{
 			this.MultiplayerGameEnd(TeamId.Team1, true);
 		}
-		else if (flag)
+		else if (team1OutOfTime)
 		{
 			this.MultiplayerGameEnd(TeamId.Team1, false);
 		}
-		else if (flag2)
+		else if (team2OutOfTime)
 		{
 			this.MultiplayerGameEnd(TeamId.Team2, false);
 		}

@@ -44,7 +44,7 @@ public class MP : Mission
         }
         // Minutes times 60 gives seconds, times 20 gives server frames; for example 5 minutes
         // becomes 6000 frames.
-        this.maxDefeatTime = (int)((float)(GameParams.multiplayerTimeUntilDefeat[(int)Multiplayer.instance.lobbySettings.timeUntilDefeat] * 60) * 20f);
+        this.maxDefeatTime = (int)((float)(GameParams.multiplayerTimeUntilDefeat[(int)Multiplayer.instance.lobbySettings.timeUntilDefeat] * 60) * GameLogic.serverFPS);
 		//<===========                   DOMINATION            ================>
 		if (gameType == GameType.Normal)
 		{

@@ -218,13 +218,13 @@ public class MinimapHelpRequestUI : MonoBehaviourSingleton<MinimapHelpRequestUI>
 	{
 		CooldownToggleButton button = requestButton.button;
 		ButtonState buttonState = ButtonState.None;
-		float num = 0f;
+		float cooldownProgress = 0f;
 		if (request != null)
 		{
 			// Cooldown shown as progress: CooldownNormalized 0.25 gives 0.75; a zero or negative
 			// value sends -1, which the button takes as no cooldown.
-			num = ((!(request.CooldownNormalized > 0f)) ? (-1f) : (1f - request.CooldownNormalized));
-			button.SetCooldown(num);
+			cooldownProgress = ((!(request.CooldownNormalized > 0f)) ? (-1f) : (1f - request.CooldownNormalized));
+			button.SetCooldown(cooldownProgress);
 		}
 		else
 		{
@@ -240,7 +240,7 @@ public class MinimapHelpRequestUI : MonoBehaviourSingleton<MinimapHelpRequestUI>
 		{
 			buttonState = ButtonState.Available;
 		}
-		else if (num > 0f)
+		else if (cooldownProgress > 0f)
 		{
 			buttonState = ButtonState.Disabled;
 		}
@@ -269,9 +269,9 @@ public class MinimapHelpRequestUI : MonoBehaviourSingleton<MinimapHelpRequestUI>
 		{
 			// Only the player who made the request may click it again to cancel; others see the
 			// multiplayer disabled sprite.
-			bool flag = request != null && request.requester.ident == MonoBehaviourSingleton<GameLogic>.instance.localPlayer;
-			button.Interactable = flag;
-			button.transition.disabledSprite = ((!flag) ? requestButton.multiDisabledSprite : requestButton.cancelableDisabledSprite);
+			bool isOwnRequest = request != null && request.requester.ident == MonoBehaviourSingleton<GameLogic>.instance.localPlayer;
+			button.Interactable = isOwnRequest;
+			button.transition.disabledSprite = ((!isOwnRequest) ? requestButton.multiDisabledSprite : requestButton.cancelableDisabledSprite);
 			button.IsToggled = true;
 			break;
 		}
@@ -320,32 +320,32 @@ public class MinimapHelpRequestUI : MonoBehaviourSingleton<MinimapHelpRequestUI>
 		{
 			skirmishTeamRequest = ((teamRequestType == TeamRequestType.Minor) ? SkirmishAI.CurrentMinorTeamRequest : SkirmishAI.CurrentMajorTeamRequest);
 		}
-		bool flag = skirmishTeamRequest != null && (skirmishTeamRequest.CurrentState == SkirmishTeamRequest.State.PendingNextCommandExecution || skirmishTeamRequest.CurrentState == SkirmishTeamRequest.State.ExecutingCommand);
+		bool isRunning = skirmishTeamRequest != null && (skirmishTeamRequest.CurrentState == SkirmishTeamRequest.State.PendingNextCommandExecution || skirmishTeamRequest.CurrentState == SkirmishTeamRequest.State.ExecutingCommand);
 		// Exactly 1 means the cooldown is complete; the unavailable text is used otherwise.
-		bool flag2 = skirmishTeamRequest == null || skirmishTeamRequest.CooldownNormalized == 1f;
-		string text = string.Empty;
+		bool cooldownDone = skirmishTeamRequest == null || skirmishTeamRequest.CooldownNormalized == 1f;
+		string tooltipKey = string.Empty;
 		switch (teamRequestType)
 		{
 		case TeamRequestType.Minor:
-			if (flag)
+			if (isRunning)
 			{
-				text = "MinorHelpRequestCancelButton_Tooltip";
+				tooltipKey = "MinorHelpRequestCancelButton_Tooltip";
 				break;
 			}
-			text = ((!flag2) ? "MinorHelpRequestUnavailableButton_Tooltip" : "MinorRequestButtonTooltip");
+			tooltipKey = ((!cooldownDone) ? "MinorHelpRequestUnavailableButton_Tooltip" : "MinorRequestButtonTooltip");
 			break;
 		case TeamRequestType.Major:
-			if (flag)
+			if (isRunning)
 			{
-				text = "MajorHelpRequestCancelButton_Tooltip";
+				tooltipKey = "MajorHelpRequestCancelButton_Tooltip";
 				break;
 			}
-			text = ((!flag2) ? "MajorHelpRequestUnavailableButton_Tooltip" : "MajorRequestButtonTooltip");
+			tooltipKey = ((!cooldownDone) ? "MajorHelpRequestUnavailableButton_Tooltip" : "MajorRequestButtonTooltip");
 			break;
 		}
 		KeyboardCommand command = ((teamRequestType != TeamRequestType.Minor) ? KeyboardCommand.ToggleMajorNumbersTeamRequest : KeyboardCommand.ToggleMinorNumbersTeamRequest);
 		// Appends the bound key name for the matching toggle command in parentheses.
-		tooltip.text = MonoBehaviourSingleton<Localization>.instance.GetLocalizedText(text) + " (" + KeyboardLayoutSchemes.GetLocalizationForKeyCommand(command) + ")";
+		tooltip.text = MonoBehaviourSingleton<Localization>.instance.GetLocalizedText(tooltipKey) + " (" + KeyboardLayoutSchemes.GetLocalizationForKeyCommand(command) + ")";
 		tooltip.transform.parent.gameObject.SetActive(value: true);
 	}
 

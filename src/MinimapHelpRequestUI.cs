@@ -165,8 +165,7 @@ public class MinimapHelpRequestUI : MonoBehaviourSingleton<MinimapHelpRequestUI>
 		// as a change and toggle the buttons.
 		Reset();
 		skirmishAI = null;
-		bool flag = true;
-		bool isActive = (Multiplayer.instance.IsMultiplayerGame && SkirmishAI != null) ? flag : false;
+		bool isActive = Multiplayer.instance.IsMultiplayerGame && SkirmishAI != null;
 		base.gameObject.SetActive(isActive);
 		if (isActive)
 		{

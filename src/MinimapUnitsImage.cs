@@ -19,11 +19,11 @@ public class MinimapUnitsImage : Image
 		base.OnEnable();
 		if (Application.isPlaying)
 		{
-			Texture2D texture2D = new Texture2D(1, 1);
+			Texture2D atlasTexture = new Texture2D(1, 1);
 			// Atlas rects are indexed by position in icons, so the hard-coded indices below depend
 			// on the order of that array.
-			iconAtlasUVs = texture2D.PackTextures(icons, 4, 2048, makeNoLongerReadable: true);
-			Sprite atlasSprite = Sprite.Create(texture2D, new Rect(0f, 0f, texture2D.width, texture2D.height), new Vector2(0.5f, 0.5f));
+			iconAtlasUVs = atlasTexture.PackTextures(icons, 4, 2048, makeNoLongerReadable: true);
+			Sprite atlasSprite = Sprite.Create(atlasTexture, new Rect(0f, 0f, atlasTexture.width, atlasTexture.height), new Vector2(0.5f, 0.5f));
 			base.sprite = atlasSprite;
 		}
 		else
@@ -58,7 +58,7 @@ public class MinimapUnitsImage : Image
 		profileVertexHelperClear.Begin();
 		vh.Clear();
 		profileVertexHelperClear.End();
-		bool flag = false;
+		bool showHiddenUnits = false;
 		// Pass 0 draws ordinary units and pass 1 draws zeppelins and outline-highlighted units,
 		// so the latter are drawn last and appear on top.
 		for (int i = 0; i < 2; i++)
@@ -70,9 +70,9 @@ public class MinimapUnitsImage : Image
 				{
 					continue;
 				}
-				// Captureable units are drawn even when not visible to the visibility system; flag
+				// Captureable units are drawn even when not visible to the visibility system; showHiddenUnits
 				// stays false, so that bypass is never taken for other units.
-				if (unit.isDead || (!unit.feedback.isVisibleByVisibilitySystem && unit.prototype.subtype != Subtype.Captureable && !flag) || unit.IsBridgeOrObstacle() || unit.IsDestroyableObject() || unit.prototype.type == UnitType.Dummy || unit.prototype.type == UnitType.Smoke || ((bool)unit.ownerUnit && unit.ownerUnit.prototype.type != UnitType.Trench) || (unit.IsNavalAircraft() && !unit.IsNavalAircraftSquadLeader()))
+				if (unit.isDead || (!unit.feedback.isVisibleByVisibilitySystem && unit.prototype.subtype != Subtype.Captureable && !showHiddenUnits) || unit.IsBridgeOrObstacle() || unit.IsDestroyableObject() || unit.prototype.type == UnitType.Dummy || unit.prototype.type == UnitType.Smoke || ((bool)unit.ownerUnit && unit.ownerUnit.prototype.type != UnitType.Trench) || (unit.IsNavalAircraft() && !unit.IsNavalAircraftSquadLeader()))
 				{
 					continue;
 				}
@@ -118,20 +118,20 @@ public class MinimapUnitsImage : Image
 				if (unit.IsZeppelin() && (bool)unit.state.unitGroup && unit.state.unitGroup.reinforcement != UnitGroupState.Reinforcement.NotAvailable)
 				{
 					ZeppelinFeedback zeppelinFeedback = unit.feedback as ZeppelinFeedback;
-					bool flag2 = (unitAlignment == Unit.UnitAlignment.Enemy || FeedbackPrototype.instance.ui.pulseOwnZeppelins) && unit.state.unitGroup.captureTimer > 0;
-					float num = 1f;
-					if (flag2)
+					bool isPulsing = (unitAlignment == Unit.UnitAlignment.Enemy || FeedbackPrototype.instance.ui.pulseOwnZeppelins) && unit.state.unitGroup.captureTimer > 0;
+					float pulseScale = 1f;
+					if (isPulsing)
 					{
-						float x = FeedbackPrototype.instance.ui.zeppelinPulseFrequency;
-						float y = FeedbackPrototype.instance.ui.zeppelinPulseAmplitude;
+						float frequency = FeedbackPrototype.instance.ui.zeppelinPulseFrequency;
+						float amplitude = FeedbackPrototype.instance.ui.zeppelinPulseAmplitude;
 						// Pulse scale oscillates around 1: with amplitude 0.2 it ranges 0.8 to
 						// 1.2.
-						num += Mathf.Sin(Time.unscaledTime * x) * y;
+						pulseScale += Mathf.Sin(Time.unscaledTime * frequency) * amplitude;
 					}
 					// Zeppelins get two stacked quads: a body tinted by their feedback and a
 					// bracket in the side color.
-					AddIcon(vh, unit, iconAtlasUVs[6], zeppelinFeedback.GetColor(), FeedbackPrototype.instance.ui.pulseZeppelinIcon ? num : 1f);
-					AddIcon(vh, unit, iconAtlasUVs[7], color, FeedbackPrototype.instance.ui.pulseZeppelinBracket ? num : 1f);
+					AddIcon(vh, unit, iconAtlasUVs[6], zeppelinFeedback.GetColor(), FeedbackPrototype.instance.ui.pulseZeppelinIcon ? pulseScale : 1f);
+					AddIcon(vh, unit, iconAtlasUVs[7], color, FeedbackPrototype.instance.ui.pulseZeppelinBracket ? pulseScale : 1f);
 				}
 				else
 				{
@@ -254,20 +254,20 @@ public class MinimapUnitsImage : Image
 			return;
 		}
 		int currentVertCount = vh.currentVertCount;
-		float f = degrees * ((float)Math.PI / 180f);
-		float num = Mathf.Sin(f);
-		float num2 = Mathf.Cos(f);
-		Vector2 vector = size * 0.5f;
+		float radians = degrees * ((float)Math.PI / 180f);
+		float sin = Mathf.Sin(radians);
+		float cos = Mathf.Cos(radians);
+		Vector2 halfExtent = size * 0.5f;
 		// Rotated half-extent axes: at 90 degrees the up axis becomes (-1,0) and the right axis
 		// (0,1), each scaled by half the size.
-		Vector2 vector2 = new Vector2(0f - num, num2);
-		Vector2 vector3 = new Vector2(num2, num);
-		vector2.Scale(vector);
-		vector3.Scale(vector);
-		vh.AddVert(center - vector3 - vector2, color, new Vector2(uvMin.x, uvMin.y));
-		vh.AddVert(center - vector3 + vector2, color, new Vector2(uvMin.x, uvMax.y));
-		vh.AddVert(center + vector3 + vector2, color, new Vector2(uvMax.x, uvMax.y));
-		vh.AddVert(center + vector3 - vector2, color, new Vector2(uvMax.x, uvMin.y));
+		Vector2 upAxis = new Vector2(0f - sin, cos);
+		Vector2 rightAxis = new Vector2(cos, sin);
+		upAxis.Scale(halfExtent);
+		rightAxis.Scale(halfExtent);
+		vh.AddVert(center - rightAxis - upAxis, color, new Vector2(uvMin.x, uvMin.y));
+		vh.AddVert(center - rightAxis + upAxis, color, new Vector2(uvMin.x, uvMax.y));
+		vh.AddVert(center + rightAxis + upAxis, color, new Vector2(uvMax.x, uvMax.y));
+		vh.AddVert(center + rightAxis - upAxis, color, new Vector2(uvMax.x, uvMin.y));
 		// Two triangles 0-1-2 and 2-3-0 cover the quad; offsets are from the vertex count before
 		// adding.
 		vh.AddTriangle(currentVertCount, currentVertCount + 1, currentVertCount + 2);
@@ -277,13 +277,13 @@ public class MinimapUnitsImage : Image
 	internal static void AddQuad(VertexHelper vh, Vector2 center, Vector2 size, Color32 color, Vector2 uvMin, Vector2 uvMax)
 	{
 		int currentVertCount = vh.currentVertCount;
-		Vector2 vector = size * 0.5f;
-		Vector2 vector2 = center - vector;
-		Vector2 vector3 = center + vector;
-		vh.AddVert(new Vector3(vector2.x, vector2.y), color, new Vector2(uvMin.x, uvMin.y));
-		vh.AddVert(new Vector3(vector2.x, vector3.y), color, new Vector2(uvMin.x, uvMax.y));
-		vh.AddVert(new Vector3(vector3.x, vector3.y), color, new Vector2(uvMax.x, uvMax.y));
-		vh.AddVert(new Vector3(vector3.x, vector2.y), color, new Vector2(uvMax.x, uvMin.y));
+		Vector2 halfExtent = size * 0.5f;
+		Vector2 min = center - halfExtent;
+		Vector2 max = center + halfExtent;
+		vh.AddVert(new Vector3(min.x, min.y), color, new Vector2(uvMin.x, uvMin.y));
+		vh.AddVert(new Vector3(min.x, max.y), color, new Vector2(uvMin.x, uvMax.y));
+		vh.AddVert(new Vector3(max.x, max.y), color, new Vector2(uvMax.x, uvMax.y));
+		vh.AddVert(new Vector3(max.x, min.y), color, new Vector2(uvMax.x, uvMin.y));
 		vh.AddTriangle(currentVertCount, currentVertCount + 1, currentVertCount + 2);
 		vh.AddTriangle(currentVertCount + 2, currentVertCount + 3, currentVertCount);
 	}

@@ -30,9 +30,9 @@ public class MenuButtonUI : MonoBehaviour, IPointerEnterHandler, IPointerExitHan
 	private void Start() {
 		// Find("Text") is dereferenced directly, so a button without a "Text" child throws here;
 		// only the star is optional.
-		Transform transform = base.gameObject.transform.Find("Text").Find("warningstar");
-		if ((bool)transform) {
-			warning = transform.gameObject;
+		Transform warningStar = base.gameObject.transform.Find("Text").Find("warningstar");
+		if ((bool)warningStar) {
+			warning = warningStar.gameObject;
 		}
 	}
 
@@ -118,37 +118,37 @@ public class MenuButtonUI : MonoBehaviour, IPointerEnterHandler, IPointerExitHan
 	}
 
 	/// <summary>
-	/// Wraps up/down over the first num buttons, where num is the smaller length; with 3 types,
+	/// Wraps up/down over the first wrapCount buttons, where wrapCount is the smaller length; with 3 types,
 	/// button 0 goes up to button 2 and button 2 goes down to button 0. Throws if either array is
 	/// empty in controller mode.
 	/// </summary>
 	internal static void SetNavigation(MenuButtonUI[] buttons, MenuType[] menuTypes) {
-		int num = Mathf.Min(buttons.Length, menuTypes.Length);
-		int num2 = 0;
-		int num3 = buttons.Length;
-		while (num2 < num3) {
+		int wrapCount = Mathf.Min(buttons.Length, menuTypes.Length);
+		int i = 0;
+		int buttonCount = buttons.Length;
+		while (i < buttonCount) {
 			Navigation navigation = default(Navigation);
 			if (!MonoBehaviourSingleton<Controller>.instance.isControllerMode) {
 				navigation.mode = Navigation.Mode.None;
-				buttons[num2].GetComponent<Button>().navigation = navigation;
+				buttons[i].GetComponent<Button>().navigation = navigation;
 			}
 			else {
 				navigation.mode = Navigation.Mode.Explicit;
-				if (num2 == 0) {
-					navigation.selectOnUp = buttons[num - 1].GetComponent<Button>();
+				if (i == 0) {
+					navigation.selectOnUp = buttons[wrapCount - 1].GetComponent<Button>();
 				}
 				else {
-					navigation.selectOnUp = buttons[num2 - 1].GetComponent<Button>();
+					navigation.selectOnUp = buttons[i - 1].GetComponent<Button>();
 				}
-				if (num2 + 1 < num) {
-					navigation.selectOnDown = buttons[num2 + 1].GetComponent<Button>();
+				if (i + 1 < wrapCount) {
+					navigation.selectOnDown = buttons[i + 1].GetComponent<Button>();
 				}
 				else {
 					navigation.selectOnDown = buttons[0].GetComponent<Button>();
 				}
-				buttons[num2].GetComponent<Button>().navigation = navigation;
+				buttons[i].GetComponent<Button>().navigation = navigation;
 			}
-			num2++;
+			i++;
 		}
 	}
 
@@ -174,26 +174,26 @@ public class MenuButtonUI : MonoBehaviour, IPointerEnterHandler, IPointerExitHan
 	/// Only the first button with a matching type is changed; warning must exist or this throws.
 	/// </summary>
 	internal static void SetupWarning(MenuButtonUI[] buttons, MenuType menuType) {
-		int num = 0;
-		int num2 = buttons.Length;
-		while (num < num2) {
-			if (buttons[num].buttonType == (int)menuType) {
-				buttons[num].warning.SetActive(true);
+		int i = 0;
+		int buttonCount = buttons.Length;
+		while (i < buttonCount) {
+			if (buttons[i].buttonType == (int)menuType) {
+				buttons[i].warning.SetActive(true);
 				break;
 			}
-			num++;
+			i++;
 		}
 	}
 
 	internal static void SetInteractable(MenuButtonUI[] buttons, MenuType menuType, bool state) {
-		int num = 0;
-		int num2 = buttons.Length;
-		while (num < num2) {
-			if (buttons[num].buttonType == (int)menuType) {
-				buttons[num].SetInteractable(state);
+		int i = 0;
+		int buttonCount = buttons.Length;
+		while (i < buttonCount) {
+			if (buttons[i].buttonType == (int)menuType) {
+				buttons[i].SetInteractable(state);
 				break;
 			}
-			num++;
+			i++;
 		}
 	}
 
@@ -202,32 +202,32 @@ public class MenuButtonUI : MonoBehaviour, IPointerEnterHandler, IPointerExitHan
 	/// localized upper-case labels and their types in order.
 	/// </summary>
 	internal static void SetupButtons(MenuButtonUI[] buttons, MenuType[] menuTypes) {
-		int num = 0;
-		bool flag = false;
-		int num2 = 0;
-		int num3 = buttons.Length;
-		while (num2 < num3) {
-			if (num >= menuTypes.Length) {
-				buttons[num2].gameObject.GetComponent<MenuButtonUI>().SetNormal();
-				buttons[num2].gameObject.SetActive(false);
+		int typeIndex = 0;
+		bool selectedOne = false;
+		int i = 0;
+		int buttonCount = buttons.Length;
+		while (i < buttonCount) {
+			if (typeIndex >= menuTypes.Length) {
+				buttons[i].gameObject.GetComponent<MenuButtonUI>().SetNormal();
+				buttons[i].gameObject.SetActive(false);
 			}
 			else {
-				buttons[num2].gameObject.SetActive(true);
-				buttons[num2].SetInteractable(true);
-				if (MonoBehaviourSingleton<Controller>.instance.isControllerMode && !flag) {
-					flag = true;
-					buttons[num2].gameObject.GetComponent<Button>().Select();
+				buttons[i].gameObject.SetActive(true);
+				buttons[i].SetInteractable(true);
+				if (MonoBehaviourSingleton<Controller>.instance.isControllerMode && !selectedOne) {
+					selectedOne = true;
+					buttons[i].gameObject.GetComponent<Button>().Select();
 				}
-				MenuType menuType = menuTypes[num];
-				string text = MonoBehaviourSingleton<Localization>.instance.GetLocalizedText(menuType.ToString()).ToUpper();
-				buttons[num2].text.text = text;
-				buttons[num2].buttonType = (int)menuType;
-				if ((bool)buttons[num2].warning) {
-					buttons[num2].warning.SetActive(false);
+				MenuType menuType = menuTypes[typeIndex];
+				string label = MonoBehaviourSingleton<Localization>.instance.GetLocalizedText(menuType.ToString()).ToUpper();
+				buttons[i].text.text = label;
+				buttons[i].buttonType = (int)menuType;
+				if ((bool)buttons[i].warning) {
+					buttons[i].warning.SetActive(false);
 				}
-				num++;
+				typeIndex++;
 			}
-			num2++;
+			i++;
 		}
 		// Button 0 is selected again after the loop, whatever the loop selected first.
 		if (MonoBehaviourSingleton<Controller>.instance.isControllerMode) {
@@ -237,25 +237,25 @@ public class MenuButtonUI : MonoBehaviour, IPointerEnterHandler, IPointerExitHan
 	}
 
 	internal static void SetInteractable(MenuButtonUI[] buttons, MenuType[] menuTypes) {
-		int num = 0;
-		int num2 = buttons.Length;
-		while (num < num2) {
-			bool state = Array.IndexOf(menuTypes, (MenuType)buttons[num].buttonType) >= 0;
-			buttons[num].SetInteractable(state);
-			num++;
+		int i = 0;
+		int buttonCount = buttons.Length;
+		while (i < buttonCount) {
+			bool state = Array.IndexOf(menuTypes, (MenuType)buttons[i].buttonType) >= 0;
+			buttons[i].SetInteractable(state);
+			i++;
 		}
 	}
 
 	internal static void SelectButton(MenuButtonUI[] buttons, MenuType type) {
 		if (MonoBehaviourSingleton<Controller>.instance.isControllerMode) {
-			int num = 0;
-			int num2 = buttons.Length;
-			while (num < num2) {
-				if (buttons[num].buttonType == (int)type) {
-					buttons[num].gameObject.GetComponent<Button>().Select();
+			int i = 0;
+			int buttonCount = buttons.Length;
+			while (i < buttonCount) {
+				if (buttons[i].buttonType == (int)type) {
+					buttons[i].gameObject.GetComponent<Button>().Select();
 					break;
 				}
-				num++;
+				i++;
 			}
 		}
 	}

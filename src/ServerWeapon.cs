@@ -135,41 +135,41 @@ public class ServerWeapon
 
 	internal bool IsOperational()
 	{
-		bool flag = false;
-		bool flag2 = false;
-		bool flag3 = false;
-		bool flag4 = false;
+		bool isAPCRAttack = false;
+		bool isImprovedHEAttack = false;
+		bool isImprovedFirePower2Attack = false;
+		bool isReinforceCommand = false;
 		if (gunner.CurrentCommand != null)
 		{
-			flag = gunner.CurrentCommand.QueryCommand((UnitCommand cmd) => cmd.IsAPCRAttack());
-			flag2 = gunner.CurrentCommand.QueryCommand((UnitCommand cmd) => cmd.IsImprovedHEAttack());
-			flag3 = gunner.CurrentCommand.QueryCommand((UnitCommand cmd) => cmd.IsImprovedFirePower2Attack());
-			flag4 = gunner.CurrentCommand.QueryCommand((UnitCommand cmd) => cmd.IsReinforceCommand());
+			isAPCRAttack = gunner.CurrentCommand.QueryCommand((UnitCommand cmd) => cmd.IsAPCRAttack());
+			isImprovedHEAttack = gunner.CurrentCommand.QueryCommand((UnitCommand cmd) => cmd.IsImprovedHEAttack());
+			isImprovedFirePower2Attack = gunner.CurrentCommand.QueryCommand((UnitCommand cmd) => cmd.IsImprovedFirePower2Attack());
+			isReinforceCommand = gunner.CurrentCommand.QueryCommand((UnitCommand cmd) => cmd.IsReinforceCommand());
 		}
 		// Only the first matching special-ammo command is checked. Its ammo count is what gates
 		// the weapon, not the total ammo.
-		if (flag)
+		if (isAPCRAttack)
 		{
 			if (GetAmmoCount(AmmoType.APCR) <= 0)
 			{
 				return false;
 			}
 		}
-		else if (flag2)
+		else if (isImprovedHEAttack)
 		{
 			if (GetAmmoCount(AmmoType.ImprovedHE) <= 0)
 			{
 				return false;
 			}
 		}
-		else if (flag3)
+		else if (isImprovedFirePower2Attack)
 		{
 			if (GetAmmoCount(AmmoType.ImprovedFirePower2) <= 0)
 			{
 				return false;
 			}
 		}
-		else if (flag4)
+		else if (isReinforceCommand)
 		{
 			if (GetAmmoCount(AmmoType.Reinforce) <= 0)
 			{
@@ -202,13 +202,13 @@ public class ServerWeapon
 		{
 			return 1;
 		}
-		int num = 0;
-		int num2 = weaponInfo.projectiles.Length;
-		for (int i = 0; i < num2; i++)
+		int total = 0;
+		int projectileCount = weaponInfo.projectiles.Length;
+		for (int i = 0; i < projectileCount; i++)
 		{
-			num += GetAmmoCount(weaponInfo.projectiles[i].ammo);
+			total += GetAmmoCount(weaponInfo.projectiles[i].ammo);
 		}
-		return num;
+		return total;
 	}
 
 	internal int GetAmmoCount(AmmoType ammo)
@@ -295,9 +295,9 @@ public class ServerWeapon
 				unit.Unlock();
 			}
 		}
-		bool flag = gunner.CurrentCommand.QueryCommand((UnitCommand cmd) => cmd.IsAPCRAttack());
-		bool flag2 = gunner.CurrentCommand.QueryCommand((UnitCommand cmd) => cmd.IsImprovedHEAttack());
-		bool flag3 = gunner.CurrentCommand.QueryCommand((UnitCommand cmd) => cmd.IsImprovedFirePower2Attack());
+		bool isAPCRAttack = gunner.CurrentCommand.QueryCommand((UnitCommand cmd) => cmd.IsAPCRAttack());
+		bool isImprovedHEAttack = gunner.CurrentCommand.QueryCommand((UnitCommand cmd) => cmd.IsImprovedHEAttack());
+		bool isImprovedFirePower2Attack = gunner.CurrentCommand.QueryCommand((UnitCommand cmd) => cmd.IsImprovedFirePower2Attack());
 		if (IsOperational() && IsArmed() && gunner.CurrentCommand.HasValidShootTarget() && IsReadyToShoot())
 		{
 			// The delay starts only when preShotTime still equals its full reset value. This makes
@@ -337,10 +337,10 @@ public class ServerWeapon
 					UnitGroup unitGroup = unit.unitGroup;
 					if (unitGroup != null && player != null)
 					{
-						float f = ((player.aiStrength != Player.AIStrength.Easy) ? SkillSystemPrototype.instance.equipmentUsageNormalPlayerDelay : SkillSystemPrototype.instance.equipmentUsageEasyPlayerDelay);
+						float delay = ((player.aiStrength != Player.AIStrength.Easy) ? SkillSystemPrototype.instance.equipmentUsageNormalPlayerDelay : SkillSystemPrototype.instance.equipmentUsageEasyPlayerDelay);
 						// Delays are in seconds and frames run at 20 per second, so 1.5 seconds
 						// gives 30 frames. The whole unit group is held back until that frame.
-						unitGroup.nextPossibleDelayedShootFrameCount = MonoBehaviourSingleton<GameLogic>.instance.frameCount + (int)(f * 20f);
+						unitGroup.nextPossibleDelayedShootFrameCount = MonoBehaviourSingleton<GameLogic>.instance.frameCount + (int)(delay * 20f);
 					}
 				}
 			}
@@ -363,38 +363,38 @@ public class ServerWeapon
 			// Projectile choice follows a fixed priority: special-ammo commands first, then naval
 			// deploy commands, then a point attack, then a target unit, then manual fire. A result
 			// of -1 means no shot this tick.
-			int num = -1;
-			if (flag)
+			int projectileIdx = -1;
+			if (isAPCRAttack)
 			{
-				num = GetProjectileIdx(ProjectileType.AP, AmmoType.APCR);
+				projectileIdx = GetProjectileIdx(ProjectileType.AP, AmmoType.APCR);
 			}
-			else if (flag2)
+			else if (isImprovedHEAttack)
 			{
-				num = GetProjectileIdx(ProjectileType.HE, AmmoType.ImprovedHE);
+				projectileIdx = GetProjectileIdx(ProjectileType.HE, AmmoType.ImprovedHE);
 			}
-			else if (flag3)
+			else if (isImprovedFirePower2Attack)
 			{
-				num = GetProjectileIdx(ProjectileType.HE, AmmoType.ImprovedFirePower2);
+				projectileIdx = GetProjectileIdx(ProjectileType.HE, AmmoType.ImprovedFirePower2);
 			}
 			else if (gunner.CurrentCommand.CommandType == UnitCommandType.DeployFighter || gunner.CurrentCommand.CommandType == UnitCommandType.DeployBomber || gunner.CurrentCommand.CommandType == UnitCommandType.DeployTorpedoBomber)
 			{
-				num = GetNavalProjectile(gunner.CurrentCommand.CommandType);
+				projectileIdx = GetNavalProjectile(gunner.CurrentCommand.CommandType);
 			}
 			else if (gunner.CurrentCommand.IsAttackingPoint())
 			{
-				num = GetBestAreaProjectileIdx();
+				projectileIdx = GetBestAreaProjectileIdx();
 			}
 			else if (gunner.CurrentCommand.TargetUnit != null)
 			{
-				num = GetBestProjectileIdx(gunner.CurrentCommand.TargetUnit.prototype.type);
+				projectileIdx = GetBestProjectileIdx(gunner.CurrentCommand.TargetUnit.prototype.type);
 			}
 			else if (gunner.CurrentCommand.IsManual())
 			{
-				num = 0;
+				projectileIdx = 0;
 			}
-			if (num > -1)
+			if (projectileIdx > -1)
 			{
-				Shoot(num);
+				Shoot(projectileIdx);
 			}
 		}
 	}
@@ -442,16 +442,16 @@ public class ServerWeapon
 
 	public bool IsInScatterRange(Vector3 pos, Vector3 targetPos)
 	{
-		float num = Utils.Sqr(gunner.Scatter);
+		float sqrScatter = Utils.Sqr(gunner.Scatter);
 		float sqrMagnitude = ((Vec2)pos - (Vec2)targetPos).sqrMagnitude;
-		return sqrMagnitude < num;
+		return sqrMagnitude < sqrScatter;
 	}
 
 	private ServerUnit GetRandomTargetForMissShoot(ServerUnit targetUnit, int fragment)
 	{
 		ServerUnit result = null;
-		List<ServerUnit> list = new List<ServerUnit>();
-		float num = 0f;
+		List<ServerUnit> candidates = new List<ServerUnit>();
+		float totalSize = 0f;
 		int i = 0;
 		int count = unit.proximity.proximityUnits.Count;
 		while (i < count)
@@ -459,37 +459,37 @@ public class ServerWeapon
 			ServerUnit serverUnit = unit.proximity.proximityUnits[i];
 			if (serverUnit != targetUnit && IsInScatterRange(targetUnit.ServerPosition, serverUnit.ServerPosition))
 			{
-				num += serverUnit.prototype.size;
-				list.Add(serverUnit);
+				totalSize += serverUnit.prototype.size;
+				candidates.Add(serverUnit);
 			}
 			i++;
 		}
-		if (list.Count > 0)
+		if (candidates.Count > 0)
 		{
-			int num2 = DamageSystemPrototype.instance.missedBurstShootSections;
+			int sections = DamageSystemPrototype.instance.missedBurstShootSections;
 			if (fragment > 1)
 			{
-				num2 = DamageSystemPrototype.instance.missedBurstShootSectionsForFragment;
+				sections = DamageSystemPrototype.instance.missedBurstShootSectionsForFragment;
 			}
 			// The chance of redirecting a miss grows by one section per candidate and is capped at
 			// one section less than all. With 4 sections and 2 candidates: 25 × 2 = 50 percent.
-			float num3 = 100f / (float)num2;
-			int num4 = Mathf.Min(list.Count, num2 - 1);
-			float num5 = ServerRandom.Range(0, 100);
-			if (num5 < (float)num4 * num3)
+			float sectionChance = 100f / (float)sections;
+			int candidateSections = Mathf.Min(candidates.Count, sections - 1);
+			float roll = ServerRandom.Range(0, 100);
+			if (roll < (float)candidateSections * sectionChance)
 			{
 				// Size-weighted pick: each candidate occupies a slice of [0, total size) as wide
 				// as its size.
-				num5 = ServerRandom.Range(0f, num);
-				float num6 = 0f;
+				roll = ServerRandom.Range(0f, totalSize);
+				float sizeSum = 0f;
 				int j = 0;
-				int count2 = list.Count;
-				while (j < count2)
+				int candidateCount = candidates.Count;
+				while (j < candidateCount)
 				{
-					num6 += list[j].prototype.size;
-					if (num6 > num5)
+					sizeSum += candidates[j].prototype.size;
+					if (sizeSum > roll)
 					{
-						result = list[j];
+						result = candidates[j];
 						break;
 					}
 					j++;
@@ -536,7 +536,7 @@ public class ServerWeapon
 		hasPreShotBegun = false;
 		bool apcrAmmo = gunner.CurrentCommand.QueryCommand((UnitCommand cmd) => cmd.IsAPCRAttack());
 		bool improveHEDamage = gunner.CurrentCommand.QueryCommand((UnitCommand cmd) => cmd.IsImprovedHEAttack());
-		bool flag = gunner.CurrentCommand.QueryCommand((UnitCommand cmd) => cmd.IsImprovedFirePower2Attack());
+		bool improvedFirePower2 = gunner.CurrentCommand.QueryCommand((UnitCommand cmd) => cmd.IsImprovedFirePower2Attack());
 		bool critDamage = unit.state.isOutOfCombat && unit.state.isInStealth && MetaGameSingleton<PlayerProfile>.instance.IsSkillAvaliable(unit.state.player, SkillType.AmbushTactics, unit.prototype.subtype);
 		ProjectilePrototype projectilePrototype = weaponInfo.projectiles[projectileIdx];
 		if (projectilePrototype != null && !unit.IsWarshipModule())
@@ -547,7 +547,7 @@ public class ServerWeapon
 			}
 			else
 			{
-				unit.state.resources.Shoot(projectilePrototype.ammo, 1f, apcrAmmo, improveHEDamage, flag, unit);
+				unit.state.resources.Shoot(projectilePrototype.ammo, 1f, apcrAmmo, improveHEDamage, improvedFirePower2, unit);
 			}
 		}
 		if (MonoBehaviourSingleton<MissionHelper>.instance.IsServerEventActive(TutorialServerEventType.AmmoLow) && unit.IsOutOfAmmo(GameParams.UnitParams.lowAmmoIndicator))
@@ -568,29 +568,29 @@ public class ServerWeapon
 			for (int i = 0; i < projectilePrototype.fragment; i++)
 			{
 				damageType = unit.damageSystem.Shoot(this, targetUnit, projectilePrototype, apcrAmmo ? AmmoType.APCR : projectilePrototype.ammo);
-				int num = projectilePrototype.damage;
+				int damage = projectilePrototype.damage;
 				if (improveHEDamage)
 				{
 					// improvedHEDamageIncrease is a percentage. A value of 30 turns 100 damage
 					// into 130.
-					num += (int)((float)num * 0.01f * DamageSystemPrototype.instance.improvedHEDamageIncrease);
+					damage += (int)((float)damage * 0.01f * DamageSystemPrototype.instance.improvedHEDamageIncrease);
 				}
 				if (critDamage)
 				{
-					num += (int)((float)num * DamageSystemPrototype.instance.critDamageMultiplier);
+					damage += (int)((float)damage * DamageSystemPrototype.instance.critDamageMultiplier);
 				}
 				if (!projectilePrototype.projectileDamage)
 				{
 					if (weaponInfo.gunnerType == GunnerType.IndirectFire)
 					{
-						Vec2 vec = ServerRandom.PosAround(default(Vec2), 0f, scatter);
-						Vector3 pos = targetUnit.ServerPosition + vec;
-						DamageSystem.AreaDamage(unit, projectilePrototype, pos, null, null, SpecialDamageType.Normal, ExplosionForceType.NoExplosion);
+						Vec2 scatterOffset = ServerRandom.PosAround(default(Vec2), 0f, scatter);
+						Vector3 impactPos = targetUnit.ServerPosition + scatterOffset;
+						DamageSystem.AreaDamage(unit, projectilePrototype, impactPos, null, null, SpecialDamageType.Normal, ExplosionForceType.NoExplosion);
 					}
 					else if (weaponInfo.gunnerType == GunnerType.Mine)
 					{
 						DamageSystem.AreaDamage(unit, projectilePrototype, unit.ServerPosition, targetUnit, null, SpecialDamageType.Normal, ExplosionForceType.NoExplosion);
-						targetUnit.damageSystem.TakeDamage(unit, unit.ServerPosition, damageType, num, projectilePrototype.projectileType, DamageSystem.AttackerDirection.Bottom, projectilePrototype.highExplosiveRadius, SpecialDamageType.Normal, AmmoType.Bullet, ExplosionForceType.NoExplosion);
+						targetUnit.damageSystem.TakeDamage(unit, unit.ServerPosition, damageType, damage, projectilePrototype.projectileType, DamageSystem.AttackerDirection.Bottom, projectilePrototype.highExplosiveRadius, SpecialDamageType.Normal, AmmoType.Bullet, ExplosionForceType.NoExplosion);
 					}
 					else
 					{
@@ -603,13 +603,13 @@ public class ServerWeapon
 							if (randomTargetForMissShoot != null)
 							{
 								damageType = DamageSystem.DamageType.Hit;
-								randomTargetForMissShoot.damageSystem.TakeDamage(unit, unit.ServerPosition, damageType, num, projectilePrototype.projectileType, DamageSystem.AttackerDirection.Side, projectilePrototype.highExplosiveRadius, SpecialDamageType.Normal, AmmoType.Bullet, ExplosionForceType.NoExplosion);
+								randomTargetForMissShoot.damageSystem.TakeDamage(unit, unit.ServerPosition, damageType, damage, projectilePrototype.projectileType, DamageSystem.AttackerDirection.Side, projectilePrototype.highExplosiveRadius, SpecialDamageType.Normal, AmmoType.Bullet, ExplosionForceType.NoExplosion);
 								damageType = DamageSystem.DamageType.Miss;
 							}
 						}
 						else
 						{
-							targetUnit.damageSystem.TakeDamage(unit, unit.ServerPosition, damageType, num, projectilePrototype.projectileType, DamageSystem.AttackerDirection.Side, projectilePrototype.highExplosiveRadius, SpecialDamageType.Normal, AmmoType.Bullet, ExplosionForceType.NoExplosion);
+							targetUnit.damageSystem.TakeDamage(unit, unit.ServerPosition, damageType, damage, projectilePrototype.projectileType, DamageSystem.AttackerDirection.Side, projectilePrototype.highExplosiveRadius, SpecialDamageType.Normal, AmmoType.Bullet, ExplosionForceType.NoExplosion);
 						}
 					}
 					// For multi-fragment shots, only the first fragment sends the shoot event and
@@ -618,11 +618,11 @@ public class ServerWeapon
 					{
 						if (i == 0)
 						{
-							ShootProjectile(targetUnit, targetPos, projectilePrototype, projectileIdx, damageType, playEffect, playShells, soundMode, apcrAmmo, improveHEDamage, flag, critDamage, true);
+							ShootProjectile(targetUnit, targetPos, projectilePrototype, projectileIdx, damageType, playEffect, playShells, soundMode, apcrAmmo, improveHEDamage, improvedFirePower2, critDamage, true);
 						}
 						else
 						{
-							CreateProjectile(targetUnit, targetPos, projectilePrototype, projectileIdx, damageType, apcrAmmo, improveHEDamage, flag, critDamage, false);
+							CreateProjectile(targetUnit, targetPos, projectilePrototype, projectileIdx, damageType, apcrAmmo, improveHEDamage, improvedFirePower2, critDamage, false);
 						}
 					}
 				}
@@ -639,35 +639,35 @@ public class ServerWeapon
 			damageType = unit.damageSystem.Shoot(this, targetPos, projectilePrototype);
 			if (!projectilePrototype.projectileDamage && weaponInfo.gunnerType == GunnerType.IndirectFire)
 			{
-				Vec2 vec2 = ServerRandom.PosAround(default(Vec2), 0f, scatter);
-				Vector3 pos2 = targetPos + vec2;
-				DamageSystem.AreaDamage(unit, projectilePrototype, pos2, null, null, SpecialDamageType.Normal, ExplosionForceType.NoExplosion);
+				Vec2 scatterOffset = ServerRandom.PosAround(default(Vec2), 0f, scatter);
+				Vector3 impactPos = targetPos + scatterOffset;
+				DamageSystem.AreaDamage(unit, projectilePrototype, impactPos, null, null, SpecialDamageType.Normal, ExplosionForceType.NoExplosion);
 			}
 		}
 		// Single-fragment shots fire one projectile per muzzle when barrels fire together.
-		int num2 = (!gunnerInfo.simultaneousShotBarrels) ? 1 : unit.serverModel.GetWeaponMuzzleCount(weaponId);
+		int shotCount = (!gunnerInfo.simultaneousShotBarrels) ? 1 : unit.serverModel.GetWeaponMuzzleCount(weaponId);
 		if (projectilePrototype.fragment == 1)
 		{
-			for (int j = 0; j < num2; j++)
+			for (int j = 0; j < shotCount; j++)
 			{
-				ShootProjectile(targetUnit, targetPos, projectilePrototype, projectileIdx, damageType, playEffect, playShells, soundMode, apcrAmmo, improveHEDamage, flag, critDamage, false);
+				ShootProjectile(targetUnit, targetPos, projectilePrototype, projectileIdx, damageType, playEffect, playShells, soundMode, apcrAmmo, improveHEDamage, improvedFirePower2, critDamage, false);
 			}
 		}
 	}
 
 	internal virtual void ShootProjectile(ServerUnit targetUnit, Vector3 targetPoint, ProjectilePrototype projectilePrototype, int projectileIdx, DamageSystem.DamageType damageType, bool playEffect, bool playShells, ClientWeapon.WeaponSoundMode soundMode, bool apcrDamage, bool improveHEDamage, bool improvedFirePower2Damage, bool critDamage, bool fragment)
 	{
-		bool flag = true;
+		bool isShotAllowed = true;
 		if (gunnerInfo.validShotAngle > 0f)
 		{
 			Angle angle = Angle.FromDegrees(gunner.CurrentCommand.Command.direction) - unit.ServerYaw;
-			Angle b = angle;
-			Gunner.ClampAngleToLimitsWithExclusion(ref b, gunnerInfo, null);
+			Angle clampedAngle = angle;
+			Gunner.ClampAngleToLimitsWithExclusion(ref clampedAngle, gunnerInfo, null);
 			// The shot is allowed only if clamping the command direction to the gunner limits
 			// moves it by less than validShotAngle.
-			flag = Mathf.Abs(angle.degrees - b.degrees) < gunnerInfo.validShotAngle;
+			isShotAllowed = Mathf.Abs(angle.degrees - clampedAngle.degrees) < gunnerInfo.validShotAngle;
 		}
-		if (flag)
+		if (isShotAllowed)
 		{
 			ServerProjectile proj = CreateProjectile(targetUnit, targetPoint, projectilePrototype, projectileIdx, damageType, apcrDamage, improveHEDamage, improvedFirePower2Damage, critDamage, fragment);
 			unit.serverModel.OnWeaponShoot(weaponId, muzzleCounter);
@@ -709,41 +709,41 @@ public class ServerWeapon
 			else
 			{
 				serverProjectile.targetPos = targetPoint + ((targetUnit != null) ? targetUnit.prototype.aimOffset : Vector3.zero);
-				Vector3 vector = Vector3.zero;
+				Vector3 scatterOffset = Vector3.zero;
 				if (weaponInfo.gunnerType == GunnerType.GuidedMissile && weaponInfo.burstCount <= 1 && targetUnit != null)
 				{
 					Vector3 normalized = (serverProjectile.targetPos - gunner.GetAimPivot()).normalized;
 					prevScatterVec = Utils.CalculateScatterVector(weaponInfo.scatter);
 					prevWeaponPos = pos;
-					vector = prevScatterVec;
+					scatterOffset = prevScatterVec;
 					serverProjectile.targetPos.x += normalized.x * DamageSystemPrototype.instance.missedDirectShootImpackExtraRange;
 					serverProjectile.targetPos.z += normalized.z * DamageSystemPrototype.instance.missedDirectShootImpackExtraRange;
 				}
 				else if (gunnerInfo.barrelScatter == ScatterMode.FanBarrelsNoScatter)
 				{
-					Vec2 vec = rot * Vector3.left;
-					float num = weaponInfo.scatter * 0.5f;
+					Vec2 barrelLeft = rot * Vector3.left;
+					float halfScatter = weaponInfo.scatter * 0.5f;
 					// The fan spreads barrels evenly across the scatter width, centred on the aim.
 					// With scatter 4 and 4 muzzles, offsets are -2, -1, 0 and 1 along the barrel's
 					// left axis.
-					float num2 = weaponInfo.scatter / (float)Mathf.Max(unit.serverModel.GetWeaponMuzzleCount(weaponId), 1);
-					vector = vec * (num2 * (float)muzzleCounter - num);
+					float muzzleSpacing = weaponInfo.scatter / (float)Mathf.Max(unit.serverModel.GetWeaponMuzzleCount(weaponId), 1);
+					scatterOffset = barrelLeft * (muzzleSpacing * (float)muzzleCounter - halfScatter);
 				}
 				else if (gunnerInfo.barrelScatter != ScatterMode.LowDevianceBarrels || muzzleCounter == 0)
 				{
 					prevScatterVec = Utils.CalculateScatterVector(scatter);
 					prevWeaponPos = pos;
-					vector = prevScatterVec;
+					scatterOffset = prevScatterVec;
 				}
 				else
 				{
-					Vector3 vector2 = pos - prevWeaponPos;
+					Vector3 weaponMove = pos - prevWeaponPos;
 					prevWeaponPos = pos;
-					vector = prevScatterVec + vector2;
-					prevScatterVec = vector;
-					vector += Utils.CalculateScatterVector(vector2.magnitude);
+					scatterOffset = prevScatterVec + weaponMove;
+					prevScatterVec = scatterOffset;
+					scatterOffset += Utils.CalculateScatterVector(weaponMove.magnitude);
 				}
-				serverProjectile.targetPos += vector;
+				serverProjectile.targetPos += scatterOffset;
 			}
 			serverProjectile.launchPos = pos;
 			serverProjectile.gunnerType = weaponInfo.gunnerType;
@@ -777,24 +777,24 @@ public class ServerWeapon
 			return;
 		}
 		ServerProjectile.TrajectoryParams trajectoryParams = ServerProjectile.CalculateTrajectory(pos, target, gunnerInfo.elevationMin, gunnerInfo.elevationMax, testProjectile.speed, testProjectile.baseGravity);
-		Quaternion quaternion = Quaternion.AngleAxis(unit.ServerYaw.degrees, Vector3.up);
-		Quaternion quaternion2 = unit.ServerTilt * quaternion;
-		Quaternion quaternion3 = Quaternion.AngleAxis(turretDir.degrees, Vector3.up);
-		Quaternion quaternion4 = Quaternion.AngleAxis(0f - trajectoryParams.launchAngle, Vector3.right);
-		Vector3 vector = quaternion * quaternion3 * quaternion4 * Vector3.forward;
-		Vector3 vector2 = quaternion2 * quaternion3 * Vector3.forward;
-		Vector3 f = quaternion * quaternion3 * Vector3.left;
-		float num = Vector3.Angle(vector2, vector);
-		Vector3 lhs = Vector3.Cross(vector2, vector);
+		Quaternion yawRotation = Quaternion.AngleAxis(unit.ServerYaw.degrees, Vector3.up);
+		Quaternion tiltedYawRotation = unit.ServerTilt * yawRotation;
+		Quaternion turretRotation = Quaternion.AngleAxis(turretDir.degrees, Vector3.up);
+		Quaternion pitchRotation = Quaternion.AngleAxis(0f - trajectoryParams.launchAngle, Vector3.right);
+		Vector3 launchDir = yawRotation * turretRotation * pitchRotation * Vector3.forward;
+		Vector3 turretForward = tiltedYawRotation * turretRotation * Vector3.forward;
+		Vector3 turretLeft = yawRotation * turretRotation * Vector3.left;
+		float targetElevation = Vector3.Angle(turretForward, launchDir);
+		Vector3 cross = Vector3.Cross(turretForward, launchDir);
 		// Angle gives an unsigned value, so the cross product's side relative to the turret's left
 		// axis sets the sign.
-		if (Vector3.Dot(lhs, f) < 0f)
+		if (Vector3.Dot(cross, turretLeft) < 0f)
 		{
-			num *= -1f;
+			targetElevation *= -1f;
 		}
 		// Elevation moves by at most elevationSpeed per second and then stays within the gunner's
 		// limits.
-		elevation.degrees = Mathf.Clamp(Angle.MoveTowards(elevation, Angle.FromDegrees(num), gunnerInfo.elevationSpeed * 0.05f).degrees, gunnerInfo.elevationMin, gunnerInfo.elevationMax);
+		elevation.degrees = Mathf.Clamp(Angle.MoveTowards(elevation, Angle.FromDegrees(targetElevation), gunnerInfo.elevationSpeed * 0.05f).degrees, gunnerInfo.elevationMin, gunnerInfo.elevationMax);
 	}
 
 	internal void ResetElevation()
@@ -831,56 +831,56 @@ public class ServerWeapon
 
 	internal int GetBestProjectileIdx(UnitType targetType)
 	{
-		int num = -1;
+		int bestIdx = -1;
 		for (int i = 0; i < weaponInfo.projectiles.Length; i++)
 		{
 			if (GetAmmoCount(weaponInfo.projectiles[i].ammo) != 0 && weaponInfo.projectiles[i].ValidatePrimaryTargetType(targetType))
 			{
-				num = i;
+				bestIdx = i;
 				break;
 			}
 		}
 		// If no projectile suits the primary target type, the last loaded one is the fallback. Any
 		// valid one overrides it, and the first valid HE stops the search.
-		if (num == -1)
+		if (bestIdx == -1)
 		{
-			int num2 = -1;
+			int validIdx = -1;
 			for (int j = 0; j < weaponInfo.projectiles.Length; j++)
 			{
 				if (GetAmmoCount(weaponInfo.projectiles[j].ammo) == 0)
 				{
 					continue;
 				}
-				num = j;
+				bestIdx = j;
 				if (weaponInfo.projectiles[j].ValidateTargetType(targetType))
 				{
-					num2 = j;
+					validIdx = j;
 					if (weaponInfo.projectiles[j].projectileType == ProjectileType.HE)
 					{
 						break;
 					}
 				}
 			}
-			if (num2 != -1)
+			if (validIdx != -1)
 			{
-				num = num2;
+				bestIdx = validIdx;
 			}
 		}
-		return num;
+		return bestIdx;
 	}
 
 	internal int GetBestAreaProjectileIdx()
 	{
 		int result = -1;
-		float num = 0f;
+		float largestRadius = 0f;
 		for (int i = 0; i < weaponInfo.projectiles.Length; i++)
 		{
 			// Picks the loaded projectile with the largest blast radius. Projectiles with a radius
 			// of zero are never chosen.
-			if (GetAmmoCount(weaponInfo.projectiles[i].ammo) != 0 && weaponInfo.projectiles[i].highExplosiveRadius > num)
+			if (GetAmmoCount(weaponInfo.projectiles[i].ammo) != 0 && weaponInfo.projectiles[i].highExplosiveRadius > largestRadius)
 			{
 				result = i;
-				num = weaponInfo.projectiles[i].highExplosiveRadius;
+				largestRadius = weaponInfo.projectiles[i].highExplosiveRadius;
 			}
 		}
 		return result;
@@ -908,9 +908,9 @@ public class ServerWeapon
 
 	internal bool IsInRangeFrom(ServerUnit referenceTarget, Vector3 targetPos, Vector3 aimPos, float additionalRange = 0f)
 	{
-		float num = Utils.Sqr(gunner.GetMaxRange(referenceTarget) + additionalRange);
+		float sqrMaxRange = Utils.Sqr(gunner.GetMaxRange(referenceTarget) + additionalRange);
 		float sqrMagnitude = ((Vec2)aimPos - (Vec2)targetPos).sqrMagnitude;
-		return sqrMagnitude < num;
+		return sqrMagnitude < sqrMaxRange;
 	}
 
 	public bool IsInTargetingRange(Vector3 targetPos)
@@ -920,9 +920,9 @@ public class ServerWeapon
 
 	public bool IsInTargetingRangeFrom(Vector3 aimPos, Vector3 targetPos)
 	{
-		float num = Utils.Sqr(gunner.GetTargetingRange());
+		float sqrTargetingRange = Utils.Sqr(gunner.GetTargetingRange());
 		float sqrMagnitude = ((Vec2)aimPos - (Vec2)targetPos).sqrMagnitude;
-		return sqrMagnitude < num;
+		return sqrMagnitude < sqrTargetingRange;
 	}
 
 	public bool IsReadyToShoot()
@@ -976,12 +976,12 @@ public class ServerWeapon
 			return false;
 		}
 		Vector3 serverPosition = unit.ServerPosition;
-		float num = Utils.Sqr(gunner.GetMaxRange(referenceTarget));
-		float num2 = Utils.Sqr(weaponInfo.minRange);
+		float sqrMaxRange = Utils.Sqr(gunner.GetMaxRange(referenceTarget));
+		float sqrMinRange = Utils.Sqr(weaponInfo.minRange);
 		float sqrMagnitude = ((Vec2)serverPosition - (Vec2)targetPos).sqrMagnitude;
 		// Range uses horizontal distance only. The minimum range is inclusive and the maximum is
 		// exclusive.
-		return (sqrMagnitude < num && sqrMagnitude >= num2) ? true : false;
+		return (sqrMagnitude < sqrMaxRange && sqrMagnitude >= sqrMinRange) ? true : false;
 	}
 
 	internal bool IsAligned(Gunner.GunnerCommand gunnerCommand)
@@ -1003,8 +1003,8 @@ public class ServerWeapon
 			angle += parentGunner.GetTurretDir();
 		}
 		Vector3 aimPivot = gunner.GetAimPivot();
-		Angle val = Angle.FromDir(targetPos - aimPivot) - unit.ServerYaw;
-		return Angle.Abs(val - angle).degrees < gunnerInfo.alignmentTolerance;
+		Angle targetDir = Angle.FromDir(targetPos - aimPivot) - unit.ServerYaw;
+		return Angle.Abs(targetDir - angle).degrees < gunnerInfo.alignmentTolerance;
 	}
 
 	public bool GetPassiveGroundTarget(ServerUnit targetUnit, out Vector3 targetPoint)
@@ -1022,24 +1022,24 @@ public class ServerWeapon
 				targetPoint = unit.state.patrolPosition + Vec2.Rotate(gunnerInfo.targetOffset, unit.state.patrolDir);
 				return true;
 			}
-			Vec2 va = unit.ServerPosition;
-			Vec2 vec = unit.currentCommand.targetPoint;
-			Vec2 rhs = Vec2.Rotate(Vec2.forward, unit.currentCommand.direction);
+			Vec2 unitPos = unit.ServerPosition;
+			Vec2 linePoint = unit.currentCommand.targetPoint;
+			Vec2 patrolDir = Vec2.Rotate(Vec2.forward, unit.currentCommand.direction);
 			// Projects the unit onto the patrol line through the target point and moves the launch
 			// position by the same offset.
-			Vec2 vec2 = vec + rhs * Vec2.Dot(rhs, va - vec);
-			pos += vec2 - va;
+			Vec2 projectedPos = linePoint + patrolDir * Vec2.Dot(patrolDir, unitPos - linePoint);
+			pos += projectedPos - unitPos;
 			Vector3 normalized = (rot * Vector3.forward).normalized;
-			Vec2 vec3 = normalized;
-			vec3 = vec3.normalized;
-			float num = Vector3.Angle(vec3, normalized);
-			if (Vec2.Dot(rhs, vec3) < 0f)
+			Vec2 flatDir = normalized;
+			flatDir = flatDir.normalized;
+			float pitch = Vector3.Angle(flatDir, normalized);
+			if (Vec2.Dot(patrolDir, flatDir) < 0f)
 			{
 				// Pitch is measured from the flat direction, and flipped when the barrel faces
 				// away from the patrol direction.
-				num = 180f - num;
+				pitch = 180f - pitch;
 			}
-			rot = Quaternion.AngleAxis(unit.currentCommand.direction, Vector3.up) * Quaternion.AngleAxis(num, Vector3.right);
+			rot = Quaternion.AngleAxis(unit.currentCommand.direction, Vector3.up) * Quaternion.AngleAxis(pitch, Vector3.right);
 		}
 		// Passive fire aims at a point 200 units along the barrel.
 		targetPoint = pos + rot * (Vector3.forward * 200f);

@@ -240,7 +240,7 @@ public class ServerWeapon
 		{
 			// The fixed 0.05 step is the simulation tick length, so one call is one tick. The
 			// value may dip below zero here and is clamped back to zero further down.
-			gunner.state.nextShotTime -= 0.05f;
+			gunner.state.nextShotTime -= GameLogic.serverFrameTime;
 			if (!gunner.state.isReloading && gunner.CurrentCommand.CommandType != 0 && gunner.state.nextShotTime != 0f)
 			{
 				// Fraction of the burst elapsed: shots already fired plus the part of the current
@@ -289,7 +289,7 @@ public class ServerWeapon
 		}
 		if (lockCommandTime > 0f)
 		{
-			lockCommandTime -= 0.05f;
+			lockCommandTime -= GameLogic.serverFrameTime;
 			if (lockCommandTime <= 0f)
 			{
 				unit.Unlock();
@@ -340,7 +340,7 @@ public class ServerWeapon
 						float delay = ((player.aiStrength != Player.AIStrength.Easy) ? SkillSystemPrototype.instance.equipmentUsageNormalPlayerDelay : SkillSystemPrototype.instance.equipmentUsageEasyPlayerDelay);
 						// Delays are in seconds and frames run at 20 per second, so 1.5 seconds
 						// gives 30 frames. The whole unit group is held back until that frame.
-						unitGroup.nextPossibleDelayedShootFrameCount = MonoBehaviourSingleton<GameLogic>.instance.frameCount + (int)(delay * 20f);
+						unitGroup.nextPossibleDelayedShootFrameCount = MonoBehaviourSingleton<GameLogic>.instance.frameCount + (int)(delay * GameLogic.serverFPS);
 					}
 				}
 			}
@@ -357,7 +357,7 @@ public class ServerWeapon
 			// delay has run out.
 			if (preShotTime > 0f)
 			{
-				preShotTime -= 0.05f;
+				preShotTime -= GameLogic.serverFrameTime;
 				return;
 			}
 			// Projectile choice follows a fixed priority: special-ammo commands first, then naval

@@ -133,8 +133,7 @@ public class CargoManager
 		while (i < count)
 		{
 			ServerUnit serverUnit = this.units[i];
-			bool flag = serverUnit.isDead;
-			if (!flag)
+			if (!serverUnit.isDead)
 			{
 				serverUnit.SetActive(active);
 			}
@@ -149,8 +148,7 @@ public class CargoManager
 		while (i < count)
 		{
 			ServerUnit serverUnit = this.units[i];
-			bool flag = serverUnit == null;
-			if (!flag)
+			if (serverUnit != null)
 			{
 				serverUnit.state.player = player;
 			}
@@ -165,8 +163,7 @@ public class CargoManager
 
 	internal bool CanStoreThisUnit(ServerUnit cargo, bool teamShare = false)
 	{
-		bool flag = this.unit.state.hp <= 0f || cargo.state.hp <= 0f;
-		return !flag && (((cargo.prototype.type == UnitType.Vehicle || cargo.prototype.type == UnitType.Armor) && cargo.prototype.auxType == 0) && Utils.HasFlag<Subtype>(this.unit.prototype.allowedCargoTypes, cargo.prototype.subtype)) && this.CanStoreUnit() && ((teamShare && this.unit.team == cargo.team) || (!teamShare && this.unit.state.player == cargo.state.player));
+		return !(this.unit.state.hp <= 0f || cargo.state.hp <= 0f) && (((cargo.prototype.type == UnitType.Vehicle || cargo.prototype.type == UnitType.Armor) && cargo.prototype.auxType == 0) && Utils.HasFlag<Subtype>(this.unit.prototype.allowedCargoTypes, cargo.prototype.subtype)) && this.CanStoreUnit() && ((teamShare && this.unit.team == cargo.team) || (!teamShare && this.unit.state.player == cargo.state.player));
 	}
 
 	internal bool CanUnload()
@@ -176,9 +173,7 @@ public class CargoManager
 
 	internal void StoreUnit(ServerUnit cargo, bool teamShare)
 	{
-		bool flag = !this.CanStoreThisUnit(cargo, teamShare);
-		bool result = !flag;
-		if (result)
+		if (this.CanStoreThisUnit(cargo, teamShare))
 		{
 			int cargoIndex = this.units.Count;
 			this.unit.AddEvent(new OnStoreUnit(cargo));
@@ -198,15 +193,13 @@ public class CargoManager
 		this.units.Remove(cargo);
 		this.unloadingUnits.Remove(cargo);
 		cargo.SetOwnerUnit(null);
-		bool flag = teleportToFront;
-		if (flag)
+		if (teleportToFront)
 		{
 			Vector3 vector = this.unit.GetLoadPosition() + (Vector3)this.unit.ServerYaw.ToDir() * 3f;
 			vector = BlockMap.FindNearestValidPoint(vector, cargo.prototype.unitSize, Path.GetMovementFlags(cargo, BlockMap.EBlockFlag.Null), null);
 			cargo.Teleport(vector, false);
 		}
-		flag = moveToTargetPoint;
-		if (flag)
+		if (moveToTargetPoint)
 		{
 			UnitCommand unitCommand = new UnitCommand(UnitCommandType.MoveToPoint);
 			unitCommand.targetPoint = targetPoint;
@@ -218,8 +211,7 @@ public class CargoManager
 
 	internal void UnStoreAllUnits(Vector3 targetPoint, bool selectCargo = false, bool teleportToFront = false)
 	{
-		bool flag = !this.CanUnload();
-		if (!flag)
+		if (this.CanUnload())
 		{
 			bool flag2 = false;
 			for (int i = this.units.Count - 1; i >= 0; i--)
@@ -229,8 +221,7 @@ public class CargoManager
 			}
 			if (selectCargo)
 			{
-				flag = (flag2 && !this.unit.crewManager.HasPassengers());
-				if (flag)
+				if (flag2 && !this.unit.crewManager.HasPassengers())
 				{
 					this.unit.AddEvent(new OnDeselectUnit());
 				}
@@ -244,8 +235,7 @@ public class CargoManager
 		int count = this.units.Count;
 		while (i < count)
 		{
-			bool flag = this.units[i] != null && !this.units[i].isDead;
-			if (flag)
+			if (this.units[i] != null && !this.units[i].isDead)
 			{
 				MonoBehaviourSingleton<SkillSystem>.instance.InitSkill(this.units[i]);
 				this.units[i].crewManager.InitSkills();
@@ -256,8 +246,7 @@ public class CargoManager
 
 	private void AttachUnit(ServerUnit cargo, int cargoIndex)
 	{
-		bool flag = this.unloadingUnits.Contains(cargo);
-		if (!flag)
+		if (!this.unloadingUnits.Contains(cargo))
 		{
 			cargo.ServerPosition = this.unit.serverModel.cargoPoints[cargoIndex].position;
 			cargo.ServerYaw = Angle.FromDegrees(this.unit.serverModel.cargoPoints[cargoIndex].rotation.eulerAngles.y);
@@ -268,8 +257,7 @@ public class CargoManager
 	internal void PrepareUnload(UnitCommand.UnitCommandDelegate completionDelegate = null)
 	{
 		this.unloading = true;
-		bool flag = completionDelegate != null;
-		if (flag)
+		if (completionDelegate != null)
 		{
 			this.prepareCompletionDelegate = (UnitCommand.UnitCommandDelegate)Delegate.Combine(this.prepareCompletionDelegate, completionDelegate);
 		}
@@ -277,21 +265,17 @@ public class CargoManager
 
 	internal void UpdateUnload()
 	{
-		bool flag = !this.unloading && !this.showCanUnloadFeedback;
-		if (!flag)
+		if (this.unloading || this.showCanUnloadFeedback)
 		{
-			bool flag2 = this.unit.serverModel.ramp == null || this.unit.serverModel.ramp.ramp == null || this.open;
-			if (flag2)
+			if (this.unit.serverModel.ramp == null || this.unit.serverModel.ramp.ramp == null || this.open)
 			{
 				this.CompletePrepareUnload();
-				flag = (this.unit.serverModel.ramp == null || this.unit.serverModel.ramp.ramp == null);
-				if (flag)
+				if (this.unit.serverModel.ramp == null || this.unit.serverModel.ramp.ramp == null)
 				{
 					return;
 				}
 			}
-			flag = (this.unit.serverModel.ramp.leftGate != null && this.unit.serverModel.ramp.rightGate != null && this.gateOpenAngle < this.deployParams.gateOpenLimit);
-			if (flag)
+			if (this.unit.serverModel.ramp.leftGate != null && this.unit.serverModel.ramp.rightGate != null && this.gateOpenAngle < this.deployParams.gateOpenLimit)
 			{
 				this.gateOpenAngle = Mathf.Clamp(this.gateOpenAngle + this.deployParams.gateOpenSpeed * 0.05f, 0f, this.deployParams.gateOpenLimit);
 				this.unit.serverModel.ramp.leftGate.localRotation = this.unit.serverModel.ramp.leftGateAxis * Quaternion.Euler(0f, 0f, -this.gateOpenAngle);
@@ -318,8 +302,7 @@ public class CargoManager
 					Vec2 v = (Vec2)vector3;
 					Angle serverYaw = this.unit.ServerYaw;
 					float y = TerrainManager.AlignToGround(u + Vec2.Rotate(v, serverYaw.degrees), 0f).y;
-					bool flag3 = y > num;
-					if (flag3)
+					if (y > num)
 					{
 						num = y;
 						vector2 = vector3;
@@ -331,8 +314,7 @@ public class CargoManager
 				vector /= (float)this.unit.serverModel.ramp.contacts.Count;
 				num -= position.y;
 				float num2 = vector2.y - this.fallStep;
-				bool flag4 = this.fallStep < this.deployParams.maxFallSpeed * 0.05f;
-				if (flag4)
+				if (this.fallStep < this.deployParams.maxFallSpeed * 0.05f)
 				{
 					this.fallStep += this.deployParams.fallAcceleration * 0.05f * 0.05f;
 				}
@@ -340,17 +322,14 @@ public class CargoManager
 				float num4 = Mathf.Sqrt(Utils.Sqr(vector2.magnitude) - Utils.Sqr(num3));
 				float x = Mathf.Min(-Mathf.Atan2(num3, num4) * 57.29578f, 45f) - this.deployParams.defaultRampCorrection;
 				this.unit.serverModel.ramp.ramp.localRotation = Quaternion.AngleAxis(x, Vector3.right);
-				flag4 = (this.unit.serverModel.ramp.extend != null);
-				if (flag4)
+				if (this.unit.serverModel.ramp.extend != null)
 				{
 					this.unit.serverModel.ramp.extend.localPosition = Vector3.MoveTowards(this.unit.serverModel.ramp.extend.localPosition, this.openedExtendLocalPosition, this.deployParams.extendOpenSpeed * 0.05f);
 				}
-				bool flag5 = num > num2 && this.bounce > 0;
-				if (flag5)
+				if (num > num2 && this.bounce > 0)
 				{
 					this.CompletePrepareUnload();
-					bool flag6 = this.bounce == 2;
-					if (flag6)
+					if (this.bounce == 2)
 					{
 						Vector3 vector4 = TerrainManager.AlignToGround((Vec2)vector, 0f);
 						Vector3 vector5 = TerrainManager.AlignToWaterWithWaves((Vec2)vector, 1f, 0f);
@@ -365,8 +344,7 @@ public class CargoManager
 
 	private void CompletePrepareUnload()
 	{
-		bool flag = this.prepareCompletionDelegate != null;
-		if (flag)
+		if (this.prepareCompletionDelegate != null)
 		{
 			this.prepareCompletionDelegate(this.unit, new UnitCommand(UnitCommandType.UnloadPassengers));
 			this.prepareCompletionDelegate = null;
@@ -385,19 +363,16 @@ public class CargoManager
 
 	private void UpdateDeploy()
 	{
-		bool flag = !this.deploying || this.showCanUnloadFeedback || this.unit.serverModel.ramp == null || this.unit.serverModel.ramp.ramp == null;
-		if (!flag)
+		if (this.deploying && !this.showCanUnloadFeedback && this.unit.serverModel.ramp != null && this.unit.serverModel.ramp.ramp != null)
 		{
 			Angle a = Angle.FromDegrees(this.unit.serverModel.ramp.ramp.localRotation.eulerAngles.x);
 			Angle angle = Angle.MoveTowards(a, this.defaultRampAngle, 1f);
 			this.unit.serverModel.ramp.ramp.localRotation = Quaternion.AngleAxis(angle.degrees, Vector3.right);
-			flag = (this.unit.serverModel.ramp.extend != null);
-			if (flag)
+			if (this.unit.serverModel.ramp.extend != null)
 			{
 				this.unit.serverModel.ramp.extend.localPosition = Vector3.MoveTowards(this.unit.serverModel.ramp.extend.localPosition, this.defaultExtendLocalPosition, this.deployParams.extendCloseSpeed * 0.05f);
 			}
-			flag = (this.unit.serverModel.ramp.leftGate != null && this.unit.serverModel.ramp.rightGate != null && Mathf.Approximately(angle.degrees, this.defaultRampAngle.degrees));
-			if (flag)
+			if (this.unit.serverModel.ramp.leftGate != null && this.unit.serverModel.ramp.rightGate != null && Mathf.Approximately(angle.degrees, this.defaultRampAngle.degrees))
 			{
 				this.gateOpenAngle = Mathf.MoveTowards(this.gateOpenAngle, 0f, this.deployParams.gateOpenSpeed * 0.05f);
 				this.unit.serverModel.ramp.leftGate.localRotation = this.unit.serverModel.ramp.leftGateAxis * Quaternion.Euler(0f, 0f, -this.gateOpenAngle);
@@ -408,8 +383,7 @@ public class CargoManager
 
 	internal void UnloadCargo(UnitCommand.UnitCommandDelegate completionDelegate = null)
 	{
-		bool flag = completionDelegate != null;
-		if (flag)
+		if (completionDelegate != null)
 		{
 			this.unloadCompletionDelegate = (UnitCommand.UnitCommandDelegate)Delegate.Combine(this.unloadCompletionDelegate, completionDelegate);
 		}
@@ -421,21 +395,18 @@ public class CargoManager
 	internal void UnloadNextCargo()
 	{
 		ServerUnit serverUnit = this.units[this.units.Count - this.unloadingUnits.Count - 1];
-		bool flag = serverUnit == null || serverUnit.isDead;
-		if (flag)
+		if (serverUnit == null || serverUnit.isDead)
 		{
 			this.CompleteCargoUnload(serverUnit, null);
 		}
 		else
 		{
 			float num = 0f;
-			bool flag2 = this.unit.prototype.preciseCargoUnload;
-			if (flag2)
+			if (this.unit.prototype.preciseCargoUnload)
 			{
 				float num2 = this.unit.prototype.cargoUnloadDiversion / (float)this.unloadCount * 2f;
 				float num3 = (this.unloadCounter % 2 != 0) ? -1f : 1f;
-				bool flag3 = this.unloadCount % 2 == 0;
-				if (flag3)
+				if (this.unloadCount % 2 == 0)
 				{
 					num = (this.unloadCounter / 2 + 0.5f) * num2 * num3;
 				}
@@ -453,8 +424,7 @@ public class CargoManager
 			Vec2 vec = (Vec2)(this.unit.serverModel.entrances[index].rotation * this.deployParams.rampAlignment);
 			vec.Normalize();
 			float num4 = this.unit.prototype.cargoUnloadDistance;
-			bool flag4 = this.unit.prototype.cargoUnloadDistanceVariance > 0f;
-			if (flag4)
+			if (this.unit.prototype.cargoUnloadDistanceVariance > 0f)
 			{
 				num4 += ServerRandom.Range(-this.unit.prototype.cargoUnloadDistanceVariance, this.unit.prototype.cargoUnloadDistanceVariance);
 			}
@@ -476,8 +446,7 @@ public class CargoManager
 
 	internal void CompleteCargoUnload(ServerUnit su, UnitCommand ucmd)
 	{
-		bool flag = !this.units.Contains(su);
-		if (!flag)
+		if (this.units.Contains(su))
 		{
 			this.UnStoreUnit(su, false, false);
 			this.StepCargoUnload();
@@ -486,11 +455,9 @@ public class CargoManager
 
 	private void BeginCargoUnload()
 	{
-		bool flag = this.deployParams.deploySpace > 0f;
-		if (flag)
+		if (this.deployParams.deploySpace > 0f)
 		{
-			bool flag2 = this.units.Count > 0;
-			if (flag2)
+			if (this.units.Count > 0)
 			{
 				this.UnloadNextCargo();
 			}
@@ -507,11 +474,9 @@ public class CargoManager
 
 	private void StepCargoUnload()
 	{
-		bool flag = this.units.Count > 0;
-		if (flag)
+		if (this.units.Count > 0)
 		{
-			bool flag2 = this.deployParams.deploySpace <= 0f;
-			if (flag2)
+			if (this.deployParams.deploySpace <= 0f)
 			{
 				this.UnloadNextCargo();
 			}
@@ -525,17 +490,14 @@ public class CargoManager
 	private void UpdateCargoUnload()
 	{
 		int count = this.unloadingUnits.Count;
-		bool flag = this.deployParams.deploySpace > 0f && this.unloadCounter > 0 && this.units.Count - count > 0;
-		if (flag)
+		if (this.deployParams.deploySpace > 0f && this.unloadCounter > 0 && this.units.Count - count > 0)
 		{
 			ServerUnit serverUnit = (count > 0) ? this.unloadingUnits[count - 1] : null;
-			bool flag2 = serverUnit != null;
-			if (flag2)
+			if (serverUnit != null)
 			{
 				Vec2 vec = (Vec2)(this.units[this.units.Count - this.unloadingUnits.Count - 1].ServerPosition - serverUnit.ServerPosition);
 				float num = Vec2.Dot(vec, this.unit.ServerYaw.ToDir());
-				bool flag3 = Mathf.Abs(num) < this.deployParams.deploySpace;
-				if (flag3)
+				if (Mathf.Abs(num) < this.deployParams.deploySpace)
 				{
 					return;
 				}
@@ -546,8 +508,7 @@ public class CargoManager
 
 	private void CompleteCargoUnload()
 	{
-		bool flag = this.unloadCompletionDelegate != null;
-		if (flag)
+		if (this.unloadCompletionDelegate != null)
 		{
 			this.unloadCompletionDelegate(this.unit, new UnitCommand(UnitCommandType.UnloadPassengers));
 			this.unloadCompletionDelegate = null;
@@ -557,17 +518,15 @@ public class CargoManager
 
 	internal bool AlignToPlatform(ref Vector3 globalPoint)
 	{
-		bool flag = this.platformCache == null;
 		bool result;
-		if (flag)
+		if (this.platformCache == null)
 		{
 			globalPoint = TerrainManager.AlignToGroundWithNoise((Vec2)globalPoint, 0f);
 			result = false;
 		}
 		else
 		{
-			bool flag2 = this.cacheID != MonoBehaviourSingleton<GameLogic>.instance.frameCount;
-			if (flag2)
+			if (this.cacheID != MonoBehaviourSingleton<GameLogic>.instance.frameCount)
 			{
 				this.CalculateCachedPlatform();
 			}
@@ -584,33 +543,28 @@ public class CargoManager
 			{
 				Vec2 vec2 = vec - this.platformCache[i].gridPoint;
 				float sqrMagnitude = vec2.sqrMagnitude;
-				bool flag3 = this.platformCache[i].gridPoint.x <= vec.x && this.platformCache[i].gridPoint.z > vec.z && sqrMagnitude <= maxValue;
-				if (flag3)
+				if (this.platformCache[i].gridPoint.x <= vec.x && this.platformCache[i].gridPoint.z > vec.z && sqrMagnitude <= maxValue)
 				{
 					platformCachePoint = this.platformCache[i];
 					maxValue = sqrMagnitude;
 				}
-				flag3 = (this.platformCache[i].gridPoint.x > vec.x && this.platformCache[i].gridPoint.z > vec.z && sqrMagnitude <= maxValue2);
-				if (flag3)
+				if (this.platformCache[i].gridPoint.x > vec.x && this.platformCache[i].gridPoint.z > vec.z && sqrMagnitude <= maxValue2)
 				{
 					platformCachePoint2 = this.platformCache[i];
 					maxValue2 = sqrMagnitude;
 				}
-				flag3 = (this.platformCache[i].gridPoint.x <= vec.x && this.platformCache[i].gridPoint.z <= vec.z && sqrMagnitude <= maxValue3);
-				if (flag3)
+				if (this.platformCache[i].gridPoint.x <= vec.x && this.platformCache[i].gridPoint.z <= vec.z && sqrMagnitude <= maxValue3)
 				{
 					platformCachePoint3 = this.platformCache[i];
 					maxValue3 = sqrMagnitude;
 				}
-				flag3 = (this.platformCache[i].gridPoint.x > vec.x && this.platformCache[i].gridPoint.z <= vec.z && sqrMagnitude <= maxValue4);
-				if (flag3)
+				if (this.platformCache[i].gridPoint.x > vec.x && this.platformCache[i].gridPoint.z <= vec.z && sqrMagnitude <= maxValue4)
 				{
 					platformCachePoint4 = this.platformCache[i];
 					maxValue4 = sqrMagnitude;
 				}
 			}
-			bool flag4 = maxValue == float.MaxValue || maxValue2 == float.MaxValue || maxValue3 == float.MaxValue || maxValue4 == float.MaxValue;
-			if (flag4)
+			if (maxValue == float.MaxValue || maxValue2 == float.MaxValue || maxValue3 == float.MaxValue || maxValue4 == float.MaxValue)
 			{
 				globalPoint = TerrainManager.AlignToGroundWithNoise((Vec2)globalPoint, 0f);
 				result = false;
@@ -633,8 +587,7 @@ public class CargoManager
 	private void CalculateCachedPlatform()
 	{
 		this.cacheID = MonoBehaviourSingleton<GameLogic>.instance.frameCount;
-		bool flag = this.open;
-		if (flag)
+		if (this.open)
 		{
 			int i = 0;
 			int count = this.unit.serverModel.platformGridPoints.Count;

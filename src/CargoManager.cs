@@ -195,9 +195,9 @@ public class CargoManager
 		cargo.SetOwnerUnit(null);
 		if (teleportToFront)
 		{
-			Vector3 vector = this.unit.GetLoadPosition() + (Vector3)this.unit.ServerYaw.ToDir() * 3f;
-			vector = BlockMap.FindNearestValidPoint(vector, cargo.prototype.unitSize, Path.GetMovementFlags(cargo, BlockMap.EBlockFlag.Null), null);
-			cargo.Teleport(vector, false);
+			Vector3 frontPoint = this.unit.GetLoadPosition() + (Vector3)this.unit.ServerYaw.ToDir() * 3f;
+			frontPoint = BlockMap.FindNearestValidPoint(frontPoint, cargo.prototype.unitSize, Path.GetMovementFlags(cargo, BlockMap.EBlockFlag.Null), null);
+			cargo.Teleport(frontPoint, false);
 		}
 		if (moveToTargetPoint)
 		{
@@ -213,15 +213,15 @@ public class CargoManager
 	{
 		if (this.CanUnload())
 		{
-			bool flag2 = false;
+			bool unstoredAny = false;
 			for (int i = this.units.Count - 1; i >= 0; i--)
 			{
 				this.UnStoreUnit(this.units[i], targetPoint, selectCargo, teleportToFront, targetPoint != Vector3.zero);
-				flag2 = true;
+				unstoredAny = true;
 			}
 			if (selectCargo)
 			{
-				if (flag2 && !this.unit.crewManager.HasPassengers())
+				if (unstoredAny && !this.unit.crewManager.HasPassengers())
 				{
 					this.unit.AddEvent(new OnDeselectUnit());
 				}
@@ -283,57 +283,57 @@ public class CargoManager
 			}
 			else
 			{
-				Angle a = Angle.FromDegrees(this.unit.serverModel.ramp.ramp.localRotation.eulerAngles.x);
-				Vector3 position = this.unit.serverModel.ramp.ramp.position;
-				Vector3 vector = Vector3.zero;
-				float num = float.MinValue;
-				Vector3 vector2 = Vector3.zero;
+				Angle rampAngle = Angle.FromDegrees(this.unit.serverModel.ramp.ramp.localRotation.eulerAngles.x);
+				Vector3 rampPosition = this.unit.serverModel.ramp.ramp.position;
+				Vector3 contactCenter = Vector3.zero;
+				float groundHeight = float.MinValue;
+				Vector3 groundContact = Vector3.zero;
 				int i = 0;
 				int count = this.unit.serverModel.ramp.contacts.Count;
 				while (i < count)
 				{
-					vector += this.unit.serverModel.ramp.contacts[i].position;
-					Vector3 vector3 = this.unit.serverModel.ramp.contacts[i].localPosition;
+					contactCenter += this.unit.serverModel.ramp.contacts[i].position;
+					Vector3 contactOffset = this.unit.serverModel.ramp.contacts[i].localPosition;
 					for (ServerTransform parent = this.unit.serverModel.ramp.contacts[i].parent; parent != this.unit.serverModel.ramp.ramp; parent = parent.parent)
 					{
-						vector3 += parent.localPosition;
+						contactOffset += parent.localPosition;
 					}
-					Vec2 u = (Vec2)position;
-					Vec2 v = (Vec2)vector3;
+					Vec2 rampXZ = (Vec2)rampPosition;
+					Vec2 contactXZ = (Vec2)contactOffset;
 					Angle serverYaw = this.unit.ServerYaw;
-					float y = TerrainManager.AlignToGround(u + Vec2.Rotate(v, serverYaw.degrees), 0f).y;
-					if (y > num)
+					float groundY = TerrainManager.AlignToGround(rampXZ + Vec2.Rotate(contactXZ, serverYaw.degrees), 0f).y;
+					if (groundY > groundHeight)
 					{
-						num = y;
-						vector2 = vector3;
-						vector2.x = 0f;
-						vector2 = Quaternion.AngleAxis(a.degrees, Vector3.right) * vector2;
+						groundHeight = groundY;
+						groundContact = contactOffset;
+						groundContact.x = 0f;
+						groundContact = Quaternion.AngleAxis(rampAngle.degrees, Vector3.right) * groundContact;
 					}
 					i++;
 				}
-				vector /= (float)this.unit.serverModel.ramp.contacts.Count;
-				num -= position.y;
-				float num2 = vector2.y - this.fallStep;
+				contactCenter /= (float)this.unit.serverModel.ramp.contacts.Count;
+				groundHeight -= rampPosition.y;
+				float fallenHeight = groundContact.y - this.fallStep;
 				if (this.fallStep < this.deployParams.maxFallSpeed * 0.05f)
 				{
 					this.fallStep += this.deployParams.fallAcceleration * 0.05f * 0.05f;
 				}
-				float num3 = Mathf.Max(num, num2);
-				float num4 = Mathf.Sqrt(Utils.Sqr(vector2.magnitude) - Utils.Sqr(num3));
-				float x = Mathf.Min(-Mathf.Atan2(num3, num4) * 57.29578f, 45f) - this.deployParams.defaultRampCorrection;
-				this.unit.serverModel.ramp.ramp.localRotation = Quaternion.AngleAxis(x, Vector3.right);
+				float contactHeight = Mathf.Max(groundHeight, fallenHeight);
+				float contactReach = Mathf.Sqrt(Utils.Sqr(groundContact.magnitude) - Utils.Sqr(contactHeight));
+				float rampDegrees = Mathf.Min(-Mathf.Atan2(contactHeight, contactReach) * 57.29578f, 45f) - this.deployParams.defaultRampCorrection;
+				this.unit.serverModel.ramp.ramp.localRotation = Quaternion.AngleAxis(rampDegrees, Vector3.right);
 				if (this.unit.serverModel.ramp.extend != null)
 				{
 					this.unit.serverModel.ramp.extend.localPosition = Vector3.MoveTowards(this.unit.serverModel.ramp.extend.localPosition, this.openedExtendLocalPosition, this.deployParams.extendOpenSpeed * 0.05f);
 				}
-				if (num > num2 && this.bounce > 0)
+				if (groundHeight > fallenHeight && this.bounce > 0)
 				{
 					this.CompletePrepareUnload();
 					if (this.bounce == 2)
 					{
-						Vector3 vector4 = TerrainManager.AlignToGround((Vec2)vector, 0f);
-						Vector3 vector5 = TerrainManager.AlignToWaterWithWaves((Vec2)vector, 1f, 0f);
-						this.unit.AddEvent(new OnRampOpenedEvent((vector5.y > vector4.y) ? vector5 : vector4));
+						Vector3 groundPoint = TerrainManager.AlignToGround((Vec2)contactCenter, 0f);
+						Vector3 waterPoint = TerrainManager.AlignToWaterWithWaves((Vec2)contactCenter, 1f, 0f);
+						this.unit.AddEvent(new OnRampOpenedEvent((waterPoint.y > groundPoint.y) ? waterPoint : groundPoint));
 					}
 					this.fallStep = -0.25f * this.fallStep;
 					this.bounce--;
@@ -365,8 +365,8 @@ public class CargoManager
 	{
 		if (this.deploying && !this.showCanUnloadFeedback && this.unit.serverModel.ramp != null && this.unit.serverModel.ramp.ramp != null)
 		{
-			Angle a = Angle.FromDegrees(this.unit.serverModel.ramp.ramp.localRotation.eulerAngles.x);
-			Angle angle = Angle.MoveTowards(a, this.defaultRampAngle, 1f);
+			Angle currentAngle = Angle.FromDegrees(this.unit.serverModel.ramp.ramp.localRotation.eulerAngles.x);
+			Angle angle = Angle.MoveTowards(currentAngle, this.defaultRampAngle, 1f);
 			this.unit.serverModel.ramp.ramp.localRotation = Quaternion.AngleAxis(angle.degrees, Vector3.right);
 			if (this.unit.serverModel.ramp.extend != null)
 			{
@@ -401,39 +401,39 @@ public class CargoManager
 		}
 		else
 		{
-			float num = 0f;
+			float diversionAngle = 0f;
 			if (this.unit.prototype.preciseCargoUnload)
 			{
-				float num2 = this.unit.prototype.cargoUnloadDiversion / (float)this.unloadCount * 2f;
-				float num3 = (this.unloadCounter % 2 != 0) ? -1f : 1f;
+				float diversionStep = this.unit.prototype.cargoUnloadDiversion / (float)this.unloadCount * 2f;
+				float side = (this.unloadCounter % 2 != 0) ? -1f : 1f;
 				if (this.unloadCount % 2 == 0)
 				{
-					num = (this.unloadCounter / 2 + 0.5f) * num2 * num3;
+					diversionAngle = (this.unloadCounter / 2 + 0.5f) * diversionStep * side;
 				}
 				else
 				{
-					num = (this.unloadCounter + 1) / 2 * num2 * num3;
+					diversionAngle = (this.unloadCounter + 1) / 2 * diversionStep * side;
 				}
 			}
 			else
 			{
-				num = ServerRandom.Range(-this.unit.prototype.cargoUnloadDiversion, this.unit.prototype.cargoUnloadDiversion);
+				diversionAngle = ServerRandom.Range(-this.unit.prototype.cargoUnloadDiversion, this.unit.prototype.cargoUnloadDiversion);
 			}
 			int index = Mathf.Clamp(this.unloadCount - this.unloadCounter - 1, 0, this.unit.serverModel.entrances.Count - 1);
-			Vector3 vector = (index >= 0) ? this.unit.serverModel.entrances[index].position : serverUnit.ServerPosition;
-			Vec2 vec = (Vec2)(this.unit.serverModel.entrances[index].rotation * this.deployParams.rampAlignment);
-			vec.Normalize();
-			float num4 = this.unit.prototype.cargoUnloadDistance;
+			Vector3 entrancePosition = (index >= 0) ? this.unit.serverModel.entrances[index].position : serverUnit.ServerPosition;
+			Vec2 unloadDir = (Vec2)(this.unit.serverModel.entrances[index].rotation * this.deployParams.rampAlignment);
+			unloadDir.Normalize();
+			float unloadDistance = this.unit.prototype.cargoUnloadDistance;
 			if (this.unit.prototype.cargoUnloadDistanceVariance > 0f)
 			{
-				num4 += ServerRandom.Range(-this.unit.prototype.cargoUnloadDistanceVariance, this.unit.prototype.cargoUnloadDistanceVariance);
+				unloadDistance += ServerRandom.Range(-this.unit.prototype.cargoUnloadDistanceVariance, this.unit.prototype.cargoUnloadDistanceVariance);
 			}
-			Vector3 vector2 = (Vector3)(Vec2.Rotate(vec, num) * num4);
+			Vector3 unloadOffset = (Vector3)(Vec2.Rotate(unloadDir, diversionAngle) * unloadDistance);
 			serverUnit.currentDriver.Reset();
 			Path path = new Path();
-			Vec2 vec2 = path.FindNearestValidPoint((Vec2)(vector + vector2), serverUnit.prototype.unitSize, Path.GetMovementFlags(serverUnit, BlockMap.EBlockFlag.Null), null);
-			UnitCommand unitCommand = new UnitCommand(UnitCommandType.MoveToPoint, (Vector3)vec2, 0.5f);
-			unitCommand.offset = (Vec2)vector;
+			Vec2 unloadPoint = path.FindNearestValidPoint((Vec2)(entrancePosition + unloadOffset), serverUnit.prototype.unitSize, Path.GetMovementFlags(serverUnit, BlockMap.EBlockFlag.Null), null);
+			UnitCommand unitCommand = new UnitCommand(UnitCommandType.MoveToPoint, (Vector3)unloadPoint, 0.5f);
+			unitCommand.offset = (Vec2)entrancePosition;
 			unitCommand.arrivalTolerance = serverUnit.prototype.unitSize;
 			unitCommand.flags |= (CommandFlags.Intro | CommandFlags.IntroCompletionDelegate);
 			unitCommand.reverseMode = ReverseMode.StrictConditionalReverse;
@@ -495,9 +495,9 @@ public class CargoManager
 			ServerUnit serverUnit = (count > 0) ? this.unloadingUnits[count - 1] : null;
 			if (serverUnit != null)
 			{
-				Vec2 vec = (Vec2)(this.units[this.units.Count - this.unloadingUnits.Count - 1].ServerPosition - serverUnit.ServerPosition);
-				float num = Vec2.Dot(vec, this.unit.ServerYaw.ToDir());
-				if (Mathf.Abs(num) < this.deployParams.deploySpace)
+				Vec2 gap = (Vec2)(this.units[this.units.Count - this.unloadingUnits.Count - 1].ServerPosition - serverUnit.ServerPosition);
+				float gapAlongHeading = Vec2.Dot(gap, this.unit.ServerYaw.ToDir());
+				if (Mathf.Abs(gapAlongHeading) < this.deployParams.deploySpace)
 				{
 					return;
 				}
@@ -530,54 +530,54 @@ public class CargoManager
 			{
 				this.CalculateCachedPlatform();
 			}
-			Vec2 vec = this.GlobalToGrid((Vec2)globalPoint);
-			CargoManager.PlatformCachePoint platformCachePoint = default(CargoManager.PlatformCachePoint);
-			CargoManager.PlatformCachePoint platformCachePoint2 = default(CargoManager.PlatformCachePoint);
-			CargoManager.PlatformCachePoint platformCachePoint3 = default(CargoManager.PlatformCachePoint);
-			CargoManager.PlatformCachePoint platformCachePoint4 = default(CargoManager.PlatformCachePoint);
-			float maxValue = float.MaxValue;
-			float maxValue2 = float.MaxValue;
-			float maxValue3 = float.MaxValue;
-			float maxValue4 = float.MaxValue;
+			Vec2 gridPoint = this.GlobalToGrid((Vec2)globalPoint);
+			CargoManager.PlatformCachePoint frontLeft = default(CargoManager.PlatformCachePoint);
+			CargoManager.PlatformCachePoint frontRight = default(CargoManager.PlatformCachePoint);
+			CargoManager.PlatformCachePoint backLeft = default(CargoManager.PlatformCachePoint);
+			CargoManager.PlatformCachePoint backRight = default(CargoManager.PlatformCachePoint);
+			float frontLeftSqrDist = float.MaxValue;
+			float frontRightSqrDist = float.MaxValue;
+			float backLeftSqrDist = float.MaxValue;
+			float backRightSqrDist = float.MaxValue;
 			for (int i = 0; i < this.platformCache.Length; i++)
 			{
-				Vec2 vec2 = vec - this.platformCache[i].gridPoint;
-				float sqrMagnitude = vec2.sqrMagnitude;
-				if (this.platformCache[i].gridPoint.x <= vec.x && this.platformCache[i].gridPoint.z > vec.z && sqrMagnitude <= maxValue)
+				Vec2 offset = gridPoint - this.platformCache[i].gridPoint;
+				float sqrMagnitude = offset.sqrMagnitude;
+				if (this.platformCache[i].gridPoint.x <= gridPoint.x && this.platformCache[i].gridPoint.z > gridPoint.z && sqrMagnitude <= frontLeftSqrDist)
 				{
-					platformCachePoint = this.platformCache[i];
-					maxValue = sqrMagnitude;
+					frontLeft = this.platformCache[i];
+					frontLeftSqrDist = sqrMagnitude;
 				}
-				if (this.platformCache[i].gridPoint.x > vec.x && this.platformCache[i].gridPoint.z > vec.z && sqrMagnitude <= maxValue2)
+				if (this.platformCache[i].gridPoint.x > gridPoint.x && this.platformCache[i].gridPoint.z > gridPoint.z && sqrMagnitude <= frontRightSqrDist)
 				{
-					platformCachePoint2 = this.platformCache[i];
-					maxValue2 = sqrMagnitude;
+					frontRight = this.platformCache[i];
+					frontRightSqrDist = sqrMagnitude;
 				}
-				if (this.platformCache[i].gridPoint.x <= vec.x && this.platformCache[i].gridPoint.z <= vec.z && sqrMagnitude <= maxValue3)
+				if (this.platformCache[i].gridPoint.x <= gridPoint.x && this.platformCache[i].gridPoint.z <= gridPoint.z && sqrMagnitude <= backLeftSqrDist)
 				{
-					platformCachePoint3 = this.platformCache[i];
-					maxValue3 = sqrMagnitude;
+					backLeft = this.platformCache[i];
+					backLeftSqrDist = sqrMagnitude;
 				}
-				if (this.platformCache[i].gridPoint.x > vec.x && this.platformCache[i].gridPoint.z <= vec.z && sqrMagnitude <= maxValue4)
+				if (this.platformCache[i].gridPoint.x > gridPoint.x && this.platformCache[i].gridPoint.z <= gridPoint.z && sqrMagnitude <= backRightSqrDist)
 				{
-					platformCachePoint4 = this.platformCache[i];
-					maxValue4 = sqrMagnitude;
+					backRight = this.platformCache[i];
+					backRightSqrDist = sqrMagnitude;
 				}
 			}
-			if (maxValue == float.MaxValue || maxValue2 == float.MaxValue || maxValue3 == float.MaxValue || maxValue4 == float.MaxValue)
+			if (frontLeftSqrDist == float.MaxValue || frontRightSqrDist == float.MaxValue || backLeftSqrDist == float.MaxValue || backRightSqrDist == float.MaxValue)
 			{
 				globalPoint = TerrainManager.AlignToGroundWithNoise((Vec2)globalPoint, 0f);
 				result = false;
 			}
 			else
 			{
-				float num = platformCachePoint2.gridPoint.x - platformCachePoint.gridPoint.x;
-				float num2 = platformCachePoint.gridPoint.z - platformCachePoint3.gridPoint.z;
-				float num3 = 1f - (platformCachePoint2.gridPoint.x - vec.x) / num;
-				float num4 = 1f - (platformCachePoint.gridPoint.z - vec.z) / num2;
-				float num5 = platformCachePoint.height * num4 + platformCachePoint3.height * (1f - num4);
-				float num6 = platformCachePoint2.height * num4 + platformCachePoint4.height * (1f - num4);
-				globalPoint.y = num6 * num3 + num5 * (1f - num3);
+				float cellWidth = frontRight.gridPoint.x - frontLeft.gridPoint.x;
+				float cellDepth = frontLeft.gridPoint.z - backLeft.gridPoint.z;
+				float xFraction = 1f - (frontRight.gridPoint.x - gridPoint.x) / cellWidth;
+				float zFraction = 1f - (frontLeft.gridPoint.z - gridPoint.z) / cellDepth;
+				float leftHeight = frontLeft.height * zFraction + backLeft.height * (1f - zFraction);
+				float rightHeight = frontRight.height * zFraction + backRight.height * (1f - zFraction);
+				globalPoint.y = rightHeight * xFraction + leftHeight * (1f - xFraction);
 				result = true;
 			}
 		}
@@ -593,9 +593,9 @@ public class CargoManager
 			int count = this.unit.serverModel.platformGridPoints.Count;
 			while (i < count)
 			{
-				Vec2 vec = this.GlobalToGrid((Vec2)this.unit.serverModel.platformGridPoints[i].openPoint.position);
-				this.platformCache[i].gridPoint.x = Mathf.Round(vec.x * 10f) / 10f;
-				this.platformCache[i].gridPoint.z = Mathf.Round(vec.z * 10f) / 10f;
+				Vec2 gridPoint = this.GlobalToGrid((Vec2)this.unit.serverModel.platformGridPoints[i].openPoint.position);
+				this.platformCache[i].gridPoint.x = Mathf.Round(gridPoint.x * 10f) / 10f;
+				this.platformCache[i].gridPoint.z = Mathf.Round(gridPoint.z * 10f) / 10f;
 				this.platformCache[i].height = this.unit.serverModel.platformGridPoints[i].openPoint.position.y;
 				i++;
 			}
@@ -603,12 +603,12 @@ public class CargoManager
 		else
 		{
 			int j = 0;
-			int count2 = this.unit.serverModel.platformGridPoints.Count;
-			while (j < count2)
+			int count = this.unit.serverModel.platformGridPoints.Count;
+			while (j < count)
 			{
-				Vec2 vec2 = this.GlobalToGrid((Vec2)this.unit.serverModel.platformGridPoints[j].closedPoint.position);
-				this.platformCache[j].gridPoint.x = Mathf.Round(vec2.x * 10f) / 10f;
-				this.platformCache[j].gridPoint.z = Mathf.Round(vec2.z * 10f) / 10f;
+				Vec2 gridPoint = this.GlobalToGrid((Vec2)this.unit.serverModel.platformGridPoints[j].closedPoint.position);
+				this.platformCache[j].gridPoint.x = Mathf.Round(gridPoint.x * 10f) / 10f;
+				this.platformCache[j].gridPoint.z = Mathf.Round(gridPoint.z * 10f) / 10f;
 				this.platformCache[j].height = this.unit.serverModel.platformGridPoints[j].closedPoint.position.y;
 				j++;
 			}

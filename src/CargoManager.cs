@@ -40,7 +40,7 @@ public class CargoManager
 	internal void ServerStart(ServerUnit unit)
 	{
 		this.unit = unit;
-		this.fallStep = this.deployParams.defaultFallSpeed * 0.05f;
+		this.fallStep = this.deployParams.defaultFallSpeed * GameLogic.serverFrameTime;
 		if (unit.serverModel.platformGridPoints.Count > 0)
 		{
 			this.platformCache = new CargoManager.PlatformCachePoint[unit.serverModel.platformGridPoints.Count];
@@ -277,7 +277,7 @@ public class CargoManager
 			}
 			if (this.unit.serverModel.ramp.leftGate != null && this.unit.serverModel.ramp.rightGate != null && this.gateOpenAngle < this.deployParams.gateOpenLimit)
 			{
-				this.gateOpenAngle = Mathf.Clamp(this.gateOpenAngle + this.deployParams.gateOpenSpeed * 0.05f, 0f, this.deployParams.gateOpenLimit);
+				this.gateOpenAngle = Mathf.Clamp(this.gateOpenAngle + this.deployParams.gateOpenSpeed * GameLogic.serverFrameTime, 0f, this.deployParams.gateOpenLimit);
 				this.unit.serverModel.ramp.leftGate.localRotation = this.unit.serverModel.ramp.leftGateAxis * Quaternion.Euler(0f, 0f, -this.gateOpenAngle);
 				this.unit.serverModel.ramp.rightGate.localRotation = this.unit.serverModel.ramp.rightGateAxis * Quaternion.Euler(0f, 0f, -this.gateOpenAngle);
 			}
@@ -314,9 +314,9 @@ public class CargoManager
 				contactCenter /= (float)this.unit.serverModel.ramp.contacts.Count;
 				groundHeight -= rampPosition.y;
 				float fallenHeight = groundContact.y - this.fallStep;
-				if (this.fallStep < this.deployParams.maxFallSpeed * 0.05f)
+				if (this.fallStep < this.deployParams.maxFallSpeed * GameLogic.serverFrameTime)
 				{
-					this.fallStep += this.deployParams.fallAcceleration * 0.05f * 0.05f;
+					this.fallStep += this.deployParams.fallAcceleration * GameLogic.serverFrameTime * GameLogic.serverFrameTime;
 				}
 				float contactHeight = Mathf.Max(groundHeight, fallenHeight);
 				float contactReach = Mathf.Sqrt(Utils.Sqr(groundContact.magnitude) - Utils.Sqr(contactHeight));
@@ -357,7 +357,7 @@ public class CargoManager
 		this.unloading = false;
 		this.deploying = true;
 		this.open = false;
-		this.fallStep = this.deployParams.defaultFallSpeed * 0.05f;
+		this.fallStep = this.deployParams.defaultFallSpeed * GameLogic.serverFrameTime;
 		this.bounce = 2;
 	}
 
@@ -374,7 +374,7 @@ public class CargoManager
 			}
 			if (this.unit.serverModel.ramp.leftGate != null && this.unit.serverModel.ramp.rightGate != null && Mathf.Approximately(angle.degrees, this.defaultRampAngle.degrees))
 			{
-				this.gateOpenAngle = Mathf.MoveTowards(this.gateOpenAngle, 0f, this.deployParams.gateOpenSpeed * 0.05f);
+				this.gateOpenAngle = Mathf.MoveTowards(this.gateOpenAngle, 0f, this.deployParams.gateOpenSpeed * GameLogic.serverFrameTime);
 				this.unit.serverModel.ramp.leftGate.localRotation = this.unit.serverModel.ramp.leftGateAxis * Quaternion.Euler(0f, 0f, -this.gateOpenAngle);
 				this.unit.serverModel.ramp.rightGate.localRotation = this.unit.serverModel.ramp.rightGateAxis * Quaternion.Euler(0f, 0f, -this.gateOpenAngle);
 			}

@@ -22,7 +22,7 @@ public class CargoManager
 	private bool open;
 	private Vector3 defaultExtendLocalPosition = Vector3.zero;
 	private Vector3 openedExtendLocalPosition = Vector3.zero;
-	private int bounce = 2;
+	private int bounce = defaultBounce;
 	private float gateOpenAngle;
 	internal UnitCommand.UnitCommandDelegate unloadCompletionDelegate;
 	private int unloadCount;
@@ -53,7 +53,7 @@ public class CargoManager
 		{
 			this.defaultExtendLocalPosition = unit.serverModel.ramp.extend.localPosition;
 			this.openedExtendLocalPosition = this.defaultExtendLocalPosition;
-			this.openedExtendLocalPosition.z = this.openedExtendLocalPosition.z + 0.92f;
+			this.openedExtendLocalPosition.z = this.openedExtendLocalPosition.z + maxExtendDistance;
 		}
 	}
 
@@ -320,16 +320,16 @@ public class CargoManager
 				}
 				float contactHeight = Mathf.Max(groundHeight, fallenHeight);
 				float contactReach = Mathf.Sqrt(Utils.Sqr(groundContact.magnitude) - Utils.Sqr(contactHeight));
-				float rampDegrees = Mathf.Min(-Mathf.Atan2(contactHeight, contactReach) * 57.29578f, 45f) - this.deployParams.defaultRampCorrection;
+				float rampDegrees = Mathf.Min(-Mathf.Atan2(contactHeight, contactReach) * Mathf.Rad2Deg, 45f) - this.deployParams.defaultRampCorrection;
 				this.unit.serverModel.ramp.ramp.localRotation = Quaternion.AngleAxis(rampDegrees, Vector3.right);
 				if (this.unit.serverModel.ramp.extend != null)
 				{
-					this.unit.serverModel.ramp.extend.localPosition = Vector3.MoveTowards(this.unit.serverModel.ramp.extend.localPosition, this.openedExtendLocalPosition, this.deployParams.extendOpenSpeed * 0.05f);
+					this.unit.serverModel.ramp.extend.localPosition = Vector3.MoveTowards(this.unit.serverModel.ramp.extend.localPosition, this.openedExtendLocalPosition, this.deployParams.extendOpenSpeed * GameLogic.serverFrameTime);
 				}
 				if (groundHeight > fallenHeight && this.bounce > 0)
 				{
 					this.CompletePrepareUnload();
-					if (this.bounce == 2)
+					if (this.bounce == defaultBounce)
 					{
 						Vector3 groundPoint = TerrainManager.AlignToGround((Vec2)contactCenter, 0f);
 						Vector3 waterPoint = TerrainManager.AlignToWaterWithWaves((Vec2)contactCenter, 1f, 0f);
@@ -358,7 +358,7 @@ public class CargoManager
 		this.deploying = true;
 		this.open = false;
 		this.fallStep = this.deployParams.defaultFallSpeed * GameLogic.serverFrameTime;
-		this.bounce = 2;
+		this.bounce = defaultBounce;
 	}
 
 	private void UpdateDeploy()
@@ -370,7 +370,7 @@ public class CargoManager
 			this.unit.serverModel.ramp.ramp.localRotation = Quaternion.AngleAxis(angle.degrees, Vector3.right);
 			if (this.unit.serverModel.ramp.extend != null)
 			{
-				this.unit.serverModel.ramp.extend.localPosition = Vector3.MoveTowards(this.unit.serverModel.ramp.extend.localPosition, this.defaultExtendLocalPosition, this.deployParams.extendCloseSpeed * 0.05f);
+				this.unit.serverModel.ramp.extend.localPosition = Vector3.MoveTowards(this.unit.serverModel.ramp.extend.localPosition, this.defaultExtendLocalPosition, this.deployParams.extendCloseSpeed * GameLogic.serverFrameTime);
 			}
 			if (this.unit.serverModel.ramp.leftGate != null && this.unit.serverModel.ramp.rightGate != null && Mathf.Approximately(angle.degrees, this.defaultRampAngle.degrees))
 			{

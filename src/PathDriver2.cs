@@ -149,14 +149,14 @@ public class PathDriver2 : DriverBase
 		}
 
 		/// <summary>
-		/// par is the swept angle in radians after this step, and 57.29578 converts it to degrees
+		/// par is the swept angle in radians after this step, and Mathf.Rad2Deg converts it to degrees
 		/// for Rotate. param is stored as a fraction of phiRad. Example: phiRad 1.0, radius 5,
 		/// param 0.5, step 1 gives par 0.7 and param 0.7.
 		/// </summary>
 		internal override void Step(float step, ref float param, out Vec2 point, out Vec2 dir)
 		{
 			float par = param * phiRad + Mathf.Sign(phiRad)*step/this.radius;
-			dir = Vec2.Rotate(this.dir, -par * 57.29578f);
+			dir = Vec2.Rotate(this.dir, -par * Mathf.Rad2Deg);
 			point = center + dir*radius;
 			dir = Vec2.Perpendicular(dir, Mathf.Sign(phiRad));
 			param = par / phiRad;
@@ -164,7 +164,7 @@ public class PathDriver2 : DriverBase
 
 		internal override void GetExitDir(ref Vec2 dir)
 		{
-			dir = Vec2.Rotate(this.dir, -phiRad * 57.29578f);
+			dir = Vec2.Rotate(this.dir, -phiRad * Mathf.Rad2Deg);
 			dir = Vec2.Perpendicular(dir, Mathf.Sign(phiRad));
 		}
 	}

@@ -183,9 +183,9 @@ internal class AircraftLocomotion : VehicleLocomotion
         float wantedAileron = -driver.syncState.turningSpeed;
         currentAileronSpeed = Mathf.Lerp(currentAileronSpeed, wantedAileron, aileronFilter);
         
-        // Pitch is atan2(vz, forward speed) in degrees, since 57.29578 = 180 / pi. Bank reaches
+        // Pitch is atan2(vz, forward speed) in degrees, since Mathf.Rad2Deg = 180 / pi. Bank reaches
         // maxAileron * aileronTiltFactor when the turning speed equals the steering speed limit.
-        Quaternion tiltPosition = Quaternion.AngleAxis(57.29578f * Mathf.Atan2(elevator.currentSpeed, driver.syncState.movementSpeed), 
+        Quaternion tiltPosition = Quaternion.AngleAxis(Mathf.Rad2Deg * Mathf.Atan2(elevator.currentSpeed, driver.syncState.movementSpeed), 
             Quaternion.AngleAxis(driver.unit.ServerYaw.degrees, Vector3.up) * Vector3.left);
         Quaternion aileronTilt = Quaternion.AngleAxis(maxAileron * currentAileronSpeed * driver.prototype.aileronTiltFactor / steering.speedLimit,
             Quaternion.AngleAxis(driver.unit.ServerYaw.degrees, Vector3.up) * Vector3.forward);

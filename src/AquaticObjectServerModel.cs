@@ -73,7 +73,7 @@ public class AquaticObjectServerModel : ServerModel
             // Below the centre the waterline circle grows as sqrt(r^2-(r-h)^2); once past the
             // centre the widest section, radius r, is used.
             float crossSectionRadius = submergedDepth > radius ? radius : Mathf.Sqrt(Utils.Sqr(radius) - Utils.Sqr(radius - submergedDepth));
-            float crossSectionArea = Utils.Sqr(crossSectionRadius) * 3.1415927f;
+            float crossSectionArea = Utils.Sqr(crossSectionRadius) * Mathf.PI;
             // Sign(v) keeps drag against the motion, since Sqr(v) loses the sign.
             float drag = Mathf.Sign(v) * 0.5f * density * Utils.Sqr(v) * prototype.aquaticDragCoefficient * crossSectionArea;
             // Mass stands in for weight, so buoyancy greater than mass pushes up and a smaller one

@@ -77,32 +77,32 @@ public class VehicleFeedback : UnitFeedbackBase
 		internal Propeller(Transform tra)
 		{
 			propeller = tra;
-			Transform[] componentsInChildren = ((Component)propeller.gameObject.transform).GetComponentsInChildren<Transform>();
+			Transform[] componentsInChildren = propeller.gameObject.transform.GetComponentsInChildren<Transform>();
 			foreach (Transform child in componentsInChildren)
 			{
-				if (((Object)child).name.Contains("_blend"))
+				if (child.name.Contains("_blend"))
 				{
 					propeller_blend = child;
 				}
-				if (((Object)child).name.Contains("_wreck"))
+				if (child.name.Contains("_wreck"))
 				{
 					propeller_wreck = child;
 				}
 			}
 			// Any propeller whose name contains "2" spins the opposite way, so paired propellers
 			// counter-rotate.
-			if (((Object)tra).name.Contains("2"))
+			if (tra.name.Contains("2"))
 			{
 				direction = -1f;
 			}
-			renderer = ((Component)propeller).GetComponent<Renderer>();
-			if ((Object)(object)propeller_blend != (Object)null)
+			renderer = propeller.GetComponent<Renderer>();
+			if ((Object)(object)propeller_blend != null)
 			{
-				renderer_blend = ((Component)propeller_blend).GetComponent<Renderer>();
+				renderer_blend = propeller_blend.GetComponent<Renderer>();
 			}
-			if ((Object)(object)propeller_wreck != (Object)null)
+			if ((Object)(object)propeller_wreck != null)
 			{
-				renderer_wreck = ((Component)propeller_wreck).GetComponent<Renderer>();
+				renderer_wreck = propeller_wreck.GetComponent<Renderer>();
 			}
 		}
 	}
@@ -664,7 +664,7 @@ public class VehicleFeedback : UnitFeedbackBase
 			// when the hierarchy walk did not find it.
 			if (_rescueTowingRod == null && unit.prototype.HasRescueTowingRod())
 			{
-				if ((Object)(object)towingRod == (Object)null)
+				if ((Object)(object)towingRod == null)
 				{
 					towingRod = Utils.FindChildRecursive(body, "hook_rod");
 				}
@@ -693,7 +693,7 @@ public class VehicleFeedback : UnitFeedbackBase
 			foreach (MeshRenderer fortifiedRender in fortifiedRenders)
 			{
 				fortifiedRender.gameObject.layer = LayerMask.NameToLayer("Units");
-				if (((Object)fortifiedRender).name.Contains("_Ruin"))
+				if (fortifiedRender.name.Contains("_Ruin"))
 				{
 					fortifiedRender.enabled = false;
 				}
@@ -711,7 +711,7 @@ public class VehicleFeedback : UnitFeedbackBase
 			foreach (MeshRenderer fortifiedBunkerRender in fortifiedBunkerRenders)
 			{
 				fortifiedBunkerRender.gameObject.layer = LayerMask.NameToLayer("Units");
-				if (((Object)fortifiedBunkerRender).name.Contains("_Ruin"))
+				if (fortifiedBunkerRender.name.Contains("_Ruin"))
 				{
 					fortifiedBunkerRender.enabled = false;
 				}
@@ -731,17 +731,17 @@ public class VehicleFeedback : UnitFeedbackBase
 			vehicleAnimation.cullingType = AnimationCullingType.AlwaysAnimate;
 		}
 		PlayAnim(VehicleAnimation.Default);
-		trackPosL = ((Component)this).transform;
-		trackPosR = ((Component)this).transform;
-		enginePos = ((Component)this).transform;
-		gunPos = ((Component)this).transform;
+		trackPosL = this.transform;
+		trackPosR = this.transform;
+		enginePos = this.transform;
+		gunPos = this.transform;
 		bool badWheelRadii = false;
 		ProcessHierarchy(modelInstance.transform, MonoBehaviourSingleton<Mission>.instance, ref badWheelRadii);
 		if (frontMovementEffectTransforms.Count != backMovementEffectTransforms.Count)
 		{
 			// Front and back points are paired by index when effects swap ends in reverse, so
 			// their counts must match.
-			Debug.LogError((object)("Movement effect transform points are note correct on this unit: " + ((Object)unit).name));
+			Debug.LogError("Movement effect transform points are note correct on this unit: " + unit.name);
 		}
 		if ((bool)unit.prototype.feedback.crewAnimatorController)
 		{
@@ -753,17 +753,17 @@ public class VehicleFeedback : UnitFeedbackBase
 		}
 		if (MonoBehaviourSingletonEditMode<TerrainManager>.Instance.isNavalLevel && unit.IsModule())
 		{
-			Collider[] componentsInChildren = ((Component)this).gameObject.GetComponentsInChildren<Collider>();
+			Collider[] componentsInChildren = this.gameObject.GetComponentsInChildren<Collider>();
 			// Destroying in reverse order leaves naval modules without colliders. Only the other
 			// units get the kinematic body used later for wrecks.
 			for (int index = componentsInChildren.Length - 1; index >= 0; index--)
 			{
-				Object.Destroy((Object)componentsInChildren[index]);
+				Object.Destroy(componentsInChildren[index]);
 			}
 		}
 		else
 		{
-			kinematicRigidbody = ((Component)this).gameObject.AddComponent<Rigidbody>();
+			kinematicRigidbody = this.gameObject.AddComponent<Rigidbody>();
 			kinematicRigidbody.isKinematic = true;
 		}
 		UpdateWreckAndAttachments();
@@ -772,16 +772,16 @@ public class VehicleFeedback : UnitFeedbackBase
 		InitializeTelescopes();
 		if ((bool)unit.prototype.feedback.engineSound)
 		{
-			Transform engineSoundTransform = ((Component)unit).transform.Find("EngineSound");
+			Transform engineSoundTransform = unit.transform.Find("EngineSound");
 			if ((bool)engineSoundTransform && (bool)unit.prototype.feedback.engineSound)
 			{
-				engineSound = ((Component)engineSoundTransform).gameObject.GetComponent<AudioSource>();
+				engineSound = engineSoundTransform.gameObject.GetComponent<AudioSource>();
 				if ((bool)engineSound)
 				{
 					engineSound.clip = unit.prototype.feedback.engineSound;
 					engineSound.loop = true;
 					engineSound.Stop();
-					((Behaviour)engineSound).enabled = false;
+					engineSound.enabled = false;
 					engineBaseVolume = engineSound.volume;
 					if (unit.prototype.feedback.cyclicEngineSounds != null && unit.prototype.feedback.cyclicEngineSounds.Length > 0)
 					{
@@ -789,20 +789,20 @@ public class VehicleFeedback : UnitFeedbackBase
 						// cyclicEngineSounds needs at least four entries when it is not empty.
 						for (int i = 0; i < 4; i++)
 						{
-							GameObject cycleSoundObject = Object.Instantiate<GameObject>(((Component)engineSound).gameObject);
+							GameObject cycleSoundObject = Object.Instantiate<GameObject>(engineSound.gameObject);
 							cycleSounds.Add(cycleSoundObject.GetComponent<AudioSource>());
 						}
 						for (int j = 0; j < 4; j++)
 						{
 							cycleSounds[j].clip = unit.prototype.feedback.cyclicEngineSounds[j];
-							((Component)cycleSounds[j]).transform.parent = engineSoundTransform;
-							((Component)cycleSounds[j]).transform.localPosition = Vector3.zero;
-							((Component)cycleSounds[j]).transform.localRotation = Quaternion.identity;
+							cycleSounds[j].transform.parent = engineSoundTransform;
+							cycleSounds[j].transform.localPosition = Vector3.zero;
+							cycleSounds[j].transform.localRotation = Quaternion.identity;
 							cycleSounds[j].loop = false;
 						}
 					}
 				}
-				engineSoundContainer = ((Component)engineSoundTransform).gameObject.GetComponent<PooledSoundLoop>();
+				engineSoundContainer = engineSoundTransform.gameObject.GetComponent<PooledSoundLoop>();
 				if ((bool)engineSoundContainer)
 				{
 					engineSoundContainer.InitializePooledLoop(unit.prototype.feedback.engineSound);
@@ -812,7 +812,7 @@ public class VehicleFeedback : UnitFeedbackBase
 		}
 		if (unit.prototype.feedback.trackMarkType2 == TrackMark.TrackMarkType.Chain)
 		{
-			tracksSoundContainer = ((Component)this).gameObject.GetComponent<PooledSoundLoop>();
+			tracksSoundContainer = this.gameObject.GetComponent<PooledSoundLoop>();
 			if ((bool)tracksSoundContainer)
 			{
 				if ((bool)unit.prototype.feedback.trackSoundOverride)
@@ -826,14 +826,14 @@ public class VehicleFeedback : UnitFeedbackBase
 		pitchVersion = Random.Range(0f - pitchVariation, pitchVariation);
 		delayVersion = Random.Range(0f, delayVariation);
 		delay = delayVersion;
-		audioSource = ((Component)this).gameObject.GetComponent<AudioSource>();
+		audioSource = this.gameObject.GetComponent<AudioSource>();
 	}
 
 	private void ProcessHierarchy(Transform hierarchy, Mission mission, ref bool badWheelRadii)
 	{
 		// A nested Unit (for example seated crew) owns its own hierarchy. Recursion stops there so
 		// its parts are not claimed as this vehicle's wheels, lights or seats.
-		if ((bool)((Component)hierarchy).gameObject.GetComponent<Unit>())
+		if ((bool)hierarchy.gameObject.GetComponent<Unit>())
 		{
 			return;
 		}
@@ -842,31 +842,31 @@ public class VehicleFeedback : UnitFeedbackBase
 		for (; i < childCount; i++)
 		{
 			Transform child = hierarchy.GetChild(i);
-			if (mission.vehicleLights && unit.IsGroundVehicle() && ((Object)child).name.Contains("light"))
+			if (mission.vehicleLights && unit.IsGroundVehicle() && child.name.Contains("light"))
 			{
 				GameObject lightObject = null;
-				if (((Object)child).name.Contains("_f"))
+				if (child.name.Contains("_f"))
 				{
 					lightObject = Object.Instantiate<GameObject>(MonoBehaviourSingletonEditMode<WeatherControl>.Instance.vehicleHeadLightPrefab);
 					Light headLight = lightObject.GetComponent<Light>();
-					((Component)headLight).gameObject.SetActive(false);
+					headLight.gameObject.SetActive(false);
 					headLights.Add(headLight);
 				}
-				else if (((Object)child).name.Contains("_b"))
+				else if (child.name.Contains("_b"))
 				{
 					lightObject = Object.Instantiate<GameObject>(MonoBehaviourSingletonEditMode<WeatherControl>.Instance.vehicleTailLightPrefab);
 					Light tailLight = lightObject.GetComponent<Light>();
-					((Component)tailLight).gameObject.SetActive(false);
+					tailLight.gameObject.SetActive(false);
 					tailLights.Add(tailLight);
 				}
-				if ((Object)(object)lightObject != (Object)null)
+				if ((Object)(object)lightObject != null)
 				{
 					lightObject.transform.position = child.position;
 					lightObject.transform.rotation = child.rotation * lightObject.transform.rotation;
 					lightObject.transform.parent = child;
 				}
 			}
-			if (((Object)child).name == "body")
+			if (child.name == "body")
 			{
 				body = child;
 				if (unit.prototype.type != UnitType.Aircraft && !unit.IsWatercraft() && !unit.IsModule())
@@ -889,15 +889,15 @@ public class VehicleFeedback : UnitFeedbackBase
 					}
 				}
 			}
-			if (((Object)child).name.Contains("gun") && ((Object)child).name.Contains("vertical") && !((Object)child).name.Contains("wreck") && !((Object)child).name.Contains("elite") && !((Object)child).name.Contains("camo"))
+			if (child.name.Contains("gun") && child.name.Contains("vertical") && !child.name.Contains("wreck") && !child.name.Contains("elite") && !child.name.Contains("camo"))
 			{
 				gunPos = child;
 			}
-			if (((Object)child).name.Contains("wheel_") && !((Object)child).name.Contains("wreck"))
+			if (child.name.Contains("wheel_") && !child.name.Contains("wreck"))
 			{
 				// Any wheel named with "front" is index 0 and is treated as the steered wheel.
 				// Every other wheel starts at 1 and takes its number from digits in its name.
-				int wheelIndex = (((Object)child).name.Contains("front") ? 0 : 1);
+				int wheelIndex = (child.name.Contains("front") ? 0 : 1);
 				if (wheelIndex == 0)
 				{
 					hasSteeredWheel = true;
@@ -908,25 +908,25 @@ public class VehicleFeedback : UnitFeedbackBase
 					{
 						// Only the first left and first right rear wheel get a track mark, so
 						// multi-axle vehicles leave one mark per side.
-						if (((Object)child).name.Contains("_l") && !leftWheelMarkAdded)
+						if (child.name.Contains("_l") && !leftWheelMarkAdded)
 						{
 							AddTrackMark(child, unit.prototype.feedback.trackMarkType2);
 							leftWheelMarkAdded = true;
 						}
-						else if (((Object)child).name.Contains("_r") && !rightWheelMarkAdded)
+						else if (child.name.Contains("_r") && !rightWheelMarkAdded)
 						{
 							AddTrackMark(child, unit.prototype.feedback.trackMarkType2);
 							rightWheelMarkAdded = true;
 						}
 					}
-					string wheelDigits = Regex.Match(((Object)child).name, "\\d+").Value;
+					string wheelDigits = Regex.Match(child.name, "\\d+").Value;
 					int parsedWheelIndex;
 					if (int.TryParse(wheelDigits, out parsedWheelIndex))
 					{
 						wheelIndex = parsedWheelIndex;
 					}
 				}
-				if (((Object)child).name.Contains("_sync"))
+				if (child.name.Contains("_sync"))
 				{
 					clientSyncWheels.Add(new ClientWheel(child, wheelIndex));
 				}
@@ -935,10 +935,10 @@ public class VehicleFeedback : UnitFeedbackBase
 					clientWheels.Add(new ClientWheel(child, wheelIndex));
 				}
 			}
-			if (((Object)child).name.StartsWith("telescope") && !((Object)child).name.Contains("wreck"))
+			if (child.name.StartsWith("telescope") && !child.name.Contains("wreck"))
 			{
 				int idx = 0;
-				string telescopeDigits = Regex.Match(((Object)child).name, "\\d+").Value;
+				string telescopeDigits = Regex.Match(child.name, "\\d+").Value;
 				int parsedIdx;
 				if (int.TryParse(telescopeDigits, out parsedIdx))
 				{
@@ -952,7 +952,7 @@ public class VehicleFeedback : UnitFeedbackBase
 					telescope = new Telescope(idx);
 					telescopes.Add(telescope);
 				}
-				if (((Object)child).name.IndexOf("axis", 0, StringComparison.OrdinalIgnoreCase) >= 0)
+				if (child.name.IndexOf("axis", 0, StringComparison.OrdinalIgnoreCase) >= 0)
 				{
 					telescope.piston = child;
 				}
@@ -960,14 +960,14 @@ public class VehicleFeedback : UnitFeedbackBase
 				{
 					telescope.cylinder = child;
 				}
-				if (((Object)child).name.Contains("_y"))
+				if (child.name.Contains("_y"))
 				{
 					telescope.linear = true;
 				}
 			}
-			if (((Object)child).name.Contains("steering"))
+			if (child.name.Contains("steering"))
 			{
-				if (((Object)child).name.StartsWith("neg"))
+				if (child.name.StartsWith("neg"))
 				{
 					inverseSteeringRig.Add(child);
 				}
@@ -976,29 +976,29 @@ public class VehicleFeedback : UnitFeedbackBase
 					steeringRig.Add(child);
 				}
 			}
-			if (((Object)child).name.Contains("grounded"))
+			if (child.name.Contains("grounded"))
 			{
 				rootedParts.Add(child);
 			}
-			if (((Object)child).name == "hook")
+			if (child.name == "hook")
 			{
 				towingHook = child;
 			}
-			if (((Object)child).name == "hook_rod")
+			if (child.name == "hook_rod")
 			{
 				towingRod = child;
 			}
-			if (((Object)child).name == "chain_l")
+			if (child.name == "chain_l")
 			{
-				Renderer leftChainRenderer = ((Component)child).gameObject.GetComponent<Renderer>();
+				Renderer leftChainRenderer = child.gameObject.GetComponent<Renderer>();
 				chainL.transform = child;
 				chainL.material = leftChainRenderer.material;
 				AddTrackMark(child, TrackMark.TrackMarkType.Chain);
 				trackPosL = child;
 			}
-			if (((Object)child).name == "chain_r")
+			if (child.name == "chain_r")
 			{
-				Renderer rightChainRenderer = ((Component)child).gameObject.GetComponent<Renderer>();
+				Renderer rightChainRenderer = child.gameObject.GetComponent<Renderer>();
 				chainR.transform = child;
 				chainR.material = rightChainRenderer.material;
 				AddTrackMark(child, TrackMark.TrackMarkType.Chain);
@@ -1006,38 +1006,38 @@ public class VehicleFeedback : UnitFeedbackBase
 			}
 			// The names from here down are exclusive: a transform matches at most one of these
 			// roles. The name tests above this point can all match the same transform.
-			if (((Object)child).name == "manhole")
+			if (child.name == "manhole")
 			{
 				hatch = child;
 			}
-			else if (((Object)child).name == "engine")
+			else if (child.name == "engine")
 			{
 				enginePos = child;
 			}
-			else if (((Object)child).name.Contains("exhaust"))
+			else if (child.name.Contains("exhaust"))
 			{
 				exhaustStartTransforms.Add(child);
 			}
-			else if (((Object)child).name == "chain_l_f" || ((Object)child).name == "chain_r_f")
+			else if (child.name == "chain_l_f" || child.name == "chain_r_f")
 			{
 				frontMovementEffectTransforms.Add(child);
 			}
-			else if (((Object)child).name == "chain_l_b" || ((Object)child).name == "chain_r_b")
+			else if (child.name == "chain_l_b" || child.name == "chain_r_b")
 			{
 				backMovementEffectTransforms.Add(child);
 			}
-			else if (((Object)child).name.StartsWith("driver"))
+			else if (child.name.StartsWith("driver"))
 			{
 				drivers.Add(child);
 			}
-			else if (((Object)child).name.StartsWith("gunner"))
+			else if (child.name.StartsWith("gunner"))
 			{
 				int gunnerNumber = -1;
-				if (((Object)child).name == "gunner")
+				if (child.name == "gunner")
 				{
 					gunnerNumber = 1;
 				}
-				else if (!int.TryParse(((Object)child).name.Substring("gunner_".Length, 2), out gunnerNumber))
+				else if (!int.TryParse(child.name.Substring("gunner_".Length, 2), out gunnerNumber))
 				{
 					gunnerNumber = -1;
 				}
@@ -1051,48 +1051,48 @@ public class VehicleFeedback : UnitFeedbackBase
 					{
 						gunners.Add(null);
 					}
-					gunners[gunnerIndex] = ((Component)child).gameObject;
+					gunners[gunnerIndex] = child.gameObject;
 				}
 				else
 				{
-					Debug.LogError((object)("Invalid gunner point name: " + ((Object)child).name + " in " + ((Object)unit).name));
+					Debug.LogError("Invalid gunner point name: " + child.name + " in " + unit.name);
 				}
 			}
-			else if (((Object)child).name.StartsWith("passenger"))
+			else if (child.name.StartsWith("passenger"))
 			{
 				// Passenger points follow the same two-character numbering as gunners.
 				// "passenger_03" lands in slot 2.
-				if (int.TryParse(((Object)child).name.Substring("passenger_".Length, 2), out var passengerNumber))
+				if (int.TryParse(child.name.Substring("passenger_".Length, 2), out var passengerNumber))
 				{
 					int passengerIndex = passengerNumber - 1;
 					for (int k = passengers.Count; k <= passengerIndex; k++)
 					{
 						passengers.Add(null);
 					}
-					passengers[passengerIndex] = ((Component)child).gameObject;
+					passengers[passengerIndex] = child.gameObject;
 				}
 				else
 				{
-					Debug.LogError((object)("Invalid passenger point name: " + ((Object)child).name + " in " + ((Object)unit).name));
+					Debug.LogError("Invalid passenger point name: " + child.name + " in " + unit.name);
 				}
 			}
-			else if (((Object)child).name.Contains("deployHide"))
+			else if (child.name.Contains("deployHide"))
 			{
 				// Parts hidden while deployed start inactive, because the deployed flag below
 				// starts true. UpdateDeploy flips them as soon as the state differs.
-				mobileOnlyParts.Add(((Component)child).gameObject);
-				((Component)child).gameObject.SetActive(false);
+				mobileOnlyParts.Add(child.gameObject);
+				child.gameObject.SetActive(false);
 			}
-			else if (((Object)child).name.Contains("deployUnhide"))
+			else if (child.name.Contains("deployUnhide"))
 			{
-				deployedOnlyParts.Add(((Component)child).gameObject);
+				deployedOnlyParts.Add(child.gameObject);
 			}
-			else if (((Object)child).name.StartsWith("idle_effect_"))
+			else if (child.name.StartsWith("idle_effect_"))
 			{
 				// Idle and cyclic effect points are numbered from 01. The index is shifted to
 				// zero-based, and entry i is matched to the prefab at the same index in
 				// vehicleEffectPrefabs.
-				if (int.TryParse(((Object)child).name.Substring("idle_effect_".Length, 2), out var idleIndex))
+				if (int.TryParse(child.name.Substring("idle_effect_".Length, 2), out var idleIndex))
 				{
 					idleIndex--;
 					for (int l = idleEffectTransforms.Count; l <= idleIndex; l++)
@@ -1102,7 +1102,7 @@ public class VehicleFeedback : UnitFeedbackBase
 					idleEffectTransforms[idleIndex] = child;
 				}
 			}
-			else if (((Object)child).name.StartsWith("cyclic_effect_") && int.TryParse(((Object)child).name.Substring("cyclic_effect_".Length, 2), out var cyclicIndex))
+			else if (child.name.StartsWith("cyclic_effect_") && int.TryParse(child.name.Substring("cyclic_effect_".Length, 2), out var cyclicIndex))
 			{
 				cyclicIndex--;
 				for (int m = cyclicEffectTransforms.Count; m <= cyclicIndex; m++)
@@ -1111,7 +1111,7 @@ public class VehicleFeedback : UnitFeedbackBase
 				}
 				cyclicEffectTransforms[cyclicIndex] = child;
 			}
-			if (((Object)child).name.Contains("propeller_") && !((Object)child).name.Contains("_blend") && !((Object)child).name.Contains("_wreck"))
+			if (child.name.Contains("propeller_") && !child.name.Contains("_blend") && !child.name.Contains("_wreck"))
 			{
 				Propeller propeller = new Propeller(child);
 				propellers.Add(propeller);
@@ -1222,9 +1222,9 @@ public class VehicleFeedback : UnitFeedbackBase
 		{
 			UpdateIceCrack();
 		}
-		if ((Object)(object)audioSource != (Object)null && !audioSource.isPlaying)
+		if ((Object)(object)audioSource != null && !audioSource.isPlaying)
 		{
-			((Behaviour)audioSource).enabled = false;
+			audioSource.enabled = false;
 		}
 		profileClientUpdate.End();
 	}
@@ -1272,7 +1272,7 @@ public class VehicleFeedback : UnitFeedbackBase
 	{
 		// The smoke prefabs are all skipped when the black smoke prefab is unset, and no smoke is
 		// shown while sinking.
-		if (!((Object)vehicleEffectPrefabs.blackSmoke == (Object)null) && !sinking)
+		if (!(vehicleEffectPrefabs.blackSmoke == null) && !sinking)
 		{
 			// hp is treated as a 0..1 fraction. At or above 0.75 there is no smoke, 0.5–0.75 is
 			// light, 0.25–0.5 is medium, below 0.25 is black, and a dead unit has none.
@@ -1287,7 +1287,7 @@ public class VehicleFeedback : UnitFeedbackBase
 					Effect.DetachAndStop(lightSmoke);
 					lightSmoke = null;
 				}
-				if (smokeState == SmokeState.Light && (Object)(object)lightSmoke == (Object)null)
+				if (smokeState == SmokeState.Light && (Object)(object)lightSmoke == null)
 				{
 					lightSmoke = MonoBehaviourSingleton<EffectSystem>.instance.CreateEffect(vehicleEffectPrefabs.lightSmoke, enginePos, detachOnParentDestroy: true, destroyOnDetach: false, destroyWhenCameraIsFarAway: true, destroyIfIsOnScreen: false, pooled: true);
 				}
@@ -1296,7 +1296,7 @@ public class VehicleFeedback : UnitFeedbackBase
 					Effect.DetachAndStop(mediumSmoke);
 					mediumSmoke = null;
 				}
-				if (smokeState == SmokeState.Medium && (Object)(object)mediumSmoke == (Object)null)
+				if (smokeState == SmokeState.Medium && (Object)(object)mediumSmoke == null)
 				{
 					mediumSmoke = MonoBehaviourSingleton<EffectSystem>.instance.CreateEffect(vehicleEffectPrefabs.mediumSmoke, enginePos, detachOnParentDestroy: true, destroyOnDetach: false, destroyWhenCameraIsFarAway: true, destroyIfIsOnScreen: false, pooled: true);
 				}
@@ -1305,7 +1305,7 @@ public class VehicleFeedback : UnitFeedbackBase
 					Effect.DetachAndStop(blackSmoke);
 					blackSmoke = null;
 				}
-				if (smokeState == SmokeState.Black && (Object)(object)blackSmoke == (Object)null)
+				if (smokeState == SmokeState.Black && (Object)(object)blackSmoke == null)
 				{
 					blackSmoke = MonoBehaviourSingleton<EffectSystem>.instance.CreateEffect(vehicleEffectPrefabs.blackSmoke, enginePos, detachOnParentDestroy: true, destroyOnDetach: false, destroyWhenCameraIsFarAway: true, destroyIfIsOnScreen: false, pooled: true);
 				}
@@ -1365,7 +1365,7 @@ public class VehicleFeedback : UnitFeedbackBase
 				if ((bool)tracksSoundContainer)
 				{
 					// Track volume scales with linear speed and is clamped to 10–100% of base.
-					tracksSoundContainer.UpdatePooledLoop(((Component)this).transform, playRequested: true, tracksBaseVolume * Mathf.Clamp(linearSpeedScale, 0.1f, 1f), 1f + pitchVersion, true);
+					tracksSoundContainer.UpdatePooledLoop(this.transform, playRequested: true, tracksBaseVolume * Mathf.Clamp(linearSpeedScale, 0.1f, 1f), 1f + pitchVersion, true);
 				}
 				TurnOnFrontMovementEffects();
 			}
@@ -1373,7 +1373,7 @@ public class VehicleFeedback : UnitFeedbackBase
 			{
 				if ((bool)tracksSoundContainer)
 				{
-					tracksSoundContainer.UpdatePooledLoop(((Component)this).transform, playRequested: false, 0f, 0f, false);
+					tracksSoundContainer.UpdatePooledLoop(this.transform, playRequested: false, 0f, 0f, false);
 				}
 				TurnOffFrontMovementEffects();
 			}
@@ -1532,7 +1532,7 @@ public class VehicleFeedback : UnitFeedbackBase
 			{
 				if ((bool)engineSound)
 				{
-					((Behaviour)engineSound).enabled = true;
+					engineSound.enabled = true;
 					engineSound.Play();
 				}
 				engineOn = true;
@@ -1557,7 +1557,7 @@ public class VehicleFeedback : UnitFeedbackBase
 			}
 			else if ((bool)engineSoundContainer)
 			{
-				engineSoundContainer.UpdatePooledLoop(((Component)this).transform, engineOn, volume, pitch, heard);
+				engineSoundContainer.UpdatePooledLoop(this.transform, engineOn, volume, pitch, heard);
 			}
 		}
 		else if (engineOn)
@@ -1565,11 +1565,11 @@ public class VehicleFeedback : UnitFeedbackBase
 			if ((bool)engineSound)
 			{
 				engineSound.Stop();
-				((Behaviour)engineSound).enabled = false;
+				engineSound.enabled = false;
 			}
 			else if ((bool)engineSoundContainer)
 			{
-				engineSoundContainer.UpdatePooledLoop(((Component)this).transform, playRequested: false, 0f, 0f, false);
+				engineSoundContainer.UpdatePooledLoop(this.transform, playRequested: false, 0f, 0f, false);
 			}
 			engineOn = false;
 			// The start delay is re-armed so the next start waits again.
@@ -1593,7 +1593,7 @@ public class VehicleFeedback : UnitFeedbackBase
 				}
 				if (!effectPrefab)
 				{
-					Debug.LogError((object)("Effect group: " + chainEffectGroupName + " has no default effect set."));
+					Debug.LogError("Effect group: " + chainEffectGroupName + " has no default effect set.");
 				}
 				frontMovementEffects.Add(MonoBehaviourSingleton<EffectSystem>.instance.CreateEffect(effectPrefab, frontMovementEffectTransforms[i], detachOnParentDestroy: true, destroyOnDetach: false, destroyWhenCameraIsFarAway: true, destroyIfIsOnScreen: false, pooled: true));
 			}
@@ -1604,9 +1604,9 @@ public class VehicleFeedback : UnitFeedbackBase
 		}
 		for (int j = 0; j < frontMovementEffects.Count; j++)
 		{
-			SurfaceTypes.TerrainType terrainType2 = MonoBehaviourSingletonEditMode<TerrainManager>.Instance.GetSurfaceInfo(((Component)frontMovementEffects[j]).transform.position).terrain;
+			SurfaceTypes.TerrainType terrainType2 = MonoBehaviourSingletonEditMode<TerrainManager>.Instance.GetSurfaceInfo(frontMovementEffects[j].transform.position).terrain;
 			GameObject effectPrefab2 = TerrainEffectTable.instance.GetEffectPrefab(chainEffectGroupName, terrainType2);
-			if ((Object)(object)effectPrefab2 == (Object)null)
+			if ((Object)(object)effectPrefab2 == null)
 			{
 				frontMovementEffects[j].StopEffect();
 			}
@@ -1621,7 +1621,7 @@ public class VehicleFeedback : UnitFeedbackBase
 			{
 				// When the terrain changes the effect prefab, the replacement keeps the old parent
 				// and direction.
-				Transform parent = ((Component)frontMovementEffects[j]).transform.parent;
+				Transform parent = frontMovementEffects[j].transform.parent;
 				bool isReversed = frontMovementEffects[j].isReversed;
 				Effect.DetachAndStop(frontMovementEffects[j]);
 				frontMovementEffects[j] = MonoBehaviourSingleton<EffectSystem>.instance.CreateEffect(effectPrefab2, parent, detachOnParentDestroy: true, destroyOnDetach: false, destroyWhenCameraIsFarAway: true, destroyIfIsOnScreen: false, pooled: true);
@@ -1654,7 +1654,7 @@ public class VehicleFeedback : UnitFeedbackBase
 				}
 				if (!effectPrefab)
 				{
-					Debug.LogError((object)("Effect group: " + chainBackEffectGroupName + " has no default effect set."));
+					Debug.LogError("Effect group: " + chainBackEffectGroupName + " has no default effect set.");
 				}
 				backMovementEffects.Add(MonoBehaviourSingleton<EffectSystem>.instance.CreateEffect(effectPrefab, backMovementEffectTransforms[i], detachOnParentDestroy: true, destroyOnDetach: false, destroyWhenCameraIsFarAway: true, destroyIfIsOnScreen: false, pooled: true));
 			}
@@ -1663,9 +1663,9 @@ public class VehicleFeedback : UnitFeedbackBase
 		}
 		for (int j = 0; j < backMovementEffects.Count; j++)
 		{
-			SurfaceTypes.TerrainType terrainType2 = MonoBehaviourSingletonEditMode<TerrainManager>.Instance.GetSurfaceInfo(((Component)backMovementEffects[j]).transform.position).terrain;
+			SurfaceTypes.TerrainType terrainType2 = MonoBehaviourSingletonEditMode<TerrainManager>.Instance.GetSurfaceInfo(backMovementEffects[j].transform.position).terrain;
 			GameObject effectPrefab2 = TerrainEffectTable.instance.GetEffectPrefab(chainBackEffectGroupName, terrainType2);
-			if ((Object)(object)effectPrefab2 == (Object)null)
+			if ((Object)(object)effectPrefab2 == null)
 			{
 				backMovementEffects[j].StopEffect();
 			}
@@ -1678,7 +1678,7 @@ public class VehicleFeedback : UnitFeedbackBase
 			}
 			else
 			{
-				Transform parent = ((Component)backMovementEffects[j]).transform.parent;
+				Transform parent = backMovementEffects[j].transform.parent;
 				bool isReversed = backMovementEffects[j].isReversed;
 				Effect.DetachAndStop(backMovementEffects[j]);
 				backMovementEffects[j] = MonoBehaviourSingleton<EffectSystem>.instance.CreateEffect(effectPrefab2, parent, detachOnParentDestroy: true, destroyOnDetach: false, destroyWhenCameraIsFarAway: true, destroyIfIsOnScreen: false, pooled: true);
@@ -1819,7 +1819,7 @@ public class VehicleFeedback : UnitFeedbackBase
 		{
 			return;
 		}
-		Vector3 position = ((Component)effect).transform.parent.position;
+		Vector3 position = effect.transform.parent.position;
 		SurfaceTypes.TerrainType terrain = MonoBehaviourSingletonEditMode<TerrainManager>.Instance.GetSurfaceInfo(position).terrain;
 		// Water surfaces snap effects to the water level and ocean adds waves. Soft ground snaps
 		// them to the terrain, and other surfaces leave them at the attach point.
@@ -1833,19 +1833,19 @@ public class VehicleFeedback : UnitFeedbackBase
 		case SurfaceTypes.TerrainType.SailableDeepWater:
 		case SurfaceTypes.TerrainType.Ford:
 		case SurfaceTypes.TerrainType.Riverbed:
-			((Component)effect).transform.position = TerrainManager.AlignToWater(position);
+			effect.transform.position = TerrainManager.AlignToWater(position);
 			break;
 		case SurfaceTypes.TerrainType.OceanFord:
 		case SurfaceTypes.TerrainType.OceanDeepWater:
 		case SurfaceTypes.TerrainType.OceanInfantryOnlyFord:
 		case SurfaceTypes.TerrainType.SailableOceanFord:
 		case SurfaceTypes.TerrainType.SailableOceanDeepWater:
-			((Component)effect).transform.position = TerrainManager.AlignToWaterWithWaves(position);
+			effect.transform.position = TerrainManager.AlignToWaterWithWaves(position);
 			break;
 		case SurfaceTypes.TerrainType.Mud:
 		case SurfaceTypes.TerrainType.Snow:
 		case SurfaceTypes.TerrainType.ShallowMud:
-			((Component)effect).transform.position = TerrainManager.AlignToGround(position);
+			effect.transform.position = TerrainManager.AlignToGround(position);
 			break;
 		}
 	}
@@ -1887,7 +1887,7 @@ public class VehicleFeedback : UnitFeedbackBase
 				// Only the movement along the unit's own forward axis advances the texture, so
 				// sideways sliding or turning in place leaves the chain still. Example: 0.2 m
 				// forward with chainUVScale 2 shifts the UV by 0.4.
-				float offset = (Quaternion.Inverse(((Component)unit).transform.rotation) * (position - chain.lastPosition)).z * unit.prototype.feedback.chainUVScale;
+				float offset = (Quaternion.Inverse(unit.transform.rotation) * (position - chain.lastPosition)).z * unit.prototype.feedback.chainUVScale;
 				if (allWheelsInWater)
 				{
 					offset *= 3f;
@@ -1917,7 +1917,7 @@ public class VehicleFeedback : UnitFeedbackBase
 		}
 		// A towed vehicle steers by the angle between its hull and the towing rod, rather than by
 		// its driver turning speed.
-		if ((bool)(UnityEngine.Object)towingRod && ((unit.prototype.towingMode != TowingConnection.Misc) || unit.HasMasterUnit()))
+		if ((bool)towingRod && ((unit.prototype.towingMode != TowingConnection.Misc) || unit.HasMasterUnit()))
 		{
 			Kite.Vec2 from = (Kite.Vec2)(base.transform.rotation * new Vector3(0f, 0f, 1f));
 			Kite.Vec2 to = (Kite.Vec2)(towingRod.transform.rotation * new Vector3(0f, 0f, 1f));
@@ -2013,7 +2013,7 @@ public class VehicleFeedback : UnitFeedbackBase
 			cycleIndex = (cycleIndex + 1) % cycleSounds.Count;
 			cycleSounds[cycleIndex].pitch = 0.75f + 0.5f * throttleFeedback + Random.Range(-0.05f, 0.05f);
 			cycleSounds[cycleIndex].volume = engineBaseVolume * Mathf.Clamp(0.3f + throttleFeedback * 0.7f, 0.1f, 1f);
-			((Behaviour)cycleSounds[cycleIndex]).enabled = true;
+			cycleSounds[cycleIndex].enabled = true;
 			cycleSounds[cycleIndex].Play();
 		}
 		if (vehicleEffectPrefabs.cyclicEffects.Length <= 0 || turnCounter % 2 != 0)
@@ -2057,7 +2057,7 @@ public class VehicleFeedback : UnitFeedbackBase
 			return 0f;
 		}
 		Vector3 position = wheel.transform.position;
-		Vector3 localOffset = Quaternion.Inverse(((Component)unit).transform.rotation) * (position - wheel.lastPosition);
+		Vector3 localOffset = Quaternion.Inverse(unit.transform.rotation) * (position - wheel.lastPosition);
 		float distance = localOffset.z;
 		// A wheel whose index has no entry in wheelRadii is treated as radius 1, so distance in
 		// metres maps directly to radians. Front wheels are always index 0. Rear wheels use the
@@ -2074,7 +2074,7 @@ public class VehicleFeedback : UnitFeedbackBase
 		wheel.lastPosition = position;
 		if (radius <= 0f)
 		{
-			Debug.LogError((object)(((Object)unit.prototype).name + " has invalid wheel radius " + radius + " at index " + wheel.index));
+			Debug.LogError(unit.prototype.name + " has invalid wheel radius " + radius + " at index " + wheel.index);
 			return 0f;
 		}
 		// Example: 0.5 m of forward travel on a 0.25 m radius wheel gives 2 rad. Backward travel
@@ -2104,12 +2104,12 @@ public class VehicleFeedback : UnitFeedbackBase
 			Telescope telescope = telescopes[i];
 			// Only linear telescopes with both parts and both parents found get a measured
 			// armLength. All others keep the 2.5 default.
-			if (!((Object)(object)telescope.cylinder == (Object)null) && !((Object)(object)telescope.piston == (Object)null) && !((Object)(object)telescope.cylinder.parent == (Object)null) && !((Object)(object)telescope.piston.parent == (Object)null) && telescope.linear)
+			if (!((Object)(object)telescope.cylinder == null) && !((Object)(object)telescope.piston == null) && !((Object)(object)telescope.cylinder.parent == null) && !((Object)(object)telescope.piston.parent == null) && telescope.linear)
 			{
-				Vector3 pistonLocal = ((Component)this).transform.InverseTransformPoint(telescope.piston.position);
-				Vector3 cylinderLocal = ((Component)this).transform.InverseTransformPoint(telescope.cylinder.position);
-				Vector3 pistonDirection = ((Component)this).transform.InverseTransformDirection(telescope.piston.rotation * Vector3.back);
-				Vector3 cylinderDirection = ((Component)this).transform.InverseTransformDirection(telescope.cylinder.rotation * Vector3.up);
+				Vector3 pistonLocal = this.transform.InverseTransformPoint(telescope.piston.position);
+				Vector3 cylinderLocal = this.transform.InverseTransformPoint(telescope.cylinder.position);
+				Vector3 pistonDirection = this.transform.InverseTransformDirection(telescope.piston.rotation * Vector3.back);
+				Vector3 cylinderDirection = this.transform.InverseTransformDirection(telescope.cylinder.rotation * Vector3.up);
 				// The telescope is solved in the vehicle's local Z/Y plane: x holds forward (z)
 				// and the second component holds up (y).
 				Kite.Vec2 pistonPoint = new Kite.Vec2(pistonLocal.z, pistonLocal.y);
@@ -2143,7 +2143,7 @@ public class VehicleFeedback : UnitFeedbackBase
 		for (int i = 0; i < telescopes.Count; i++)
 		{
 			Telescope telescope = telescopes[i];
-			if (!((Object)(object)telescope.cylinder == (Object)null) && !((Object)(object)telescope.piston == (Object)null) && !((Object)(object)telescope.cylinder.parent == (Object)null) && !((Object)(object)telescope.piston.parent == (Object)null))
+			if (!((Object)(object)telescope.cylinder == null) && !((Object)(object)telescope.piston == null) && !((Object)(object)telescope.cylinder.parent == null) && !((Object)(object)telescope.piston.parent == null))
 			{
 				Vector3 pistonPosition = telescope.piston.position;
 				Vector3 direction = telescope.cylinder.position - pistonPosition;
@@ -2286,7 +2286,7 @@ public class VehicleFeedback : UnitFeedbackBase
 		}
 		// Every wreck collider is listed globally and told to ignore all existing dead infantry
 		// bodies, so corpses do not jam against wrecks.
-		Collider[] componentsInChildren = ((Component)this).gameObject.GetComponentsInChildren<Collider>();
+		Collider[] componentsInChildren = this.gameObject.GetComponentsInChildren<Collider>();
 		foreach (Collider collider in componentsInChildren)
 		{
 			if (!(collider == null))
@@ -2294,7 +2294,7 @@ public class VehicleFeedback : UnitFeedbackBase
 				wreckColliders.Add(collider);
 				foreach (Collider item in InfantryFeedback.deadBodyColliders)
 				{
-					if ((bool)(UnityEngine.Object)item)
+					if ((bool)item)
 					{
 						Physics.IgnoreCollision(collider, item);
 					}
@@ -2351,7 +2351,7 @@ public class VehicleFeedback : UnitFeedbackBase
 
 	protected GameObject DropPart(Kite.ServerTransform st)
 	{
-		GameObject gameObject = ((Component)st.transform).gameObject;
+		GameObject gameObject = st.transform.gameObject;
 		DropPart(gameObject);
 		st.DropClient();
 		// Removing the part shows the wreck meshes straight away, without damage overlays.
@@ -2376,25 +2376,25 @@ public class VehicleFeedback : UnitFeedbackBase
 				turretPhysics.mass = 10f;
 				turretPhysics.angularDrag = 1f;
 				turretPhysics.AddExplosionForce(power, position + explosionOffset, radius, 5f, ForceMode.Impulse);
-				dieEffectAttachTransform = ((Component)turretPhysics).gameObject.transform;
+				dieEffectAttachTransform = turretPhysics.gameObject.transform;
 			}
 		}
 	}
 
 	private void ExplodeGunners(GameObject turretGameObject, Vector3 explosionPosition, float power, float radius)
 	{
-		Transform[] componentsInChildren = ((Component)turretGameObject.transform).GetComponentsInChildren<Transform>();
+		Transform[] componentsInChildren = turretGameObject.transform.GetComponentsInChildren<Transform>();
 		foreach (Transform gunnerPoint in componentsInChildren)
 		{
-			if (!((Object)gunnerPoint).name.StartsWith("gunner"))
+			if (!gunnerPoint.name.StartsWith("gunner"))
 			{
 				continue;
 			}
 			foreach (Transform crewTransform in gunnerPoint)
 			{
-				DropPart(((Component)crewTransform).gameObject);
-				Unit crewUnit = ((Component)crewTransform).gameObject.GetComponent<Unit>();
-				if ((UnityEngine.Object)crewUnit != (UnityEngine.Object)null)
+				DropPart(crewTransform.gameObject);
+				Unit crewUnit = crewTransform.gameObject.GetComponent<Unit>();
+				if (crewUnit != null)
 				{
 					InfantryFeedback infantryFeedback = (InfantryFeedback)crewUnit.feedback;
 					infantryFeedback.ExplodeFromVehicle(this, explosionPosition, power, radius);
@@ -2433,25 +2433,25 @@ public class VehicleFeedback : UnitFeedbackBase
 			return;
 		}
 		Transform attachTransform = (unit.IsWarshipModule() ? base.transform : null);
-		Transform[] componentsInChildren = ((Component)modelInstance.transform).GetComponentsInChildren<Transform>();
+		Transform[] componentsInChildren = modelInstance.transform.GetComponentsInChildren<Transform>();
 		foreach (Transform child in componentsInChildren)
 		{
 			// A dedicated "wreck_effect" point wins and ends the search. Otherwise the last
 			// "body_wreck" found, the warship module itself, or the rigidbody object is used.
-			if (((Object)child).name.Contains("wreck_effect"))
+			if (child.name.Contains("wreck_effect"))
 			{
 				wreckEffect = MonoBehaviourSingleton<EffectSystem>.instance.CreateEffect(proto, child.position, Quaternion.AngleAxis(Random.Range(-180f, 180f), Vector3.up), detachOnParentDestroy: true, destroyOnDetach: true);
 				wreckEffect.Attach(child);
 				return;
 			}
-			if (((Object)child).name.Contains("body_wreck"))
+			if (child.name.Contains("body_wreck"))
 			{
 				attachTransform = child;
 			}
 		}
 		if ((bool)attachTransform || (bool)kinematicRigidbody)
 		{
-			wreckEffect = MonoBehaviourSingleton<EffectSystem>.instance.CreateAttachedEffect(proto, (!attachTransform) ? ((Component)kinematicRigidbody).gameObject.transform : attachTransform, detachOnParentDestroy: true);
+			wreckEffect = MonoBehaviourSingleton<EffectSystem>.instance.CreateAttachedEffect(proto, (!attachTransform) ? kinematicRigidbody.gameObject.transform : attachTransform, detachOnParentDestroy: true);
 		}
 	}
 
@@ -2490,12 +2490,12 @@ public class VehicleFeedback : UnitFeedbackBase
 		}
 		for (int j = 0; j < droppedParts.Count; j++)
 		{
-			Object.Destroy((Object)droppedParts[j]);
+			Object.Destroy(droppedParts[j]);
 		}
 		droppedParts.Clear();
 		fortifiedBunkerInstance = null;
 		fortifiedInstance = null;
-		Collider[] componentsInChildren = ((Component)this).gameObject.GetComponentsInChildren<Collider>();
+		Collider[] componentsInChildren = this.gameObject.GetComponentsInChildren<Collider>();
 		foreach (Collider collider in componentsInChildren)
 		{
 			wreckColliders.Remove(collider);
@@ -2626,7 +2626,7 @@ public class VehicleFeedback : UnitFeedbackBase
 				tankSinkInWaterEffect = null;
 				return;
 			}
-			((Component)tankSinkInWaterEffect).transform.position = TerrainManager.AlignToSurface(unit.ServerPosition, surfaceInfo.terrain);
+			tankSinkInWaterEffect.transform.position = TerrainManager.AlignToSurface(unit.ServerPosition, surfaceInfo.terrain);
 		}
 	}
 
@@ -2634,7 +2634,7 @@ public class VehicleFeedback : UnitFeedbackBase
 	{
 		if (!sinkSpotEffect && (bool)unit.ownerUnit.prototype.feedback.watercraftSinkSpotEffectPrefab)
 		{
-			sinkSpotEffect = MonoBehaviourSingleton<EffectSystem>.instance.CreateAttachedEffect(unit.ownerUnit.prototype.feedback.watercraftSinkSpotEffectPrefab, ((Component)unit).transform, detachOnParentDestroy: true, destroyOnDetach: false);
+			sinkSpotEffect = MonoBehaviourSingleton<EffectSystem>.instance.CreateAttachedEffect(unit.ownerUnit.prototype.feedback.watercraftSinkSpotEffectPrefab, unit.transform, detachOnParentDestroy: true, destroyOnDetach: false);
 		}
 	}
 
@@ -2676,7 +2676,7 @@ public class VehicleFeedback : UnitFeedbackBase
 	{
 		foreach (Renderer renderer in renderers)
 		{
-			if ((bool)(UnityEngine.Object)renderer && ((UnityEngine.Object)renderer).name.Contains("shipEffect_"))
+			if ((bool)renderer && renderer.name.Contains("shipEffect_"))
 			{
 				renderer.enabled = false;
 			}
@@ -2689,11 +2689,11 @@ public class VehicleFeedback : UnitFeedbackBase
 		{
 			if (!(current == null))
 			{
-				bool isWreckPart = ((UnityEngine.Object)current).name.Contains("_wreck");
-				bool isTrackPart = ((UnityEngine.Object)current).name.Contains("chain") || ((UnityEngine.Object)current).name.Contains("wheels");
-				bool isEnginePart = ((UnityEngine.Object)current).name.Contains("engine");
-				bool isGunPart = ((UnityEngine.Object)current).name.Contains("gun_01") && !((UnityEngine.Object)current).name.Contains("turret");
-				bool isPontoon = ((UnityEngine.Object)current).name.StartsWith("pontoon", StringComparison.OrdinalIgnoreCase);
+				bool isWreckPart = current.name.Contains("_wreck");
+				bool isTrackPart = current.name.Contains("chain") || current.name.Contains("wheels");
+				bool isEnginePart = current.name.Contains("engine");
+				bool isGunPart = current.name.Contains("gun_01") && !current.name.Contains("turret");
+				bool isPontoon = current.name.StartsWith("pontoon", StringComparison.OrdinalIgnoreCase);
 				if (isPontoon)
 				{
 					// Pontoons appear only with all wheels in water and only in the state (intact
@@ -2721,8 +2721,8 @@ public class VehicleFeedback : UnitFeedbackBase
 			for (int i = 0; i < fortifiedBunkerRenders.Count; i++)
 			{
 				MeshRenderer bunkerRender = fortifiedBunkerRenders[i];
-				bool isRuin = ((UnityEngine.Object)bunkerRender).name.Contains("_Ruin");
-				((Renderer)bunkerRender).enabled = isRuin == wreck && isVisibleByVisibilitySystem;
+				bool isRuin = bunkerRender.name.Contains("_Ruin");
+				bunkerRender.enabled = isRuin == wreck && isVisibleByVisibilitySystem;
 			}
 			if (wreck)
 			{
@@ -2737,8 +2737,8 @@ public class VehicleFeedback : UnitFeedbackBase
 			for (int j = 0; j < fortifiedRenders.Count; j++)
 			{
 				MeshRenderer fortifiedRender = fortifiedRenders[j];
-				bool isRuin2 = ((UnityEngine.Object)fortifiedRender).name.Contains("_Ruin");
-				((Renderer)fortifiedRender).enabled = isRuin2 == wreck && isVisibleByVisibilitySystem;
+				bool isRuin2 = fortifiedRender.name.Contains("_Ruin");
+				fortifiedRender.enabled = isRuin2 == wreck && isVisibleByVisibilitySystem;
 			}
 			if (wreck)
 			{
@@ -2762,14 +2762,14 @@ public class VehicleFeedback : UnitFeedbackBase
 		}
 		foreach (Renderer renderer in renderers)
 		{
-			if ((bool)(UnityEngine.Object)renderer)
+			if ((bool)renderer)
 			{
-				bool isArmor = ((UnityEngine.Object)renderer).name.Contains("armor");
-				bool isElite = ((UnityEngine.Object)renderer).name.Contains("elite");
-				bool isCamo = ((UnityEngine.Object)renderer).name.Contains("camo");
-				bool isGun = ((UnityEngine.Object)renderer).name.Contains("gun_01") && !((UnityEngine.Object)renderer).name.Contains("turret");
-				bool isCaveCover = ((UnityEngine.Object)renderer).name.Contains("cave_cover");
-				bool isPontoon = ((UnityEngine.Object)renderer).name.StartsWith("pontoon", StringComparison.OrdinalIgnoreCase) && !((UnityEngine.Object)renderer).name.Contains("_wreck");
+				bool isArmor = renderer.name.Contains("armor");
+				bool isElite = renderer.name.Contains("elite");
+				bool isCamo = renderer.name.Contains("camo");
+				bool isGun = renderer.name.Contains("gun_01") && !renderer.name.Contains("turret");
+				bool isCaveCover = renderer.name.Contains("cave_cover");
+				bool isPontoon = renderer.name.StartsWith("pontoon", StringComparison.OrdinalIgnoreCase) && !renderer.name.Contains("_wreck");
 				if (isArmor)
 				{
 					renderer.enabled = armor && !wreck;
@@ -2808,7 +2808,7 @@ public class VehicleFeedback : UnitFeedbackBase
 			if (!sinkingWreck && sinking)
 			{
 				sinkingWreck = true;
-				UnitFeedbackBase.DisableCollisions(((Component)this).gameObject);
+				UnitFeedbackBase.DisableCollisions(this.gameObject);
 				kinematicRigidbody.drag = Random.Range(10f, 25f);
 				kinematicRigidbody.angularDrag = 0.9f;
 			}
@@ -2834,8 +2834,8 @@ public class VehicleFeedback : UnitFeedbackBase
 				{
 					sinkRotateAxis = new Vector3(Random.Range(0f, 1f), 0f, Random.Range(0f, 1f)).normalized;
 				}
-				((Component)this).transform.position += Vector3.down * sinkSpeed * Time.deltaTime;
-				((Component)this).transform.Rotate(sinkRotateAxis, sinkRotateSpeed * Time.deltaTime);
+				this.transform.position += Vector3.down * sinkSpeed * Time.deltaTime;
+				this.transform.Rotate(sinkRotateAxis, sinkRotateSpeed * Time.deltaTime);
 			}
 			if (unit.prototype.feedback.physicalWreck)
 			{
@@ -2909,7 +2909,7 @@ public class VehicleFeedback : UnitFeedbackBase
 			PlayAnim(VehicleAnimation.OpenHatch);
 			if ((bool)audioSource && (bool)hatchOpenSound)
 			{
-				((Behaviour)audioSource).enabled = true;
+				audioSource.enabled = true;
 				audioSource.PlayOneShot(hatchOpenSound);
 			}
 		}
@@ -2921,7 +2921,7 @@ public class VehicleFeedback : UnitFeedbackBase
 		PlayAnim(VehicleAnimation.CloseHatch);
 		if ((bool)audioSource && (bool)hatchCloseSound)
 		{
-			((Behaviour)audioSource).enabled = true;
+			audioSource.enabled = true;
 			audioSource.PlayOneShot(hatchCloseSound);
 		}
 	}
@@ -2978,10 +2978,10 @@ public class VehicleFeedback : UnitFeedbackBase
 	private void SetCrewMemberParent(Unit crewMember, Transform transform)
 	{
 		float scale = 0.78f;
-		((Component)crewMember).transform.position = transform.position;
-		((Component)crewMember).transform.rotation = transform.rotation;
-		((Component)crewMember).transform.parent = transform;
-		((Component)crewMember).transform.localScale = new Vector3(scale, scale, scale);
+		crewMember.transform.position = transform.position;
+		crewMember.transform.rotation = transform.rotation;
+		crewMember.transform.parent = transform;
+		crewMember.transform.localScale = new Vector3(scale, scale, scale);
 	}
 
 	internal override void UpdateStoredUnits()
@@ -3131,7 +3131,7 @@ public class VehicleFeedback : UnitFeedbackBase
 	{
 		float previousStrength = mudLayerStrength;
 		float previousWetness = mudWetness;
-		SurfaceTypes.TerrainType terrain = MonoBehaviourSingletonEditMode<TerrainManager>.Instance.GetSurfaceInfo(((Component)this).transform.position).terrain;
+		SurfaceTypes.TerrainType terrain = MonoBehaviourSingletonEditMode<TerrainManager>.Instance.GetSurfaceInfo(this.transform.position).terrain;
 		float mudIncreaseSpeed = MonoBehaviourSingletonEditMode<WeatherControl>.Instance.mudIncreaseSpeed;
 		float mudDecreaseSpeed = MonoBehaviourSingletonEditMode<WeatherControl>.Instance.mudDecreaseSpeed;
 		float mudWashOffSpeed = MonoBehaviourSingletonEditMode<WeatherControl>.Instance.mudWashOffSpeed;
@@ -3192,7 +3192,7 @@ public class VehicleFeedback : UnitFeedbackBase
 			Vector3 localPosition = body.localPosition;
 			// The matrix has to be taken with the body at the unit origin. Its local offset is put
 			// back straight after.
-			body.position = ((Component)this).transform.position;
+			body.position = this.transform.position;
 			properties.SetMatrix("_WorldToLocal", body.transform.worldToLocalMatrix);
 			body.localPosition = localPosition;
 			Color color = Color.Lerp(MonoBehaviourSingletonEditMode<WeatherControl>.Instance.shallowMudColor, MonoBehaviourSingletonEditMode<WeatherControl>.Instance.deepMudColor, mudShallowDeepColorFactor);
@@ -3210,7 +3210,7 @@ public class VehicleFeedback : UnitFeedbackBase
 	{
 		foreach (Renderer renderer in renderers)
 		{
-			if ((bool)(UnityEngine.Object)renderer)
+			if ((bool)renderer)
 			{
 				renderer.SetPropertyBlock(properties);
 			}
@@ -3258,13 +3258,13 @@ public class VehicleFeedback : UnitFeedbackBase
 			{
 				while (enumerator.MoveNext())
 				{
-					((Component)enumerator.Current).gameObject.SetActive(on);
+					enumerator.Current.gameObject.SetActive(on);
 				}
 			}
 			using List<Light>.Enumerator enumerator2 = tailLights.GetEnumerator();
 			while (enumerator2.MoveNext())
 			{
-				((Component)enumerator2.Current).gameObject.SetActive(on);
+				enumerator2.Current.gameObject.SetActive(on);
 			}
 		}
 	}
@@ -3313,7 +3313,7 @@ public class VehicleFeedback : UnitFeedbackBase
 		}
 		if (soundFeedbackDecal != null)
 		{
-			soundFeedbackDecal.enabled = GameplaySettings.hearingFeedbacksEnabled && ((Behaviour)MetaGameSingleton<InGameUI>.instance.canvas).enabled && !MonoBehaviourSingleton<CameraControl>.instance.isInCutsceneMode;
+			soundFeedbackDecal.enabled = GameplaySettings.hearingFeedbacksEnabled && MetaGameSingleton<InGameUI>.instance.canvas.enabled && !MonoBehaviourSingleton<CameraControl>.instance.isInCutsceneMode;
 		}
 		// The player's own units never get a sound marker, and any old marker is removed.
 		if (MonoBehaviourSingleton<GameLogic>.instance.localPlayer == unit.state.player)
@@ -3354,7 +3354,7 @@ public class VehicleFeedback : UnitFeedbackBase
 					soundFeedbackDecal.opacity = soundFeedbackAlpha;
 					// Desaturation follows the opacity, so a fading marker also loses colour.
 					soundFeedbackDecal.desaturation = soundFeedbackAlpha / maxSoundFeedbackAlpha;
-					soundFeedbackDecal.position = ((Component)unit).transform.position;
+					soundFeedbackDecal.position = unit.transform.position;
 					soundFeedbackDecal.rotation = Kite.Angle.FromDegrees(MonoBehaviourSingleton<CameraControl>.instance.currentYawAngle.degrees);
 				}
 				else
@@ -3377,7 +3377,7 @@ public class VehicleFeedback : UnitFeedbackBase
 					soundFeedbackDecal = MonoBehaviourSingletonEditMode<DecalManager>.Instance.CreateDecal(MetaGameSingleton<InGameUI>.instance.truckSoundMaterial, base.transform.position, Kite.Angle.Zero, 2.5f, hangAround: false, 120f, temporal: false, isEnemyDecal: true);
 				}
 			}
-			soundFeedbackDecal.position = ((Component)unit).transform.position;
+			soundFeedbackDecal.position = unit.transform.position;
 			soundFeedbackDecal.rotation = Kite.Angle.FromDegrees(MonoBehaviourSingleton<CameraControl>.instance.currentYawAngle.degrees);
 			if (soundFeedbackAlpha < maxSoundFeedbackAlpha)
 			{

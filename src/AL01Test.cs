@@ -36,22 +36,22 @@ public class AL01Test : MissionTest
     // Copies are made so that adding units to the test groups never changes the mission's own unit
     // group lists. paraGroup1 includes the officer squad, and unitedGroup is built last so it
     // holds every para squad.
-    this.officerParaGroup = new List<ServerUnit>((IEnumerable<ServerUnit>) this.GetUnitGroup("G_officer").units);
-    this.paraGroup1 = new List<ServerUnit>((IEnumerable<ServerUnit>) this.officerParaGroup);
-    this.paraGroup1.AddRange((IEnumerable<ServerUnit>) this.GetUnitGroup("G_f1").units);
-    this.paraGroup1.AddRange((IEnumerable<ServerUnit>) this.GetUnitGroup("G_f2").units);
-    this.paraGroup1.AddRange((IEnumerable<ServerUnit>) this.GetUnitGroup("G_f3").units);
-    this.paraGroup1.AddRange((IEnumerable<ServerUnit>) this.GetUnitGroup("G_f4").units);
-    this.paraGroup2 = new List<ServerUnit>((IEnumerable<ServerUnit>) this.GetUnitGroup("G_f5").units);
-    this.paraGroup2.AddRange((IEnumerable<ServerUnit>) this.GetUnitGroup("G_f6").units);
-    this.northGroup = new List<ServerUnit>((IEnumerable<ServerUnit>) this.GetUnitGroup("G_northParaSquad").units);
-    this.southGroup = new List<ServerUnit>((IEnumerable<ServerUnit>) this.GetUnitGroup("G_southParaSquad").units);
+    this.officerParaGroup = new List<ServerUnit>(this.GetUnitGroup("G_officer").units);
+    this.paraGroup1 = new List<ServerUnit>(this.officerParaGroup);
+    this.paraGroup1.AddRange(this.GetUnitGroup("G_f1").units);
+    this.paraGroup1.AddRange(this.GetUnitGroup("G_f2").units);
+    this.paraGroup1.AddRange(this.GetUnitGroup("G_f3").units);
+    this.paraGroup1.AddRange(this.GetUnitGroup("G_f4").units);
+    this.paraGroup2 = new List<ServerUnit>(this.GetUnitGroup("G_f5").units);
+    this.paraGroup2.AddRange(this.GetUnitGroup("G_f6").units);
+    this.northGroup = new List<ServerUnit>(this.GetUnitGroup("G_northParaSquad").units);
+    this.southGroup = new List<ServerUnit>(this.GetUnitGroup("G_southParaSquad").units);
     // unitedGroup is a snapshot; units added later to paraGroup1 or paraGroup2 are not in it, so
     // the final stop order does not reach them.
-    this.unitedGroup = new List<ServerUnit>((IEnumerable<ServerUnit>) this.paraGroup1);
-    this.unitedGroup.AddRange((IEnumerable<ServerUnit>) this.paraGroup2);
-    this.unitedGroup.AddRange((IEnumerable<ServerUnit>) this.northGroup);
-    this.unitedGroup.AddRange((IEnumerable<ServerUnit>) this.southGroup);
+    this.unitedGroup = new List<ServerUnit>(this.paraGroup1);
+    this.unitedGroup.AddRange(this.paraGroup2);
+    this.unitedGroup.AddRange(this.northGroup);
+    this.unitedGroup.AddRange(this.southGroup);
     this.preAttackVector3 = this.GetLocation("L_test_preAttack").position;
     this.radarVector3 = this.GetLocation("L_test_radar").position;
     this.hqVector3 = this.GetLocation("L_test_hq").position;
@@ -81,7 +81,7 @@ public class AL01Test : MissionTest
     if (str == "AL01_Obj1")
     {
       this.currentObjective = 1;
-      Debug.Log((object) this.testTimerSec + "s, AUTOTEST, obj-1 lett!-----------\n");
+      Debug.Log(this.testTimerSec + "s, AUTOTEST, obj-1 lett!-----------\n");
       this.MoveToPoint(this.officerParaGroup, this.GetLocation("L_f1").position);
       // Waypoints with the true flag are queued behind the first order, so the officers visit f1,
       // f2, f3, f5, f4, f6 in that order.
@@ -94,58 +94,58 @@ public class AL01Test : MissionTest
     else if (str == "AL01_Obj2")
     {
       this.currentObjective = 2;
-      Debug.Log((object) this.testTimerSec + "s, AUTOTEST, obj-2 lett!-----------\n");
+      Debug.Log(this.testTimerSec + "s, AUTOTEST, obj-2 lett!-----------\n");
       // Orders are delayed a few seconds after each objective appears; the delay lengths differ
       // per objective.
-      this.DelayCall(3f, (Mission.TimeEvent.EndDelegate) (() =>
+      this.DelayCall(3f, () =>
       {
         this.AttackMoveToPoint(this.paraGroup1, this.GetLocation("L_test_obj1a").position);
         this.AttackMoveToPoint(this.paraGroup2, this.GetLocation("L_test_obj1a").position);
-        Debug.Log((object) (this.testTimerSec.ToString() + (object) "s, AUTOTEST, két group indult első hídhoz 3seccel obj2 után.\n"));
-      }));
+        Debug.Log(this.testTimerSec.ToString() + (object) "s, AUTOTEST, két group indult első hídhoz 3seccel obj2 után.\n");
+      });
     }
     else if (str == "AL01_Obj3")
     {
       this.currentObjective = 3;
-      Debug.Log((object) ((object) this.testTimerSec + "s, AUTOTEST, obj-3 lett!-----------\n"));
-      this.DelayCall(1f, (Mission.TimeEvent.EndDelegate) (() =>
+      Debug.Log(this.testTimerSec + "s, AUTOTEST, obj-3 lett!-----------\n");
+      this.DelayCall(1f, () =>
       {
         this.AttackMoveToPoint(this.paraGroup1, this.GetLocation("L_test_obj2north").position);
         this.AttackMoveToPoint(this.paraGroup1, this.GetLocation("L_northSquadFound").position, true);
         this.AttackMoveToPoint(this.paraGroup2, this.GetLocation("L_test_obj2south").position);
         this.AttackMoveToPoint(this.paraGroup2, this.GetLocation("L_southSquadFound").position, true);
-        Debug.Log((object) (this.testTimerSec.ToString() + "s, AUTOTEST, elveszett groupokhoz: " + this.testTimerSec.ToString() + "sec\n"));
-      }));
+        Debug.Log(this.testTimerSec.ToString() + "s, AUTOTEST, elveszett groupokhoz: " + this.testTimerSec.ToString() + "sec\n");
+      });
     }
     else if (str == "AL01_Obj4")
     {
       this.currentObjective = 4;
-      Debug.Log((object) this.testTimerSec + "s, AUTOTEST, obj-4 lett!-----------\n");
+      Debug.Log(this.testTimerSec + "s, AUTOTEST, obj-4 lett!-----------\n");
       this.CallAirStrike(AircraftType.ParatrooperPlane, this.GetLocation("L_test_paradrop1").position);
       // A first paradrop is called at once; the 15 second delay lets it land before all squads
       // sweep the artillery points B3 to B0 and a second drop is called.
-      this.DelayCall(15f, (Mission.TimeEvent.EndDelegate) (() =>
+      this.DelayCall(15f, () =>
       {
         this.AttackMoveToPoint(this.unitedGroup, this.GetLocation("L_artiB3").position);
         this.AttackMoveToPoint(this.unitedGroup, this.GetLocation("L_artiB2").position, true);
         this.AttackMoveToPoint(this.unitedGroup, this.GetLocation("L_artiB1").position, true);
         this.AttackMoveToPoint(this.unitedGroup, this.GetLocation("L_artiB0").position, true);
-        Debug.Log((object) (this.testTimerSec.ToString() + "s, AUTOTEST, ágyúkereső csapatok indulnak!\n"));
+        Debug.Log(this.testTimerSec.ToString() + "s, AUTOTEST, ágyúkereső csapatok indulnak!\n");
         this.CallAirStrike(AircraftType.ParatrooperPlane, this.GetLocation("L_test_paradrop2").position);
-      }));
+      });
     }
     else
     {
       if (!(str == "AL01_Obj5"))
         return;
       this.currentObjective = 5;
-      Debug.Log((object) this.testTimerSec + "s, AUTOTEST, obj-5 lett!-----------\n");
-      this.DelayCall(2f, (Mission.TimeEvent.EndDelegate) (() =>
+      Debug.Log(this.testTimerSec + "s, AUTOTEST, obj-5 lett!-----------\n");
+      this.DelayCall(2f, () =>
       {
         this.AttackMoveToPoint(this.unitedGroup, this.preAttackVector3);
         this.AttackMoveToPoint(this.unitedGroup, this.radarVector3, true);
         this.AttackMoveToPoint(this.unitedGroup, this.hqVector3, true);
-      }));
+      });
     }
   }
 
@@ -153,39 +153,39 @@ public class AL01Test : MissionTest
   {
     // Each route issues a plain move or attack-move first and queues the rest, one second after
     // arrival, which follows the passenger unload.
-    this.DelayCall(1f, (Mission.TimeEvent.EndDelegate) (() =>
+    this.DelayCall(1f, () =>
     {
       this.MoveToPoint(actualGroup.units, this.upper0Vector3);
       this.AttackMoveToPoint(actualGroup.units, this.upper1Vector3, true);
       this.AttackMoveToPoint(actualGroup.units, this.upper2Vector3, true);
       this.AttackMoveToPoint(actualGroup.units, this.radarVector3, true);
       this.AttackMoveToPoint(actualGroup.units, this.hqVector3, true);
-      Debug.Log((object) (this.testTimerSec.ToString() + (object) "s, AUTOTEST, " + actualGroup.name + " indult!\n"));
-    }));
+      Debug.Log(this.testTimerSec.ToString() + (object) "s, AUTOTEST, " + actualGroup.name + " indult!\n");
+    });
   }
 
   private void MiddlePath(UnitGroup actualGroup)
   {
-    this.DelayCall(1f, (Mission.TimeEvent.EndDelegate) (() =>
+    this.DelayCall(1f, () =>
     {
       this.AttackMoveToPoint(actualGroup.units, this.middle1Vector3);
       this.AttackMoveToPoint(actualGroup.units, this.middle2Vector3, true);
       this.AttackMoveToPoint(actualGroup.units, this.hqVector3, true);
       this.AttackMoveToPoint(actualGroup.units, this.depotVector3, true);
-      Debug.Log((object) (this.testTimerSec.ToString() + (object) "s, AUTOTEST, " + actualGroup.name + " indult!\n"));
-    }));
+      Debug.Log(this.testTimerSec.ToString() + (object) "s, AUTOTEST, " + actualGroup.name + " indult!\n");
+    });
   }
 
   private void LowerPath(UnitGroup actualGroup)
   {
-    this.DelayCall(1f, (Mission.TimeEvent.EndDelegate) (() =>
+    this.DelayCall(1f, () =>
     {
       this.AttackMoveToPoint(actualGroup.units, this.lower1Vector3);
       this.AttackMoveToPoint(actualGroup.units, this.lower2Vector3, true);
       this.AttackMoveToPoint(actualGroup.units, this.depotVector3, true);
       this.AttackMoveToPoint(actualGroup.units, this.hqVector3, true);
-      Debug.Log((object) (this.testTimerSec.ToString() + (object) "s, AUTOTEST, " + actualGroup.name + "-nek move parancs kiadva!\n"));
-    }));
+      Debug.Log(this.testTimerSec.ToString() + (object) "s, AUTOTEST, " + actualGroup.name + "-nek move parancs kiadva!\n");
+    });
   }
 
   internal override void OnUnitGroupReceivedForPlayer(UnitGroup reinfGroup)
@@ -197,9 +197,9 @@ public class AL01Test : MissionTest
     {
       if (reinfGroup.name == "G_northParaSquad")
       {
-        this.paraGroup1.AddRange((IEnumerable<ServerUnit>) reinfGroup.units);
+        this.paraGroup1.AddRange(reinfGroup.units);
         this.AttackMoveToPoint(this.paraGroup1, this.GetLocation("L_town").position);
-        Debug.Log((object) (this.testTimerSec.ToString() + (object) "s, AUTOTEST, g1 városba indul: " + this.testTimerSec.ToString() + (object) "sec\n"));
+        Debug.Log(this.testTimerSec.ToString() + (object) "s, AUTOTEST, g1 városba indul: " + this.testTimerSec.ToString() + (object) "sec\n");
       }
       else
       {
@@ -207,10 +207,10 @@ public class AL01Test : MissionTest
           return;
         // Merging the squad here changes paraGroup2 for every later order, including the bridge-2
         // charge search and the objective-4 push.
-        this.paraGroup2.AddRange((IEnumerable<ServerUnit>) reinfGroup.units);
+        this.paraGroup2.AddRange(reinfGroup.units);
         // After 20 seconds every unit in paraGroup2 is forced to stand, both its base stance and
         // its current one, before moving to town.
-        this.DelayCall(20f, (Mission.TimeEvent.EndDelegate) (() =>
+        this.DelayCall(20f, () =>
         {
           foreach (ServerUnit unit in this.paraGroup2)
           {
@@ -218,15 +218,15 @@ public class AL01Test : MissionTest
             unit.state.stance = UnitState.Stance.Standing;
           }
           this.AttackMoveToPoint(this.paraGroup2, this.GetLocation("L_town").position);
-          Debug.Log((object) (this.testTimerSec.ToString() + (object) "s, AUTOTEST, g2 városba indul: " + this.testTimerSec.ToString() + (object) "sec\n"));
-        }));
+          Debug.Log(this.testTimerSec.ToString() + (object) "s, AUTOTEST, g2 városba indul: " + this.testTimerSec.ToString() + (object) "sec\n");
+        });
       }
     }
     else
     {
       if (this.currentObjective != 4 && this.currentObjective != 5)
         return;
-      Debug.Log((object) this.testTimerSec + "s, AUTOTEST, group p1 lett: " + reinfGroup.name + "\n");
+      Debug.Log(this.testTimerSec + "s, AUTOTEST, group p1 lett: " + reinfGroup.name + "\n");
       this.UnloadPassengers(reinfGroup.units, false);
       // Each reinforcement name is bound to a fixed route: the upper route ends at the HQ via the
       // radar, the middle and lower routes both visit the depot and the HQ in opposite order.
@@ -254,7 +254,7 @@ public class AL01Test : MissionTest
     // The charge is found after the move order is issued: the first live TNT unit owned by player
     // 0 is taken. If none exists tntUnit stays null and the detonate command is still queued 6
     // seconds later.
-    ServerUnit tntUnit = (ServerUnit) null;
+    ServerUnit tntUnit = null;
     this.MoveToPoint(executor, location.position);
     foreach (ServerUnit activeServerUnit in MonoBehaviourSingleton<GameLogic>.instance.activeServerUnits)
     {
@@ -267,14 +267,14 @@ public class AL01Test : MissionTest
     UnitCommand cmdDetonateTnt = new UnitCommand(UnitCommandType.DetonateTNT);
     // The 6 second wait gives the layer time to walk back to the given location before the charge
     // goes off.
-    this.DelayCall(6f, (Mission.TimeEvent.EndDelegate) (() => this.AddTestCommand(tntUnit, cmdDetonateTnt, false)));
+    this.DelayCall(6f, () => this.AddTestCommand(tntUnit, cmdDetonateTnt, false));
   }
 
   internal override void OnUnitGroupWipedOut(UnitGroup unitGroup)
   {
     if (unitGroup.name == "G_bridgeDef1")
     {
-      Debug.Log((object) ((object) this.testTimerSec + "s, AUTOTEST, hid1 tiszta\n"));
+      Debug.Log(this.testTimerSec + "s, AUTOTEST, hid1 tiszta\n");
       // Only the first paratrooper carrying TNT lays the charge; if no one has any, no charge is
       // laid and the bridge is not blown by this test.
       foreach (ServerUnit unit in this.paraGroup1)
@@ -295,7 +295,7 @@ public class AL01Test : MissionTest
     }
     else if (unitGroup.name == "G_bridgeDef2")
     {
-      Debug.Log((object) this.testTimerSec + "s, AUTOTEST, hid2 tiszta\n");
+      Debug.Log(this.testTimerSec + "s, AUTOTEST, hid2 tiszta\n");
       // paraGroup1 is sent on to L_f5 so that it is clear of the second bridge while paraGroup2
       // lays and detonates its charge.
       this.AttackMoveToPoint(this.paraGroup1, this.GetLocation("L_f5").position);
@@ -315,17 +315,17 @@ public class AL01Test : MissionTest
     }
     else if (unitGroup.name == "G_artiSupport")
     {
-      Debug.Log((object) ((object) this.testTimerSec + "s, AUTOTEST, wiped arti support\n"));
+      Debug.Log(this.testTimerSec + "s, AUTOTEST, wiped arti support\n");
       ++this.artiGroupsWiped;
     }
     else if (unitGroup.name == "G_arti1")
     {
-      Debug.Log((object) ((object) this.testTimerSec + "s, AUTOTEST, wiped arti1\n"));
+      Debug.Log(this.testTimerSec + "s, AUTOTEST, wiped arti1\n");
       ++this.artiGroupsWiped;
     }
     else if (unitGroup.name == "G_arti2")
     {
-      Debug.Log((object) ((object) this.testTimerSec + "s, AUTOTEST, wiped arti2\n"));
+      Debug.Log(this.testTimerSec + "s, AUTOTEST, wiped arti2\n");
       ++this.artiGroupsWiped;
     }
     // The counter is bumped past 3 here so the stop fires once; later wipes of other groups keep
@@ -335,14 +335,14 @@ public class AL01Test : MissionTest
       return;
     ++this.artiGroupsWiped;
     this.StopUnits(this.unitedGroup, false);
-    Debug.Log((object) ((object) this.testTimerSec + "s, AUTOTEST, ágyú csoport wiped, stop united\n"));
+    Debug.Log(this.testTimerSec + "s, AUTOTEST, ágyú csoport wiped, stop united\n");
   }
 
   internal override void OnUnitDied(ServerUnit unit)
   {
     // The br1Died flag makes this react only to the first death of a unit built from br1Proto;
     // later deaths of the same prototype are ignored.
-    if (this.br1Died || !((Object) unit.prototype == (Object) this.br1Proto))
+    if (this.br1Died || !(unit.prototype == this.br1Proto))
       return;
     this.br1Died = true;
     // Both groups regroup at the obj1b point once the first br1Proto unit has died.

@@ -164,7 +164,7 @@ public class AL06Test : MissionTest
 				foreach (ServerUnit item in tempUnitList)
 				{
 					// Bazooka units go to their own camp and never use trench space.
-					if ((UnityEngine.Object)item.prototype == (UnityEngine.Object)bazookaProto)
+					if (item.prototype == bazookaProto)
 					{
 						MoveToPoint(item, bazookaCampLoc.position, synchCall: false);
 					}
@@ -376,7 +376,7 @@ public class AL06Test : MissionTest
 		List<ServerUnit> list = new List<ServerUnit>(reconGroup.units);
 		foreach (ServerUnit item in list)
 		{
-			if ((UnityEngine.Object)item.prototype == (UnityEngine.Object)rifleProto || (UnityEngine.Object)item.prototype == (UnityEngine.Object)smgProto)
+			if (item.prototype == rifleProto || item.prototype == smgProto)
 			{
 				if (0 < num)
 				{

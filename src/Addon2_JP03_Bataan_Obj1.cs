@@ -59,7 +59,7 @@ public class Addon2_JP03_Bataan_Obj1 : ObjectiveLogic
         #endregion
 
         // timing of damage before we get into the assault
-        Kite.ServerRandom.SetSeed((int)0);
+        Kite.ServerRandom.SetSeed(0);
 
         foreach (UnitGroup u in squadsToRescue)
         {

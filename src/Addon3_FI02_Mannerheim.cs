@@ -296,7 +296,7 @@ public class Addon3_FI02_Mannerheim : Mission
             MoveCameraToLocation("L_obj2_cameraMoveTo");
 
             GetUnitGroup("G_player1_obj2_Reinforcement_1").ShowUnitGroup(true);
-            this.MoveOnPath("G_player1_obj2_Reinforcement_1", "P_cutscene_4_osga_in", MoveMode.EdgeWalk, (UnitGroup.CommandDelegate)null);
+            this.MoveOnPath("G_player1_obj2_Reinforcement_1", "P_cutscene_4_osga_in", MoveMode.EdgeWalk, null);
 
             MissionChatter(Portrait.FIN_Commander, "addon3_fi02_cmdr01", 0f, 2f);
             MissionChatter(Portrait.FIN_Commander, "addon3_fi02_cmdr02", 0f, 2f);
@@ -535,7 +535,7 @@ public class Addon3_FI02_Mannerheim : Mission
                     this.DisableCameraCutsceneMode();
                     this.StartTimer("t_CUTSCENE_3_CREATEOBJECTIVE", 1.5f);
                 });
-                MoveToLocation("G_player1_Starter", "L_Cutscene_Starter", MoveMode.Normal, (UnitGroup.CommandDelegate)null, -1);
+                MoveToLocation("G_player1_Starter", "L_Cutscene_Starter", MoveMode.Normal, null, -1);
             });
 
             LoadGroupIntoUnit("G_player1_Cutscene_1", GetUnitByName("Trench_obj1_resupplyArea_1_2"));
@@ -559,7 +559,7 @@ public class Addon3_FI02_Mannerheim : Mission
             });
 
             GetUnitGroup("G_player1_obj2_Reinforcement_1").ShowUnitGroup(true);
-            this.MoveOnPath("G_player1_obj2_Reinforcement_1", "P_cutscene_4_osga_in", MoveMode.EdgeWalk, (UnitGroup.CommandDelegate)null);
+            this.MoveOnPath("G_player1_obj2_Reinforcement_1", "P_cutscene_4_osga_in", MoveMode.EdgeWalk, null);
         }
         // Cutscene 2 end
         else if (chatterCode == "addon3_fi02_cmdr02")
@@ -656,7 +656,7 @@ public class Addon3_FI02_Mannerheim : Mission
                 }
 
             }
-            AttackMoveOnPath(genericAttackGroup.name, currentAttackSide.attackPathName, MoveMode.EdgeWalk, (UnitGroup.CommandDelegate)null);
+            AttackMoveOnPath(genericAttackGroup.name, currentAttackSide.attackPathName, MoveMode.EdgeWalk, null);
             // The next wave is checked 60 s later and spawns only once the group is empty.
             StartTimer("CreateGenericAttack", 60f);
         }

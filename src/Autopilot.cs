@@ -51,7 +51,7 @@ public class PIDPilot
 
     internal float Control(Angle heading, Angle targetHeading, float deltaT)
     {
-        float error = ((Angle)(targetHeading - heading)).radian;
+        float error = (targetHeading - heading).radian;
         return CalculateControl(error, deltaT);
     }
 

@@ -391,7 +391,7 @@ public class BridgeServerModel : ServerModel
                     {
                         continue;
                     }
-                    hitProxy += (Kite.HitProxy)hitBox;
+                    hitProxy += hitBox;
                 }
             }
         }

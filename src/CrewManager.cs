@@ -34,7 +34,7 @@ public class CrewManager
 		if (unloadPassangersInNextServerUpdate)
 		{
 			unloadPassangersInNextServerUpdate = false;
-			UnloadPassengers((List<ServerUnit>)null);
+			UnloadPassengers(null);
 		}
 		officer = units.Find(member => !member.isDead && member.prototype.subtype == Subtype.Officer);
 		for (int i = 0, count = units.Count; i < count; i++)

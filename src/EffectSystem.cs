@@ -191,7 +191,7 @@ public class EffectSystem : MonoBehaviourSingleton<EffectSystem>
 		else
 		{
 			profileCreateEffectInstantiate.Begin();
-			GameObject go = (GameObject)GameObject.Instantiate(proto, position, rotation * reverseQuat * proto.transform.rotation);
+			GameObject go = GameObject.Instantiate(proto, position, rotation * reverseQuat * proto.transform.rotation);
 			effect = go.GetComponent<Effect>();
 			effect.Init(proto, autoStart);
 			++instantiateCount;

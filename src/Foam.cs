@@ -146,9 +146,9 @@ public class Foam : MonoBehaviour
             container.hideFlags = HideFlags.HideInHierarchy | HideFlags.NotEditable;
             mesh = new Mesh();
             mesh.name = "FoamTileMesh";
-            meshFilter = container.AddComponent<MeshFilter>() as MeshFilter;
+            meshFilter = container.AddComponent<MeshFilter>();
             meshFilter.mesh = mesh;
-            meshRenderer = container.AddComponent<MeshRenderer>() as MeshRenderer;
+            meshRenderer = container.AddComponent<MeshRenderer>();
             meshRenderer.shadowCastingMode = ShadowCastingMode.Off;
             meshRenderer.sharedMaterial = spline.genericPropeties.material;
         }

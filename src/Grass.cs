@@ -274,7 +274,7 @@ public class Grass : MonoBehaviour
 			profileGrassUpdateCalcPatchTransformMx.End();
 
 			profileGrassUpdateDrawMesh.Begin();
-			Graphics.DrawMesh(grassPatchAsset.patchMesh, matrix, grassPatchAsset.material, 0, (Camera)null, 0, patch.materialProperties);
+			Graphics.DrawMesh(grassPatchAsset.patchMesh, matrix, grassPatchAsset.material, 0, null, 0, patch.materialProperties);
 			profileGrassUpdateDrawMesh.End();
 		}
 	}

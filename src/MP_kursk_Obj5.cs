@@ -17,7 +17,7 @@ public class MP_kursk_Obj5 : ObjectiveLogic
         m = (MP_kursk)MonoBehaviourSingleton<Mission>.instance;
         o5marker1 = objective.AddMarker("L_obj5", MarkerType.Attack, MarkerSize.Large);
         // A null delegate means no callback runs when the move finishes.
-        AttackMoveToLocation("G_obj5_reinf", "L_obj4reinfEnd",MoveMode.Normal, (UnitGroup.CommandDelegate)null);
+        AttackMoveToLocation("G_obj5_reinf", "L_obj4reinfEnd",MoveMode.Normal, null);
         MissionChatter(Portrait.SU_Commander, "cmd_reinf", 4f);
         Debug.Log("bejött obj5 reinf1\n");
     }

@@ -257,7 +257,7 @@ public class MissionExtrasUI : MonoBehaviourSingleton<MissionExtrasUI>
 		AudioClip audioClip = VoiceLibrary.LoadAudioClip(menuVoiceLanguage, path, VoiceLibrary.VoiceSubset.Extras, MetaGameSingleton<MetaGame>.instance.campaignPack);
 		if (!audioClip)
 		{
-			Debug.LogWarning((object)(">>>> Extra voice " + text + " not found at " + path + " in " + menuVoiceLanguage));
+			Debug.LogWarning(">>>> Extra voice " + text + " not found at " + path + " in " + menuVoiceLanguage);
 		}
 		else
 		{

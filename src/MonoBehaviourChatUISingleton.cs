@@ -9,7 +9,7 @@ public class MonoBehaviourChatUISingleton<T> : ChatUI
     {
         if (instance != null)
         {
-            Debug.LogError("Multiple instances of singleton class: " + ((System.Object)this).GetType() + "\n");
+            Debug.LogError("Multiple instances of singleton class: " + this.GetType() + "\n");
             Debug.Break();
         }
 

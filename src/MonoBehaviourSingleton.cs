@@ -11,7 +11,7 @@ public class MonoBehaviourSingleton<T> : MonoBehaviour
         // one wins.
         if (instance != null)
         {
-            Debug.LogError("Multiple instances of singleton class: " + ((System.Object)this).GetType() + "\n");
+            Debug.LogError("Multiple instances of singleton class: " + this.GetType() + "\n");
             Debug.Break();
         }
 

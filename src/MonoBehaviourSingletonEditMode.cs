@@ -38,7 +38,7 @@ public class MonoBehaviourSingletonEditMode<T> : MonoBehaviour
             string firstName = instance.transform.name;
             string secondName = transform.name;
 
-            Debug.LogError("Multiple instances of edit mode singleton class: " + ((System.Object)this).GetType() + "\n");
+            Debug.LogError("Multiple instances of edit mode singleton class: " + this.GetType() + "\n");
             Debug.LogError("First instance name: " + firstName, instance);
             Debug.LogError("Second instance name: " + secondName, this);
             // After both objects are logged, the later one replaces the first.

@@ -860,7 +860,7 @@ public class Multiplayer : MonoBehaviour
 
     internal void SendCanStartCountDownMessage()
     {
-        int count = MultiplayerPrototype.instance.secondsInStartTime * 20;
+        int count = MultiplayerPrototype.instance.secondsInStartTime * GameLogic.serverFPS;
         MonoBehaviourSingleton<GameLogic>.instance.endCountDownFrame = MonoBehaviourSingleton<GameLogic>.instance.frameCount + count;
         Debug.LogError(playerName + " COUNTDOWN SENT MF: " + MonoBehaviourSingleton<GameLogic>.instance.endCountDownFrame);
         connectionManager.SendMessageToAll(sendCanStartCountDownMessage, delegate (BinaryWriter writer)

@@ -67,7 +67,7 @@ internal class NavalAircraftLocomotion : AircraftLocomotion
     internal override void ExecuteMovement(DriverBase driver, bool passive)
     {
         // A missing command or command object is treated as None and takes the base path.
-        switch ((UnitCommandType)(driver.currentCommand?.command?.commandType ?? UnitCommandType.None))
+        switch (driver.currentCommand?.command?.commandType ?? UnitCommandType.None)
         {
             case UnitCommandType.AircraftTakeoff:
                 ExecuteManeouver(driver, ManeouverType.Takeoff);

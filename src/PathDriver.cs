@@ -394,7 +394,7 @@ public partial class PathDriver : DriverBase
 			int pathEnd = CullRoute(stopRange, currentPoint, !currentCommand.command.IncludesAlignment(), ref arrivalPoint);
 
 			Vec2 entryPoint = pathGenerator.currentPath[1];
-			Vec2 currentDir = (Vec2)unit.ServerYaw.ToDir();
+			Vec2 currentDir = unit.ServerYaw.ToDir();
 			// When reversing, the proxy's direction is the opposite of the hull yaw.
 			if(syncState.reverseProcessed)
 				currentDir*=-1.0f;
@@ -810,7 +810,7 @@ public partial class PathDriver : DriverBase
 			}
 
 			var currentPoint = currentState.driverProxy.position;
-			var currentDir = (Vec2)currentState.driverProxy.rotation.ToDir();
+			var currentDir = currentState.driverProxy.rotation.ToDir();
 
 			float step = stepRange;
 			// Deceleration is planned only after ResetManeuvers clears useManeuvers once a path is

@@ -30,7 +30,7 @@ public class SunlightProxy : AssetProxy
             return;
         }
 
-        instance = (GameObject)Instantiate(prefab);
+        instance = Instantiate(prefab);
         if (instance) {
             instance.name = "Sunlight";
 

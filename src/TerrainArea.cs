@@ -27,12 +27,12 @@ public class TerrainArea : MonoBehaviour
 	{
 		mesh = new Mesh();
 		mesh.name = "LevelBorderMesh";
-		meshFilter = (MeshFilter)gameObject.AddComponent<MeshFilter>();
+		meshFilter = gameObject.AddComponent<MeshFilter>();
 		// These components are not saved with the scene. UpdateMesh creates them again whenever
 		// the mesh is missing.
 		meshFilter.hideFlags = HideFlags.DontSave | HideFlags.NotEditable | HideFlags.HideInInspector;
 		meshFilter.mesh = mesh;
-		meshRenderer = (MeshRenderer)gameObject.AddComponent<MeshRenderer>();
+		meshRenderer = gameObject.AddComponent<MeshRenderer>();
 		meshRenderer.hideFlags = HideFlags.DontSave | HideFlags.NotEditable | HideFlags.HideInInspector;
 		meshRenderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
 	}

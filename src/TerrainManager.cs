@@ -1060,15 +1060,15 @@ public class TerrainManager : MonoBehaviourSingletonEditMode<TerrainManager>
                     // Flags in RestrictAll that the portal does not allow are the ones to test for
                     // blocking.
                     BlockMap.EBlockFlag blockFlags =
-                        (BlockMap.EBlockFlag)((BlockMap.EBlockFlag.RestrictAll & ~surfaceMap.blockMap.areas[i].portal.movementRestriction));
+                        (BlockMap.EBlockFlag.RestrictAll & ~surfaceMap.blockMap.areas[i].portal.movementRestriction);
 
                     // Infantry tests ignore the VTOL-only flags, and vehicle tests ignore infantry
                     // restrictions.
                     BlockMap.EBlockFlag infBlock =
-                        (BlockMap.EBlockFlag)(blockFlags & (~BlockMap.EBlockFlag.AllowVTOLsHalf & ~BlockMap.EBlockFlag.AllowVTOLsOnly));
+                        blockFlags & (~BlockMap.EBlockFlag.AllowVTOLsHalf & ~BlockMap.EBlockFlag.AllowVTOLsOnly);
 
                     BlockMap.EBlockFlag vehBlock =
-                        (BlockMap.EBlockFlag)(blockFlags & (~BlockMap.EBlockFlag.RestrictAllInfantry));
+                        blockFlags & (~BlockMap.EBlockFlag.RestrictAllInfantry);
 
                     if (infBlock != 0 && !surfaceMap.blockMap.IsBLockFree(surfaceMap.blockMap.areas[i].center, infantryTestSize, infBlock))
                     {
@@ -1105,13 +1105,13 @@ public class TerrainManager : MonoBehaviourSingletonEditMode<TerrainManager>
                 if (surfaceMap.blockMap.areas[i] != null && destroyedPortals.Contains(surfaceMap.blockMap.areas[i].portal))
                 {
                     BlockMap.EBlockFlag blockFlags =
-                        (BlockMap.EBlockFlag)((BlockMap.EBlockFlag.RestrictAll & ~surfaceMap.blockMap.areas[i].portal.movementRestriction));
+                        (BlockMap.EBlockFlag.RestrictAll & ~surfaceMap.blockMap.areas[i].portal.movementRestriction);
 
                     BlockMap.EBlockFlag infBlock =
-                        (BlockMap.EBlockFlag)(blockFlags & (~BlockMap.EBlockFlag.AllowVTOLsHalf & ~BlockMap.EBlockFlag.AllowVTOLsOnly));
+                        blockFlags & (~BlockMap.EBlockFlag.AllowVTOLsHalf & ~BlockMap.EBlockFlag.AllowVTOLsOnly);
 
                     BlockMap.EBlockFlag vehBlock =
-                        (BlockMap.EBlockFlag)(blockFlags & (~BlockMap.EBlockFlag.RestrictAllInfantry));
+                        blockFlags & (~BlockMap.EBlockFlag.RestrictAllInfantry);
 
                     if (infBlock != 0 && !surfaceMap.blockMap.IsBLockFree(surfaceMap.blockMap.areas[i].center, infantryTestSize, infBlock))
                     {

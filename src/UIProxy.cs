@@ -34,7 +34,7 @@ public class UIProxy : AssetProxy
             return;
         }
 
-        instance = (GameObject)Instantiate(prefab);
+        instance = Instantiate(prefab);
         if (instance) {
             instance.name = "InGameUI";
 

@@ -35,7 +35,7 @@ public class UnitGroupProxy : AssetProxy
             return;
         }
 
-        instance = (GameObject)Instantiate(prefab);
+        instance = Instantiate(prefab);
         if (instance) {
             // Unlike the other proxies, the instance takes this proxy's object name.
             instance.name = name;

@@ -360,7 +360,7 @@ public class UnitProxy : AssetProxy
     {
         // Returns null if the skeleton has no Unit component; that instantiated object is not
         // destroyed.
-        GameObject unit = (GameObject)Instantiate(proto.unitSkeleton);
+        GameObject unit = Instantiate(proto.unitSkeleton);
 
         if (unit) {
             Unit u = unit.GetComponent<Unit>();

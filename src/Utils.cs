@@ -726,7 +726,7 @@ public static class Utils
         {
             // GetComponentsInParent includes the collider's own object. A body hit by several
             // colliders receives the impulse once per collider.
-            var rigidbodies = collider.gameObject.GetComponentsInParent<Rigidbody>() as Rigidbody[];
+            var rigidbodies = collider.gameObject.GetComponentsInParent<Rigidbody>();
             foreach (var rb in rigidbodies)
             {
                 rb.AddExplosionForce(strength, center, radius, FeedbackPrototype.instance.projectileHitUpwardsModifier, ForceMode.Impulse);
@@ -1058,7 +1058,7 @@ public static class Utils
                 }
 
                 Transform foundTransform = FindChildRecursiveRegexMatch(child, regex);
-                if ((Transform)null != foundTransform) {
+                if (null != foundTransform) {
                     return foundTransform;
                 }
             }

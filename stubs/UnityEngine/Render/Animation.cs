@@ -158,7 +158,7 @@ namespace UnityEngine
 				FieldInfo field = type.GetField(member);
 				PropertyInfo property = type.GetProperty(member);
 				Type valueType = field?.FieldType ?? property?.PropertyType;
-				object boxed = valueType == typeof(bool) ? value != 0f : (object)value;
+				object boxed = valueType == typeof(bool) ? value != 0f : value;
 				if (field != null)
 					field.SetValue(component, boxed);
 				else

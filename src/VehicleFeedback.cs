@@ -96,11 +96,11 @@ public class VehicleFeedback : UnitFeedbackBase
 				direction = -1f;
 			}
 			renderer = propeller.GetComponent<Renderer>();
-			if ((Object)(object)propeller_blend != null)
+			if (propeller_blend != null)
 			{
 				renderer_blend = propeller_blend.GetComponent<Renderer>();
 			}
-			if ((Object)(object)propeller_wreck != null)
+			if (propeller_wreck != null)
 			{
 				renderer_wreck = propeller_wreck.GetComponent<Renderer>();
 			}
@@ -664,7 +664,7 @@ public class VehicleFeedback : UnitFeedbackBase
 			// when the hierarchy walk did not find it.
 			if (_rescueTowingRod == null && unit.prototype.HasRescueTowingRod())
 			{
-				if ((Object)(object)towingRod == null)
+				if (towingRod == null)
 				{
 					towingRod = Utils.FindChildRecursive(body, "hook_rod");
 				}
@@ -859,7 +859,7 @@ public class VehicleFeedback : UnitFeedbackBase
 					tailLight.gameObject.SetActive(false);
 					tailLights.Add(tailLight);
 				}
-				if ((Object)(object)lightObject != null)
+				if (lightObject != null)
 				{
 					lightObject.transform.position = child.position;
 					lightObject.transform.rotation = child.rotation * lightObject.transform.rotation;
@@ -1222,7 +1222,7 @@ public class VehicleFeedback : UnitFeedbackBase
 		{
 			UpdateIceCrack();
 		}
-		if ((Object)(object)audioSource != null && !audioSource.isPlaying)
+		if (audioSource != null && !audioSource.isPlaying)
 		{
 			audioSource.enabled = false;
 		}
@@ -1287,7 +1287,7 @@ public class VehicleFeedback : UnitFeedbackBase
 					Effect.DetachAndStop(lightSmoke);
 					lightSmoke = null;
 				}
-				if (smokeState == SmokeState.Light && (Object)(object)lightSmoke == null)
+				if (smokeState == SmokeState.Light && lightSmoke == null)
 				{
 					lightSmoke = MonoBehaviourSingleton<EffectSystem>.instance.CreateEffect(vehicleEffectPrefabs.lightSmoke, enginePos, detachOnParentDestroy: true, destroyOnDetach: false, destroyWhenCameraIsFarAway: true, destroyIfIsOnScreen: false, pooled: true);
 				}
@@ -1296,7 +1296,7 @@ public class VehicleFeedback : UnitFeedbackBase
 					Effect.DetachAndStop(mediumSmoke);
 					mediumSmoke = null;
 				}
-				if (smokeState == SmokeState.Medium && (Object)(object)mediumSmoke == null)
+				if (smokeState == SmokeState.Medium && mediumSmoke == null)
 				{
 					mediumSmoke = MonoBehaviourSingleton<EffectSystem>.instance.CreateEffect(vehicleEffectPrefabs.mediumSmoke, enginePos, detachOnParentDestroy: true, destroyOnDetach: false, destroyWhenCameraIsFarAway: true, destroyIfIsOnScreen: false, pooled: true);
 				}
@@ -1305,7 +1305,7 @@ public class VehicleFeedback : UnitFeedbackBase
 					Effect.DetachAndStop(blackSmoke);
 					blackSmoke = null;
 				}
-				if (smokeState == SmokeState.Black && (Object)(object)blackSmoke == null)
+				if (smokeState == SmokeState.Black && blackSmoke == null)
 				{
 					blackSmoke = MonoBehaviourSingleton<EffectSystem>.instance.CreateEffect(vehicleEffectPrefabs.blackSmoke, enginePos, detachOnParentDestroy: true, destroyOnDetach: false, destroyWhenCameraIsFarAway: true, destroyIfIsOnScreen: false, pooled: true);
 				}
@@ -1606,11 +1606,11 @@ public class VehicleFeedback : UnitFeedbackBase
 		{
 			SurfaceTypes.TerrainType terrainType2 = MonoBehaviourSingletonEditMode<TerrainManager>.Instance.GetSurfaceInfo(frontMovementEffects[j].transform.position).terrain;
 			GameObject effectPrefab2 = TerrainEffectTable.instance.GetEffectPrefab(chainEffectGroupName, terrainType2);
-			if ((Object)(object)effectPrefab2 == null)
+			if (effectPrefab2 == null)
 			{
 				frontMovementEffects[j].StopEffect();
 			}
-			else if ((Object)(object)frontMovementEffects[j].prototype == (Object)(object)effectPrefab2)
+			else if (frontMovementEffects[j].prototype == effectPrefab2)
 			{
 				if (!frontMovementEffects[j].on)
 				{
@@ -1665,11 +1665,11 @@ public class VehicleFeedback : UnitFeedbackBase
 		{
 			SurfaceTypes.TerrainType terrainType2 = MonoBehaviourSingletonEditMode<TerrainManager>.Instance.GetSurfaceInfo(backMovementEffects[j].transform.position).terrain;
 			GameObject effectPrefab2 = TerrainEffectTable.instance.GetEffectPrefab(chainBackEffectGroupName, terrainType2);
-			if ((Object)(object)effectPrefab2 == null)
+			if (effectPrefab2 == null)
 			{
 				backMovementEffects[j].StopEffect();
 			}
-			else if ((Object)(object)backMovementEffects[j].prototype == (Object)(object)effectPrefab2)
+			else if (backMovementEffects[j].prototype == effectPrefab2)
 			{
 				if (!backMovementEffects[j].on)
 				{
@@ -2104,7 +2104,7 @@ public class VehicleFeedback : UnitFeedbackBase
 			Telescope telescope = telescopes[i];
 			// Only linear telescopes with both parts and both parents found get a measured
 			// armLength. All others keep the 2.5 default.
-			if (!((Object)(object)telescope.cylinder == null) && !((Object)(object)telescope.piston == null) && !((Object)(object)telescope.cylinder.parent == null) && !((Object)(object)telescope.piston.parent == null) && telescope.linear)
+			if (!(telescope.cylinder == null) && !(telescope.piston == null) && !(telescope.cylinder.parent == null) && !(telescope.piston.parent == null) && telescope.linear)
 			{
 				Vector3 pistonLocal = this.transform.InverseTransformPoint(telescope.piston.position);
 				Vector3 cylinderLocal = this.transform.InverseTransformPoint(telescope.cylinder.position);
@@ -2143,7 +2143,7 @@ public class VehicleFeedback : UnitFeedbackBase
 		for (int i = 0; i < telescopes.Count; i++)
 		{
 			Telescope telescope = telescopes[i];
-			if (!((Object)(object)telescope.cylinder == null) && !((Object)(object)telescope.piston == null) && !((Object)(object)telescope.cylinder.parent == null) && !((Object)(object)telescope.piston.parent == null))
+			if (!(telescope.cylinder == null) && !(telescope.piston == null) && !(telescope.cylinder.parent == null) && !(telescope.piston.parent == null))
 			{
 				Vector3 pistonPosition = telescope.piston.position;
 				Vector3 direction = telescope.cylinder.position - pistonPosition;

@@ -794,7 +794,7 @@ public class ServerWeapon
 		}
 		// Elevation moves by at most elevationSpeed per second and then stays within the gunner's
 		// limits.
-		elevation.degrees = Mathf.Clamp(Angle.MoveTowards(elevation, Angle.FromDegrees(targetElevation), gunnerInfo.elevationSpeed * 0.05f).degrees, gunnerInfo.elevationMin, gunnerInfo.elevationMax);
+		elevation.degrees = Mathf.Clamp(Angle.MoveTowards(elevation, Angle.FromDegrees(targetElevation), gunnerInfo.elevationSpeed * GameLogic.serverFrameTime).degrees, gunnerInfo.elevationMin, gunnerInfo.elevationMax);
 	}
 
 	internal void ResetElevation()
@@ -803,11 +803,11 @@ public class ServerWeapon
 		{
 			// Deployed indirect-fire weapons rest at 25 degrees. Others rest at their lowest
 			// non-negative elevation.
-			elevation = Angle.MoveTowards(elevation, Angle.FromDegrees((weaponInfo.gunnerType != GunnerType.IndirectFire) ? Mathf.Max(0f, gunnerInfo.elevationMin) : 25f), gunnerInfo.elevationSpeed * 0.05f);
+			elevation = Angle.MoveTowards(elevation, Angle.FromDegrees((weaponInfo.gunnerType != GunnerType.IndirectFire) ? Mathf.Max(0f, gunnerInfo.elevationMin) : 25f), gunnerInfo.elevationSpeed * GameLogic.serverFrameTime);
 		}
 		else
 		{
-			elevation = Angle.MoveTowards(elevation, Angle.FromDegrees(gunnerInfo.transportElevation), gunnerInfo.elevationSpeed * 0.05f);
+			elevation = Angle.MoveTowards(elevation, Angle.FromDegrees(gunnerInfo.transportElevation), gunnerInfo.elevationSpeed * GameLogic.serverFrameTime);
 		}
 	}
 

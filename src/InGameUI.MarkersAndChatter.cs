@@ -36,8 +36,8 @@ public partial class InGameUI : MetaGameSingleton<InGameUI> {
 		if (selectedWatercraftCount > 0) {
 			referenceFlag |= BlockMap.EBlockFlag.Water;
 		}
-		bool flag = !MonoBehaviourSingletonEditMode<TerrainManager>.Instance.IsSurfaceWalkable(MonoBehaviourSingleton<GameInput>.instance.currentTerrainPos, referenceFlag);
-		bool flag2 = !MonoBehaviourSingletonEditMode<TerrainManager>.Instance.IsSurfaceWalkable(MonoBehaviourSingleton<GameInput>.instance.currentTerrainPos, BlockMap.EBlockFlag.RestrictInfantry);
+		bool blockedForSelection = !MonoBehaviourSingletonEditMode<TerrainManager>.Instance.IsSurfaceWalkable(MonoBehaviourSingleton<GameInput>.instance.currentTerrainPos, referenceFlag);
+		bool blockedForInfantry = !MonoBehaviourSingletonEditMode<TerrainManager>.Instance.IsSurfaceWalkable(MonoBehaviourSingleton<GameInput>.instance.currentTerrainPos, BlockMap.EBlockFlag.RestrictInfantry);
 		// Naval levels block only on map edge or outside-map hits, never on unwalkable surface.
 		if (MonoBehaviourSingletonEditMode<TerrainManager>.Instance.isNavalLevel) {
 			if (MonoBehaviourSingleton<GameInput>.instance.mapEdgeHit || MonoBehaviourSingleton<GameInput>.instance.mapOuterHit) {
@@ -49,12 +49,12 @@ public partial class InGameUI : MetaGameSingleton<InGameUI> {
 			// Only the combined filter fails while infantry alone could walk here. So a mixed
 			// selection gets the vehicle-specific block cursor instead of the generic one, which
 			// tells the player infantry could still go.
-			if (!flag2 && flag && selectedInfantryUnitCount > 0 && (selectedVehicleCount > 0 || selectedArmorCount > 0)) {
+			if (!blockedForInfantry && blockedForSelection && selectedInfantryUnitCount > 0 && (selectedVehicleCount > 0 || selectedArmorCount > 0)) {
 				SetCursor(InGameUI.CursorState.BlockVehicle);
 				needWatercraftLandingGhosts = false;
 				return true;
 			}
-			if (MonoBehaviourSingleton<GameInput>.instance.mapEdgeHit || flag) {
+			if (MonoBehaviourSingleton<GameInput>.instance.mapEdgeHit || blockedForSelection) {
 				SetCursor(InGameUI.CursorState.Block);
 				needWatercraftLandingGhosts = false;
 				return true;
@@ -89,21 +89,21 @@ public partial class InGameUI : MetaGameSingleton<InGameUI> {
 		} else {
 			playerNameText.text = Multiplayer.instance.GetPlayerOrComputerName(targetUnit.state.player);
 		}
-		Vector2 a = RectTransformUtility.WorldToScreenPoint(CameraControl.main, targetUnit.ServerPosition);
-		Vector2 a2;
+		Vector2 labelPosition = RectTransformUtility.WorldToScreenPoint(CameraControl.main, targetUnit.ServerPosition);
+		Vector2 labelOffset;
 		if (targetUnit.prototype.type == UnitType.Infantry) {
-			a2 = FeedbackPrototype.instance.ui.infantryPlayerNameLabelOffset;
+			labelOffset = FeedbackPrototype.instance.ui.infantryPlayerNameLabelOffset;
 		} else if (targetUnit.IsBuilding()) {
-			a2 = FeedbackPrototype.instance.ui.buildingPlayerNameLabelOffset;
+			labelOffset = FeedbackPrototype.instance.ui.buildingPlayerNameLabelOffset;
 		} else {
-			a2 = FeedbackPrototype.instance.ui.vehiclePlayerNameLabelOffset;
+			labelOffset = FeedbackPrototype.instance.ui.vehiclePlayerNameLabelOffset;
 		}
 		// Label offsets are authored in 1080-pixel-tall screen units and scaled by the camera
 		// height. For example, an offset of (0, 40) becomes (0, 80) at a 2160-pixel height and (0,
 		// 26.7) at 720.
-		float num = (float)CameraControl.main.pixelHeight / 1080f;
-		a += a2 * num;
-		playerNameLabel.transform.position = a;
+		float heightScale = (float)CameraControl.main.pixelHeight / 1080f;
+		labelPosition += labelOffset * heightScale;
+		playerNameLabel.transform.position = labelPosition;
 		playerNameLabel.SetActive(value: true);
 	}
 
@@ -112,42 +112,42 @@ public partial class InGameUI : MetaGameSingleton<InGameUI> {
 		// exists, the loop below handles both the markers and the line.
 		if (formationLineMode != 0 && directionArrows.Count <= 0) {
 			if (MonoBehaviourSingleton<Controller>.instance.isControllerMode) {
-				Vector3 dir2 = Kite.Vec2.Rotate(MonoBehaviourSingleton<Controller>.instance.lStickDir, MonoBehaviourSingleton<CameraControl>.instance.currentYawAngle.degrees);
-				DrawFormationDirectionLine(MonoBehaviourSingleton<GameInput>.instance.currentTerrainPos, MonoBehaviourSingleton<GameInput>.instance.currentTerrainPos + MovementGroup.GetMaximumFormationDragLength() * dir2, maxLineLength);
+				Vector3 stickDir = Kite.Vec2.Rotate(MonoBehaviourSingleton<Controller>.instance.lStickDir, MonoBehaviourSingleton<CameraControl>.instance.currentYawAngle.degrees);
+				DrawFormationDirectionLine(MonoBehaviourSingleton<GameInput>.instance.currentTerrainPos, MonoBehaviourSingleton<GameInput>.instance.currentTerrainPos + MovementGroup.GetMaximumFormationDragLength() * stickDir, maxLineLength);
 			} else {
 				DrawFormationDirectionLine(MonoBehaviourSingleton<GameInput>.instance.terrainStartPos, MonoBehaviourSingleton<GameInput>.instance.currentTerrainPos, maxLineLength);
 			}
 		} else {
-			for (int num = 0, count = directionArrows.Count; num < count; num++) {
-				InGameUI.DirectionArrow directionArrow = directionArrows[num];
+			for (int arrowIndex = 0, count = directionArrows.Count; arrowIndex < count; arrowIndex++) {
+				InGameUI.DirectionArrow directionArrow = directionArrows[arrowIndex];
 				// Heavy-gun range cones share this list but are positioned by
 				// UpdateRangeConeOfHighlightedDeployedHeavyGuns, so they are skipped here.
 				if (rangeConeArrowOfHighlightedDeployedHeavyGuns.Contains(directionArrow)) {
 					continue;
 				}
-				bool flag = false;
-				Vector3 vector2, vector;
+				bool isCommandAttackTurnWithDir = false;
+				Vector3 lineStart, lineEnd;
 				if (MonoBehaviourSingleton<Controller>.instance.isControllerMode) {
-					flag = MonoBehaviourSingleton<GameInput>.instance.dragMode == GameInput.DragMode.CommandAttackTurnWithDir;
+					isCommandAttackTurnWithDir = MonoBehaviourSingleton<GameInput>.instance.dragMode == GameInput.DragMode.CommandAttackTurnWithDir;
 					// The stick direction is rotated by camera yaw so that stick-up points
 					// screen-up. The line extends the maximum formation drag length from the
 					// cursor.
-					Vector3 vector3 = Kite.Vec2.Rotate(MonoBehaviourSingleton<Controller>.instance.lStickDir, MonoBehaviourSingleton<CameraControl>.instance.currentYawAngle.degrees);
-					vector2 = MonoBehaviourSingleton<GameInput>.instance.currentTerrainPos;
-					vector = MonoBehaviourSingleton<GameInput>.instance.currentTerrainPos + MovementGroup.GetMaximumFormationDragLength() * vector3;
+					Vector3 stickDir = Kite.Vec2.Rotate(MonoBehaviourSingleton<Controller>.instance.lStickDir, MonoBehaviourSingleton<CameraControl>.instance.currentYawAngle.degrees);
+					lineStart = MonoBehaviourSingleton<GameInput>.instance.currentTerrainPos;
+					lineEnd = MonoBehaviourSingleton<GameInput>.instance.currentTerrainPos + MovementGroup.GetMaximumFormationDragLength() * stickDir;
 				} else {
-					vector2 = MonoBehaviourSingleton<GameInput>.instance.terrainStartPos;
-					vector = MonoBehaviourSingleton<GameInput>.instance.currentTerrainPos;
+					lineStart = MonoBehaviourSingleton<GameInput>.instance.terrainStartPos;
+					lineEnd = MonoBehaviourSingleton<GameInput>.instance.currentTerrainPos;
 				}
-				directionArrow.marker.position = GetDirectionArrowMarkerPosition(directionArrows[num], flag);
+				directionArrow.marker.position = GetDirectionArrowMarkerPosition(directionArrows[arrowIndex], isCommandAttackTurnWithDir);
 				if (formationLineMode != 0) {
 					// The line is redrawn once per arrow with identical endpoints.
-					DrawFormationDirectionLine(vector2, vector, maxLineLength);
+					DrawFormationDirectionLine(lineStart, lineEnd, maxLineLength);
 				}
 				if (MonoBehaviourSingleton<GameInput>.instance.selectedCommand == UnitCommandType.LaunchTorpedoes) {
 					// The marker is aimed using the first module whose first gunner's first
 					// projectile is a torpedo. Other modules are ignored.
-					for (int i = 0, num2 = directionArrow.owner.prototype.moduleMap.Length; i < num2; i++) {
+					for (int i = 0, moduleCount = directionArrow.owner.prototype.moduleMap.Length; i < moduleCount; i++) {
 						UnitPrototype up = directionArrow.owner.prototype.moduleMap[i].module;
 						if (up.gunners.Length == 0 || up.gunners[0].weapon.projectiles.Length == 0 || up.gunners[0].weapon.projectiles[0].ammo != AmmoType.Torpedo) {
 							continue;
@@ -173,20 +173,19 @@ public partial class InGameUI : MetaGameSingleton<InGameUI> {
 	/// </summary>
 	private void UpdateRangeConeOfHighlightedDeployedHeavyGuns () {
 		HashSet<Unit> highlightedHeavyGuns = new HashSet<Unit>();
-		List<Unit> list = (from u in MonoBehaviourSingleton<GameLogic>.instance.activeClientUnits
+		List<Unit> deployedMGUnits = (from u in MonoBehaviourSingleton<GameLogic>.instance.activeClientUnits
 			where u.IsVehicle() && u.state.cargos.Count > 0 && u.state.cargos.Exists((ResourceAmount ra) => ra.heavyGun != HeavyGunType.None)
 			select u).ToList();
-		foreach (Unit deployedMGUnit in list) {
+		foreach (Unit deployedMGUnit in deployedMGUnits) {
 			Unit crew = ((deployedMGUnit.GetCrewUnits().Count <= 0) ? null : deployedMGUnit.GetCrewUnits()[0]);
-			bool num = (MonoBehaviourSingleton<GameInput>.instance.altKeyPressed || deployedMGUnit.isHighlighted) && deployedMGUnit.IsVisibleByLocalPlayer();
-			bool flag = num && crew != null;
+			bool showCone = (MonoBehaviourSingleton<GameInput>.instance.altKeyPressed || deployedMGUnit.isHighlighted) && deployedMGUnit.IsVisibleByLocalPlayer() && crew != null;
 			// These searches look at the whole list rather than per gun. Once any cone exists, no
 			// further gun receives a new cone in this pass.
 			DirectionArrow directionArrow = directionArrows.Find((DirectionArrow element) => element.marker.material == heavyGunRangeConeMarker);
-			DirectionArrow directionArrow2 = directionArrows.Find((DirectionArrow element) => element.marker.material == heavyGunEnemyRangeConeMarker);
-			if (flag) {
+			DirectionArrow enemyDirectionArrow = directionArrows.Find((DirectionArrow element) => element.marker.material == heavyGunEnemyRangeConeMarker);
+			if (showCone) {
 				highlightedHeavyGuns.Add(deployedMGUnit);
-				if (directionArrow == null && directionArrow2 == null) {
+				if (directionArrow == null && enemyDirectionArrow == null) {
 					directionArrow = AddRangeConeMarkerToHeavyGun(crew);
 					rangeConeArrowOfHighlightedDeployedHeavyGuns.Add(directionArrow);
 				}
@@ -200,16 +199,16 @@ public partial class InGameUI : MetaGameSingleton<InGameUI> {
 			item.marker.rotation = item.owner.ServerYaw;
 		}
 		// The loop walks backwards so that RemoveAt does not shift entries still to be visited.
-		for (int num2 = rangeConeArrowOfHighlightedDeployedHeavyGuns.Count - 1; num2 >= 0; num2--) {
-			DirectionArrow directionArrow3 = rangeConeArrowOfHighlightedDeployedHeavyGuns[num2];
-			if (directionArrow3 == null) {
-				rangeConeArrowOfHighlightedDeployedHeavyGuns.RemoveAt(num2);
+		for (int coneIndex = rangeConeArrowOfHighlightedDeployedHeavyGuns.Count - 1; coneIndex >= 0; coneIndex--) {
+			DirectionArrow coneArrow = rangeConeArrowOfHighlightedDeployedHeavyGuns[coneIndex];
+			if (coneArrow == null) {
+				rangeConeArrowOfHighlightedDeployedHeavyGuns.RemoveAt(coneIndex);
 				continue;
 			}
-			if (directionArrow3.owner == null || directionArrow3.owner.serverUnit.IsDeadOrDestroyed || !highlightedHeavyGuns.Contains(directionArrow3.owner)) {
-				rangeConeArrowOfHighlightedDeployedHeavyGuns.RemoveAt(num2);
-				directionArrows.Remove(directionArrow3);
-				MonoBehaviourSingletonEditMode<DecalManager>.Instance.RemoveDecal(directionArrow3.marker);
+			if (coneArrow.owner == null || coneArrow.owner.serverUnit.IsDeadOrDestroyed || !highlightedHeavyGuns.Contains(coneArrow.owner)) {
+				rangeConeArrowOfHighlightedDeployedHeavyGuns.RemoveAt(coneIndex);
+				directionArrows.Remove(coneArrow);
+				MonoBehaviourSingletonEditMode<DecalManager>.Instance.RemoveDecal(coneArrow.marker);
 			}
 		}
 	}
@@ -233,51 +232,51 @@ public partial class InGameUI : MetaGameSingleton<InGameUI> {
 			// other end.
 			Vector3 from = ((formationLineMode != FormationLineMode.Reverse) ? startPos : targetPos);
 			Vector3 to = ((formationLineMode != FormationLineMode.Reverse) ? targetPos : startPos);
-			List<Vector3> list = new List<Vector3>();
-			List<Color> list2 = new List<Color>();
-			List<Vector2> list3 = new List<Vector2>();
-			List<int> list4 = new List<int>();
-			Vector3 vector = to - from;
-			Vector3 normalized = vector.normalized;
+			List<Vector3> vertices = new List<Vector3>();
+			List<Color> colors = new List<Color>();
+			List<Vector2> uvs = new List<Vector2>();
+			List<int> indices = new List<int>();
+			Vector3 toTarget = to - from;
+			Vector3 normalized = toTarget.normalized;
 			// The line is capped at maxLength. A negative maxLength means the maximum formation
 			// drag length.
-			float num = Mathf.Min(vector.magnitude, maxLength);
-			int num2 = 0;
+			float lineLength = Mathf.Min(toTarget.magnitude, maxLength);
+			int vertexIndex = 0;
 			while (true) {
 				// Vertices are placed every 1 unit, and the last vertex is clamped to the end. For
 				// a length of 3.4 that gives vertices at 0, 1, 2, 3 and 3.4, joined by 4 segments.
-				float num3 = (float)num2 * 1f;
-				bool flag = false;
-				if (num3 > num) {
-					flag = true;
-					num3 = num;
+				float distanceFromStart = (float)vertexIndex * 1f;
+				bool isLastVertex = false;
+				if (distanceFromStart > lineLength) {
+					isLastVertex = true;
+					distanceFromStart = lineLength;
 				}
 				// Each vertex sits 0.1 above the ground or water so that the line follows the
 				// terrain.
-				Vector3 vector2 = TerrainManager.AlignToGroundOrWater(from + normalized * num3, 0.1f);
-				list.Add(vector2);
-				float num4 = Vector3.Distance(to, vector2);
+				Vector3 vertex = TerrainManager.AlignToGroundOrWater(from + normalized * distanceFromStart, 0.1f);
+				vertices.Add(vertex);
+				float distanceToTarget = Vector3.Distance(to, vertex);
 				// Alpha fades to zero within about 1 to 11 units of the target and over the first
 				// 2 to 12 units from the start. For example, at 7 units from the start and 20 from
 				// the target: clamp01(1.9)=1 times clamp01(0.5)=0.5.
-				float a = Mathf.Clamp01((num4 - 1f) * 0.1f);
-				a *= Mathf.Clamp01((num3 - 2f) * 0.1f);
-				list2.Add(new Color(1f, 1f, 1f, a));
-				list3.Add(new Vector2(0.5f, num3));
-				if (num2 > 0) {
-					list4.Add(num2 - 1);
-					list4.Add(num2);
+				float a = Mathf.Clamp01((distanceToTarget - 1f) * 0.1f);
+				a *= Mathf.Clamp01((distanceFromStart - 2f) * 0.1f);
+				colors.Add(new Color(1f, 1f, 1f, a));
+				uvs.Add(new Vector2(0.5f, distanceFromStart));
+				if (vertexIndex > 0) {
+					indices.Add(vertexIndex - 1);
+					indices.Add(vertexIndex);
 				}
-				if (flag) {
+				if (isLastVertex) {
 					break;
 				}
-				num2++;
+				vertexIndex++;
 			}
 			formationLineMesh.Clear();
-			formationLineMesh.SetVertices(list);
-			formationLineMesh.SetColors(list2);
-			formationLineMesh.SetUVs(0, list3);
-			formationLineMesh.SetIndices(list4.ToArray(), MeshTopology.Lines, 0);
+			formationLineMesh.SetVertices(vertices);
+			formationLineMesh.SetColors(colors);
+			formationLineMesh.SetUVs(0, uvs);
+			formationLineMesh.SetIndices(indices.ToArray(), MeshTopology.Lines, 0);
 			formationLineMesh.UploadMeshData(markNoLongerReadable: false);
 			Graphics.DrawMesh(formationLineMesh, Matrix4x4.identity, formationLineMaterial, 0, null, 0, materialProperties);
 		}
@@ -288,7 +287,7 @@ public partial class InGameUI : MetaGameSingleton<InGameUI> {
 		formationLineMode = FormationLineMode.None;
 		switch (MonoBehaviourSingleton<GameInput>.instance.dragMode) {
 		case GameInput.DragMode.Command: {
-			bool num = false;
+			bool showMarker = false;
 			// COUNT stands for "no aircraft". An air-strike marker is still requested with it when
 			// an attack-move or heavy-gun command is selected.
 			AircraftType aircraftType = AircraftType.COUNT;
@@ -296,24 +295,24 @@ public partial class InGameUI : MetaGameSingleton<InGameUI> {
 				UnitCommandType selectedCommand = MonoBehaviourSingleton<GameInput>.instance.selectedCommand;
 				if (selectedCommand == UnitCommandType.CallParatroopers) {
 					aircraftType = AircraftType.ParatrooperPlane;
-					num = !MonoBehaviourSingleton<GameInput>.instance.insideCaveHit;
+					showMarker = !MonoBehaviourSingleton<GameInput>.instance.insideCaveHit;
 				} else if (selectedCommand == UnitCommandType.DeployTorpedoBomber) {
 					aircraftType = AircraftType.NavalTorpedoBomber;
-					num = true;
+					showMarker = true;
 				} else if (selectedCommand == UnitCommandType.CallTacBomber) {
 					aircraftType = AircraftType.TacBomber;
-					num = !MonoBehaviourSingleton<GameInput>.instance.insideCaveHit;
+					showMarker = !MonoBehaviourSingleton<GameInput>.instance.insideCaveHit;
 				} else if (selectedCommand == UnitCommandType.CallRecon) {
 					aircraftType = AircraftType.Recon;
-					num = !MonoBehaviourSingleton<GameInput>.instance.insideCaveHit;
+					showMarker = !MonoBehaviourSingleton<GameInput>.instance.insideCaveHit;
 				} else if (selectedCommand == UnitCommandType.CallHeavyBomber) {
 					aircraftType = AircraftType.HeavyBomber;
-					num = !MonoBehaviourSingleton<GameInput>.instance.insideCaveHit;
+					showMarker = !MonoBehaviourSingleton<GameInput>.instance.insideCaveHit;
 				} else if (selectedCommand == UnitCommandType.AttackMoveToPointWithDir || selectedCommand == UnitCommandType.DeployHeavyGun) {
-					num = true;
+					showMarker = true;
 				}
 			}
-			if (num) {
+			if (showMarker) {
 				if (MonoBehaviourSingleton<GameInput>.instance.selectedCommand == UnitCommandType.DeployHeavyGun) {
 					UpdateHeavyGunDeploymentArrows();
 				} else {

@@ -147,17 +147,17 @@ internal class AchievementSystem : MetaGameSingleton<AchievementSystem> {
     }
 
     private int GetNumberOfUnlockedBaseGameAchievements() {
-        int num = 0;
+        int unlockedCount = 0;
         // The scan covers IDs 0 through 25, which ends at Destroy1000Units and includes
         // CompleteAllOtherAchievements itself at index 0. It relies on achievements[i].id being
         // equal to i, which InitializeAchievements sets up. Any new base-game ID inserted before
         // Destroy1000Units in AchievementID shifts every index after it and changes this count.
         for (int i = 0; i < this.achievements.Length && i < 26; i++) {
             if (this.achievements[i].achieved) {
-                num++;
+                unlockedCount++;
             }
         }
-        return num;
+        return unlockedCount;
     }
 
     /// <summary>
@@ -237,11 +237,11 @@ internal class AchievementSystem : MetaGameSingleton<AchievementSystem> {
         // Each flag is true for exactly one active campaign pack. Star, mission and challenge
         // achievements for a pack are checked only while that pack is active. Badge and base-game
         // commander achievements are checked regardless of the active pack.
-        bool flag = MetaGameSingleton<MetaGame>.instance.campaignPack == CampaignPack.BaseGame;
-        bool flag2 = MetaGameSingleton<MetaGame>.instance.campaignPack == CampaignPack.Addon1;
-        bool flag3 = MetaGameSingleton<MetaGame>.instance.campaignPack == CampaignPack.Addon3;
-        bool flag4 = MetaGameSingleton<MetaGame>.instance.campaignPack == CampaignPack.Addon4;
-        bool flag5 = MetaGameSingleton<MetaGame>.instance.campaignPack == CampaignPack.Addon2;
+        bool isBaseGame = MetaGameSingleton<MetaGame>.instance.campaignPack == CampaignPack.BaseGame;
+        bool isAddon1 = MetaGameSingleton<MetaGame>.instance.campaignPack == CampaignPack.Addon1;
+        bool isAddon3 = MetaGameSingleton<MetaGame>.instance.campaignPack == CampaignPack.Addon3;
+        bool isAddon4 = MetaGameSingleton<MetaGame>.instance.campaignPack == CampaignPack.Addon4;
+        bool isAddon2 = MetaGameSingleton<MetaGame>.instance.campaignPack == CampaignPack.Addon2;
         // Every case ends in continue, so one achievement's check never falls into another's.
         // Achievements that are already achieved are skipped entirely.
         foreach (AchievementSystem.Achievement item in this.achievements) {
@@ -249,37 +249,37 @@ internal class AchievementSystem : MetaGameSingleton<AchievementSystem> {
                 AchievementSystem.AchievementID id = item.id;
                 switch (id) {
                 case AchievementSystem.AchievementID.Earn28StarsInTheGermanCampaign:
-                    if (!flag) {
+                    if (!isBaseGame) {
                         continue;
                     }
                     this.UpdateAchievement(item, this.GetPercent(this.starsEarnedInTheGermanCampaign, 28));
                     continue;
                 case AchievementSystem.AchievementID.Earn28StarsInTheSovietCampaign:
-                    if (!flag) {
+                    if (!isBaseGame) {
                         continue;
                     }
                     this.UpdateAchievement(item, this.GetPercent(this.starsEarnedInTheSovietCampaign, 28));
                     continue;
                 case AchievementSystem.AchievementID.Earn28StarsInTheAlliedCampaign:
-                    if (!flag) {
+                    if (!isBaseGame) {
                         continue;
                     }
                     this.UpdateAchievement(item, this.GetPercent(this.starsEarnedInTheAlliedCampaign, 28));
                     continue;
                 case AchievementSystem.AchievementID.CompleteTheGermanCampaign:
-                    if (!flag) {
+                    if (!isBaseGame) {
                         continue;
                     }
                     this.UpdateAchievement(item, this.GetPercent(this.missionsCompletedInTheGermanCampaign, 7));
                     continue;
                 case AchievementSystem.AchievementID.CompleteTheSovietCampaign:
-                    if (!flag) {
+                    if (!isBaseGame) {
                         continue;
                     }
                     this.UpdateAchievement(item, this.GetPercent(this.missionsCompletedInTheSovietCampaign, 7));
                     continue;
                 case AchievementSystem.AchievementID.CompleteTheAlliedCampaign:
-                    if (!flag) {
+                    if (!isBaseGame) {
                         continue;
                     }
                     this.UpdateAchievement(item, this.GetPercent(this.missionsCompletedInTheAlliedCampaign, 7));
@@ -376,194 +376,194 @@ internal class AchievementSystem : MetaGameSingleton<AchievementSystem> {
                 case AchievementSystem.AchievementID.Destroy1000Units:
                     continue;
                 case AchievementSystem.AchievementID.LastStand:
-                    if (!flag2 || MetaGameSingleton<PlayerProfile>.instance.GetEarnedStar(Missions.Addon1_AL01) <= 0) {
+                    if (!isAddon1 || MetaGameSingleton<PlayerProfile>.instance.GetEarnedStar(Missions.Addon1_AL01) <= 0) {
                         continue;
                     }
                     this.UnlockAchievement(item);
                     continue;
                 case AchievementSystem.AchievementID.ExtractionPoint:
-                    if (!flag2 || MetaGameSingleton<PlayerProfile>.instance.GetEarnedStar(Missions.Addon1_AL02) <= 0) {
+                    if (!isAddon1 || MetaGameSingleton<PlayerProfile>.instance.GetEarnedStar(Missions.Addon1_AL02) <= 0) {
                         continue;
                     }
                     this.UnlockAchievement(item);
                     continue;
                 case AchievementSystem.AchievementID.Encirclement:
-                    if (!flag2 || MetaGameSingleton<PlayerProfile>.instance.GetEarnedStar(Missions.Addon1_GE01) <= 0) {
+                    if (!isAddon1 || MetaGameSingleton<PlayerProfile>.instance.GetEarnedStar(Missions.Addon1_GE01) <= 0) {
                         continue;
                     }
                     this.UnlockAchievement(item);
                     continue;
                 case AchievementSystem.AchievementID.RelentlessAssault:
-                    if (!flag2 || MetaGameSingleton<PlayerProfile>.instance.GetEarnedStar(Missions.Addon1_GE02) <= 0) {
+                    if (!isAddon1 || MetaGameSingleton<PlayerProfile>.instance.GetEarnedStar(Missions.Addon1_GE02) <= 0) {
                         continue;
                     }
                     this.UnlockAchievement(item);
                     continue;
                 case AchievementSystem.AchievementID.Historian:
-                    if (!flag2) {
+                    if (!isAddon1) {
                         continue;
                     }
                     // Dunkirk missions from both sides are added together. For example, 2 German
                     // plus 1 Allied gives 3 of 4, which is 75 percent, so it stays locked.
-                    int num = this.addon1MissionsCompletedInTheGermanCampaign + this.addon1MissionsCompletedInTheAlliedCampaign;
-                    this.UpdateAchievement(item, this.GetPercent(num, 4));
+                    int addon1MissionsCompleted = this.addon1MissionsCompletedInTheGermanCampaign + this.addon1MissionsCompletedInTheAlliedCampaign;
+                    this.UpdateAchievement(item, this.GetPercent(addon1MissionsCompleted, 4));
                     continue;
                 case AchievementSystem.AchievementID.HeroOfDunkirk:
-                    if (!flag2) {
+                    if (!isAddon1) {
                         continue;
                     }
                     // Stars from both Dunkirk campaigns together must reach 16.
-                    int num2 = this.addon1StarsEarnedInTheGermanCampaign + this.addon1StarsEarnedInTheAlliedCampaign;
-                    this.UpdateAchievement(item, this.GetPercent(num2, 16));
+                    int addon1StarsEarned = this.addon1StarsEarnedInTheGermanCampaign + this.addon1StarsEarnedInTheAlliedCampaign;
+                    this.UpdateAchievement(item, this.GetPercent(addon1StarsEarned, 16));
                     continue;
                 case AchievementSystem.AchievementID.AlphaUrsaeMinoris:
-                    if (!flag3) {
+                    if (!isAddon3) {
                         continue;
                     }
                     // Stars from both sides together must reach 24. For example, 10 plus 14
                     // unlocks it.
-                    int num3 = this.addon3StarsEarnedInTheFinnishCampaign + this.addon3StarsEarnedInTheSovietCampaign;
-                    this.UpdateAchievement(item, this.GetPercent(num3, 24));
+                    int addon3StarsEarned = this.addon3StarsEarnedInTheFinnishCampaign + this.addon3StarsEarnedInTheSovietCampaign;
+                    this.UpdateAchievement(item, this.GetPercent(addon3StarsEarned, 24));
                     continue;
                 case AchievementSystem.AchievementID.ArcticTrip:
-                    if (!flag3) {
+                    if (!isAddon3) {
                         continue;
                     }
                     // Missions from both sides together must reach 6.
-                    int num4 = this.addon3MissionsCompletedInTheFinnishCampaign + this.addon3MissionsCompletedInTheSovietCampaign;
-                    this.UpdateAchievement(item, this.GetPercent(num4, 6));
+                    int addon3MissionsCompleted = this.addon3MissionsCompletedInTheFinnishCampaign + this.addon3MissionsCompletedInTheSovietCampaign;
+                    this.UpdateAchievement(item, this.GetPercent(addon3MissionsCompleted, 6));
                     continue;
                 case AchievementSystem.AchievementID.NordicDefiance:
-                    if (!flag3) {
+                    if (!isAddon3) {
                         continue;
                     }
                     this.UpdateAchievement(item, this.GetPercent(this.addon3MissionsCompletedOnNormalInTheFinnishCampaign, 3));
                     continue;
                 case AchievementSystem.AchievementID.WinterMarch:
-                    if (!flag3) {
+                    if (!isAddon3) {
                         continue;
                     }
                     this.UpdateAchievement(item, this.GetPercent(this.addon3MissionsCompletedOnNormalInTheSovietCampaign, 3));
                     continue;
                 case AchievementSystem.AchievementID.Grounded:
-                    if (!flag3 || !MetaGameSingleton<PlayerProfile>.instance.IsChallangeModeCompleted(Missions.Addon3_FI01_Suomussalmi)) {
+                    if (!isAddon3 || !MetaGameSingleton<PlayerProfile>.instance.IsChallangeModeCompleted(Missions.Addon3_FI01_Suomussalmi)) {
                         continue;
                     }
                     this.UnlockAchievement(item);
                     continue;
                 case AchievementSystem.AchievementID.PainAndSuffering:
-                    if (!flag3 || !MetaGameSingleton<PlayerProfile>.instance.IsChallangeModeCompleted(Missions.Addon3_FI02_Mannerheim)) {
+                    if (!isAddon3 || !MetaGameSingleton<PlayerProfile>.instance.IsChallangeModeCompleted(Missions.Addon3_FI02_Mannerheim)) {
                         continue;
                     }
                     this.UnlockAchievement(item);
                     continue;
                 case AchievementSystem.AchievementID.FinalCountdown:
-                    if (!flag3 || !MetaGameSingleton<PlayerProfile>.instance.IsChallangeModeCompleted(Missions.Addon3_FI03_Tali)) {
+                    if (!isAddon3 || !MetaGameSingleton<PlayerProfile>.instance.IsChallangeModeCompleted(Missions.Addon3_FI03_Tali)) {
                         continue;
                     }
                     this.UnlockAchievement(item);
                     continue;
                 case AchievementSystem.AchievementID.HungrySnipers:
-                    if (!flag3 || !MetaGameSingleton<PlayerProfile>.instance.IsChallangeModeCompleted(Missions.Addon3_SU01_Suomussalmi)) {
+                    if (!isAddon3 || !MetaGameSingleton<PlayerProfile>.instance.IsChallangeModeCompleted(Missions.Addon3_SU01_Suomussalmi)) {
                         continue;
                     }
                     this.UnlockAchievement(item);
                     continue;
                 case AchievementSystem.AchievementID.TrueHunters:
-                    if (!flag3 || !MetaGameSingleton<PlayerProfile>.instance.IsChallangeModeCompleted(Missions.Addon3_SU02_Salla)) {
+                    if (!isAddon3 || !MetaGameSingleton<PlayerProfile>.instance.IsChallangeModeCompleted(Missions.Addon3_SU02_Salla)) {
                         continue;
                     }
                     this.UnlockAchievement(item);
                     continue;
                 case AchievementSystem.AchievementID.Scavenger:
-                    if (!flag3 || !MetaGameSingleton<PlayerProfile>.instance.IsChallangeModeCompleted(Missions.Addon3_SU03_Mannerheim)) {
+                    if (!isAddon3 || !MetaGameSingleton<PlayerProfile>.instance.IsChallangeModeCompleted(Missions.Addon3_SU03_Mannerheim)) {
                         continue;
                     }
                     this.UnlockAchievement(item);
                     continue;
                 case AchievementSystem.AchievementID.HowlsOfSirocco:
-                    if (!flag4) {
+                    if (!isAddon4) {
                         continue;
                     }
                     // Stars from both Africa campaigns together must reach 24.
-                    int num5 = this.addon4StarsEarnedInTheAxisCampaign + this.addon4StarsEarnedInTheAlliedCampaign;
-                    this.UpdateAchievement(item, this.GetPercent(num5, 24));
+                    int addon4StarsEarned = this.addon4StarsEarnedInTheAxisCampaign + this.addon4StarsEarnedInTheAlliedCampaign;
+                    this.UpdateAchievement(item, this.GetPercent(addon4StarsEarned, 24));
                     continue;
                 case AchievementSystem.AchievementID.WhenDustSettles:
-                    if (!flag4) {
+                    if (!isAddon4) {
                         continue;
                     }
-                    int num6 = this.addon4MissionsCompletedInTheAxisCampaign + this.addon4MissionsCompletedInTheAlliedCampaign;
-                    this.UpdateAchievement(item, this.GetPercent(num6, 6));
+                    int addon4MissionsCompleted = this.addon4MissionsCompletedInTheAxisCampaign + this.addon4MissionsCompletedInTheAlliedCampaign;
+                    this.UpdateAchievement(item, this.GetPercent(addon4MissionsCompleted, 6));
                     continue;
                 case AchievementSystem.AchievementID.AfricaCorps:
-                    if (!flag4) {
+                    if (!isAddon4) {
                         continue;
                     }
                     this.UpdateAchievement(item, this.GetPercent(this.addon4MissionsCompletedOnNormalInTheAxisCampaign, 3));
                     continue;
                 case AchievementSystem.AchievementID.DesertRats:
-                    if (!flag4) {
+                    if (!isAddon4) {
                         continue;
                     }
                     this.UpdateAchievement(item, this.GetPercent(this.addon4MissionsCompletedOnNormalInTheAlliedCampaign, 3));
                     continue;
                 case AchievementSystem.AchievementID.NoFlyBoys:
-                    if (!flag4 || !MetaGameSingleton<PlayerProfile>.instance.IsChallangeModeCompleted(Missions.Addon4_AX01_Sidi)) {
+                    if (!isAddon4 || !MetaGameSingleton<PlayerProfile>.instance.IsChallangeModeCompleted(Missions.Addon4_AX01_Sidi)) {
                         continue;
                     }
                     this.UnlockAchievement(item);
                     continue;
                 case AchievementSystem.AchievementID.AngryStings:
-                    if (!flag4 || !MetaGameSingleton<PlayerProfile>.instance.IsChallangeModeCompleted(Missions.Addon4_AX02_Tobruk)) {
+                    if (!isAddon4 || !MetaGameSingleton<PlayerProfile>.instance.IsChallangeModeCompleted(Missions.Addon4_AX02_Tobruk)) {
                         continue;
                     }
                     this.UnlockAchievement(item);
                     continue;
                 case AchievementSystem.AchievementID.FreeLootDenied:
-                    if (!flag4 || !MetaGameSingleton<PlayerProfile>.instance.IsChallangeModeCompleted(Missions.Addon4_AX03_Kasserine)) {
+                    if (!isAddon4 || !MetaGameSingleton<PlayerProfile>.instance.IsChallangeModeCompleted(Missions.Addon4_AX03_Kasserine)) {
                         continue;
                     }
                     this.UnlockAchievement(item);
                     continue;
                 case AchievementSystem.AchievementID.StandingAlone:
-                    if (!flag4 || !MetaGameSingleton<PlayerProfile>.instance.IsChallangeModeCompleted(Missions.Addon4_AL01_Sidi)) {
+                    if (!isAddon4 || !MetaGameSingleton<PlayerProfile>.instance.IsChallangeModeCompleted(Missions.Addon4_AL01_Sidi)) {
                         continue;
                     }
                     this.UnlockAchievement(item);
                     continue;
                 case AchievementSystem.AchievementID.EliteArmy:
-                    if (!flag4 || !MetaGameSingleton<PlayerProfile>.instance.IsChallangeModeCompleted(Missions.Addon4_AL02_Elalamein)) {
+                    if (!isAddon4 || !MetaGameSingleton<PlayerProfile>.instance.IsChallangeModeCompleted(Missions.Addon4_AL02_Elalamein)) {
                         continue;
                     }
                     this.UnlockAchievement(item);
                     continue;
                 case AchievementSystem.AchievementID.NoIronbirds:
-                    if (!flag4 || !MetaGameSingleton<PlayerProfile>.instance.IsChallangeModeCompleted(Missions.Addon4_AL03_Mareth_Line)) {
+                    if (!isAddon4 || !MetaGameSingleton<PlayerProfile>.instance.IsChallangeModeCompleted(Missions.Addon4_AL03_Mareth_Line)) {
                         continue;
                     }
                     this.UnlockAchievement(item);
                     continue;
                 case AchievementSystem.AchievementID.SemperFidelis:
-                    if (!flag5) {
+                    if (!isAddon2) {
                         continue;
                     }
                     this.UpdateAchievement(item, this.GetPercent(this.addon2StarsEarnedInTheUSCampaign, 20));
                     continue;
                 case AchievementSystem.AchievementID.NeverSurrender:
-                    if (!flag5) {
+                    if (!isAddon2) {
                         continue;
                     }
                     this.UpdateAchievement(item, this.GetPercent(this.addon2StarsEarnedInTheJapanieseCampaign, 20));
                     continue;
                 case AchievementSystem.AchievementID.FinalTour:
-                    if (!flag5) {
+                    if (!isAddon2) {
                         continue;
                     }
                     this.UpdateAchievement(item, this.GetPercent(this.addon2MissionsCompletedInTheUSCampaign, 5));
                     continue;
                 case AchievementSystem.AchievementID.DavidAgainstGoliath:
-                    if (!flag5) {
+                    if (!isAddon2) {
                         continue;
                     }
                     this.UpdateAchievement(item, this.GetPercent(this.addon2MissionsCompletedInTheJapanieseCampaign, 5));
@@ -571,26 +571,26 @@ internal class AchievementSystem : MetaGameSingleton<AchievementSystem> {
                 // FieldCommand counts Addon2 missions played with the tank commander. FleetCommand
                 // below counts infantry missions, and AuxiliaryCommand counts support missions.
                 case AchievementSystem.AchievementID.FieldCommand:
-                    if (!flag5) {
+                    if (!isAddon2) {
                         continue;
                     }
                     this.UpdateAchievement(item, this.GetPercent(this.addon2MissionsCompletedWithTankCommander, 5));
                     continue;
                 case AchievementSystem.AchievementID.FleetCommand:
-                    if (!flag5) {
+                    if (!isAddon2) {
                         continue;
                     }
                     this.UpdateAchievement(item, this.GetPercent(this.addon2MissionsCompletedWithInfantryCommander, 5));
                     continue;
                 case AchievementSystem.AchievementID.AuxiliaryCommand:
-                    if (!flag5) {
+                    if (!isAddon2) {
                         continue;
                     }
                     this.UpdateAchievement(item, this.GetPercent(this.addon2MissionsCompletedWithSupportCommander, 5));
                     continue;
                 case AchievementSystem.AchievementID.JungleWarfare:
                     // Needs at least 3 challenge missions completed in the PacificUs campaign.
-                    if (!flag5 || this.addon2ChallangeMissionsCompletedInTheUSCampaign < 3) {
+                    if (!isAddon2 || this.addon2ChallangeMissionsCompletedInTheUSCampaign < 3) {
                         continue;
                     }
                     this.UnlockAchievement(item);
@@ -604,7 +604,7 @@ internal class AchievementSystem : MetaGameSingleton<AchievementSystem> {
                 }
                 // Reached only from PushingToTheLimit. It needs the Addon2 pack to be active and
                 // at least 3 challenge missions completed in the Japanese campaign.
-                if (flag5 && this.addon2ChallangeMissionsCompletedInTheJapanieseCampaign >= 3) {
+                if (isAddon2 && this.addon2ChallangeMissionsCompletedInTheJapanieseCampaign >= 3) {
                     this.UnlockAchievement(item);
                 }
             }

@@ -722,8 +722,8 @@ public partial class ServerUnit
 		// A cell of -1 means the unit is kept out of the grid: inactive, destroyed, carried as a
 		// locked child, functionally dead, or huge units. Any change to these conditions must be
 		// followed by a call here, or the grid keeps a stale entry.
-		int num = ((!isActive || isDestroyed || !HasOwnUnitGridRecord() || IsFunctionallyDead() || IsHugeUnit()) ? (-1) : MonoBehaviourSingleton<GameLogic>.instance.unitGrid.Vec2ToCell((Vec2)state.serverState.position));
-		if (unitGridCell != num)
+		int newCell = ((!isActive || isDestroyed || !HasOwnUnitGridRecord() || IsFunctionallyDead() || IsHugeUnit()) ? (-1) : MonoBehaviourSingleton<GameLogic>.instance.unitGrid.Vec2ToCell((Vec2)state.serverState.position));
+		if (unitGridCell != newCell)
 		{
 			// The old cell is removed before the new one is added, so a unit is never listed in
 			// two cells.
@@ -731,7 +731,7 @@ public partial class ServerUnit
 			{
 				MonoBehaviourSingleton<GameLogic>.instance.unitGrid.RemoveFromCell(this, unitGridCell);
 			}
-			unitGridCell = num;
+			unitGridCell = newCell;
 			if (unitGridCell >= 0)
 			{
 				MonoBehaviourSingleton<GameLogic>.instance.unitGrid.AddToCell(this, unitGridCell);
@@ -960,32 +960,32 @@ public partial class ServerUnit
 	internal void InitGunners()
 	{
 		commandLockerGunner = -1;
-		int num = prototype.gunners.Length;
-		int num2 = 0;
-		int num3 = 0;
+		int prototypeGunnerCount = prototype.gunners.Length;
+		int highPriorityGunnerCount = 0;
+		int extraGunnerCount = 0;
 		if (prototype.type == UnitType.Infantry && prototype.subtype != Subtype.Engineer)
 		{
-			num2 = DamageSystemPrototype.instance.highPriorityInfantryGunners.Length;
-			num3 = DamageSystemPrototype.instance.extraInfantryGunners.Length;
+			highPriorityGunnerCount = DamageSystemPrototype.instance.highPriorityInfantryGunners.Length;
+			extraGunnerCount = DamageSystemPrototype.instance.extraInfantryGunners.Length;
 		}
 		else if (prototype.type == UnitType.Armor)
 		{
-			num3 = DamageSystemPrototype.instance.extraArmorGunners.Length;
+			extraGunnerCount = DamageSystemPrototype.instance.extraArmorGunners.Length;
 		}
 		// state.gunners is sized the same as gunners so the two stay index-aligned by weaponID.
-		gunners = new Gunner[num + num2 + num3];
-		state.gunners = new UnitState.GunnerState[num + num2 + num3];
+		gunners = new Gunner[prototypeGunnerCount + highPriorityGunnerCount + extraGunnerCount];
+		state.gunners = new UnitState.GunnerState[prototypeGunnerCount + highPriorityGunnerCount + extraGunnerCount];
 		VehicleServerModel vehicleModel = serverModel as VehicleServerModel;
-		int num4 = 0;
+		int slotOffset = 0;
 		if (prototype.type == UnitType.Infantry)
 		{
-			for (int i = 0; i < num2; i++)
+			for (int i = 0; i < highPriorityGunnerCount; i++)
 			{
 				InitGunner(DamageSystemPrototype.instance.highPriorityInfantryGunners[i], i);
 			}
-			num4 += num2;
+			slotOffset += highPriorityGunnerCount;
 		}
-		for (int j = num4; j < num + num4; j++)
+		for (int j = slotOffset; j < prototypeGunnerCount + slotOffset; j++)
 		{
 			// A pivot is only assigned when the vehicle model has a turret at index j. Otherwise
 			// the gunner starts without one.
@@ -994,18 +994,18 @@ public partial class ServerUnit
 			{
 				pivot = vehicleModel.turrets[j];
 			}
-			InitGunner(prototype.gunners[j - num4], j, pivot);
+			InitGunner(prototype.gunners[j - slotOffset], j, pivot);
 		}
-		num4 += num;
-		if (num3 > 0)
+		slotOffset += prototypeGunnerCount;
+		if (extraGunnerCount > 0)
 		{
-			for (int k = num4; k < num3 + num4; k++)
+			for (int k = slotOffset; k < extraGunnerCount + slotOffset; k++)
 			{
-				GunnerInfo gunnerInfo = ((prototype.type == UnitType.Infantry) ? DamageSystemPrototype.instance.extraInfantryGunners[k - num4] : DamageSystemPrototype.instance.extraArmorGunners[k - num4]);
+				GunnerInfo gunnerInfo = ((prototype.type == UnitType.Infantry) ? DamageSystemPrototype.instance.extraInfantryGunners[k - slotOffset] : DamageSystemPrototype.instance.extraArmorGunners[k - slotOffset]);
 				InitGunner(gunnerInfo, k);
 			}
 		}
-		for (int l = num2; l < num2 + num; l++)
+		for (int l = highPriorityGunnerCount; l < highPriorityGunnerCount + prototypeGunnerCount; l++)
 		{
 			float maxOperationRangeSqr = gunners[l].GetMaxOperationRangeSqr();
 			if (gunners[l].IsFriendlyGunner())
@@ -1022,7 +1022,7 @@ public partial class ServerUnit
 		// Only prototype gunner slots are scanned. The first one that is player-autocast or a
 		// manual primary gun, and not secondary-only, becomes the default primary. If none
 		// qualifies, the index stays -1.
-		for (int m = num2; m < num2 + num; m++)
+		for (int m = highPriorityGunnerCount; m < highPriorityGunnerCount + prototypeGunnerCount; m++)
 		{
 			if ((gunners[m].weaponInfo.autocastByPlayer || gunners[m].weaponInfo.manualPrimaryGun) && !gunners[m].gunnerInfo.secondaryOnly)
 			{
@@ -1042,30 +1042,30 @@ public partial class ServerUnit
 
 	internal void InitDrivers()
 	{
-		int num = prototype.drivers.Length;
-		int num2 = 0;
-		DriverInfo[] array = null;
+		int prototypeDriverCount = prototype.drivers.Length;
+		int extraDriverCount = 0;
+		DriverInfo[] extraDrivers = null;
 		if (prototype.type == UnitType.Infantry)
 		{
-			array = DamageSystemPrototype.instance.extraInfantryDrivers;
-			num2 = array.Length;
+			extraDrivers = DamageSystemPrototype.instance.extraInfantryDrivers;
+			extraDriverCount = extraDrivers.Length;
 		}
 		// Prototype drivers come first, followed by the extra infantry drivers.
-		drivers = new DriverBase[num + num2];
-		for (int i = 0; i < num; i++)
+		drivers = new DriverBase[prototypeDriverCount + extraDriverCount];
+		for (int i = 0; i < prototypeDriverCount; i++)
 		{
 			InitDriver(i, prototype.drivers[i]);
 		}
-		if (num2 > 0)
+		if (extraDriverCount > 0)
 		{
-			for (int j = 0; j < num2; j++)
+			for (int j = 0; j < extraDriverCount; j++)
 			{
-				InitDriver(j + num, array[j]);
+				InitDriver(j + prototypeDriverCount, extraDrivers[j]);
 			}
 		}
 		// drivers[0] becomes current only when the prototype defines at least one driver. Extra
 		// infantry drivers alone leave no current driver.
-		if (num > 0)
+		if (prototypeDriverCount > 0)
 		{
 			currentDriver = drivers[0];
 			currentDriver.OnBecomeActive();

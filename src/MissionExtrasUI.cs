@@ -155,28 +155,28 @@ public class MissionExtrasUI : MonoBehaviourSingleton<MissionExtrasUI>
 	internal void InitMissionListBox()
 	{
 		ClearMissionListBox();
-		// num counts only the listed missions, so button index i maps to missions[i], not to the
+		// buttonIndex counts only the listed missions, so button index i maps to missions[i], not to the
 		// Missions value.
-		int num = 0;
+		int buttonIndex = 0;
 		for (int i = 0; i <= 21; i++)
 		{
 			if (!HasExtraContent((Missions)i))
 			{
 				continue;
 			}
-			bool flag = false;
+			bool isCompleted = false;
 			for (int j = 0; j < MetaGameSingleton<PlayerProfile>.instance.missionProgress[i].isCompletedWithGeneral.Length; j++)
 			{
 				if (MetaGameSingleton<PlayerProfile>.instance.missionProgress[i].isCompletedWithGeneral[j])
 				{
-					flag = true;
+					isCompleted = true;
 					break;
 				}
 			}
-			if (flag)
+			if (isCompleted)
 			{
-				string text = MonoBehaviourSingleton<Localization>.instance.GetLocalizedText(((Missions)i).ToString() + "_Title").ToUpper();
-				CreateMissionButton(num++, text, (Missions)i);
+				string title = MonoBehaviourSingleton<Localization>.instance.GetLocalizedText(((Missions)i).ToString() + "_Title").ToUpper();
+				CreateMissionButton(buttonIndex++, title, (Missions)i);
 			}
 		}
 		StartCoroutine(InitMissionNextFrame());
@@ -198,13 +198,13 @@ public class MissionExtrasUI : MonoBehaviourSingleton<MissionExtrasUI>
 		ClearExtraListBox();
 		// Requires currentSelectedMissionItem to be a valid index into missions; OnSelect checks
 		// the range before switching state.
-		string text = missions[currentSelectedMissionItem].ToString();
+		string missionName = missions[currentSelectedMissionItem].ToString();
 		// At most ten extras; the key uses "_Extra0" plus a number, so extra 10 gives "_Extra010".
 		for (int i = 0; i < 10; i++)
 		{
-			string text2 = text + "_Extra0" + (i + 1);
-			string key = text2 + "_Name";
-			string key2 = text2 + "_Desc";
+			string extraKey = missionName + "_Extra0" + (i + 1);
+			string key = extraKey + "_Name";
+			string key2 = extraKey + "_Desc";
 			if (MonoBehaviourSingleton<Localization>.instance.ContainsKey(key))
 			{
 				Extra extra = new Extra();
@@ -215,7 +215,7 @@ public class MissionExtrasUI : MonoBehaviourSingleton<MissionExtrasUI>
 				// The narration clip is looked up by the description key, so voice and text share
 				// one name.
 				extra.soundFileName = key2;
-				extra.fileName = "Assets/Movies/Extras/" + text2 + ".mp4";
+				extra.fileName = "Assets/Movies/Extras/" + extraKey + ".mp4";
 				// Button index is the slot number i, while extras holds only existing ones; a gap
 				// in the numbering would make later button indices overshoot extras.
 				CreateExtraButton(i, extra.text.ToUpper());
@@ -251,13 +251,13 @@ public class MissionExtrasUI : MonoBehaviourSingleton<MissionExtrasUI>
 
 	private void PlayExtraVoice()
 	{
-		string text = extras[currentSelectedExtraItem].soundFileName;
+		string soundFileName = extras[currentSelectedExtraItem].soundFileName;
 		string menuVoiceLanguage = LanguageSettings.menuVoiceLanguage;
-		string path = "Extras/" + text;
+		string path = "Extras/" + soundFileName;
 		AudioClip audioClip = VoiceLibrary.LoadAudioClip(menuVoiceLanguage, path, VoiceLibrary.VoiceSubset.Extras, MetaGameSingleton<MetaGame>.instance.campaignPack);
 		if (!audioClip)
 		{
-			Debug.LogWarning(">>>> Extra voice " + text + " not found at " + path + " in " + menuVoiceLanguage);
+			Debug.LogWarning(">>>> Extra voice " + soundFileName + " not found at " + path + " in " + menuVoiceLanguage);
 		}
 		else
 		{

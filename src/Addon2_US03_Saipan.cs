@@ -73,12 +73,12 @@ public class Addon2_US03_Saipan : Mission
 			// same suffix.
 			if (group.name.Contains("G_obj3_bunker_"))
 			{
-				string text = "G_obj3_bunker_";
-				int num = group.name.IndexOf(text);
-				if (num != -1)
+				string prefix = "G_obj3_bunker_";
+				int prefixIndex = group.name.IndexOf(prefix);
+				if (prefixIndex != -1)
 				{
-					string text2 = group.name.Substring(num + text.Length);
-					base.TeleportGroupInUnit(group.name, base.GetUnitByName("Obj3_Bunker_" + text2), false);
+					string suffix = group.name.Substring(prefixIndex + prefix.Length);
+					base.TeleportGroupInUnit(group.name, base.GetUnitByName("Obj3_Bunker_" + suffix), false);
 				}
 			}
 		}
@@ -355,14 +355,14 @@ public class Addon2_US03_Saipan : Mission
 
 	private UnitPrototype GetRandomJapaneseInfantry()
 	{
-		int num = ServerRandom.Range(0, 100);
+		int roll = ServerRandom.Range(0, 100);
 		// The roll is 0 to 99: 0–32 gives rifle, 33–65 gives MG, and 66–99 gives SMG, so SMG is
 		// slightly the most likely.
-		if (num >= 0 && num < 33)
+		if (roll >= 0 && roll < 33)
 		{
 			return this.JPrifle;
 		}
-		if (num >= 33 && num < 66)
+		if (roll >= 33 && roll < 66)
 		{
 			return this.JPmg;
 		}
@@ -378,8 +378,8 @@ public class Addon2_US03_Saipan : Mission
 		list.RemoveAll((ServerUnit u) => u.crewManager.units.Count > 0);
 		// Truncates toward zero. For example, 7 eligible holes at 50% gives 3.5, so 3 holes are
 		// filled. Each filled hole gets 4 soldiers.
-		int num = (int)((float)list.Count * (float)percentOfHolesToFill / 100f);
-		for (int i = 0; i < num; i++)
+		int holesToFill = (int)((float)list.Count * (float)percentOfHolesToFill / 100f);
+		for (int i = 0; i < holesToFill; i++)
 		{
 			int index = ServerRandom.Range(0, list.Count);
 			ServerUnit serverUnit = list[index];
@@ -483,11 +483,11 @@ public class Addon2_US03_Saipan : Mission
 		{
 			this.obj3Assigned = true;
 			this.MissionChatter(Portrait.USMC_Commander, "a2_us03_cmdr20", 0f, 2f, MissionVoiceMode.Normal);
-			foreach (string text in MonoBehaviourSingleton<GameLogic>.instance.locations.Keys)
+			foreach (string locationKey in MonoBehaviourSingleton<GameLogic>.instance.locations.Keys)
 			{
-				if (text.Contains("obj3AssignTrigger"))
+				if (locationKey.Contains("obj3AssignTrigger"))
 				{
-					this.DisableLocation(text);
+					this.DisableLocation(locationKey);
 				}
 			}
 		}
@@ -572,11 +572,11 @@ public class Addon2_US03_Saipan : Mission
 				this.obj3Assigned = true;
 				this.MissionChatter(Portrait.USMC_Commander, "a2_us03_cmdr28", 0f, 5f, MissionVoiceMode.Normal);
 				this.MissionChatter(Portrait.USMC_Commander, "a2_us03_cmdr11", 0f, 2f, MissionVoiceMode.Normal);
-				foreach (string text in MonoBehaviourSingleton<GameLogic>.instance.locations.Keys)
+				foreach (string locationKey in MonoBehaviourSingleton<GameLogic>.instance.locations.Keys)
 				{
-					if (text.Contains("obj3AssignTrigger"))
+					if (locationKey.Contains("obj3AssignTrigger"))
 					{
-						this.DisableLocation(text);
+						this.DisableLocation(locationKey);
 					}
 				}
 			}

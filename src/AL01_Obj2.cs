@@ -129,18 +129,18 @@ public class AL01_Obj2 : ObjectiveLogic
 		// Checks every 20th server frame while bridges remain.
 		if (m.serverFrameCount % 20 == 0 && stateObj2 == 1)
 		{
-			int num = 2;
-			int num2 = 0;
-			int num3 = 0;
+			int explosivesNeeded = 2;
+			int carriedTnt = 0;
+			int placedCharges = 0;
 			if (bridge1Done)
 			{
-				// num is the explosives still needed: 2 minus destroyed bridges, e.g. one bridge
+				// explosivesNeeded is the explosives still needed: 2 minus destroyed bridges, e.g. one bridge
 				// down leaves 1.
-				num--;
+				explosivesNeeded--;
 			}
 			if (bridge2Done)
 			{
-				num--;
+				explosivesNeeded--;
 			}
 			int i = 0;
 			for (int count = MonoBehaviourSingleton<GameLogic>.instance.activeServerUnits.Count; i < count; i++)
@@ -148,22 +148,22 @@ public class AL01_Obj2 : ObjectiveLogic
 				ServerUnit serverUnit = MonoBehaviourSingleton<GameLogic>.instance.activeServerUnits[i];
 				if (serverUnit.state.player == PlayerId.Player1 && !serverUnit.isDead && !serverUnit.isDestroyed)
 				{
-					num2 += serverUnit.state.resources.tnt;
+					carriedTnt += serverUnit.state.resources.tnt;
 					if (serverUnit.prototype == m.tntProto)
 					{
-						num3++;
+						placedCharges++;
 					}
 				}
 			}
 			// Carried charges plus placed charge units count alike; e.g. 1 carried and 0 placed
 			// with one bridge left is just enough.
-			int num4 = num2 + num3;
-			if (num4 < num && !notEnoughTold)
+			int availableTnt = carriedTnt + placedCharges;
+			if (availableTnt < explosivesNeeded && !notEnoughTold)
 			{
 				notEnoughTold = true;
 				MissionChatter(Portrait.US_AirbSld, "al01_soldier_noTNT");
 			}
-			else if (num4 == num && !justEnoughChatterTold)
+			else if (availableTnt == explosivesNeeded && !justEnoughChatterTold)
 			{
 				justEnoughChatterTold = true;
 				MissionChatter(Portrait.US_AirbSld, "al01_soldier_justEnoughTNT");

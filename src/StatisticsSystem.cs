@@ -512,12 +512,12 @@ class StatisticsSystem : MonoBehaviourSingleton<StatisticsSystem>
 
     internal int GetAllBadgeNumber()
     {
-        int num = 0;
+        int total = 0;
         for (int i = 0, max = badgeStatus.Length; i < max; i++)
         {
-            num += GetBadgeNumber((BadgeType)i);
+            total += GetBadgeNumber((BadgeType)i);
         }
-        return num;
+        return total;
     }
 
     /// <summary>
@@ -584,12 +584,12 @@ class StatisticsSystem : MonoBehaviourSingleton<StatisticsSystem>
 
     internal int GetLostUnitsNumber(int player)
     {
-        int num = 0;
+        int total = 0;
         for (int i = 0, max = Enum.GetValues(typeof(DestroyedUnitType)).Length; i < max; i++)
         {
-            num += playerStats[player].lostUnits[i];
+            total += playerStats[player].lostUnits[i];
         }
-        return num;
+        return total;
     }
 
     /// <summary>

@@ -85,20 +85,20 @@ public class Objective
 			player.AimArtilleryStrike(centre, orientation);
 		}
 		Vector3[] artilleryTargetPoints = player.GetArtilleryTargetPoints(centre, orientation);
-		Marker[] array = new Marker[artilleryTargetPoints.Length + 1];
-		array[0] = new Marker();
+		Marker[] markers = new Marker[artilleryTargetPoints.Length + 1];
+		markers[0] = new Marker();
 		// The centre is not shown on terrain and target points not on the minimap.
-		this.AddMarker(array[0], centre, centreType, centreSize, MarkerMode.NoTerrain);
+		this.AddMarker(markers[0], centre, centreType, centreSize, MarkerMode.NoTerrain);
 		int i = 0;
-		int num = artilleryTargetPoints.Length;
-		while (i < num)
+		int targetPointCount = artilleryTargetPoints.Length;
+		while (i < targetPointCount)
 		{
-			int num2 = i + 1;
-			array[num2] = new Marker();
-			this.AddMarker(array[num2], artilleryTargetPoints[i], targetType, targetSize, MarkerMode.NoMinimap);
+			int markerIndex = i + 1;
+			markers[markerIndex] = new Marker();
+			this.AddMarker(markers[markerIndex], artilleryTargetPoints[i], targetType, targetSize, MarkerMode.NoMinimap);
 			i++;
 		}
-		return array;
+		return markers;
 	}
 
 	private void AddMarker(Marker marker, Vector3 position, MarkerType type, MarkerSize size, MarkerMode mode)

@@ -67,9 +67,9 @@ public class CommandQueue : MonoBehaviourSingleton<CommandQueue>
 			inputReleasePoint.y = br.ReadSingle();
 			inputReleasePoint.z = br.ReadSingle();
 			direction = br.ReadSingle();
-			int num = ReadCount(br, sizeof(int));
-			unitIndices.Capacity = num;
-			for (int i = 0; i < num; i++)
+			int unitCount = ReadCount(br, sizeof(int));
+			unitIndices.Capacity = unitCount;
+			for (int i = 0; i < unitCount; i++)
 			{
 				unitIndices.Add(br.ReadInt32());
 			}
@@ -335,24 +335,24 @@ public class CommandQueue : MonoBehaviourSingleton<CommandQueue>
 	{
 		MemoryStream input = new MemoryStream(packet.buffer);
 		BinaryReader binaryReader = new BinaryReader(input, Encoding.UTF8);
-		uint num = binaryReader.ReadUInt32();
-		uint num2 = 0u;
+		uint remoteCheckSum = binaryReader.ReadUInt32();
+		uint localCheckSum = 0u;
 		if (Multiplayer.instance.IsMultiplayerGame)
 		{
-			num2 = checkSumList[0];
+			localCheckSum = checkSumList[0];
 		}
 		else
 		{
-			num2 = MonoBehaviourSingleton<GameLogic>.instance.GetCurrentCheckSum();
+			localCheckSum = MonoBehaviourSingleton<GameLogic>.instance.GetCurrentCheckSum();
 		}
-		if (num != num2)
+		if (remoteCheckSum != localCheckSum)
 		{
 			string[] obj = new string[6]
 			{
 				"Inconsistency in frame ",
 				MonoBehaviourSingleton<GameLogic>.instance.frameCount.ToString(),
 				" remote checksum: ",
-				num.ToString("x8"),
+				remoteCheckSum.ToString("x8"),
 				" local checksum: ",
 				null
 			};
@@ -369,15 +369,15 @@ public class CommandQueue : MonoBehaviourSingleton<CommandQueue>
 		}
 		else
 		{
-			int num3 = ReadCount(binaryReader, minSerializedCommandSize);
-			Command[] array = new Command[num3];
-			for (int j = 0; j < num3; j++)
+			int commandCount = ReadCount(binaryReader, minSerializedCommandSize);
+			Command[] commands = new Command[commandCount];
+			for (int j = 0; j < commandCount; j++)
 			{
 				Command command = new Command();
 				command.Deserialize(binaryReader);
-				array[j] = command;
+				commands[j] = command;
 			}
-			ExecuteReceivedCommands(array, sender);
+			ExecuteReceivedCommands(commands, sender);
 		}
 	}
 
@@ -604,10 +604,10 @@ public class CommandQueue : MonoBehaviourSingleton<CommandQueue>
 						{
 							Packet packet2 = networkHumanPlayer.receivedPackets[nextFrameToExecute];
 							ExecuteReceivedCommands(packet2, networkHumanPlayer.playerId);
-							int[] array = (from x in networkHumanPlayer.receivedPackets
+							int[] staleFrames = (from x in networkHumanPlayer.receivedPackets
 								where x.Key <= nextFrameToExecute - 5
 								select x.Key).ToArray();
-							foreach (int key in array)
+							foreach (int key in staleFrames)
 							{
 								networkHumanPlayer.receivedPackets.Remove(key);
 							}

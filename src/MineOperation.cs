@@ -54,7 +54,7 @@ public class MineOperation
 	/// </summary>
 	internal void Update(ulong serverFrameCount)
 	{
-		if (!isRunning || serverFrameCount % 20 != 0)
+		if (!isRunning || serverFrameCount % GameLogic.serverFPS != 0)
 		{
 			return;
 		}

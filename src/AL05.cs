@@ -28,7 +28,7 @@ public class AL05 : Mission
 	protected override void OnServerUpdate()
 	{
 		serverFrameCount++;
-		if (serverFrameCount % 20 != 0)
+		if (serverFrameCount % GameLogic.serverFPS != 0)
 		{
 			return;
 		}

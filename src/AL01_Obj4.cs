@@ -104,7 +104,7 @@ public class AL01_Obj4 : ObjectiveLogic
 	public override void OnServerUpdate()
 	{
 		// Work runs every 20th server frame only.
-		if (m.serverFrameCount % 20 != 0L)
+		if (m.serverFrameCount % GameLogic.serverFPS != 0L)
 		{
 			return;
 		}

@@ -228,7 +228,7 @@ public class GE04 : Mission
 		serverFrameCount++;
 		// The mission clock advances once every 20 server frames, so missionTimerSec counts those
 		// 20-frame ticks. At 20 frames per second one tick is one second.
-		if (serverFrameCount % 20UL != 0UL)
+		if (serverFrameCount % GameLogic.serverFPS != 0UL)
 		{
 			return;
 		}
@@ -685,7 +685,7 @@ public class GE04 : Mission
             // giveFilmStartSec of 0 means no refill is pending. One recon and one film come back 5
             // ticks after the last film was used. Film run out during tick 0 would never be
             // refilled.
-            if (m.serverFrameCount % 20UL == 0UL && giveFilmStartSec != 0UL && giveFilmStartSec + addFilmDelay <= m.missionTimerSec)
+            if (m.serverFrameCount % GameLogic.serverFPS == 0UL && giveFilmStartSec != 0UL && giveFilmStartSec + addFilmDelay <= m.missionTimerSec)
             {
                 AddAirSupport(PlayerId.Player1, AircraftType.Recon, 1, 1);
                 filmRoll++;

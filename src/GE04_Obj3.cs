@@ -96,7 +96,7 @@ public class GE04_Obj3 : ObjectiveLogic
 	public override void OnServerUpdate()
 	{
 		// Runs the checks only every 20th server frame to limit the work per tick.
-		if (m.serverFrameCount % 20 != 0)
+		if (m.serverFrameCount % GameLogic.serverFPS != 0)
 		{
 			return;
 		}

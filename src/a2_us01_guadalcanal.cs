@@ -213,7 +213,7 @@ public class Addon2_US01_Guadalcanal : Mission
 		// reset to zero on each tick, and Obj4 reads it, so its countdown also fires once per 20
 		// frames.
 		serverFrameCount += 1ul;
-		if (serverFrameCount % 20ul == 0ul)
+		if (serverFrameCount % GameLogic.serverFPS == 0ul)
 		{
 			serverFrameCount = 0ul;
 			missionTimerSec += 1ul;
@@ -714,7 +714,7 @@ public class Addon2_US01_Guadalcanal_Obj4 : ObjectiveLogic
 		// boundary as the mission timer. The objective text shows the value before it is
 		// decremented, so the player sees 30 down to 1, and the objective completes on the 30th
 		// tick.
-		if (m.serverFrameCount % 20ul == 0ul && m.cdCanStart)
+		if (m.serverFrameCount % GameLogic.serverFPS == 0ul && m.cdCanStart)
 		{
 			UpdateObjectiveText("a2_us01_obj4_timer", countdown);
 			countdown -= 1;

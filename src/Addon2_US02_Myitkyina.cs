@@ -125,7 +125,7 @@ public class Addon2_US02_Myitkyina : Mission
 		this.serverFrameCount += 1uL;
 		// The frame counter resets every 20 frames, so missionTimerSec counts 20-frame ticks.
 		// Objective code that reads serverFrameCount only ever sees values from 0 to 19.
-		if (this.serverFrameCount % 20uL != 0uL)
+		if (this.serverFrameCount % GameLogic.serverFPS != 0uL)
 		{
 			return;
 		}

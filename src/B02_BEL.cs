@@ -789,7 +789,7 @@ public class B02_BEL : Mission
 
         // Every 20 server frames counts as one mission second. The counter is reset to keep it
         // small. Patrols are updated every 5 of those seconds, which is every 100 frames.
-        if (serverFrameCount % 20u == 0)
+        if (serverFrameCount % GameLogic.serverFPS == 0)
         {
             missionTimerSec++;
             serverFrameCount = 0;

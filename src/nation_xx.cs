@@ -81,7 +81,7 @@ public class nation_xx : Mission
 	protected override void OnServerUpdate()
 	{
 		this.serverFrameCount += 1UL;
-		if (this.serverFrameCount % 20UL == 0UL)
+		if (this.serverFrameCount % GameLogic.serverFPS == 0UL)
 		{
 			this.serverFrameCount = 0UL;
 			this.missionTimerSec += 1UL;

@@ -70,7 +70,7 @@ public class AL01Test : MissionTest
     // The counter advances once every 20 logic frames, so "seconds" only match real seconds if the
     // logic runs at 20 frames per second; at 30 frames per second, 60 ticks would be 40 real
     // seconds.
-    if (MonoBehaviourSingleton<GameLogic>.instance.frameCount % 20 != 0)
+    if (MonoBehaviourSingleton<GameLogic>.instance.frameCount % GameLogic.serverFPS != 0)
       return;
     this.testTimerSec++;
   }

@@ -8,7 +8,7 @@ using UnityEngine.UI;
 /// </summary>
 public class CountdownTimer : MonoBehaviour
 {
-	const float framesPerSecond = 20f;
+	const float framesPerSecond = GameLogic.serverFPS;
 
 	internal bool isActive;
 	/// <summary>

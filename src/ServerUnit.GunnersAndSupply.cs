@@ -678,7 +678,7 @@ public partial class ServerUnit
 	/// </summary>
 	internal void StartSurrender()
 	{
-		surrenderCountdown = 20; // 1 second
+		surrenderCountdown = GameLogic.serverFPS; // 1 second
 
 		// Ground vehicles are not reported to statistics as died at this point.
 		if (IsGroundVehicle() == false)
@@ -717,7 +717,7 @@ public partial class ServerUnit
 		if (prototype.subtype == Subtype.Engineer)
 		{
 			// there is no die effect for the Engineering team or the unit will just fall.
-			dieCounter = 20;		// 1 sec 
+			dieCounter = GameLogic.serverFPS;		// 1 sec 
 		}
 		else if (HasOwner() == true)
 		{

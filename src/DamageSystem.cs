@@ -143,7 +143,7 @@ public class DamageSystem
 
         // Added once per tick, so fortification goes from 0 to 1 in fortifyTime seconds. For
         // example, a fortifyTime of 5 gives 0.01 per tick and 100 ticks to finish.
-        fortifySpeed = (0.05f / DamageSystemPrototype.instance.fortifyTime);
+        fortifySpeed = (GameLogic.serverFrameTime / DamageSystemPrototype.instance.fortifyTime);
 
         secondaryAttackTableType = unit.prototype.secondaryAttackTableType;
 

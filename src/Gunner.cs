@@ -1517,7 +1517,7 @@ public partial class Gunner
         bool wasOutdatedOnStart = !currentCommand.IsOutDated();
         // Advances longevity and refreshes target points by one 0.05 s tick. This must run before
         // CheckCommandCompletion so completion sees current positions and expiry.
-        currentCommand.Update(0.05f);
+        currentCommand.Update(GameLogic.serverFrameTime);
         if (weaponInfo.weaponType != WeaponType.ManualFlak)
         {
             CheckCommandCompletion();
@@ -2947,7 +2947,7 @@ public partial class Gunner
                     }
                     // Acceleration is applied per 0.05 s tick, the same step used by UpdateTargets
                     // and TurnTurretTo.
-                    currentTurnSpeed = Mathf.MoveTowards(currentTurnSpeed, turretDir * maxSpeed, gunnerInfo.turretAcceleration * 0.05f);
+                    currentTurnSpeed = Mathf.MoveTowards(currentTurnSpeed, turretDir * maxSpeed, gunnerInfo.turretAcceleration * GameLogic.serverFrameTime);
                 }
                 else
                 {
@@ -2964,12 +2964,12 @@ public partial class Gunner
                             turretDir = 1f;
                         }
                     }
-                    currentTurnSpeed = Mathf.MoveTowards(currentTurnSpeed, turretDir * maxSpeed, gunnerInfo.turretAcceleration * 0.05f);
+                    currentTurnSpeed = Mathf.MoveTowards(currentTurnSpeed, turretDir * maxSpeed, gunnerInfo.turretAcceleration * GameLogic.serverFrameTime);
                 }
             }
             else
             {
-                currentTurnSpeed = Mathf.MoveTowards(currentTurnSpeed, 0, gunnerInfo.turretAcceleration * 0.05f);
+                currentTurnSpeed = Mathf.MoveTowards(currentTurnSpeed, 0, gunnerInfo.turretAcceleration * GameLogic.serverFrameTime);
             }
         }
     }
@@ -3020,13 +3020,13 @@ public partial class Gunner
                 CalculateTurnSpeed(currentDegrees, desiredDegrees);
             }
 
-            serverWeapon.turretDir += Angle.FromDegrees(currentTurnSpeed * 0.05f);
+            serverWeapon.turretDir += Angle.FromDegrees(currentTurnSpeed * GameLogic.serverFrameTime);
             turretOverride = overrideTurret;
         }
         else if (!unit.state.deployed || unit.crewManager.LimitsTurretRotation())
         {
             // Undeployed or crew-restricted turrets drift back to the transport heading.
-            serverWeapon.turretDir = Angle.MoveTowards(serverWeapon.turretDir, Angle.FromDegrees(gunnerInfo.transportRotation), GetMaxTurretSpeed() * 0.05f);
+            serverWeapon.turretDir = Angle.MoveTowards(serverWeapon.turretDir, Angle.FromDegrees(gunnerInfo.transportRotation), GetMaxTurretSpeed() * GameLogic.serverFrameTime);
         }
     }
 

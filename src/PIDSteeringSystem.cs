@@ -23,22 +23,22 @@ internal class PIDSteeringSystem : SteeringSystemBase
     /// </summary>
     internal override void UpdateDelta(float delta)
     {
-        currentAcceleration = pilot.Control(delta, 0.05f);
-        currentValue += currentSpeed * 0.05f;
-        currentSpeed += currentAcceleration * 0.05f;
+        currentAcceleration = pilot.Control(delta, GameLogic.serverFrameTime);
+        currentValue += currentSpeed * GameLogic.serverFrameTime;
+        currentSpeed += currentAcceleration * GameLogic.serverFrameTime;
     }
     internal override void Update(float targetValue, bool rush)
     {
         if (rush && rushPilot != null)
         {
-            currentAcceleration = rushPilot.Control(currentValue, targetValue, 0.05f);
+            currentAcceleration = rushPilot.Control(currentValue, targetValue, GameLogic.serverFrameTime);
         }
         else
         {
-            currentAcceleration = pilot.Control(currentValue, targetValue, 0.05f);
+            currentAcceleration = pilot.Control(currentValue, targetValue, GameLogic.serverFrameTime);
         }
-        currentValue += currentSpeed * 0.05f;
-        currentSpeed += currentAcceleration * 0.05f;
+        currentValue += currentSpeed * GameLogic.serverFrameTime;
+        currentSpeed += currentAcceleration * GameLogic.serverFrameTime;
     }
     internal override void UpdateDeltaWithStrictSpeedLimit(float delta)
     {

@@ -22,8 +22,8 @@ internal class SimpleSteeringSystem : SteeringSystemBase
     internal override void UpdateDelta(float delta)
     {
         currentAcceleration = -damping * currentSpeed + spring * delta;
-        currentValue += (currentSpeed + 0.5f * currentAcceleration * 0.05f) * 0.05f;
-        currentSpeed += currentAcceleration * 0.05f;
+        currentValue += (currentSpeed + 0.5f * currentAcceleration * GameLogic.serverFrameTime) * GameLogic.serverFrameTime;
+        currentSpeed += currentAcceleration * GameLogic.serverFrameTime;
     }
     internal override void Update(float targetValue, bool rush)
     {

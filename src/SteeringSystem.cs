@@ -96,9 +96,9 @@ internal class SteeringSystem : SteeringSystemBase
             // zero speed.
             float stopDelta = Mathf.Abs(currentSpeed) <= 0 ? 0f : DriverBase.GetAccelerationRange(Mathf.Abs(currentSpeed), 0.0f, inverseAccelerationEffort);
 
-            currentAcceleration = stopDelta <= 0.0f ? 0.0f : -Mathf.Sign(currentSpeed) * Mathf.Min(inverseAccelerationEffort, Mathf.Abs(currentSpeed) / 0.05f);
+            currentAcceleration = stopDelta <= 0.0f ? 0.0f : -Mathf.Sign(currentSpeed) * Mathf.Min(inverseAccelerationEffort, Mathf.Abs(currentSpeed) / GameLogic.serverFrameTime);
 
-            float inverseStepLimit = currentSpeed > 0 ? (maxSpeed + gravityToMaintainSpeed - currentSpeed) / 0.05f : (maxSpeed - gravityToMaintainSpeed + currentSpeed) / 0.05f;
+            float inverseStepLimit = currentSpeed > 0 ? (maxSpeed + gravityToMaintainSpeed - currentSpeed) / GameLogic.serverFrameTime : (maxSpeed - gravityToMaintainSpeed + currentSpeed) / GameLogic.serverFrameTime;
             currentAcceleration = Mathf.Clamp(currentAcceleration, -inverseStepLimit, inverseStepLimit);
         }
         else
@@ -109,13 +109,13 @@ internal class SteeringSystem : SteeringSystemBase
             // distance, and brakes once it is within it.
             currentAcceleration = Mathf.Abs(delta) > inverseAccelerationRange ? Mathf.Sign(delta) * accelerationEffort : -Mathf.Sign(delta) * inverseAccelerationEffort;
 
-            float stepLimit = delta > 0f ? (maxSpeed + gravityToMaintainSpeed - currentSpeed) / 0.05f : (maxSpeed - gravityToMaintainSpeed + currentSpeed) / 0.05f;
+            float stepLimit = delta > 0f ? (maxSpeed + gravityToMaintainSpeed - currentSpeed) / GameLogic.serverFrameTime : (maxSpeed - gravityToMaintainSpeed + currentSpeed) / GameLogic.serverFrameTime;
             currentAcceleration = Mathf.Clamp(currentAcceleration, -stepLimit, stepLimit);
         }
 
         // Position is integrated with the constant-acceleration formula over one 0.05 s tick.
-        currentValue += currentSpeed * 0.05f + 0.5f * currentAcceleration * Utils.Sqr(0.05f);
-        currentSpeed += currentAcceleration * 0.05f;
+        currentValue += currentSpeed * GameLogic.serverFrameTime + 0.5f * currentAcceleration * Utils.Sqr(GameLogic.serverFrameTime);
+        currentSpeed += currentAcceleration * GameLogic.serverFrameTime;
     }
 
     internal override void UpdateDeltaWithStrictSpeedLimit(float delta)
@@ -140,13 +140,13 @@ internal class SteeringSystem : SteeringSystemBase
         float gravityToMaintainSpeed = gravity;
         // Speed is capped so the remaining delta is not overshot within one tick. For example, a
         // delta of 0.01 caps speed at 0.2.
-        float compositeSpeed = Mathf.Min((Mathf.Abs(delta) / 0.05f), maxSpeed);
+        float compositeSpeed = Mathf.Min((Mathf.Abs(delta) / GameLogic.serverFrameTime), maxSpeed);
 
-        float stepLimit = delta > 0.0f ? ((compositeSpeed + gravityToMaintainSpeed - currentSpeed) / 0.05f) : ((compositeSpeed - gravityToMaintainSpeed + currentSpeed) / 0.05f);
+        float stepLimit = delta > 0.0f ? ((compositeSpeed + gravityToMaintainSpeed - currentSpeed) / GameLogic.serverFrameTime) : ((compositeSpeed - gravityToMaintainSpeed + currentSpeed) / GameLogic.serverFrameTime);
         currentAcceleration = Mathf.Clamp(currentAcceleration, -stepLimit, stepLimit);
 
-        currentValue += currentSpeed * 0.05f + 0.5f * currentAcceleration * Utils.Sqr(0.05f);
+        currentValue += currentSpeed * GameLogic.serverFrameTime + 0.5f * currentAcceleration * Utils.Sqr(GameLogic.serverFrameTime);
         // Speed is also clamped outright to plus or minus maxSpeed, unlike UpdateDelta.
-        currentSpeed = Mathf.Clamp(currentSpeed + currentAcceleration * 0.05f, -maxSpeed, maxSpeed);
+        currentSpeed = Mathf.Clamp(currentSpeed + currentAcceleration * GameLogic.serverFrameTime, -maxSpeed, maxSpeed);
     }
 }

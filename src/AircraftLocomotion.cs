@@ -152,7 +152,7 @@ internal class AircraftLocomotion : VehicleLocomotion
 
         // This is the acceleration that would reach the target in one 0.05 step. It is then
         // clamped by brake and by acceleration.
-        float acceleration = (targetMagnitude - goalMovementSpeed) / 0.05f;
+        float acceleration = (targetMagnitude - goalMovementSpeed) / GameLogic.serverFrameTime;
 
         // decide if braking level is enough.
         if (acceleration < 0 && acceleration < -brake)
@@ -168,10 +168,10 @@ internal class AircraftLocomotion : VehicleLocomotion
         driver.syncState.acceleration = acceleration;
 
         // apply the acceleration
-        driver.syncState.movementSpeed = driver.syncState.movementSpeed + acceleration * 0.05f;
+        driver.syncState.movementSpeed = driver.syncState.movementSpeed + acceleration * GameLogic.serverFrameTime;
         // Vec2 (0, speed) rotated by the yaw means zero yaw moves along +y.
         driver.syncState.velocity = Vec2.Rotate(new Vec2(0, driver.syncState.movementSpeed), driver.unit.ServerYaw.degrees);
-        Vector3 newPos = driver.unit.ServerPosition + (Vector3)(driver.syncState.velocity * 0.05f);
+        Vector3 newPos = driver.unit.ServerPosition + (Vector3)(driver.syncState.velocity * GameLogic.serverFrameTime);
         driver.syncState.compositeSpeed = Mathf.Max(Mathf.Abs(driver.syncState.movementSpeed),
             Mathf.Abs(driver.syncState.turningSpeed * driver.TurnRadius));
         // Height comes only from the elevator plus positionLift; terrain enters only through the

@@ -12,7 +12,7 @@ internal class LocomotorBase
     }
     internal virtual void ExecuteMovement(DriverBase driver, bool passive)
     {
-        Vec2 newPos = (Vec2)(driver.unit.ServerPosition + (Vector3)(driver.currentState.locomotionProxy.targetVelocity * 0.05f));
+        Vec2 newPos = (Vec2)(driver.unit.ServerPosition + (Vector3)(driver.currentState.locomotionProxy.targetVelocity * GameLogic.serverFrameTime));
         driver.syncState.velocity = driver.currentState.locomotionProxy.targetVelocity;
         driver.unit.ServerPosition = TerrainManager.AlignToGround(newPos, 0f);
         Angle targetRotation = driver.currentState.locomotionProxy.targetRotation;
@@ -23,14 +23,14 @@ internal class LocomotorBase
         driver.syncState.movementSpeed = driver.currentState.locomotionProxy.targetVelocity.magnitude;
         // Turning is expressed as linear speed at the turn radius, so it can be compared with
         // movement speed.
-        driver.syncState.turningSpeed = deltaAngle.radian * driver.TurnRadius / 0.05f;
+        driver.syncState.turningSpeed = deltaAngle.radian * driver.TurnRadius / GameLogic.serverFrameTime;
         float compositeSpeed = Mathf.Max(
             driver.syncState.movementSpeed,
             Mathf.Abs(driver.syncState.turningSpeed)
         );
         // Reads the previous compositeSpeed, so this must run before that field is overwritten.
         driver.syncState.acceleration =
-        (compositeSpeed - driver.syncState.compositeSpeed) / 0.05f;
+        (compositeSpeed - driver.syncState.compositeSpeed) / GameLogic.serverFrameTime;
         driver.syncState.compositeSpeed = compositeSpeed;
         driver.unit.ServerYaw = targetRotation;
 

@@ -117,7 +117,7 @@ internal class NavalAircraftLocomotion : AircraftLocomotion
 
         // Every tick is 0.05 s, so this is the acceleration that would reach the target speed in
         // one tick, before it is clamped to brake and acceleration.
-        float acc = (targetSpeed - speed) / 0.05f;
+        float acc = (targetSpeed - speed) / GameLogic.serverFrameTime;
         if (acc < 0.0f)
         {
             if (acc < -brake)
@@ -130,10 +130,10 @@ internal class NavalAircraftLocomotion : AircraftLocomotion
         }
 
         driver.syncState.acceleration = acc;
-        driver.syncState.movementSpeed = driver.syncState.movementSpeed + acc * 0.05f;
+        driver.syncState.movementSpeed = driver.syncState.movementSpeed + acc * GameLogic.serverFrameTime;
         driver.syncState.velocity = Vec2.Rotate(new Vec2(0, driver.syncState.movementSpeed), (driver.unit.ServerYaw).degrees);
 
-        Vector3 delta = driver.unit.ServerPosition + (Vector3)(driver.syncState.velocity * 0.05f);
+        Vector3 delta = driver.unit.ServerPosition + (Vector3)(driver.syncState.velocity * GameLogic.serverFrameTime);
 
         driver.syncState.compositeSpeed = Mathf.Max(Mathf.Abs(driver.syncState.movementSpeed), Mathf.Abs(driver.syncState.turningSpeed * driver.TurnRadius));
 
@@ -210,13 +210,13 @@ internal class NavalAircraftLocomotion : AircraftLocomotion
         // standstill.
         float speed = Mathf.Max(driver.syncState.movementSpeed, navalAircraftProperties.takeoffStartingSpeed);
 
-        distanceTaken += speed * 0.05f;
+        distanceTaken += speed * GameLogic.serverFrameTime;
 
         // Speed ramps linearly from the starting speed to max speed over the first 30% of the
         // runway and then holds. For example, runway 100 and distance 15 give halfway between the
         // two.
         float targetSpeed = Mathf.Lerp(navalAircraftProperties.takeoffStartingSpeed, driver.GetMaxSpeed(), Mathf.Clamp(distanceTaken / (navalAircraftProperties.takeoffRunwayLength * 0.3f), 0.0f, 1.0f));
-        float acc = (targetSpeed - speed) / 0.05f;
+        float acc = (targetSpeed - speed) / GameLogic.serverFrameTime;
 
         driver.syncState.acceleration = acc;
         // Speed is set straight to the target. The stored acceleration only reports the change.
@@ -242,10 +242,10 @@ internal class NavalAircraftLocomotion : AircraftLocomotion
         float acc = targetAcc > 0.0f ? driver.syncState.acceleration / targetAcc * targetSpeed : 0.0f;
 
         driver.syncState.acceleration = acc;
-        driver.syncState.movementSpeed = driver.syncState.movementSpeed + acc * 0.05f;
+        driver.syncState.movementSpeed = driver.syncState.movementSpeed + acc * GameLogic.serverFrameTime;
         driver.syncState.velocity = Vec2.Rotate(new Vec2(0, driver.syncState.movementSpeed), (driver.unit.ServerYaw).degrees);
 
-        Vector3 delta = driver.unit.ServerPosition + (Vector3)(driver.syncState.velocity * 0.05f);
+        Vector3 delta = driver.unit.ServerPosition + (Vector3)(driver.syncState.velocity * GameLogic.serverFrameTime);
 
         driver.syncState.compositeSpeed = Mathf.Max(Mathf.Abs(driver.syncState.movementSpeed), Mathf.Abs(driver.syncState.turningSpeed * driver.TurnRadius));
 

@@ -233,7 +233,7 @@ public class ServerProjectile {
 
 		// The step length is speed * 0.05 s; this also sets the snap distance for arriving at the
 		// target.
-		float rsHalved = prototype.speed * 0.05f;
+		float rsHalved = prototype.speed * GameLogic.serverFrameTime;
 
 		serverState.position += diff * rsHalved;
 		serverState.rotation = Quaternion.FromToRotation(Vector3.forward, diff);
@@ -286,12 +286,12 @@ public class ServerProjectile {
 
 		// Fixed 0.05 s step: position advances by exact constant-gravity kinematics (v*dt +
 		// g*dt²/2), then vertical speed drops by g*dt, so the arc matches the planned trajectory.
-		serverState.position += speedVector * 0.05f + 0.5f * new Vector3(0f, -trajectory.gravity, 0f) * Utils.Sqr(0.05f);
-		speedVector.y -= trajectory.gravity * 0.05f;
+		serverState.position += speedVector * GameLogic.serverFrameTime + 0.5f * new Vector3(0f, -trajectory.gravity, 0f) * Utils.Sqr(GameLogic.serverFrameTime);
+		speedVector.y -= trajectory.gravity * GameLogic.serverFrameTime;
 
 		if (prototype.stabilizationSpeed > 0f) {
 			Quaternion targetRotation = Quaternion.FromToRotation(Vector3.forward, speedVector.normalized);
-			serverState.rotation = Quaternion.RotateTowards(serverState.rotation, targetRotation, prototype.stabilizationSpeed * 0.05f);
+			serverState.rotation = Quaternion.RotateTowards(serverState.rotation, targetRotation, prototype.stabilizationSpeed * GameLogic.serverFrameTime);
 		} else {
 			serverState.rotation = Quaternion.FromToRotation(Vector3.forward, speedVector.normalized);
 		}
@@ -321,7 +321,7 @@ public class ServerProjectile {
 			// distance before the step.
 			float dist = diff.magnitude;
 
-			float rsHalved = prototype.speed * 0.05f;
+			float rsHalved = prototype.speed * GameLogic.serverFrameTime;
 
 			if (dist < rsHalved) {
 				serverState.position = targetUnit.ServerPosition + halfOffset;
@@ -643,13 +643,13 @@ public class ServerProjectile {
 
 	void UpdateFlareFire() {
 		float height = TerrainManager.GetHeight(serverState.position);
-		serverState.position += speedVector * 0.05f + 0.5f * new Vector3(0f, -trajectory.gravity, 0f) * Utils.Sqr(0.05f);
+		serverState.position += speedVector * GameLogic.serverFrameTime + 0.5f * new Vector3(0f, -trajectory.gravity, 0f) * Utils.Sqr(GameLogic.serverFrameTime);
 		// A flare brakes its climb at 20% gravity above the slowdown height, then falls at 10%
 		// gravity until its descent reaches 3 m/s.
 		if (speedVector.y > 0.0f && serverState.position.y > height + flareSlowdownHeight) {
-			speedVector.y -= 0.2f * trajectory.gravity * 0.05f;
+			speedVector.y -= 0.2f * trajectory.gravity * GameLogic.serverFrameTime;
 		} else if (speedVector.y < 0.0f && speedVector.y > -3.0f) {
-			speedVector.y -= 0.1f * trajectory.gravity * 0.05f;
+			speedVector.y -= 0.1f * trajectory.gravity * GameLogic.serverFrameTime;
 		}
 		float rotRatio = (speedVector.y > 0.0f) ? 0.5f : 0.4f;
 		// A sideways wobble based on height, which grows with vertical speed, makes the flare
@@ -661,8 +661,8 @@ public class ServerProjectile {
 				xOff *= Mathf.Sin(10.0f * serverState.position.y);
 				zOff *= Mathf.Sin(10.0f * serverState.position.y);
 			}
-			serverState.position.x += xOff * 0.05f;
-			serverState.position.z += zOff * 0.05f;
+			serverState.position.x += xOff * GameLogic.serverFrameTime;
+			serverState.position.z += zOff * GameLogic.serverFrameTime;
 		}
 		serverState.rotation = Quaternion.FromToRotation(Vector3.forward, speedVector.normalized);
 		serverState.rotation *= Quaternion.AngleAxis(additionalRotation, Vector3.right);
@@ -811,7 +811,7 @@ public class ServerProjectile {
 		Angle launchAngle = Angle.FromDir(horizontalDir);
 		horizontalRotation = Quaternion.AngleAxis(launchAngle.degrees, Vector3.up);
 
-		float turnStepSpeed = prototype.underwaterTurningSpeed * 0.05f;
+		float turnStepSpeed = prototype.underwaterTurningSpeed * GameLogic.serverFrameTime;
 		serverState.rotation = Quaternion.RotateTowards(serverState.rotation, horizontalRotation, turnStepSpeed);
 
 		// Leveling latches on once the torpedo is below the running depth by more than the
@@ -824,11 +824,11 @@ public class ServerProjectile {
 		Vector3 projected;
 		Vector3 projectedForward = serverState.rotation * Vector3.forward;
 		projected = (projectedForward).normalized;
-		serverState.position += projected * prototype.underwaterSpeed * 0.05f;
+		serverState.position += projected * prototype.underwaterSpeed * GameLogic.serverFrameTime;
 
 		// move downwards if leaving
 		if (leveling) {
-			float levelStepSpeed = prototype.levelSpeed * 0.05f;
+			float levelStepSpeed = prototype.levelSpeed * GameLogic.serverFrameTime;
 			serverState.position.y = Mathf.MoveTowards(serverState.position.y, depth, levelStepSpeed);
 		}
 

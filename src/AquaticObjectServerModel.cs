@@ -82,8 +82,8 @@ public class AquaticObjectServerModel : ServerModel
             float acceleration = force / mass;
             // Explicit Euler with a fixed 0.05 step: position moves with the old v before v takes
             // the new acceleration.
-            position.y = position.y + v * 0.05f;
-            v += acceleration * 0.05f;
+            position.y = position.y + v * GameLogic.serverFrameTime;
+            v += acceleration * GameLogic.serverFrameTime;
         }
         unit.ServerPosition = position;
         serverSkeleton.SetPositionAndRotation(unit.ServerPosition, unit.ServerRotation);

@@ -170,7 +170,7 @@ public abstract class ServerModel
 					sinkBottom = bogSinkLevel;
 					// The 0.05 factor turns a per-second rate into a per-update step. For example,
 					// a level difference of -1 over 2 seconds gives -0.025 per update.
-					immerseSpeed = (bogLevel - bogEntryLevel) / runningSurface.infantrySinkTime * 0.05f;
+					immerseSpeed = (bogLevel - bogEntryLevel) / runningSurface.infantrySinkTime * GameLogic.serverFrameTime;
 					sinkSpeed = immerseSpeed;
 					sinkMode = ((runningSurface.sinkMode != UnitState.SinkState.Immerse) ? runningSurface.sinkMode : UnitState.SinkState.None);
 				}
@@ -201,8 +201,8 @@ public abstract class ServerModel
 					bogSinkLevel = stuckLevel * unit.prototype.feedback.sinkScale;
 					// Warships go down to the ocean bottom instead of stopping at the stuck level.
 					sinkBottom = (unit.IsWarship() ? DamageSystemPrototype.instance.navalParams.oceanBottom : bogSinkLevel);
-					immerseSpeed = bogLevel / immerseTime * 0.05f;
-					sinkSpeed = bogLevel / sinkTime * 0.05f;
+					immerseSpeed = bogLevel / immerseTime * GameLogic.serverFrameTime;
+					sinkSpeed = bogLevel / sinkTime * GameLogic.serverFrameTime;
 					if (Utils.HasFlag<AuxiliaryType>(unit.prototype.auxType, AuxiliaryType.RescueVehicle) || unit.IsSlider() || immerseImmune)
 					{
 						sinkMode = ((vehicleSinkMode != UnitState.SinkState.Immerse) ? vehicleSinkMode : UnitState.SinkState.None);
@@ -453,7 +453,7 @@ public abstract class ServerModel
 		{
 			// Each update adds 0.01*0.05 = 0.0005 while standing still and removes 0.0025 while
 			// moving. From bare, a still unit reaches the 0.6 cap after 1200 updates.
-			unit.state.snowLayerStrength = Mathf.Clamp(unit.state.snowLayerStrength + ((!(Mathf.Abs(unitDriverState.compositeSpeed) > Mathf.Epsilon)) ? 0.01f : (-0.05f)) * 0.05f, 0f, maxSnow);
+			unit.state.snowLayerStrength = Mathf.Clamp(unit.state.snowLayerStrength + ((!(Mathf.Abs(unitDriverState.compositeSpeed) > Mathf.Epsilon)) ? 0.01f : (-0.05f)) * GameLogic.serverFrameTime, 0f, maxSnow);
 		}
 		else
 		{

@@ -242,7 +242,7 @@ public class WatercraftServerModel : VehicleServerModel
 			// Per-update tilt step, scaled by 0.05 (assumed to match the update interval); it
 			// keeps growing the tilt until sinkMaxTilt is reached, after which the last tilt is
 			// held.
-			var diff = unit.prototype.feedback.sinkTiltSpeed * 0.05f;
+			var diff = unit.prototype.feedback.sinkTiltSpeed * GameLogic.serverFrameTime;
 			if (sinkTiltAngle < unit.prototype.feedback.sinkMaxTilt)
 			{
 				sinkTiltAngle += diff;

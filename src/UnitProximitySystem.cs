@@ -447,7 +447,7 @@ internal partial class UnitProximitySystem
         internal ProjectileProximity(ServerProjectile projectile)
         {
             this.projectile = projectile;
-            float distancePerFrame = 0.05f * projectile.prototype.speed;
+            float distancePerFrame = GameLogic.serverFrameTime * projectile.prototype.speed;
             // Radius covers the distance travelled over 10 updates at 0.05 per update, plus the
             // 100 hearing range. For example, speed 200 gives 10 * 10 + 100 = 200.
             collectionRadius = framePerCollect * distancePerFrame + 100f;

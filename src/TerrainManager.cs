@@ -2024,7 +2024,7 @@ public class TerrainManager : MonoBehaviourSingletonEditMode<TerrainManager>
         if (MonoBehaviourSingletonEditMode<TerrainManager>.Instance.ocean)
         {
             float terrainHeight = MonoBehaviourSingletonEditMode<TerrainManager>.Instance.SampleHeight(pos);
-            float waterHeight = MonoBehaviourSingletonEditMode<TerrainManager>.Instance.ocean.SampleHeight(pos, terrainHeight, MonoBehaviourSingleton<GameLogic>.instance.frameCount * 0.05f, waveScale);
+            float waterHeight = MonoBehaviourSingletonEditMode<TerrainManager>.Instance.ocean.SampleHeight(pos, terrainHeight, MonoBehaviourSingleton<GameLogic>.instance.frameCount * GameLogic.serverFrameTime, waveScale);
             return new Vector3(pos.x, waterHeight + bias, pos.z);
         }
 
@@ -2051,7 +2051,7 @@ public class TerrainManager : MonoBehaviourSingletonEditMode<TerrainManager>
         if (MonoBehaviourSingletonEditMode<TerrainManager>.Instance.ocean)
         {
             float terrainHeight = MonoBehaviourSingletonEditMode<TerrainManager>.Instance.SampleHeight(pos);
-            return MonoBehaviourSingletonEditMode<TerrainManager>.Instance.ocean.SampleHeight(pos, terrainHeight, MonoBehaviourSingleton<GameLogic>.instance.frameCount * 0.05f, waveScale);
+            return MonoBehaviourSingletonEditMode<TerrainManager>.Instance.ocean.SampleHeight(pos, terrainHeight, MonoBehaviourSingleton<GameLogic>.instance.frameCount * GameLogic.serverFrameTime, waveScale);
         }
         return MonoBehaviourSingletonEditMode<TerrainManager>.Instance.SampleWaterHeight(pos);
     }

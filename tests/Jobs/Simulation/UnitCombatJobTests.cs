@@ -29,16 +29,18 @@ public class UnitCombatJobTests : IDisposable
 		issue();
 	}
 
+	// The blank infantry prototype that the host's scene table gives the test map.
+	static UnitPrototype Soldier => Resources.FindObjectsOfTypeAll<UnitPrototype>().First(p => p.type == UnitType.Infantry);
+
 	[Fact]
 	public void UnitsMoveWhenOrderedAndFightUntilOneDies()
 	{
-		UnitPrototype soldier = Resources.FindObjectsOfTypeAll<UnitPrototype>().First(p => p.type == UnitType.Infantry);
-		ServerUnit walker = Mission.instance.CreateUnit(soldier, new Vector3(100, 0, 100), PlayerId.Player1);
+		ServerUnit walker = Mission.instance.CreateUnit(Soldier, new Vector3(100, 0, 100), PlayerId.Player1);
 		Vector3 point = new Vector3(100, 0, 140);
 		Order(walker, () => CommandQueue.instance.IssueCommand(UnitCommandType.MoveToPoint, point));
 		Assert.True(RunUntil(() => Vector3.Distance(walker.ServerPosition, point) < 2f), "walker at " + walker.ServerPosition);
 
-		ServerUnit enemy = Mission.instance.CreateUnit(soldier, new Vector3(100, 0, 180), PlayerId.Player2);
+		ServerUnit enemy = Mission.instance.CreateUnit(Soldier, new Vector3(100, 0, 180), PlayerId.Player2);
 		// A player clicks an enemy that the own side sees.
 		Assert.True(RunUntil(() => enemy.IsVisible(PlayerId.Player1)));
 		Order(walker, () => CommandQueue.instance.IssueCommand(UnitCommandType.AttackUnit, enemy.clientUnit));
@@ -49,8 +51,7 @@ public class UnitCombatJobTests : IDisposable
 	[Fact]
 	public void AWoundedSoldierWhoseLastHPPointBleedsAwayIsReportedDead()
 	{
-		UnitPrototype soldier = Resources.FindObjectsOfTypeAll<UnitPrototype>().First(p => p.type == UnitType.Infantry);
-		ServerUnit wounded = Mission.instance.CreateUnit(soldier, new Vector3(100, 0, 100), PlayerId.Player1);
+		ServerUnit wounded = Mission.instance.CreateUnit(Soldier, new Vector3(100, 0, 100), PlayerId.Player1);
 		// One HP point left: the suffering drain takes exactly that point.
 		wounded.state.hp = 1.0f / wounded.GetFullHP();
 		Assert.True(RunUntil(() => wounded.state.isSuffering));
@@ -62,8 +63,7 @@ public class UnitCombatJobTests : IDisposable
 	[Fact]
 	public void AHeavyGunCarrierWithoutADeployerShowsItsOwnGhostForTheDeployCommand()
 	{
-		UnitPrototype soldier = Resources.FindObjectsOfTypeAll<UnitPrototype>().First(p => p.type == UnitType.Infantry);
-		ServerUnit carrier = Mission.instance.CreateUnit(soldier, new Vector3(100, 0, 100), PlayerId.Player1);
+		ServerUnit carrier = Mission.instance.CreateUnit(Soldier, new Vector3(100, 0, 100), PlayerId.Player1);
 		carrier.state.resources.heavyGun = HeavyGunType.UsHmg;
 		var errors = new System.Collections.Generic.List<string>();
 		Application.LogCallback log = (text, stack, type) => { if (type == LogType.Exception) errors.Add(text); };
@@ -87,9 +87,8 @@ public class UnitCombatJobTests : IDisposable
 	[Fact]
 	public void AGroupWithOneSoldierLyingDownMovesAtTheStandingSpeed()
 	{
-		UnitPrototype soldier = Resources.FindObjectsOfTypeAll<UnitPrototype>().First(p => p.type == UnitType.Infantry);
-		ServerUnit standing = Mission.instance.CreateUnit(soldier, new Vector3(100, 0, 100), PlayerId.Player1);
-		ServerUnit lying = Mission.instance.CreateUnit(soldier, new Vector3(104, 0, 100), PlayerId.Player1);
+		ServerUnit standing = Mission.instance.CreateUnit(Soldier, new Vector3(100, 0, 100), PlayerId.Player1);
+		ServerUnit lying = Mission.instance.CreateUnit(Soldier, new Vector3(104, 0, 100), PlayerId.Player1);
 		Order(lying, () => CommandQueue.instance.IssueCommand(UnitCommandType.SetBaseLay));
 		Assert.True(RunUntil(() => lying.GetStance() == UnitState.Stance.Lying && !lying.IsStanceChanging()));
 

@@ -1088,7 +1088,7 @@ public static class Utils
         {
             // When the object's own component is first, it is skipped and the next one is
             // returned.
-            if (comps[0].transform.parent == null || comps[0].transform != gameObject.transform)
+            if (comps[0].transform != gameObject.transform)
             {
                 return comps[0];
             }

@@ -231,8 +231,8 @@ class IRCClient
                     string whisper = msg.Remove(0, 5 + secondNick.Length + 1);
 
                     // Only prefixed game nicks are addressed, so the prefix is added to the typed
-                    // name.
-                    writer.WriteLine("PRIVMSG " + nickPrefix + secondNick + " :" + whisper);
+                    // name: the away prefix when the listed user is away.
+                    writer.WriteLine("PRIVMSG " + (users.Contains(nickAwayPrefix + secondNick) ? nickAwayPrefix : nickPrefix) + secondNick + " :" + whisper);
 
                     // The server does not echo own messages, so they are added locally.
                     messageBuffer.Add("*" + nick + "* " + whisper);

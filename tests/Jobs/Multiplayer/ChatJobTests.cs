@@ -111,6 +111,24 @@ public class ChatJobTests : StartedGameTests
 		RunUntil(() => peerLines.Contains("<Tester" + suffix + "> hello from the menu"), peer.Update);
 		Assert.Contains("<Tester" + suffix + "> hello from the menu", peerLines);
 		Assert.Equal(MPUIState.LobbyMenu, ui.state);
+
+		// A whisper typed to the peer while it is away (its row grey) reaches it once it is back.
+		peer.SetAway(false);
+		Text PeerRow() => chat.transform.Find("Background/UserList/ListBox/Grid").GetComponentsInChildren<Text>().First(t => t.text == "Peer" + suffix);
+		RunUntil(() => PeerRow().color == Color.gray, peer.Update);
+		foreach (string typed in new[] { null, "/msg Peer" + suffix + " psst", null })
+		{
+			EngineLoop.SetKey(KeyCode.Return, typed == null);
+			EngineLoop.TypeText(typed ?? "");
+			EngineLoop.Frame();
+			EngineLoop.SetKey(KeyCode.Return, false);
+			EngineLoop.Frame();
+		}
+		var sent = System.Diagnostics.Stopwatch.StartNew();
+		RunUntil(() => sent.ElapsedMilliseconds > 500, peer.Update);
+		peer.SetAway(true);
+		RunUntil(() => peerLines.Contains("*Tester" + suffix + "* psst"), peer.Update);
+		Assert.Contains("*Tester" + suffix + "* psst", peerLines);
 		peer.Disconnect();
 	}
 }

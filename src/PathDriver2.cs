@@ -1648,9 +1648,9 @@ public class PathDriver2 : DriverBase
             if (currentCommand.command.HasIntro())
             {
 				GenerateStraightManeuvers(currentCommand.command.offset, fromReverse);
-				currentCommand.command.flags &= (~CommandFlags.IntroCompletionDelegate);
                 if ((currentCommand.command.flags & CommandFlags.IntroCompletionDelegate) != 0 && maneuvers.Count > 0)
                     maneuvers[maneuvers.Count - 1].flags |= MovementFlags.CompletionOwner;
+				currentCommand.command.flags &= (~CommandFlags.IntroCompletionDelegate);
                 return true;
             }
             processedGlobalRouteIndex = GetNextRouteTarget(from, minLocalPathRange, localPathRange, processedGlobalRouteIndex, out localTarget);

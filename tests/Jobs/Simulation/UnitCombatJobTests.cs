@@ -100,4 +100,20 @@ public class UnitCombatJobTests : IDisposable
 		Assert.True(RunUntil(() => Vector3.Distance(standing.ServerPosition, start) > 20f), "standing at " + standing.ServerPosition);
 		Assert.True(GameLogic.instance.elapsedTime - startTime < 10f, "20 m took " + (GameLogic.instance.elapsedTime - startTime) + " s");
 	}
+
+	// A unit leaving a transport drives out through the entrance first, and the transport hears
+	// when it is out, as CargoManager orders it.
+	[Fact]
+	public void AnIntroMoveReportsItsEndToTheOneWhoOrderedIt()
+	{
+		ServerUnit unit = Mission.instance.CreateUnit(Soldier, new Vector3(100, 0, 100), PlayerId.Player1);
+		bool isOut = false;
+		var command = new UnitCommand(UnitCommandType.MoveToPoint, new Vector3(100, 0, 130), 0.5f);
+		command.offset = new Kite.Vec2(100, 110);
+		command.flags |= CommandFlags.Intro | CommandFlags.IntroCompletionDelegate;
+		command.CompletionDelegate = (executor, done) => isOut = true;
+		Assert.True(RunUntil(() => unit.clientUnit != null));
+		unit.ExecuteCommand(command, true);
+		Assert.True(RunUntil(() => isOut), "unit at " + unit.ServerPosition);
+	}
 }

@@ -849,13 +849,13 @@ public partial class ServerUnit
 				switch (this.aircraftType)
 				{
 					case AircraftType.EXTERNAL_AIR_SUPPORT_COUNT:
-						this.state.navalFightersOnMission--;
+						carrier.state.navalFightersOnMission--;
 						break;
 					case AircraftType.NavalBomber:
-						this.state.navalBombersOnMission--;
+						carrier.state.navalBombersOnMission--;
 						break;
 					case AircraftType.NavalTorpedoBomber:
-						this.state.navalTorpedoBombersOnMission--;
+						carrier.state.navalTorpedoBombersOnMission--;
 						break;
 				}
 			}

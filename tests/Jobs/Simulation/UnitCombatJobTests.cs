@@ -116,4 +116,20 @@ public class UnitCombatJobTests : IDisposable
 		unit.ExecuteCommand(command, true);
 		Assert.True(RunUntil(() => isOut), "unit at " + unit.ServerPosition);
 	}
+
+	// A fighter that a carrier sends out, as NavalDeployer launches it, is shot down: the carrier
+	// counts it off its mission.
+	[Fact]
+	public void ACarrierFighterShotDownLeavesTheCarriersMissionCount()
+	{
+		ServerUnit carrier = Mission.instance.CreateUnit(Soldier, new Vector3(100, 0, 100), PlayerId.Player1);
+		UnitPrototype airplane = Resources.FindObjectsOfTypeAll<UnitPrototype>().First(p => p.type == UnitType.Aircraft);
+		ServerUnit fighter = Mission.instance.CreateUnit(airplane, new Vector3(100, 0, 120), PlayerId.Player1);
+		carrier.state.navalFightersOnMission++;
+		fighter.aircraftType = AircraftType.EXTERNAL_AIR_SUPPORT_COUNT;
+		fighter.carrier = carrier;
+		fighter.state.hp = 0;
+		Assert.True(RunUntil(() => fighter.state.isDead));
+		Assert.Equal(0, carrier.state.navalFightersOnMission);
+	}
 }

@@ -1005,7 +1005,7 @@ public partial class ServerUnit
             // other type throws after the voice event has been sent, and before DestroyUnit.
             switch (aircraftType)
             {
-                case AircraftType.Fighter:
+                case AircraftType.EXTERNAL_AIR_SUPPORT_COUNT:
                     carrier.state.resources.navalFighter++;
                     carrier.state.navalFightersOnMission--;
                     break;

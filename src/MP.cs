@@ -185,11 +185,11 @@ public class MP : Mission
 		}
 		if (gameType == GameType.Normal)
 		{
-			// In domination the start frame is overwritten even if a timer runs, restarting it,
-			// and the start frame is stored even when the time limit is zero.
-			this.teamDefeatTimers[(int)id] = GameLogic.instance.frameCount;
+			// In domination the start frame is overwritten even if a timer runs, restarting it;
+			// with the time limit off (zero) no timer starts.
 			if (this.maxDefeatTime > 0)
 			{
+				this.teamDefeatTimers[(int)id] = GameLogic.instance.frameCount;
 				GameLogic.instance.AddEvent(new OnGameEndTimerEvent(OnGameEndTimerEvent.TimerState.Start, id));
 			}
 		}

@@ -213,6 +213,21 @@ public class MultiplayerJobTests : IDisposable
 		Assert.Same(groups[3], ai.GetSupportGroupToReinforce(logic.players[3]));
 	}
 
+	// A domination skirmish with the time until defeat off (the lobby's first choice): a team whose
+	// defeat timer is asked to start plays on.
+	[Fact]
+	public void WithTheTimeUntilDefeatOffADominationDefeatTimerDoesNotEndTheMatch()
+	{
+		GameLogic logic = StartSkirmish(GameType.Normal);
+		Assert.Equal(0, Multiplayer.instance.lobbySettings.timeUntilDefeat);
+		MP mission = Assert.IsType<MP>(Mission.instance);
+		RunUntil(() => logic.countDownProecessEnded);
+		mission.AddCommand("defeat timer", () => mission.StartDefeatTimer(TeamId.Team1));
+		int start = logic.frameCount;
+		RunUntil(() => logic.frameCount > start + 10 || ResultsMenuUI.instance.isActive);
+		Assert.False(ResultsMenuUI.instance.isActive);
+	}
+
 	// A skirmish set up from the main menu, as a player clicks it: the Skirmish entry opens the map
 	// list, Create opens the lobby, a slot's dropdown seats a computer, and Start plays the map with
 	// that computer led by the skirmish AI.

@@ -40,7 +40,6 @@ public class AL05_Obj4 : ObjectiveLogic {
                 break;
             case "G_p2_Def5":
                  mainWiped++;
-                MissionChatter(Portrait.US_Commander, "al05_cmdr11", 0, 2, MissionVoiceMode.Normal);
                 break;
         }
 
@@ -54,6 +53,7 @@ public class AL05_Obj4 : ObjectiveLogic {
         if (mainWiped == 2) {
             SetObjectiveSuccess();
             markerObj4.Destroy();
+            MissionChatter(Portrait.US_Commander, "al05_cmdr11", 0, 2, MissionVoiceMode.Normal);
         }
     }
 
@@ -82,7 +82,7 @@ public class AL05_Obj4 : ObjectiveLogic {
         }
 
         if (MonoBehaviourSingleton<MissionHelper>.instance.lastChatter.chatterCode == "al05_cmdr11") {
-            // Victory comes only after al05_cmdr11 ends, even if success was already set.
+            // al05_cmdr11 plays once success is set; victory comes when it ends.
             DestroyObjective();
             MonoBehaviourSingleton<MissionHelper>.instance.RatingsAndVictory();
         }

@@ -112,6 +112,42 @@ public class MissionJobsTests : IDisposable
 		Assert.Equal(90f, mission.cutsceneCamera.angle);
 	}
 
+	// AL05's last objective takes two steps, G_p2_Def5 wiped and its four other defence groups
+	// wiped: G_p2_Def5 wiped first, with every line heard, does not yet win the mission.
+	[Fact]
+	public void AL05sLastObjectiveWinsOnlyOnceAllItsDefenceGroupsAreWiped()
+	{
+		PlayTestMap(Missions.AL05);
+		// The chatter panel's portrait and text, as the in-game interface's prefab holds them.
+		new GameObject("Hero", typeof(UnityEngine.UI.Image)).transform.SetParent(InGameUI.instance.missionChatterPanel.transform);
+		new GameObject("Text", typeof(UnityEngine.UI.Text)).transform.SetParent(InGameUI.instance.missionChatterPanel.transform);
+		Mission mission = Mission.instance;
+		bool heard = false;
+		void WipeAndHear(params string[] groups) => mission.AddCommand("wipe", () =>
+		{
+			foreach (string name in groups)
+			{
+				UnitGroup group = new GameObject(name).AddComponent<UnitGroup>();
+				group.name = name;
+				mission.UnitGroupWipedOut(group);
+			}
+			// Each line heard to its end, as the interface reports it.
+			while (MissionHelper.instance.missionChatterUsed)
+			{
+				mission.ChatterEnded();
+			}
+			heard = true;
+		});
+		mission.AddCommand("objective", () => mission.CreateObjective<AL05_Obj4>("al05_obj4"));
+		WipeAndHear("G_p2_Def5");
+		Assert.True(RunUntil(() => heard));
+		EngineLoop.Run(5);
+		Assert.Equal(0, PlayerProfile.instance.GetEarnedStar(Missions.AL05));
+
+		WipeAndHear("G_p2_Def4", "G_p2_DamDef1", "G_p2_DamDef2", "G_p2_DamDef3");
+		Assert.True(RunUntil(() => PlayerProfile.instance.GetEarnedStar(Missions.AL05) == 1));
+	}
+
 	// ---- rules the jobs rest on ----
 
 	[Fact]

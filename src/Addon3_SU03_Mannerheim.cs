@@ -32,6 +32,9 @@ public class Addon3_SU03_Mannerheim : Mission
 	internal MineOperation mineOperation1;
 	internal MineOperation mineOperation2;
 
+	// set when the intro cutscene is skipped, so its opening chatter does not start the rest of it
+	private bool cutsceneSkipped;
+
 
 
 	// =======================
@@ -232,6 +235,7 @@ public class Addon3_SU03_Mannerheim : Mission
 	void SkipCutscene()
 	{
 		Debug.Log("Skipping cutscene!");
+		cutsceneSkipped = true;
 
 		// clean up
 		foreach (Location loc in MonoBehaviourSingleton<GameLogic>.instance.locations.Values)
@@ -771,9 +775,9 @@ public class Addon3_SU03_Mannerheim : Mission
 		else if (chatterCode == "addon3_su03_cmdr06_end"){
 			MonoBehaviourSingleton<MissionHelper>.instance.RatingsAndVictory();
 		}
-		else if (chatterCode == "addon3_su03_cmdr01_start") {
+		else if (chatterCode == "addon3_su03_cmdr01_start" && !cutsceneSkipped) {
 			// When the opening commander line ends, the Mannerheim line camera sequence starts 2
-			// seconds later.
+			// seconds later, unless the cutscene was skipped.
 			StartTimer("t_CUTSCENE_STARTMANNERHEIMLINE", 2f);
 		}
 	}

@@ -147,7 +147,7 @@ static class Program
 
 	// What the game's screen shows, one line for each part that changed since the last call ("none" when
 	// it went away): the state, the open panel, the selected item, a message box, the loading screen and
-	// its prompt, a mission's message, the chat's newest line (the lobby's, else the game's), the multiplayer
+	// its prompt, a mission's message and chatter line, the chat's newest line (the lobby's, else the game's), the multiplayer
 	// page's view, and the global chat's newest line and users.
 	internal static class Shown
 	{
@@ -180,6 +180,7 @@ static class Program
 			Transform lines = chat ? chat.transform.Find("Background/ChatList/ListBox/Grid") : null;
 			GlobalChatUI global = MonoBehaviourSingleton<GlobalChatUI>.instance;
 			Transform message = inGame && inGame.messagePanel && inGame.messagePanel.activeInHierarchy ? inGame.messagePanel.transform.Find("Text") : null;
+			Transform chatter = inGame && inGame.missionChatterPanel && inGame.missionChatterPanel.activeInHierarchy ? inGame.missionChatterPanel.transform.Find("Text") : null;
 			return new[]
 			{
 				("", DescribeState()),
@@ -188,6 +189,7 @@ static class Program
 				("message box: ", box && box.isActive && box.panel.text ? box.panel.text.text : null),
 				("loading screen: ", !loading ? null : loading.pressSpaceText && loading.pressSpaceText.activeInHierarchy ? "loaded, press Space to start" : "loading"),
 				("message: ", message ? message.GetComponent<Text>().text : null),
+				("mission chatter: ", chatter ? chatter.GetComponent<Text>().text : null),
 				("units: ", Units()),
 				("chat: ", Newest(lines)),
 				("lobby: ", Lobby()),

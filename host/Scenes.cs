@@ -56,6 +56,8 @@ static class Scenes
 		["InGameUI"] = new[]
 		{
 			"MessagePanel/Text:Text",
+			// The mission chatter panel: the speaker's portrait and the line.
+			"MissionChatterPanel/{Hero:Image,Text:Text}",
 			// The command panel's twenty slots, each named after its DefaultCommandButtonType value.
 			"CommandPanel/{Button00,Button01,Button02,Button03,Button04,Button05,Button06,Button07,Button08,Button09,Button10,Button11,Button12,Button13,Button14,Button15S,Button16S,Button17S,Button18S,Button19S}:Image,Toggle",
 			"CommandPanel/{Button00,Button01,Button02,Button03,Button04,Button05,Button06,Button07,Button08,Button09,Button10,Button11,Button12,Button13,Button14,Button15S,Button16S,Button17S,Button18S,Button19S}/{Text,NumBack/NumText,PriceBack/PriceText,CapBack/CapText}:Text",

@@ -118,9 +118,6 @@ public class MissionJobsTests : IDisposable
 	public void AL05sLastObjectiveWinsOnlyOnceAllItsDefenceGroupsAreWiped()
 	{
 		PlayTestMap(Missions.AL05);
-		// The chatter panel's portrait and text, as the in-game interface's prefab holds them.
-		new GameObject("Hero", typeof(UnityEngine.UI.Image)).transform.SetParent(InGameUI.instance.missionChatterPanel.transform);
-		new GameObject("Text", typeof(UnityEngine.UI.Text)).transform.SetParent(InGameUI.instance.missionChatterPanel.transform);
 		Mission mission = Mission.instance;
 		bool heard = false;
 		void WipeAndHear(params string[] groups) => mission.AddCommand("wipe", () =>

@@ -622,16 +622,16 @@ public class UnitRangeFeedback
 
 		if (MonoBehaviourSingleton<GameInput>.instance.selectedCommand == UnitCommandType.DeployTorpedoBomber)
 		{
-			if (unit.prototype.navalBomber.drivers.Length > 0)
+			if (unit.prototype.navalTorpedoBomber.drivers.Length > 0)
 			{
-				expectedUnitPos = pathEnd + new Vector3(0, unit.prototype.navalBomber.drivers[0].properties.moveHeight, 0);
+				expectedUnitPos = pathEnd + new Vector3(0, unit.prototype.navalTorpedoBomber.drivers[0].properties.moveHeight, 0);
 			}
 		}
 		else
 		{
-			if (unit.prototype.navalTorpedoBomber.drivers.Length > 0)
+			if (unit.prototype.navalBomber.drivers.Length > 0)
 			{
-				pathEnd += new Vector3(0, unit.prototype.navalTorpedoBomber.drivers[0].properties.moveHeight, 0);
+				pathEnd += new Vector3(0, unit.prototype.navalBomber.drivers[0].properties.moveHeight, 0);
 			}
 			expectedUnitPos = pathEnd;
 		}

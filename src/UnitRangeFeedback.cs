@@ -590,6 +590,7 @@ public class UnitRangeFeedback
 		if (!MonoBehaviourSingleton<GameInput>.instance.dragStarted || !MonoBehaviourSingleton<GameInput>.instance.IsActiveDraggingForNavalAirCraft())
 		{
 			SetAreaDecalEnabled(false);
+			UpdateFade();
 			return;
 		}
 

@@ -430,9 +430,11 @@ public partial class InGameUI : MetaGameSingleton<InGameUI> {
 			primaryDirectionArrow = MonoBehaviourSingletonEditMode<DecalManager>.Instance.CreateDecal(directionArrowMaterial, Kite.Vec2.zero, angle, hiddenCenter ? 0.0001f : 2.5f, false, 120f);
 			directionArrows.Add(new DirectionArrow(primaryDirectionArrow));
 		}
-		// A new mesh and property block are made on every call, and the previous ones are dropped.
-		formationLineMesh = new Mesh();
-		formationLineMesh.name = "FormationLineMesh";
+		// The mesh is made on the first call and reused; a new property block is made on every call.
+		if (formationLineMesh == null) {
+			formationLineMesh = new Mesh();
+			formationLineMesh.name = "FormationLineMesh";
+		}
 		materialProperties = new MaterialPropertyBlock();
 		materialProperties.SetFloat("_Alpha", 1f);
 	}

@@ -380,8 +380,8 @@ public partial class InGameUI : MetaGameSingleton<InGameUI> {
 			ResetDirectionArrows();
 			break;
 		}
-		// This runs after every drag mode, including the reset, so range cones survive
-		// ResetDirectionArrows only until this pass recreates them.
+		// This runs after every drag mode, including the reset, so range cones that
+		// ResetDirectionArrows removed are recreated by this pass.
 		UpdateRangeConeOfHighlightedDeployedHeavyGuns();
 	}
 	private void UpdateHeavyGunDeploymentArrows () {
@@ -499,6 +499,7 @@ public partial class InGameUI : MetaGameSingleton<InGameUI> {
 				MonoBehaviourSingletonEditMode<DecalManager>.Instance.RemoveDecal(directionArrow.marker);
 			}
 			directionArrows.Clear();
+			rangeConeArrowOfHighlightedDeployedHeavyGuns.Clear();
 		}
 		foreach (Unit selectedClientUnit in MonoBehaviourSingleton<GameLogic>.instance.selectedClientUnits) {
 			if (selectedClientUnit.GetUnitType() == UnitType.Aircraft) {

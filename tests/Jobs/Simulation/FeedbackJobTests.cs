@@ -20,7 +20,71 @@ public class FeedbackJobTests : IDisposable
 
 	static UnitPrototype Soldier => Resources.FindObjectsOfTypeAll<UnitPrototype>().First(p => p.type == UnitType.Infantry);
 
+	static readonly FieldInfo rangeFeedbacks = typeof(UnitRangeFeedbackManager).GetField("feedbacks", BindingFlags.Instance | BindingFlags.NonPublic);
+
+	static int RangeFeedbackCount => ((System.Collections.IList)rangeFeedbacks.GetValue(UnitRangeFeedbackManager.instance)).Count;
+
 	static readonly FieldInfo formationLine = typeof(InGameUI).GetField("formationLineMesh", BindingFlags.Instance | BindingFlags.NonPublic);
+
+	// A selected carrier of the host's blank soldier data: its gun is a flight deck with two bombers
+	// (soldiers' data too) and no torpedo bombers.
+	static ServerUnit Carrier()
+	{
+		UnitPrototype carrier = UnityEngine.Object.Instantiate(Soldier);
+		carrier.watercraftType = WatercraftType.AircraftCarrier;
+		// The server model that the map's start made for the soldier's data.
+		carrier.serverModel = Soldier.serverModel;
+		WeaponPrototype deck = UnityEngine.Object.Instantiate(Soldier.gunners[0].weapon);
+		deck.gunnerType = GunnerType.NavalDeployer;
+		deck.manualPrimaryGun = true;
+		carrier.gunners = new[] { new GunnerInfo { weapon = deck, properties = new GunnerProperties() } };
+		carrier.navalBomber = Soldier;
+		carrier.navalBomberCount = 2;
+		carrier.navalTorpedoBomber = null;
+		ServerUnit ship = Mission.instance.CreateUnit(carrier, new Vector3(100, 0, 100), PlayerId.Player1);
+		Assert.True(MenuJobsTests.RunUntil(() => ship.clientUnit != null && ship.clientUnit.state.gunners.Length > 0));
+		ship.clientUnit.isSelected = true;
+		return ship;
+	}
+
+	[Fact]
+	public void ACarriersBomberFeedbackFadesOutAfterTheClickThatSendsTheBombers()
+	{
+		Carrier();
+		GameInput.instance.SetCommand(UnitCommandType.DeployBomber);
+		Assert.Equal(1, RangeFeedbackCount);
+		EngineLoop.Frame();
+		// The click's release confirms the order; the aim feedback fades out over half a second.
+		GameInput.instance.ClearCommand(true);
+		Assert.True(MenuJobsTests.RunUntil(() => RangeFeedbackCount == 0, 200));
+	}
+
+	[Fact]
+	public void DraggingABomberDeploymentFromACarrierWithoutTorpedoBombersShowsItsGhost()
+	{
+		Carrier();
+		ServerUnit target = Mission.instance.CreateUnit(Soldier, new Vector3(160, 0, 100), PlayerId.Player2);
+		Assert.True(MenuJobsTests.RunUntil(() => target.clientUnit != null));
+		GameInput.instance.SetCommand(UnitCommandType.DeployBomber);
+		var errors = new System.Collections.Generic.List<string>();
+		Application.LogCallback log = (text, stack, type) => { if (type == LogType.Exception) errors.Add(text + stack); };
+		Application.logMessageReceived += log;
+		try
+		{
+			// The player pressed on the target ship and drags the bombers' run-in point away from it.
+			GameInput.instance.firstTargetUnit = target.clientUnit;
+			GameInput.instance.firstTargetUnitServerYaw = target.clientUnit.ServerYaw;
+			GameInput.instance.dragStarted = true;
+			EngineLoop.Frame();
+			GameInput.instance.terrainStartPos = GameInput.instance.currentTerrainPos + new Vector3(100, 0, 0);
+			EngineLoop.Run(5);
+		}
+		finally
+		{
+			Application.logMessageReceived -= log;
+		}
+		Assert.Empty(errors);
+	}
 
 	[Fact]
 	public void ARightDragToMoveAndTurnKeepsOneFormationLineMesh()

@@ -587,7 +587,9 @@ public class UnitRangeFeedback
 
 	private void UpdateCarrier()
 	{
-		if (!MonoBehaviourSingleton<GameInput>.instance.dragStarted || !MonoBehaviourSingleton<GameInput>.instance.IsActiveDraggingForNavalAirCraft())
+		// A bomber drag that did not start on a target unit sends nothing, so it shows nothing.
+		if (!MonoBehaviourSingleton<GameInput>.instance.dragStarted || !MonoBehaviourSingleton<GameInput>.instance.IsActiveDraggingForNavalAirCraft() ||
+			MonoBehaviourSingleton<GameInput>.instance.selectedCommand == UnitCommandType.DeployBomber && !MonoBehaviourSingleton<GameInput>.instance.firstTargetUnit)
 		{
 			SetAreaDecalEnabled(false);
 			UpdateFade();

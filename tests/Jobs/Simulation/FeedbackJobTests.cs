@@ -59,21 +59,21 @@ public class FeedbackJobTests : IDisposable
 		Assert.True(MenuJobsTests.RunUntil(() => RangeFeedbackCount == 0, 200));
 	}
 
-	[Fact]
-	public void DraggingABomberDeploymentFromACarrierWithoutTorpedoBombersShowsItsGhost()
+	// The exceptions of a bomber drag from the carrier, pressed on the given target (or where no
+	// unit is) and dragged 100 m away.
+	static System.Collections.Generic.List<string> BomberDragExceptions(Unit firstTarget)
 	{
-		Carrier();
-		ServerUnit target = Mission.instance.CreateUnit(Soldier, new Vector3(160, 0, 100), PlayerId.Player2);
-		Assert.True(MenuJobsTests.RunUntil(() => target.clientUnit != null));
 		GameInput.instance.SetCommand(UnitCommandType.DeployBomber);
 		var errors = new System.Collections.Generic.List<string>();
 		Application.LogCallback log = (text, stack, type) => { if (type == LogType.Exception) errors.Add(text + stack); };
 		Application.logMessageReceived += log;
 		try
 		{
-			// The player pressed on the target ship and drags the bombers' run-in point away from it.
-			GameInput.instance.firstTargetUnit = target.clientUnit;
-			GameInput.instance.firstTargetUnitServerYaw = target.clientUnit.ServerYaw;
+			GameInput.instance.firstTargetUnit = firstTarget;
+			if (firstTarget)
+			{
+				GameInput.instance.firstTargetUnitServerYaw = firstTarget.ServerYaw;
+			}
 			GameInput.instance.dragStarted = true;
 			EngineLoop.Frame();
 			GameInput.instance.terrainStartPos = GameInput.instance.currentTerrainPos + new Vector3(100, 0, 0);
@@ -83,7 +83,23 @@ public class FeedbackJobTests : IDisposable
 		{
 			Application.logMessageReceived -= log;
 		}
-		Assert.Empty(errors);
+		return errors;
+	}
+
+	[Fact]
+	public void DraggingABomberDeploymentFromACarrierWithoutTorpedoBombersShowsItsGhost()
+	{
+		Carrier();
+		ServerUnit target = Mission.instance.CreateUnit(Soldier, new Vector3(160, 0, 100), PlayerId.Player2);
+		Assert.True(MenuJobsTests.RunUntil(() => target.clientUnit != null));
+		Assert.Empty(BomberDragExceptions(target.clientUnit));
+	}
+
+	[Fact]
+	public void ABomberDragFromACarrierStartedOnOpenWaterShowsNothingAndThrowsNothing()
+	{
+		Carrier();
+		Assert.Empty(BomberDragExceptions(null));
 	}
 
 	[Fact]

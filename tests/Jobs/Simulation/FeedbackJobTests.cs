@@ -18,7 +18,7 @@ public class FeedbackJobTests : IDisposable
 
 	public void Dispose() { EngineLoop.Reset(); }
 
-	static UnitPrototype Soldier => Resources.FindObjectsOfTypeAll<UnitPrototype>().First(p => p.type == UnitType.Infantry);
+	static UnitPrototype Soldier => UnitCombatJobTests.Soldier;
 
 	static readonly FieldInfo rangeFeedbacks = typeof(UnitRangeFeedbackManager).GetField("feedbacks", BindingFlags.Instance | BindingFlags.NonPublic);
 
@@ -64,10 +64,7 @@ public class FeedbackJobTests : IDisposable
 	static System.Collections.Generic.List<string> BomberDragExceptions(Unit firstTarget)
 	{
 		GameInput.instance.SetCommand(UnitCommandType.DeployBomber);
-		var errors = new System.Collections.Generic.List<string>();
-		Application.LogCallback log = (text, stack, type) => { if (type == LogType.Exception) errors.Add(text + stack); };
-		Application.logMessageReceived += log;
-		try
+		return UnitCombatJobTests.Exceptions(() =>
 		{
 			GameInput.instance.firstTargetUnit = firstTarget;
 			if (firstTarget)
@@ -78,12 +75,7 @@ public class FeedbackJobTests : IDisposable
 			EngineLoop.Frame();
 			GameInput.instance.terrainStartPos = GameInput.instance.currentTerrainPos + new Vector3(100, 0, 0);
 			EngineLoop.Run(5);
-		}
-		finally
-		{
-			Application.logMessageReceived -= log;
-		}
-		return errors;
+		});
 	}
 
 	[Fact]

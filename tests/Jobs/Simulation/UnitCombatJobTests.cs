@@ -30,7 +30,24 @@ public class UnitCombatJobTests : IDisposable
 	}
 
 	// The blank infantry prototype that the host's scene table gives the test map.
-	static UnitPrototype Soldier => Resources.FindObjectsOfTypeAll<UnitPrototype>().First(p => p.type == UnitType.Infantry);
+	internal static UnitPrototype Soldier => Resources.FindObjectsOfTypeAll<UnitPrototype>().First(p => p.type == UnitType.Infantry);
+
+	// The exceptions that the engine logs while the given steps run.
+	internal static System.Collections.Generic.List<string> Exceptions(Action steps)
+	{
+		var errors = new System.Collections.Generic.List<string>();
+		Application.LogCallback log = (text, stack, type) => { if (type == LogType.Exception) errors.Add(text + stack); };
+		Application.logMessageReceived += log;
+		try
+		{
+			steps();
+		}
+		finally
+		{
+			Application.logMessageReceived -= log;
+		}
+		return errors;
+	}
 
 	[Fact]
 	public void UnitsMoveWhenOrderedAndFightUntilOneDies()
@@ -65,21 +82,13 @@ public class UnitCombatJobTests : IDisposable
 	{
 		ServerUnit carrier = Mission.instance.CreateUnit(Soldier, new Vector3(100, 0, 100), PlayerId.Player1);
 		carrier.state.resources.heavyGun = HeavyGunType.UsHmg;
-		var errors = new System.Collections.Generic.List<string>();
-		Application.LogCallback log = (text, stack, type) => { if (type == LogType.Exception) errors.Add(text); };
-		Application.logMessageReceived += log;
-		try
+		Assert.Empty(Exceptions(() =>
 		{
 			// The player chooses the deploy command with the carrier selected; its ghost follows the cursor.
 			Order(carrier, () => GameInput.instance.SetCommand(UnitCommandType.DeployHeavyGun));
 			Assert.True(RunUntil(() => InGameUI.instance.heavyMGGhostPositions.ContainsKey(carrier)));
 			EngineLoop.Run(5);
-		}
-		finally
-		{
-			Application.logMessageReceived -= log;
-		}
-		Assert.Empty(errors);
+		}));
 	}
 
 	// While anyone in a group stands, a member lying down does not set the group's pace: the one
